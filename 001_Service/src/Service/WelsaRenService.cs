@@ -1,0 +1,44 @@
+namespace Service;
+
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Microsoft.Extensions.Hosting;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+
+using Cloudtoid.Interprocess;
+using Bootstrap;
+
+[Serializable]
+public class WelsaRenService : BackgroundService
+{
+    internal IHostApplicationLifetime hostedLifetime;
+    internal bool updating;
+    internal Dictionary<Guid, Tuple<IPublisher, ISubscriber>> clients;
+
+    /// <summary>
+    /// ct is passed both to the workflow and as the StartAsTask cancellation token, so host
+    /// shutdown cancels the run.
+    /// </summary>
+    protected override Task ExecuteAsync(CancellationToken ct) {
+        return FSharpAsync.StartAsTask(
+            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServiceWorkflows.DelayedWorkflow(this, ct)),
+            null,
+            FSharpOption<CancellationToken>.Some(ct));
+    }
+
+    internal FSharpAsync<Unit> waitForInternet() {
+        // Returns a cold workflow. Nothing runs until the caller starts or awaits it.
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServiceWorkflows.DelayedRetry(this));
+    }
+
+    internal void checkForUpdate(WelsaRen.CoreTypes.StringStorage storage) {
+        var check = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServiceWorkflows.AttemptUpdate(this, storage));
+        // Fire-and-forget: this returns at once, and a failing update check never reaches the
+        // caller.
+        FSharpAsync.Start(check, null);
+    }
+}

@@ -1,0 +1,562 @@
+using CoreTypes;
+using Dependencies;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Core.CompilerServices;
+using Streams;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Thoth.Json.Net;
+
+namespace WelsaRen {
+    public static partial class CoreClient {
+        internal sealed partial class da<Model, Msg> : FSharpFunc<Unit, FSharpAsync<Unit>> {
+            [DebuggerNonUserCode]
+            internal da(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
+            this.update = update;
+            this.msgEvents = msgEvents;
+            this.errorEvents = errorEvents;
+            this.model = model;
+            this.inbox = inbox;
+            }
+            /// <summary>
+            /// The loop body runs only after SwitchToNewThread. So update, event firing and command
+            /// execution happen on a dedicated thread, not on the caller's thread.
+            /// </summary>
+            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+                FSharpAsync<Unit> switchToNewThread = FSharpAsync.SwitchToNewThread();
+                FSharpFunc<Unit, FSharpAsync<Unit>> body = new cy<Model, Msg>(update, msgEvents, errorEvents, model, inbox);
+                return AsyncPrimitives.MakeAsync<Unit>(new cz(switchToNewThread, body));
+            }
+        }
+
+        [Serializable]
+        internal sealed class db<Model, Msg> : FSharpFunc<FSharpMailboxProcessor<Msg>, FSharpAsync<Unit>> {
+            public FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update;
+            public FSharpEvent<Tuple<Model, Model, Msg>> msgEvents;
+            public FSharpEvent<Tuple<Model, Exception>> errorEvents;
+            public FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> cmd;
+            public FSharpRef<Model> model;
+            [DebuggerNonUserCode]
+            internal db(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> cmd, FSharpRef<Model> model){
+            this.update = update;
+            this.msgEvents = msgEvents;
+            this.errorEvents = errorEvents;
+            this.cmd = cmd;
+            this.model = model;
+            }
+            /// <summary>
+            /// Every initial command runs against inbox before the loop is built. Anything they
+            /// post is queued and handled only once the loop body starts reading.
+            /// </summary>
+            public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<Msg> inbox) {
+                foreach (var command in this.cmd) {
+                    bpb<Msg>(inbox, command);
+                }
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(
+                    new da<Model, Msg>(update, msgEvents, errorEvents, model, inbox));
+            }
+        }
+
+        [Serializable]
+        [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+        [SpecialName]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class dd<Model, Msg> : ICoreClient<Model, Msg> {
+            /// <summary>
+            /// Reads the current contents of the shared ref without locking. The value can change
+            /// between two reads while the loop thread is handling messages.
+            /// </summary>
+            Model ICoreClient<Model, Msg>.Model { get => model.contents; }
+            IEvent<FSharpHandler<Tuple<Model, Model, Msg>>, Tuple<Model, Model, Msg>> ICoreClient<Model, Msg>.Events { get => msgEvents.Publish; }
+            IEvent<FSharpHandler<Tuple<Model, Exception>>, Tuple<Model, Exception>> ICoreClient<Model, Msg>.Error { get => errorEvents.Publish; }
+            public FSharpFunc<Model, Unit> dispose;
+            public FSharpEvent<Tuple<Model, Model, Msg>> msgEvents;
+            public FSharpEvent<Tuple<Model, Exception>> errorEvents;
+            public FSharpRef<Model> model;
+            public FSharpMailboxProcessor<Msg> inbox;
+            /// <summary>
+            /// Post only enqueues the message. The model and Events change later, on the loop
+            /// thread.
+            /// </summary>
+            void ICoreClient<Model, Msg>.Dispatch(Msg msg) {
+                this.inbox.Post(msg);
+            }
+
+            /// <summary>
+            /// The dispose callback gets the model before the mailbox is disposed. Reversing the
+            /// two would hand it state after the loop has been torn down.
+            /// </summary>
+            void IDisposable.Dispose() {
+                this.dispose.Invoke(this.model.contents);
+                ((IDisposable)this.inbox).Dispose();
+            }
+        }
+        [Serializable]
+        [CompilationMapping(SourceConstructFlags.ObjectType)]
+        public class IPCStream : IStream {
+            internal IPCHandler handler;
+
+            /// <summary>
+            /// Each operation is wrapped in Delay, so nothing touches the handler until the
+            /// returned async is started. Each start runs the operation again.
+            /// </summary>
+            public override FSharpAsync<Unit> FlushAsync() => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new de(this));
+            public override FSharpAsync<Unit> SetLengthAsync(long v) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new dg(this, v));
+            public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<int>(new dk(this, buffer, offset, count));
+            public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new dm(this, buffer, offset, count));
+        }
+
+        [Serializable]
+        [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+        [SpecialName]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class df : GeneratedSequenceBase<byte> {
+            public long v;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public int pc;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public byte current;
+            public df(long v, int pc, byte current){
+            this.v = v;
+            this.pc = pc;
+            this.current = current;
+            }
+            public override int GenerateNext(ref IEnumerable<byte> next){
+                // Yields one tag byte, then the eight bytes of BitConverter.GetBytes(v) in machine
+                // byte order, then stops. For v = 5 on a little-endian host that is 1, 5, 0, 0, 0,
+                // 0, 0, 0, 0.
+                switch (this.pc) {
+                    case 1:
+                    this.pc = 2;
+                    // Returning 2 hands the eight payload bytes to the base class as a nested
+                    // sequence. When they are used up, GenerateNext is called again with pc 2.
+                    next = BitConverter.GetBytes(this.v);
+                    return 2;
+                    // Returning 0 means the sequence is finished. pc then moves to 3, so later
+                    // calls also return 0.
+                    case 2:
+                    this.pc = 3;
+                    this.current = 0;
+                    return 0;
+                    case 3:
+                    this.current = 0;
+                    return 0;
+                    default:
+                    // The first call lands here because GetFreshEnumerator starts pc at 0. It
+                    // emits tag byte 1 before the payload.
+                    this.pc = 1;
+                    this.current = 1;
+                    return 1;
+                }
+            }
+            public override void Close()
+            {
+            this.pc = 3;
+            }
+            public override bool CheckClose
+            {
+                get
+                {
+                    switch (this.pc)
+                    {
+                        case 2: return false;
+                        case 1: return false;
+                        case 0:
+                        case 3: return false;
+                        default: return false;
+                    }
+                }
+            }
+            [DebuggerNonUserCode]
+            public override byte LastGenerated
+            {
+                get
+                {
+                    return this.current;
+                }
+            }
+            [DebuggerNonUserCode]
+            public override IEnumerator<byte> GetFreshEnumerator()
+            {
+                // Each enumeration starts over at pc 0 with the same v, so the sequence can be
+                // enumerated more than once with the same bytes.
+                return new df(this.v, 0, 0);
+            }
+        }
+        [Serializable]
+        [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+        [SpecialName]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class dh : GeneratedSequenceBase<byte> {
+            public long v;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public int pc;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public byte current;
+            public dh(long v, int pc, byte current){
+            this.v = v;
+            this.pc = pc;
+            this.current = current;
+            }
+            /// <summary>
+            /// Same layout as df, but the leading tag byte is 7: one tag byte followed by the eight
+            /// bytes of v.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<byte> next){
+                switch (this.pc) {
+                    case 1:
+                    this.pc = 2;
+                    next = BitConverter.GetBytes(this.v);
+                    return 2;
+                    case 2:
+                    this.pc = 3;
+                    this.current = 0;
+                    return 0;
+                    case 3:
+                    this.current = 0;
+                    return 0;
+                    default:
+                    this.pc = 1;
+                    // Tag 7 is what sets this frame apart from df, whose bytes are otherwise the
+                    // same.
+                    this.current = 7;
+                    return 1;
+                }
+            }
+            public override void Close()
+            {
+            this.pc = 3;
+            }
+            public override bool CheckClose
+            {
+                get
+                {
+                    switch (this.pc)
+                    {
+                        case 2: return false;
+                        case 1: return false;
+                        case 0:
+                        case 3: return false;
+                        default: return false;
+                    }
+                }
+            }
+            [DebuggerNonUserCode]
+            public override byte LastGenerated
+            {
+                get
+                {
+                    return this.current;
+                }
+            }
+            [DebuggerNonUserCode]
+            public override IEnumerator<byte> GetFreshEnumerator()
+            {
+                return new dh(this.v, 0, 0);
+            }
+        }
+        [Serializable]
+        [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+        [SpecialName]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class di : GeneratedSequenceBase<byte> {
+            public int count;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public int pc;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public byte current;
+            public di(int count, int pc, byte current){
+            this.count = count;
+            this.pc = pc;
+            this.current = current;
+            }
+            /// <summary>
+            /// Emits tag byte 2, then the four bytes of the int count. For count = 3 on a
+            /// little-endian host that is 2, 3, 0, 0, 0, which is five bytes, not nine as in df and
+            /// dh.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<byte> next){
+                switch (this.pc) {
+                    case 1:
+                    this.pc = 2;
+                    next = BitConverter.GetBytes(this.count);
+                    return 2;
+                    case 2:
+                    this.pc = 3;
+                    this.current = 0;
+                    return 0;
+                    case 3:
+                    this.current = 0;
+                    return 0;
+                    default:
+                    this.pc = 1;
+                    this.current = 2;
+                    return 1;
+                }
+            }
+            public override void Close()
+            {
+            this.pc = 3;
+            }
+            public override bool CheckClose
+            {
+                get
+                {
+                    switch (this.pc)
+                    {
+                        case 2: return false;
+                        case 1: return false;
+                        case 0:
+                        case 3: return false;
+                        default: return false;
+                    }
+                }
+            }
+            [DebuggerNonUserCode]
+            public override byte LastGenerated
+            {
+                get
+                {
+                    return this.current;
+                }
+            }
+            [DebuggerNonUserCode]
+            public override IEnumerator<byte> GetFreshEnumerator()
+            {
+                return new di(this.count, 0, 0);
+            }
+        }
+
+        [Serializable]
+        internal sealed class dj : FSharpFunc<AsyncActivation<int>, AsyncReturn> {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public int value;
+            [DebuggerNonUserCode]
+            internal dj(int value){
+            this.value = value;
+            }
+            public override AsyncReturn Invoke(AsyncActivation<int> ctxt)
+            {
+                // Completes at once with the stored value. Nothing is read from the pipe here.
+                return ctxt.OnSuccess(this.value);
+            }
+        }
+
+
+        [Serializable]
+        [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+        [SpecialName]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class dl : GeneratedSequenceBase<byte> {
+            public int offset;
+            public int count;
+            public byte[] buffer;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public int pc;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public byte current;
+            public dl(int offset, int count, byte[] buffer, int pc, byte current){
+            this.offset = offset;
+            this.count = count;
+            this.buffer = buffer;
+            this.pc = pc;
+            this.current = current;
+            }
+            /// <summary>
+            /// Emits tag byte 3, then count bytes of buffer starting at offset. GetSubArray copies
+            /// the slice and throws if offset and count go past the end of buffer.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<byte> next){
+                switch (this.pc) {
+                    case 1:
+                    this.pc = 2;
+                    // Only the requested window is taken, so bytes of buffer outside
+                    // offset..offset+count never reach the frame.
+                    next = ArrayModule.GetSubArray<byte>(this.buffer, this.offset, this.count);
+                    return 2;
+                    case 2:
+                    this.pc = 3;
+                    this.current = 0;
+                    return 0;
+                    case 3:
+                    this.current = 0;
+                    return 0;
+                    default:
+                    this.pc = 1;
+                    this.current = 3;
+                    return 1;
+                }
+            }
+            public override void Close()
+            {
+            this.pc = 3;
+            }
+            public override bool CheckClose
+            {
+                get
+                {
+                    switch (this.pc)
+                    {
+                        case 2: return false;
+                        case 1: return false;
+                        case 0:
+                        case 3: return false;
+                        default: return false;
+                    }
+                }
+            }
+            [DebuggerNonUserCode]
+            public override byte LastGenerated
+            {
+                get
+                {
+                    return this.current;
+                }
+            }
+            [DebuggerNonUserCode]
+            public override IEnumerator<byte> GetFreshEnumerator()
+            {
+                return new dl(this.offset, this.count, this.buffer, 0, 0);
+            }
+        }
+
+        [Serializable]
+        internal sealed class dn<R> : FSharpFunc<Object, Unit> {
+            public FSharpFunc<R, Unit> s;
+            public FSharpFunc<Exception, Unit> e;
+            [DebuggerNonUserCode]
+            internal dn(FSharpFunc<R, Unit> s, FSharpFunc<Exception, Unit> e){
+            this.s = s;
+            this.e = e;
+            }
+            /// <summary>
+            /// A string reply is treated as JSON and decoded into R with Config.extra coders. Any
+            /// other object is unboxed straight to R, which throws if the type does not match.
+            /// </summary>
+            public override Unit Invoke(Object a) {
+                if (a is string) {
+                    string result = (string)a;
+                    FSharpResult<R, string> result0 =
+                        Decode.fromString<R>(Decode.Auto.generateDecoder<R>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), result);
+                    // A decode failure goes to the error continuation with a fixed message. The
+                    // decoder's own error text is dropped.
+                    if (result0.IsError) {
+                        return
+                            e.Invoke(new Exception("Error parsing"));
+                    }
+                    return s.Invoke(result0.ResultValue);
+                }
+                return s.Invoke(LanguagePrimitives.IntrinsicFunctions.UnboxGeneric<R>(a));
+            }
+        }
+        [Serializable]
+        internal sealed class dp<A, R> : FSharpFunc<Tuple<FSharpFunc<R, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit> {
+            public IPCHandler handler;
+            /// <summary>
+            /// The callback dictionary is keyed by request Guid. Each entry pairs a handler for the
+            /// raw reply object with an error handler.
+            /// </summary>
+            public Dictionary<Guid, Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary;
+            public Guid callBackId;
+            public string propertyName;
+            public string funcName;
+            public A arg;
+            [DebuggerNonUserCode]
+            internal dp(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, Guid callBackId, string propertyName, string funcName, A arg){
+                this.handler = handler;
+                this.callbackDictionary = callbackDictionary;
+                this.callBackId = callBackId;
+                this.propertyName = propertyName;
+                this.funcName = funcName;
+                this.arg = arg;
+            }
+        }
+
+        [Serializable]
+        internal sealed class dq : FSharpFunc<Unit, FSharpAsync<Unit>> {
+            [DebuggerNonUserCode]
+            internal dq(){
+            }
+            public override FSharpAsync<Unit> Invoke(Unit unitVar) => ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+            /// <summary>
+            /// One shared instance is used for every call, since the closure captures no state.
+            /// </summary>
+            internal static readonly dq bqc = new dq();
+        }
+
+        [Serializable]
+        internal sealed class dr : OptimizedClosures.FSharpFunc<VFS, string, bool, FSharpAsync<Unit>> {
+            [DebuggerNonUserCode]
+            internal dr(){
+            }
+            /// <summary>
+            /// Ignores all three arguments and finishes at once with unit.
+            /// </summary>
+            public override FSharpAsync<Unit> Invoke(VFS vfs, string path, bool flag) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(dq.bqc);
+            internal static readonly dr bqd = new dr();
+        }
+        [Serializable]
+        internal sealed class ds : FSharpFunc<AsyncActivation<bool>, AsyncReturn> {
+            public bool fExists;
+            [DebuggerNonUserCode]
+            internal ds(bool fExists){
+                this.fExists = fExists;
+            }
+            public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)
+            {
+                return ctxt.OnSuccess(this.fExists);
+            }
+        }
+        [Serializable]
+        internal sealed class dt : FSharpFunc<bool, FSharpAsync<bool>> {
+            public IPCHandler handler;
+            public Dictionary<Guid, Tuple<FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary;
+            public string path;
+            [DebuggerNonUserCode]
+            internal dt(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, string path){
+                this.handler = handler;
+                this.callbackDictionary = callbackDictionary;
+                this.path = path;
+            }
+            /// <summary>
+            /// A true result from the local check is returned at once with no round trip. Only
+            /// false goes on to ask the other process through the VFS FileExists call.
+            /// </summary>
+            public override FSharpAsync<bool> Invoke(bool fExists) {
+                if (fExists) {
+                    return
+                            AsyncPrimitives.MakeAsync<bool>(new ds(fExists));
+                }
+                // Each fallback query gets a new Guid. That way concurrent checks do not share a
+                // callback entry in callbackDictionary.
+                return
+                    bpl<string, bool>(this.handler, this.callbackDictionary, Guid.NewGuid(), "VFS", "FileExists", this.path);
+            }
+        }
+        [Serializable]
+        internal sealed class du : FSharpFunc<AsyncActivation<bool>, AsyncReturn> {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpAsync<bool> computation;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<bool, FSharpAsync<bool>> binder;
+            [DebuggerNonUserCode]
+            internal du(FSharpAsync<bool> computation, FSharpFunc<bool, FSharpAsync<bool>> binder){
+                this.computation = computation;
+                this.binder = binder;
+            }
+            /// <summary>
+            /// Runs computation, then passes its bool to binder. Used with dt, this gives the local
+            /// check first and the remote check only on a miss.
+            /// </summary>
+            public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)
+            {
+                return AsyncPrimitives.Bind<bool, bool>(ctxt, this.computation, this.binder);
+            }
+        }
+    }
+}

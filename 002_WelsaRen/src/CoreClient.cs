@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CoreTypes;
+using CoreTypes.IPCTypes;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Newtonsoft.Json;
+using Shared;
+using Thoth.Json.Net;
+
+namespace WelsaRen
+{
+    public static partial class CoreClient
+    {
+        internal static FSharpAsync<Unit> handleCreateBufferException(Exception e)
+        {
+            CoreState.logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+            Console.WriteLine($"Error returning func {e.Message}");
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+        }
+
+        /// <summary>
+        /// Reports a failed callback back over the IPC handler as a FuncError so the caller is not
+        /// left waiting; the send result is ignored.
+        /// </summary>
+        internal static FSharpAsync<Unit> handleReceiveBufferException(IPCHandler cHandler, Guid callBackId, Exception e)
+        {
+            var iPCServerMessage = IPCServerMessage.NewFuncError(callBackId, e.Message);
+            // Indented with 4 spaces, unlike the upload chunks encoded with 0.
+            var status = cHandler.Send(Encoding.Default.GetBytes(Encode.Auto.toString(4, iPCServerMessage, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
+
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(status, FSharpFunc<bool, FSharpAsync<Unit>>.FromConverter(_status =>
+            {
+                Console.WriteLine($"Error returning func {e}");
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+            }));
+        }
+
+        /// <summary>
+        /// Any failure in one message tears down shared state for every client: all stream handlers
+        /// are disposed and both the stream and sequence tables are emptied, while only the failing
+        /// client is removed from clients.
+        /// </summary>
+        internal static FSharpAsync<Unit> handleProxyException(Dictionary<Guid, IPCHandler> clients,
+                                                               Guid newClientId,
+                                                               Dictionary<Guid, Tuple<int, global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>> sequenceIds,
+                                                               Dictionary<Guid, IPCHandler> streamIds,
+                                                               Exception e)
+        {
+            CoreState.logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+            var _removing = clients.Remove(newClientId);
+            // Handlers are disposed before Clear so none is left open once the table drops its
+            // reference.
+            foreach (IPCHandler streamHandler in streamIds.Values)
+            {
+                streamHandler.Dispose();
+            }
+            streamIds.Clear();
+            sequenceIds.Clear();
+
+            Console.WriteLine($"Error: {e.Message}");
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+        }
+
+        public static void listenForProxies(ICoreClient<CoreModel, CoreMsg> coreClient, FSharpFunc<Unit, ReadOnlyMemory<byte>> receiver, Dictionary<Guid, IPCHandler> clients, FSharpFunc<Guid, IPCHandler> createClientHandler, FSharpFunc<Guid, IPCHandler> streamHandlerCreator)
+        {
+            // Listening runs on a thread-pool task; the caller returns at once and is not told of
+            // exceptions raised here.
+            var _task = Task.Run(() =>
+            {
+                Task processReceivedBytes(ReadOnlyMemory<byte> byteMemory)
+                {
+                    var msg = Encoding.Default.GetString(byteMemory.ToArray());
+
+                    var result = Decode.Auto.fromString<IPCClientMessage>(msg, null, FSharpOption<ExtraCoders>.Some(Config.extra));
+                    // A decode failure throws out of processReceivedBytes before any task starts,
+                    // so it is not routed to handleProxyException.
+                    if (result.IsError)
+                    {
+                        throw new Exception($"{result.ErrorValue}");
+                    }
+
+                    var body = result.ResultValue;
+                    // Each message is handled on its own task, so messages for one client may run
+                    // out of order and touch the shared dictionaries at the same time.
+                    return Task.Run(async () =>
+                    {
+                        switch (body)
+                        {
+                            case IPCClientMessage.CreateProxy createProxy:
+                            {
+                                var newClientId = createProxy.Item;
+                                try
+                                {
+                                    CoreState.logEvent.Invoke($"Message NEWDATACHANNEL: Id:{newClientId}");
+                                    var handler = createClientHandler.Invoke(newClientId);
+                                    // Init finishes before the handler is stored, so a failed Init
+                                    // leaves no entry in clients; TryAdd keeps the first handler
+                                    // on a duplicate id and drops this one without disposing it.
+                                    await FSharpAsync.StartAsTask(CoreClient.Init(coreClient, handler), null, null);
+                                    var _clientAdd = clients.TryAdd(newClientId, handler);
+                                    CoreState.logEvent.Invoke($"Created transport for channelId: {newClientId} ");
+                                    // The acknowledgement is queued only after the handler is
+                                    // registered, so a reply to it can find the client in clients.
+                                    handler.receiveQueue.Add(IPCClientMessage.NewCreateProxyReceived(newClientId));
+                                }
+                                catch (Exception e)
+                                {
+                                    await FSharpAsync.StartAsTask(CoreClient.handleProxyException(clients, newClientId, CoreState.currentClientSequences, CoreState.currentStreamIds, e), null, null);
+                                }
+                                break;
+                            }
+
+                            case IPCClientMessage.NewAsyncList newAsyncList:
+                            {
+                                var newClientId = newAsyncList.Item1;
+                                var id = newAsyncList.Item2;
+                                var data = newAsyncList.Item3;
+                                try
+                                {
+                                    CoreState.logEvent.Invoke($"Message NEWASYNCLIST: Id:{newClientId}, asyncListId:{id}");
+                                    var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.iaePickler);
+
+                                    // TryAdd keeps an existing sequence for this client; a second
+                                    // NEWASYNCLIST before the first is consumed is ignored.
+                                    var _addedSequence = CoreState.currentClientSequences.TryAdd(newClientId, Tuple.Create(0, iAsyncEnumerable));
+                                    CoreState.logEvent.Invoke($"Got func with {newClientId}: Requesting objects");
+                                    // The data channel lookup throws when no channel has this id,
+                                    // and the catch then clears all streams.
+                                    var _addedStream = CoreState.currentStreamIds.TryAdd(id, coreClient.PeerConnection.DataChannels[newClientId]);
+                                }
+                                catch (Exception e)
+                                {
+                                    await FSharpAsync.StartAsTask(CoreClient.handleProxyException(clients, newClientId, CoreState.currentClientSequences, CoreState.currentStreamIds, e), null, null);
+                                }
+                                break;
+                            }
+
+                            case IPCClientMessage.AsyncListNext asyncListNext:
+                            {
+                                var newClientId = asyncListNext.Item1;
+                                var callbackId = asyncListNext.Item2;
+                                try
+                                {
+                                    CoreState.logEvent.Invoke($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId}");
+                                    var success = CoreState.currentClientSequences.TryGetValue(newClientId, out var clientStreamData);
+
+                                    if (success)
+                                    {
+                                        var msgNum = clientStreamData.Item1;
+                                        var stream = clientStreamData.Item2;
+                                        var streamHandler = streamHandlerCreator.Invoke(newClientId);
+                                        await FSharpAsync.StartAsTask(CoreClient.Init(coreClient, streamHandler), null, null);
+
+                                        var streamId = Guid.NewGuid();
+                                        // Each request gets a new stream id and handler, stored so
+                                        // handleProxyException can dispose it later.
+                                        var _received = CoreState.currentStreamIds.TryAdd(streamId, streamHandler);
+                                        var streamToolConfig = new StreamToolConfig(streamId, streamHandler);
+
+                                        // MoveNext on a fresh enumerator each request; whether
+                                        // this yields the next entry or the first again depends on
+                                        // the sequence, since no enumerator is stored between
+                                        // requests.
+                                        FSharpOption<Tuple<string, EntryMetadata>> data = await FSharpAsync.StartAsTask(stream.GetEnumerator().MoveNext(), null, null);
+                                        if (data != null)
+                                        {
+                                            var cid = data.Value.Item1;
+                                            // msgNum is a local copy of the tuple's counter, so
+                                            // the increment never reaches currentClientSequences;
+                                            // with the counter stored as 0 the chunk number sent
+                                            // here is 1.
+                                            var newMsgNum = Interlocked.Increment(ref msgNum);
+                                            CoreState.logEvent.Invoke($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId} found {cid}, sendingStreamTo {newClientId} as stream: {streamId}");
+
+                                            var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, cid, data, streamToolConfig);
+                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+
+                                            var clientServer = CoreState.currentClients[newClientId.ToString()];
+                                            clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(decoded, newMsgNum, newClientId));
+                                            CoreState.logEvent.Invoke($"current stream for {newClientId} at {newMsgNum}");
+                                        }
+                                        else
+                                        {
+                                            var clientServer = CoreState.currentClients[newClientId.ToString()];
+                                            CoreState.logEvent.Invoke($"End of stream for {newClientId}");
+
+                                            // "NONE" with no entry marks end of stream for the
+                                            // receiver.
+                                            var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, "NONE", FSharpOption<Tuple<string, EntryMetadata>>.None, streamToolConfig);
+                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+
+                                            // At end of stream the number comes from
+                                            // currentClientMessageNumbers, not the sequence
+                                            // counter; an absent key throws and ends in
+                                            // handleProxyException.
+                                            clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(decoded, CoreState.currentClientMessageNumbers[newClientId], newClientId));
+                                        }
+                                    }
+                                    // The sequence entry is removed after every ASYNCLISTNEXT,
+                                    // found or not, so a later request for the same client finds
+                                    // nothing and sends no reply until NEWASYNCLIST registers it
+                                    // again.
+                                    var _removedSequence = CoreState.currentClientSequences.Remove(newClientId);
+                                }
+                                catch (Exception e)
+                                {
+                                    await FSharpAsync.StartAsTask(CoreClient.handleProxyException(clients, newClientId, CoreState.currentClientSequences, CoreState.currentStreamIds, e), null, null);
+                                }
+                                break;
+                            }
+                        }
+                    });
+                }
+
+                var webSocketTransportReceiver = RCvotingExtensions.createReceiverTransporter(FSharpFunc<ReadOnlyMemory<byte>, Task>.FromConverter(processReceivedBytes), receiver, null);
+                // The receiver's cancellation source is disposed right after creation, so the
+                // receive loop cannot later be cancelled through it.
+                webSocketTransportReceiver.receiveQueueCancellation.Dispose();
+            });
+        }
+    }
+}

@@ -1,0 +1,465 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Collections;
+using CoreCmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<WelsaRen.CoreTypes.CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>;
+
+namespace WelsaRen
+{
+    public static partial class CoreState
+    {
+        /// <summary>
+        /// Continuation for GuardedCommand: runs the delayed body under try/with so a failed
+        /// command yields a fallback message instead of faulting the Elmish dispatch.
+        /// </summary>
+        [Serializable]
+        internal sealed class GuardedCommandTry : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public CoreTypes.CoreMsg defaultCmd;
+            public FSharpAsync<CoreTypes.CoreMsg> computation;
+
+            internal GuardedCommandTry(CoreTypes.CoreMsg defaultCmd, FSharpAsync<CoreTypes.CoreMsg> computation)
+            {
+                this.defaultCmd = defaultCmd;
+                this.computation = computation;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                // CommandFallback receives only defaultCmd, so whatever it produces on failure
+                // depends on the default message and not on the computation that failed.
+                return AsyncPrimitives.TryWith<CoreTypes.CoreMsg>(ctxt, computation, new CommandFallback(defaultCmd));
+            }
+        }
+
+        /// <summary>
+        /// Builds an async that runs aCmd and falls back to defaultCmd on failure, with no time
+        /// limit. Compare TimedCommand, which also caps the run time.
+        /// </summary>
+        [Serializable]
+        internal sealed class GuardedCommand : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        {
+            public CoreTypes.CoreMsg defaultCmd;
+            public FSharpAsync<CoreTypes.CoreMsg> aCmd;
+
+            internal GuardedCommand(CoreTypes.CoreMsg defaultCmd, FSharpAsync<CoreTypes.CoreMsg> aCmd)
+            {
+                this.defaultCmd = defaultCmd;
+                this.aCmd = aCmd;
+            }
+
+            public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
+            {
+                // Wrapping aCmd in Delay means any exception thrown while the body starts is
+                // raised inside TryWith and caught, rather than escaping when the async is built.
+                FSharpAsync<CoreTypes.CoreMsg> body = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CommandBody(aCmd));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new GuardedCommandTry(defaultCmd, body));
+            }
+        }
+
+        [Serializable]
+        internal sealed class StartAsync : FSharpFunc<FSharpAsync<Unit>, Unit>
+        {
+            internal StartAsync()
+            {
+            }
+
+            public override Unit Invoke(FSharpAsync<Unit> x)
+            {
+                // Fire-and-forget: passing null for the cancellation token uses the default token,
+                // and the async's result and exceptions are not observed here.
+                FSharpAsync.Start(x, null);
+                // Unit is represented as null in compiled F# code.
+                return null;
+            }
+
+            internal static readonly StartAsync Instance = new StartAsync();
+        }
+
+        [Serializable]
+        internal sealed class AwaitChild : FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>>
+        {
+            internal AwaitChild()
+            {
+            }
+
+            public override FSharpAsync<CoreTypes.CoreMsg> Invoke(FSharpAsync<CoreTypes.CoreMsg> child)
+            {
+                return child;
+            }
+
+            internal static readonly AwaitChild Instance = new AwaitChild();
+        }
+
+        [Serializable]
+        internal sealed class BindChild : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public FSharpAsync<FSharpAsync<CoreTypes.CoreMsg>> computation;
+            public FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> binder;
+
+            internal BindChild(FSharpAsync<FSharpAsync<CoreTypes.CoreMsg>> computation, FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> binder)
+            {
+                this.computation = computation;
+                this.binder = binder;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                return AsyncPrimitives.Bind<CoreTypes.CoreMsg, FSharpAsync<CoreTypes.CoreMsg>>(ctxt, computation, binder);
+            }
+        }
+
+        /// <summary>
+        /// Starts runner as a timed child and then awaits it; the outer async holds no result until
+        /// the child finishes or times out.
+        /// </summary>
+        [Serializable]
+        internal sealed class TimedRunner : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        {
+            public FSharpAsync<CoreTypes.CoreMsg> runner;
+
+            internal TimedRunner(FSharpAsync<CoreTypes.CoreMsg> runner)
+            {
+                this.runner = runner;
+            }
+
+            public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
+            {
+                // The 100000 ms limit applies to the child started here; if it elapses, awaiting
+                // the child throws a TimeoutException, which TimedCommandTry catches and turns
+                // into defaultCmd.
+                FSharpAsync<FSharpAsync<CoreTypes.CoreMsg>> child = FSharpAsync.StartChild<CoreTypes.CoreMsg>(runner, FSharpOption<int>.Some(100000));
+                // The identity binder turns the started child handle into the awaited result,
+                // flattening Async<Async<CoreMsg>> to Async<CoreMsg>.
+                FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> await = AwaitChild.Instance;
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new BindChild(child, await));
+            }
+        }
+
+        [Serializable]
+        internal sealed class ReturnDefault : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public CoreTypes.CoreMsg defaultCmd;
+
+            internal ReturnDefault(CoreTypes.CoreMsg defaultCmd)
+            {
+                this.defaultCmd = defaultCmd;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                return ctxt.OnSuccess(defaultCmd);
+            }
+        }
+
+        [Serializable]
+        internal sealed class FallbackToDefault : FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>>
+        {
+            public CoreTypes.CoreMsg defaultCmd;
+
+            internal FallbackToDefault(CoreTypes.CoreMsg defaultCmd)
+            {
+                this.defaultCmd = defaultCmd;
+            }
+
+            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
+            {
+                // Returning Some marks the exception as handled; recoverWithDefault builds the
+                // async that yields the fallback message for this exception.
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.recoverWithDefault(defaultCmd, edi));
+            }
+        }
+
+        [Serializable]
+        internal sealed class TimedCommandTry : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public CoreTypes.CoreMsg defaultCmd;
+            public FSharpAsync<CoreTypes.CoreMsg> computation;
+
+            internal TimedCommandTry(CoreTypes.CoreMsg defaultCmd, FSharpAsync<CoreTypes.CoreMsg> computation)
+            {
+                this.defaultCmd = defaultCmd;
+                this.computation = computation;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                // Every exception from the timed body, including the timeout, is mapped to Some,
+                // so the handler never rethrows and the async always completes with a message.
+                return AsyncPrimitives.TryWith<CoreTypes.CoreMsg>(ctxt, computation, new FallbackToDefault(defaultCmd));
+            }
+        }
+
+        /// <summary>
+        /// Same shape as GuardedCommand, but the body runs as a child with a 100000 ms limit, so a
+        /// command that hangs still produces defaultCmd.
+        /// </summary>
+        [Serializable]
+        internal sealed class TimedCommand : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        {
+            public CoreTypes.CoreMsg defaultCmd;
+            public FSharpAsync<CoreTypes.CoreMsg> runner;
+
+            internal TimedCommand(CoreTypes.CoreMsg defaultCmd, FSharpAsync<CoreTypes.CoreMsg> runner)
+            {
+                this.defaultCmd = defaultCmd;
+                this.runner = runner;
+            }
+
+            public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
+            {
+                // Delay defers StartChild until the async runs, so each run of the returned async
+                // starts a fresh timed child instead of sharing one created at build time.
+                FSharpAsync<CoreTypes.CoreMsg> body = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new TimedRunner(runner));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new TimedCommandTry(defaultCmd, body));
+            }
+        }
+
+        [Serializable]
+        internal sealed class PeerDataChannelOpened : FSharpFunc<KeyValuePair<string, CoreTypes.Peer>, CoreCmd>
+        {
+            internal PeerDataChannelOpened()
+            {
+            }
+
+            /// <summary>
+            /// Emits DataChannelOpened for the peer's own Channel; only the value is used, the
+            /// dictionary key is ignored.
+            /// </summary>
+            public override CoreCmd Invoke(KeyValuePair<string, CoreTypes.Peer> peer)
+            {
+                return Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.Value.Channel)));
+            }
+
+            internal static readonly PeerDataChannelOpened Instance = new PeerDataChannelOpened();
+        }
+
+        [Serializable]
+        internal sealed class KeepModel : FSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, CoreCmd>>
+        {
+            internal KeepModel()
+            {
+            }
+
+            /// <summary>
+            /// Leaves the model as it is and issues no command; a no-op update step.
+            /// </summary>
+            public override Tuple<CoreTypes.CoreModel, CoreCmd> Invoke(CoreTypes.CoreModel model)
+            {
+                return Tuple.Create(model, CoreCmd.Empty);
+            }
+
+            internal static readonly KeepModel Instance = new KeepModel();
+        }
+
+        /// <summary>
+        /// Completes at once with the stored message; ReturnLoginAttempt, ReturnResult and
+        /// ReturnLoginResult do the same with other captured values.
+        /// </summary>
+        [Serializable]
+        internal sealed class ReturnMsg : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public CoreTypes.CoreMsg value;
+
+            internal ReturnMsg(CoreTypes.CoreMsg value)
+            {
+                this.value = value;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                return ctxt.OnSuccess(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ReturnLoginAttempt : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public CoreTypes.CoreMsg value;
+
+            internal ReturnLoginAttempt(CoreTypes.CoreMsg value)
+            {
+                this.value = value;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                return ctxt.OnSuccess(value);
+            }
+        }
+
+        /// <summary>
+        /// Builds an async that only returns a LoginAttempt message; the login itself happens when
+        /// that message is handled.
+        /// </summary>
+        [Serializable]
+        internal sealed class LoginAttemptAsync : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        {
+            public FSharpFunc<string, Unit> onSuccess;
+            public FSharpFunc<Unit, Unit> onFail;
+            public Shared.LoginModel loginModel;
+
+            internal LoginAttemptAsync(FSharpFunc<string, Unit> onSuccess, FSharpFunc<Unit, Unit> onFail, Shared.LoginModel loginModel)
+            {
+                this.onSuccess = onSuccess;
+                this.onFail = onFail;
+                this.loginModel = loginModel;
+            }
+
+            public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
+            {
+                // Argument order is loginModel, onFail, onSuccess; it differs from the field
+                // order, and swapping the callbacks would still compile.
+                CoreTypes.CoreMsg attempt = CoreTypes.CoreMsg.NewLoginAttempt(loginModel, onFail, onSuccess);
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnLoginAttempt(attempt));
+            }
+        }
+
+        /// <summary>
+        /// Runs a unit-returning async and then passes control to binder, which yields the
+        /// resulting message.
+        /// </summary>
+        [Serializable]
+        internal sealed class BindUnit : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public FSharpAsync<Unit> computation;
+            public FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>> binder;
+
+            internal BindUnit(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>> binder)
+            {
+                this.computation = computation;
+                this.binder = binder;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                return AsyncPrimitives.Bind<CoreTypes.CoreMsg, Unit>(ctxt, computation, binder);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ClearLoginPending : FSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, CoreCmd>>
+        {
+            internal ClearLoginPending()
+            {
+            }
+
+            /// <summary>
+            /// Rebuilds the model with only the login-pending flag (the fourteenth argument) set to
+            /// false; all other fields keep their values. The argument order must match the
+            /// CoreModel constructor.
+            /// </summary>
+            public override Tuple<CoreTypes.CoreModel, CoreCmd> Invoke(CoreTypes.CoreModel model)
+            {
+                var newModel = new CoreTypes.CoreModel(
+                    model.Id,
+                    model.Connection,
+                    model.Peers,
+                    model.PendingPeers,
+                    model.Files,
+                    model.Transfers,
+                    model.Incoming,
+                    model.Outgoing,
+                    model.Notifications,
+                    model.Settings,
+                    model.Session,
+                    model.Login,
+                    model.User,
+                    false,
+                    model.Commands,
+                    model.Queue,
+                    model.Status
+                );
+                return Tuple.Create(newModel, CoreCmd.Empty);
+            }
+
+            internal static readonly ClearLoginPending Instance = new ClearLoginPending();
+        }
+
+        [Serializable]
+        internal sealed class ReturnResult : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public CoreTypes.CoreMsg value;
+
+            internal ReturnResult(CoreTypes.CoreMsg value)
+            {
+                this.value = value;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                return ctxt.OnSuccess(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class RetryLogin : FSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, CoreCmd>>
+        {
+            public FSharpFunc<string, Unit> onSuccess;
+            public FSharpFunc<Unit, Unit> onFail;
+            public Shared.LoginModel loginModel;
+
+            internal RetryLogin(FSharpFunc<string, Unit> onSuccess, FSharpFunc<Unit, Unit> onFail, Shared.LoginModel loginModel)
+            {
+                this.onSuccess = onSuccess;
+                this.onFail = onFail;
+                this.loginModel = loginModel;
+            }
+
+            /// <summary>
+            /// Clears the same flag as ClearLoginPending, then queues a new LoginAttempt with the
+            /// same credentials and callbacks, so the flag is false before the retry is dispatched.
+            /// </summary>
+            public override Tuple<CoreTypes.CoreModel, CoreCmd> Invoke(CoreTypes.CoreModel model)
+            {
+                var newModel = new CoreTypes.CoreModel(
+                    model.Id,
+                    model.Connection,
+                    model.Peers,
+                    model.PendingPeers,
+                    model.Files,
+                    model.Transfers,
+                    model.Incoming,
+                    model.Outgoing,
+                    model.Notifications,
+                    model.Settings,
+                    model.Session,
+                    model.Login,
+                    model.User,
+                    false,
+                    model.Commands,
+                    model.Queue,
+                    model.Status
+                );
+                // Cmd.OfFunc.result dispatches the message right away on the next update loop,
+                // with no delay between retries.
+                return Tuple.Create(newModel, Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewLoginAttempt(loginModel, onFail, onSuccess)));
+            }
+        }
+
+        [Serializable]
+        internal sealed class ReturnLoginResult : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        {
+            public CoreTypes.CoreMsg value;
+
+            internal ReturnLoginResult(CoreTypes.CoreMsg value)
+            {
+                this.value = value;
+            }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
+            {
+                return ctxt.OnSuccess(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed partial class DeferredLoginAttempt : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        {
+            public FSharpFunc<string, Unit> onSuccess;
+            public FSharpFunc<Unit, Unit> onFail;
+            public Shared.LoginModel loginModel;
+        }
+    }
+}

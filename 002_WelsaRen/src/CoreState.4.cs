@@ -1,0 +1,213 @@
+using System;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Newtonsoft.Json.Linq;
+namespace WelsaRen
+{
+    public static partial class CoreState
+    {
+        /// <summary>
+        /// Handles a received connection description for a peer. The incoming message must be a
+        /// ReceivedDescription case: the cast on the next line yields null for any other case, and
+        /// reading Item1 would then throw.
+        /// </summary>
+        internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bsj(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model, Unit unitVar)
+        {
+            var received = msg as Shared.BridgeMessages.ClientBridgeMsg.ReceivedDescription;
+            var peerId = received.Item1;
+            var desc = received.Item2;
+            // Peers are looked up by Id only. The nonce is not checked here, unlike the candidate
+            // handler below, so a description from a stale session still reaches the known peer.
+            var matchValue = model.cea.TryFind((peerId).Id);
+            Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit> patternInput;
+            FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> patternInput_1;
+
+            // An unknown peer is not an error. The message is queued in ceo under the peer Id and
+            // no command is issued, so it can be handled once the peer is known.
+            if (matchValue == null)
+            {
+                patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Peer not found");
+                Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<Unit>(System.Console.Out, patternInput);
+                // Change lets the tq function decide the new queue for this Id from the existing
+                // entry, which is absent when nothing was queued yet. Every other model field is
+                // copied unchanged, and only the queue field is replaced.
+                patternInput_1 = model.ceo.Change((peerId).Id, new tq(peerId, desc));
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+            }
+
+            var peer = matchValue.Value;
+            var model_1 = model;
+            FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>> cmd;
+            // Only tags 0 and 2 of the description type produce work. Any other tag yields an
+            // empty command list, so the model is returned as is.
+            switch (desc.Type.Tag)
+            {
+                case (0):
+                    {
+                        // The PeerDisconnected message is built once and handed to both wrappers
+                        // and the outer async. Every failure path in this branch therefore falls
+                        // back to the same disconnect for this peer.
+                        var disconnected = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
+                        FSharpAsync<CoreTypes.CoreMsg> answer = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new ue(desc, peer));
+                        FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new uj(disconnected, answer));
+                        // The answer async is nested in two further layers, guarded and then the
+                        // outer Delay, each carrying the fallback. Cmd.OfAsyncWith.result runs the
+                        // result through uk.bvs and dispatches whatever message the async
+                        // produces.
+                        cmd = Elmish.Cmd.OfAsyncWith.result<CoreTypes.CoreMsg>(uk.bvs, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new ur(disconnected, guarded)));
+                        break;
+                    }
+                case (2):
+                    {
+                        // A single command is built from vb, which captures the description and
+                        // the peer. Nothing runs until the runtime executes the command with its
+                        // dispatch function.
+                        cmd = FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Cons(new vb(desc, peer), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                        break;
+                    }
+                default:
+                    {
+                        cmd = FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty;
+                        break;
+                    }
+            }
+            // The model is returned unchanged for a known peer. Only the command carries the work.
+            return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(model_1, cmd);
+        }
+
+        internal static FSharpAsync<T> bsk<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, FSharpMailboxProcessor<string> inbox, Unit unitVar0)
+        {
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<T>(new vr<T>(peer, dispatch, inbox));
+        }
+
+        internal static FSharpFunc<T, Unit> bsl<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
+        {
+            return new vu<T>(peer, dispatch);
+        }
+
+        internal static FSharpFunc<T, Unit> bsm<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
+        {
+            return new vv<T>(peer, dispatch);
+        }
+
+        /// <summary>
+        /// Used when setting up an initiating peer fails. It logs the error event first, then
+        /// prints it, and resolves to a PeerDisconnected message for the peer's ccr.
+        /// </summary>
+        internal static FSharpAsync<CoreTypes.CoreMsg> bsn(CoreTypes.Peer peer, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error setting up peer initiating: %s");
+            PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            var defaultCmd = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new wh(defaultCmd));
+        }
+
+        /// <summary>
+        /// This handler and the five that follow differ only in the async type they wrap. Each logs
+        /// and prints the exception, then resolves to the caller's defaultCmd instead of
+        /// rethrowing. Unlike bsn, they print without a trailing newline.
+        /// </summary>
+        internal static FSharpAsync<CoreTypes.CoreMsg> bso(CoreTypes.CoreMsg defaultCmd, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new wm(defaultCmd));
+        }
+
+        internal static FSharpAsync<CoreTypes.CoreMsg> bsp(CoreTypes.CoreMsg defaultCmd, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new wu(defaultCmd));
+        }
+
+        internal static FSharpAsync<CoreTypes.CoreMsg> bsq(CoreTypes.CoreMsg defaultCmd, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new xf(defaultCmd));
+        }
+
+        internal static FSharpAsync<CoreTypes.CoreMsg> bsr(CoreTypes.CoreMsg defaultCmd, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new xn(defaultCmd));
+        }
+
+        internal static FSharpAsync<CoreTypes.CoreMsg> bss(CoreTypes.CoreMsg defaultCmd, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new yo(defaultCmd));
+        }
+
+        internal static FSharpAsync<CoreTypes.CoreMsg> bst(CoreTypes.CoreMsg defaultCmd, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new yw(defaultCmd));
+        }
+
+        /// <summary>
+        /// Handles a received network candidate. The message must be a ReceivedIceCandidate case,
+        /// for the same reason as in bsj.
+        /// </summary>
+        internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bsu(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model, Unit unitVar)
+        {
+            var received = msg as Shared.BridgeMessages.ClientBridgeMsg.ReceivedIceCandidate;
+            var peerId = received.Item1;
+            var cand = received.Item2;
+            var matchValue = model.cea.TryFind((peerId).Id);
+            Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit> patternInput;
+            FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> patternInput_1;
+
+            // A candidate that arrives before its peer is known is queued under the peer Id rather
+            // than dropped.
+            if (matchValue == null)
+            {
+                patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Peer not found for candidate. Scheduling");
+                Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput);
+                patternInput_1 = model.ceo.Change((peerId).Id, new zf(peerId, cand));
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+            }
+
+            var peer = (matchValue).Value;
+            // A known peer whose stored nonce differs from the incoming one belongs to another
+            // session. The candidate is queued, not applied, so it can be applied once a peer with
+            // the matching nonce is in place.
+            if (peer.ccr.Nonce != (peerId).Nonce)
+            {
+                patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Nonces do not match. Scheduling");
+                Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput);
+                patternInput_1 = model.ceo.Change((peerId).Id, new zg(peerId, cand));
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+            }
+
+            // The candidate must be a JObject with candidate, sdpMid and sdpMLineIndex fields. A
+            // failed cast throws, and a missing field makes GetValue return null, so ToString
+            // throws. A non-integer sdpMLineIndex makes int.Parse throw. Each of these escapes the
+            // update function.
+            var jObject = (Newtonsoft.Json.Linq.JObject) cand;
+            var candidateFormat = new PrintfFormat<FSharpFunc<Tuple<string, string, string>, Unit>, System.IO.TextWriter, Unit, Unit, Tuple<string, string, string>>("Received Candidate from peer: %A");
+            var printCandidate = Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, candidateFormat);
+            var content = ((jObject).GetValue("candidate")).ToString();
+            var sdpMid = ((jObject).GetValue("sdpMid")).ToString();
+            var sdpMLine = ((jObject).GetValue("sdpMLineIndex")).ToString();
+            printCandidate.Invoke(new Tuple<string, string, string>(content, sdpMid, sdpMLine));
+            var cmd = peer.ccu.AddIceCandidate(((jObject).GetValue("candidate")).ToString(), ((jObject).GetValue("sdpMid")).ToString(), int.Parse(((jObject).GetValue("sdpMLineIndex")).ToString()), null);
+            // Adding the candidate is started fire-and-forget. Its outcome never reaches the model
+            // or dispatch, so this handler always returns the unchanged model with no command.
+            Microsoft.FSharp.Control.FSharpAsync.Start(cmd, null);
+            return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using static Microsoft.FSharp.Core.PrintfModule;
+using Shared.BridgeMessages;
+using Shared;
+using Elmish;
+using CoreTypes;
+using Microsoft.FSharp.Control;
+
+namespace WelsaRen
+{
+  public static partial class CoreState
+  {
+    internal static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> bsv(
+      CoreModel model, BridgeConnectionState connected, Unit unitVar)
+    {
+      FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> item1;
+      // The new state suppresses SendId when it is BridgeDisconnected or InGroup. model.cec still
+      // holds the previous state here, so the first change away from InitialState also sends no
+      // id.
+      if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer) || connected.Equals(BridgeConnectionState.InGroup, LanguagePrimitives.GenericEqualityComparer) || model.cec.Equals(BridgeConnectionState.InitialState, LanguagePrimitives.GenericEqualityComparer))
+        item1 = FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty;
+      else
+        item1 = Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId));
+      FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> sendIdCmd = item1;
+      var fsharpMap1 = model.cea;
+      var fsharpMap2 = model.ceb;
+      var bridgeConnectionState1 = connected;
+      var elapsed = model.ced;
+      var pingSent = model.cee;
+      var fsharpList1 = model.cef;
+      var fsharpList2 = model.ceg;
+      var selfPeer = model.ceh;
+      var connectionFailed = model.cei;
+      var integer = model.cej;
+      var port = model.cek;
+      var file = model.cel;
+      var searchingPeer = model.cem;
+      var sendInfo = model.cen;
+      var receiveInfo = model.ceo;
+      var file1 = model.cep;
+      var bwuClientId = model.cdz;
+      // This copies every field unchanged except the connection state, which takes `connected` in
+      // the fourth position.
+      CoreModel item2 = new CoreModel(bwuClientId, fsharpMap1, fsharpMap2, bridgeConnectionState1, elapsed, pingSent, fsharpList1, fsharpList2, selfPeer, connectionFailed, integer, port, file, searchingPeer, sendInfo, receiveInfo, file1);
+      FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> item3;
+      // On a disconnect sendIdCmd is always empty, so the batch holds only the peer re-adds.
+      if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer))
+      {
+        // Each entry in model.cea becomes one AddNewPeerMsg carrying only the Peer, and its key is
+        // dropped. An empty map yields an empty batch.
+        FSharpFunc<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpFunc = FSharpFunc<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.FromConverter(pKvp =>
+        {
+          Peer peer = pKvp.Value;
+          return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewAddNewPeerMsg(peer));
+        });
+        FSharpMap<string, Peer> fsharpMap3 = model.cea;
+        // The map is enumerated in key order, so peers are re-added sorted by key.
+        FSharpList<KeyValuePair<string, Peer>> keyValuePairList = SeqModule.ToList<KeyValuePair<string, Peer>>(fsharpMap3);
+        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpList4 = ListModule.Map<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(fsharpFunc, keyValuePairList);
+        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> x1 = FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.Cons(sendIdCmd, FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.Empty);
+        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> y1 = Operators.op_Append<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(x1, fsharpList4);
+        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpList5 = y1;
+         item3 = Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>, CoreMsg>(fsharpList5);
+      }
+      else
+        item3 = sendIdCmd;
+      return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(item2, item3);
+    }
+
+    /// <summary>
+    /// This logs the error, prints it to the console, then returns an async that completes at once
+    /// with defaultCmd. The error and cancel continuations are never called, so the failure reaches
+    /// the update loop as an ordinary message.
+    /// </summary>
+    internal static FSharpAsync<CoreMsg> bsw(CoreMsg defaultCmd, Exception e)
+    {
+      logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+      var arg00 = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Error: %s");
+      var fsharpFunc = PrintFormatToTextWriter<FSharpFunc<string, Unit>>(Console.Out, arg00);
+      fsharpFunc.Invoke(e.Message);
+      return FSharpAsync.FromContinuations<CoreMsg>(FSharpFunc<Tuple<FSharpFunc<CoreMsg, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit>.FromConverter(tuple =>
+      {
+        FSharpFunc<CoreMsg, Unit> cont = tuple.Item1;
+        return cont.Invoke(defaultCmd);
+      }));
+    }
+
+    /// <summary>
+    /// This has the same behaviour as bsw: log, print, and then complete with defaultCmd.
+    /// </summary>
+    internal static FSharpAsync<CoreMsg> bsx(CoreMsg defaultCmd, Exception e)
+    {
+      logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+      var arg00 = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Error: %s");
+      var fsharpFunc = PrintFormatToTextWriter<FSharpFunc<string, Unit>>(Console.Out, arg00);
+      fsharpFunc.Invoke(e.Message);
+      return FSharpAsync.FromContinuations<CoreMsg>(FSharpFunc<Tuple<FSharpFunc<CoreMsg, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit>.FromConverter(tuple =>
+      {
+        FSharpFunc<CoreMsg, Unit> cont = tuple.Item1;
+        return cont.Invoke(defaultCmd);
+      }));
+    }
+  }
+}

@@ -1,0 +1,341 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.FSharp.Core;
+using Shared;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using SIPSorcery.Net;
+using static Shared.BridgeMessages;
+using static Library.Holepunch;
+
+namespace WelsaRen
+{
+    public static partial class CoreState
+    {
+        /// <summary>
+        /// Elmish-style update for messages from the signalling hub. It returns the next model and
+        /// the commands to run. Tag 1 goes to otherBridgeMessageUpdate, and any tag not listed here
+        /// (including 0) goes to defaultBridgeMessageUpdate.
+        /// </summary>
+        public static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bridgeMessageUpdate(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model)
+        {
+            // The case numbers must match the order of the ClientBridgeMsg union cases. Each case
+            // casts msg to the subclass for its tag, so a reordered union would make these casts
+            // throw InvalidCastException.
+            switch (msg.Tag)
+            {
+                case 1:
+                    return otherBridgeMessageUpdate(msg, model, null);
+
+                case 2: // send candidate
+                {
+                    var sendCandidate = (ClientBridgeMsg.SendCandidate)msg;
+                    Shared.Client.PeerId target = sendCandidate.Item1;
+                    object candidate = sendCandidate.Item2;
+                    // This is diagnostic console output only. Neither line changes the model or
+                    // the command sent below.
+                    PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>, Unit>>(
+                            Console.Out,
+                            new PrintfFormat<FSharpFunc<FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>, Unit>, TextWriter, Unit, Unit, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>>("Hub:%A"))
+                        .Invoke(model.Hub);
+                    PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<Shared.Client.KeyPair, Unit>>(
+                            Console.Out,
+                            new PrintfFormat<FSharpFunc<Shared.Client.KeyPair, Unit>, TextWriter, Unit, Unit, Shared.Client.KeyPair>("Id:%A"))
+                        .Invoke(model.keypair);
+                    // The candidate is relayed to the hub as PassCandidate, addressed to the
+                    // target peer, and the model is returned unchanged.
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                            .Invoke(ServerBridgeMsg.NewPassCandidate(target, candidate)));
+                }
+
+                case 3: // send description
+                {
+                    var sendDescription = (ClientBridgeMsg.SendDescription)msg;
+                    Shared.Client.PeerId target = sendDescription.Item1;
+                    var description = sendDescription.Item2;
+                    // Same relay pattern as candidates: the description goes out as
+                    // PassDescription for the target, and the model stays as it is.
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                            .Invoke(ServerBridgeMsg.NewPassDescription(target, description)));
+                }
+
+                case 4: // new peer connected
+                {
+                    var newPeer = (ClientBridgeMsg.NewPeer)msg;
+                    FSharpSet<Guid> groups = newPeer.Item1;
+                    Shared.Client.PeerId peerId = newPeer.Item2;
+                    PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<Shared.Client.PeerId, Unit>>(
+                            Console.Out,
+                            new PrintfFormat<FSharpFunc<Shared.Client.PeerId, Unit>, TextWriter, Unit, Unit, Shared.Client.PeerId>("Peer Connected: %A"))
+                        .Invoke(peerId);
+                    // Delay keeps peerConnectedAsync from starting until Elmish runs the command.
+                    FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(peerConnectedAsync(model, groups, peerId));
+                    // The fallback reports this same peer as disconnected. If the connect work
+                    // fails, the peer goes through the disconnect handling instead of being left
+                    // half-connected.
+                    CoreTypes.CoreMsg fallback = CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peerId));
+                    FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(tryWorkAsync(work, fallback));
+                    // Cmd.OfAsync.result dispatches whatever message the guarded async produces,
+                    // either the work's result or the fallback.
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        global::Elmish.Cmd.OfAsync.result<CoreTypes.CoreMsg>(
+                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(orFallbackAsync(fallback, guarded))));
+                }
+
+                case 5: // initial peers from server
+                {
+                    var initialPeers = (ClientBridgeMsg.InitialPeers)msg;
+                    FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>> peers = initialPeers.Item;
+                    PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>>, Unit>>(
+                            Console.Out,
+                            new PrintfFormat<FSharpFunc<FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>>, Unit>, TextWriter, Unit, Unit, FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>>>("Peers: %A"))
+                        .Invoke(peers);
+                    // The fold runs addInitialPeer over each announced peer, carrying the model
+                    // and the accumulated commands. An empty peer list leaves the model as it is,
+                    // with no commands.
+                    Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> folded =
+                        ListModule.Fold<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>, Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>>(
+                            addInitialPeer,
+                            new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                                model,
+                                FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty),
+                            peers);
+                    CoreTypes.CoreModel updated = folded.Item1;
+                    // The state becomes InGroup after the fold, whatever addInitialPeer did, and
+                    // even when the peer list was empty. The CoreModel constructor is positional,
+                    // so the argument order must follow its field order.
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        new CoreTypes.CoreModel(
+                            updated.keypair,
+                            updated.ActivePeers,
+                            updated.ConnectionHistory,
+                            Shared.BridgeConnectionState.InGroup,
+                            updated.Hub,
+                            updated.id_Completion,
+                            updated.offer_Completion,
+                            updated.currentPeer,
+                            updated.Token,
+                            updated.description_Recieved,
+                            updated.candidate_Recieved,
+                            updated.description_Sent,
+                            updated.candidate_Sent,
+                            updated.candidates,
+                            updated.DataChannelOpen,
+                            updated.connectedToGroup,
+                            updated.sentId),
+                        folded.Item2);
+                }
+
+                case 6: // peer disconnected
+                {
+                    var disconnect = (ClientBridgeMsg.PeerDisconnected)msg;
+                    Shared.Client.PeerId peerId = disconnect.Item;
+                    // Map.Change passes the current entry for peerId.Id (None if absent) to the
+                    // updater. If the updater returns None, the key is removed. No commands are
+                    // issued.
+                    FSharpMap<string, CoreTypes.Peer> activePeers = model.ActivePeers.Change(peerId.Id, updateDisconnectedPeer(peerId));
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        new CoreTypes.CoreModel(
+                            model.keypair,
+                            activePeers,
+                            model.ConnectionHistory,
+                            model.ConnectionState,
+                            model.Hub,
+                            model.id_Completion,
+                            model.offer_Completion,
+                            model.currentPeer,
+                            model.Token,
+                            model.description_Recieved,
+                            model.candidate_Recieved,
+                            model.description_Sent,
+                            model.candidate_Sent,
+                            model.candidates,
+                            model.DataChannelOpen,
+                            model.connectedToGroup,
+                            model.sentId),
+                        FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                }
+
+                case 7: // send key pair
+                {
+                    PrintfModule.PrintFormatLineToTextWriter<Unit>(
+                        Console.Out,
+                        new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Sending key pair"));
+                    // The id retry is built up front but only used when the hub is ready. The
+                    // other path schedules a delayed retry instead.
+                    FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>> sendIdRetry =
+                        waitAndRetry(
+                            -1,
+                            idSentCheck,
+                            CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId),
+                            DEFAULT_TIMEOUT,
+                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(sendIdAsync(model)));
+                    // All three must hold before anything is sent: a hub exists (an F# None option
+                    // is null), the state is exactly BridgeConnected, and the public key string is
+                    // not empty.
+                    if (model.Hub != null
+                        && model.ConnectionState.Equals(Shared.BridgeConnectionState.BridgeConnected)
+                        && !string.IsNullOrEmpty(model.keypair.PublicStr))
+                    {
+                        // Two retry loops start together. One re-sends SendId, watched by
+                        // idSentCheck. The other dispatches Restart, watched by activePeersCheck.
+                        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                            model,
+                            global::Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>, CoreTypes.CoreMsg>(
+                                FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Cons(
+                                    waitAndRetry(
+                                        -1,
+                                        activePeersCheck,
+                                        CoreTypes.CoreMsg.Restart,
+                                        DEFAULT_TIMEOUT,
+                                        ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(restartAsync)),
+                                    FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Cons(
+                                        sendIdRetry,
+                                        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Empty))));
+                    }
+                    // When the hub is not ready, SendId is its own fallback. A failed delay sends
+                    // the flow back into this case until the preconditions above hold.
+                    CoreTypes.CoreMsg fallback = CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId);
+                    FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(sendIdDelayAsync);
+                    FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(tryWorkAsync(work, fallback));
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        global::Elmish.Cmd.OfAsync.result<CoreTypes.CoreMsg>(
+                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(orFallbackAsync(fallback, guarded))));
+                }
+
+                case 8: // begin connect to device
+                {
+                    var beginConnect = (ClientBridgeMsg.BeginConnectToDevice)msg;
+                    Guid deviceId = beginConnect.Item;
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                            .Invoke(ServerBridgeMsg.NewConnectToDevice(
+                                OptionModule.Map<Shared.TokenResult, string>(tokenText, model.Token),
+                                deviceId)));
+                }
+
+                case 9: // send signed message
+                {
+                    var signedMessage = (ClientBridgeMsg.SendSignedMessage)msg;
+                    Shared.Security.SignedMessage<Shared.Client.ConnectionMsg> signedMsg = signedMessage.Item;
+                    PrintfModule.PrintFormatLineToTextWriter<Unit>(
+                        Console.Out,
+                        new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Sending signed message"));
+                    // The signed message is forwarded to the hub as PeerConnected, without being
+                    // checked or changed here.
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                            .Invoke(ServerBridgeMsg.NewPeerConnected(signedMsg)));
+                }
+
+                case 10: // bridge connection state changed.
+                {
+                    var bridgeConnected = (ClientBridgeMsg.BridgeConnected)msg;
+                    Shared.BridgeConnectionState connState = bridgeConnected.Item;
+                    FSharpFunc<Shared.BridgeConnectionState, FSharpFunc<Shared.BridgeConnectionState, Unit>> print =
+                        PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<Shared.BridgeConnectionState, FSharpFunc<Shared.BridgeConnectionState, Unit>>>(
+                            Console.Out,
+                            new PrintfFormat<FSharpFunc<Shared.BridgeConnectionState, FSharpFunc<Shared.BridgeConnectionState, Unit>>, TextWriter, Unit, Unit, Tuple<Shared.BridgeConnectionState, Shared.BridgeConnectionState>>("%A %A"));
+                    // The new state and the current one are printed together, so repeated notices
+                    // of the same state still show up in the console.
+                    FSharpFunc<Shared.BridgeConnectionState, Shared.BridgeConnectionState>.InvokeFast<Unit>(print, connState, model.ConnectionState);
+                    // Transition handling runs only on a real change. A repeated notice of the
+                    // current state returns the model with no commands, so the transition commands
+                    // are not run twice.
+                    if (!connState.Equals(model.ConnectionState))
+                    {
+                        return bridgeConnectionStateChange(model, connState, null);
+                    }
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                }
+
+                case 11: // local groups response
+                {
+                    var response = (ClientBridgeMsg.LocalGroupsResponse)msg;
+                    string publicKey = response.publicKey;
+                    string encryptedGroupId = response.encryptedGroupId;
+                    // Both strings must decode as URI-safe base64. The decoded bytes are used only
+                    // as a check, and localGroupCommand still receives the original encrypted
+                    // string.
+                    FSharpOption<byte[]> publicKeyBytes = Shared.Security.FromURIBase64(publicKey);
+                    FSharpOption<byte[]> groupIdBytes = Shared.Security.FromURIBase64(encryptedGroupId);
+                    // If either value fails to decode, the response is dropped without error and
+                    // the model is left unchanged.
+                    if (publicKeyBytes != null && groupIdBytes != null)
+                    {
+                        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                            model,
+                            FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Cons(
+                                localGroupCommand(model, encryptedGroupId),
+                                FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty));
+                    }
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                }
+
+                case 12: // encrypt local group
+                {
+                    var encryptLocalGroup = (ClientBridgeMsg.EncryptLocalGroup)msg;
+                    string publicKey = encryptLocalGroup.publicKey;
+                    string connectionId = encryptLocalGroup.connectionId;
+                    // Only the public key is validated. An undecodable key means the request is
+                    // ignored, and connectionId is passed through as given.
+                    if (Shared.Security.FromURIBase64(publicKey) != null)
+                    {
+                        FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(encryptDelayAsync);
+                        // On failure the identical EncryptLocalGroup request is re-dispatched,
+                        // with the same key and connection id.
+                        CoreTypes.CoreMsg fallback = CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewEncryptLocalGroup(publicKey, connectionId));
+                        FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(tryWorkAsync(work, fallback));
+                        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                            model,
+                            global::Elmish.Cmd.OfAsync.result<CoreTypes.CoreMsg>(
+                                ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(orFallbackAsync(fallback, guarded))));
+                    }
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        model,
+                        FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                }
+
+                case 13: // id sent
+                    // Only the last positional argument, sentId, changes to true. All other fields
+                    // are copied from the current model, and no commands follow.
+                    return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                        new CoreTypes.CoreModel(
+                            model.keypair,
+                            model.ActivePeers,
+                            model.ConnectionHistory,
+                            model.ConnectionState,
+                            model.Hub,
+                            model.id_Completion,
+                            model.offer_Completion,
+                            model.currentPeer,
+                            model.Token,
+                            model.description_Recieved,
+                            model.candidate_Recieved,
+                            model.description_Sent,
+                            model.candidate_Sent,
+                            model.candidates,
+                            model.DataChannelOpen,
+                            model.connectedToGroup,
+                            true),
+                        FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+            }
+            // This is reached only for tags without a case above. Every listed case returns before
+            // this line.
+            return defaultBridgeMessageUpdate(msg, model, null);
+        }
+    }
+}

@@ -1,0 +1,310 @@
+using CoreTypes;
+
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Reflection;
+
+using System;
+
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+
+using System.IO;
+using System.Reflection;
+
+using Shared;
+
+namespace WelsaRen
+{
+    public static partial class CoreState
+    {
+        internal static System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> handleDataChannelOpened(RTCConfigMsg msg, CoreModel model, Unit unitVar)
+        {
+            RTCConfigMsg rTCConfigMsg = msg;
+            RTCConfigMsg.DataChannelOpened dataChannelOpened = (RTCConfigMsg.DataChannelOpened)rTCConfigMsg;
+
+            var remotePeerId = dataChannelOpened.item;
+
+            var f = model.cea.TryFind(remotePeerId.Id);
+            if (f != null)
+            {
+                var p = f;
+                if (p.Value.ccv != null)
+                {
+                    var dataChannelOption = p.Value.ccv;
+                    WebRTC.RTCDataChannelBase rtcDataChannelBase = dataChannelOption.Value;
+
+                    // Work starts only when the stored channel is already Open. If the channel is
+                    // absent or not yet open, nothing is started.
+                    if (rtcDataChannelBase.ReadyState.Equals(WebRTC.RTCDataChannelState.Open, LanguagePrimitives.GenericEqualityComparer))
+                    {
+                        rtcDataChannelBase = dataChannelOption.Value;
+                        FSharpAsync<Unit> fSharpAsync = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new aak(model, rtcDataChannelBase));
+                        // This is started fire-and-forget, outside the update result. The returned
+                        // command list stays empty whether or not it runs.
+                        FSharpAsync.Start(fSharpAsync, null);
+                    }
+                }
+            }
+            // The model is rebuilt from the same field values, so this message changes no state.
+            return new System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
+        }
+
+        public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> rtcConfigUpdate(RTCConfigMsg msg, CoreModel model)
+        {
+            RTCConfigMsg rTCConfigMsg = msg;
+            if (rTCConfigMsg is RTCConfigMsg.ReceivedDataChannel)
+            {
+                RTCConfigMsg.ReceivedDataChannel receivedDataChannel = (RTCConfigMsg.ReceivedDataChannel)rTCConfigMsg;
+                var peerId = receivedDataChannel.item1;
+                var channel = receivedDataChannel.item2;
+                // The entry for this peer id is passed through Change with a function built around
+                // the new channel. No other part of the model changes and no commands are emitted.
+                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Change(peerId.Id, new aaj(new aai(channel))), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
+            }
+
+            if (rTCConfigMsg is RTCConfigMsg.DataChannelOpened)
+            {
+                return handleDataChannelOpened(msg, model, null);
+            }
+
+            // Any message that is neither ReceivedDataChannel nor DataChannelOpened is treated as
+            // ConnectionStateChanged. The cast throws InvalidCastException for any other case.
+            RTCConfigMsg.ConnectionStateChanged connectionStateChanged = (RTCConfigMsg.ConnectionStateChanged)rTCConfigMsg;
+            var remotePeerId = connectionStateChanged.item;
+            // Commands are derived from the peer's entry when one exists. An unknown peer id
+            // yields an empty command list.
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), OptionModule.DefaultValue(FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty, OptionModule.Map(new aag(remotePeerId), OptionModule.Bind(aah.bwt, MapModule.TryFind(remotePeerId.Id, model.cea)))));
+        }
+
+
+        internal static System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>> handleHello<a>(Shared.Client.PeerId peerId, WebRTC.PeerMsg msg, CoreModel model, Unit unitVar)
+        {
+            WebRTC.PeerMsg peerMsg = msg;
+            WebRTC.PeerMsg.Hello hello = (WebRTC.PeerMsg.Hello)peerMsg;
+            var config = hello.item;
+            PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string> printfFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Hello from %s");
+            PrintfModule.PrintFormatLineToTextWriter(Console.Out, printfFormat).Invoke(config.chn);
+
+
+            var f = model.cea.TryFind(peerId.Id);
+            if (f != null)
+            {
+            }
+            else
+            {
+                // A Hello from a peer that is not in the map is ignored. It does not create an
+                // entry.
+                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+            }
+
+            var peer = f;
+            Peer assetPair = peer.Value;
+
+            // A Hello marks the peer Connected, stores the config it sent and stamps the current
+            // local time. All other peer fields are copied unchanged.
+            Peer asset = new Peer(assetPair.ccr, ConnectionStatus.Connected, FSharpOption<WebRTC.PeerConfig>.Some(config), assetPair.ccu, assetPair.ccv, assetPair.ccw, assetPair.ccx, DateTime.Now);
+
+            // Map.Add replaces the existing entry with the same Id, so the updated peer takes its
+            // place.
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Add(asset.ccr.Id, asset), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+        }
+
+
+
+        internal static System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>> handleResponse<a>(WebRTC.PeerMsg msg, CoreModel model, Unit unitVar)
+        {
+            WebRTC.PeerMsg peerMsg = msg;
+            WebRTC.PeerMsg.Response response = (WebRTC.PeerMsg.Response)peerMsg;
+            string _result = response._result;
+            Guid _callBackId = response._callBackId;
+
+  
+            var f = model.ceb.TryFind(_callBackId);
+            if (f != null)
+            {
+            }
+            else
+            {
+                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+            }
+
+            var option = f;
+
+            Type item = option.Value.Item1;
+            FSharpFunc<object, Unit> item2 = option.Value.Item2;
+            FSharpFunc<Exception, Unit> item3 = option.Value.Item3;
+
+            try
+            {
+                // The type stored with the pending entry drives decoding. The result string is
+                // decoded into whatever type the caller registered, using the shared extra coders.
+                var fSharpResult = Thoth.Json.Net.Decode.AutoModule.LowLevel.fromString<object>(_result, item, null, Microsoft.FSharp.Core.FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra));
+
+                // Tag 1 is the Error case of the decode result. Any other tag carries the decoded
+                // value, which goes to the success callback, and the pending entry is then
+                // dropped.
+                if (fSharpResult.Tag != 1)
+                {
+                    item2.Invoke(fSharpResult.ResultValue);
+                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb.Remove(_callBackId), model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                }
+
+                var err = fSharpResult.ErrorValue;
+                item3.Invoke(new System.Exception(err));
+
+            }
+            catch (Exception ex)
+            {
+                Exception ex3 = ex;
+                logEvent.Invoke(EventType.NewError(ex3.Message, ex3.StackTrace));
+                item3.Invoke(ex3);
+            }
+         
+            // This is reached after a decode error or a thrown exception. The callback id is
+            // removed on these paths too, so a pending entry is not left waiting after its
+            // response arrives.
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb.Remove(_callBackId), model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+        }
+
+        public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>> peerMsgUpdate<a>(Shared.Client.PeerId peerId, WebRTC.PeerMsg msg, CoreModel model)
+        {
+            WebRTC.PeerMsg peerMsg = msg;
+
+          
+            switch (peerMsg.Tag)
+            {
+                case 0: //WebRTC.PeerMsg.Hello item:
+                    return handleHello<a>(peerId, msg, model, null);
+
+                case 1:
+                    // Tags 1 to 3 leave the model unchanged and emit no commands.
+                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+
+                case 2:
+                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+
+                case 3:
+                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                
+                case 4: // WebRTC.PeerMsg.Request:
+                    {
+                        WebRTC.PeerMsg.Request request = (WebRTC.PeerMsg.Request)peerMsg;
+                        string requestName = request._requestName;
+                        Guid callBackId = request._callBackId;
+                        string a3 = request._args;
+
+                        var f = model.cea.TryFind(peerId.Id);
+
+                        if (f != null)
+                        {
+                            var option = f;
+                            if (option.Value.ccv != null)
+                            {
+                                var v = option.Value.ccv;
+                                var dataChannel = v.Value;
+                
+                                // Requests are dispatched only when the peer is known, has a
+                                // channel, and that channel reports Open. Otherwise the message
+                                // has no effect and no command is emitted.
+                                if (dataChannel.ReadyState.Equals(WebRTC.RTCDataChannelState.Open, LanguagePrimitives.GenericEqualityComparer))
+                                {
+                                    var peer = option.Value;
+                                    dataChannel = v.Value;
+                                    // Array.find throws when no record field of IPeerAPI matches
+                                    // requestName, so the request name must match a field of that
+                                    // record.
+                                    PropertyInfo propertyInfo = ArrayModule.Find(new aal(requestName), FSharpType.GetRecordFields(typeof(IPeerAPI), null));
+                                    // The request is not run here. A single command is returned
+                                    // carrying the model, callback id, raw args, peer, channel and
+                                    // matched field, and the runtime executes it.
+                                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(new aap<a>(model, callBackId, a3, peer, dataChannel, propertyInfo), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
+                                }
+                            }
+                        }
+                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                    }
+                case 5: // WebRTC.PeerMsg.Response:
+                    return handleResponse<a>(msg, model, null);
+
+                case 6: // WebRTC.PeerMsg.ResponseError:
+                    {
+                        WebRTC.PeerMsg.ResponseError repsonseErrror = (WebRTC.PeerMsg.ResponseError)peerMsg;
+                        string _error = repsonseErrror._error;
+                        Guid _callBackId = repsonseErrror._callBackId;
+
+                        var f = model.ceb.TryFind(_callBackId);
+                        if (f != null)
+                        {
+                            var option = f;
+
+                            // The pending call fails with the peer's error text and is then
+                            // removed. An unknown callback id is ignored.
+                            option.Value.Item3.Invoke(new System.Exception(_error));
+
+                            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb.Remove(_callBackId), model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                        }
+
+                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                    }
+                case 7:
+                    {
+                        var f = model.cea.TryFind(peerId.Id);
+
+                        if (f != null)
+                        {
+                        }
+                        else
+                        {
+                            // For an unknown peer the model is returned as is, and no entry is
+                            // created.
+                            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                        }
+
+                        var peer = f;
+
+                        Peer assetPair = peer.Value;
+
+                        // Only the timestamp is refreshed. Status, config and channel are kept as
+                        // they were.
+                        Peer asset = new Peer(assetPair.ccr, assetPair.ccs, assetPair.cct, assetPair.ccu, assetPair.ccv, assetPair.ccw, assetPair.ccx, DateTime.Now);
+                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Add(asset.ccr.Id, asset), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                    }
+
+                default:
+                     return handleHello<a>(peerId, msg, model, null);
+            }
+        }
+
+        /// <summary>
+        /// Logs the error, writes the message and stack trace to the console, then completes with
+        /// unit. This lets it end an async workflow without a value.
+        /// </summary>
+        internal static FSharpAsync<Unit> btb(System.Exception e)
+        {
+            logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+            PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>> printfFormat = new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>>("Error: %s\n %s");
+            FSharpFunc<string, FSharpFunc<string, Unit>> fSharpFunc = PrintfModule.PrintFormatLineToTextWriter(Console.Out, printfFormat);
+            FSharpFunc<string, FSharpFunc<string, Unit>> fSharpFunc2 = fSharpFunc;
+            FSharpFunc<string, string>.InvokeFast(fSharpFunc2, e.Message, e.StackTrace);
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+        }
+
+        internal static FSharpAsync<Unit> btc(WebRTC.RTCDataChannelBase dataChannel, Streams.IStream writeFileStream, FSharpMailboxProcessor<byte[]> inbox, FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
+        {
+            // Delay defers the work until the async is run. The channel, stream and inbox are not
+            // touched when this method is called.
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new abh(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt));
+        }
+
+        internal static FSharpAsync<a> btd<a>(CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, Streams.IStream readFileStream, FSharpMailboxProcessor<string> inbox, FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+        {
+            // Delay defers this in the same way. totalBytesRead is a shared ref cell, so its
+            // changes are visible to every holder of the same cell.
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CoreState.abz<a>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer));
+        }
+
+
+    }
+}

@@ -1,0 +1,362 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Elmish;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using CoreModel = CoreTypes.CoreModel;
+using CoreMsg = CoreTypes.CoreMsg;
+using Peer = CoreTypes.Peer;
+using API = CoreTypes.API;
+using EventType = Shared.EventType;
+using TokenResult = Shared.TokenResult;
+using BridgeConnectionState = Shared.BridgeConnectionState;
+using ServerBridgeMsg = Shared.BridgeMessages.ServerBridgeMsg;
+using ClientBridgeMsg = Shared.BridgeMessages.ClientBridgeMsg;
+namespace WelsaRen
+{
+    public static partial class CoreState
+    {
+        /// <summary>
+        /// Applies one message to the model and returns the new model plus follow-up commands.
+        /// Every successful call also replaces currentModel and raises msgEvents with (previous
+        /// stored model, new model, message), so listeners see each change in dispatch order.
+        /// </summary>
+        public static Tuple<CoreModel,
+                            FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>,
+                            Microsoft.FSharp.Core.Unit>>> update(CoreMsg msg, CoreModel model)
+        {
+            try
+            {
+                Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> result;
+                // When cen holds Some(false), every message is ignored and the model comes back
+                // unchanged with no commands. When cen is None or Some(true), messages are handled
+                // as usual.
+                if (model.cen is not null && !model.cen.Value)
+                {
+                    result = new Tuple<CoreModel,
+                            Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                            Microsoft.FSharp.Core.Unit>,
+                            Microsoft.FSharp.Core.Unit>>>
+                            (model, Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                }
+                else
+                {
+                    switch (msg.Tag)
+                    {
+                        // BridgeMsg and any tag not listed below both go through the bridge
+                        // handler. An unlisted tag is not a BridgeMsg, so the cast yields null and
+                        // reading Item throws, which ends up in the catch block.
+                        case CoreMsg.Tags.BridgeMsg:
+                        default:
+                            result = bridgeMessageUpdate((msg as CoreMsg.BridgeMsg).Item, model);
+                            break;
+
+                        case CoreMsg.Tags.RTCConfigMsg:
+                            result = rtcConfigUpdate((msg as CoreMsg.RTCConfigMsg).Item, model);
+                            break;
+
+                        case CoreMsg.Tags.PeerMsg:
+                            var t2 = msg as CoreMsg.PeerMsg;
+                            result = peerMsgUpdate<CoreMsg>(t2.Item1, t2.Item2, model);
+                            break;
+
+                        case CoreMsg.Tags.PeerDataChannelMsg:
+                            var t3 = msg as CoreMsg.PeerDataChannelMsg;
+                            result = peerDataChannelMsgUpdate<CoreMsg>(t3.Item1, t3.Item2, t3.Item3, model);
+                            break;
+
+                        case CoreMsg.Tags.AddCallBack:
+                            var t4 = msg as CoreMsg.AddCallBack;
+                            var type = t4.Item2;
+                            var cb = t4.Item3;
+                            var cid = t4.Item1;
+                            var _cb = t4.Item4;
+                            // Only ceb changes here. FSharpMap.Add replaces an existing entry with
+                            // the same id, so registering a callback id twice keeps only the
+                            // latest type and handlers.
+                            var t = new CoreModel(model.cdz, model.cea, model.ceb
+                                                .Add(cid, new Tuple<Type, FSharpFunc<object,
+                                                Microsoft.FSharp.Core.Unit>,
+                                                FSharpFunc<Exception, Microsoft.FSharp.Core.Unit>>(type, cb, _cb)),
+                                                model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
+                                                model.cen, model.ceo, model.cep);
+                            result = new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(t, 
+                            FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                            break;
+
+                        case CoreMsg.Tags.BuildApi:
+                            var peerId = (msg as CoreMsg.BuildApi).Item1;
+                            var api = (msg as CoreMsg.BuildApi).Item2;
+                            var keys = model.cdz;
+                            FSharpMap<string, Peer> peers = model.cea;
+                            var key = peerId.Id;
+                            // Change with an option mapper rewrites the peer only when its key is
+                            // present. An unknown peer id leaves the map as it was, and no entry
+                            // is created.
+                            FSharpFunc<Peer, Peer> f = new BuildApi1(api);
+                            var ff = new OptionMap(f);
+                            peers = peers.Change(key, ff);
+                            CoreModel _model = new CoreModel(keys, peers, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
+                                                            model.cen, model.ceo, model.cep);
+                            result = new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(_model, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                            break;
+
+                        case CoreMsg.Tags.AsyncUpdate:
+                            var f2 = msg as CoreMsg.AsyncUpdate;
+                            // The message carries its own update function, so whatever model and
+                            // commands it returns are used directly, including any replacement of
+                            // fields that other cases keep.
+                            result = f2.Item.Invoke(model);
+                            break;
+
+                        case CoreMsg.Tags.RegisterHub:
+                            var registerHub = msg as CoreMsg.RegisterHub;
+                            var wsHub = registerHub.Item;
+                            // Both branches produce an empty command list, so the PublicStr check
+                            // has no effect on what is returned.
+                            var cmd4 = string.Equals(model.cdz.PublicStr, "")
+                                        ? FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty 
+                                        : FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty;
+                            var cmd41 = cmd4;
+                            // A newly registered hub resets the connection state to InitialState.
+                            // ResetRegistrationAttempt only acts while cec is still in that state.
+                            var newModel26 = new CoreModel(model.cdz, model.cea, model.ceb, BridgeConnectionState.InitialState, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>.Some(wsHub), model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
+                                                            model.cen, model.ceo, model.cep);
+                            var checkHubStatus = CoreMsg.CheckHubStatus;
+                            var hubWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(RegisterHubDelay.Instance);
+                            var hubRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RegisterHubRetry(checkHubStatus, hubWork));
+                            // The batched command starts with the start step, then checks hub
+                            // status through the run and retry builders. Each builder wraps the
+                            // next one, so the order of construction matters.
+                            var batch = Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>, CoreMsg>(
+                                            ListModule.OfArray(new[]
+                                            {
+                                                cmd41,
+                                                Cmd.OfAsyncWith.result(RegisterHubStart.Instance,
+                                                    ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RegisterHubRun(checkHubStatus, hubRetry)))
+                                            }));
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(newModel26, batch);
+                            break;
+
+                        case CoreMsg.Tags.Name:
+                            var name = (msg as CoreMsg.Name).Item;
+                            var peers2 = model.cea;
+                            // Creates one command per known peer so every connected peer learns
+                            // the new name. With no peers the batch is empty.
+                            var cmd3 = Cmd.batch<IEnumerable<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>, CoreMsg>(
+                                            SeqModule.Map(PeerNameCmd.Instance, peers2));
+
+                            // The device-name request is only sent when ceh holds a token. It is
+                            // started as fire-and-forget: its result is ignored, and any failure
+                            // does not reach this handler's catch block. The new name is still
+                            // stored in cef and sent to peers either way.
+                            if (model.ceh is not null)
+                            {
+                                var cmd = FSharpAsync.Ignore(API.SetDeviceName.Invoke(new Tuple<string, Guid, string>(model.ceh.Value.Token, model.ceh.Value.DeviceId, name)));
+                                FSharpAsync.Start(cmd, null);
+                            }
+                            var newModel5 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, name, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
+                                                        model.cen, model.ceo, model.cep);
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(newModel5, cmd3);
+                            break;
+
+                        case CoreMsg.Tags.LoginAttempt:
+                            var loginAttempt = msg as CoreMsg.LoginAttempt;
+                            var onSuccess = loginAttempt._onSuccess;
+                            var onFail = loginAttempt._onFail;
+                            var loginRequest = loginAttempt.Item1;
+                            var loginWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginWork(model, onSuccess, onFail, loginRequest));
+
+                            // cem is set to true while the login is running. This case does not
+                            // clear it again; whatever result the login run produces has to do
+                            // that.
+                            CoreModel newModerl2 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, true, 
+                                                                model.cen, model.ceo, model.cep);
+                            // The flags are passed back in reverse order: onFail into the success
+                            // slot and onSuccess into the fail slot. A maintainer should check
+                            // this order against the NewLoginAttempt signature before copying or
+                            // changing it.
+                            var retryLogin = CoreMsg.NewLoginAttempt(loginRequest, onFail, onSuccess);
+                            var loginRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginRetry(loginWork, retryLogin));
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>
+                                (newModerl2, Cmd.OfAsyncWith.result(LoginStart.Instance,
+                                    ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginRun(retryLogin, loginRetry))));
+                            break;
+
+                        case CoreMsg.Tags.HardReset:
+                            // The disposable in ced is disposed before the state is rebuilt,
+                            // because init starts from cee alone and would otherwise drop the only
+                            // reference to it.
+                            if (model.ced is not null)
+                                model.ced.Value.Dispose();
+                            // Everything except cee is discarded: peers, callbacks, mapped paths
+                            // and login state all return to their initial values.
+                            result = init(model.cee);
+                            break;
+
+                        case CoreMsg.Tags.ShowPopup:
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, FSharpList
+                                <FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                            break;
+
+                        case CoreMsg.Tags.ApiVersionIsCompatible:
+                            var apiVersionCompatible = msg as CoreMsg.ApiVersionIsCompatible;
+                            var isVersionCompatible = apiVersionCompatible.Item;
+                            var _model2_ = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
+                                                        FSharpOption<bool>.Some(isVersionCompatible), model.ceo, model.cep);
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(_model2_, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                            break;
+
+                        case CoreMsg.Tags.AddMappedPath:
+                            var t0s = msg as CoreMsg.AddMappedPath;
+                            var fileId = t0s.Item1;
+                            var absPath = t0s.Item2;
+                            var sharemembers = t0s.Item3;
+                            // Three fields change together. The token's access level is rebound
+                            // when a token exists, fileId maps to absPath in cei, and absPath maps
+                            // back to fileId in cej. Both Add calls overwrite existing keys, so
+                            // re-adding a path with a new id leaves the old id still pointing at
+                            // that path in cei.
+                            var _model12 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, OptionModule.Map<TokenResult, TokenResult>(
+                                new BindAccessblityLevel(fileId, sharemembers), model.ceh), model.cei.Add(fileId, absPath), model.cej.Add(absPath, fileId),
+                                model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep);
+                            // This side effect runs before the tuple is returned, so cdq sees the
+                            // new cei even if later code throws.
+                            _model12.cee.cdq.SetMappedPaths(_model12.cei);
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(_model12, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                            break;
+
+                        case CoreMsg.Tags.ResetRegistrationAttempt:
+                            // The reset only happens while the connection is still in InitialState
+                            // and there is a disposable to release. The hub is then disposed,
+                            // cleared to null and registration is started again. In every other
+                            // state the message is a no-op.
+                            if (model.cec.Equals(BridgeConnectionState.InitialState, LanguagePrimitives.GenericEqualityComparer) && model.ced is not null)
+                            {
+                                model.ced.Value.Dispose();
+                                result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>
+                                (new CoreModel(model.cdz, model.cea, model.ceb, model.cec, null, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
+                                                model.cen, model.ceo, model.cep), 
+                                CoreState.registerHubCmd);
+                                break;
+                            }
+
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                            break;
+
+                        case CoreMsg.Tags.HandlePings:
+                            // Inactive peers are removed first. The ping handler then runs only
+                            // for peers that survive the filter.
+                            var peersAfter = MapModule.Filter(ActivePeerFilter.Instance, model.cea);
+
+                            if(peersAfter.Count != model.cea.Count)
+                            {
+                                PrintfModule.PrintFormatLineToTextWriter<Microsoft.FSharp.Core.Unit>(Console.Out, new PrintfFormat<Microsoft.FSharp.Core.Unit, TextWriter,
+                                            Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Removing peers"));
+                            }
+
+                            // The pings are sent while the handler reads the old model. Only the
+                            // cea field differs from the newPongModel built just after this, so
+                            // that difference does not affect the handler.
+                            MapModule.Iterate(new PeerPingHandler(model), peersAfter);
+
+                            var newPongModel = new CoreModel(model.cdz, peersAfter, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, 
+                                                            model.cem, model.cen, model.ceo, model.cep);
+
+                            var msgP = CoreMsg.HandlePings;
+                            var after = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(HandlePingsDelay.Instance);
+                            var enviroCmd = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new HandlePingsRetry(msgP, after));
+
+                            // Schedules the next HandlePings through the start, run and retry
+                            // builders, which keeps pings repeating as long as each call returns
+                            // this command.
+                            var runCmd = Cmd.OfAsyncWith.result(HandlePingsStart.Instance,
+                                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new HandlePingsRun(msgP, enviroCmd)));
+
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>
+                                (newPongModel, 
+                                 runCmd
+                                );
+                            break;
+                    }
+                }
+
+                var newModel = result.Item1;
+                var cmds = result.Item2;
+
+                // Captures the model stored before this update. This can differ from the model
+                // argument if another update ran in between.
+                var tStart = currentModel;
+
+                currentModel = newModel;
+
+                msgEvents.Trigger(new Tuple<CoreModel, CoreModel, CoreMsg>(tStart, currentModel, msg));
+
+                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(newModel, cmds);
+            }
+            catch (Exception e)
+            {
+                // Non-Exception objects thrown from other languages arrive wrapped; unwrapping
+                // them means the logs and listeners get the real payload. The original is still
+                // rethrown unchanged.
+                var _e = e is RuntimeWrappedException wrapped ? (Exception)wrapped.WrappedException : e;
+                logEvent.Invoke(EventType.NewError(_e.Message, _e.StackTrace));
+                // Error listeners receive the model that was passed in, because currentModel was
+                // not updated on this path.
+                errorEvents.Trigger(new Tuple<CoreModel, Exception>(model, _e));
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Exposes the shared static state and events to callers. Every instance reads the same
+        /// currentModel and event sources.
+        /// </summary>
+        [Serializable]
+        internal sealed class CoreClient : CoreTypes.ICoreClient<CoreModel, CoreMsg>
+        {
+            CoreModel CoreTypes.ICoreClient<CoreModel, CoreMsg>.Model
+            {
+                get { return currentModel; }
+            }
+
+            IEvent<FSharpHandler<Tuple<CoreModel, CoreModel, CoreMsg>>, Tuple<CoreModel, CoreModel, CoreMsg>>
+                CoreTypes.ICoreClient<CoreModel, CoreMsg>.Events
+            {
+                get { return msgEvents.Publish; }
+            }
+
+            IEvent<FSharpHandler<Tuple<CoreModel, Exception>>, Tuple<CoreModel, Exception>>
+                CoreTypes.ICoreClient<CoreModel, CoreMsg>.Error
+            {
+                get { return errorEvents.Publish; }
+            }
+
+            void CoreTypes.ICoreClient<CoreModel, CoreMsg>.Dispatch(CoreMsg msg)
+            {
+                // Sends the message through the shared dispatch function rather than calling
+                // update directly, so it follows the same ordering as every other message.
+                dispatch.Invoke(msg);
+            }
+        }
+    }
+}
