@@ -316,7 +316,7 @@ namespace WelsaRen
         /// decode.
         /// </summary>
         public static FSharpFunc<Shared.FileMetaData, JToken> fileMetaDataEncoder { get; } = FSharpFunc<Shared.FileMetaData, JToken>.FromConverter(
-            metaData => Encode.@object(new[]
+            metaData => Encode.@object(ListModule.OfArray(new[]
             {
                 Tuple.Create("Filename", Encode.@string(metaData.Filename)),
                 Tuple.Create("FileSize", Encode.int64(metaData.FileSize)),
@@ -324,7 +324,7 @@ namespace WelsaRen
                 Tuple.Create("Id", Encode.@string(metaData.Id)),
                 Tuple.Create("Message", Encode.@string(metaData.Message)),
                 Tuple.Create("Order", Encode.@int(metaData.Order))
-            }));
+            })));
 
         /// <summary>
         /// Adapts a two-argument decode function to the curried form Thoth.Json expects, path first
@@ -343,9 +343,9 @@ namespace WelsaRen
             fileMetaDataDecoder { get; } =
                 decoder<Shared.FileMetaData>((path, value) => Decode.@object(FSharpFunc<Decode.IGetters, Shared.FileMetaData>.FromConverter(get => new Shared.FileMetaData(
                     get.Required.Field("Filename", decoder<string>(Decode.@string)),
-                    get.Required.Field("FileSize", decoder<long>(Decode.int64)),
-                    get.Required.Field("Timestamp", decoder<long>(Decode.int64)),
-                    get.Required.Field("Order", decoder<int>(Decode.@int)),
+                    get.Required.Field("FileSize", Decode.int64),
+                    get.Required.Field("Timestamp", Decode.int64),
+                    get.Required.Field("Order", Decode.@int),
                     get.Required.Field("Id", decoder<string>(Decode.@string)),
                     get.Required.Field("Message", decoder<string>(Decode.@string))
                 )), path, value));
@@ -395,16 +395,16 @@ namespace WelsaRen
         /// </summary>
         public static string peerName(Peer peer) => peer.cct == null
             ? "Loading..."
-            : peer.cct.Value.chn is var name && (name == null || string.Equals(name, "")) ?
+            : peer.cct.Value.Name is var name && (name == null || string.Equals(name, "")) ?
                 $"Anonymous {((peer.ccr.Id is var id) && id.Length > 3 ? id.Substring(0, 4) : id)}" : name;
 
         /// <summary>
-        /// Calls go to /api/{type}/{method} on the base given to createApi, here an empty string,
-        /// so routes are relative.
+        /// Calls go to {Config.server}/api/{type}/{method}; the base given to createApi is empty, so
+        /// the route carries the server as it is at each call.
         /// </summary>
         public static Shared.IDefaultApi API { get; } = Remoting.buildProxy<Shared.IDefaultApi>(
             Remoting.withRouteBuilder(
-                FSharpFunc<string, FSharpFunc<string, string>>.FromConverter(r => FSharpFunc<string, string>.FromConverter(m => $"/api/{r}/{m}")),
+                FSharpFunc<string, FSharpFunc<string, string>>.FromConverter(r => FSharpFunc<string, string>.FromConverter(m => $"{Config.server}/api/{r}/{m}")),
                 Remoting.createApi(string.Empty)));
     }
 }

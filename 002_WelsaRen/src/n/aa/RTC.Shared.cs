@@ -1,6 +1,6 @@
 namespace n.aa
 {
-    using WelsaRen.Dependencies;
+    using static WelsaRen.Dependencies;
 
     /// <summary>
     /// Holds one shared instance per service; the static constructor builds them all on first
