@@ -1294,6 +1294,194 @@ namespace WelsaRen
         ExtraTopLevelOperators.DefaultAsyncBuilder.Bind((FSharpAsync<T>)computation, FuncConvert.FromFunc<T, FSharpAsync<object>>(result => ExtraTopLevelOperators.DefaultAsyncBuilder.Return((object)result)));
     }
 
+
+    /// <summary>
+    /// The messages between the core and the file-system proxies that talk to it over IPC.
+    /// </summary>
+    [CompilationMapping(SourceConstructFlags.Module)]
+    public static class IPCTypes
+    {
+      [Serializable]
+      [CompilationMapping(SourceConstructFlags.RecordType)]
+      public sealed class StreamToolConfig
+      {
+        [CompilationMapping(SourceConstructFlags.Field, 0)]
+        public Guid StreamId { get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 1)]
+        public CoreClient.IPCHandler Handler { get; }
+
+        public StreamToolConfig(Guid streamId, CoreClient.IPCHandler handler)
+        {
+          this.StreamId = streamId;
+          this.Handler = handler;
+        }
+      }
+
+      [Serializable]
+      [CompilationMapping(SourceConstructFlags.SumType)]
+      public class IPCClientMessage
+      {
+        internal readonly int _tag;
+
+        internal IPCClientMessage(int _tag)
+        {
+          this._tag = _tag;
+        }
+
+        public int Tag => _tag;
+
+        public static class Tags
+        {
+          public const int CreateProxy = 0;
+          public const int NewAsyncList = 1;
+          public const int AsyncListNext = 2;
+          public const int CreateProxyReceived = 3;
+          public const int ReceivedReady = 4;
+        }
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
+        public static IPCClientMessage NewCreateProxy(Guid item) => new CreateProxy(item);
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
+        public static IPCClientMessage NewNewAsyncList(Guid item1, Guid item2, string item3) => new NewAsyncList(item1, item2, item3);
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 2)]
+        public static IPCClientMessage NewAsyncListNext(Guid item1, Guid item2) => new AsyncListNext(item1, item2);
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 3)]
+        public static IPCClientMessage NewCreateProxyReceived(Guid item) => new CreateProxyReceived(item);
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 4)]
+        public static IPCClientMessage NewReceivedReady(Guid item1, string item2, FSharpOption<Tuple<string, Shared.EntryMetadata>> item3, StreamToolConfig item4) => new ReceivedReady(item1, item2, item3, item4);
+
+        [Serializable]
+        public class CreateProxy : IPCClientMessage
+        {
+          internal readonly Guid item;
+
+          internal CreateProxy(Guid item) : base(0)
+          {
+            this.item = item;
+          }
+
+          [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+          public Guid Item => item;
+        }
+
+        [Serializable]
+        public class NewAsyncList : IPCClientMessage
+        {
+          internal readonly Guid item1;
+          internal readonly Guid item2;
+          internal readonly string item3;
+
+          internal NewAsyncList(Guid item1, Guid item2, string item3) : base(1)
+          {
+            this.item1 = item1;
+            this.item2 = item2;
+            this.item3 = item3;
+          }
+
+          [CompilationMapping(SourceConstructFlags.Field, 1, 0)]
+          public Guid Item1 => item1;
+
+          [CompilationMapping(SourceConstructFlags.Field, 1, 1)]
+          public Guid Item2 => item2;
+
+          [CompilationMapping(SourceConstructFlags.Field, 1, 2)]
+          public string Item3 => item3;
+        }
+
+        [Serializable]
+        public class AsyncListNext : IPCClientMessage
+        {
+          internal readonly Guid item1;
+          internal readonly Guid item2;
+
+          internal AsyncListNext(Guid item1, Guid item2) : base(2)
+          {
+            this.item1 = item1;
+            this.item2 = item2;
+          }
+
+          [CompilationMapping(SourceConstructFlags.Field, 2, 0)]
+          public Guid Item1 => item1;
+
+          [CompilationMapping(SourceConstructFlags.Field, 2, 1)]
+          public Guid Item2 => item2;
+        }
+
+        [Serializable]
+        public class CreateProxyReceived : IPCClientMessage
+        {
+          internal readonly Guid item;
+
+          internal CreateProxyReceived(Guid item) : base(3)
+          {
+            this.item = item;
+          }
+
+          [CompilationMapping(SourceConstructFlags.Field, 3, 0)]
+          public Guid Item => item;
+        }
+
+        [Serializable]
+        public class ReceivedReady : IPCClientMessage
+        {
+          internal readonly Guid item1;
+          internal readonly string item2;
+          internal readonly FSharpOption<Tuple<string, Shared.EntryMetadata>> item3;
+          internal readonly StreamToolConfig item4;
+
+          internal ReceivedReady(Guid item1, string item2, FSharpOption<Tuple<string, Shared.EntryMetadata>> item3, StreamToolConfig item4) : base(4)
+          {
+            this.item1 = item1;
+            this.item2 = item2;
+            this.item3 = item3;
+            this.item4 = item4;
+          }
+
+          [CompilationMapping(SourceConstructFlags.Field, 4, 0)]
+          public Guid Item1 => item1;
+
+          [CompilationMapping(SourceConstructFlags.Field, 4, 1)]
+          public string Item2 => item2;
+
+          [CompilationMapping(SourceConstructFlags.Field, 4, 2)]
+          public FSharpOption<Tuple<string, Shared.EntryMetadata>> Item3 => item3;
+
+          [CompilationMapping(SourceConstructFlags.Field, 4, 3)]
+          public StreamToolConfig Item4 => item4;
+        }
+      }
+
+      [Serializable]
+      [CompilationMapping(SourceConstructFlags.SumType)]
+      public sealed class IPCServerMessage
+      {
+        internal readonly Guid item1;
+        internal readonly string item2;
+
+        internal IPCServerMessage(Guid item1, string item2)
+        {
+          this.item1 = item1;
+          this.item2 = item2;
+        }
+
+        public int Tag => 0;
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
+        public static IPCServerMessage NewFuncError(Guid item1, string item2) => new IPCServerMessage(item1, item2);
+
+        [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+        public Guid Item1 => item1;
+
+        [CompilationMapping(SourceConstructFlags.Field, 0, 1)]
+        public string Item2 => item2;
+      }
+    }
+
     [Serializable]
     [CompilationMapping(SourceConstructFlags.RecordType)]
     public sealed class NetworkStream
