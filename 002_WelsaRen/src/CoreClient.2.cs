@@ -1,5 +1,5 @@
-using CoreTypes;
-using Dependencies;
+using static WelsaRen.CoreTypes;
+using static WelsaRen.Dependencies;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using Elmish;
 using FSharp.Control;
 using Microsoft.FSharp.Core;
-using CoreTypes;
+using static WelsaRen.CoreTypes;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using static Microsoft.FSharp.Core.ExtraTopLevelOperators;

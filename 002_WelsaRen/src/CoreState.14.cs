@@ -5,8 +5,8 @@ using System.Collections.Generic;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using CoreTypes;
-using WebRTC;
+using static WelsaRen.CoreTypes;
+using static WelsaRen.WebRTC;
 
 public static partial class CoreState
 {

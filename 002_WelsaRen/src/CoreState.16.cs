@@ -1,10 +1,10 @@
-using CoreTypes;
+using static WelsaRen.CoreTypes;
 using Elmish;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Shared;
-using Shared.Client;
+using static Shared.Client;
 using System;
 using System.Collections.Generic;
 using static System.Console;

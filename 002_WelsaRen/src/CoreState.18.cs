@@ -1,10 +1,10 @@
 using System;
-using CoreTypes;
+using static WelsaRen.CoreTypes;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Shared.BridgeMessages;
-using Shared.Client;
+using static Shared.BridgeMessages;
+using static Shared.Client;
 
 namespace WelsaRen
 {

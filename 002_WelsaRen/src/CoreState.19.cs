@@ -3,10 +3,10 @@ using System.IO;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using WebRTC;
+using static WelsaRen.WebRTC;
 
 namespace WelsaRen {
-  public static class CoreState {
+  public static partial class CoreState {
     private static FSharpFunc<string, Unit> printfn(string format) =>
       PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>(format));
 

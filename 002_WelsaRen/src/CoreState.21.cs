@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using Dbg;
 using Elmish;
 using Fable.SignalR.Elmish;
 using Microsoft.FSharp.Control;
@@ -9,13 +8,11 @@ using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using Shared;
-using Shared.BridgeMessages;
-using Shared.Client;
-using Shared.FSharp;
-using Shared.Helpers;
-using Shared.Security;
+using static Shared.BridgeMessages;
+using static Shared.Client;
+using static Shared.Security;
 using Thoth.Json.Net;
-using static CoreTypes;
+using static WelsaRen.CoreTypes;
 
 namespace WelsaRen
 {

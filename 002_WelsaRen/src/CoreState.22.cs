@@ -5,12 +5,12 @@ using Elmish;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Collections;
-using Shared.BridgeMessages;
-using Shared.Client;
+using static Shared.BridgeMessages;
+using static Shared.Client;
 using Shared;
-using CoreMsg = CoreTypes.CoreMsg;
-using CoreModel = CoreTypes.CoreModel;
-using Peer = CoreTypes.Peer;
+using CoreMsg = WelsaRen.CoreTypes.CoreMsg;
+using CoreModel = WelsaRen.CoreTypes.CoreModel;
+using Peer = WelsaRen.CoreTypes.Peer;
 using CoreCmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<CoreTypes.CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>;
 
 

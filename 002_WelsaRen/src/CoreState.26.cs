@@ -32,18 +32,18 @@ namespace WelsaRen
         [Serializable]
         internal sealed class ReadProcessorBody : FSharpFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>
         {
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpAsync<Unit> waitForClose;
             public Guid requestId;
-            public global::CoreTypes.Peer peer;
+            public global::WelsaRen.CoreTypes.Peer peer;
             public FSharpRef<long> totalBytesRead;
             public FSharpRef<long> totalBytesWritten;
             public DateTime startTime;
             public FSharpMailboxProcessor<byte[]> writeProcessor;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal ReadProcessorBody(global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.TransferRequest transferRequest, FSharpAsync<Unit> waitForClose, Guid requestId, global::CoreTypes.Peer peer, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime, FSharpMailboxProcessor<byte[]> writeProcessor)
+            internal ReadProcessorBody(global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpAsync<Unit> waitForClose, Guid requestId, global::WelsaRen.CoreTypes.Peer peer, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime, FSharpMailboxProcessor<byte[]> writeProcessor)
             {
                 this.dataChannel = dataChannel;
                 this.transferRequest = transferRequest;
@@ -76,19 +76,19 @@ namespace WelsaRen
         [Serializable]
         internal sealed class ReadStreamBody : FSharpFunc<IStream, FSharpAsync<Unit>>
         {
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
             public FSharpAsync<Unit> waitForClose;
             public Guid requestId;
-            public global::CoreTypes.Peer peer;
+            public global::WelsaRen.CoreTypes.Peer peer;
             public FSharpRef<long> totalBytesRead;
             public FSharpRef<long> totalBytesWritten;
             public DateTime startTime;
             public FSharpMailboxProcessor<byte[]> writeProcessor;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal ReadStreamBody(global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::CoreTypes.Peer peer, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime, FSharpMailboxProcessor<byte[]> writeProcessor)
+            internal ReadStreamBody(global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::WelsaRen.CoreTypes.Peer peer, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime, FSharpMailboxProcessor<byte[]> writeProcessor)
             {
                 this.dataChannel = dataChannel;
                 this.transferRequest = transferRequest;
@@ -117,19 +117,19 @@ namespace WelsaRen
         [Serializable]
         internal sealed class UsingReadStream : FSharpFunc<IStream, FSharpAsync<Unit>>
         {
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
             public FSharpAsync<Unit> waitForClose;
             public Guid requestId;
-            public global::CoreTypes.Peer peer;
+            public global::WelsaRen.CoreTypes.Peer peer;
             public FSharpRef<long> totalBytesRead;
             public FSharpRef<long> totalBytesWritten;
             public DateTime startTime;
             public FSharpMailboxProcessor<byte[]> writeProcessor;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal UsingReadStream(global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::CoreTypes.Peer peer, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime, FSharpMailboxProcessor<byte[]> writeProcessor)
+            internal UsingReadStream(global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::WelsaRen.CoreTypes.Peer peer, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime, FSharpMailboxProcessor<byte[]> writeProcessor)
             {
                 this.dataChannel = dataChannel;
                 this.transferRequest = transferRequest;
@@ -181,13 +181,13 @@ namespace WelsaRen
         [Serializable]
         internal sealed class WriteProcessorBody : FSharpFunc<FSharpMailboxProcessor<byte[]>, FSharpAsync<Unit>>
         {
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.CoreModel model;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.CoreModel model;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
             public FSharpAsync<Unit> waitForClose;
             public Guid requestId;
-            public global::CoreTypes.Peer peer;
+            public global::WelsaRen.CoreTypes.Peer peer;
             public long permissions;
             public string path;
             public FSharpRef<long> totalBytesRead;
@@ -195,7 +195,7 @@ namespace WelsaRen
             public DateTime startTime;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal WriteProcessorBody(global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.CoreModel model, global::CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::CoreTypes.Peer peer, long permissions, string path, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime)
+            internal WriteProcessorBody(global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.CoreModel model, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::WelsaRen.CoreTypes.Peer peer, long permissions, string path, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime)
             {
                 this.dataChannel = dataChannel;
                 this.model = model;
@@ -232,13 +232,13 @@ namespace WelsaRen
         [Serializable]
         internal sealed class WriteStreamBody : FSharpFunc<IStream, FSharpAsync<Unit>>
         {
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.CoreModel model;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.CoreModel model;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
             public FSharpAsync<Unit> waitForClose;
             public Guid requestId;
-            public global::CoreTypes.Peer peer;
+            public global::WelsaRen.CoreTypes.Peer peer;
             public long permissions;
             public string path;
             public FSharpRef<long> totalBytesRead;
@@ -246,7 +246,7 @@ namespace WelsaRen
             public DateTime startTime;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal WriteStreamBody(global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.CoreModel model, global::CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::CoreTypes.Peer peer, long permissions, string path, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime)
+            internal WriteStreamBody(global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.CoreModel model, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::WelsaRen.CoreTypes.Peer peer, long permissions, string path, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime)
             {
                 this.dataChannel = dataChannel;
                 this.model = model;
@@ -278,13 +278,13 @@ namespace WelsaRen
         [Serializable]
         internal sealed class UsingWriteStream : FSharpFunc<IStream, FSharpAsync<Unit>>
         {
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.CoreModel model;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.CoreModel model;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
             public FSharpAsync<Unit> waitForClose;
             public Guid requestId;
-            public global::CoreTypes.Peer peer;
+            public global::WelsaRen.CoreTypes.Peer peer;
             public long permissions;
             public string path;
             public FSharpRef<long> totalBytesRead;
@@ -292,7 +292,7 @@ namespace WelsaRen
             public DateTime startTime;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal UsingWriteStream(global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.CoreModel model, global::CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::CoreTypes.Peer peer, long permissions, string path, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime)
+            internal UsingWriteStream(global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.CoreModel model, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::WelsaRen.CoreTypes.Peer peer, long permissions, string path, FSharpRef<long> totalBytesRead, FSharpRef<long> totalBytesWritten, DateTime startTime)
             {
                 this.dataChannel = dataChannel;
                 this.model = model;
@@ -346,18 +346,18 @@ namespace WelsaRen
         [Serializable]
         internal sealed class FileExistsHandler : FSharpFunc<bool, FSharpAsync<Unit>>
         {
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.CoreModel model;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.CoreModel model;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
             public FSharpAsync<Unit> waitForClose;
             public Guid requestId;
-            public global::CoreTypes.Peer peer;
+            public global::WelsaRen.CoreTypes.Peer peer;
             public long permissions;
             public string path;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal FileExistsHandler(global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.CoreModel model, global::CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::CoreTypes.Peer peer, long permissions, string path)
+            internal FileExistsHandler(global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.CoreModel model, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpAsync<Unit> waitForClose, Guid requestId, global::WelsaRen.CoreTypes.Peer peer, long permissions, string path)
             {
                 this.dataChannel = dataChannel;
                 this.model = model;
@@ -426,13 +426,13 @@ namespace WelsaRen
         internal sealed partial class TransferHandler : FSharpFunc<FSharpAsync<Unit>, FSharpAsync<Unit>>
         {
             public global::Shared.Client.PeerId peerId;
-            public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::CoreTypes.CoreModel model;
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
+            public global::WelsaRen.CoreTypes.CoreModel model;
+            public global::WelsaRen.CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal TransferHandler(global::Shared.Client.PeerId peerId, global::WebRTC.RTCDataChannelBase dataChannel, global::CoreTypes.CoreModel model, global::CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send)
+            internal TransferHandler(global::Shared.Client.PeerId peerId, global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.CoreModel model, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send)
             {
                 this.peerId = peerId;
                 this.dataChannel = dataChannel;

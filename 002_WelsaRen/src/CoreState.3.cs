@@ -1,12 +1,12 @@
 using System;
 using System.Linq;
-using Dependencies;
+using static WelsaRen.Dependencies;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Shared;
-using Shared.BridgeMessages;
-using Shared.Client;
+using static Shared.BridgeMessages;
+using static Shared.Client;
 using static WelsaRen.CoreTypes;
 using static Shared.Security;
 namespace WelsaRen

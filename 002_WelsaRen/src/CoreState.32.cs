@@ -4,19 +4,16 @@ using System;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using CoreTypes;
+using static WelsaRen.CoreTypes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
 using System.Security.Cryptography;
 using SIPSorcery.Net;
-using WebRTC;
-using HouseKeeping;
+using static WelsaRen.WebRTC;
 using Microsoft.AspNetCore.SignalR.Client;
-using SocketClient;
-using CoreMsg = CoreTypes.CoreMsg;
-using CoreModel = CoreTypes.CoreModel;
-using Peer = CoreTypes.Peer;
-using ApiTypes;
+using CoreMsg = WelsaRen.CoreTypes.CoreMsg;
+using CoreModel = WelsaRen.CoreTypes.CoreModel;
+using Peer = WelsaRen.CoreTypes.Peer;
 
 
 namespace WelsaRen

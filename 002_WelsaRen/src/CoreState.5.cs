@@ -5,10 +5,10 @@ using System.Linq;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using static Microsoft.FSharp.Core.PrintfModule;
-using Shared.BridgeMessages;
+using static Shared.BridgeMessages;
 using Shared;
 using Elmish;
-using CoreTypes;
+using static WelsaRen.CoreTypes;
 using Microsoft.FSharp.Control;
 
 namespace WelsaRen

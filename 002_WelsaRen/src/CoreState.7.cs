@@ -1,4 +1,4 @@
-using CoreTypes;
+using static WelsaRen.CoreTypes;
 
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;

@@ -6,9 +6,9 @@ using Elmish;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using CoreModel = CoreTypes.CoreModel;
-using CoreMsg = CoreTypes.CoreMsg;
-using Peer = CoreTypes.Peer;
+using CoreModel = WelsaRen.CoreTypes.CoreModel;
+using CoreMsg = WelsaRen.CoreTypes.CoreMsg;
+using Peer = WelsaRen.CoreTypes.Peer;
 using API = CoreTypes.API;
 using EventType = Shared.EventType;
 using TokenResult = Shared.TokenResult;
@@ -332,7 +332,7 @@ namespace WelsaRen
         /// currentModel and event sources.
         /// </summary>
         [Serializable]
-        internal sealed class CoreClient : CoreTypes.ICoreClient<CoreModel, CoreMsg>
+        internal sealed partial class CoreClient : CoreTypes.ICoreClient<CoreModel, CoreMsg>
         {
             CoreModel CoreTypes.ICoreClient<CoreModel, CoreMsg>.Model
             {

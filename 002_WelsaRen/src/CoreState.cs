@@ -7,7 +7,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Shared;
-using static CoreTypes;
+using static WelsaRen.CoreTypes;
 using static CoreTypes.API;
 using static CoreTypes.ClientFunctions;
 

@@ -3,12 +3,12 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Shared;
-using Shared.RTC;
+using static Shared.RTC;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using WebRTC;
+using static WelsaRen.WebRTC;
 
 namespace WelsaRen
 {

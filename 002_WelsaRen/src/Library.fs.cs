@@ -1,1 +1,10 @@
 using Microsoft.FSharp.Core;
+
+[CompilationMapping(SourceConstructFlags.Module)]
+public static class Library
+{
+    [CompilationMapping(SourceConstructFlags.Module)]
+    public static class Holepunch
+    {
+    }
+}

@@ -14,7 +14,7 @@ namespace Streams
   [CompilationMapping(SourceConstructFlags.ObjectType)]
   public abstract class IStream : IDisposable
   {
-    public abstract long Position { get; set; }
+    public virtual long Position { get; set; }
 
     public abstract FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count);
 
@@ -35,8 +35,6 @@ namespace Streams
   [Serializable]
   public sealed class NullStream : IStream
   {
-    public override long Position { get; set; }
-
     public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(0);
 
     public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();

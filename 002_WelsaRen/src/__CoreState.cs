@@ -6,7 +6,7 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Reflection;
 using Thoth.Json.Net;
-using WebRTC;
+using static WelsaRen.WebRTC;
 
 namespace WelsaRen
 {

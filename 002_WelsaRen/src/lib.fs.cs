@@ -8,7 +8,7 @@ using System.Net.WebSockets;
 using System.Timers;
 using System.Runtime.InteropServices;
 using Shared;
-using Dependencies;
+using static WelsaRen.Dependencies;
 using Microsoft.FSharp.Control;
 using System.Net.Http;
 using System.Dynamic;
