@@ -475,6 +475,18 @@ namespace WelsaRen {
                 this.funcName = funcName;
                 this.arg = arg;
             }
+            /// <summary>
+            /// Registers the reply handler under callBackId, then sends the call to the other process.
+            /// </summary>
+            public override Unit Invoke(Tuple<FSharpFunc<R, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>> conts) {
+                callbackDictionary[callBackId] = new Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>(new dn<R>(conts.Item1, conts.Item2), conts.Item2);
+                string call = Encode.Auto.toString(0, new Tuple<Guid, string, string, A>(callBackId, propertyName, funcName, arg), null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+                FSharpAsync.Start(FSharpAsync.Ignore(handler.Send(System.Text.Encoding.UTF8.GetBytes(call))), null);
+                return null;
+            }
+        }
+        internal static FSharpAsync<R> bpl<A, R>(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, Guid callBackId, string propertyName, string funcName, A arg) {
+            return FSharpAsync.FromContinuations(new dp<A, R>(handler, callbackDictionary, callBackId, propertyName, funcName, arg));
         }
 
         [Serializable]

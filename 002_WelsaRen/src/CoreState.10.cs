@@ -20,15 +20,6 @@ namespace WelsaRen
       }
     }
 
-    internal sealed class GetToken : FSharpFunc<TokenResult, string>
-    {
-      public override string Invoke(TokenResult l)
-      {
-        return l.Token;
-      }
-
-      internal static readonly GetToken Instance = new GetToken();
-    }
 
     internal sealed class SendEvent : FSharpFunc<EventType, Unit>
     {

@@ -15,7 +15,7 @@ namespace WelsaRen
 {
     public static partial class CoreState
     {
-        internal sealed partial class nn<a> : FSharpFunc<Unit, FSharpAsync<a>>
+        internal sealed partial class SearchLoop<a> : FSharpFunc<Unit, FSharpAsync<a>>
         {
             /// <summary>
             /// Waits for one message from the inbox, then passes it to the handler together with
@@ -156,6 +156,13 @@ namespace WelsaRen
             [DebuggerNonUserCode()]
             internal nv()
             {
+            }
+
+            public override Unit Invoke(HttpConnectionOptions options)
+            {
+                options.HttpMessageHandlerFactory = CoreState.ns.Invoke;
+                options.WebSocketConfiguration = ws => ws.RemoteCertificateValidationCallback = CoreState.nt.Invoke;
+                return null;
             }
         }
 
@@ -480,7 +487,7 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed partial class oo<a> : FSharpFunc<AsyncActivation<a>, AsyncReturn>
+        internal sealed partial class TryWithCatch<a> : FSharpFunc<AsyncActivation<a>, AsyncReturn>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<a> computation;
@@ -491,7 +498,7 @@ namespace WelsaRen
             /// only for exceptions raised by this computation.
             /// </summary>
             [DebuggerNonUserCode()]
-            internal oo(FSharpAsync<a> computation, FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction)
+            internal TryWithCatch(FSharpAsync<a> computation, FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction)
             {
                 this.computation = computation;
                 this.catchFunction = catchFunction;

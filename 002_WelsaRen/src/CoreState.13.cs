@@ -10,7 +10,7 @@ using static Microsoft.FSharp.Core.ExtraTopLevelOperators;
 
 namespace WelsaRen {
     public static partial class CoreState {
-        internal sealed partial class pn: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
+        internal sealed partial class StartMsgChildWithTimeout: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {
                 // StartChild with a timeout in milliseconds gives an async that raises
                 // TimeoutException when it is awaited after the limit has passed. Awaiting it
@@ -87,7 +87,7 @@ namespace WelsaRen {
             /// would not be handled.
             /// </summary>
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {
-                var a = DefaultAsyncBuilder.Delay(new pn(timeout, runner));
+                var a = DefaultAsyncBuilder.Delay(new StartMsgChildWithTimeout(timeout, runner));
                 return AsyncPrimitives.MakeAsync( new pq(nextCommand, a));
             }
         }

@@ -177,16 +177,6 @@ namespace WelsaRen {
 			internal static readonly DelayedPing Instance = new DelayedPing();
 		}
 
-		[Serializable]
-		internal sealed class DelayedCmd : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>> {
-			public FSharpAsync<CoreTypes.CoreMsg> aCmd;
-			internal DelayedCmd(FSharpAsync<CoreTypes.CoreMsg> aCmd) {
-				this.aCmd = aCmd;
-			}
-			public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar) {
-				return aCmd;
-			}
-		}
 
 		[Serializable]
 		internal sealed class ReturnDefaultCmd : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn> {
@@ -243,18 +233,6 @@ namespace WelsaRen {
 			}
 		}
 
-		[Serializable]
-		internal sealed class StartAsync : FSharpFunc<FSharpAsync<Unit>, Unit> {
-			internal StartAsync() {
-			}
-			public override Unit Invoke(FSharpAsync<Unit> x) {
-				// Starts the computation fire-and-forget with no cancellation token, so nothing
-				// waits for its result or sees its exceptions here.
-				FSharpAsync.Start(x, null);
-				return null;
-			}
-			internal static readonly StartAsync Instance = new StartAsync();
-		}
 
 		[Serializable]
 		internal sealed class AwaitChild : FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> {

@@ -11,7 +11,7 @@ using Shared;
 using CoreMsg = WelsaRen.CoreTypes.CoreMsg;
 using CoreModel = WelsaRen.CoreTypes.CoreModel;
 using Peer = WelsaRen.CoreTypes.Peer;
-using CoreCmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<CoreTypes.CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>;
+using CoreCmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<WelsaRen.CoreTypes.CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>;
 
 
 namespace WelsaRen
@@ -374,14 +374,14 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed partial class ApplyEncryptedGroup : FSharpFunc<CoreModel, Tuple<CoreModel, CoreCmd>>
+        internal sealed partial class AddEncryptedGroup : FSharpFunc<CoreModel, Tuple<CoreModel, CoreCmd>>
         {
             /// <summary>
             /// Held to be applied to a later CoreModel once invoked.
             /// </summary>
             public string encryptedGroup;
 
-            internal ApplyEncryptedGroup(string encryptedGroup)
+            internal AddEncryptedGroup(string encryptedGroup)
             {
                 this.encryptedGroup = encryptedGroup;
             }

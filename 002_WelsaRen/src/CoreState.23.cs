@@ -21,23 +21,23 @@ namespace WelsaRen
                 // CoreModel constructor exactly.
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(
                   new CoreModel(
-                    model.AppState,
-                    model.Selections,
-                    model.FilePathInput,
-                    model.BatchSelection,
-                    model.AuthStatus,
-                    model.MessageBus,
-                    model.EnhancedDateTime,
-                    model.EncryptedGroups.Add(encryptedGroup),
-                    model.IsAdmin,
-                    model.AdminHashInput,
-                    model.AdminTokenInput,
-                    model.ActiveAlert,
-                    model.Mute,
-                    model.ViewingFileId,
-                    model.Notifications,
-                    model.GroupInvites,
-                    model.GroupInviteInput
+                    model.cdz,
+                    model.cea,
+                    model.ceb,
+                    model.cec,
+                    model.ced,
+                    model.cee,
+                    model.cef,
+                    model.ceg.Add(encryptedGroup),
+                    model.ceh,
+                    model.cei,
+                    model.cej,
+                    model.cek,
+                    model.cel,
+                    model.cem,
+                    model.cen,
+                    model.ceo,
+                    model.cep
                   ),
                   FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty
                 );
@@ -138,7 +138,7 @@ namespace WelsaRen
                 // The toast appears only when the group is not yet in EncryptedGroups. The check
                 // uses the model captured when the command was built, not the model current at run
                 // time.
-                if (model.EncryptedGroups.Contains(encryptedGroup))
+                if (model.ceg.Contains(encryptedGroup))
                 {
                     showToast = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
@@ -158,7 +158,7 @@ namespace WelsaRen
                     // The toast is shown right here, before the async workflow is assembled. So
                     // showToast is the empty Zero workflow on both branches and only marks the
                     // sequencing point.
-                    model.MessageBus.showToast.Invoke(notification);
+                    model.cee.cds.showToast.Invoke(notification);
 
                     showToast = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
@@ -270,41 +270,7 @@ namespace WelsaRen
             internal static readonly CoreState.DefaultCmdBody Instance = new CoreState.DefaultCmdBody();
         }
 
-        [System.Serializable]
-        internal sealed class ReturnCmd : FSharpFunc<Unit, FSharpAsync<CoreMsg>>
-        {
-            public FSharpAsync<CoreMsg> cmd;
 
-            internal ReturnCmd(FSharpAsync<CoreMsg> cmd)
-            {
-                this.cmd = cmd;
-            }
-
-            public override FSharpAsync<CoreMsg> Invoke(Unit unitVar)
-            {
-                return this.cmd;
-            }
-        }
-
-        /// <summary>
-        /// This succeeds with the default message, no matter what happened before.
-        /// </summary>
-        [System.Serializable]
-        internal sealed class ReturnDefaultCmd : FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public CoreMsg defaultCmd;
-
-            internal ReturnDefaultCmd(CoreMsg defaultCmd)
-            {
-                this.defaultCmd = defaultCmd;
-            }
-
-            public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
-            {
-                return ctxt.OnSuccess(this.defaultCmd);
-            }
-        }
 
         /// <summary>
         /// This wraps the caught exception for CoreCmdOnError together with the default message.
@@ -375,23 +341,6 @@ namespace WelsaRen
             }
         }
 
-        /// <summary>
-        /// This starts a unit workflow without waiting and returns Unit (null).
-        /// </summary>
-        [System.Serializable]
-        internal sealed class StartAsync : FSharpFunc<FSharpAsync<Unit>, Unit>
-        {
-            internal StartAsync()
-            {
-            }
-
-            public override Unit Invoke(FSharpAsync<Unit> x)
-            {
-                FSharpAsync.Start(x, null);
-                return null;
-            }
-            internal static readonly CoreState.StartAsync Instance = new CoreState.StartAsync();
-        }
 
         /// <summary>
         /// This passes the child awaiter through unchanged, so binding it awaits the child.
@@ -410,36 +359,17 @@ namespace WelsaRen
             internal static readonly CoreState.IdentityChild Instance = new CoreState.IdentityChild();
         }
 
-        [System.Serializable]
-        internal sealed class BindChild : FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-        {
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpAsync<FSharpAsync<CoreMsg>> computation;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder;
-
-            internal BindChild(FSharpAsync<FSharpAsync<CoreMsg>> computation, FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder)
-            {
-                this.computation = computation;
-                this.binder = binder;
-            }
-
-            public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
-            {
-                return AsyncPrimitives.Bind<CoreMsg, FSharpAsync<CoreMsg>>(ctxt, this.computation, this.binder);
-            }
-        }
 
         /// <summary>
         /// This applies the ten-second limit to runner by running it as a timed child.
         /// </summary>
         [System.Serializable]
-        internal sealed class StartChildWithTimeout : FSharpFunc<Unit, FSharpAsync<CoreMsg>>
+        internal sealed class StartTimedChild : FSharpFunc<Unit, FSharpAsync<CoreMsg>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<CoreMsg> runner;
 
-            internal StartChildWithTimeout(FSharpAsync<CoreMsg> runner)
+            internal StartTimedChild(FSharpAsync<CoreMsg> runner)
             {
                 this.runner = runner;
             }

@@ -257,17 +257,6 @@ namespace WelsaRen {
             }
         }
 
-        internal sealed class ReturnStream : FSharpFunc<AsyncActivation<Streams.IStream>, AsyncReturn> {
-            public Streams.IStream value;
-
-            internal ReturnStream(Streams.IStream value) {
-                this.value = value;
-            }
-
-            public override AsyncReturn Invoke(AsyncActivation<Streams.IStream> ctxt) {
-                return ctxt.OnSuccess(value);
-            }
-        }
 
         internal sealed class EmptyStream : FSharpFunc<Unit, FSharpAsync<Streams.IStream>> {
             internal EmptyStream() {
@@ -333,6 +322,10 @@ namespace WelsaRen {
                 this.send = send;
                 this.totalBytesRead = totalBytesRead;
                 this.tBuf = tBuf;
+            }
+
+            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+                return AsyncPrimitives.MakeAsync<Unit>(new BindSendStep(send.Invoke(tBuf), new CountSentBytes(totalBytesRead, tBuf)));
             }
         }
     }

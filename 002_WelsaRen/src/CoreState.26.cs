@@ -423,7 +423,7 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed partial class TransferHandler : FSharpFunc<FSharpAsync<Unit>, FSharpAsync<Unit>>
+        internal sealed partial class SendRequestedFile : FSharpFunc<FSharpAsync<Unit>, FSharpAsync<Unit>>
         {
             public global::Shared.Client.PeerId peerId;
             public global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel;
@@ -432,7 +432,7 @@ namespace WelsaRen
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
 
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-            internal TransferHandler(global::Shared.Client.PeerId peerId, global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.CoreModel model, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send)
+            internal SendRequestedFile(global::Shared.Client.PeerId peerId, global::WelsaRen.WebRTC.RTCDataChannelBase dataChannel, global::WelsaRen.CoreTypes.CoreModel model, global::WelsaRen.CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send)
             {
                 this.peerId = peerId;
                 this.dataChannel = dataChannel;

@@ -392,21 +392,6 @@ namespace WelsaRen
             }
         }
 
-        [Serializable]
-        internal sealed class ReturnDefaultCommand : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
-        {
-            public CoreTypes.CoreMsg defaultCmd;
-
-            internal ReturnDefaultCommand(CoreTypes.CoreMsg defaultCmd)
-            {
-                this.defaultCmd = defaultCmd;
-            }
-
-            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
-            {
-                return ctxt.OnSuccess(defaultCmd);
-            }
-        }
 
         /// <summary>
         /// Always returns Some, so any exception is turned, via bth, into a result built from

@@ -58,57 +58,8 @@ namespace WelsaRen
             }
         }
 
-        [Serializable]
-        internal sealed class StartAsync : FSharpFunc<FSharpAsync<Unit>, Unit>
-        {
-            internal StartAsync()
-            {
-            }
 
-            public override Unit Invoke(FSharpAsync<Unit> x)
-            {
-                // Fire-and-forget: passing null for the cancellation token uses the default token,
-                // and the async's result and exceptions are not observed here.
-                FSharpAsync.Start(x, null);
-                // Unit is represented as null in compiled F# code.
-                return null;
-            }
 
-            internal static readonly StartAsync Instance = new StartAsync();
-        }
-
-        [Serializable]
-        internal sealed class AwaitChild : FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>>
-        {
-            internal AwaitChild()
-            {
-            }
-
-            public override FSharpAsync<CoreTypes.CoreMsg> Invoke(FSharpAsync<CoreTypes.CoreMsg> child)
-            {
-                return child;
-            }
-
-            internal static readonly AwaitChild Instance = new AwaitChild();
-        }
-
-        [Serializable]
-        internal sealed class BindChild : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
-        {
-            public FSharpAsync<FSharpAsync<CoreTypes.CoreMsg>> computation;
-            public FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> binder;
-
-            internal BindChild(FSharpAsync<FSharpAsync<CoreTypes.CoreMsg>> computation, FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> binder)
-            {
-                this.computation = computation;
-                this.binder = binder;
-            }
-
-            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
-            {
-                return AsyncPrimitives.Bind<CoreTypes.CoreMsg, FSharpAsync<CoreTypes.CoreMsg>>(ctxt, computation, binder);
-            }
-        }
 
         /// <summary>
         /// Starts runner as a timed child and then awaits it; the outer async holds no result until
@@ -137,21 +88,6 @@ namespace WelsaRen
             }
         }
 
-        [Serializable]
-        internal sealed class ReturnDefault : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
-        {
-            public CoreTypes.CoreMsg defaultCmd;
-
-            internal ReturnDefault(CoreTypes.CoreMsg defaultCmd)
-            {
-                this.defaultCmd = defaultCmd;
-            }
-
-            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
-            {
-                return ctxt.OnSuccess(defaultCmd);
-            }
-        }
 
         [Serializable]
         internal sealed class FallbackToDefault : FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>>
@@ -253,25 +189,6 @@ namespace WelsaRen
             internal static readonly KeepModel Instance = new KeepModel();
         }
 
-        /// <summary>
-        /// Completes at once with the stored message; ReturnLoginAttempt, ReturnResult and
-        /// ReturnLoginResult do the same with other captured values.
-        /// </summary>
-        [Serializable]
-        internal sealed class ReturnMsg : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
-        {
-            public CoreTypes.CoreMsg value;
-
-            internal ReturnMsg(CoreTypes.CoreMsg value)
-            {
-                this.value = value;
-            }
-
-            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
-            {
-                return ctxt.OnSuccess(value);
-            }
-        }
 
         [Serializable]
         internal sealed class ReturnLoginAttempt : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
@@ -321,12 +238,12 @@ namespace WelsaRen
         /// resulting message.
         /// </summary>
         [Serializable]
-        internal sealed class BindUnit : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        internal sealed class BindUnitToMsg : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
         {
             public FSharpAsync<Unit> computation;
             public FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>> binder;
 
-            internal BindUnit(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>> binder)
+            internal BindUnitToMsg(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>> binder)
             {
                 this.computation = computation;
                 this.binder = binder;
@@ -353,23 +270,23 @@ namespace WelsaRen
             public override Tuple<CoreTypes.CoreModel, CoreCmd> Invoke(CoreTypes.CoreModel model)
             {
                 var newModel = new CoreTypes.CoreModel(
-                    model.Id,
-                    model.Connection,
-                    model.Peers,
-                    model.PendingPeers,
-                    model.Files,
-                    model.Transfers,
-                    model.Incoming,
-                    model.Outgoing,
-                    model.Notifications,
-                    model.Settings,
-                    model.Session,
-                    model.Login,
-                    model.User,
+                    model.cdz,
+                    model.cea,
+                    model.ceb,
+                    model.cec,
+                    model.ced,
+                    model.cee,
+                    model.cef,
+                    model.ceg,
+                    model.ceh,
+                    model.cei,
+                    model.cej,
+                    model.cek,
+                    model.cel,
                     false,
-                    model.Commands,
-                    model.Queue,
-                    model.Status
+                    model.cen,
+                    model.ceo,
+                    model.cep
                 );
                 return Tuple.Create(newModel, CoreCmd.Empty);
             }
@@ -393,50 +310,6 @@ namespace WelsaRen
             }
         }
 
-        [Serializable]
-        internal sealed class RetryLogin : FSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, CoreCmd>>
-        {
-            public FSharpFunc<string, Unit> onSuccess;
-            public FSharpFunc<Unit, Unit> onFail;
-            public Shared.LoginModel loginModel;
-
-            internal RetryLogin(FSharpFunc<string, Unit> onSuccess, FSharpFunc<Unit, Unit> onFail, Shared.LoginModel loginModel)
-            {
-                this.onSuccess = onSuccess;
-                this.onFail = onFail;
-                this.loginModel = loginModel;
-            }
-
-            /// <summary>
-            /// Clears the same flag as ClearLoginPending, then queues a new LoginAttempt with the
-            /// same credentials and callbacks, so the flag is false before the retry is dispatched.
-            /// </summary>
-            public override Tuple<CoreTypes.CoreModel, CoreCmd> Invoke(CoreTypes.CoreModel model)
-            {
-                var newModel = new CoreTypes.CoreModel(
-                    model.Id,
-                    model.Connection,
-                    model.Peers,
-                    model.PendingPeers,
-                    model.Files,
-                    model.Transfers,
-                    model.Incoming,
-                    model.Outgoing,
-                    model.Notifications,
-                    model.Settings,
-                    model.Session,
-                    model.Login,
-                    model.User,
-                    false,
-                    model.Commands,
-                    model.Queue,
-                    model.Status
-                );
-                // Cmd.OfFunc.result dispatches the message right away on the next update loop,
-                // with no delay between retries.
-                return Tuple.Create(newModel, Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewLoginAttempt(loginModel, onFail, onSuccess)));
-            }
-        }
 
         [Serializable]
         internal sealed class ReturnLoginResult : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
@@ -455,7 +328,7 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed partial class DeferredLoginAttempt : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed partial class DelayedLoginRetry : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
         {
             public FSharpFunc<string, Unit> onSuccess;
             public FSharpFunc<Unit, Unit> onFail;

@@ -8,25 +8,6 @@ using static WelsaRen.CoreTypes;
 using Extensions = Microsoft.FSharp.Core.ExtraTopLevelOperators;
 namespace WelsaRen;
 public static partial class CoreState {
-	/// <summary>
-	/// Continuation that completes the async at once with a fixed message.
-	/// </summary>
-	[Serializable]
-	internal sealed class ReturnMsg: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-	{
-	  [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-	  public CoreMsg value;
-	  [DebuggerNonUserCode]
-	  internal ReturnMsg(CoreMsg value)
-	  {
-	    this.value = value;
-	  }
-
-	  public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
-	  {
-	    return ctxt.OnSuccess(this.value);
-	  }
-	}
 
 	[Serializable]
 	internal sealed class RequeueLogin: FSharpFunc<Unit, FSharpAsync<CoreMsg>>
@@ -48,7 +29,7 @@ public static partial class CoreState {
 	  /// </summary>
 	  public override FSharpAsync<CoreMsg> Invoke(Unit _arg9)
 	  {
-	    CoreMsg value = CoreMsg.NewAsyncUpdate(new CoreState.afq(this.onSuccess, this.onFail, this.loginModel));
+	    CoreMsg value = CoreMsg.NewAsyncUpdate(new CoreState.RetryLogin(this.onSuccess, this.onFail, this.loginModel));
 	    return AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.ReturnMsg(value));
 	  }
 	}
@@ -151,7 +132,7 @@ public static partial class CoreState {
 	/// Runs the main sign-in body under TryWith so that failures go to LoginErrorHandler.
 	/// </summary>
 	[Serializable]
-	internal sealed class TryLogin: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
+	internal sealed class TryLoginBody: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
 	{
 	  public FSharpFunc<string, Unit> onSuccess;
 	  public FSharpFunc<Unit, Unit> onFail;
@@ -159,7 +140,7 @@ public static partial class CoreState {
 	  [DebuggerBrowsable(DebuggerBrowsableState.Never)]
 	  public FSharpAsync<CoreMsg> computation;
 	  [DebuggerNonUserCode]
-	  internal TryLogin(FSharpFunc<string, Unit> onSuccess, FSharpFunc<Unit, Unit> onFail, LoginModel loginModel, FSharpAsync<CoreMsg> computation)
+	  internal TryLoginBody(FSharpFunc<string, Unit> onSuccess, FSharpFunc<Unit, Unit> onFail, LoginModel loginModel, FSharpAsync<CoreMsg> computation)
 	  {
 	    this.onSuccess = onSuccess;
 	    this.onFail = onFail;
@@ -231,7 +212,7 @@ public static partial class CoreState {
 	      // under TryWith. Errors it throws are then routed to LoginErrorHandler instead of
 	      // escaping from this Invoke.
 	      FSharpAsync<CoreMsg> asyncBody = Extensions.DefaultAsyncBuilder.Delay<CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.afi(this.model, this.onSuccess, this.onFail, this.loginModel));
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.TryLogin(this.onSuccess, this.onFail, this.loginModel, asyncBody));
+	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.TryLoginBody(this.onSuccess, this.onFail, this.loginModel, asyncBody));
 	    }
 	  }
 	}
@@ -248,25 +229,6 @@ public static partial class CoreState {
 	  public override FSharpAsync<CoreMsg> Invoke(Unit unitVar)
 	  {
 	    return this.loginAsync;
-	  }
-	}
-	/// <summary>
-	/// Completes with the default message, which is kept so errors can fall back to it.
-	/// </summary>
-	[Serializable]
-	internal sealed class ReturnDefaultCmd: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-	{
-	  [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-	  public CoreMsg defaultCmd;
-	  [DebuggerNonUserCode]
-	  internal ReturnDefaultCmd(CoreMsg defaultCmd)
-	  {
-	    this.defaultCmd = defaultCmd;
-	  }
-
-	  public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
-	  {
-	    return ctxt.OnSuccess(this.defaultCmd);
 	  }
 	}
 	[Serializable]
@@ -327,62 +289,8 @@ public static partial class CoreState {
 	    return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.TryWithDefaultCmd(this.defaultCmd, asyncBody));
 	  }
 	}
-	[Serializable]
-	internal sealed class StartAsync: FSharpFunc<FSharpAsync<Unit>, Unit>
-	{
-	  [DebuggerNonUserCode]
-	  internal StartAsync()
-	  {
-	  }
 
-	  public override Unit Invoke(FSharpAsync<Unit> x)
-	  {
-	    // Passing null as the token makes Start use the default cancellation token. The call
-	    // returns at once without waiting for the async to finish.
-	    FSharpAsync.Start(x, (FSharpOption<System.Threading.CancellationToken>) null);
-	    return (Unit) null;
-	  }
 
-	  internal static readonly StartAsync Instance = new StartAsync();
-	}
-
-	[Serializable]
-	internal sealed class AwaitChild: FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>>
-	{
-	  [DebuggerNonUserCode]
-	  internal AwaitChild()
-	  {
-	  }
-
-	  public override FSharpAsync<CoreMsg> Invoke(FSharpAsync<CoreMsg> child)
-	  {
-	    // The started child is returned as the continuation, so awaiting it yields its message or
-	    // rethrows its failure, including a timeout.
-	    return child;
-	  }
-
-	  internal static readonly AwaitChild Instance = new AwaitChild();
-	}
-
-	[Serializable]
-	internal sealed class BindChild: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-	{
-	  [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-	  public FSharpAsync<FSharpAsync<CoreMsg>> computation;
-	  [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-	  public FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder;
-	  [DebuggerNonUserCode]
-	  internal BindChild(FSharpAsync<FSharpAsync<CoreMsg>> computation, FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder)
-	  {
-	    this.computation = computation;
-	    this.binder = binder;
-	  }
-
-	  public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
-	  {
-	    return AsyncPrimitives.Bind<CoreMsg, FSharpAsync<CoreMsg>>(ctxt, this.computation, this.binder);
-	  }
-	}
 
 	[Serializable]
 	internal sealed class RunWithTimeout: FSharpFunc<Unit, FSharpAsync<CoreMsg>>
@@ -433,6 +341,11 @@ public static partial class CoreState {
 	  internal TimeoutErrorHandler(CoreMsg defaultCmd)
 	  {
 	    this.defaultCmd = defaultCmd;
+	  }
+
+	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
+	  {
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.ReturnDefaultCmdOnTimeout(this.defaultCmd)));
 	  }
 	}
 }

@@ -151,12 +151,5 @@ namespace WelsaRen
                 }
             }
         }
-
-        internal static void startAsync(FSharpAsync<Unit> computation)
-        {
-            // Fire-and-forget on the default cancellation token; the caller gets no result or
-            // exception back.
-            FSharpAsync.Start(computation, null);
-        }
     }
 }

@@ -9,7 +9,7 @@ using Microsoft.FSharp.Core;
 using CoreModel = WelsaRen.CoreTypes.CoreModel;
 using CoreMsg = WelsaRen.CoreTypes.CoreMsg;
 using Peer = WelsaRen.CoreTypes.Peer;
-using API = CoreTypes.API;
+using static WelsaRen.CoreTypes;
 using EventType = Shared.EventType;
 using TokenResult = Shared.TokenResult;
 using BridgeConnectionState = Shared.BridgeConnectionState;

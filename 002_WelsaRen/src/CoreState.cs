@@ -8,8 +8,6 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Shared;
 using static WelsaRen.CoreTypes;
-using static CoreTypes.API;
-using static CoreTypes.ClientFunctions;
 
 namespace WelsaRen
 {

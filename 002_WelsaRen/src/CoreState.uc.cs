@@ -510,6 +510,11 @@ namespace WelsaRen
             {
                 this.peer = peer;
             }
+
+            public override AsyncReturn Invoke(AsyncActivation<CoreTypes.Peer> ctxt)
+            {
+                return ctxt.OnSuccess(this.peer);
+            }
         }
     }
 }

@@ -465,7 +465,7 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed partial class aay : FSharpFunc<Unit, FSharpAsync<Unit>>
+        internal sealed partial class WriteCompleted : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             public RTCDataChannelBase dataChannel;
             public Streams.IStream writeFileStream;
