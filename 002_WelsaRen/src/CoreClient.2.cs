@@ -14,7 +14,81 @@ using Thoth.Json.Net;
 
 namespace WelsaRen {
     public static partial class CoreClient {
+        [Serializable]
+        internal sealed class cy<Model, Msg> : FSharpFunc<Unit, FSharpAsync<Unit>> {
+            public FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update;
+            public FSharpEvent<Tuple<Model, Model, Msg>> msgEvents;
+            public FSharpEvent<Tuple<Model, Exception>> errorEvents;
+            public FSharpRef<Model> model;
+            public FSharpMailboxProcessor<Msg> inbox;
+            [DebuggerNonUserCode]
+            internal cy(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
+            this.update = update;
+            this.msgEvents = msgEvents;
+            this.errorEvents = errorEvents;
+            this.model = model;
+            this.inbox = inbox;
+            }
+            /// <summary>
+            /// One turn of the loop: waits for the next message, applies update to the current
+            /// model, stores the result, raises (previous, new, message) on msgEvents and runs the
+            /// returned commands against inbox, then waits again. A failing update or command
+            /// raises (model, exception) on errorEvents, leaves the model as it was and the loop
+            /// goes on with the next message.
+            /// </summary>
+            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<Msg, Unit>(this.inbox.Receive(null), FuncConvert.FromFunc<Msg, FSharpAsync<Unit>>(msg => {
+                    Model previous = this.model.contents;
+                    try {
+                        Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>> next = FSharpFunc<Msg, Model>.InvokeFast(this.update, msg, previous);
+                        this.model.contents = next.Item1;
+                        this.msgEvents.Trigger(new Tuple<Model, Model, Msg>(previous, next.Item1, msg));
+                        foreach (var command in next.Item2) {
+                            bpb<Msg>(this.inbox, command);
+                        }
+                    }
+                    catch (Exception e) {
+                        this.errorEvents.Trigger(new Tuple<Model, Exception>(this.model.contents, e));
+                    }
+                    return this.Invoke(null);
+                }));
+            }
+        }
+
+        [Serializable]
+        internal sealed class cz : FSharpFunc<AsyncActivation<Unit>, AsyncReturn> {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpAsync<Unit> computation;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
+            [DebuggerNonUserCode]
+            internal cz(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder){
+                this.computation = computation;
+                this.binder = binder;
+            }
+            /// <summary>
+            /// Runs computation (the switch to a new thread), then the loop that binder returns.
+            /// </summary>
+            public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
+            {
+                return AsyncPrimitives.Bind<Unit, Unit>(ctxt, this.computation, this.binder);
+            }
+        }
+
+        /// <summary>
+        /// Runs one command with a dispatch that posts to inbox, so what it dispatches is handled
+        /// by the loop in turn.
+        /// </summary>
+        internal static void bpb<Msg>(FSharpMailboxProcessor<Msg> inbox, FSharpFunc<FSharpFunc<Msg, Unit>, Unit> command) {
+            command.Invoke(FuncConvert.FromAction<Msg>(msg => inbox.Post(msg)));
+        }
+
         internal sealed partial class da<Model, Msg> : FSharpFunc<Unit, FSharpAsync<Unit>> {
+            public FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update;
+            public FSharpEvent<Tuple<Model, Model, Msg>> msgEvents;
+            public FSharpEvent<Tuple<Model, Exception>> errorEvents;
+            public FSharpRef<Model> model;
+            public FSharpMailboxProcessor<Msg> inbox;
             [DebuggerNonUserCode]
             internal da(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
             this.update = update;
@@ -95,6 +169,28 @@ namespace WelsaRen {
                 this.dispose.Invoke(this.model.contents);
                 ((IDisposable)this.inbox).Dispose();
             }
+            [DebuggerNonUserCode]
+            internal dd(FSharpFunc<Model, Unit> dispose, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
+            this.dispose = dispose;
+            this.msgEvents = msgEvents;
+            this.errorEvents = errorEvents;
+            this.model = model;
+            this.inbox = inbox;
+            }
+        }
+
+        /// <summary>
+        /// The core client: init builds the first model and commands from deps, a mailbox runs
+        /// update on every dispatched message (db, da, cy), and the returned client reads the
+        /// model, publishes the events and hands the last model to dispose when disposed.
+        /// </summary>
+        public static ICoreClient<Model, Msg> createCoreClient<Deps, Model, Msg>(Deps deps, FSharpFunc<Deps, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>> init, FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpFunc<Model, Unit> dispose) {
+            Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>> initial = init.Invoke(deps);
+            FSharpRef<Model> model = new FSharpRef<Model>(initial.Item1);
+            FSharpEvent<Tuple<Model, Model, Msg>> msgEvents = new FSharpEvent<Tuple<Model, Model, Msg>>();
+            FSharpEvent<Tuple<Model, Exception>> errorEvents = new FSharpEvent<Tuple<Model, Exception>>();
+            FSharpMailboxProcessor<Msg> inbox = FSharpMailboxProcessor<Msg>.Start(new db<Model, Msg>(update, msgEvents, errorEvents, initial.Item2, model), null);
+            return new dd<Model, Msg>(dispose, msgEvents, errorEvents, model, inbox);
         }
         [Serializable]
         [CompilationMapping(SourceConstructFlags.ObjectType)]
@@ -109,6 +205,20 @@ namespace WelsaRen {
             public override FSharpAsync<Unit> SetLengthAsync(long v) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new dg(this, v));
             public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<int>(new dk(this, buffer, offset, count));
             public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new dm(this, buffer, offset, count));
+        }
+
+        [Serializable]
+        internal sealed class de : FSharpFunc<Unit, FSharpAsync<Unit>> {
+            public IPCStream @this;
+            [DebuggerNonUserCode]
+            internal de(IPCStream @this){
+            this.@this = @this;
+            }
+            /// <summary>
+            /// Every write already goes to the handler as one whole frame, so nothing is held back
+            /// here to flush.
+            /// </summary>
+            public override FSharpAsync<Unit> Invoke(Unit unitVar) => ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
 
         [Serializable]
@@ -186,6 +296,30 @@ namespace WelsaRen {
                 // Each enumeration starts over at pc 0 with the same v, so the sequence can be
                 // enumerated more than once with the same bytes.
                 return new df(this.v, 0, 0);
+            }
+        }
+
+        [Serializable]
+        internal sealed class dg : FSharpFunc<Unit, FSharpAsync<Unit>> {
+            public IPCStream @this;
+            public long v;
+            [DebuggerNonUserCode]
+            internal dg(IPCStream @this, long v){
+            this.@this = @this;
+            this.v = v;
+            }
+            /// <summary>
+            /// Sends the set-length frame (tag 1, then the new length). A frame the channel did not
+            /// take fails the operation.
+            /// </summary>
+            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+                FSharpAsync<bool> sent = this.@this.handler.Send(SeqModule.ToArray<byte>(new df(this.v, 0, 0)));
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<bool, Unit>(sent, FuncConvert.FromFunc<bool, FSharpAsync<Unit>>(isSent => {
+                    if (!isSent) {
+                        throw new System.IO.IOException("The IPC channel did not take the set-length frame");
+                    }
+                    return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                }));
             }
         }
         [Serializable]
@@ -347,6 +481,40 @@ namespace WelsaRen {
             }
         }
 
+        [Serializable]
+        internal sealed class dk : FSharpFunc<Unit, FSharpAsync<int>> {
+            public IPCStream @this;
+            public byte[] buffer;
+            public int offset;
+            public int count;
+            [DebuggerNonUserCode]
+            internal dk(IPCStream @this, byte[] buffer, int offset, int count){
+            this.@this = @this;
+            this.buffer = buffer;
+            this.offset = offset;
+            this.count = count;
+            }
+            /// <summary>
+            /// Sends one message with the position frame (tag 7) and the read frame (tag 2, count),
+            /// then waits for the other end's reply on the handler and copies at most count of its
+            /// bytes into buffer at offset. An empty reply is the end of the stream (0).
+            /// </summary>
+            public override FSharpAsync<int> Invoke(Unit unitVar) {
+                byte[] request = SeqModule.ToArray<byte>(SeqModule.Append<byte>(new dh(this.@this.Position, 0, 0), new di(this.count, 0, 0)));
+                FSharpAsync<bool> sent = this.@this.handler.Send(request);
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<bool, int>(sent, FuncConvert.FromFunc<bool, FSharpAsync<int>>(isSent => {
+                    if (!isSent) {
+                        throw new System.IO.IOException("The IPC channel did not take the read frame");
+                    }
+                    ReadOnlyMemory<byte> reply = this.@this.handler.Receive();
+                    int read = Math.Min(reply.Length, this.count);
+                    reply.Slice(0, read).CopyTo(new Memory<byte>(this.buffer, this.offset, read));
+                    this.@this.Position += read;
+                    return AsyncPrimitives.MakeAsync<int>(new dj(read));
+                }));
+            }
+        }
+
 
         [Serializable]
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
@@ -422,6 +590,35 @@ namespace WelsaRen {
             public override IEnumerator<byte> GetFreshEnumerator()
             {
                 return new dl(this.offset, this.count, this.buffer, 0, 0);
+            }
+        }
+
+        [Serializable]
+        internal sealed class dm : FSharpFunc<Unit, FSharpAsync<Unit>> {
+            public IPCStream @this;
+            public byte[] buffer;
+            public int offset;
+            public int count;
+            [DebuggerNonUserCode]
+            internal dm(IPCStream @this, byte[] buffer, int offset, int count){
+            this.@this = @this;
+            this.buffer = buffer;
+            this.offset = offset;
+            this.count = count;
+            }
+            /// <summary>
+            /// Sends the write frame (tag 3, then count bytes of buffer from offset) and moves
+            /// Position past them once the channel has taken the frame.
+            /// </summary>
+            public override FSharpAsync<Unit> Invoke(Unit unitVar) {
+                FSharpAsync<bool> sent = this.@this.handler.Send(SeqModule.ToArray<byte>(new dl(this.offset, this.count, this.buffer, 0, 0)));
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<bool, Unit>(sent, FuncConvert.FromFunc<bool, FSharpAsync<Unit>>(isSent => {
+                    if (!isSent) {
+                        throw new System.IO.IOException("The IPC channel did not take the write frame");
+                    }
+                    this.@this.Position += this.count;
+                    return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                }));
             }
         }
 

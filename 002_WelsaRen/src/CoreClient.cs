@@ -65,6 +65,35 @@ namespace WelsaRen
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
 
+        /// <summary>
+        /// Starts the handler's send loop on its own task and completes at once: every message
+        /// queued in the handler's receiveQueue is encoded as JSON and sent to the proxy, in queue
+        /// order, until the handler is disposed. A message that fails is logged and the loop goes
+        /// on with the next one.
+        /// </summary>
+        internal static FSharpAsync<Unit> Init(ICoreClient<CoreModel, CoreMsg> coreClient, IPCHandler handler)
+        {
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_unit =>
+            {
+                var _sendLoop = Task.Run(async () =>
+                {
+                    foreach (IPCClientMessage message in handler.receiveQueue.GetConsumingEnumerable())
+                    {
+                        try
+                        {
+                            var encoded = Encode.Auto.toString(0, message, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+                            var _sent = await FSharpAsync.StartAsTask(handler.Send(Encoding.Default.GetBytes(encoded)), null, null);
+                        }
+                        catch (Exception e)
+                        {
+                            CoreState.logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+                        }
+                    }
+                });
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+            }));
+        }
+
         public static void listenForProxies(ICoreClient<CoreModel, CoreMsg> coreClient, FSharpFunc<Unit, ReadOnlyMemory<byte>> receiver, Dictionary<Guid, IPCHandler> clients, FSharpFunc<Guid, IPCHandler> createClientHandler, FSharpFunc<Guid, IPCHandler> streamHandlerCreator)
         {
             // Listening runs on a thread-pool task; the caller returns at once and is not told of
@@ -95,14 +124,14 @@ namespace WelsaRen
                                 var newClientId = createProxy.Item;
                                 try
                                 {
-                                    CoreState.logEvent.Invoke($"Message NEWDATACHANNEL: Id:{newClientId}");
+                                    CoreState.logEvent.Invoke(EventType.NewError($"Message NEWDATACHANNEL: Id:{newClientId}", ""));
                                     var handler = createClientHandler.Invoke(newClientId);
                                     // Init finishes before the handler is stored, so a failed Init
                                     // leaves no entry in clients; TryAdd keeps the first handler
                                     // on a duplicate id and drops this one without disposing it.
                                     await FSharpAsync.StartAsTask(CoreClient.Init(coreClient, handler), null, null);
                                     var _clientAdd = clients.TryAdd(newClientId, handler);
-                                    CoreState.logEvent.Invoke($"Created transport for channelId: {newClientId} ");
+                                    CoreState.logEvent.Invoke(EventType.NewError($"Created transport for channelId: {newClientId} ", ""));
                                     // The acknowledgement is queued only after the handler is
                                     // registered, so a reply to it can find the client in clients.
                                     handler.receiveQueue.Add(IPCClientMessage.NewCreateProxyReceived(newClientId));
@@ -121,16 +150,16 @@ namespace WelsaRen
                                 var data = newAsyncList.Item3;
                                 try
                                 {
-                                    CoreState.logEvent.Invoke($"Message NEWASYNCLIST: Id:{newClientId}, asyncListId:{id}");
+                                    CoreState.logEvent.Invoke(EventType.NewError($"Message NEWASYNCLIST: Id:{newClientId}, asyncListId:{id}", ""));
                                     var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.iaePickler);
 
                                     // TryAdd keeps an existing sequence for this client; a second
                                     // NEWASYNCLIST before the first is consumed is ignored.
                                     var _addedSequence = CoreState.currentClientSequences.TryAdd(newClientId, Tuple.Create(0, iAsyncEnumerable));
-                                    CoreState.logEvent.Invoke($"Got func with {newClientId}: Requesting objects");
-                                    // The data channel lookup throws when no channel has this id,
-                                    // and the catch then clears all streams.
-                                    var _addedStream = CoreState.currentStreamIds.TryAdd(id, coreClient.PeerConnection.DataChannels[newClientId]);
+                                    CoreState.logEvent.Invoke(EventType.NewError($"Got func with {newClientId}: Requesting objects", ""));
+                                    // The client lookup throws when no client has this id, and
+                                    // the catch then clears all streams.
+                                    var _addedStream = CoreState.currentStreamIds.TryAdd(id, clients[newClientId]);
                                 }
                                 catch (Exception e)
                                 {
@@ -145,7 +174,7 @@ namespace WelsaRen
                                 var callbackId = asyncListNext.Item2;
                                 try
                                 {
-                                    CoreState.logEvent.Invoke($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId}");
+                                    CoreState.logEvent.Invoke(EventType.NewError($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId}", ""));
                                     var success = CoreState.currentClientSequences.TryGetValue(newClientId, out var clientStreamData);
 
                                     if (success)
@@ -174,19 +203,19 @@ namespace WelsaRen
                                             // with the counter stored as 0 the chunk number sent
                                             // here is 1.
                                             var newMsgNum = Interlocked.Increment(ref msgNum);
-                                            CoreState.logEvent.Invoke($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId} found {cid}, sendingStreamTo {newClientId} as stream: {streamId}");
+                                            CoreState.logEvent.Invoke(EventType.NewError($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId} found {cid}, sendingStreamTo {newClientId} as stream: {streamId}", ""));
 
                                             var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, cid, data, streamToolConfig);
                                             var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
 
                                             var clientServer = CoreState.currentClients[newClientId.ToString()];
                                             clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(decoded, newMsgNum, newClientId));
-                                            CoreState.logEvent.Invoke($"current stream for {newClientId} at {newMsgNum}");
+                                            CoreState.logEvent.Invoke(EventType.NewError($"current stream for {newClientId} at {newMsgNum}", ""));
                                         }
                                         else
                                         {
                                             var clientServer = CoreState.currentClients[newClientId.ToString()];
-                                            CoreState.logEvent.Invoke($"End of stream for {newClientId}");
+                                            CoreState.logEvent.Invoke(EventType.NewError($"End of stream for {newClientId}", ""));
 
                                             // "NONE" with no entry marks end of stream for the
                                             // receiver.

@@ -24,8 +24,8 @@ namespace WelsaRen
             public override FSharpAsync<a> Invoke(Unit unitVar)
             {
                 FSharpAsync<Tuple<string, FSharpFunc<Unit, Unit>>> receive = inbox.Receive(null);
-                FSharpFunc<Tuple<string, FSharpFunc<Unit, Unit>>, FSharpAsync<a>> handleMessage = new CoreState.nl<a>(inbox, currentSearchString);
-                return AsyncPrimitives.MakeAsync<a>(new CoreState.nm<a>(receive, handleMessage));
+                FSharpFunc<Tuple<string, FSharpFunc<Unit, Unit>>, FSharpAsync<a>> handleMessage = new CoreState.HandleSearchMessage<a>(inbox, currentSearchString);
+                return AsyncPrimitives.MakeAsync<a>(new CoreState.BindReceive<a>(receive, handleMessage));
             }
         }
 
@@ -47,7 +47,7 @@ namespace WelsaRen
             public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>> inbox)
             {
                 var currentSearchString = new FSharpRef<string>("");
-                return CoreState.brt<Unit>(inbox, currentSearchString, null);
+                return CoreState.searchLoop<Unit>(inbox, currentSearchString, null);
             }
         }
 

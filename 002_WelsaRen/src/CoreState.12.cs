@@ -264,7 +264,7 @@ namespace WelsaRen
             public CoreMsg nextCommand;
             public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
                 // Always Some, so no exception escapes this try-with.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(bru(nextCommand, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndContinue(nextCommand, edi));
             }
             [DebuggerNonUserCode] internal CatchNextCommand(CoreMsg nextCommand) {
                 this.nextCommand = nextCommand;

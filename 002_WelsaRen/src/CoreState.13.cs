@@ -16,8 +16,8 @@ namespace WelsaRen {
                 // TimeoutException when it is awaited after the limit has passed. Awaiting it
                 // inside the Delay puts that exception under the enclosing TryWith.
                 var a = FSharpAsync.StartChild(runner, FSharpOption<int>.Some(timeout));
-                var a2 = pl.Instance;
-                return AsyncPrimitives.MakeAsync(new pm(a, a2));
+                var a2 = MsgChildIdentity.Instance;
+                return AsyncPrimitives.MakeAsync(new BindMsgChild(a, a2));
             }
         }
         [Serializable]
@@ -45,9 +45,9 @@ namespace WelsaRen {
             }
 
             public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
-                // The failure is handed to raiseOnce along with the message that follows, and
+                // The failure is handed to logErrorAndContinue along with the message that follows, and
                 // whatever that produces becomes the result of this attempt.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(raiseOnce(nextCommand, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndContinue(nextCommand, edi));
             }
         }
         [Serializable]
@@ -121,17 +121,17 @@ namespace WelsaRen {
                 // and 3; after attempt 3 fails, defaultCmd is sent. The retry message is built
                 // here, before the attempt runs, so it only describes the next try and does not
                 // start it.
-                var errCmd = (timesToRetry < 0 || attemptNum < timesToRetry) ? retryCmd(timesToRetry, wait, defaultCmd, timeout, cmd, attemptNum + 1) : defaultCmd;
+                var errCmd = (timesToRetry < 0 || attemptNum < timesToRetry) ? retryUpdate(timesToRetry, wait, defaultCmd, timeout, cmd, attemptNum + 1) : defaultCmd;
 
                 var innerCommand = errCmd;
                 var nextModel = m;
                 // wait and attemptNum go in with cmd so that each attempt can use a wait that
                 // depends on its number.
-                var innerInnerCmd = DefaultAsyncBuilder.Delay(new pe(wait, cmd, attemptNum));
-                var innerExecutor = DefaultAsyncBuilder.Delay(new pj(innerCommand, innerInnerCmd));
+                var innerInnerCmd = DefaultAsyncBuilder.Delay(new SleepThenCmd(wait, cmd, attemptNum));
+                var innerExecutor = DefaultAsyncBuilder.Delay(new RunWithNextCommand(innerCommand, innerInnerCmd));
                 // The attempt is wrapped in the timeout and catch from pr, so a timeout or an
                 // exception turns into errCmd rather than escaping the dispatch loop.
-                var exec = Cmd.OfAsyncWith.result<CoreMsg>(pk.Instance, DefaultAsyncBuilder.Delay(new pr(timeout, innerCommand, innerExecutor)));
+                var exec = Cmd.OfAsyncWith.result<CoreMsg>(StartUnitAsync.Instance, DefaultAsyncBuilder.Delay(new pr(timeout, innerCommand, innerExecutor)));
                 var nextCommand = Tuple.Create<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(nextModel, exec);
                 return nextCommand;
                 
@@ -178,7 +178,7 @@ namespace WelsaRen {
 
             public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
                 // The handler always returns Some, so every exception is turned into a message.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(fallbackOnError(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndDefault(defaultCmd, edi));
             }
         }
         [Serializable]
@@ -210,7 +210,7 @@ namespace WelsaRen {
             }
 
             /// <summary>
-            /// Runs cmd with no time limit. Any exception becomes the result of fallbackOnError
+            /// Runs cmd with no time limit. Any exception becomes the result of logErrorAndDefault
             /// with defaultCmd.
             /// </summary>
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {
@@ -319,9 +319,9 @@ namespace WelsaRen {
             }
 
             public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
-                // Every exception, not only a timeout, reaches fallbackOnTimeout here, because the
+                // Every exception, not only a timeout, reaches logErrorAndFallBack here, because the
                 // handler always returns Some.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(fallbackOnTimeout(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndFallBack(defaultCmd, edi));
             }
         }
         [Serializable]
@@ -356,7 +356,7 @@ namespace WelsaRen {
             }
 
             /// <summary>
-            /// Same structure as pr, but a failure or timeout goes straight to fallbackOnTimeout
+            /// Same structure as pr, but a failure or timeout goes straight to logErrorAndFallBack
             /// with defaultCmd and no retry.
             /// </summary>
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {

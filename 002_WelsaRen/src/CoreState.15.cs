@@ -13,24 +13,24 @@ namespace WelsaRen
         internal sealed partial class rd : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             /// <summary>
-            /// Sorts the filtered devices and hands each one, with its position, to ra built over
+            /// Sorts the filtered devices and hands each one, with its position, to MountDevice built over
             /// the model.
             /// </summary>
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
-                var indexer = new CoreState.ra(model);
+                var indexer = new CoreState.MountDevice(model);
 
                 IEnumerable<KeyValuePair<Guid, Device>> devices2 =
-                    SeqModule.SortBy<KeyValuePair<Guid, Device>, string>(CoreState.rb.bva, devices);
+                    SeqModule.SortBy<KeyValuePair<Guid, Device>, string>(CoreState.DeviceName.Instance, devices);
                 if (devices2 == null)
                 {
                     throw new ArgumentNullException("source");
                 }
-                // Seq.sortWith is a stable sort. The bvb ordering therefore decides the final
-                // order, and the earlier sort by the bva string key only breaks ties between
-                // entries that bvb ranks equal. Swapping the two sorts would change the listed
+                // Seq.sortWith is a stable sort. The CompareOnline ordering therefore decides the final
+                // order, and the earlier sort by the DeviceName string key only breaks ties between
+                // entries that CompareOnline ranks equal. Swapping the two sorts would change the listed
                 // order.
-                SeqModule.IterateIndexed<KeyValuePair<Guid, Device>>(indexer, SeqModule.SortWith<KeyValuePair<Guid, Device>>(CoreState.rc.bvb, devices2));
+                SeqModule.IterateIndexed<KeyValuePair<Guid, Device>>(indexer, SeqModule.SortWith<KeyValuePair<Guid, Device>>(CoreState.CompareOnline.Instance, devices2));
 
                 // The work above is synchronous, so an empty step finishes the computation.
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
@@ -101,11 +101,11 @@ namespace WelsaRen
             public override FSharpAsync<Unit> Invoke(FSharpMap<Guid, Device> devices)
             {
                 // The full, unfiltered map is sent to the client loop before filtering, so the
-                // loop sees every device, not just those kept by qv.
-                CoreState.coreClientProxy.Dispatch(CoreTypes.CoreMsg.NewAsyncUpdate(new CoreState.qu(devices)));
+                // loop sees every device, not just those kept by IsOtherDevice.
+                CoreState.coreClientProxy.Dispatch(CoreTypes.CoreMsg.NewAsyncUpdate(new CoreState.SetDevices(devices)));
 
                 FSharpMap<Guid, Device> userDevices =
-                    MapModule.Filter<Guid, Device>(new CoreState.qv(this.loginToken), devices);
+                    MapModule.Filter<Guid, Device>(new CoreState.IsOtherDevice(this.loginToken), devices);
 
                 FSharpAsync<Unit> builder_;
 

@@ -25,7 +25,7 @@ namespace WelsaRen
 			DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unitVar =>
 				DefaultAsyncBuilder.TryWith(
 					DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unitVar0 => checkSavedTokenStorage(path, refresh))),
-					FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(edi => HandleSavedTokenStorageError(edi))
+					FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(edi => btb(edi))
 				)));
 
 		private static FSharpAsync<Unit> checkSavedTokenStorage(string path, bool refresh)
@@ -44,7 +44,7 @@ namespace WelsaRen
 			if (mToken != null)
 			{
 				// The drive sync is attempted only when a token is present.
-				preWork = SyncMyDriveIfNeeded(refresh, model, mountedFS, path, mToken, null);
+				preWork = refreshMountsForLogin(refresh, model, mountedFS, path, mToken, null);
 			}
 			else
 			{
@@ -62,7 +62,7 @@ namespace WelsaRen
 					(
 						String.Equals(path, "/e6a7bfe6-74ce-4d55-9811-1286e53230f3")
 						&&
-						(refresh || TryFind(IsRootMount.Instance, mountedFS) == null)
+						(refresh || TryFind(ri.bvc, mountedFS) == null)
 						&&
 						(model.ceh != null)
 					)
@@ -82,15 +82,15 @@ namespace WelsaRen
 					// does not throw.
 					var computation = String.Equals(path, "/e6a7bfe6-74ce-4d55-9811-1286e53230f3")
 						? API.GetSharedWithMe.Invoke(model.ceh.Value.Token)
-						: DefaultAsyncBuilder.Delay(new LoadSharedWithDir(model, path));
+						: DefaultAsyncBuilder.Delay(new rn(model, path));
 
 					return DefaultAsyncBuilder.Bind(computation, FuncConvert.FromFunc<FSharpMap<Guid, FSharpList<SharedWithMe>>, FSharpAsync<Unit>>(sharedWithMe =>
 					{
-						// Groups are mounted in SharedWithGroupOrder order, and each gets its
+						// Groups are mounted in rz order (name of the first share), and each gets its
 						// position index.
 						IterateIndexed<KeyValuePair<Guid, FSharpList<SharedWithMe>>>(
-							new MountSharedWithGroup(model),
-							SortBy(SharedWithGroupOrder.Instance, sharedWithMe)
+							new ry(model),
+							SortBy(rz.bve, sharedWithMe)
 						);
 
 						return DefaultAsyncBuilder.Zero();

@@ -27,10 +27,10 @@ namespace WelsaRen {
 				this.privateKey = privateKey;
 			}
 			public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar) {
-				// The public key is derived asynchronously, and sp receives it only after that
+				// The public key is derived asynchronously, and PublicKeyReceived receives it only after that
 				// finishes, so the connection step never sees a missing key.
 				FSharpAsync<byte[]> publicKey = DependenciesImplementation.ed25519.GetPublicKey(privateKey);
-				FSharpFunc<byte[], FSharpAsync<CoreTypes.CoreMsg>> next = new CoreState.sp(dependencies);
+				FSharpFunc<byte[], FSharpAsync<CoreTypes.CoreMsg>> next = new CoreState.PublicKeyReceived(dependencies);
 				return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new PublicKeyBind(publicKey, next));
 			}
 		}

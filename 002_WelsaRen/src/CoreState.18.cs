@@ -56,9 +56,9 @@ namespace WelsaRen
                         }));
                     }));
                 }));
-                // An exception from any step, ice wait included, goes to bsf with the peer instead
+                // An exception from any step, ice wait included, goes to HandlePeerConnectionError with the peer instead
                 // of reaching the caller.
-                return builder.TryWith(attempt, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(edi => bsf(peer, edi)));
+                return builder.TryWith(attempt, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(edi => HandlePeerConnectionError(peer, edi)));
             }));
         }
 
@@ -67,9 +67,9 @@ namespace WelsaRen
         /// </summary>
         internal static FSharpAsync<CoreTypes.CoreMsg> withDefaultOnError(CoreTypes.CoreMsg defaultCmd, FSharpAsync<CoreTypes.CoreMsg> computation) {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-            // Only exceptions raised by computation reach bsg; a normal result passes through
+            // Only exceptions raised by computation reach HandleCmdError; a normal result passes through
             // unchanged.
-            return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(edi => bsg(defaultCmd, edi)));
+            return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(edi => HandleCmdError(defaultCmd, edi)));
         }
 
         #endregion Update helpers

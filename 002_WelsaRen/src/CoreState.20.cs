@@ -40,7 +40,7 @@ namespace WelsaRen
                 // nonce means a new session, so a fresh connection is built even for the same Id.
                 if (found != null && found.Value.ccr.Nonce == peerId.Nonce)
                 {
-                    FSharpOption<WebRTC.RTCDataChannelState> state = OptionModule.Map(toFSharpFunc<WebRTC.RTCDataChannelBase, WebRTC.RTCDataChannelState>(_arg5 => _arg5.dcState), found.Value.ccv);
+                    FSharpOption<WebRTC.RTCDataChannelState> state = OptionModule.Map(toFSharpFunc<WebRTC.RTCDataChannelBase, WebRTC.RTCDataChannelState>(_arg5 => _arg5.ReadyState), found.Value.ccv);
                     // The channel is optional; no channel or a channel that is not open counts as
                     // unusable, so a new connection is created.
                     reuse = state != null && state.Value.IsOpen;
@@ -49,9 +49,86 @@ namespace WelsaRen
                 // until the returned async is itself run.
                 FSharpAsync<CoreTypes.Peer> peer = reuse
                     ? asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>>(__ => reuseConnectedPeer(found.Value)))
-                    : asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>>(__ => createPeerConnection(model, permissions, peerId)));
+                    : asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>>(__ => createPeer(model, permissions, peerId)));
                 return asyncBuilder.Bind(peer, toFSharpFunc<CoreTypes.Peer, FSharpAsync<CoreTypes.CoreMsg>>(p => connectPeer(model, peerId, p)));
             }));
+        }
+
+        /// <summary>
+        /// Wires a new peer's connection to the update loop (channel messages through the signed
+        /// message loop hubStartUp, channel open bsl, connection state bsm, ICE candidates, channels the
+        /// other side opens), adds the peer to the model and, on the side that opened the channel,
+        /// sends the offer. A reused peer, whose channel is open, is wired already and only added.
+        /// A failure ends the peer through bsn.
+        /// </summary>
+        internal static FSharpAsync<CoreTypes.CoreMsg> connectPeer(CoreTypes.CoreModel model, Client.PeerId peerId, CoreTypes.Peer peer)
+        {
+            return asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(_ =>
+                asyncBuilder.TryWith(
+                    asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(__ =>
+                    {
+                        CoreTypes.CoreMsg addPeer = CoreTypes.CoreMsg.NewAsyncUpdate(toFSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>>(m => addConnectedPeer(m, peer)));
+                        if (peer.ccv != null && peer.ccv.Value.ReadyState.IsOpen)
+                            return asyncBuilder.Return(addPeer);
+                        FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch = CoreState.dispatch;
+                        FSharpMailboxProcessor<string> inbox = FSharpMailboxProcessor<string>.Start(toFSharpFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>(box => hubStartUp<Unit>(peer, dispatch, box)), null);
+                        Action<WebRTC.RTCDataChannelBase> setupChannel = dc =>
+                        {
+                            dc.OnOpen = bsl<Unit>(peer, dispatch);
+                            WebRTC.AttachMessageHandler(dc, toFSharpFunc<object, Unit>(message => { if (message is string text) inbox.Post(text); return null; }), null);
+                        };
+                        peer.ccu.OnConnectionStateChange = bsm<Unit>(peer, dispatch);
+                        // The other side reads candidate, sdpMid and sdpMLineIndex from a JSON object.
+                        peer.ccu.OnIceCandidate = toFSharpFunc<WebRTC.RTCPeerConnectionIceEvent, Unit>(ice =>
+                        {
+                            if (ice.Candidate != null)
+                            {
+                                WebRTC.RTCIceCandidate c = ice.Candidate.Value;
+                                Newtonsoft.Json.Linq.JObject candidate = new Newtonsoft.Json.Linq.JObject(
+                                    new Newtonsoft.Json.Linq.JProperty("candidate", c.candidate),
+                                    new Newtonsoft.Json.Linq.JProperty("sdpMid", OptionModule.DefaultValue("", c.sdpMid)),
+                                    new Newtonsoft.Json.Linq.JProperty("sdpMLineIndex", OptionModule.DefaultValue(0u, c.sdpMLineIndex)));
+                                dispatch.Invoke(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewSendCandidate(peer.ccr, candidate)));
+                            }
+                            return null;
+                        });
+                        peer.ccu.OnDataChannel = toFSharpFunc<WebRTC.RTCDataChannelBase, Unit>(dc =>
+                        {
+                            setupChannel(dc);
+                            dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewReceivedDataChannel(peer.ccr, dc)));
+                            // A channel can arrive open already, and then its open event has passed.
+                            if (dc.ReadyState.IsOpen)
+                                dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.ccr)));
+                            return null;
+                        });
+                        if (peer.ccv == null)
+                            return asyncBuilder.Return(addPeer);
+                        // This side opened the channel: the peer is in the model before the answer comes.
+                        setupChannel(peer.ccv.Value);
+                        dispatch.Invoke(addPeer);
+                        return asyncBuilder.Bind(peer.ccu.CreateOffer(), toFSharpFunc<Shared.RTC.RTCSessionDescription, FSharpAsync<CoreTypes.CoreMsg>>(offer =>
+                            asyncBuilder.Bind(peer.ccu.SetLocalDescription(offer), toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(___ =>
+                                asyncBuilder.Return(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewSendDescription(peer.ccr, offer)))))));
+                    })),
+                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => bsn(peer, e)))));
+        }
+
+        /// <summary>
+        /// Puts the peer in the model unless the model holds it already under the same nonce, and
+        /// replays in arrival order the descriptions and candidates queued for it in ceo before it
+        /// was there.
+        /// </summary>
+        internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> addConnectedPeer(CoreTypes.CoreModel model, CoreTypes.Peer peer)
+        {
+            FSharpOption<CoreTypes.Peer> existing = model.cea.TryFind(peer.ccr.Id);
+            FSharpMap<string, CoreTypes.Peer> peers = existing != null && existing.Value.ccr.Nonce == peer.ccr.Nonce ? model.cea : model.cea.Add(peer.ccr.Id, peer);
+            FSharpOption<FSharpList<BridgeMessages.ClientBridgeMsg>> queued = model.ceo.TryFind(peer.ccr.Id);
+            FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> replay = queued == null
+                ? FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Empty
+                : ListModule.Map(toFSharpFunc<BridgeMessages.ClientBridgeMsg, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(m => Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewBridgeMsg(m))), ListModule.Reverse(queued.Value));
+            return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
+                new CoreTypes.CoreModel(model.cdz, peers, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo.Remove(peer.ccr.Id), model.cep),
+                Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>, CoreTypes.CoreMsg>(replay));
         }
 
         /// <summary>
@@ -63,7 +140,7 @@ namespace WelsaRen
             return asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(_ =>
                 asyncBuilder.TryWith(
                     asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(__ => cmd)),
-                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => onCmdError(defaultCmd, e)))));
+                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => bsw(defaultCmd, e)))));
         }
 
         /// <summary>
@@ -79,7 +156,7 @@ namespace WelsaRen
                         asyncBuilder.Bind(
                             FSharpAsync.StartChild(runner, FSharpOption<int>.Some(DEFAULT_TIMEOUT)),
                             toFSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>>(child => child)))),
-                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => onRunnerError(defaultCmd, e)))));
+                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => bsx(defaultCmd, e)))));
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace WelsaRen
                         null);
                     var hash = DependenciesImplementation.md5.Hash(jsonStr);
                     var signature = DependenciesImplementation.ed25519.Sign(hash, privateKey);
-                    return Async.Bind(signature, ToSignedMessage(connectionMsg));
+                    return signedConnectionMsg(connectionMsg, signature);
                 }
             ));
         }
@@ -54,19 +54,19 @@ namespace WelsaRen
             return Async.Delay(Fun<Unit, FSharpAsync<CoreMsg>>(_ =>
                 Async.Bind(API.Ticks.Invoke(null), Fun<long, FSharpAsync<CoreMsg>>(ticks =>
                 {
-                    // When MyToken is None, both the token nonce and the token value are None; the
+                    // When the token (ceh) is None, both the device id and the token text are None; the
                     // Guid nonce is always fresh.
                     var connectionMsg = new ConnectionMsg(
                             new PeerId(
-                                model.KeyPair.PublicStr,
+                                model.cdz.PublicStr,
                                 Guid.NewGuid(),
-                                OptionModule.Map(Fun<TokenResult, Guid>(x => x.NonceR), model.MyToken)
+                                OptionModule.Map(deviceIdOf, model.ceh)
                             ),
                             ticks.ToString(),
-                            OptionModule.Map(Fun<TokenResult, string>(x => x.Value), model.MyToken)
+                            OptionModule.Map(tokenOf, model.ceh)
                         );
                     Console.Out.WriteLine("Nonce: " + connectionMsg.PeerId.Nonce.ToString());
-                    var signProcess = SignConnectionMsgAsync(connectionMsg, model.KeyPair.Private);
+                    var signProcess = SignConnectionMsgAsync(connectionMsg, model.cdz.Private);
                     return Async.Bind(signProcess, Fun<SignedMessage<ConnectionMsg>, FSharpAsync<CoreMsg>>(signedConnectionMsg =>
                         Async.Return(CoreMsg.NewBridgeMsg(
                             ClientBridgeMsg.NewSendSignedMessage(signedConnectionMsg)))));

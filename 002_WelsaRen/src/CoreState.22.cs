@@ -108,7 +108,7 @@ namespace WelsaRen
             /// </summary>
             public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
             {
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(handleError(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(defaultCmdOnError2(defaultCmd, edi));
             }
         }
 
@@ -148,7 +148,7 @@ namespace WelsaRen
                 // runner lands inside TryWithDefault's handler instead of escaping at
                 // construction.
                 FSharpAsync<CoreMsg> delayed = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreMsg>(new StartChildRunner(runner));
-                // Any exception from the runner becomes handleError(defaultCmd, ex), so the Cmd
+                // Any exception from the runner becomes defaultCmdOnError2(defaultCmd, ex), so the Cmd
                 // always yields a CoreMsg rather than faulting the Elmish loop.
                 return AsyncPrimitives.MakeAsync<CoreMsg>(new TryWithDefault(defaultCmd, delayed));
             }
@@ -239,7 +239,7 @@ namespace WelsaRen
             public override FSharpOption<Peer> Invoke(Peer p)
             {
                 PrintfFormat<Unit, TextWriter, Unit, Unit> format;
-                if (p.Id.Nonce.Equals(peer.Nonce))
+                if (p.ccr.Nonce.Equals(peer.Nonce))
                 {
                     format = new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("peer disconnected");
                     PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, format);
@@ -367,7 +367,7 @@ namespace WelsaRen
             /// </summary>
             public override CoreCmd Invoke(KeyValuePair<string, Peer> peer)
             {
-                return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.Value.Id)));
+                return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.Value.ccr)));
             }
 
             internal static readonly DisconnectPeer Instance = new DisconnectPeer();

@@ -109,8 +109,8 @@ namespace WelsaRen {
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
                 if (bytesWritten >= flushAt) {
                     FSharpAsync<Unit> flushAsync = writeFileStream.FlushAsync();
-                    FSharpFunc<Unit, FSharpAsync<Unit>> afterFlush = new CoreState.aaw(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt);
-                    return AsyncPrimitives.MakeAsync<Unit>(new CoreState.aax(flushAsync, afterFlush));
+                    FSharpFunc<Unit, FSharpAsync<Unit>> afterFlush = new CoreState.FlushBody(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt);
+                    return AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(flushAsync, afterFlush));
                 }
                 FSharpAsync<byte[]> receive = inbox.Receive(null);
                 FSharpFunc<byte[], FSharpAsync<Unit>> onChunk = new ChunkReceived(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt);

@@ -17,10 +17,9 @@ public static partial class CoreState {
   public static FSharpMailboxProcessor<string> reader(
     CoreTypes.TransferRequest transferRequest,
     FSharpFunc<byte[], FSharpAsync<Unit>> send,
-    FSharpRef<long> totalBytesRead
+    FSharpRef<long> totalBytesRead,
+    IStream readFileStream
   ) {
-    var fileStream = File.Open(transferRequest.cbf, FileMode.Open, FileAccess.Read, FileShare.Read);
-    var readFileStream = new STREAM(fileStream);
 
     async Task readLoop(FSharpMailboxProcessor<string> inbox) {
       while (true) {
@@ -30,14 +29,12 @@ public static partial class CoreState {
           var newRR = d.ResultValue;
           long requestedStart = newRR.cdd;
           long requestedLength = newRR.cde;
-          var fileLength = fileStream.Length;
-          // Negative values, or a start past the end of the file, are skipped without a reply; a
-          // start equal to the length sends nothing.
-          if (requestedStart < 0 || requestedLength < 0 || requestedStart > fileLength)
+          // Negative values are skipped without a reply; a start at or past the end of the file
+          // sends nothing, as its first read returns no bytes.
+          if (requestedStart < 0 || requestedLength < 0)
             continue;
           readFileStream.Position = requestedStart;
-          // The requested length is clamped so the range never runs past the end of the file.
-          var newEndPosition = requestedStart + Math.Min(requestedLength, fileLength - requestedStart);
+          var newEndPosition = requestedStart + requestedLength;
 
           while (readFileStream.Position < newEndPosition) {
             // Packets are capped at transferRequest.cdc bytes; the 8 added here is the position
@@ -57,13 +54,16 @@ public static partial class CoreState {
             tBuf[6] = (byte)((ulong)readFileStream.Position >> 48);
             tBuf[7] = (byte)((ulong)readFileStream.Position >> 56);
 
-            // The byte count returned by the read is not checked, so a short read still sends the
-            // full buffer and the loop relies on the stream position for progress.
-            await FSharpAsync.StartAsTask(readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8), null, null);
+            // The stream has no length, so the end of the file shows as a short read: the packet
+            // is cut to the bytes read, and a read of none ends the range.
+            var bytesRead = await FSharpAsync.StartAsTask(readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8), null, null);
+            if (bytesRead <= 0)
+              break;
+            Array.Resize(ref tBuf, 8 + bytesRead);
 
             await FSharpAsync.StartAsTask(send.Invoke(tBuf), null, null);
-            // The total counts packet sizes, headers included, not just file bytes.
-            totalBytesRead.contents = totalBytesRead.contents + tBuf.Length;
+            // The total counts file bytes, not the 8-byte headers (as CountSentBytes does).
+            totalBytesRead.contents = totalBytesRead.contents + (tBuf.Length - 8);
           }
         }
       }
@@ -106,13 +106,9 @@ public static partial class CoreState {
     FSharpRef<long> totalBytesRead,
     FSharpRef<long> totalBytesWritten,
     DateTime startTime) {
-    var closed = new TaskCompletionSource<Unit>();
-    // The log entry is written only once the control channel fires "close", so the totals cover
-    // the whole connection.
-    peer.control.on("close", (arg) => closed.TrySetResult(null));
-    var waitForClose = FSharpAsync.AwaitTask(closed.Task);
-
-    return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(waitForClose, FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>((_) => {
+    // Run once the data channel has closed (after waitForClose in ReadProcessorBody), so the
+    // totals cover the whole connection.
+    return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>((_) => {
       logEvent.Invoke(EventType.NewStreamRequested(requestId, peer.ccr.Id,
         OptionModule.DefaultValue("", Config.tryFileMimeType(transferRequest.cda)),
         StreamRequestType.NewTotalTransfered(totalBytesWritten.contents, totalBytesRead.contents, DateTime.Now - startTime)

@@ -9,6 +9,9 @@ namespace WelsaRen
     {
         internal sealed partial class WaitForCloseStep : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
         {
+            public FSharpAsync<Unit> waitForClose;
+            public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
+
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
             internal WaitForCloseStep(FSharpAsync<Unit> waitForClose, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
             {
@@ -27,7 +30,7 @@ namespace WelsaRen
 
         /// <summary>
         /// Final stage of one transfer. It wires incoming channel messages to the processors, then
-        /// waits for the channel to close before running acg.
+        /// waits for the channel to close before running newStreamStarted.
         /// </summary>
         [Serializable]
         internal sealed class ReadProcessorBody : FSharpFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>
@@ -59,18 +62,18 @@ namespace WelsaRen
             public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<string> readProcessor)
             {
                 // OnMessage is set only after both mailbox processors have started, so no incoming
-                // message can reach a processor that is not yet running. acf is given both
+                // message can reach a processor that is not yet running. handleMessages is given both
                 // processors.
-                dataChannel.OnMessage = new acf(writeProcessor, readProcessor);
-                FSharpFunc<Unit, FSharpAsync<Unit>> b = new acg(transferRequest, requestId, peer, totalBytesRead, totalBytesWritten, startTime);
-                // acg runs only after waitForClose completes, and still inside every Using scope,
+                dataChannel.OnMessage = handleMessages(writeProcessor, readProcessor);
+                FSharpFunc<Unit, FSharpAsync<Unit>> b = FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => newStreamStarted(transferRequest, requestId, peer, totalBytesRead, totalBytesWritten, startTime));
+                // newStreamStarted runs only after waitForClose completes, and still inside every Using scope,
                 // so both streams and both mailbox processors stay open until it finishes.
                 return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new WaitForCloseStep(waitForClose, b));
             }
         }
 
         /// <summary>
-        /// Starts the read-side mailbox processor (ace) over the opened stream, keeping it alive
+        /// Starts the read-side mailbox processor (reader) over the opened stream, keeping it alive
         /// for the rest of the transfer.
         /// </summary>
         [Serializable]
@@ -104,9 +107,9 @@ namespace WelsaRen
 
             public override FSharpAsync<Unit> Invoke(IStream readFileStream)
             {
-                // A null option means no cancellation token is passed. The processor is disposed
+                // reader starts the processor with no cancellation token. The processor is disposed
                 // when the Using scope exits, which is after ReadProcessorBody's async completes.
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Using<FSharpMailboxProcessor<string>, Unit>(FSharpMailboxProcessor<string>.Start(new ace(transferRequest, send, totalBytesRead, readFileStream), null), new ReadProcessorBody(dataChannel, transferRequest, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor));
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Using<FSharpMailboxProcessor<string>, Unit>(reader(transferRequest, send, totalBytesRead, readFileStream), new ReadProcessorBody(dataChannel, transferRequest, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor));
             }
         }
 
@@ -214,9 +217,9 @@ namespace WelsaRen
             public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<byte[]> writeProcessor)
             {
                 // Bit 1 of permissions decides whether path is opened again for this stream.
-                // Without it, the stream comes from abn.bww, and the chain continues with that
+                // Without it, the stream comes from EmptyStream, and the chain continues with that
                 // result.
-                FSharpAsync<IStream> a = (permissions & 1L) == 1L ? model.cel.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(abn.bww);
+                FSharpAsync<IStream> a = (permissions & 1L) == 1L ? model.cel.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
                 // The same counters and start time are passed down unchanged, so both directions
                 // report against one shared set of totals.
                 FSharpFunc<IStream, FSharpAsync<Unit>> b = new UsingReadStream(dataChannel, transferRequest, send, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor);
@@ -226,8 +229,8 @@ namespace WelsaRen
 
 
         /// <summary>
-        /// Starts the write-side mailbox processor (abl) over the opened stream. It must exist
-        /// before the read side is built, because ReadProcessorBody hands it to acf.
+        /// Starts the write-side mailbox processor (ReceiverAgent) over the opened stream. It must exist
+        /// before the read side is built, because ReadProcessorBody hands it to handleMessages.
         /// </summary>
         [Serializable]
         internal sealed class WriteStreamBody : FSharpFunc<IStream, FSharpAsync<Unit>>
@@ -267,7 +270,7 @@ namespace WelsaRen
                 // The nested Using scopes set the teardown order: read processor, read stream,
                 // this write processor, then the write stream. Each is disposed when its scope
                 // exits, including on an exception.
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Using<FSharpMailboxProcessor<byte[]>, Unit>(FSharpMailboxProcessor<byte[]>.Start(new abl(dataChannel, totalBytesRead, writeFileStream), null), new WriteProcessorBody(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime));
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Using<FSharpMailboxProcessor<byte[]>, Unit>(FSharpMailboxProcessor<byte[]>.Start(new ReceiverAgent(dataChannel, totalBytesWritten, writeFileStream), null), new WriteProcessorBody(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime));
             }
         }
 
@@ -377,7 +380,7 @@ namespace WelsaRen
                 if (fExists)
                 {
                     // The counters start at zero for each request. They are FSharpRef cells, so
-                    // the processors and the final acg step all share the same running totals.
+                    // the processors and the final newStreamStarted step all share the same running totals.
                     FSharpRef<long> totalBytesWritten = new FSharpRef<long>(0);
                     FSharpRef<long> totalBytesRead = new FSharpRef<long>(0);
                     // Taken once the file is known to exist and before either open, so any
@@ -385,9 +388,9 @@ namespace WelsaRen
                     // so a clock change during the transfer shifts that duration.
                     DateTime startTime = DateTime.Now;
                     // Bit 2 of permissions decides whether path is opened for this stream. Without
-                    // it, the stream comes from aav.bwu. This check is separate from the bit 1
+                    // it, the stream comes from EmptyStream. This check is separate from the bit 1
                     // check in WriteProcessorBody, so each stream is gated on its own bit.
-                    FSharpAsync<IStream> a = (permissions & 2L) == 2L ? model.cel.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(aav.bwu);
+                    FSharpAsync<IStream> a = (permissions & 2L) == 2L ? model.cel.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
                     // The cells are handed to every later stage by reference. Replacing a cell
                     // instead of updating it would split the totals between stages.
                     FSharpFunc<IStream, FSharpAsync<Unit>> b = new UsingWriteStream(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime);

@@ -18,17 +18,17 @@ namespace WelsaRen
                 // Each request path is logged to Console.Out before any lookup, so even requests
                 // that later fail show up in the output.
                 PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit> printfFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Transfer Request: %s");
-                PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, printfFormat).Invoke(transferRequest.Path);
+                PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, printfFormat).Invoke(transferRequest.cda);
                 // Each request gets a fresh id, so two requests for the same path are still told
                 // apart.
                 Guid fileId = Guid.NewGuid();
                 // A peer id that is not in the model's peer table throws here and takes the same
                 // error path as a failed mapping.
-                CoreTypes.Peer peer = model.Peers[peerId.Id];
+                CoreTypes.Peer peer = model.cea[peerId.Id];
                 // .Value on a None result throws here; the exception reaches the TryWith in
-                // TryTransfer and goes to onTransferError, so an unmapped path ends the request
+                // TryTransfer and goes to btb, so an unmapped path ends the request
                 // without sending.
-                Tuple<Guid, long, string> route = PeerAPI.pathMapper(peer, model, transferRequest.Path).Value;
+                Tuple<Guid, long, string> route = PeerAPI.pathMapper(peer, model, transferRequest.cda).Value;
                 long routeFlags = route.Item2;
                 string realPath = route.Item3;
                 // The send goes ahead only when bit 1 or bit 2 of the route flags is set. For
@@ -36,11 +36,11 @@ namespace WelsaRen
                 // with nothing sent and no reply on the channel.
                 if ((routeFlags & 1L) == 1L || (routeFlags & 2L) == 2L)
                 {
-                    // The existence check runs before any data is sent. SendExistingFile receives
+                    // The existence check runs before any data is sent. FileExistsHandler receives
                     // its result and decides what to send from it.
-                    FSharpAsync<bool> fileExists = model.FileSystem.FileExists(realPath);
-                    FSharpFunc<bool, FSharpAsync<Unit>> sendFile = new SendExistingFile(dataChannel, model, transferRequest, send, waitForClose, fileId, peer, routeFlags, realPath);
-                    return AsyncPrimitives.MakeAsync<Unit>(new BindFileExists(fileExists, sendFile));
+                    FSharpAsync<bool> fileExists = model.cel.FileExists(realPath);
+                    FSharpFunc<bool, FSharpAsync<Unit>> sendFile = new FileExistsHandler(dataChannel, model, transferRequest, send, waitForClose, fileId, peer, routeFlags, realPath);
+                    return AsyncPrimitives.MakeAsync<Unit>(new FileExistsStep(fileExists, sendFile));
                 }
                 // The route flags do not permit sending, so this completes with unit and the
                 // channel is left untouched.
@@ -86,17 +86,17 @@ namespace WelsaRen
             {
                 FSharpFunc<byte[], FSharpAsync<Unit>> send;
                 // Only Binary picks the binary sender; every other download type goes as text.
-                if (transferRequest.DownloadType.Equals(CoreTypes.DownloadType.Binary))
+                if (transferRequest.cdb.Equals(CoreTypes.DownloadType.Binary))
                 {
-                    send = new SendBinary(dataChannel);
+                    send = new SendBinaryHandler(dataChannel);
                 }
                 else
                 {
-                    send = new SendText(dataChannel);
+                    send = new SendBase64Message(dataChannel);
                 }
                 // This completes when the data channel's close is signalled through the
-                // continuations that WaitForChannelClose registers.
-                FSharpAsync<Unit> channelClosed = FSharpAsync.FromContinuations<Unit>(new WaitForChannelClose(dataChannel));
+                // continuations that SetCloseHandler registers.
+                FSharpAsync<Unit> channelClosed = FSharpAsync.FromContinuations<Unit>(new SetCloseHandler(dataChannel));
                 // The close watcher is wrapped with StartChild before the send is built, and the
                 // bind below starts it. That way it is already listening when the transfer begins
                 // and cannot miss an early close. A null timeout means the child waits with no
@@ -162,7 +162,7 @@ namespace WelsaRen
 
             public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception edi)
             {
-                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.onTransferError(edi));
+                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.btb(edi));
             }
 
             /// <summary>
@@ -184,7 +184,7 @@ namespace WelsaRen
             public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
             {
                 // The handler always returns Some, so every exception from the whole chain is
-                // taken over by onTransferError and none is rethrown to the caller. This covers
+                // taken over by btb and none is rethrown to the caller. This covers
                 // the thread switch, the peer lookup, the path mapping and the send.
                 return AsyncPrimitives.TryWith<Unit>(ctxt, computation, HandleTransferError.Instance);
             }
@@ -282,8 +282,9 @@ namespace WelsaRen
             public override FSharpAsync<DeviceRegistration> Invoke(FSharpOption<string> fcmToken)
             {
                 // The registration holds the public key string, the optional token, the device
-                // name and platform, and the app version taken from the model at call time.
-                DeviceRegistration device = new DeviceRegistration(model.Keys.PublicStr, fcmToken, model.DeviceInfo.Name, model.DeviceInfo.Platform, model.AppVersion);
+                // name and platform, and the runtime description (cee.cdy) as the app version,
+                // all taken from the model at call time.
+                DeviceRegistration device = new DeviceRegistration(model.cdz.PublicStr, fcmToken, model.cef, model.cee.cdx, model.cee.cdy);
                 return AsyncPrimitives.MakeAsync<DeviceRegistration>(new ReturnDeviceRegistration(device));
             }
         }
@@ -373,9 +374,9 @@ namespace WelsaRen
             public override FSharpOption<FSharpAsync<FSharpMap<Guid, Device>>> Invoke(Exception edi)
             {
                 // This handler also always returns Some. Any failure from the device fetch is
-                // replaced by the map that onGetDevicesError produces, and the exception is never
+                // replaced by the map that devicesOnError produces, and the exception is never
                 // rethrown.
-                return FSharpOption<FSharpAsync<FSharpMap<Guid, Device>>>.Some(CoreState.onGetDevicesError(model, edi));
+                return FSharpOption<FSharpAsync<FSharpMap<Guid, Device>>>.Some(CoreState.devicesOnError(model, edi));
             }
         }
 

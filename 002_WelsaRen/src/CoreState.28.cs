@@ -145,7 +145,7 @@ namespace WelsaRen
                 // onSuccess runs before the device load starts. If the load or the device
                 // registration fails afterwards, onFail is also reached through TryLogin.
                 onSuccess.Invoke(token.Token);
-                FSharpAsync<FSharpMap<Guid, Device>> loadDevices = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpMap<Guid, Device>>(new adl(token, model));
+                FSharpAsync<FSharpMap<Guid, Device>> loadDevices = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpMap<Guid, Device>>(new GetDevicesForUser(token, model));
                 FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<CoreTypes.CoreMsg>> register = new RegisterThisDevice(token, model);
                 // Device loading and RegisterThisDevice are chained, so an exception from either
                 // ends up in the same handler.
@@ -194,7 +194,7 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// Always returns Some, so every exception raised during login is handled by btg together
+        /// Always returns Some, so every exception raised during login is handled by loginTokenOnError together
         /// with onFail, and none is rethrown.
         /// </summary>
         [Serializable]
@@ -209,7 +209,7 @@ namespace WelsaRen
 
             public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
             {
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(btg(onFail, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(loginTokenOnError(onFail, edi));
             }
         }
 
@@ -394,7 +394,7 @@ namespace WelsaRen
 
 
         /// <summary>
-        /// Always returns Some, so any exception is turned, via bth, into a result built from
+        /// Always returns Some, so any exception is turned, via defaultCmdOnError1, into a result built from
         /// defaultCmd rather than being rethrown.
         /// </summary>
         [Serializable]
@@ -409,7 +409,7 @@ namespace WelsaRen
 
             public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
             {
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(bth(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(defaultCmdOnError1(defaultCmd, edi));
             }
         }
     }

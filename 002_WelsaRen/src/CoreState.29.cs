@@ -27,9 +27,9 @@ namespace WelsaRen
 
             public override AsyncReturn Invoke(AsyncActivation<CoreTypes.CoreMsg> ctxt)
             {
-                // CommandFallback receives only defaultCmd, so whatever it produces on failure
+                // FallbackOnError receives only defaultCmd, so whatever it produces on failure
                 // depends on the default message and not on the computation that failed.
-                return AsyncPrimitives.TryWith<CoreTypes.CoreMsg>(ctxt, computation, new CommandFallback(defaultCmd));
+                return AsyncPrimitives.TryWith<CoreTypes.CoreMsg>(ctxt, computation, new FallbackOnError(defaultCmd));
             }
         }
 
@@ -53,7 +53,7 @@ namespace WelsaRen
             {
                 // Wrapping aCmd in Delay means any exception thrown while the body starts is
                 // raised inside TryWith and caught, rather than escaping when the async is built.
-                FSharpAsync<CoreTypes.CoreMsg> body = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CommandBody(aCmd));
+                FSharpAsync<CoreTypes.CoreMsg> body = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new ReturnCommand(aCmd));
                 return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new GuardedCommandTry(defaultCmd, body));
             }
         }
@@ -101,9 +101,9 @@ namespace WelsaRen
 
             public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
             {
-                // Returning Some marks the exception as handled; recoverWithDefault builds the
+                // Returning Some marks the exception as handled; defaultCmdOnError2 builds the
                 // async that yields the fallback message for this exception.
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.recoverWithDefault(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.defaultCmdOnError2(defaultCmd, edi));
             }
         }
 
@@ -160,12 +160,12 @@ namespace WelsaRen
             }
 
             /// <summary>
-            /// Emits DataChannelOpened for the peer's own Channel; only the value is used, the
+            /// Emits DataChannelOpened for the peer's own id (ccr); only the value is used, the
             /// dictionary key is ignored.
             /// </summary>
             public override CoreCmd Invoke(KeyValuePair<string, CoreTypes.Peer> peer)
             {
-                return Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.Value.Channel)));
+                return Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.Value.ccr)));
             }
 
             internal static readonly PeerDataChannelOpened Instance = new PeerDataChannelOpened();

@@ -19,23 +19,23 @@ namespace WelsaRen
         /// </summary>
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> init(CoreTypes.Dependencies dependencies)
         {
-            var privateKey = dependencies.Storage.CreateOrGetPrivateKey();
+            var privateKey = dependencies.cdq.CreateOrGetPrivateKey();
             var publicKey = ToURIBase64(privateKey);
-            var name = dependencies.Storage.ReadSetting.Invoke("Name");
+            var name = dependencies.cdq.cdn.Invoke("Name");
             // A generated name is saved before use so the same device name survives restarts.
             if(name == null || name.Equals(""))
             {
-                var newName = dependencies.GenerateName.Invoke(null);
-                FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "Name", newName);
+                var newName = dependencies.cdr.Invoke(null);
+                FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "Name", newName);
                 name = newName;
             }            
 
-            var devSettingsServer = dependencies.Storage.ReadSetting.Invoke("DevSettingsServer");
+            var devSettingsServer = dependencies.cdq.cdn.Invoke("DevSettingsServer");
             // Whitespace-only overrides are ignored so the built-in server stays in effect.
             if (string.IsNullOrWhiteSpace(devSettingsServer) is false)
                 Config.server = devSettingsServer;
 
-            var devSettingsChunkSize = dependencies.Storage.ReadSetting.Invoke("DevSettingsChunkSize");
+            var devSettingsChunkSize = dependencies.cdq.cdn.Invoke("DevSettingsChunkSize");
             // A blank chunk size or one that fails to parse as a long leaves the existing
             // Config.chunkSize in place; there is no range check, so zero or negative values are
             // applied as given.
@@ -44,26 +44,26 @@ namespace WelsaRen
                 Config.chunkSize = chunkSize;
             else { /* no op */ }
 
-            var oldApiVersion = dependencies.Storage.ReadSetting.Invoke("ApiVersion");
-            var oldPeerApiVersion = dependencies.Storage.ReadSetting.Invoke("PeerApiVersion");
+            var oldApiVersion = dependencies.cdq.cdn.Invoke("ApiVersion");
+            var oldPeerApiVersion = dependencies.cdq.cdn.Invoke("PeerApiVersion");
             // Any stored version other than this exact string, including null on first run, is
             // logged as a migration and overwritten; no data is transformed here.
             if (!String.Equals(oldApiVersion, "0.8.4124"))
             {
                 Console.Out.WriteLine("Migrating api from {0} to {1}", oldApiVersion, "0.8.4124");
                 //save api version
-                FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "ApiVersion", "0.8.4124");
+                FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "ApiVersion", "0.8.4124");
             }
 
             if (!String.Equals(oldPeerApiVersion, "0.5.3242"))
             {
                 Console.Out.WriteLine("Migrating peer api from {0} to {1}", oldPeerApiVersion, "0.5.3242");
                 //save api version
-                FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "PeerApiVersion", "0.5.3242");
+                FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "PeerApiVersion", "0.5.3242");
             }
 
             //Check settings file
-            var useNativeSetting = dependencies.Storage.ReadSetting.Invoke("UseNative");
+            var useNativeSetting = dependencies.cdq.cdn.Invoke("UseNative");
             // A missing or empty setting defaults to native; any other value counts as true only
             // when it equals "True" exactly, so "true" in lower case selects the non-native
             // connection.
@@ -72,14 +72,14 @@ namespace WelsaRen
                 : string.Equals(useNativeSetting, true.ToString());
             Console.Out.WriteLine("UseNative:{0}", useNative ? "true" : "false");
             if (useNative)
-                createPeerConnection = createNativePeerConnection;
+                createPeerConnection = CreatePeerConnection.Instance;
             //Save
-            FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "UseNative", useNative.ToString());
+            FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "UseNative", useNative.ToString());
 
 
 
 
-            var mountedPaths = dependencies.Storage.GetMappedPaths();
+            var mountedPaths = dependencies.cdq.GetMappedPaths();
 
             var m = new CoreModel(
                 new KeyPair(privateKey, 
@@ -95,7 +95,7 @@ namespace WelsaRen
                 mountedPaths,
                 MapModule.OfArray(MapModule.ToArray(mountedPaths).Select(tup => new Tuple<string, Guid>(tup.Item2, tup.Item1)).ToArray()),
                 MapModule.Empty<Guid, Device>(),
-                new VFS("AlbeVex", vfsPathHandler),
+                new VFS("AlbeVex", FuncConvert.FromFunc<VFS, string, bool, FSharpAsync<Unit>>(checkSavedTokenStorage)),
                 false,
                 FSharpOption<bool>.None,
                 MapModule.Empty<string, FSharpList<ClientBridgeMsg>>(),
@@ -103,33 +103,33 @@ namespace WelsaRen
             );
             // The two GUID paths are fixed mount points given display names; the icon override on
             // the next line must use the same path string or it will not apply.
-            m.Fs.AddMountNormalizedPath("/8ddcca43-3362-48cb-b076-bdd604e05722", "/My Devices");
+            m.cel.AddMountNormalizedPath("/8ddcca43-3362-48cb-b076-bdd604e05722", "/My Devices");
             // Overrides the default folder icon behavior, replacing it with a Devices icon
-            m.Fs.AddMountIconOverides("/8ddcca43-3362-48cb-b076-bdd604e05722", new IconOverrides(FSharpOption<Icon>.Some(Icon.Devices), null));
+            m.cel.AddMountIconOverides("/8ddcca43-3362-48cb-b076-bdd604e05722", new IconOverrides(FSharpOption<Icon>.Some(Icon.Devices), null));
 
-            m.Fs.AddMountNormalizedPath("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", "/Shared With Me");
+            m.cel.AddMountNormalizedPath("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", "/Shared With Me");
             // Overrides the default folder icon behavior, replacing it with a Group icon
-            m.Fs.AddMountIconOverides("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", new IconOverrides(FSharpOption<Icon>.Some(Icon.Group), null));
+            m.cel.AddMountIconOverides("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", new IconOverrides(FSharpOption<Icon>.Some(Icon.Group), null));
             // Stored in the static field before the commands below start, so code that reads
             // currentModel sees this model.
             currentModel = m;
             Console.Out.WriteLine("Server: {0}", Config.server);
 
 
-            var api = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(apiRequest(dependencies, privateKey));
+            var api = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ConnectToServerBody(dependencies, privateKey));
 
 
-            var startupCmd = FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(startupSub, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
+            var startupCmd = FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(SetDispatch.Instance, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
             // A retry count of -1 is passed to both fetches, with Restart as the fallback message
             // when they give up.
-            var getDevicesCmd = waitAndRetry(-1, devicesResultToMsg, CoreMsg.Restart, DEFAULT_TIMEOUT, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(getDevicesWork));
-            var getPeersCmd = waitAndRetry(-1, peersResultToMsg, CoreMsg.Restart, DEFAULT_TIMEOUT, api);
+            var getDevicesCmd = waitAndRetry(-1, HandshakeTimeout.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(QueryApiVersion.Instance));
+            var getPeersCmd = waitAndRetry(-1, ApiVersionTimeout.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, api);
             var eternalCmds = registerHubCmd;
 
             var handlePingsMsg = CoreMsg.HandlePings;
-            var pingsWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(pingsBody);
-            var handlePingsWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(handlePingsBody(handlePingsMsg, pingsWork));
-            var handlePings = global::Elmish.Cmd.OfAsyncWith.result(startAsync, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(pingLoopBody(handlePingsMsg, handlePingsWork)));
+            var pingsWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(DelayedPing.Instance);
+            var handlePingsWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CmdWithDefault(handlePingsMsg, pingsWork));
+            var handlePings = global::Elmish.Cmd.OfAsyncWith.result(startAsync, AsyncPrimitives.MakeAsync<CoreMsg>(new ChildTryWith(handlePingsMsg, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunAsChild(handlePingsWork)))));
 
             var cmds = ListModule.OfArray(new[] { startupCmd, getDevicesCmd, getPeersCmd, eternalCmds, handlePings });
             var cmd = global::Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>, CoreMsg>(cmds);
@@ -144,8 +144,8 @@ namespace WelsaRen
         {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.WriteLine("Error setting up peer from offer: {0}", e.Message);
-            var disconnectPeer = CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.MyPeerID));
-            return peerDisconnectedAsync(disconnectPeer);
+            var disconnectPeer = CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(disconnectPeer);
         }
         
 
@@ -154,7 +154,7 @@ namespace WelsaRen
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write("Error: {0}", e.Message);
             
-            return dispatchDefaultCmdAsync(defaultCmd);
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(defaultCmd);
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace WelsaRen
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write("Error: {0}", e.Message);
             
-            return retryDefaultCmdAsync(defaultCmd);
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(defaultCmd);
         }
     }
 }

@@ -16,11 +16,11 @@ namespace WelsaRen {
 
       /// <summary>
       /// Runs after the 500 ms sleep and completes at once with an AsyncUpdate that carries a
-      /// QueuedLoginUpdate built from the same callbacks and login model.
+      /// RetryLogin built from the same callbacks and login model.
       /// </summary>
       public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit _) {
-        CoreTypes.CoreMsg msg = CoreTypes.CoreMsg.NewAsyncUpdate(new CoreState.QueuedLoginUpdate(onSuccess, onFail, loginModel));
-        return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.QueuedLoginResult(msg));
+        CoreTypes.CoreMsg msg = CoreTypes.CoreMsg.NewAsyncUpdate(new CoreState.RetryLogin(onSuccess, onFail, loginModel));
+        return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.ReturnMsg(msg));
       }
     }
 

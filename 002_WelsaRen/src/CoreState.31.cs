@@ -74,9 +74,9 @@ public static partial class CoreState {
 
 	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
 	  {
-	    // Always returns Some, so every exception from the retry is handled by btj and none is
+	    // Always returns Some, so every exception from the retry is handled by retryLoginAfterDelay and none is
 	    // passed on to the caller.
-	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.btj(this.onSuccess, this.onFail, this.loginModel, edi));
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.retryLoginAfterDelay(this.onSuccess, this.onFail, this.loginModel, edi));
 	  }
 	}
 
@@ -124,8 +124,8 @@ public static partial class CoreState {
 	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
 	  {
 	    // Always returns Some, so every exception from the sign-in body is turned into a message
-	    // by btk and none propagates.
-	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.btk(this.onSuccess, this.onFail, this.loginModel, edi));
+	    // by retryLoginOnError and none propagates.
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.retryLoginOnError(this.onSuccess, this.onFail, this.loginModel, edi));
 	  }
 	}
 	/// <summary>
@@ -186,8 +186,8 @@ public static partial class CoreState {
 	      // The stored token is handed to onSuccess at once, during Invoke, rather than when the
 	      // returned async is run.
 	      this.onSuccess.Invoke(this.model.ceh.Value.Token);
-	      CoreMsg value = CoreMsg.NewAsyncUpdate(CoreState.aeq.bxf);
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.aer(value));
+	      CoreMsg value = CoreMsg.NewAsyncUpdate(CoreState.ClearLoginPending.Instance);
+	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.ReturnMsg(value));
 	    }
 	    else if (this.model.cem)
 	    {
@@ -197,21 +197,21 @@ public static partial class CoreState {
 	      // again instead of failing. Nothing here limits the retries, so the loop ends only when
 	      // the other sign-in clears the flag or sets the session.
 	      FSharpAsync<Unit> fsharpAsync = FSharpAsync.Sleep(500);
-	      FSharpFunc<Unit, FSharpAsync<CoreMsg>> binder = (FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.aeu(this.onSuccess, this.onFail, this.loginModel);
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.aev(fsharpAsync, binder));
+	      FSharpFunc<Unit, FSharpAsync<CoreMsg>> binder = (FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.RequeueLogin(this.onSuccess, this.onFail, this.loginModel);
+	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.BindAfterDelay(fsharpAsync, binder));
 	    }
 	    else if (string.IsNullOrWhiteSpace(this.loginModel.Username) || string.IsNullOrWhiteSpace(this.loginModel.Password))
 	    {
 	      this.onFail.Invoke((Unit) null);
-	      CoreMsg value = CoreMsg.NewAsyncUpdate(CoreState.aew.bxg);
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.aex(value));
+	      CoreMsg value = CoreMsg.NewAsyncUpdate(CoreState.ClearLoginPending.Instance);
+	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.ReturnMsg(value));
 	    }
 	    else
 	    {
-	      // The sign-in body is wrapped in Delay so that none of it runs until TryLogin starts it
+	      // The sign-in body is wrapped in Delay so that none of it runs until TryLoginBody starts it
 	      // under TryWith. Errors it throws are then routed to LoginErrorHandler instead of
 	      // escaping from this Invoke.
-	      FSharpAsync<CoreMsg> asyncBody = Extensions.DefaultAsyncBuilder.Delay<CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.afi(this.model, this.onSuccess, this.onFail, this.loginModel));
+	      FSharpAsync<CoreMsg> asyncBody = Extensions.DefaultAsyncBuilder.Delay<CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.AttemptLogin(this.model, this.onSuccess, this.onFail, this.loginModel));
 	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.TryLoginBody(this.onSuccess, this.onFail, this.loginModel, asyncBody));
 	    }
 	  }
@@ -244,9 +244,9 @@ public static partial class CoreState {
 
 	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
 	  {
-	    // Always returns Some, so any exception from the wrapped sign-in is handled by btl with
+	    // Always returns Some, so any exception from the wrapped sign-in is handled by defaultCmdOnError3 with
 	    // the default message.
-	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.btl(this.defaultCmd, edi));
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.defaultCmdOnError3(this.defaultCmd, edi));
 	  }
 	}
 	[Serializable]

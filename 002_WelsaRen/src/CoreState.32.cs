@@ -42,11 +42,11 @@ namespace WelsaRen
                     var computation = FSharpAsync.StartAsTask(childCommand, null, null);
                     return FSharpAsync.AwaitTask(computation);
                 }));
-                // Any failure of the child becomes btm(defaultCmd, e), so the command always
+                // Any failure of the child becomes defaultCmdOnError4(defaultCmd, e), so the command always
                 // yields a message instead of faulting the Elmish loop.
                 return builder.TryWith(body, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e =>
                 {
-                    return btm(defaultCmd, e);
+                    return defaultCmdOnError4(defaultCmd, e);
                 }));
             }));
     
@@ -72,11 +72,11 @@ namespace WelsaRen
         {
             var computation = runAfter(unitVal);
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-            // Only exceptions from the sleep are caught; the given command goes to btn, not
+            // Only exceptions from the sleep are caught; the given command goes to defaultCmdOnError5, not
             // HandlePings.
             return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e => 
             {
-                return btn(somecommand, e);
+                return defaultCmdOnError5(somecommand, e);
             }));
     
         }
@@ -87,21 +87,21 @@ namespace WelsaRen
             // defaultCmd.
             var computation = builder.Return(defaultCmd);
             return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e => {
-                return bto(defaultCmd, e);
+                return defaultCmdOnError6(defaultCmd, e);
             }));
         }
         public static FSharpAsync<CoreMsg> delayRequest(FSharpAsync<CoreMsg> aCmd)
         {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
             // Same start-and-await as sendCmdAfterBatch, but failures here become a NoOpResponse
-            // message through bto.
+            // message through defaultCmdOnError6.
             var computation = builder.Delay(FSharpFunc<Unit, FSharpAsync<CoreMsg>>.FromConverter(unitVar =>
                 builder.Bind(FSharpAsync.StartChild(aCmd, FSharpOption<int>.Some(-1)),
                     FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>>.FromConverter(child => child))));
             return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e =>
             {
                 var defaultCmd = CoreMsg.NoOpResponse;
-                return bto(defaultCmd, e);
+                return defaultCmdOnError6(defaultCmd, e);
             }));
         }
 

@@ -8,6 +8,20 @@ namespace WelsaRen
     public static partial class CoreState
     {
         /// <summary>
+        /// Used when applying a remote answer fails (SetRemoteDescriptionCommand). It logs the error
+        /// event, prints it and dispatches PeerDisconnected for the peer, since the flow runs outside
+        /// the update and can only report through dispatch.
+        /// </summary>
+        internal static FSharpAsync<Unit> bsi(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, Exception e)
+        {
+            logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
+            PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error setting remote description: %s");
+            PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
+            dispatch.Invoke(CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr)));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+        }
+
+        /// <summary>
         /// Handles a received connection description for a peer. The incoming message must be a
         /// ReceivedDescription case: the cast on the next line yields null for any other case, and
         /// reading Item1 would then throw.
@@ -29,10 +43,10 @@ namespace WelsaRen
             {
                 patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Peer not found");
                 Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter<Unit>(System.Console.Out, patternInput);
-                // Change lets the tq function decide the new queue for this Id from the existing
+                // Change lets the prependReceivedDescription function decide the new queue for this Id from the existing
                 // entry, which is absent when nothing was queued yet. Every other model field is
                 // copied unchanged, and only the queue field is replaced.
-                patternInput_1 = model.ceo.Change((peerId).Id, new tq(peerId, desc));
+                patternInput_1 = model.ceo.Change((peerId).Id, prependReceivedDescription(peerId, desc));
                 return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
@@ -49,21 +63,21 @@ namespace WelsaRen
                         // and the outer async. Every failure path in this branch therefore falls
                         // back to the same disconnect for this peer.
                         var disconnected = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
-                        FSharpAsync<CoreTypes.CoreMsg> answer = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new ue(desc, peer));
-                        FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new uj(disconnected, answer));
+                        FSharpAsync<CoreTypes.CoreMsg> answer = consumeRemoteDescription(desc, peer);
+                        FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new TryCommandBody(disconnected, answer));
                         // The answer async is nested in two further layers, guarded and then the
                         // outer Delay, each carrying the fallback. Cmd.OfAsyncWith.result runs the
-                        // result through uk.bvs and dispatches whatever message the async
+                        // result through StartAsyncFunc and dispatches whatever message the async
                         // produces.
-                        cmd = Elmish.Cmd.OfAsyncWith.result<CoreTypes.CoreMsg>(uk.bvs, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new ur(disconnected, guarded)));
+                        cmd = Elmish.Cmd.OfAsyncWith.result<CoreTypes.CoreMsg>(StartAsyncFunc.Instance, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new TryWithTimeoutBody(disconnected, guarded)));
                         break;
                     }
                 case (2):
                     {
-                        // A single command is built from vb, which captures the description and
+                        // A single command is built from SetRemoteDescriptionCommand, which captures the description and
                         // the peer. Nothing runs until the runtime executes the command with its
                         // dispatch function.
-                        cmd = FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Cons(new vb(desc, peer), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                        cmd = FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Cons(new SetRemoteDescriptionCommand(desc, peer), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
                         break;
                     }
                 default:
@@ -78,17 +92,63 @@ namespace WelsaRen
 
         internal static FSharpAsync<T> bsk<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, FSharpMailboxProcessor<string> inbox, Unit unitVar0)
         {
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<T>(new vr<T>(peer, dispatch, inbox));
+            return hubStartUp<T>(peer, dispatch, inbox);
         }
 
         internal static FSharpFunc<T, Unit> bsl<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
         {
-            return new vu<T>(peer, dispatch);
+            return new ReportDataChannelOpened<T>(peer, dispatch);
         }
 
         internal static FSharpFunc<T, Unit> bsm<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
         {
-            return new vv<T>(peer, dispatch);
+            return new ReportConnectionStateChanged<T>(peer, dispatch);
+        }
+
+        /// <summary>
+        /// Event callback built by bsl: whatever the event carries, it dispatches DataChannelOpened
+        /// for the peer's ccr, so the update sends Hello once the stored channel is open.
+        /// </summary>
+        [Serializable]
+        internal sealed class ReportDataChannelOpened<T> : FSharpFunc<T, Unit>
+        {
+            public CoreTypes.Peer peer;
+            public FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch;
+
+            internal ReportDataChannelOpened(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
+            {
+                this.peer = peer;
+                this.dispatch = dispatch;
+            }
+
+            public override Unit Invoke(T _arg)
+            {
+                this.dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(this.peer.ccr)));
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Event callback built by bsm: it dispatches ConnectionStateChanged for the peer's ccr, so
+        /// the update checks the stored channel and drops the peer when it is closed or closing.
+        /// </summary>
+        [Serializable]
+        internal sealed class ReportConnectionStateChanged<T> : FSharpFunc<T, Unit>
+        {
+            public CoreTypes.Peer peer;
+            public FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch;
+
+            internal ReportConnectionStateChanged(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
+            {
+                this.peer = peer;
+                this.dispatch = dispatch;
+            }
+
+            public override Unit Invoke(T _arg)
+            {
+                this.dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewConnectionStateChanged(this.peer.ccr)));
+                return null;
+            }
         }
 
         /// <summary>
@@ -101,7 +161,7 @@ namespace WelsaRen
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error setting up peer initiating: %s");
             PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
             var defaultCmd = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
-            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new wh(defaultCmd));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCommand(defaultCmd));
         }
 
         /// <summary>
@@ -114,7 +174,7 @@ namespace WelsaRen
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
             PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new wm(defaultCmd));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCommand(defaultCmd));
         }
 
         internal static FSharpAsync<CoreTypes.CoreMsg> bsp(CoreTypes.CoreMsg defaultCmd, Exception e)
@@ -122,7 +182,7 @@ namespace WelsaRen
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
             PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new wu(defaultCmd));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCommand(defaultCmd));
         }
 
         internal static FSharpAsync<CoreTypes.CoreMsg> bsq(CoreTypes.CoreMsg defaultCmd, Exception e)
@@ -130,7 +190,7 @@ namespace WelsaRen
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
             PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new xf(defaultCmd));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCommand(defaultCmd));
         }
 
         internal static FSharpAsync<CoreTypes.CoreMsg> bsr(CoreTypes.CoreMsg defaultCmd, Exception e)
@@ -138,7 +198,7 @@ namespace WelsaRen
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
             PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new xn(defaultCmd));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCommand(defaultCmd));
         }
 
         internal static FSharpAsync<CoreTypes.CoreMsg> bss(CoreTypes.CoreMsg defaultCmd, Exception e)
@@ -146,7 +206,7 @@ namespace WelsaRen
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
             PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new yo(defaultCmd));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCmd(defaultCmd));
         }
 
         internal static FSharpAsync<CoreTypes.CoreMsg> bst(CoreTypes.CoreMsg defaultCmd, Exception e)
@@ -154,7 +214,7 @@ namespace WelsaRen
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
             PrintfModule.PrintFormatToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new yw(defaultCmd));
+            return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnTimedDefaultCmd(defaultCmd));
         }
 
         /// <summary>
@@ -176,7 +236,7 @@ namespace WelsaRen
             {
                 patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Peer not found for candidate. Scheduling");
                 Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput);
-                patternInput_1 = model.ceo.Change((peerId).Id, new zf(peerId, cand));
+                patternInput_1 = model.ceo.Change((peerId).Id, new AppendIceCandidate(peerId, cand));
                 return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
@@ -188,7 +248,7 @@ namespace WelsaRen
             {
                 patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Nonces do not match. Scheduling");
                 Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput);
-                patternInput_1 = model.ceo.Change((peerId).Id, new zg(peerId, cand));
+                patternInput_1 = model.ceo.Change((peerId).Id, new AppendPendingIceCandidate(peerId, cand));
                 return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 

@@ -15,8 +15,8 @@ namespace WelsaRen
     {
         /// <summary>
         /// Elmish-style update for messages from the signalling hub. It returns the next model and
-        /// the commands to run. Tag 1 goes to otherBridgeMessageUpdate, and any tag not listed here
-        /// (including 0) goes to defaultBridgeMessageUpdate.
+        /// the commands to run. Tag 1 goes to bsu, and any tag not listed here
+        /// (including 0) goes to bsj.
         /// </summary>
         public static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bridgeMessageUpdate(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model)
         {
@@ -26,7 +26,7 @@ namespace WelsaRen
             switch (msg.Tag)
             {
                 case 1:
-                    return otherBridgeMessageUpdate(msg, model, null);
+                    return bsu(msg, model, null);
 
                 case 2: // send candidate
                 {
@@ -38,16 +38,16 @@ namespace WelsaRen
                     PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>, Unit>>(
                             Console.Out,
                             new PrintfFormat<FSharpFunc<FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>, Unit>, TextWriter, Unit, Unit, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>>("Hub:%A"))
-                        .Invoke(model.Hub);
+                        .Invoke(model.ced);
                     PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<Shared.Client.KeyPair, Unit>>(
                             Console.Out,
                             new PrintfFormat<FSharpFunc<Shared.Client.KeyPair, Unit>, TextWriter, Unit, Unit, Shared.Client.KeyPair>("Id:%A"))
-                        .Invoke(model.keypair);
+                        .Invoke(model.cdz);
                     // The candidate is relayed to the hub as PassCandidate, addressed to the
                     // target peer, and the model is returned unchanged.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
                             .Invoke(ServerBridgeMsg.NewPassCandidate(target, candidate)));
                 }
 
@@ -60,7 +60,7 @@ namespace WelsaRen
                     // PassDescription for the target, and the model stays as it is.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
                             .Invoke(ServerBridgeMsg.NewPassDescription(target, description)));
                 }
 
@@ -73,19 +73,19 @@ namespace WelsaRen
                             Console.Out,
                             new PrintfFormat<FSharpFunc<Shared.Client.PeerId, Unit>, TextWriter, Unit, Unit, Shared.Client.PeerId>("Peer Connected: %A"))
                         .Invoke(peerId);
-                    // Delay keeps peerConnectedAsync from starting until Elmish runs the command.
-                    FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(peerConnectedAsync(model, groups, peerId));
+                    // Delay keeps checkConnect from starting until Elmish runs the command.
+                    FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(u => checkConnect(model, groups, peerId, u)));
                     // The fallback reports this same peer as disconnected. If the connect work
                     // fails, the peer goes through the disconnect handling instead of being left
                     // half-connected.
                     CoreTypes.CoreMsg fallback = CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peerId));
-                    FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(tryWorkAsync(work, fallback));
+                    FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CoreCmdBody(work, fallback));
                     // Cmd.OfAsync.result dispatches whatever message the guarded async produces,
                     // either the work's result or the fallback.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
                         global::Elmish.Cmd.OfAsync.result<CoreTypes.CoreMsg>(
-                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(orFallbackAsync(fallback, guarded))));
+                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new RunWithFallback(fallback, guarded))));
                 }
 
                 case 5: // initial peers from server
@@ -96,39 +96,39 @@ namespace WelsaRen
                             Console.Out,
                             new PrintfFormat<FSharpFunc<FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>>, Unit>, TextWriter, Unit, Unit, FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>>>("Peers: %A"))
                         .Invoke(peers);
-                    // The fold runs addInitialPeer over each announced peer, carrying the model
+                    // The fold runs AddNewPeerFolder over each announced peer, carrying the model
                     // and the accumulated commands. An empty peer list leaves the model as it is,
                     // with no commands.
                     Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> folded =
                         ListModule.Fold<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>, Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>>(
-                            addInitialPeer,
+                            AddNewPeerFolder.Instance,
                             new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                                 model,
                                 FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty),
                             peers);
                     CoreTypes.CoreModel updated = folded.Item1;
-                    // The state becomes InGroup after the fold, whatever addInitialPeer did, and
+                    // The state becomes InGroup after the fold, whatever AddNewPeerFolder did, and
                     // even when the peer list was empty. The CoreModel constructor is positional,
                     // so the argument order must follow its field order.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         new CoreTypes.CoreModel(
-                            updated.keypair,
-                            updated.ActivePeers,
-                            updated.ConnectionHistory,
+                            updated.cdz,
+                            updated.cea,
+                            updated.ceb,
                             Shared.BridgeConnectionState.InGroup,
-                            updated.Hub,
-                            updated.id_Completion,
-                            updated.offer_Completion,
-                            updated.currentPeer,
-                            updated.Token,
-                            updated.description_Recieved,
-                            updated.candidate_Recieved,
-                            updated.description_Sent,
-                            updated.candidate_Sent,
-                            updated.candidates,
-                            updated.DataChannelOpen,
-                            updated.connectedToGroup,
-                            updated.sentId),
+                            updated.ced,
+                            updated.cee,
+                            updated.cef,
+                            updated.ceg,
+                            updated.ceh,
+                            updated.cei,
+                            updated.cej,
+                            updated.cek,
+                            updated.cel,
+                            updated.cem,
+                            updated.cen,
+                            updated.ceo,
+                            updated.cep),
                         folded.Item2);
                 }
 
@@ -139,26 +139,26 @@ namespace WelsaRen
                     // Map.Change passes the current entry for peerId.Id (None if absent) to the
                     // updater. If the updater returns None, the key is removed. No commands are
                     // issued.
-                    FSharpMap<string, CoreTypes.Peer> activePeers = model.ActivePeers.Change(peerId.Id, updateDisconnectedPeer(peerId));
+                    FSharpMap<string, CoreTypes.Peer> activePeers = model.cea.Change(peerId.Id, new BindDropDisconnectedPeer(peerId));
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         new CoreTypes.CoreModel(
-                            model.keypair,
+                            model.cdz,
                             activePeers,
-                            model.ConnectionHistory,
-                            model.ConnectionState,
-                            model.Hub,
-                            model.id_Completion,
-                            model.offer_Completion,
-                            model.currentPeer,
-                            model.Token,
-                            model.description_Recieved,
-                            model.candidate_Recieved,
-                            model.description_Sent,
-                            model.candidate_Sent,
-                            model.candidates,
-                            model.DataChannelOpen,
-                            model.connectedToGroup,
-                            model.sentId),
+                            model.ceb,
+                            model.cec,
+                            model.ced,
+                            model.cee,
+                            model.cef,
+                            model.ceg,
+                            model.ceh,
+                            model.cei,
+                            model.cej,
+                            model.cek,
+                            model.cel,
+                            model.cem,
+                            model.cen,
+                            model.ceo,
+                            model.cep),
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
                 }
 
@@ -172,29 +172,29 @@ namespace WelsaRen
                     FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>> sendIdRetry =
                         waitAndRetry(
                             -1,
-                            idSentCheck,
+                            retryDelayMs,
                             CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId),
                             DEFAULT_TIMEOUT,
-                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(sendIdAsync(model)));
+                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(u => GenServerConnectionMsg(model))));
                     // All three must hold before anything is sent: a hub exists (an F# None option
                     // is null), the state is exactly BridgeConnected, and the public key string is
                     // not empty.
-                    if (model.Hub != null
-                        && model.ConnectionState.Equals(Shared.BridgeConnectionState.BridgeConnected)
-                        && !string.IsNullOrEmpty(model.keypair.PublicStr))
+                    if (model.ced != null
+                        && model.cec.Equals(Shared.BridgeConnectionState.BridgeConnected)
+                        && !string.IsNullOrEmpty(model.cdz.PublicStr))
                     {
-                        // Two retry loops start together. One re-sends SendId, watched by
-                        // idSentCheck. The other dispatches Restart, watched by activePeersCheck.
+                        // Two retry loops start together. One sends the signed id, falling back to
+                        // SendId. The other checks the server's API version, falling back to Restart.
                         return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                             model,
                             global::Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>, CoreTypes.CoreMsg>(
                                 FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Cons(
                                     waitAndRetry(
                                         -1,
-                                        activePeersCheck,
+                                        retryDelayMs,
                                         CoreTypes.CoreMsg.Restart,
                                         DEFAULT_TIMEOUT,
-                                        ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(restartAsync)),
+                                        ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(u => CheckServerVersion()))),
                                     FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Cons(
                                         sendIdRetry,
                                         FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Empty))));
@@ -202,12 +202,12 @@ namespace WelsaRen
                     // When the hub is not ready, SendId is its own fallback. A failed delay sends
                     // the flow back into this case until the preconditions above hold.
                     CoreTypes.CoreMsg fallback = CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId);
-                    FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(sendIdDelayAsync);
-                    FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(tryWorkAsync(work, fallback));
+                    FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(u => SendId()));
+                    FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CoreCmdBody(work, fallback));
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
                         global::Elmish.Cmd.OfAsync.result<CoreTypes.CoreMsg>(
-                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(orFallbackAsync(fallback, guarded))));
+                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new RunWithFallback(fallback, guarded))));
                 }
 
                 case 8: // begin connect to device
@@ -216,9 +216,9 @@ namespace WelsaRen
                     Guid deviceId = beginConnect.Item;
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
                             .Invoke(ServerBridgeMsg.NewConnectToDevice(
-                                OptionModule.Map<Shared.TokenResult, string>(tokenText, model.Token),
+                                OptionModule.Map<Shared.TokenResult, string>(GetToken.Instance, model.ceh),
                                 deviceId)));
                 }
 
@@ -233,7 +233,7 @@ namespace WelsaRen
                     // checked or changed here.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
                             .Invoke(ServerBridgeMsg.NewPeerConnected(signedMsg)));
                 }
 
@@ -247,13 +247,13 @@ namespace WelsaRen
                             new PrintfFormat<FSharpFunc<Shared.BridgeConnectionState, FSharpFunc<Shared.BridgeConnectionState, Unit>>, TextWriter, Unit, Unit, Tuple<Shared.BridgeConnectionState, Shared.BridgeConnectionState>>("%A %A"));
                     // The new state and the current one are printed together, so repeated notices
                     // of the same state still show up in the console.
-                    FSharpFunc<Shared.BridgeConnectionState, Shared.BridgeConnectionState>.InvokeFast<Unit>(print, connState, model.ConnectionState);
+                    FSharpFunc<Shared.BridgeConnectionState, Shared.BridgeConnectionState>.InvokeFast<Unit>(print, connState, model.cec);
                     // Transition handling runs only on a real change. A repeated notice of the
                     // current state returns the model with no commands, so the transition commands
                     // are not run twice.
-                    if (!connState.Equals(model.ConnectionState))
+                    if (!connState.Equals(model.cec))
                     {
-                        return bridgeConnectionStateChange(model, connState, null);
+                        return bsv(model, connState, null);
                     }
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
@@ -266,7 +266,7 @@ namespace WelsaRen
                     string publicKey = response.publicKey;
                     string encryptedGroupId = response.encryptedGroupId;
                     // Both strings must decode as URI-safe base64. The decoded bytes are used only
-                    // as a check, and localGroupCommand still receives the original encrypted
+                    // as a check, and JoinLocalGroupCmd still receives the original encrypted
                     // string.
                     FSharpOption<byte[]> publicKeyBytes = Shared.Security.FromURIBase64(publicKey);
                     FSharpOption<byte[]> groupIdBytes = Shared.Security.FromURIBase64(encryptedGroupId);
@@ -277,7 +277,7 @@ namespace WelsaRen
                         return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                             model,
                             FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Cons(
-                                localGroupCommand(model, encryptedGroupId),
+                                new JoinLocalGroupCmd(model, encryptedGroupId),
                                 FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty));
                     }
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
@@ -294,15 +294,15 @@ namespace WelsaRen
                     // ignored, and connectionId is passed through as given.
                     if (Shared.Security.FromURIBase64(publicKey) != null)
                     {
-                        FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(encryptDelayAsync);
+                        FSharpAsync<CoreTypes.CoreMsg> work = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(DefaultCmdBody.Instance);
                         // On failure the identical EncryptLocalGroup request is re-dispatched,
                         // with the same key and connection id.
                         CoreTypes.CoreMsg fallback = CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewEncryptLocalGroup(publicKey, connectionId));
-                        FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(tryWorkAsync(work, fallback));
+                        FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CoreCmdBody(work, fallback));
                         return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                             model,
                             global::Elmish.Cmd.OfAsync.result<CoreTypes.CoreMsg>(
-                                ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(orFallbackAsync(fallback, guarded))));
+                                ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new RunWithFallback(fallback, guarded))));
                     }
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
@@ -314,28 +314,28 @@ namespace WelsaRen
                     // are copied from the current model, and no commands follow.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         new CoreTypes.CoreModel(
-                            model.keypair,
-                            model.ActivePeers,
-                            model.ConnectionHistory,
-                            model.ConnectionState,
-                            model.Hub,
-                            model.id_Completion,
-                            model.offer_Completion,
-                            model.currentPeer,
-                            model.Token,
-                            model.description_Recieved,
-                            model.candidate_Recieved,
-                            model.description_Sent,
-                            model.candidate_Sent,
-                            model.candidates,
-                            model.DataChannelOpen,
-                            model.connectedToGroup,
+                            model.cdz,
+                            model.cea,
+                            model.ceb,
+                            model.cec,
+                            model.ced,
+                            model.cee,
+                            model.cef,
+                            model.ceg,
+                            model.ceh,
+                            model.cei,
+                            model.cej,
+                            model.cek,
+                            model.cel,
+                            model.cem,
+                            model.cen,
+                            model.ceo,
                             true),
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
             // This is reached only for tags without a case above. Every listed case returns before
             // this line.
-            return defaultBridgeMessageUpdate(msg, model, null);
+            return bsj(msg, model, null);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace WelsaRen
                     if (rtcDataChannelBase.ReadyState.Equals(WebRTC.RTCDataChannelState.Open, LanguagePrimitives.GenericEqualityComparer))
                     {
                         rtcDataChannelBase = dataChannelOption.Value;
-                        FSharpAsync<Unit> fSharpAsync = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new aak(model, rtcDataChannelBase));
+                        FSharpAsync<Unit> fSharpAsync = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new SendHelloBody(model, rtcDataChannelBase));
                         // This is started fire-and-forget, outside the update result. The returned
                         // command list stays empty whether or not it runs.
                         FSharpAsync.Start(fSharpAsync, null);
@@ -61,7 +61,7 @@ namespace WelsaRen
                 var channel = receivedDataChannel.item2;
                 // The entry for this peer id is passed through Change with a function built around
                 // the new channel. No other part of the model changes and no commands are emitted.
-                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Change(peerId.Id, new aaj(new aai(channel))), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
+                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Change(peerId.Id, new MapPeer(new SetDataChannel(channel))), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
             }
 
             if (rTCConfigMsg is RTCConfigMsg.DataChannelOpened)
@@ -75,7 +75,7 @@ namespace WelsaRen
             var remotePeerId = connectionStateChanged.item;
             // Commands are derived from the peer's entry when one exists. An unknown peer id
             // yields an empty command list.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), OptionModule.DefaultValue(FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty, OptionModule.Map(new aag(remotePeerId), OptionModule.Bind(aah.bwt, MapModule.TryFind(remotePeerId.Id, model.cea)))));
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), OptionModule.DefaultValue(FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty, OptionModule.Map(new ChannelSetup(remotePeerId), OptionModule.Bind(PeerDataChannel.Instance, MapModule.TryFind(remotePeerId.Id, model.cea)))));
         }
 
 
@@ -85,7 +85,7 @@ namespace WelsaRen
             WebRTC.PeerMsg.Hello hello = (WebRTC.PeerMsg.Hello)peerMsg;
             var config = hello.item;
             PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string> printfFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Hello from %s");
-            PrintfModule.PrintFormatLineToTextWriter(Console.Out, printfFormat).Invoke(config.chn);
+            PrintfModule.PrintFormatLineToTextWriter(Console.Out, printfFormat).Invoke(config.Name);
 
 
             var f = model.cea.TryFind(peerId.Id);
@@ -215,11 +215,11 @@ namespace WelsaRen
                                     // Array.find throws when no record field of IPeerAPI matches
                                     // requestName, so the request name must match a field of that
                                     // record.
-                                    PropertyInfo propertyInfo = ArrayModule.Find(new aal(requestName), FSharpType.GetRecordFields(typeof(IPeerAPI), null));
+                                    PropertyInfo propertyInfo = ArrayModule.Find(new FieldNameEquals(requestName), FSharpType.GetRecordFields(typeof(IPeerAPI), null));
                                     // The request is not run here. A single command is returned
                                     // carrying the model, callback id, raw args, peer, channel and
                                     // matched field, and the runtime executes it.
-                                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(new aap<a>(model, callBackId, a3, peer, dataChannel, propertyInfo), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
+                                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(new HandleCallbackBody<a>(model, callBackId, a3, peer, dataChannel, propertyInfo), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
                                 }
                             }
                         }
@@ -295,7 +295,7 @@ namespace WelsaRen
         {
             // Delay defers the work until the async is run. The channel, stream and inbox are not
             // touched when this method is called.
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new abh(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new GuardedReceiveStep(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt));
         }
 
         internal static FSharpAsync<a> btd<a>(CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, Streams.IStream readFileStream, FSharpMailboxProcessor<string> inbox, FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
@@ -305,6 +305,70 @@ namespace WelsaRen
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CoreState.abz<a>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer));
         }
 
+        /// <summary>
+        /// One turn of the send loop: waits for a ReadRequest (JSON start and length) from the
+        /// inbox, sends that range of readFileStream as packets of at most transferRequest.cdc
+        /// bytes, each led by the 8-byte little-endian file position of its payload, then loops
+        /// through btd. A request that does not decode, or has a negative start or length, sends
+        /// nothing. A read of 0 bytes (end of file) ends the range early.
+        /// </summary>
+        [Serializable]
+        internal sealed class abz<a> : FSharpFunc<Unit, FSharpAsync<a>>
+        {
+            public CoreTypes.TransferRequest transferRequest;
+            public FSharpFunc<byte[], FSharpAsync<Unit>> send;
+            public Streams.IStream readFileStream;
+            public FSharpMailboxProcessor<string> inbox;
+            public FSharpRef<long> totalBytesRead;
+            public byte[] slidingBuffer;
+
+            internal abz(CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, Streams.IStream readFileStream, FSharpMailboxProcessor<string> inbox, FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+            {
+                this.transferRequest = transferRequest;
+                this.send = send;
+                this.readFileStream = readFileStream;
+                this.inbox = inbox;
+                this.totalBytesRead = totalBytesRead;
+                this.slidingBuffer = slidingBuffer;
+            }
+
+            public override FSharpAsync<a> Invoke(Unit unitVar)
+            {
+                FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+                return builder.Bind<string, a>(inbox.Receive(null), FuncConvert.FromFunc<string, FSharpAsync<a>>(msg =>
+                {
+                    FSharpAsync<Unit> sendRange = builder.Zero();
+                    FSharpResult<ReadRequest, string> decoded = Thoth.Json.Net.Decode.fromString(Thoth.Json.Net.Decode.Auto.generateDecoder<ReadRequest>(null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra)), msg);
+                    if (decoded.IsOk && decoded.ResultValue.cdd >= 0 && decoded.ResultValue.cde >= 0)
+                    {
+                        long endPosition = decoded.ResultValue.cdd + decoded.ResultValue.cde;
+                        FSharpRef<bool> endOfFile = new FSharpRef<bool>(false);
+                        readFileStream.Position = decoded.ResultValue.cdd;
+                        HasMoreToRead hasMoreToRead = new HasMoreToRead(readFileStream, endPosition);
+                        sendRange = builder.While(FuncConvert.FromFunc<bool>(() => !endOfFile.contents && hasMoreToRead.Invoke(null)), builder.Delay<Unit>(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ =>
+                        {
+                            long position = readFileStream.Position;
+                            byte[] tBuf = new byte[(int)Math.Min(8 + endPosition - position, transferRequest.cdc)];
+                            for (int i = 0; i < 8; i++)
+                                tBuf[i] = (byte)((ulong)position >> (8 * i));
+                            return builder.Bind<int, Unit>(readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8), FuncConvert.FromFunc<int, FSharpAsync<Unit>>(read =>
+                            {
+                                if (read <= 0)
+                                {
+                                    endOfFile.contents = true;
+                                    return builder.Zero();
+                                }
+                                // A short read sends only the bytes read, so the peer never gets
+                                // bytes that are not in the file.
+                                byte[] packet = read < tBuf.Length - 8 ? ArrayModule.Truncate(8 + read, tBuf) : tBuf;
+                                return new SendChunk(send, totalBytesRead, packet).Invoke(null);
+                            }));
+                        })));
+                    }
+                    return builder.Bind<Unit, a>(sendRange, FuncConvert.FromFunc<Unit, FSharpAsync<a>>(_ => btd<a>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer)));
+                }));
+            }
+        }
 
     }
 }

@@ -96,8 +96,8 @@ namespace WelsaRen
                             // Change with an option mapper rewrites the peer only when its key is
                             // present. An unknown peer id leaves the map as it was, and no entry
                             // is created.
-                            FSharpFunc<Peer, Peer> f = new BuildApi1(api);
-                            var ff = new OptionMap(f);
+                            FSharpFunc<Peer, Peer> f = new SetPeerApi(api);
+                            var ff = new MapPeerOption(f);
                             peers = peers.Change(key, ff);
                             CoreModel _model = new CoreModel(keys, peers, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
                                                             model.cen, model.ceo, model.cep);
@@ -126,8 +126,8 @@ namespace WelsaRen
                             var newModel26 = new CoreModel(model.cdz, model.cea, model.ceb, BridgeConnectionState.InitialState, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>.Some(wsHub), model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
                                                             model.cen, model.ceo, model.cep);
                             var checkHubStatus = CoreMsg.CheckHubStatus;
-                            var hubWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(RegisterHubDelay.Instance);
-                            var hubRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RegisterHubRetry(checkHubStatus, hubWork));
+                            var hubWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(WaitThenCheckHub.Instance);
+                            var hubRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new GuardedCommand(checkHubStatus, hubWork));
                             // The batched command starts with the start step, then checks hub
                             // status through the run and retry builders. Each builder wraps the
                             // next one, so the order of construction matters.
@@ -135,8 +135,8 @@ namespace WelsaRen
                                             ListModule.OfArray(new[]
                                             {
                                                 cmd41,
-                                                Cmd.OfAsyncWith.result(RegisterHubStart.Instance,
-                                                    ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RegisterHubRun(checkHubStatus, hubRetry)))
+                                                Cmd.OfAsyncWith.result(StartAsync.Instance,
+                                                    ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new TimedCommand(checkHubStatus, hubRetry)))
                                             }));
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
@@ -149,7 +149,7 @@ namespace WelsaRen
                             // Creates one command per known peer so every connected peer learns
                             // the new name. With no peers the batch is empty.
                             var cmd3 = Cmd.batch<IEnumerable<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>, CoreMsg>(
-                                            SeqModule.Map(PeerNameCmd.Instance, peers2));
+                                            SeqModule.Map(PeerDataChannelOpened.Instance, peers2));
 
                             // The device-name request is only sent when ceh holds a token. It is
                             // started as fire-and-forget: its result is ignored, and any failure
@@ -172,7 +172,7 @@ namespace WelsaRen
                             var onSuccess = loginAttempt._onSuccess;
                             var onFail = loginAttempt._onFail;
                             var loginRequest = loginAttempt.Item1;
-                            var loginWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginWork(model, onSuccess, onFail, loginRequest));
+                            var loginWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginBody(model, onSuccess, onFail, loginRequest));
 
                             // cem is set to true while the login is running. This case does not
                             // clear it again; whatever result the login run produces has to do
@@ -184,11 +184,11 @@ namespace WelsaRen
                             // this order against the NewLoginAttempt signature before copying or
                             // changing it.
                             var retryLogin = CoreMsg.NewLoginAttempt(loginRequest, onFail, onSuccess);
-                            var loginRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginRetry(loginWork, retryLogin));
+                            var loginRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new SafeLogin(loginWork, retryLogin));
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>
-                                (newModerl2, Cmd.OfAsyncWith.result(LoginStart.Instance,
-                                    ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginRun(retryLogin, loginRetry))));
+                                (newModerl2, Cmd.OfAsyncWith.result(StartAsync.Instance,
+                                    AsyncPrimitives.MakeAsync<CoreMsg>(new TryWithCatch<CoreMsg>(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunWithTimeout(loginRetry)), new TimeoutErrorHandler(retryLogin)))));
                             break;
 
                         case CoreMsg.Tags.HardReset:
@@ -230,7 +230,7 @@ namespace WelsaRen
                             // re-adding a path with a new id leaves the old id still pointing at
                             // that path in cei.
                             var _model12 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, OptionModule.Map<TokenResult, TokenResult>(
-                                new BindAccessblityLevel(fileId, sharemembers), model.ceh), model.cei.Add(fileId, absPath), model.cej.Add(absPath, fileId),
+                                FuncConvert.FromFunc<TokenResult, TokenResult>(tokenResult => withShareMembers(fileId, sharemembers, tokenResult)), model.ceh), model.cei.Add(fileId, absPath), model.cej.Add(absPath, fileId),
                                 model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep);
                             // This side effect runs before the tuple is returned, so cdq sees the
                             // new cei even if later code throws.
@@ -264,7 +264,7 @@ namespace WelsaRen
                         case CoreMsg.Tags.HandlePings:
                             // Inactive peers are removed first. The ping handler then runs only
                             // for peers that survive the filter.
-                            var peersAfter = MapModule.Filter(ActivePeerFilter.Instance, model.cea);
+                            var peersAfter = MapModule.Filter(FuncConvert.FromFunc<string, Peer, bool>(isPeerAlive), model.cea);
 
                             if(peersAfter.Count != model.cea.Count)
                             {
@@ -275,20 +275,20 @@ namespace WelsaRen
                             // The pings are sent while the handler reads the old model. Only the
                             // cea field differs from the newPongModel built just after this, so
                             // that difference does not affect the handler.
-                            MapModule.Iterate(new PeerPingHandler(model), peersAfter);
+                            MapModule.Iterate(FuncConvert.FromAction<string, Peer>((key, peer) => pingPeer(model, key, peer)), peersAfter);
 
                             var newPongModel = new CoreModel(model.cdz, peersAfter, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, 
                                                             model.cem, model.cen, model.ceo, model.cep);
 
                             var msgP = CoreMsg.HandlePings;
-                            var after = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(HandlePingsDelay.Instance);
-                            var enviroCmd = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new HandlePingsRetry(msgP, after));
+                            var after = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(DelayedPing.Instance);
+                            var enviroCmd = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CmdWithDefault(msgP, after));
 
                             // Schedules the next HandlePings through the start, run and retry
                             // builders, which keeps pings repeating as long as each call returns
                             // this command.
-                            var runCmd = Cmd.OfAsyncWith.result(HandlePingsStart.Instance,
-                                            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new HandlePingsRun(msgP, enviroCmd)));
+                            var runCmd = Cmd.OfAsyncWith.result(StartAsync.Instance,
+                                            AsyncPrimitives.MakeAsync<CoreMsg>(new ChildTryWith(msgP, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunAsChild(enviroCmd)))));
 
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,

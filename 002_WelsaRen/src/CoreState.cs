@@ -44,7 +44,7 @@ namespace WelsaRen
         internal static FSharpEvent<Tuple<CoreModel, Exception>> errorEvents { get; } =
             new FSharpEvent<Tuple<CoreModel, Exception>>();
 
-        internal static ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClientProxy { get; } = Remoting.createApi<CoreTypes.CoreModel, CoreTypes.CoreMsg>();
+        internal static ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClientProxy { get; } = new CoreState.CoreClient();
 
 
         public static FSharpFunc<EventType, Unit> logEvent { get; set; }
@@ -66,7 +66,7 @@ namespace WelsaRen
         {
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<a>(FuncConvert.FromFunc<Unit, FSharpAsync<a>>(_arg1 =>
             {
-                return searchLoopBody<a>(inbox, currentSearchString);
+                return new SearchLoop<a>(inbox, currentSearchString).Invoke(null);
             }));
         }
 
@@ -142,7 +142,9 @@ namespace WelsaRen
         {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
 
-            return CoreMsg.NewAsyncUpdate(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg4 =>
+            // The update keeps the model and runs the attempt as a command.
+            return CoreMsg.NewAsyncUpdate(FuncConvert.FromFunc<CoreModel, Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>>(m => new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(m,
+                Elmish.Cmd.OfAsyncWith.result<CoreMsg>(FuncConvert.FromAction<FSharpAsync<Unit>>(computation => FSharpAsync.StartImmediate(computation, null)), builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg4 =>
             {
                 return builder.TryWith<CoreMsg>(builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg5 =>
                 {
@@ -171,7 +173,7 @@ namespace WelsaRen
                 {
                     return logErrorAndFallBack(defaultCmd, e);
                 }));
-            }));
+            }))))));
         }
 
 
@@ -313,7 +315,7 @@ namespace WelsaRen
                     // the async always completes with unit.
                     return builder.TryWith<Unit>(builder.Delay<Unit>(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_arg1 =>
                     {
-                        return NewDevicesToMount(model, loginToken, m);
+                        return new rg(model, loginToken).Invoke(m);
                     })), FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(e =>
                     {
                         logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));

@@ -37,8 +37,8 @@ namespace WelsaRen
             {
                 // Delay defers building aCmd's work until the async actually executes, so
                 // exceptions thrown while building it are also caught by the handler that follows.
-                FSharpAsync<CoreTypes.CoreMsg> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>)new CoreState.uf(aCmd));
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>((FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>)new CoreState.ui(defaultCmd, computation));
+                FSharpAsync<CoreTypes.CoreMsg> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>)new CoreState.ReturnCmd(aCmd));
+                return CoreState.withDefaultOnError(defaultCmd, computation);
             }
         }
 
@@ -171,9 +171,9 @@ namespace WelsaRen
             public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
             {
                 // Returning Some means every exception is handled here; no error is re-raised past
-                // this point, and the recovery async comes from bsh with the default command and
+                // this point, and the recovery async comes from HandleCmdErrorWithRetry with the default command and
                 // the exception.
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.bsh(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.HandleCmdErrorWithRetry(defaultCmd, edi));
             }
         }
 

@@ -1480,6 +1480,40 @@ namespace WelsaRen
         [CompilationMapping(SourceConstructFlags.Field, 0, 1)]
         public string Item2 => item2;
       }
+
+      /// <summary>
+      /// What the core raises on a proxy client's server (CoreState.currentClients): uploadChunk
+      /// carries one encoded IPC message, its chunk number and the client's id.
+      /// </summary>
+      [Serializable]
+      [CompilationMapping(SourceConstructFlags.SumType)]
+      public sealed class CoreServerEvents
+      {
+        internal readonly string item1;
+        internal readonly int item2;
+        internal readonly Guid item3;
+
+        internal CoreServerEvents(string item1, int item2, Guid item3)
+        {
+          this.item1 = item1;
+          this.item2 = item2;
+          this.item3 = item3;
+        }
+
+        public int Tag => 0;
+
+        [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
+        public static CoreServerEvents uploadChunk(string item1, int item2, Guid item3) => new CoreServerEvents(item1, item2, item3);
+
+        [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+        public string Item1 => item1;
+
+        [CompilationMapping(SourceConstructFlags.Field, 0, 1)]
+        public int Item2 => item2;
+
+        [CompilationMapping(SourceConstructFlags.Field, 0, 2)]
+        public Guid Item3 => item3;
+      }
     }
 
     [Serializable]

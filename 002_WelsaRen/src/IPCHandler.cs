@@ -15,13 +15,26 @@ namespace WelsaRen
     {
       internal readonly FSharpFunc<byte[], FSharpAsync<bool>> send;
 
+      internal readonly FSharpFunc<Unit, ReadOnlyMemory<byte>> receive;
+
       internal readonly IDisposable transport;
 
       public readonly BlockingCollection<CoreTypes.IPCTypes.IPCClientMessage> receiveQueue = new BlockingCollection<CoreTypes.IPCTypes.IPCClientMessage>();
 
-      public IPCHandler(FSharpFunc<byte[], FSharpAsync<bool>> send, IDisposable transport)
+      /// <summary>
+      /// A send-only channel: what comes back from the proxy arrives on the shared server channel.
+      /// </summary>
+      public IPCHandler(FSharpFunc<byte[], FSharpAsync<bool>> send, IDisposable transport) : this(send, null, transport)
+      {
+      }
+
+      /// <summary>
+      /// A channel that also reads the other end's replies (a stream channel read by IPCStream).
+      /// </summary>
+      public IPCHandler(FSharpFunc<byte[], FSharpAsync<bool>> send, FSharpFunc<Unit, ReadOnlyMemory<byte>> receive, IDisposable transport)
       {
         this.send = send;
+        this.receive = receive;
         this.transport = transport;
       }
 
@@ -29,6 +42,12 @@ namespace WelsaRen
       /// True once the bytes are written to the channel.
       /// </summary>
       public FSharpAsync<bool> Send(byte[] bytes) => send.Invoke(bytes);
+
+      /// <summary>
+      /// The next message from the other end; waits until one arrives. Only for a handler built
+      /// with a receive function.
+      /// </summary>
+      public ReadOnlyMemory<byte> Receive() => receive.Invoke(null);
 
       public void Dispose()
       {

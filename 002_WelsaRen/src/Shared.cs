@@ -297,6 +297,14 @@ namespace Shared
       [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
       get => _unique_Folder;
     }
+
+    internal static readonly EntryMetadata _unique_File = new EntryMetadata(1);
+
+    public static EntryMetadata File
+    {
+      [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
+      get => _unique_File;
+    }
   }
 
   [Serializable]

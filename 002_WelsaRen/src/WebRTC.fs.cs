@@ -3728,6 +3728,14 @@ namespace WelsaRen
           }
           return onMessage;
         }
+        set
+        {
+          if (Volatile.Read(ref initState) < 1)
+          {
+            LanguagePrimitives.IntrinsicFunctions.FailInit();
+          }
+          WebRTC.AttachMessageHandler(this, value, null);
+        }
       }
 
       public FSharpFunc<Unit, Unit> OnOpen

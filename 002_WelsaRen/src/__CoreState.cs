@@ -26,8 +26,8 @@ namespace WelsaRen
 
             public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
             {
-                FSharpAsync<CoreTypes.CoreMsg> delayedRunner = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CoreState.aab(runner));
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.aae(defaultCmd, delayedRunner));
+                FSharpAsync<CoreTypes.CoreMsg> delayedRunner = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CoreState.StartChildRunner(runner));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.TryWithDefault(defaultCmd, delayedRunner));
             }
         }
 
@@ -250,7 +250,7 @@ namespace WelsaRen
                 // reflection before being called on the raw result.
                 MethodInfo unboxMethod = typeof(CoreTypes.AsyncMethods).GetMethod("Unbox", BindingFlags.Static | BindingFlags.Public).MakeGenericMethod(new Type[] { resultType });
                 FSharpAsync<object> call = (FSharpAsync<object>)unboxMethod.Invoke(null, new object[] { rawResult });
-                FSharpAsync<FSharpResult<object, Exception>> catched = CoreTypes.cbg<object>(call);
+                FSharpAsync<FSharpResult<object, Exception>> catched = CoreTypes.catchResult<object>(call);
                 FSharpFunc<FSharpResult<object, Exception>, FSharpAsync<Unit>> sendResult = new SendCallbackResult(model, callbackId, dataChannel, propertyInfo);
                 return AsyncPrimitives.MakeAsync<Unit>(new BindCallbackResult(catched, sendResult));
             }

@@ -54,7 +54,7 @@ namespace WelsaRen
       {
         PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string> resultFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Parsed the share guid: %s");
         PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, resultFormat).Invoke(result.ToString());
-        FSharpOption<string> key = model.guidToRoot.TryFind(result);
+        FSharpOption<string> key = model.cei.TryFind(result);
         FSharpOption<FSharpMap<Guid, ShareMember>> fsharpOption = allSharingWith.TryFind(result);
         Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>> value = new Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>(key, fsharpOption);
         FSharpOption<string> fsharpOption2;
@@ -71,7 +71,7 @@ namespace WelsaRen
             PrintfFormat<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>, TextWriter, Unit, Unit, Tuple<string, FSharpMap<Guid, ShareMember>>> format = new PrintfFormat<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>, TextWriter, Unit, Unit, Tuple<string, FSharpMap<Guid, ShareMember>>>("Found the mapped path and sharing with: %s and %A");
             FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>> fsharpFunc = PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>>(Console.Out, format);
             fsharpFunc.Invoke(value3).Invoke(value2);
-            long num = SetModule.Fold<Guid, long>(new PeerAPI.AccumulatePermission(value2), 0L, peer.permissions);
+            long num = SetModule.Fold<Guid, long>(new PeerAPI.AccumulatePermission(value2), 0L, peer.ccx);
             PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long> resultFormat2 = new PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long>("Effective permissions: %i");
             PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<long, Unit>>(Console.Out, resultFormat2).Invoke(num);
             string arg = value3.TrimEnd('/');
@@ -116,8 +116,8 @@ namespace WelsaRen
       '/'
       }, StringSplitOptions.RemoveEmptyEntries));
       PrintfFormat<FSharpFunc<FSharpSet<Guid>, Unit>, TextWriter, Unit, Unit, FSharpSet<Guid>> resultFormat2 = new PrintfFormat<FSharpFunc<FSharpSet<Guid>, Unit>, TextWriter, Unit, Unit, FSharpSet<Guid>>("Peer permissions: %A");
-      PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpSet<Guid>, Unit>>(Console.Out, resultFormat2).Invoke(peer.permissions);
-      FSharpOption<FSharpMap<Guid, FSharpMap<Guid, ShareMember>>> arg = OptionModule.Map<TokenResult, FSharpMap<Guid, FSharpMap<Guid, ShareMember>>>(PeerAPI.GetSharingWith.Instance, model.starkToken);
+      PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpSet<Guid>, Unit>>(Console.Out, resultFormat2).Invoke(peer.ccx);
+      FSharpOption<FSharpMap<Guid, FSharpMap<Guid, ShareMember>>> arg = OptionModule.Map<TokenResult, FSharpMap<Guid, FSharpMap<Guid, ShareMember>>>(PeerAPI.GetSharingWith.Instance, model.ceh);
       if (arg != null)
       {
         FSharpMap<Guid, FSharpMap<Guid, ShareMember>> sharingWith = arg.Value;
@@ -150,7 +150,7 @@ namespace WelsaRen
     }
     internal static FSharpAsync<bool> movePath(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, CoreTypes.PeerPathOperations pathOp, Unit unitVar)
     {
-      CoreTypes.PeerPathOperations.Move move2 = (CoreTypes.PeerPathOperations.Move)pathOp;
+      CoreTypes.PeerPathOperations move2 = pathOp;
       string pathTo = move2._pathTo;
       string pathFrom = move2._pathFrom;
       CoreTypes.PeerEntryType entryType = move2._entryType;
@@ -170,14 +170,14 @@ namespace WelsaRen
           if ((item4 & 9L) == 9L && (item & 6L) == 6L)
           {
             FSharpAsync<Unit> moveTask;
-            if (entryType.Equals(CoreTypes.PeerEntryType.File, LanguagePrimitives.GenericEqualityComparer))
+            if (entryType.Tag == CoreTypes.PeerEntryType.Tags.File)
             {
-              FSharpAsync<Unit> fsharpAsync = coreClient.Model.peerDiskService.MoveFile(item3, item2);
+              FSharpAsync<Unit> fsharpAsync = PeerAPI.peerDiskService.MoveFile(item3, item2);
               moveTask = AsyncPrimitives.MakeAsync<Unit>(new PeerAPI.BindMoveFile(fsharpAsync, PeerAPI.AfterMoveFile.Instance));
             }
             else
             {
-              FSharpAsync<Unit> fsharpAsync2 = coreClient.Model.peerDiskService.MoveDirectory(item3, item2);
+              FSharpAsync<Unit> fsharpAsync2 = PeerAPI.peerDiskService.MoveDirectory(item3, item2);
               moveTask = AsyncPrimitives.MakeAsync<Unit>(new PeerAPI.BindMoveDirectory(fsharpAsync2, PeerAPI.AfterMoveDirectory.Instance));
             }
             FSharpAsync<bool> fsharpAsync3 = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(PeerAPI.MoveResult.Instance);
@@ -206,7 +206,7 @@ namespace WelsaRen
     internal static FSharpAsync<CoreTypes.Peer> reconnectPeer(CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, Device device, DateTime beginOn, Exception e)
     {
       FSharpAsync<Unit> fsharpAsync;
-      FSharpOption<CoreTypes.Peer> fsharpOption = coreClient.Model.peers.TryFind(device.PublicKey);
+      FSharpOption<CoreTypes.Peer> fsharpOption = coreClient.Model.cea.TryFind(device.PublicKey);
       FSharpOption<CoreTypes.Peer> found;
       CoreTypes.Peer value;
       FSharpAsync<Unit> fsharpAsync2;
@@ -214,7 +214,7 @@ namespace WelsaRen
       {
         found = fsharpOption;
         value = found.Value;
-        coreClient.Dispatch(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(value.id)));
+        coreClient.Dispatch(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(value.ccr)));
         fsharpAsync2 = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
       }
       else
@@ -300,5 +300,519 @@ namespace WelsaRen
         return num2;
       }
     }
+    /// <summary>
+    /// Sharing needs read (bit 1) or write (bit 2), the same test the transfer of a file makes.
+    /// </summary>
+    internal static bool canRead(long permissions)
+    {
+      return (permissions & 1L) == 1L || (permissions & 2L) == 2L;
+    }
+    /// <summary>
+    /// One page of the entries under a shared path of this device, named by the path the peer
+    /// asked for. sortby "size" or "date" sorts by length or last write, anything else by name;
+    /// pages count from 0. Fails when the path is not shared with the peer.
+    /// </summary>
+    internal static FSharpList<Tuple<string, EntryMetadata>> listLocalEntries(CoreTypes.Peer peer, CoreTypes.CoreModel model, string path, int pageSize, string filter, string sortby, bool isAsc, bool recursive, int currentPage)
+    {
+      FSharpOption<Tuple<Guid, long, string>> mapped = PeerAPI.pathMapper(peer, model, path);
+      if (mapped == null || !PeerAPI.canRead(mapped.Value.Item2))
+      {
+        throw new UnauthorizedAccessException("Not shared: " + path);
+      }
+      string root = mapped.Value.Item3;
+      IEnumerable<FileSystemInfo> entries = new DirectoryInfo(root).EnumerateFileSystemInfos("*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+      if (!string.IsNullOrEmpty(filter))
+      {
+        entries = entries.Where(e => e.Name.Contains(filter, StringComparison.OrdinalIgnoreCase));
+      }
+      Func<FileSystemInfo, IComparable> key;
+      if (string.Equals(sortby, "size", StringComparison.OrdinalIgnoreCase))
+      {
+        key = e => e is FileInfo f ? f.Length : 0L;
+      }
+      else if (string.Equals(sortby, "date", StringComparison.OrdinalIgnoreCase))
+      {
+        key = e => e.LastWriteTimeUtc;
+      }
+      else
+      {
+        key = e => e.Name;
+      }
+      IEnumerable<FileSystemInfo> sorted = isAsc ? entries.OrderBy(key) : entries.OrderByDescending(key);
+      IEnumerable<Tuple<string, EntryMetadata>> page = sorted.Skip(currentPage * pageSize).Take(pageSize).Select(e => new Tuple<string, EntryMetadata>(path.TrimEnd('/') + "/" + Path.GetRelativePath(root, e.FullName).Replace('\\', '/'), e is DirectoryInfo ? EntryMetadata.Folder : EntryMetadata.File));
+      return ListModule.OfSeq(page);
+    }
+    /// <summary>
+    /// The peer of the device once its channel is open and its Hello has come (the test the
+    /// mounts use for a direct connection); polls the model every 500 ms until deadline, then
+    /// fails with cause as the inner exception.
+    /// </summary>
+    internal static FSharpAsync<CoreTypes.Peer> waitForPeer(CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, Device device, DateTime deadline, Exception cause)
+    {
+      return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<CoreTypes.Peer>>(unitVar =>
+      {
+        FSharpOption<CoreTypes.Peer> found = coreClient.Model.cea.TryFind(device.PublicKey);
+        if (found != null && found.Value.cct != null && found.Value.ccv != null && found.Value.ccv.Value.ReadyState.IsOpen)
+        {
+          return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(found.Value);
+        }
+        if (DateTime.Now > deadline)
+        {
+          throw new TimeoutException(device.Name + " is not connected", cause);
+        }
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(FSharpAsync.Sleep(500), FuncConvert.FromFunc<Unit, FSharpAsync<CoreTypes.Peer>>(unitVar0 => PeerAPI.waitForPeer(coreClient, device, deadline, cause)));
+      }));
+    }
+    /// <summary>
+    /// Moves on this device's own disk: the mapped paths (cei) are absolute local paths, and no
+    /// file system the core mounts can move.
+    /// </summary>
+    internal static PeerAPI.DiskService peerDiskService { get; } = new PeerAPI.DiskService();
+    [Serializable]
+    internal sealed class DiskService
+    {
+      public FSharpAsync<Unit> MoveFile(string pathFrom, string pathTo)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new PeerAPI.MoveOnDisk(pathFrom, pathTo, false));
+      }
+      public FSharpAsync<Unit> MoveDirectory(string pathFrom, string pathTo)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new PeerAPI.MoveOnDisk(pathFrom, pathTo, true));
+      }
+    }
+    [Serializable]
+    internal sealed class MoveOnDisk : FSharpFunc<Unit, FSharpAsync<Unit>>
+    {
+      public string pathFrom;
+      public string pathTo;
+      public bool directory;
+      [DebuggerNonUserCode]
+      internal MoveOnDisk(string pathFrom, string pathTo, bool directory)
+      {
+        this.pathFrom = pathFrom;
+        this.pathTo = pathTo;
+        this.directory = directory;
+      }
+      public override FSharpAsync<Unit> Invoke(Unit unitVar)
+      {
+        if (this.directory)
+        {
+          Directory.Move(this.pathFrom, this.pathTo);
+        }
+        else
+        {
+          File.Move(this.pathFrom, this.pathTo);
+        }
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+      }
+    }
+    [Serializable]
+    internal sealed class BindMoveFile : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+    {
+      public FSharpAsync<Unit> computation;
+      public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
+      [DebuggerNonUserCode]
+      internal BindMoveFile(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
+      {
+        this.computation = computation;
+        this.binder = binder;
+      }
+      public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
+      {
+        return AsyncPrimitives.Bind<Unit, Unit>(ctxt, this.computation, this.binder);
+      }
+    }
+    [Serializable]
+    internal sealed class AfterMoveFile : FSharpFunc<Unit, FSharpAsync<Unit>>
+    {
+      [DebuggerNonUserCode]
+      internal AfterMoveFile()
+      {
+      }
+      public override FSharpAsync<Unit> Invoke(Unit unitVar)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+      }
+      internal static readonly PeerAPI.AfterMoveFile Instance = new PeerAPI.AfterMoveFile();
+    }
+    [Serializable]
+    internal sealed class BindMoveDirectory : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+    {
+      public FSharpAsync<Unit> computation;
+      public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
+      [DebuggerNonUserCode]
+      internal BindMoveDirectory(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
+      {
+        this.computation = computation;
+        this.binder = binder;
+      }
+      public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
+      {
+        return AsyncPrimitives.Bind<Unit, Unit>(ctxt, this.computation, this.binder);
+      }
+    }
+    [Serializable]
+    internal sealed class AfterMoveDirectory : FSharpFunc<Unit, FSharpAsync<Unit>>
+    {
+      [DebuggerNonUserCode]
+      internal AfterMoveDirectory()
+      {
+      }
+      public override FSharpAsync<Unit> Invoke(Unit unitVar)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+      }
+      internal static readonly PeerAPI.AfterMoveDirectory Instance = new PeerAPI.AfterMoveDirectory();
+    }
+    [Serializable]
+    internal sealed class MoveResult : FSharpFunc<Unit, FSharpAsync<bool>>
+    {
+      [DebuggerNonUserCode]
+      internal MoveResult()
+      {
+      }
+      public override FSharpAsync<bool> Invoke(Unit unitVar)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(true);
+      }
+      internal static readonly PeerAPI.MoveResult Instance = new PeerAPI.MoveResult();
+    }
+    [Serializable]
+    internal sealed class ContinueAfterMove : FSharpFunc<Unit, FSharpAsync<bool>>
+    {
+      public FSharpAsync<bool> computation;
+      [DebuggerNonUserCode]
+      internal ContinueAfterMove(FSharpAsync<bool> computation)
+      {
+        this.computation = computation;
+      }
+      public override FSharpAsync<bool> Invoke(Unit unitVar)
+      {
+        return this.computation;
+      }
+    }
+    [Serializable]
+    internal sealed class BindMove : FSharpFunc<AsyncActivation<bool>, AsyncReturn>
+    {
+      public FSharpAsync<Unit> computation;
+      public FSharpFunc<Unit, FSharpAsync<bool>> binder;
+      [DebuggerNonUserCode]
+      internal BindMove(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<bool>> binder)
+      {
+        this.computation = computation;
+        this.binder = binder;
+      }
+      public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)
+      {
+        return AsyncPrimitives.Bind<bool, Unit>(ctxt, this.computation, this.binder);
+      }
+    }
+    /// <summary>
+    /// The move is refused: false.
+    /// </summary>
+    [Serializable]
+    internal sealed class MoveNotPermitted : FSharpFunc<AsyncActivation<bool>, AsyncReturn>
+    {
+      [DebuggerNonUserCode]
+      internal MoveNotPermitted()
+      {
+      }
+      public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)
+      {
+        return ctxt.OnSuccess(false);
+      }
+      internal static readonly PeerAPI.MoveNotPermitted Instance = new PeerAPI.MoveNotPermitted();
+    }
+    [Serializable]
+    internal sealed class MovePathNotMapped : FSharpFunc<AsyncActivation<bool>, AsyncReturn>
+    {
+      [DebuggerNonUserCode]
+      internal MovePathNotMapped()
+      {
+      }
+      public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)
+      {
+        return ctxt.OnSuccess(false);
+      }
+      internal static readonly PeerAPI.MovePathNotMapped Instance = new PeerAPI.MovePathNotMapped();
+    }
+    [Serializable]
+    internal sealed class ErrorResult : FSharpFunc<AsyncActivation<bool>, AsyncReturn>
+    {
+      [DebuggerNonUserCode]
+      internal ErrorResult()
+      {
+      }
+      public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)
+      {
+        return ctxt.OnSuccess(false);
+      }
+      internal static readonly PeerAPI.ErrorResult Instance = new PeerAPI.ErrorResult();
+    }
+    /// <summary>
+    /// IPeerAPI.ListEntries served to the peer: (path, pageSize, filter, sortby, isAsc, recursive,
+    /// currentPage).
+    /// </summary>
+    [Serializable]
+    internal sealed class ApiHandler1 : FSharpFunc<Tuple<string, int, string, string, bool, bool, int>, FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>>>
+    {
+      public CoreTypes.Peer peer;
+      public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
+      [DebuggerNonUserCode]
+      internal ApiHandler1(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      {
+        this.peer = peer;
+        this.coreClient = coreClient;
+      }
+      public override FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>> Invoke(Tuple<string, int, string, string, bool, bool, int> args)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>>>(unitVar =>
+          ExtraTopLevelOperators.DefaultAsyncBuilder.Return(PeerAPI.listLocalEntries(this.peer, this.coreClient.Model, args.Item1, args.Item2, args.Item3, args.Item4, args.Item5, args.Item6, args.Item7))));
+      }
+    }
+    /// <summary>
+    /// IPeerAPI.MovePath served to the peer; a failed move answers false.
+    /// </summary>
+    [Serializable]
+    internal sealed class ApiHandler2 : FSharpFunc<CoreTypes.PeerPathOperations, FSharpAsync<bool>>
+    {
+      public CoreTypes.Peer peer;
+      public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
+      [DebuggerNonUserCode]
+      internal ApiHandler2(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      {
+        this.peer = peer;
+        this.coreClient = coreClient;
+      }
+      public override FSharpAsync<bool> Invoke(CoreTypes.PeerPathOperations pathOp)
+      {
+        FSharpAsync<bool> move = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<bool>>(unitVar => PeerAPI.movePath(this.peer, this.coreClient, pathOp, null)));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.TryWith(move, FuncConvert.FromFunc<Exception, FSharpAsync<bool>>(PeerAPI.handleError));
+      }
+    }
+    /// <summary>
+    /// IPeerAPI.FileExists served to the peer: false for a path not shared with it.
+    /// </summary>
+    [Serializable]
+    internal sealed class ApiHandler3 : FSharpFunc<string, FSharpAsync<bool>>
+    {
+      public CoreTypes.Peer peer;
+      public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
+      [DebuggerNonUserCode]
+      internal ApiHandler3(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      {
+        this.peer = peer;
+        this.coreClient = coreClient;
+      }
+      public override FSharpAsync<bool> Invoke(string path)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<bool>>(unitVar =>
+        {
+          FSharpOption<Tuple<Guid, long, string>> mapped = PeerAPI.pathMapper(this.peer, this.coreClient.Model, path);
+          return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(mapped != null && PeerAPI.canRead(mapped.Value.Item2) && File.Exists(mapped.Value.Item3));
+        }));
+      }
+    }
+    /// <summary>
+    /// IPeerAPI.Ping served to the peer: answers with this device's name.
+    /// </summary>
+    [Serializable]
+    internal sealed class ApiHandler4 : FSharpFunc<Unit, FSharpAsync<string>>
+    {
+      public CoreTypes.Peer peer;
+      public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
+      [DebuggerNonUserCode]
+      internal ApiHandler4(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      {
+        this.peer = peer;
+        this.coreClient = coreClient;
+      }
+      public override FSharpAsync<string> Invoke(Unit unitVar)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<string>>(unitVar0 => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(this.coreClient.Model.cef)));
+      }
+    }
+    /// <summary>
+    /// Waits for the device's peer to come back, within twice the default timeout counted from
+    /// when the connection was first tried; past that the first failure is the inner exception.
+    /// </summary>
+    [Serializable]
+    internal sealed class ReconnectBody : FSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>>
+    {
+      public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
+      public Device device;
+      public DateTime beginOn;
+      public Exception e;
+      [DebuggerNonUserCode]
+      internal ReconnectBody(CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, Device device, DateTime beginOn, Exception e)
+      {
+        this.coreClient = coreClient;
+        this.device = device;
+        this.beginOn = beginOn;
+        this.e = e;
+      }
+      public override FSharpAsync<CoreTypes.Peer> Invoke(Unit unitVar)
+      {
+        PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>> format = new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>>("Reconnecting to %s: %s");
+        FSharpFunc<string, string>.InvokeFast(PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, FSharpFunc<string, Unit>>>(Console.Out, format), this.device.Name, this.e.Message);
+        return PeerAPI.waitForPeer(this.coreClient, this.device, this.beginOn.AddMilliseconds(2 * CoreState.DEFAULT_TIMEOUT), this.e);
+      }
+    }
+    [Serializable]
+    internal sealed class ReconnectContinuation : FSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>>
+    {
+      public FSharpAsync<CoreTypes.Peer> computation;
+      [DebuggerNonUserCode]
+      internal ReconnectContinuation(FSharpAsync<CoreTypes.Peer> computation)
+      {
+        this.computation = computation;
+      }
+      public override FSharpAsync<CoreTypes.Peer> Invoke(Unit unitVar)
+      {
+        return this.computation;
+      }
+    }
+    [Serializable]
+    internal sealed class ReconnectBind : FSharpFunc<AsyncActivation<CoreTypes.Peer>, AsyncReturn>
+    {
+      public FSharpAsync<Unit> computation;
+      public FSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>> binder;
+      [DebuggerNonUserCode]
+      internal ReconnectBind(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>> binder)
+      {
+        this.computation = computation;
+        this.binder = binder;
+      }
+      public override AsyncReturn Invoke(AsyncActivation<CoreTypes.Peer> ctxt)
+      {
+        return AsyncPrimitives.Bind<CoreTypes.Peer, Unit>(ctxt, this.computation, this.binder);
+      }
+    }
+    /// <summary>
+    /// Asks the peer's API for page currentPage; a full page goes on with the next one.
+    /// </summary>
+    [Serializable]
+    internal sealed class ListEntriesBody : FSharpFunc<Unit, global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>
+    {
+      public FSharpAsync<CoreTypes.Peer> peerTask;
+      public string path;
+      public int pageSize;
+      public string filter;
+      public string sortby;
+      public bool isAsc;
+      public bool recursive;
+      public int currentPage;
+      [DebuggerNonUserCode]
+      internal ListEntriesBody(FSharpAsync<CoreTypes.Peer> peerTask, string path, int pageSize, string filter, string sortby, bool isAsc, bool recursive, int currentPage)
+      {
+        this.peerTask = peerTask;
+        this.path = path;
+        this.pageSize = pageSize;
+        this.filter = filter;
+        this.sortby = sortby;
+        this.isAsc = isAsc;
+        this.recursive = recursive;
+        this.currentPage = currentPage;
+      }
+      public override global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>> Invoke(Unit unitVar)
+      {
+        Tuple<string, int, string, string, bool, bool, int> args = new Tuple<string, int, string, string, bool, bool, int>(this.path, this.pageSize, this.filter, this.sortby, this.isAsc, this.recursive, this.currentPage);
+        FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>> page = ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(this.peerTask, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>>>(peer => peer.ccw.ListEntries.Invoke(args)));
+        return AsyncSeqExtensions.asyncSeq.Bind(page, FuncConvert.FromFunc<FSharpList<Tuple<string, EntryMetadata>>, global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(entries =>
+          entries.IsEmpty || entries.Length < this.pageSize
+            ? AsyncSeq.ofSeq<Tuple<string, EntryMetadata>>(entries)
+            : AsyncSeq.append<Tuple<string, EntryMetadata>>(AsyncSeq.ofSeq<Tuple<string, EntryMetadata>>(entries), PeerAPI.listEntries(this.peerTask, this.path, this.pageSize, this.filter, this.sortby, this.isAsc, this.recursive, this.currentPage + 1))));
+      }
+    }
+    /// <summary>
+    /// The peer of the device that holds the share, once connected; if it does not come within
+    /// the default timeout it is dropped and waited for again (reconnectPeer).
+    /// </summary>
+    [Serializable]
+    internal sealed class ConnectSharedPeer : FSharpFunc<Unit, FSharpAsync<CoreTypes.Peer>>
+    {
+      public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
+      public SharedWithMe share;
+      public Device device;
+      [DebuggerNonUserCode]
+      internal ConnectSharedPeer(CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, SharedWithMe share, Device device)
+      {
+        this.coreClient = coreClient;
+        this.share = share;
+        this.device = device;
+      }
+      public override FSharpAsync<CoreTypes.Peer> Invoke(Unit unitVar)
+      {
+        DateTime beginOn = DateTime.Now;
+        FSharpAsync<CoreTypes.Peer> connect = PeerAPI.waitForPeer(this.coreClient, this.device, beginOn.AddMilliseconds(CoreState.DEFAULT_TIMEOUT), null);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.TryWith(connect, FuncConvert.FromFunc<Exception, FSharpAsync<CoreTypes.Peer>>(e => PeerAPI.reconnectPeer(this.coreClient, this.device, beginOn, e)));
+      }
+    }
+    /// <summary>
+    /// A share on another device: paths go unchanged to that device's API ("/shareId/..."), which
+    /// maps them on its side.
+    /// </summary>
+    [Serializable]
+    internal sealed class SharedFileSystem : IFileSystem
+    {
+      public SharedWithMe share;
+      public FSharpAsync<CoreTypes.Peer> peer;
+      [DebuggerNonUserCode]
+      internal SharedFileSystem(SharedWithMe share, FSharpAsync<CoreTypes.Peer> peer)
+      {
+        this.share = share;
+        this.peer = peer;
+      }
+      public string Root => "/" + this.share.ShareId.ToString();
+      public string Name()
+      {
+        return this.share.Name;
+      }
+      public FSharpAsync<bool> FileExists(string path)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(this.peer, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<bool>>(p => p.ccw.FileExists.Invoke(path)));
+      }
+      /// <summary>
+      /// The peer's API carries no file contents, and no code here streams a peer's file.
+      /// </summary>
+      public FSharpAsync<Streams.IStream> OpenFile(string path)
+      {
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Streams.IStream>>(unitVar =>
+        {
+          throw new NotSupportedException("Opening a file of " + this.share.Name + " is not supported: " + path);
+        }));
+      }
+    }
+  }
+  /// <summary>
+  /// The API a peer holds until a proxy to it is built (CoreMsg.BuildApi): nothing reaches the
+  /// other device through it, so every call fails.
+  /// </summary>
+  [CompilationMapping(SourceConstructFlags.Module)]
+  public static class PeerAPIImplementation
+  {
+    internal static FSharpFunc<a, FSharpAsync<b>> notConnected<a, b>(string name)
+    {
+      return FuncConvert.FromFunc<a, FSharpAsync<b>>(arg => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<b>>(unitVar =>
+      {
+        throw new InvalidOperationException(name + ": no API proxy to this peer");
+      })));
+    }
+    public static CoreTypes.IPeerAPI emptyProxy { get; } = new CoreTypes.IPeerAPI(
+      PeerAPIImplementation.notConnected<Tuple<string, int, string, string, bool, bool, int>, FSharpList<Tuple<string, EntryMetadata>>>("ListEntries"),
+      PeerAPIImplementation.notConnected<CoreTypes.PeerPathOperations, bool>("MovePath"),
+      PeerAPIImplementation.notConnected<string, bool>("FileExists"),
+      PeerAPIImplementation.notConnected<Unit, string>("Ping"));
+  }
+}
+namespace StartupCode
+{
+  internal static class PeerAPI
+  {
+    /// <summary>
+    /// The length of a Guid in its text form, xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx.
+    /// </summary>
+    internal static int guidLength = Guid.Empty.ToString().Length;
+    internal static Guid storedGuid;
   }
 }

@@ -231,3 +231,17 @@ namespace SIPSorcery.Net
     public override void Destroy() => connection.Close();
   }
 }
+
+namespace WebRTCImplementation
+{
+  /// <summary>
+  /// The "native" peer connection that init selects when the UseNative setting is on: here the same
+  /// loopback connection.
+  /// </summary>
+  public class NDRTCPeerConnection : SIPSorcery.Net.RTCPeerConnection
+  {
+    public NDRTCPeerConnection() : base(null)
+    {
+    }
+  }
+}
