@@ -72,6 +72,6 @@ public class StringStorageTests
         var again = CoreTypes.createFileStringStorage(file);
         Assert.Equal("Laptop", again.cdn.Invoke("Name"));
         again.cdp.Invoke("Name");
-        Assert.ThrowsAny<IOException>(() => CoreTypes.createFileStringStorage(file).cdn.Invoke("Name"));
+        Assert.Null(CoreTypes.createFileStringStorage(file).cdn.Invoke("Name"));
     }
 }

@@ -192,6 +192,7 @@ namespace WelsaRen
                             break;
 
                         case CoreMsg.Tags.HardReset:
+                        case CoreMsg.Tags.Restart:
                             // The disposable in ced is disposed before the state is rebuilt,
                             // because init starts from cee alone and would otherwise drop the only
                             // reference to it.
@@ -203,6 +204,7 @@ namespace WelsaRen
                             break;
 
                         case CoreMsg.Tags.ShowPopup:
+                        case CoreMsg.Tags.NoOpResponse:
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
                                 Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, FSharpList
@@ -240,6 +242,7 @@ namespace WelsaRen
                             break;
 
                         case CoreMsg.Tags.ResetRegistrationAttempt:
+                        case CoreMsg.Tags.CheckHubStatus:
                             // The reset only happens while the connection is still in InitialState
                             // and there is a disposable to release. The hub is then disposed,
                             // cleared to null and registration is started again. In every other

@@ -47,7 +47,7 @@ namespace WelsaRen
         internal static ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClientProxy { get; } = new CoreState.CoreClient();
 
 
-        public static FSharpFunc<EventType, Unit> logEvent { get; set; }
+        public static FSharpFunc<EventType, Unit> logEvent { get; set; } = SendEvent.Instance;
         internal static AppDomain currentDomain { get; } = AppDomain.CurrentDomain;
 
         /// <summary>
@@ -135,45 +135,12 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// Builds an AsyncUpdate that sleeps wait(attemptNum) ms and reruns cmd under timeout; once
-        /// attemptNum exceeds timesToRetry it yields defaultCmd instead.
+        /// Builds an AsyncUpdate that sleeps wait(attemptNum) ms and reruns cmd under timeout; a
+        /// negative timesToRetry retries without limit, otherwise defaultCmd follows the last try.
         /// </summary>
         internal static CoreMsg retryUpdate(int timesToRetry, FSharpFunc<int, int> wait, CoreMsg defaultCmd, int timeout, FSharpAsync<CoreMsg> cmd, int attemptNum)
         {
-            var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-
-            // The update keeps the model and runs the attempt as a command.
-            return CoreMsg.NewAsyncUpdate(FuncConvert.FromFunc<CoreModel, Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>>(m => new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(m,
-                Elmish.Cmd.OfAsyncWith.result<CoreMsg>(FuncConvert.FromAction<FSharpAsync<Unit>>(computation => FSharpAsync.StartImmediate(computation, null)), builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg4 =>
-            {
-                return builder.TryWith<CoreMsg>(builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg5 =>
-                {
-                    return builder.TryWith<CoreMsg>(builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg6 =>
-                    {
-                        if (attemptNum > timesToRetry)
-                        {
-                            return builder.Return<CoreMsg>(defaultCmd);
-                        }
-                        else
-                        {
-                            var arg60 = wait.Invoke(attemptNum);
-                            return builder.Bind<Unit, CoreMsg>(FSharpAsync.Sleep(arg60), FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg7 =>
-                            {
-                                // RunSynchronously blocks the calling thread for up to timeout ms
-                                // and throws TimeoutException on expiry, which the handlers turn
-                                // into defaultCmd.
-                                return builder.Return<CoreMsg>(FSharpAsync.RunSynchronously<CoreMsg>(cmd, FSharpOption<int>.Some(timeout), null));
-                            }));
-                        }
-                    })), FuncConvert.FromFunc<Exception, FSharpAsync<CoreMsg>>(e =>
-                    {
-                        return logErrorAndDefault(defaultCmd, e);
-                    }));
-                })), FuncConvert.FromFunc<Exception, FSharpAsync<CoreMsg>>(e =>
-                {
-                    return logErrorAndFallBack(defaultCmd, e);
-                }));
-            }))))));
+            return CoreMsg.NewAsyncUpdate(new ps(timesToRetry, wait, defaultCmd, timeout, cmd, attemptNum));
         }
 
 

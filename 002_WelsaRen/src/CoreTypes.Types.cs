@@ -1212,7 +1212,7 @@ namespace WelsaRen
       /// </summary>
       public FSharpMap<Guid, string> GetMappedPaths()
       {
-        var decoded = Decode.fromString(Decode.Auto.generateDecoder<FSharpMap<Guid, string>>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), cdn.Invoke("MappedPaths"));
+        var decoded = Decode.fromString(Decode.Auto.generateDecoder<FSharpMap<Guid, string>>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), cdn.Invoke("MappedPaths") ?? "");
         return decoded.IsOk ? decoded.ResultValue : MapModule.Empty<Guid, string>();
       }
 

@@ -150,10 +150,9 @@ namespace WelsaRen
             object locker = new object();
             return new StringStorage(FSharpFunc<string, string>.FromConverter(key =>
             {
-                // Reading a key that was never written throws, since File.ReadAllText requires the
-                // file to exist.
+                // A key that was never written reads as null.
                 lock (locker)
-                    return File.ReadAllText($"{file}.{key}");
+                    return File.Exists($"{file}.{key}") ? File.ReadAllText($"{file}.{key}") : null;
             }), FSharpFunc<string, FSharpFunc<string, Unit>>.FromConverter(key => FSharpFunc<string, Unit>.FromConverter(value =>
             {
                 lock (locker)

@@ -44,6 +44,36 @@ namespace Streams
     public override FSharpAsync<Unit> SetLengthAsync(long length) => ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
   }
 
+  /// <summary>
+  /// A local file opened as an IStream.
+  /// </summary>
+  [Serializable]
+  public sealed class STREAM : IStream
+  {
+    internal readonly System.IO.FileStream stream;
+
+    public STREAM(System.IO.FileStream stream)
+    {
+      this.stream = stream;
+    }
+
+    public override long Position { get => stream.Position; set => stream.Position = value; }
+
+    public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => FSharpAsync.AwaitTask(stream.ReadAsync(buffer, offset, count));
+
+    public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) => FSharpAsync.AwaitTask(stream.WriteAsync(buffer, offset, count));
+
+    public override FSharpAsync<Unit> FlushAsync() => FSharpAsync.AwaitTask(stream.FlushAsync());
+
+    public override FSharpAsync<Unit> SetLengthAsync(long length)
+    {
+      stream.SetLength(length);
+      return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+    }
+
+    public override void Dispose() => stream.Dispose();
+  }
+
   [Serializable]
   [CompilationMapping(SourceConstructFlags.SumType)]
   public class ApplicationType

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Service;
 using static WelsaRen.CoreTypes;
@@ -10,6 +11,10 @@ namespace Bootstrap
 {
     internal static partial class ServiceWorkflows
     {
+        // The internet probe and the update downloads; the setting "DevSettingsWebsite" points both elsewhere.
+        internal static string website = "https://app.files.example";
+        internal static string downloads = "https://downloads.files.example";
+
         internal static void LogUnhandledError(Exception e)
         {
             WelsaRen.CoreState.logEvent.Invoke(Shared.EventType.NewError(e.Message, e.StackTrace));
@@ -20,7 +25,7 @@ namespace Bootstrap
         {
             Console.WriteLine("Waiting for internet connection...");
             await Task.Delay(10 * 1000);
-            await service.waitForInternet();
+            await FSharpAsync.StartAsTask(service.waitForInternet(), null, null);
         }
 
         internal static void LogUpdateDeleteError(Exception e)
@@ -48,14 +53,17 @@ namespace Bootstrap
         static async Task StartingWorkflow(WelsaRenService service, CancellationToken ct)
         {
             Console.WriteLine("Starting");
-            var currentDir = $"/Users/{WelsaRenMount.User}/.local/share/albevex";
+            var currentDir = $"/Users/{FQFS.User}/.local/share/albevex";
             if (!Directory.Exists(currentDir))
             {
                 Directory.CreateDirectory(currentDir);
             }
             Console.WriteLine($"Working Dir: {currentDir}");
             var storage = createFileStringStorage(Path.Combine(currentDir, "settings.json"));
-            await service.waitForInternet();
+            var devSettingsWebsite = storage.cdn.Invoke("DevSettingsWebsite");
+            if (!string.IsNullOrWhiteSpace(devSettingsWebsite))
+                website = downloads = devSettingsWebsite;
+            await FSharpAsync.StartAsTask(service.waitForInternet(), null, null);
             await StartWorkflowAsync(service, ct, storage);
         }
 
@@ -93,7 +101,7 @@ namespace Bootstrap
                 FuncConvert.FromFunc<string, bool>(_ => false),
                 deviceType,
                 deviceInfo);
-            Console.WriteLine(dependencies.DeviceInfo);
+            Console.WriteLine(dependencies.cdy);
 
             var coreClient = WelsaRen.CoreClient.createCoreClient<Dependencies, CoreModel, CoreMsg>(
                 dependencies,
@@ -118,7 +126,7 @@ namespace Bootstrap
                 ((IDisposable)coreClient).Dispose();
                 Console.WriteLine("Stopped");
             };
-            var mount = new WelsaRenMount(coreClient);
+            var mount = new FQFS(coreClient);
             mount.Mount();
             Console.WriteLine("Mounted");
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>
@@ -135,7 +143,7 @@ namespace Bootstrap
         {
             try
             {
-                var response = await new HttpClient().GetAsync("https://app.files.example");
+                var response = await new HttpClient().GetAsync(website);
                 if (response.IsSuccessStatusCode)
                 {
                     Console.WriteLine("Internet connection established.");
@@ -144,7 +152,7 @@ namespace Bootstrap
                 {
                     Console.WriteLine("Waiting for internet connection...");
                     await Task.Delay(10 * 1000);
-                    await service.waitForInternet();
+                    await FSharpAsync.StartAsTask(service.waitForInternet(), null, null);
                 }
             }
             catch (Exception e)
@@ -187,7 +195,7 @@ namespace Bootstrap
                     RuntimeInformation.ProcessArchitecture == Architecture.X64 ? "x64" :
                     RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" :
                     throw new Exception("Architecture not supported");
-                var apiEndpoint = $"https://downloads.files.example/{os}/{architecture}/latest/version.txt";
+                var apiEndpoint = $"{downloads}/{os}/{architecture}/latest/version.txt";
 
                 var currentExeDir = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory!.FullName;
                 string servicePath;
@@ -206,7 +214,7 @@ namespace Bootstrap
                 }
                 Console.WriteLine($"Service Location: {servicePath}");
 
-                var zipUrl = $"https://downloads.files.example/{os}/{architecture}/latest/package.zip";
+                var zipUrl = $"{downloads}/{os}/{architecture}/latest/package.zip";
                 using var client = new HttpClient();
                 var latestVersion = await client.GetStringAsync(apiEndpoint);
                 await ProcessVersion(service, storage, servicePath, zipUrl, client, latestVersion);
@@ -224,14 +232,14 @@ namespace Bootstrap
             Console.WriteLine($"Current Version: {currentVersion}");
             Console.WriteLine($"Latest Version: {latestVersion}");
 
-            var lastUpdatePath = storage.Get.Invoke("LastUpdatePath");
+            var lastUpdatePath = storage.cdn.Invoke("LastUpdatePath");
             if (!string.IsNullOrEmpty(lastUpdatePath) && lastUpdatePath.StartsWith(Path.GetTempPath()) && Directory.Exists(lastUpdatePath))
             {
                 try
                 {
                     Console.WriteLine("Deleting last update");
                     Directory.Delete(lastUpdatePath, true);
-                    storage.Set.Invoke("LastUpdatePath").Invoke("");
+                    storage.cdo.Invoke("LastUpdatePath").Invoke("");
                 }
                 catch (Exception e)
                 {
@@ -250,17 +258,17 @@ namespace Bootstrap
         {
             if (!string.Equals(latestVersion, currentVersion))
             {
-                var lastUpdate = storage.Get.Invoke("LastUpdate");
-                var lastUpdateOn = long.TryParse(storage.Get.Invoke("LastUpdateOn"), out var ticks)
+                var lastUpdate = storage.cdn.Invoke("LastUpdate");
+                var lastUpdateOn = long.TryParse(storage.cdn.Invoke("LastUpdateOn"), out var ticks)
                     ? new DateTime(ticks)
                     : DateTime.MinValue;
                 if (!string.Equals(lastUpdate, latestVersion) || lastUpdateOn.AddDays(1) < DateTime.Now)
                 {
-                    storage.Set.Invoke("LastUpdate").Invoke(latestVersion);
-                    storage.Set.Invoke("LastUpdateOn").Invoke(DateTime.Now.Ticks.ToString());
+                    storage.cdo.Invoke("LastUpdate").Invoke(latestVersion);
+                    storage.cdo.Invoke("LastUpdateOn").Invoke(DateTime.Now.Ticks.ToString());
                     var tmpDir = Directory.CreateDirectory(
                             Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
-                    storage.Set.Invoke("LastUpdatePath").Invoke(tmpDir.FullName);
+                    storage.cdo.Invoke("LastUpdatePath").Invoke(tmpDir.FullName);
                     var zipUrlStream = await client.GetStreamAsync(zipUrl);
                     await ExtractUpdate(service, servicePath, tmpDir, zipUrlStream);
                 }
@@ -302,7 +310,7 @@ namespace Bootstrap
             process.StartInfo.WorkingDirectory = tmpDir.FullName;
             process.StartInfo.FileName = updaterScriptTmpPath;
             process.StartInfo.ArgumentList.Add(servicePath);
-            process.StartInfo.ArgumentList.Add(WelsaRenMount.User);
+            process.StartInfo.ArgumentList.Add(FQFS.User);
             Console.WriteLine("Starting");
             process.Start();
             Console.WriteLine("Started");

@@ -17,6 +17,12 @@ public partial class FQFS : IDisposable
 {
     internal object fileProviderManager = null;
 
+    internal WelsaRen.CoreTypes.ICoreClient<WelsaRen.CoreTypes.CoreModel, WelsaRen.CoreTypes.CoreMsg> coreClient;
+
+    public FQFS(WelsaRen.CoreTypes.ICoreClient<WelsaRen.CoreTypes.CoreModel, WelsaRen.CoreTypes.CoreMsg> coreClient) {
+        this.coreClient = coreClient;
+    }
+
     public static string User {get;set;} = "";
 
     public WelsaRen.CoreTypes.CoreModel Model

@@ -37,9 +37,14 @@ public static partial class Program
         services.AddHostedService<WelsaRenService>();
     }
 
-    public static int main(string[] args) {
+    internal static IHostBuilder createHostBuilder(string[] args) =>
+        Host.CreateDefaultBuilder(args).UseWindowsService(ConfigureServiceName).ConfigureServices(ConfigureServices);
+
+    public static int Main(string[] args) {
         try
         {
+            // The user whose folders the service works in comes first, before "-t <name>".
+            FQFS.User = args.Length > 0 ? args[0] : "";
             // Test mode needs at least three arguments with "-t" at index 1. Index 2 is passed on
             // as the test selection.
             if (args.Length > 2 && string.Equals(args[1], "-t"))

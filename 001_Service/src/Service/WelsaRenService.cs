@@ -17,7 +17,11 @@ public class WelsaRenService : BackgroundService
 {
     internal IHostApplicationLifetime hostedLifetime;
     internal bool updating;
-    internal Dictionary<Guid, Tuple<IPublisher, ISubscriber>> clients;
+    internal Dictionary<Guid, Tuple<IPublisher, ISubscriber>> clients = new Dictionary<Guid, Tuple<IPublisher, ISubscriber>>();
+
+    public WelsaRenService(IHostApplicationLifetime hostedLifetime) {
+        this.hostedLifetime = hostedLifetime;
+    }
 
     /// <summary>
     /// ct is passed both to the workflow and as the StartAsTask cancellation token, so host
@@ -25,18 +29,18 @@ public class WelsaRenService : BackgroundService
     /// </summary>
     protected override Task ExecuteAsync(CancellationToken ct) {
         return FSharpAsync.StartAsTask(
-            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServiceWorkflows.DelayedWorkflow(this, ct)),
+            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => FSharpAsync.AwaitTask(ServiceWorkflows.DelayedWorkflow(this, ct)))),
             null,
             FSharpOption<CancellationToken>.Some(ct));
     }
 
     internal FSharpAsync<Unit> waitForInternet() {
         // Returns a cold workflow. Nothing runs until the caller starts or awaits it.
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServiceWorkflows.DelayedRetry(this));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => FSharpAsync.AwaitTask(ServiceWorkflows.DelayedRetry(this))));
     }
 
     internal void checkForUpdate(WelsaRen.CoreTypes.StringStorage storage) {
-        var check = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServiceWorkflows.AttemptUpdate(this, storage));
+        var check = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => FSharpAsync.AwaitTask(ServiceWorkflows.AttemptUpdate(this, storage))));
         // Fire-and-forget: this returns at once, and a failing update check never reaches the
         // caller.
         FSharpAsync.Start(check, null);
