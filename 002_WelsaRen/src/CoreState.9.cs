@@ -211,6 +211,16 @@ namespace WelsaRen
                                 <FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
                             break;
 
+                        case CoreMsg.Tags.RefreshFileBrowser:
+                            // Each path is browsed again through the VFS's browse handler, which
+                            // mounts what belongs under it.
+                            var browse = (msg as CoreMsg.RefreshFileBrowser).Item;
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, Cmd.OfAsyncWith.attempt(StartAsync.Instance, FuncConvert.FromFunc<Microsoft.FSharp.Core.Unit, FSharpAsync<Microsoft.FSharp.Core.Unit>>(_ =>
+                                    FSharpAsync.Ignore(FSharpAsync.Sequential(SeqModule.Map(FuncConvert.FromFunc<Tuple<string, bool>, FSharpAsync<Microsoft.FSharp.Core.Unit>>(p => FSharpFunc<Dependencies.VFS, string>.InvokeFast(model.cel.onBrowse, model.cel, p.Item1, p.Item2)), browse)))), null, FuncConvert.FromFunc<Exception, CoreMsg>(e => CoreMsg.NoOpResponse)));
+                            break;
+
                         case CoreMsg.Tags.ApiVersionIsCompatible:
                             var apiVersionCompatible = msg as CoreMsg.ApiVersionIsCompatible;
                             var isVersionCompatible = apiVersionCompatible.Item;

@@ -71,12 +71,12 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// Startup commands: start the hub connection from currentModel, then refresh the file
-        /// browser at the root path.
+        /// Startup commands: build the hub connection to the bridge and start it (RegisterHub hands
+        /// it to the model), then refresh the file browser at the root path.
         /// </summary>
         public static FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> registerHubCmd { get; } =
             FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(
-                FuncConvert.FromAction<FSharpFunc<CoreMsg, Unit>>(dispatch => currentModel.ced.Value.StartAsync()),
+                Fable.SignalR.Elmish.Cmd.SignalR.connect(np.buh, oh.buq).Head,
                 FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(
                     FuncConvert.FromAction<FSharpFunc<CoreMsg, Unit>>(dispatch => dispatch.Invoke(CoreMsg.NewRefreshFileBrowser(FSharpList<Tuple<string, bool>>.Cons(new Tuple<string, bool>("", true), FSharpList<Tuple<string, bool>>.Empty)))),
                     FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty));
@@ -210,9 +210,9 @@ namespace WelsaRen
             }
             else if (path.StartsWith(thisDevicePath))
             {
-                // Below this device's path, local drives are mounted only when this device's root
-                // is not already a key in mountedFS.
-                mountThisDevice = SeqModule.TryFind<KeyValuePair<string, Dependencies.MountedFileSystemInfo>>(FuncConvert.FromFunc<KeyValuePair<string, Dependencies.MountedFileSystemInfo>, bool>(a => a.Key == thisDevicePath), mountedFS) == null;
+                // Below this device's path, local drives are mounted only when nothing is mounted
+                // under this device's root yet.
+                mountThisDevice = SeqModule.TryFind<KeyValuePair<string, Dependencies.MountedFileSystemInfo>>(new IsUnderDevicePath(thisDevicePath), mountedFS) == null;
             }
             else
             {
@@ -224,14 +224,8 @@ namespace WelsaRen
             if (mountThisDevice)
             {
                 var devicesOnMounted = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.cee.cdt, model.cee.cdq.GetDrives()));
-                SeqModule.Iterate(FuncConvert.FromAction<Dependencies.IFileSystem>(d =>
-                {
-                    // The device's own root is skipped, so its mount entry is left untouched.
-                    if (!string.Equals(d.Root, thisDevicePath))
-                    {
-                        model.cel.Mount(d.Root, d, FSharpOption<TokenResult>.Some(loginToken), null, null);
-                    }
-                }), devicesOnMounted);
+                // Each drive is mounted under this device's path (MountDrive).
+                SeqModule.Iterate(new MountDrive(model, loginToken, thisDevicePath, devicesOnMounted), devicesOnMounted);
                 return builder.Zero();
             }
 
@@ -239,7 +233,7 @@ namespace WelsaRen
             // The search root mounts on refresh, or when it is not yet in mountedFS; otherwise an
             // existing search mount is kept.
             if (string.Equals(path, "/8ddcca43-3362-48cb-b076-bdd604e05722")
-                && (refresh || SeqModule.TryFind<KeyValuePair<string, Dependencies.MountedFileSystemInfo>>(FuncConvert.FromFunc<KeyValuePair<string, Dependencies.MountedFileSystemInfo>, bool>(a => a.Key == "/8ddcca43-3362-48cb-b076-bdd604e05722"), mountedFS) == null))
+                && (refresh || SeqModule.TryFind<KeyValuePair<string, Dependencies.MountedFileSystemInfo>>(IsUnderSharedRoot.Instance, mountedFS) == null))
             {
                 mountSearch = true;
             }

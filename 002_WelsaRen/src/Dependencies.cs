@@ -187,6 +187,7 @@ namespace WelsaRen
           if (mounts.ContainsKey(path))
             return false;
           mounts = mounts.Add(path, new MountedFileSystemInfo(fs, token, priority == null ? 0 : priority.Value, metadata));
+          Console.WriteLine($"Mount {path}" + (displayPaths.TryFind(path) is { } shown ? $" ({shown.Value})" : ""));
           return true;
         }
       }

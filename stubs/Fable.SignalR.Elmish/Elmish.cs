@@ -116,7 +116,8 @@ namespace Fable.SignalR.Elmish
           FuncConvert.FromAction<FSharpFunc<Msg, Unit>>(dispatch => { if (hub != null) hub.Value.Send(msg); }),
           FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty));
 
-      // Builds the hub from config, starts it, and hands it to the program as registerHub's message.
+      // Builds the hub from config, hands it to the program as registerHub's message, and starts it;
+      // a hub that fails to start is handed over all the same, so the program can try again.
       public static FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> connect<S, SF, ST, C, SS, Msg>(
         FSharpFunc<Elmish.Hub<S, C>, Msg> registerHub,
         FSharpFunc<Elmish.HubConnectionBuilder<S, SF, ST, C, SS, Msg>, Elmish.HubConnectionBuilder<S, SF, ST, C, SS, Msg>> config) =>
@@ -124,7 +125,8 @@ namespace Fable.SignalR.Elmish
           FuncConvert.FromAction<FSharpFunc<Msg, Unit>>(dispatch =>
           {
             Elmish.Hub<S, C> hub = config.Invoke(new Elmish.HubConnectionBuilder<S, SF, ST, C, SS, Msg>()).Build(dispatch);
-            hub.StartAsync().ContinueWith(t => { if (!t.IsFaulted) dispatch.Invoke(registerHub.Invoke(hub)); });
+            dispatch.Invoke(registerHub.Invoke(hub));
+            hub.StartAsync().ContinueWith(t => { if (t.IsFaulted) Console.WriteLine($"Hub: {t.Exception.InnerException.Message}"); });
           }),
           FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
     }

@@ -92,7 +92,8 @@ namespace StandIn
 
     /// <summary>
     /// POST /api/IDefaultApi/{method}: 404 for a method not served, 400 for an argument that does
-    /// not decode, 500 if the handler throws, else 200 with the answer as JSON.
+    /// not decode, 500 if the handler throws (an ArgumentException, such as an unknown token, is
+    /// logged as its message only), else 200 with the answer as JSON.
     /// </summary>
     public async Task<IResult> Serve(string name, HttpRequest request)
     {
@@ -118,7 +119,7 @@ namespace StandIn
       }
       catch (Exception e)
       {
-        log.WriteLine($"api {name} failed: {e}");
+        log.WriteLine($"api {name} failed: {(e is ArgumentException ? e.Message : e.ToString())}");
         return Results.Text($"{name} failed: {e.Message}", "text/plain", statusCode: 500);
       }
       return Results.Text(answer, "application/json");

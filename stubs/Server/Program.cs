@@ -1,19 +1,32 @@
 // Stand-in for the product's server, which is not rebuilt here: a plain ASP.NET Core program bound
 // to 127.0.0.1 that serves only what the client calls, keeping its state in memory and computing
-// every answer from what it was sent. Now: the reachability probe (GET /) and the
-// /api/IDefaultApi/{method} calls of DefaultApi.cs.
+// every answer from what it was sent. Now: the reachability probe (GET /); the
+// /api/IDefaultApi/{method} calls of DefaultApi.cs: ApiVersion, Ticks, Event, Login (against the
+// accounts it was started with: registers the device, gives a token), GetDevicesForUser,
+// SetDeviceName; and the bridge hub at /socket/bridge (BridgeHub.cs): BridgeConnected on connect, a
+// signed PeerConnected verified against the device's key (IdSent, InitialPeers, NewPeer to the
+// account's other peers), PeerDisconnected, ICE candidates and descriptions passed between peers.
 //
-//   dotnet run --project stubs/Server -- [--urls http://127.0.0.1:5080] [--api-version 0.8.4124]
+//   dotnet run --project stubs/Server -- [--urls http://127.0.0.1:5080] [--api-version 0.8.4124] [--account alice:secret]...
 //
-// Tests start it in process: StandInServer.Start("http://127.0.0.1:0") gives the handle (Url, App,
-// State, Api, Settings); disposing the handle stops it.
+// Tests start it in process: StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Accounts =
+// { new("alice", "secret") } }) gives the handle (Url, App, State, Api, Settings); disposing the handle
+// stops it. State shows the accounts, the registered devices, the tokens, the hub's connections, the
+// accepted peers (Online) and the refused ones.
 using System.Net;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace StandIn
 {
+  /// <summary>
+  /// An account to start the server with: "--account USERNAME:PASSWORD".
+  /// </summary>
+  public sealed record AccountSetting(string Username, string Password);
+
   /// <summary>
   /// What the server is started with: the command line, or set by a test.
   /// </summary>
@@ -27,7 +40,7 @@ namespace StandIn
     /// </summary>
     public const string ClientApiVersion = "0.8.4124";
 
-    public const string Usage = "usage: Server [--urls http://127.0.0.1:PORT] [--api-version MAJOR.MINOR.BUILD]";
+    public const string Usage = "usage: Server [--urls http://127.0.0.1:PORT] [--api-version MAJOR.MINOR.BUILD] [--account USERNAME:PASSWORD]...";
 
     /// <summary>
     /// http://127.0.0.1:PORT (or localhost); port 0 takes a free port, read back from StandInServer.Url.
@@ -38,6 +51,11 @@ namespace StandIn
     /// The answer to ApiVersion.
     /// </summary>
     public string ApiVersion { get; set; } = ClientApiVersion;
+
+    /// <summary>
+    /// The accounts Login accepts, each created when the server starts (its trial begins then).
+    /// </summary>
+    public List<AccountSetting> Accounts { get; set; } = new List<AccountSetting>();
 
     /// <summary>
     /// Where the server prints its lines (each call, each event).
@@ -70,6 +88,16 @@ namespace StandIn
             break;
           case "--api-version":
             settings.ApiVersion = Value();
+            break;
+          case "--account":
+            var account = Value();
+            var colon = account.IndexOf(':');
+            if (colon <= 0 || colon == account.Length - 1)
+              throw new ArgumentException($"--account takes USERNAME:PASSWORD, not {account}");
+            var username = account.Substring(0, colon);
+            if (settings.Accounts.Any(a => a.Username == username))
+              throw new ArgumentException($"account {username} is given twice");
+            settings.Accounts.Add(new AccountSetting(username, account.Substring(colon + 1)));
             break;
           default:
             throw new ArgumentException($"unknown argument: {arg}");
@@ -139,9 +167,13 @@ namespace StandIn
       builder.Logging.SetMinimumLevel(LogLevel.Warning);
       // A port in use is told by the caller (Main prints one line), not as the host's stack trace.
       builder.Logging.AddFilter("Microsoft.Extensions.Hosting.Internal.Host", LogLevel.Critical);
+      var state = new ServerState();
+      foreach (var account in settings.Accounts)
+        state.AddAccount(account.Username, account.Password);
+      builder.Services.AddSingleton(new Bridge(state, log));
+      builder.Services.AddSignalR();
       var app = builder.Build();
 
-      var state = new ServerState();
       var api = new DefaultApi(log);
       api.Handle<Microsoft.FSharp.Core.Unit, string>("ApiVersion", _ => settings.ApiVersion);
       api.Handle<Microsoft.FSharp.Core.Unit, long>("Ticks", _ => DateTime.UtcNow.Ticks);
@@ -151,10 +183,33 @@ namespace StandIn
         log.WriteLine($"event {received}");
         return null;
       });
+      api.Handle<Tuple<Shared.LoginModel, Shared.DeviceRegistration>, FSharpResult<Shared.TokenResult, FSharpList<Shared.LoginError>>>("Login", argument =>
+      {
+        var result = state.Login(argument.Item1, argument.Item2, DateTime.UtcNow);
+        log.WriteLine(result.IsOk
+          ? $"login {argument.Item1.Username}: device {result.ResultValue.DeviceId} \"{argument.Item2.Name}\" ({argument.Item2.Platform}), trial days left {result.ResultValue.TrialDaysLeft}"
+          : $"login {argument.Item1.Username}: invalid credentials");
+        return result;
+      });
+      api.Handle<Tuple<string, FSharpOption<Guid>, FSharpList<Guid>>, FSharpMap<Guid, Shared.Device>>("GetDevicesForUser", argument =>
+      {
+        // The client always sends None for the Guid option (CoreState.cs, CoreState.27.cs); what
+        // Some would mean is not known, so it is only shown.
+        var devices = state.DevicesOf(argument.Item1, argument.Item3);
+        log.WriteLine($"devices{(argument.Item2 == null ? "" : $" (device {argument.Item2.Value})")}{(argument.Item3.IsEmpty ? "" : $" of [{string.Join(", ", argument.Item3)}]")}: {devices.Count} ({string.Join(", ", devices.Select(d => $"{d.Key} \"{d.Value.Name}\"{(d.Value.IsOnline ? " online" : "")}"))})");
+        return devices;
+      });
+      api.Handle<Tuple<string, Guid, string>, Unit>("SetDeviceName", argument =>
+      {
+        var device = state.RenameDevice(argument.Item1, argument.Item2, argument.Item3);
+        log.WriteLine($"device {device.Id} renamed \"{device.Name}\"");
+        return null;
+      });
 
       // The reachability probe the service waits on before it starts.
       app.MapGet("/", () => Results.Text("WelsaRen stand-in server\n"));
       app.MapPost("/api/IDefaultApi/{method}", (string method, HttpRequest request) => api.Serve(method, request));
+      app.MapHub<BridgeHub>(BridgeHub.Path);
 
       await app.StartAsync();
       var bound = app.Urls.First();
@@ -195,7 +250,7 @@ namespace StandIn
       }
       using (server)
       {
-        settings.Log.WriteLine($"Stand-in server listening on {server.Url} (API version {settings.ApiVersion}); Ctrl-C stops it");
+        settings.Log.WriteLine($"Stand-in server listening on {server.Url} (API version {settings.ApiVersion}; accounts: {(settings.Accounts.Count == 0 ? "none" : string.Join(", ", settings.Accounts.Select(a => a.Username)))}); Ctrl-C stops it");
         server.App.WaitForShutdown();
         settings.Log.WriteLine("Stand-in server stopped");
       }

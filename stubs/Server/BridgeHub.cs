@@ -1,0 +1,203 @@
+// The bridge hub of the stand-in server (see Program.cs), at /socket/bridge. The client
+// (stubs/Fable.SignalR.Elmish) invokes "Send" with a Shared.BridgeMessages.ServerBridgeMsg as Thoth
+// Auto JSON (int64 as strings, an ICE candidate object as plain JSON) and gets each
+// Shared.BridgeMessages.ClientBridgeMsg the same way through "Receive". A connection is told
+// BridgeConnected when it opens; it becomes a peer of its account once its signed PeerConnected is
+// verified against the device Login registered; peers of one account are told of each other and
+// pass each other ICE candidates and session descriptions.
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Newtonsoft.Json.Linq;
+using Shared;
+using Thoth.Json.Net;
+using static Shared.BridgeMessages;
+using static Shared.Client;
+
+namespace StandIn
+{
+  /// <summary>
+  /// What every BridgeHub (one per call) shares: the server's state and where it prints its lines.
+  /// </summary>
+  public sealed class Bridge
+  {
+    /// <summary>
+    /// How far the Ticks of a PeerConnected may be from the server's clock.
+    /// </summary>
+    public static readonly TimeSpan TicksTolerance = TimeSpan.FromMinutes(5);
+
+    /// <summary>
+    /// The coders of the hub's messages: int64 as strings, and an object (an ICE candidate) kept as
+    /// the JSON it came as (decoded to a JToken, encoded back the same).
+    /// </summary>
+    public static ExtraCoders Extra { get; } = Thoth.Json.Net.Extra.withCustom<object>(
+      FuncConvert.FromFunc<object, JToken>(o => o is JToken json ? json : o == null ? JValue.CreateNull() : JToken.FromObject(o)),
+      FuncConvert.FromFunc<string, FSharpFunc<JToken, FSharpResult<object, Tuple<string, ErrorReason>>>>(path => FuncConvert.FromFunc<JToken, FSharpResult<object, Tuple<string, ErrorReason>>>(json => FSharpResult<object, Tuple<string, ErrorReason>>.NewOk(json))),
+      Thoth.Json.Net.Extra.withInt64(Thoth.Json.Net.Extra.empty));
+
+    static readonly FSharpFunc<string, FSharpFunc<JToken, FSharpResult<ServerBridgeMsg, Tuple<string, ErrorReason>>>> decoder = Thoth.Json.Net.Decode.Auto.generateDecoder<ServerBridgeMsg>(null, FSharpOption<ExtraCoders>.Some(Extra));
+
+    public ServerState State { get; }
+
+    public TextWriter Log { get; }
+
+    public Bridge(ServerState state, TextWriter log)
+    {
+      State = state;
+      Log = log;
+    }
+
+    public static string Encode(ClientBridgeMsg msg) =>
+      Thoth.Json.Net.Encode.Auto.toString<ClientBridgeMsg>(0, msg, null, FSharpOption<ExtraCoders>.Some(Extra), null);
+
+    public static FSharpResult<ServerBridgeMsg, string> Decode(string json) => Thoth.Json.Net.Decode.fromString(decoder, json);
+
+    /// <summary>
+    /// Why a PeerConnected is refused, or null when it is accepted, with the session of its token.
+    /// Accepted: the token is one Login gave; the device it was given to has PeerId.Id as its public
+    /// key and is PeerId.DeviceId; Ticks is within TicksTolerance of nowUtc; and PeerSignature is
+    /// that key's Ed25519 signature of the MD5 of the message's JSON as the client signs it
+    /// (002_WelsaRen/src/CoreState.21.cs SignConnectionMsgAsync).
+    /// </summary>
+    public static string Refusal(ServerState state, Security.SignedMessage<ConnectionMsg> signed, DateTime nowUtc, out Session session)
+    {
+      session = null;
+      var msg = signed?.Message;
+      if (msg?.PeerId == null)
+        return "no message";
+      if (msg.Token == null)
+        return "no token";
+      var known = state.SessionOf(msg.Token.Value);
+      if (known == null)
+        return "unknown token";
+      var device = state.DeviceOf(known.DeviceId);
+      if (device == null || device.PublicKey != msg.PeerId.Id)
+        return "the key is not the token's device's";
+      if (msg.PeerId.DeviceId == null || msg.PeerId.DeviceId.Value != device.Id)
+        return "the device id is not the token's device";
+      if (!long.TryParse(msg.Ticks, out var ticks) || ticks < DateTime.MinValue.Ticks || ticks > DateTime.MaxValue.Ticks)
+        return $"ticks {msg.Ticks} do not parse";
+      if ((nowUtc - new DateTime(ticks, DateTimeKind.Utc)).Duration() > TicksTolerance)
+        return $"ticks {msg.Ticks} are not recent";
+      var signature = Security.FromURIBase64(signed.PeerSignature);
+      var publicKey = Security.FromURIBase64(msg.PeerId.Id);
+      if (signature == null || publicKey == null)
+        return "the signature or the key is not URI base64";
+      var json = Thoth.Json.Net.Encode.Auto.toString<ConnectionMsg>(4, msg, null, FSharpOption<ExtraCoders>.Some(WelsaRen.Config.extra), null);
+      var hash = WelsaRen.DependenciesImplementation.md5.Hash(json);
+      if (!FSharpAsync.RunSynchronously(WelsaRen.DependenciesImplementation.ed25519.Verify(signature.Value, hash, publicKey.Value), null, null))
+        return "bad signature";
+      session = known;
+      return null;
+    }
+  }
+
+  public sealed class BridgeHub : Hub
+  {
+    public const string Path = "/socket/bridge";
+
+    readonly Bridge bridge;
+
+    public BridgeHub(Bridge bridge)
+    {
+      this.bridge = bridge;
+    }
+
+    TextWriter Log => bridge.Log;
+
+    ServerState State => bridge.State;
+
+    string Id => Context.ConnectionId;
+
+    Task Tell(string connectionId, ClientBridgeMsg msg) => Clients.Client(connectionId).SendAsync("Receive", Bridge.Encode(msg));
+
+    static string Name(PeerId peerId) => $"{peerId.Id} ({peerId.Nonce})";
+
+    static FSharpSet<Guid> GroupsOf(OnlinePeer peer) => SetModule.Singleton(peer.AccountId);
+
+    public override async Task OnConnectedAsync()
+    {
+      State.Connect(Id);
+      Log.WriteLine($"bridge {Id}: connected");
+      await Tell(Id, ClientBridgeMsg.NewBridgeConnected(BridgeConnectionState.BridgeConnected));
+    }
+
+    public override async Task OnDisconnectedAsync(Exception exception)
+    {
+      var peer = State.Disconnect(Id, out var others);
+      Log.WriteLine(peer == null ? $"bridge {Id}: disconnected" : $"bridge {Id}: disconnected, peer {Name(peer.PeerId)} left ({others.Length} told)");
+      foreach (var other in others)
+        await Tell(other.ConnectionId, ClientBridgeMsg.NewPeerDisconnected(peer.PeerId));
+    }
+
+    /// <summary>
+    /// The one hub method: a ServerBridgeMsg as JSON.
+    /// </summary>
+    public async Task Send(string json)
+    {
+      var decoded = Bridge.Decode(json);
+      if (decoded.IsError)
+      {
+        Log.WriteLine($"bridge {Id}: message does not decode: {decoded.ErrorValue}");
+        return;
+      }
+      switch (decoded.ResultValue)
+      {
+        case ServerBridgeMsg.PeerConnected connected:
+          await PeerConnected(connected.Item);
+          break;
+        case ServerBridgeMsg.PassCandidate candidate:
+          await Pass("candidate", candidate.Item1, sender => ClientBridgeMsg.NewReceivedIceCandidate(sender, candidate.Item2));
+          break;
+        case ServerBridgeMsg.PassDescription description:
+          await Pass("description", description.Item1, sender => ClientBridgeMsg.NewReceivedDescription(sender, description.Item2));
+          break;
+        case ServerBridgeMsg.ConnectToDevice connect:
+          Log.WriteLine($"bridge {Id}: ConnectToDevice {connect.Item2} ignored (not served yet)");
+          break;
+      }
+    }
+
+    async Task PeerConnected(Security.SignedMessage<ConnectionMsg> signed)
+    {
+      var refusal = Bridge.Refusal(State, signed, DateTime.UtcNow, out var session);
+      if (refusal != null)
+      {
+        State.Refuse(Id, refusal);
+        Log.WriteLine($"bridge {Id}: PeerConnected refused: {refusal}");
+        return;
+      }
+      var peerId = signed.Message.PeerId;
+      var peer = State.Accept(Id, session, peerId, out var previous, out var others);
+      Log.WriteLine($"bridge {Id}: peer {Name(peerId)} of {State.AccountOf(session.AccountId)?.Username}, device {session.DeviceId}, accepted ({others.Length} other peers)");
+      await Tell(Id, ClientBridgeMsg.IdSent);
+      await Tell(Id, ClientBridgeMsg.NewInitialPeers(ListModule.OfSeq(others.Select(other => Tuple.Create(GroupsOf(other), other.PeerId)))));
+      foreach (var other in others)
+      {
+        // A connection that was another peer before has left as that peer.
+        if (previous != null)
+          await Tell(other.ConnectionId, ClientBridgeMsg.NewPeerDisconnected(previous.PeerId));
+        await Tell(other.ConnectionId, ClientBridgeMsg.NewNewPeer(GroupsOf(peer), peerId));
+      }
+    }
+
+    async Task Pass(string what, PeerId target, Func<PeerId, ClientBridgeMsg> received)
+    {
+      var sender = State.PeerOf(Id);
+      if (sender == null)
+      {
+        Log.WriteLine($"bridge {Id}: {what} from a connection that is no peer dropped");
+        return;
+      }
+      var to = target == null ? null : State.PeerById(target.Id);
+      if (to == null)
+      {
+        Log.WriteLine($"bridge {Id}: {what} to unknown peer {target?.Id} dropped");
+        return;
+      }
+      Log.WriteLine($"bridge {Id}: {what} from {sender.PeerId.Id} to {to.PeerId.Id}");
+      await Tell(to.ConnectionId, received(sender.PeerId));
+    }
+  }
+}
