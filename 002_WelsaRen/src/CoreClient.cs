@@ -46,7 +46,7 @@ namespace WelsaRen
         /// </summary>
         internal static FSharpAsync<Unit> handleProxyException(Dictionary<Guid, IPCHandler> clients,
                                                                Guid newClientId,
-                                                               Dictionary<Guid, Tuple<int, global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>> sequenceIds,
+                                                               Dictionary<Guid, Tuple<int, global::FSharp.Control.IAsyncEnumerator<Tuple<string, EntryMetadata>>>> sequenceIds,
                                                                Dictionary<Guid, IPCHandler> streamIds,
                                                                Exception e)
         {
@@ -77,11 +77,11 @@ namespace WelsaRen
             {
                 var _sendLoop = Task.Run(async () =>
                 {
-                    foreach (IPCClientMessage message in handler.receiveQueue.GetConsumingEnumerable())
+                    await foreach (IPCClientMessage message in handler.receiveQueue.GetConsumingEnumerable())
                     {
                         try
                         {
-                            var encoded = Encode.Auto.toString(0, message, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+                            var encoded = Encode.Auto.toString(0, message, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
                             var _sent = await FSharpAsync.StartAsTask(handler.Send(Encoding.Default.GetBytes(encoded)), null, null);
                         }
                         catch (Exception e)
@@ -94,6 +94,23 @@ namespace WelsaRen
             }));
         }
 
+        /// <summary>
+        /// Makes the client's server (CoreState.currentClients): each chunk raised on it is sent to
+        /// the client through handler as it is, and the number after the chunk's becomes the
+        /// client's next message number (CoreState.currentClientMessageNumbers), 1 at first.
+        /// </summary>
+        internal static void serveClient(Guid clientId, IPCHandler handler)
+        {
+            var clientServer = new CoreState.ClientServer();
+            clientServer.ev.Publish.AddHandler(new FSharpHandler<CoreServerEvents>((sender, chunk) =>
+            {
+                var _sent = FSharpAsync.RunSynchronously(handler.Send(Encoding.Default.GetBytes(chunk.Item1)), null, null);
+                CoreState.currentClientMessageNumbers[clientId] = chunk.Item2 + 1;
+            }));
+            CoreState.currentClientMessageNumbers[clientId] = 1;
+            CoreState.currentClients[clientId.ToString()] = clientServer;
+        }
+
         public static void listenForProxies(ICoreClient<CoreModel, CoreMsg> coreClient, FSharpFunc<Unit, ReadOnlyMemory<byte>> receiver, Dictionary<Guid, IPCHandler> clients, FSharpFunc<Guid, IPCHandler> createClientHandler, FSharpFunc<Guid, IPCHandler> streamHandlerCreator)
         {
             // Listening runs on a thread-pool task; the caller returns at once and is not told of
@@ -104,9 +121,10 @@ namespace WelsaRen
                 {
                     var msg = Encoding.Default.GetString(byteMemory.ToArray());
 
-                    var result = Decode.Auto.fromString<IPCClientMessage>(msg, null, FSharpOption<ExtraCoders>.Some(Config.extra));
+                    var result = Decode.Auto.fromString<IPCClientMessage>(msg, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra));
                     // A decode failure throws out of processReceivedBytes before any task starts,
-                    // so it is not routed to handleProxyException.
+                    // so it is not routed to handleProxyException: the receiver logs it and reads
+                    // on.
                     if (result.IsError)
                     {
                         throw new Exception($"{result.ErrorValue}");
@@ -131,6 +149,7 @@ namespace WelsaRen
                                     // on a duplicate id and drops this one without disposing it.
                                     await FSharpAsync.StartAsTask(CoreClient.Init(coreClient, handler), null, null);
                                     var _clientAdd = clients.TryAdd(newClientId, handler);
+                                    CoreClient.serveClient(newClientId, handler);
                                     CoreState.logEvent.Invoke(EventType.NewError($"Created transport for channelId: {newClientId} ", ""));
                                     // The acknowledgement is queued only after the handler is
                                     // registered, so a reply to it can find the client in clients.
@@ -151,11 +170,12 @@ namespace WelsaRen
                                 try
                                 {
                                     CoreState.logEvent.Invoke(EventType.NewError($"Message NEWASYNCLIST: Id:{newClientId}, asyncListId:{id}", ""));
-                                    var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.iaePickler);
+                                    var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.iaePickler(coreClient.Model.cel));
 
-                                    // TryAdd keeps an existing sequence for this client; a second
-                                    // NEWASYNCLIST before the first is consumed is ignored.
-                                    var _addedSequence = CoreState.currentClientSequences.TryAdd(newClientId, Tuple.Create(0, iAsyncEnumerable));
+                                    // The list is read through one enumerator, taken here; a
+                                    // NEWASYNCLIST replaces a list of this client not read to its
+                                    // end.
+                                    CoreState.currentClientSequences[newClientId] = Tuple.Create(0, iAsyncEnumerable.GetEnumerator());
                                     CoreState.logEvent.Invoke(EventType.NewError($"Got func with {newClientId}: Requesting objects", ""));
                                     // The client lookup throws when no client has this id, and
                                     // the catch then clears all streams.
@@ -190,23 +210,18 @@ namespace WelsaRen
                                         var _received = CoreState.currentStreamIds.TryAdd(streamId, streamHandler);
                                         var streamToolConfig = new StreamToolConfig(streamId, streamHandler);
 
-                                        // MoveNext on a fresh enumerator each request; whether
-                                        // this yields the next entry or the first again depends on
-                                        // the sequence, since no enumerator is stored between
-                                        // requests.
-                                        FSharpOption<Tuple<string, EntryMetadata>> data = await FSharpAsync.StartAsTask(stream.GetEnumerator().MoveNext(), null, null);
+                                        FSharpOption<Tuple<string, EntryMetadata>> data = await FSharpAsync.StartAsTask(stream.MoveNext(), null, null);
                                         if (data != null)
                                         {
                                             var cid = data.Value.Item1;
-                                            // msgNum is a local copy of the tuple's counter, so
-                                            // the increment never reaches currentClientSequences;
-                                            // with the counter stored as 0 the chunk number sent
-                                            // here is 1.
+                                            // The entry's number is stored with the list, so the
+                                            // entries go out as chunks 1, 2, 3...
                                             var newMsgNum = Interlocked.Increment(ref msgNum);
+                                            CoreState.currentClientSequences[newClientId] = Tuple.Create(newMsgNum, stream);
                                             CoreState.logEvent.Invoke(EventType.NewError($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId} found {cid}, sendingStreamTo {newClientId} as stream: {streamId}", ""));
 
                                             var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, cid, data, streamToolConfig);
-                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
 
                                             var clientServer = CoreState.currentClients[newClientId.ToString()];
                                             clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(decoded, newMsgNum, newClientId));
@@ -220,20 +235,18 @@ namespace WelsaRen
                                             // "NONE" with no entry marks end of stream for the
                                             // receiver.
                                             var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, "NONE", FSharpOption<Tuple<string, EntryMetadata>>.None, streamToolConfig);
-                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
 
                                             // At end of stream the number comes from
-                                            // currentClientMessageNumbers, not the sequence
-                                            // counter; an absent key throws and ends in
-                                            // handleProxyException.
+                                            // currentClientMessageNumbers (the one after the last
+                                            // chunk sent to the client), not the sequence counter.
                                             clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(decoded, CoreState.currentClientMessageNumbers[newClientId], newClientId));
+                                            // The list is done: a later request for this client
+                                            // finds nothing and sends no reply until NEWASYNCLIST
+                                            // registers a list again.
+                                            var _removedSequence = CoreState.currentClientSequences.Remove(newClientId);
                                         }
                                     }
-                                    // The sequence entry is removed after every ASYNCLISTNEXT,
-                                    // found or not, so a later request for the same client finds
-                                    // nothing and sends no reply until NEWASYNCLIST registers it
-                                    // again.
-                                    var _removedSequence = CoreState.currentClientSequences.Remove(newClientId);
                                 }
                                 catch (Exception e)
                                 {

@@ -321,6 +321,16 @@ namespace WelsaRen
       internal static readonly OnUnobservedTaskException Instance = new OnUnobservedTaskException();
     }
 
+    /// <summary>
+    /// Crash reports: both handlers are installed once, when the core is first used (after every
+    /// static value, logEvent and currentDomain among them, is set), for the whole process.
+    /// </summary>
+    static CoreState()
+    {
+      EventModule.Add(OnUnhandledException.Instance, Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<UnhandledExceptionEventHandler, UnhandledExceptionEventArgs>(AddUnhandledExceptionHandler.Instance, RemoveUnhandledExceptionHandler.Instance, CreateUnhandledExceptionHandler.Instance));
+      EventModule.Add(OnUnobservedTaskException.Instance, Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<EventHandler<UnobservedTaskExceptionEventArgs>, UnobservedTaskExceptionEventArgs>(AddUnobservedTaskExceptionHandler.Instance, RemoveUnobservedTaskExceptionHandler.Instance, CreateUnobservedTaskExceptionHandler.Instance));
+    }
+
     internal sealed class RunSearchIfCurrent : FSharpFunc<Unit, FSharpAsync<Unit>>
     {
       public FSharpRef<string> currentSearchString;

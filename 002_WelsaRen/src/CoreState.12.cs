@@ -359,5 +359,45 @@ namespace WelsaRen
                 this.runner = runner;
             }
         }
+        /// <summary>
+        /// The command of RunTests (Service &lt;user&gt; -t &lt;name&gt;): starts the test named beside the
+        /// loop, so the loop and the start go on while it runs.
+        /// </summary>
+        [Serializable]
+        internal class RunTestsCmd : FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit> {
+            public string name;
+            [DebuggerNonUserCode] internal RunTestsCmd(string name) {
+                this.name = name;
+            }
+            public override Unit Invoke(FSharpFunc<CoreMsg, Unit> dispatch) {
+                FSharpAsync.Start(runTest(name, dispatch), null);
+                return null;
+            }
+        }
+        /// <summary>
+        /// A test by name: the name is a CoreMsg case without fields (e.g. HandlePings); the test
+        /// dispatches that message and passes once the loop has handled it (Event.waitForMsgTimeout
+        /// on msgEvents) within DEFAULT_TIMEOUT. A failure (a name that is no such case is one) is
+        /// printed and logged as an Error event.
+        /// </summary>
+        internal static FSharpAsync<Unit> runTest(string name, FSharpFunc<CoreMsg, Unit> dispatch) {
+            var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+            return builder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_arg1 => builder.TryWith(builder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_arg2 => {
+                PrintfModule.PrintFormatLineToTextWriter(Console.Out, new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Running test %s")).Invoke(name);
+                var testCase = typeof(CoreMsg).GetProperty(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                if (testCase == null || testCase.PropertyType != typeof(CoreMsg)) {
+                    throw new ArgumentException($"No test named {name}");
+                }
+                var msg = (CoreMsg)testCase.GetValue(null);
+                return builder.Bind(Event.waitForMsgTimeout<CoreMsg, CoreModel, CoreModel, CoreMsg>(DEFAULT_TIMEOUT, dispatch, msg, msgEvents.Publish), FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_arg3 => {
+                    PrintfModule.PrintFormatLineToTextWriter(Console.Out, new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Test %s passed")).Invoke(name);
+                    return builder.Zero();
+                }));
+            })), FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(e => {
+                logEvent.Invoke(Shared.EventType.NewError(e.Message, e.StackTrace));
+                FSharpFunc<string, string>.InvokeFast<Unit>(PrintfModule.PrintFormatLineToTextWriter(Console.Out, new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit>("Test %s failed: %s")), name, e.Message);
+                return builder.Zero();
+            }))));
+        }
     }
 }

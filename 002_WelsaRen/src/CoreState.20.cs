@@ -94,6 +94,14 @@ namespace WelsaRen
                         });
                         peer.ccu.OnDataChannel = toFSharpFunc<WebRTC.RTCDataChannelBase, Unit>(dc =>
                         {
+                            // A channel labelled with a transfer request carries that one transfer
+                            // (PeerAPI.SharedFileSystem.OpenFile); any other is the peer's main channel.
+                            FSharpResult<CoreTypes.TransferRequest, string> transfer = Thoth.Json.Net.Decode.Auto.fromString<CoreTypes.TransferRequest>(dc.Label, null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra));
+                            if (transfer.IsOk)
+                            {
+                                dispatch.Invoke(CoreTypes.CoreMsg.NewPeerDataChannelMsg(peer.ccr, dc, CoreTypes.PeerDataChannelMsg.NewTransferRequested(transfer.ResultValue)));
+                                return null;
+                            }
                             setupChannel(dc);
                             dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewReceivedDataChannel(peer.ccr, dc)));
                             // A channel can arrive open already, and then its open event has passed.

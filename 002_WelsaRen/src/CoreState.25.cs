@@ -30,7 +30,7 @@ public static partial class CoreState {
           long requestedStart = newRR.cdd;
           long requestedLength = newRR.cde;
           // Negative values are skipped without a reply; a start at or past the end of the file
-          // sends nothing, as its first read returns no bytes.
+          // sends only the end packet, as its first read returns no bytes.
           if (requestedStart < 0 || requestedLength < 0)
             continue;
           readFileStream.Position = requestedStart;
@@ -55,10 +55,14 @@ public static partial class CoreState {
             tBuf[7] = (byte)((ulong)readFileStream.Position >> 56);
 
             // The stream has no length, so the end of the file shows as a short read: the packet
-            // is cut to the bytes read, and a read of none ends the range.
+            // is cut to the bytes read, and a read of none ends the range with a packet of the
+            // position alone, which tells the peer the file ends there.
             var bytesRead = await FSharpAsync.StartAsTask(readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8), null, null);
-            if (bytesRead <= 0)
+            if (bytesRead <= 0) {
+              Array.Resize(ref tBuf, 8);
+              await FSharpAsync.StartAsTask(send.Invoke(tBuf), null, null);
               break;
+            }
             Array.Resize(ref tBuf, 8 + bytesRead);
 
             await FSharpAsync.StartAsTask(send.Invoke(tBuf), null, null);

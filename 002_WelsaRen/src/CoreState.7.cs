@@ -106,9 +106,16 @@ namespace WelsaRen
             // local time. All other peer fields are copied unchanged.
             Peer asset = new Peer(assetPair.ccr, ConnectionStatus.Connected, FSharpOption<WebRTC.PeerConfig>.Some(config), assetPair.ccu, assetPair.ccv, assetPair.ccw, assetPair.ccx, DateTime.Now);
 
+            // Now its API can be called: the proxy to it is installed (BuildApi).
+            FSharpFunc<FSharpFunc<a, Unit>, Unit> buildApi = FuncConvert.FromFunc<FSharpFunc<a, Unit>, Unit>(dispatch =>
+            {
+                coreClientProxy.Dispatch(CoreMsg.NewBuildApi(asset.ccr, PeerAPI.buildProxy(asset, coreClientProxy)));
+                return null;
+            });
+
             // Map.Add replaces the existing entry with the same Id, so the updated peer takes its
             // place.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Add(asset.ccr.Id, asset), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Add(asset.ccr.Id, asset), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(buildApi, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
         }
 
 

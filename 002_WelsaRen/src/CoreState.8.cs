@@ -107,7 +107,7 @@ namespace WelsaRen {
             // If every retry fails, the exception is swallowed: onFail runs and a login-failed
             // update is returned.
             return ExtraTopLevelOperators.DefaultAsyncBuilder.TryWith(
-                CoreHelpers.retry("Login Ship to : "+Config.server, 3, 3000, new RequeueLogin(onSuccess, onFail, loginModel).Invoke(null)),
+                CoreHelpers.retry("Login Ship to : "+Config.server, 3, 3000, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new AttemptLogin(currentModel, onSuccess, onFail, loginModel))),
                 FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(_ => callback));
         }
         internal static FSharpAsync<CoreTypes.CoreMsg> defaultCmdOnError3(CoreTypes.CoreMsg defaultCmd, Exception e) {

@@ -179,10 +179,8 @@ namespace WelsaRen
                             // that.
                             CoreModel newModerl2 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, true, 
                                                                 model.cen, model.ceo, model.cep);
-                            // The flags are passed back in reverse order: onFail into the success
-                            // slot and onSuccess into the fail slot. A maintainer should check
-                            // this order against the NewLoginAttempt signature before copying or
-                            // changing it.
+                            // The retry carries the same request and callbacks, in
+                            // NewLoginAttempt's order (request, onFail, onSuccess).
                             var retryLogin = CoreMsg.NewLoginAttempt(loginRequest, onFail, onSuccess);
                             var loginRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new SafeLogin(loginWork, retryLogin));
                             result = new Tuple<CoreModel,
@@ -201,6 +199,14 @@ namespace WelsaRen
                             // Everything except cee is discarded: peers, callbacks, mapped paths
                             // and login state all return to their initial values.
                             result = init(model.cee);
+                            break;
+
+                        case CoreMsg.Tags.RunTests:
+                            // The test named runs beside the loop (RunTestsCmd); the model stays.
+                            result = new Tuple<CoreModel,
+                                Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Cons(
+                                new RunTestsCmd((msg as CoreMsg.RunTests).Item), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty));
                             break;
 
                         case CoreMsg.Tags.ShowPopup:

@@ -1,25 +1,24 @@
 // The state the core shares between the IPC messages of its file-system proxies
-// (CoreClient.listenForProxies): sequences and streams by id, the clients' servers, and the
-// converter that reads a sequence sent as JSON.
+// (CoreClient.listenForProxies): lists and streams by id, the clients' servers, and the
+// converter that reads the folder a list is asked for.
 using System;
 using System.Collections.Generic;
-using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Shared;
-using Thoth.Json.Net;
 
 namespace WelsaRen
 {
   public static partial class CoreState
   {
     /// <summary>
-    /// The sequence a client registered with NEWASYNCLIST, by client id, with its chunk counter.
+    /// The list a client registered with NEWASYNCLIST, by client id: the number of the last
+    /// entry sent and the enumerator that stands after it, so each ASYNCLISTNEXT reads on.
     /// </summary>
-    public static Dictionary<Guid, Tuple<int, global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>> currentClientSequences { get; } =
-      new Dictionary<Guid, Tuple<int, global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>>();
+    public static Dictionary<Guid, Tuple<int, global::FSharp.Control.IAsyncEnumerator<Tuple<string, EntryMetadata>>>> currentClientSequences { get; } =
+      new Dictionary<Guid, Tuple<int, global::FSharp.Control.IAsyncEnumerator<Tuple<string, EntryMetadata>>>>();
 
     /// <summary>
     /// The IPC handlers of open streams, by stream (or async-list) id.
@@ -37,9 +36,10 @@ namespace WelsaRen
     public static Dictionary<string, ClientServer> currentClients { get; } = new Dictionary<string, ClientServer>();
 
     /// <summary>
-    /// Reads the JSON of a NEWASYNCLIST message as a sequence of (path, metadata) entries.
+    /// Reads the data of a NEWASYNCLIST message, the path of a folder as a JSON string (e.g.
+    /// "/This Device"), as the sequence of that folder's (path, metadata) entries in vfs.
     /// </summary>
-    public static JsonConverter iaePickler { get; } = new AsyncEnumerablePickler();
+    public static JsonConverter iaePickler(Dependencies.VFS vfs) => new AsyncEnumerablePickler(vfs);
 
     /// <summary>
     /// A proxy client's server: what the core has for the client is raised on ev, with the
@@ -54,26 +54,24 @@ namespace WelsaRen
     }
 
     /// <summary>
-    /// The entries travel as a JSON array of [path, metadata] pairs in Thoth's form (the form of
-    /// every other IPC message); they are read whole and handed on as an async sequence.
+    /// Only a path travels: the entries are the ones vfs lists under it when they are read.
     /// </summary>
     internal sealed class AsyncEnumerablePickler : JsonConverter
     {
+      internal readonly Dependencies.VFS vfs;
+
+      internal AsyncEnumerablePickler(Dependencies.VFS vfs)
+      {
+        this.vfs = vfs;
+      }
+
       public override bool CanConvert(Type objectType) =>
         objectType == typeof(global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>);
 
       public override bool CanWrite => false;
 
-      public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-      {
-        var json = JToken.Load(reader).ToString(Formatting.None);
-        var entries = Decode.Auto.fromString<FSharpList<Tuple<string, EntryMetadata>>>(json, null, FSharpOption<ExtraCoders>.Some(Config.extra));
-        if (entries.IsError)
-        {
-          throw new JsonSerializationException(entries.ErrorValue);
-        }
-        return global::FSharp.Control.AsyncSeq.ofSeq<Tuple<string, EntryMetadata>>(entries.ResultValue);
-      }
+      public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
+        vfs.ListEntries((string)JToken.Load(reader));
 
       public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) =>
         throw new NotSupportedException("An async sequence is only read");

@@ -54,20 +54,12 @@ namespace WelsaRen
         /// Search requests are queued through one mailbox so they are handled one at a time; the
         /// current search string starts empty.
         /// </summary>
-        public static FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>> searchProcessor { get; } = FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>>.Start(FuncConvert.FromFunc<FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>>, FSharpAsync<Unit>>(inbox =>
-        {
-            FSharpRef<string> currentSearchString = new FSharpRef<string>("");
-
-            return searchLoop<Unit>(inbox, currentSearchString, null);
-        }), null);
+        public static FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>> searchProcessor { get; } = FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>>.Start(no.bug, null);
 
 
         internal static FSharpAsync<a> searchLoop<a>(FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>> inbox, FSharpRef<string> currentSearchString, Unit unitVar0)
         {
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<a>(FuncConvert.FromFunc<Unit, FSharpAsync<a>>(_arg1 =>
-            {
-                return new SearchLoop<a>(inbox, currentSearchString).Invoke(null);
-            }));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<a>(new SearchLoop<a>(inbox, currentSearchString));
         }
 
         /// <summary>

@@ -1301,6 +1301,16 @@ namespace WelsaRen
     [CompilationMapping(SourceConstructFlags.Module)]
     public static class IPCTypes
     {
+      /// <summary>
+      /// The coders of the IPC messages: Config.extra, and a handler (StreamToolConfig.Handler),
+      /// which is this process's end of a channel and cannot travel: it is written as null and
+      /// read back as no handler. The stream id beside it names the channel to the other end.
+      /// </summary>
+      public static ExtraCoders extra { get; } = Extra.withCustom<CoreClient.IPCHandler>(
+        FuncConvert.FromFunc<CoreClient.IPCHandler, Newtonsoft.Json.Linq.JToken>(handler => Encode.nil),
+        FuncConvert.FromFunc<string, Newtonsoft.Json.Linq.JToken, FSharpResult<CoreClient.IPCHandler, Tuple<string, ErrorReason>>>((path, value) => FSharpResult<CoreClient.IPCHandler, Tuple<string, ErrorReason>>.NewOk(null)),
+        Config.extra);
+
       [Serializable]
       [CompilationMapping(SourceConstructFlags.RecordType)]
       public sealed class StreamToolConfig

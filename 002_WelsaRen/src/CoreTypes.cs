@@ -58,6 +58,8 @@ namespace WelsaRen
             FSharpFunc<Unit, Unit> success, FSharpFunc<Exception, Unit> error, FSharpRef<int> totalDownloaded,
             FSharpFunc<Unit, Unit> removeHandler, a _arg5, byte[] bytes)
         {
+            // A chunk that is only a position says the file ends there, so no more bytes come.
+            if (bytes.Length == 8) { removeHandler.Invoke(null); success.Invoke(null); return; }
             // The first 8 bytes of each chunk hold its absolute stream position; subtracting
             // lockedPosition gives the offset within this request, e.g. position 4096 with
             // lockedPosition 4000 gives 96.

@@ -50,6 +50,13 @@ namespace WelsaRen
       FSharpAsync<bool> FileExists(string path);
 
       FSharpAsync<Streams.IStream> OpenFile(string path);
+
+      /// <summary>
+      /// The files and folders right in the folder at path, with their full paths; a file system
+      /// that cannot list has none.
+      /// </summary>
+      global::FSharp.Control.IAsyncEnumerable<Tuple<string, Shared.EntryMetadata>> ListEntries(string path) =>
+        global::FSharp.Control.AsyncSeq.empty<Tuple<string, Shared.EntryMetadata>>();
     }
 
     [Serializable]
@@ -139,6 +146,9 @@ namespace WelsaRen
       public FSharpAsync<bool> FileExists(string path) => fs.FileExists(Inner(path));
 
       public FSharpAsync<Streams.IStream> OpenFile(string path) => fs.OpenFile(Inner(path));
+
+      public global::FSharp.Control.IAsyncEnumerable<Tuple<string, Shared.EntryMetadata>> ListEntries(string path) =>
+        global::FSharp.Control.AsyncSeq.map(FuncConvert.FromFunc<Tuple<string, Shared.EntryMetadata>, Tuple<string, Shared.EntryMetadata>>(entry => Tuple.Create(root.TrimEnd('/') + entry.Item1, entry.Item2)), fs.ListEntries(Inner(path)));
     }
 
     public static IFileSystem createWrapperFS(string root, IFileSystem fs) => new WrapperFileSystem(root, fs);
@@ -250,6 +260,30 @@ namespace WelsaRen
         var inner = Resolve(path);
         var mount = MountOf(inner);
         return mount == null ? nullFS.OpenFile(inner) : mount.Value.FileSystem.OpenFile(inner);
+      }
+
+      /// <summary>
+      /// The entries of a folder, named under the path as given (display or mount form): first the
+      /// mounts one level below it, as folders in the order of their priority and by their display
+      /// names, then what the file system the folder belongs to lists in it.
+      /// </summary>
+      public global::FSharp.Control.IAsyncEnumerable<Tuple<string, Shared.EntryMetadata>> ListEntries(string path)
+      {
+        path = Normalize(path);
+        var inner = Resolve(path);
+        var under = inner == "/" ? "/" : inner + "/";
+        Tuple<string, Shared.EntryMetadata> named(string entryPath, Shared.EntryMetadata metadata) =>
+          Tuple.Create(path.TrimEnd('/') + entryPath.Substring(entryPath.LastIndexOf('/')), metadata);
+        var folders = mounts
+          .Where(m => m.Key.StartsWith(under) && m.Key.Length > under.Length && m.Key.IndexOf('/', under.Length) < 0)
+          .OrderBy(m => m.Value.Priority)
+          .Select(m => named(displayPaths.TryFind(m.Key) is { } shown ? shown.Value : m.Key, Shared.EntryMetadata.Folder))
+          .ToList();
+        var mount = MountOf(inner);
+        var entries = mount == null
+          ? global::FSharp.Control.AsyncSeq.empty<Tuple<string, Shared.EntryMetadata>>()
+          : global::FSharp.Control.AsyncSeq.map(FuncConvert.FromFunc<Tuple<string, Shared.EntryMetadata>, Tuple<string, Shared.EntryMetadata>>(entry => named(entry.Item1, entry.Item2)), mount.Value.FileSystem.ListEntries(inner));
+        return global::FSharp.Control.AsyncSeq.append(global::FSharp.Control.AsyncSeq.ofSeq(folders), entries);
       }
     }
   }

@@ -1,7 +1,7 @@
 // The core's end of one IPC channel to a file-system proxy: what it sends goes out through the
 // channel's transport, and the messages meant for the proxy wait in its receive queue.
 using System;
-using System.Collections.Concurrent;
+using System.Threading.Channels;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 
@@ -19,7 +19,7 @@ namespace WelsaRen
 
       internal readonly IDisposable transport;
 
-      public readonly BlockingCollection<CoreTypes.IPCTypes.IPCClientMessage> receiveQueue = new BlockingCollection<CoreTypes.IPCTypes.IPCClientMessage>();
+      public readonly MessageQueue receiveQueue = new MessageQueue();
 
       /// <summary>
       /// A send-only channel: what comes back from the proxy arrives on the shared server channel.
@@ -53,6 +53,26 @@ namespace WelsaRen
       {
         receiveQueue.CompleteAdding();
         transport.Dispose();
+      }
+
+      /// <summary>
+      /// The messages waiting to be sent, in the order added. The send loop (CoreClient.Init)
+      /// waits for the next one without holding a thread, so an idle handler costs none; once
+      /// adding is complete the loop ends and Add throws.
+      /// </summary>
+      public sealed class MessageQueue
+      {
+        readonly Channel<CoreTypes.IPCTypes.IPCClientMessage> channel = Channel.CreateUnbounded<CoreTypes.IPCTypes.IPCClientMessage>();
+
+        public void Add(CoreTypes.IPCTypes.IPCClientMessage message)
+        {
+          if (!channel.Writer.TryWrite(message))
+            throw new InvalidOperationException("The handler is disposed");
+        }
+
+        public void CompleteAdding() => channel.Writer.TryComplete();
+
+        public System.Collections.Generic.IAsyncEnumerable<CoreTypes.IPCTypes.IPCClientMessage> GetConsumingEnumerable() => channel.Reader.ReadAllAsync();
       }
     }
   }

@@ -4298,12 +4298,17 @@ namespace WelsaRen
 
     internal static void DeliverOrQueueMessage(FSharpRef<RTCDataChannelBase> @this, RTCDataChannelBase channel, object message, Unit unitVar0)
     {
-      if (channel.messageListCleared)
+      // The queue is shared with AttachMessageHandler on another thread: a message is queued
+      // before it replays the queue or handed to the handler after.
+      lock (channel.messageList)
       {
-        LanguagePrimitives.IntrinsicFunctions.CheckThis(@this.contents).OnMessage.Invoke(message);
-        return;
+        if (!channel.messageListCleared)
+        {
+          channel.messageList.Add(message);
+          return;
+        }
       }
-      channel.messageList.Add(message);
+      LanguagePrimitives.IntrinsicFunctions.CheckThis(@this.contents).OnMessage.Invoke(message);
     }
 
     internal static FSharpAsync<T> RunSendLoop<T>(FSharpRef<RTCDataChannelBase> @this, FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox, Unit unitVar0)
@@ -4314,10 +4319,13 @@ namespace WelsaRen
 
     internal static void AttachMessageHandler(RTCDataChannelBase @this, FSharpFunc<object, Unit> messageHandler, Unit unitVar0)
     {
-      @this.onMessage = messageHandler;
-      @this.messageList.ForEach(new ReplayQueuedMessage(@this).Invoke);
-      @this.messageList.Clear();
-      @this.messageListCleared = true;
+      lock (@this.messageList)
+      {
+        @this.onMessage = messageHandler;
+        @this.messageList.ForEach(new ReplayQueuedMessage(@this).Invoke);
+        @this.messageList.Clear();
+        @this.messageListCleared = true;
+      }
     }
   }
 }

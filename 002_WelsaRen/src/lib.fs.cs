@@ -172,12 +172,12 @@ namespace WelsaRen
             FSharpAsync<Unit> moveTask;
             if (entryType.Tag == CoreTypes.PeerEntryType.Tags.File)
             {
-              FSharpAsync<Unit> fsharpAsync = PeerAPI.peerDiskService.MoveFile(item3, item2);
+              FSharpAsync<Unit> fsharpAsync = PeerAPI.peerDiskService.MoveFile(PeerAPI.localPath(coreClient.Model.cel, item3), PeerAPI.localPath(coreClient.Model.cel, item2));
               moveTask = AsyncPrimitives.MakeAsync<Unit>(new PeerAPI.BindMoveFile(fsharpAsync, PeerAPI.AfterMoveFile.Instance));
             }
             else
             {
-              FSharpAsync<Unit> fsharpAsync2 = PeerAPI.peerDiskService.MoveDirectory(item3, item2);
+              FSharpAsync<Unit> fsharpAsync2 = PeerAPI.peerDiskService.MoveDirectory(PeerAPI.localPath(coreClient.Model.cel, item3), PeerAPI.localPath(coreClient.Model.cel, item2));
               moveTask = AsyncPrimitives.MakeAsync<Unit>(new PeerAPI.BindMoveDirectory(fsharpAsync2, PeerAPI.AfterMoveDirectory.Instance));
             }
             FSharpAsync<bool> fsharpAsync3 = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(PeerAPI.MoveResult.Instance);
@@ -202,6 +202,31 @@ namespace WelsaRen
     public static CoreTypes.IPeerAPI buildApi<a>(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, a dispatch)
     {
       return new CoreTypes.IPeerAPI(new PeerAPI.ApiHandler1(peer, coreClient), new PeerAPI.ApiHandler2(peer, coreClient), new PeerAPI.ApiHandler3(peer, coreClient), new PeerAPI.ApiHandler4(peer, coreClient));
+    }
+    /// <summary>
+    /// The API of the peer as this device calls it: each field asks the peer over its channel
+    /// (RemoteCall). CoreMsg.BuildApi installs it once the peer has said Hello.
+    /// </summary>
+    public static CoreTypes.IPeerAPI buildProxy(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+    {
+      return new CoreTypes.IPeerAPI(new PeerAPI.RemoteCall<Tuple<string, int, string, string, bool, bool, int>, FSharpList<Tuple<string, EntryMetadata>>>(peer, coreClient, "ListEntries"), new PeerAPI.RemoteCall<CoreTypes.PeerPathOperations, bool>(peer, coreClient, "MovePath"), new PeerAPI.RemoteCall<string, bool>(peer, coreClient, "FileExists"), new PeerAPI.RemoteCall<Unit, string>(peer, coreClient, "Ping"));
+    }
+    /// <summary>
+    /// Completes once the channel is open, at once if it is already.
+    /// </summary>
+    internal static FSharpAsync<Unit> channelOpen(WebRTC.RTCDataChannelBase channel)
+    {
+      return FSharpAsync.FromContinuations(FuncConvert.FromFunc<Tuple<FSharpFunc<Unit, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit>(continuations =>
+      {
+        int called = 0;
+        FSharpFunc<Unit, Unit> opened = FuncConvert.FromFunc<Unit, Unit>(unitVar => System.Threading.Interlocked.Exchange(ref called, 1) == 0 ? continuations.Item1.Invoke(null) : null);
+        channel.OnOpen = opened;
+        if (channel.ReadyState.IsOpen)
+        {
+          opened.Invoke(null);
+        }
+        return null;
+      }));
     }
     internal static FSharpAsync<CoreTypes.Peer> reconnectPeer(CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, Device device, DateTime beginOn, Exception e)
     {
@@ -319,7 +344,7 @@ namespace WelsaRen
       {
         throw new UnauthorizedAccessException("Not shared: " + path);
       }
-      string root = mapped.Value.Item3;
+      string root = PeerAPI.localPath(model.cel, mapped.Value.Item3);
       IEnumerable<FileSystemInfo> entries = new DirectoryInfo(root).EnumerateFileSystemInfos("*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
       if (!string.IsNullOrEmpty(filter))
       {
@@ -343,8 +368,8 @@ namespace WelsaRen
       return ListModule.OfSeq(page);
     }
     /// <summary>
-    /// The peer of the device once its channel is open and its Hello has come (the test the
-    /// mounts use for a direct connection); polls the model every 500 ms until deadline, then
+    /// The peer of the device once its channel is open, its Hello has come (the test the mounts
+    /// use for a direct connection) and the proxy to its API is built (BuildApi); polls the model every 500 ms until deadline, then
     /// fails with cause as the inner exception.
     /// </summary>
     internal static FSharpAsync<CoreTypes.Peer> waitForPeer(CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, Device device, DateTime deadline, Exception cause)
@@ -352,7 +377,7 @@ namespace WelsaRen
       return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<CoreTypes.Peer>>(unitVar =>
       {
         FSharpOption<CoreTypes.Peer> found = coreClient.Model.cea.TryFind(device.PublicKey);
-        if (found != null && found.Value.cct != null && found.Value.ccv != null && found.Value.ccv.Value.ReadyState.IsOpen)
+        if (found != null && found.Value.cct != null && found.Value.ccv != null && found.Value.ccv.Value.ReadyState.IsOpen && found.Value.ccw != PeerAPIImplementation.emptyProxy)
         {
           return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(found.Value);
         }
@@ -364,8 +389,19 @@ namespace WelsaRen
       }));
     }
     /// <summary>
-    /// Moves on this device's own disk: the mapped paths (cei) are absolute local paths, and no
-    /// file system the core mounts can move.
+    /// The local path of a path of the VFS: the path the file system mounted there is handed (for
+    /// the drives of This Device, which the mapped paths lead to, a path of the local disk). A path
+    /// no mount holds is taken as local already.
+    /// </summary>
+    internal static string localPath(VFS vfs, string path)
+    {
+      string inner = vfs.Resolve(path);
+      FSharpOption<MountedFileSystemInfo> mount = vfs.MountOf(inner);
+      return mount != null && mount.Value.FileSystem is WrapperFileSystem wrapper ? wrapper.Inner(inner) : inner;
+    }
+    /// <summary>
+    /// Moves on this device's own disk, by local paths (localPath): no file system the core mounts
+    /// can move.
     /// </summary>
     internal static PeerAPI.DiskService peerDiskService { get; } = new PeerAPI.DiskService();
     [Serializable]
@@ -609,7 +645,7 @@ namespace WelsaRen
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<bool>>(unitVar =>
         {
           FSharpOption<Tuple<Guid, long, string>> mapped = PeerAPI.pathMapper(this.peer, this.coreClient.Model, path);
-          return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(mapped != null && PeerAPI.canRead(mapped.Value.Item2) && File.Exists(mapped.Value.Item3));
+          return mapped != null && PeerAPI.canRead(mapped.Value.Item2) ? this.coreClient.Model.cel.FileExists(mapped.Value.Item3) : ExtraTopLevelOperators.DefaultAsyncBuilder.Return(false);
         }));
       }
     }
@@ -630,6 +666,38 @@ namespace WelsaRen
       public override FSharpAsync<string> Invoke(Unit unitVar)
       {
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<string>>(unitVar0 => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(this.coreClient.Model.cef)));
+      }
+    }
+    /// <summary>
+    /// One field of the API of a peer: the argument goes as Thoth JSON in a Request named after the
+    /// field, signed over the peer's channel, once a callback for the result type is registered
+    /// (AddCallBack) under a fresh id; the peer's Response completes the call, its ResponseError
+    /// fails it.
+    /// </summary>
+    [Serializable]
+    internal sealed class RemoteCall<A, R> : FSharpFunc<A, FSharpAsync<R>>
+    {
+      public CoreTypes.Peer peer;
+      public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
+      public string name;
+      [DebuggerNonUserCode]
+      internal RemoteCall(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, string name)
+      {
+        this.peer = peer;
+        this.coreClient = coreClient;
+        this.name = name;
+      }
+      public override FSharpAsync<R> Invoke(A arg)
+      {
+        return FSharpAsync.FromContinuations(FuncConvert.FromFunc<Tuple<FSharpFunc<R, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit>(continuations =>
+        {
+          Guid callBackId = Guid.NewGuid();
+          string args = Thoth.Json.Net.Encode.toString(4, Thoth.Json.Net.Encode.AutoModule.LowLevel.generateEncoderCached<object>(typeof(A), null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra), null).Invoke(arg));
+          WebRTC.RTCDataChannelBase channel = this.peer.ccv.Value;
+          this.coreClient.Dispatch(CoreTypes.CoreMsg.NewAddCallBack(callBackId, typeof(R), FuncConvert.FromFunc<object, Unit>(result => continuations.Item1.Invoke((R)result)), continuations.Item2));
+          channel.SendPeerMsg(this.coreClient.Model.cdz.Private, WebRTC.PeerMsg.NewRequest(callBackId, this.name, args));
+          return null;
+        }));
       }
     }
     /// <summary>
@@ -773,14 +841,133 @@ namespace WelsaRen
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(this.peer, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<bool>>(p => p.ccw.FileExists.Invoke(path)));
       }
       /// <summary>
-      /// The peer's API carries no file contents, and no code here streams a peer's file.
+      /// The entries the peer lists in the folder, through its API (listEntries, pages of 100).
+      /// </summary>
+      public global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>> ListEntries(string path)
+      {
+        return PeerAPI.listEntries(this.peer, path, 100, "", "name", true, false, 0);
+      }
+      /// <summary>
+      /// A file the peer serves, read over a data channel of its own whose label is the
+      /// TransferRequest the peer serves on it (binary packets of at most Config.chunkSize bytes).
+      /// A path the peer does not serve (FileExists false) is refused before any channel opens.
       /// </summary>
       public FSharpAsync<Streams.IStream> OpenFile(string path)
       {
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Streams.IStream>>(unitVar =>
+        FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+        return builder.Bind(this.peer, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<Streams.IStream>>(p => builder.Bind(p.ccw.FileExists.Invoke(path), FuncConvert.FromFunc<bool, FSharpAsync<Streams.IStream>>(exists =>
         {
-          throw new NotSupportedException("Opening a file of " + this.share.Name + " is not supported: " + path);
+          if (!exists)
+          {
+            throw new FileNotFoundException(this.share.Name + " does not serve " + path, path);
+          }
+          string label = Thoth.Json.Net.Encode.Auto.toString(0, new CoreTypes.TransferRequest(path, CoreTypes.DownloadType.Binary, Config.chunkSize), null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra), null);
+          return builder.Bind(p.ccu.CreateDataChannel(label, true), FuncConvert.FromFunc<WebRTC.RTCDataChannelBase, FSharpAsync<Streams.IStream>>(channel =>
+          {
+            Streams.IStream stream = new PeerAPI.PeerFileStream(channel);
+            return builder.Bind(PeerAPI.channelOpen(channel), FuncConvert.FromFunc<Unit, FSharpAsync<Streams.IStream>>(unitVar => builder.Return(stream)));
+          }));
+        }))));
+      }
+    }
+    /// <summary>
+    /// A file of a peer on a transfer channel: a read asks for its range ("?" and a ReadRequest)
+    /// and waits until the packets have filled it (LoadChunk); a packet that is only a position
+    /// says the file ends there. A write goes as packets led by their position, which the peer
+    /// writes where they belong (ReceiverAgent); a flush sends the count written since the last
+    /// one alone and waits for the peer's acknowledgement ("!" and a FlushResponse). Closing the
+    /// stream closes the channel.
+    /// </summary>
+    [Serializable]
+    internal sealed class PeerFileStream : Streams.IStream
+    {
+      internal readonly FSharpEvent<byte[]> received = new FSharpEvent<byte[]>();
+      internal readonly CoreTypes.NetworkStream stream;
+      internal long length = long.MaxValue;
+      internal long written;
+      internal FSharpFunc<Unit, Unit> flushed;
+      internal PeerFileStream(WebRTC.RTCDataChannelBase channel)
+      {
+        this.stream = new CoreTypes.NetworkStream(channel, this.received.Publish);
+        this.received.Publish.AddHandler(new FSharpHandler<byte[]>((sender, bytes) =>
+        {
+          if (bytes.Length == 8)
+          {
+            this.length = BitConverter.ToInt64(bytes, 0);
+          }
         }));
+        channel.OnMessage = FuncConvert.FromFunc<object, Unit>(message =>
+        {
+          if (message is byte[] bytes)
+          {
+            this.received.Trigger(bytes);
+          }
+          else if (message is string text && Security.FromURIBase64(text) is { } decoded)
+          {
+            this.received.Trigger(decoded.Value);
+          }
+          else if (message is string ack && ack.StartsWith("!"))
+          {
+            System.Threading.Interlocked.Exchange(ref this.flushed, null)?.Invoke(null);
+          }
+          return null;
+        });
+      }
+      public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count)
+      {
+        FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+        return builder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<int>>(unitVar =>
+        {
+          long start = this.Position;
+          long end = Math.Min(start + count, this.length);
+          if (end <= start)
+          {
+            return builder.Return(0);
+          }
+          return builder.Bind(CoreTypes.LoadChunk(this.stream, offset, buffer, start, end, start), FuncConvert.FromFunc<byte[], FSharpAsync<int>>(filled =>
+          {
+            this.Position = Math.Min(end, this.length);
+            return builder.Return((int)(this.Position - start));
+          }));
+        }));
+      }
+      public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count)
+      {
+        FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+        return builder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unitVar =>
+        {
+          long start = this.Position;
+          List<byte[]> packets = new List<byte[]>();
+          for (int sent = 0; sent < count;)
+          {
+            int size = (int)Math.Min(count - sent, Config.chunkSize - 8);
+            byte[] packet = new byte[8 + size];
+            BitConverter.GetBytes(start + sent).CopyTo(packet, 0);
+            Array.Copy(buffer, offset + sent, packet, 8, size);
+            packets.Add(packet);
+            sent += size;
+          }
+          this.Position = start + count;
+          this.written += count;
+          this.length = Math.Max(this.length, this.Position);
+          return builder.For(packets, FuncConvert.FromFunc<byte[], FSharpAsync<Unit>>(packet => this.stream.Channel.SendPeerBinary(packet)));
+        }));
+      }
+      public override FSharpAsync<Unit> FlushAsync()
+      {
+        return FSharpAsync.FromContinuations(FuncConvert.FromFunc<Tuple<FSharpFunc<Unit, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit>(continuations =>
+        {
+          this.flushed = continuations.Item1;
+          long target = this.written;
+          this.written = 0L;
+          FSharpAsync.Start(this.stream.Channel.SendPeerBinary(BitConverter.GetBytes(target)), null);
+          return null;
+        }));
+      }
+      public override FSharpAsync<Unit> SetLengthAsync(long length) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unitVar => throw new NotSupportedException("A file of a peer is not resized from here")));
+      public override void Dispose()
+      {
+        this.stream.Channel.Close();
       }
     }
   }

@@ -67,9 +67,12 @@ namespace SIPSorcery.Net
     public FSharpAsync<Unit> AddIceCandidate(string candidate, string sdpMid, int sdpMLineIndex, FSharpOption<string> usernameFragment) =>
       ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
 
+    /// <summary>
+    /// A new channel; one of the same label that is still open gives way to it.
+    /// </summary>
     public FSharpAsync<WebRTC.RTCDataChannelBase> CreateDataChannel(string label, bool ordered)
     {
-      var channel = channels.GetOrAdd(label, l => new LoopbackDataChannel(this, l));
+      var channel = channels[label] = new LoopbackDataChannel(this, label);
       _ = connected.Task.ContinueWith(_ => { Write(OpenFrame, label, Array.Empty<byte>()); channel.Opened(); }, TaskContinuationOptions.OnlyOnRanToCompletion);
       return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<WebRTC.RTCDataChannelBase>(channel);
     }
@@ -136,7 +139,7 @@ namespace SIPSorcery.Net
           var payload = frame.ReadBytes(length);
           if (kind == OpenFrame)
           {
-            var channel = channels.GetOrAdd(label, l => new LoopbackDataChannel(this, l));
+            var channel = channels[label] = new LoopbackDataChannel(this, label);
             channel.Opened();
             OnDataChannel.Invoke(channel);
           }
@@ -194,11 +197,15 @@ namespace SIPSorcery.Net
       OnOpen.Invoke(null);
     }
 
+    /// <summary>
+    /// A closed channel leaves the connection, so its label may be opened again.
+    /// </summary>
     internal void Closed()
     {
       if (state.Equals(WebRTC.RTCDataChannelState.Closed))
         return;
       state = WebRTC.RTCDataChannelState.Closed;
+      connection.channels.TryRemove(new System.Collections.Generic.KeyValuePair<string, LoopbackDataChannel>(label, this));
       OnClose.Invoke(null);
     }
 
@@ -228,7 +235,14 @@ namespace SIPSorcery.Net
       Closed();
     }
 
-    public override void Destroy() => connection.Close();
+    /// <summary>
+    /// The connection goes with its last channel; the others (a transfer's) go alone.
+    /// </summary>
+    public override void Destroy()
+    {
+      if (connection.channels.IsEmpty)
+        connection.Close();
+    }
   }
 }
 

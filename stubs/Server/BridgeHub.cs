@@ -4,7 +4,12 @@
 // Shared.BridgeMessages.ClientBridgeMsg the same way through "Receive". A connection is told
 // BridgeConnected when it opens; it becomes a peer of its account once its signed PeerConnected is
 // verified against the device Login registered; peers of one account are told of each other and
-// pass each other ICE candidates and session descriptions.
+// pass each other ICE candidates and session descriptions. ConnectToDevice from a share's member
+// tells it and the owner's online device of each other (NewPeer both ways), after which they connect
+// as two peers of one account do. Local groups, in their plainest form: a peer accepted from the same
+// remote address as an accepted peer of another account is sent LocalGroupsResponse(that peer's key,
+// that account's local group id as URI base64), and that peer EncryptLocalGroup(the newcomer's key,
+// the newcomer's connection id).
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
@@ -118,8 +123,9 @@ namespace StandIn
 
     public override async Task OnConnectedAsync()
     {
-      State.Connect(Id);
-      Log.WriteLine($"bridge {Id}: connected");
+      var address = Context.GetHttpContext()?.Connection.RemoteIpAddress;
+      State.Connect(Id, address?.ToString());
+      Log.WriteLine($"bridge {Id}: connected{(address == null ? "" : $" from {address}")}");
       await Tell(Id, ClientBridgeMsg.NewBridgeConnected(BridgeConnectionState.BridgeConnected));
     }
 
@@ -154,7 +160,7 @@ namespace StandIn
           await Pass("description", description.Item1, sender => ClientBridgeMsg.NewReceivedDescription(sender, description.Item2));
           break;
         case ServerBridgeMsg.ConnectToDevice connect:
-          Log.WriteLine($"bridge {Id}: ConnectToDevice {connect.Item2} ignored (not served yet)");
+          await ConnectToDevice(connect.Item1, connect.Item2);
           break;
       }
     }
@@ -179,6 +185,48 @@ namespace StandIn
         if (previous != null)
           await Tell(other.ConnectionId, ClientBridgeMsg.NewPeerDisconnected(previous.PeerId));
         await Tell(other.ConnectionId, ClientBridgeMsg.NewNewPeer(GroupsOf(peer), peerId));
+      }
+      await LocalGroups(peer);
+    }
+
+    /// <summary>
+    /// A member asks for the owner's device of a share: when the token's account has a share from
+    /// the device's account, the device is online and this connection is the token account's peer,
+    /// each side is sent NewPeer of the other (its groups: its account id); else dropped.
+    /// </summary>
+    async Task ConnectToDevice(FSharpOption<string> token, Guid deviceId)
+    {
+      var session = token == null ? null : State.SessionOf(token.Value);
+      var requester = State.PeerOf(Id);
+      var device = State.DeviceOf(deviceId);
+      var owner = device == null ? null : State.PeerOfDevice(deviceId);
+      var refusal = session == null ? "no known token"
+        : requester == null || requester.AccountId != session.AccountId ? "the connection is no peer of the token's account"
+        : device == null ? "unknown device"
+        : !State.SharesWith(device.AccountId, session.AccountId) ? $"{State.AccountOf(device.AccountId)?.Username} shares nothing with {State.AccountOf(session.AccountId)?.Username}"
+        : owner == null ? "the device is offline"
+        : null;
+      if (refusal != null)
+      {
+        Log.WriteLine($"bridge {Id}: ConnectToDevice {deviceId} dropped: {refusal}");
+        return;
+      }
+      Log.WriteLine($"bridge {Id}: ConnectToDevice {deviceId}: {requester.PeerId.Id} of {State.AccountOf(requester.AccountId)?.Username} and {owner.PeerId.Id} of {State.AccountOf(owner.AccountId)?.Username} told of each other");
+      await Tell(Id, ClientBridgeMsg.NewNewPeer(GroupsOf(owner), owner.PeerId));
+      await Tell(owner.ConnectionId, ClientBridgeMsg.NewNewPeer(GroupsOf(requester), requester.PeerId));
+    }
+
+    /// <summary>
+    /// The local-group invites of a newly accepted peer (see the top of this file).
+    /// </summary>
+    async Task LocalGroups(OnlinePeer peer)
+    {
+      foreach (var other in State.Neighbours(peer))
+      {
+        var group = State.LocalGroupOf(other.AccountId);
+        Log.WriteLine($"bridge {Id}: local group of {State.AccountOf(other.AccountId)?.Username} ({other.PeerId.Id}) offered to {peer.PeerId.Id} of {State.AccountOf(peer.AccountId)?.Username}");
+        await Tell(Id, ClientBridgeMsg.NewLocalGroupsResponse(other.PeerId.Id, Security.ToURIBase64(group.ToByteArray())));
+        await Tell(other.ConnectionId, ClientBridgeMsg.NewEncryptLocalGroup(peer.PeerId.Id, Id));
       }
     }
 

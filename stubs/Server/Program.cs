@@ -1,13 +1,27 @@
 // Stand-in for the product's server, which is not rebuilt here: a plain ASP.NET Core program bound
 // to 127.0.0.1 that serves only what the client calls, keeping its state in memory and computing
-// every answer from what it was sent. Now: the reachability probe (GET /); the
+// every answer from what it was sent. Now: the reachability probe (GET /); the events received
+// (GET /events, one line each); the
 // /api/IDefaultApi/{method} calls of DefaultApi.cs: ApiVersion, Ticks, Event, Login (against the
 // accounts it was started with: registers the device, gives a token), GetDevicesForUser,
 // SetDeviceName; and the bridge hub at /socket/bridge (BridgeHub.cs): BridgeConnected on connect, a
 // signed PeerConnected verified against the device's key (IdSent, InitialPeers, NewPeer to the
 // account's other peers), PeerDisconnected, ICE candidates and descriptions passed between peers.
 //
-//   dotnet run --project stubs/Server -- [--urls http://127.0.0.1:5080] [--api-version 0.8.4124] [--account alice:secret]...
+// Shares and local groups: the shares given with --share (or ServerSettings.Shares) are the owner's
+// Login SharingWith (share id -> member account id -> ShareMember; a member's group is its account
+// id, as the hub sends peers' groups) and the member's GetSharedWithMe / IsSharedWithMe (the share
+// on the owner's device that logged in last). The hub's ConnectToDevice from a member, for an online
+// device of an account that shares with it, tells both sides NewPeer. Local groups, in their
+// plainest form: when a peer is accepted, for each accepted peer of another account connected from
+// the same remote address (here 127.0.0.1), the newcomer is sent LocalGroupsResponse(that peer's
+// key, that account's local group id: a Guid the server keeps per account, URI base64) and that
+// peer is sent EncryptLocalGroup(the newcomer's key, its connection id).
+//
+// The update downloads (GET /{os}/{arch}/latest/version.txt and package.zip) are the files
+// version.txt and package.zip of the folder given with --updates, for every os and arch.
+//
+//   dotnet run --project stubs/Server -- [--urls http://127.0.0.1:5080] [--api-version 0.8.4124] [--account alice:secret]... [--updates DIR] [--share alice:SHAREID:Photos:carol:1]...
 //
 // Tests start it in process: StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Accounts =
 // { new("alice", "secret") } }) gives the handle (Url, App, State, Api, Settings); disposing the handle
@@ -28,6 +42,14 @@ namespace StandIn
   public sealed record AccountSetting(string Username, string Password);
 
   /// <summary>
+  /// A share to start the server with: "--share OWNER:SHAREID:NAME:MEMBER:PERMISSIONS". Owner and
+  /// Member are usernames of accounts; ShareId is, on the owner's device, the id of a mapped path
+  /// (its setting MappedPaths); Permissions are the bits the owner's device grants the member
+  /// (1 read, 2 write, 4 and 8 move: 002_WelsaRen/src/lib.fs.cs movePath).
+  /// </summary>
+  public sealed record ShareSetting(string Owner, Guid ShareId, string Name, string Member, long Permissions);
+
+  /// <summary>
   /// What the server is started with: the command line, or set by a test.
   /// </summary>
   public sealed class ServerSettings
@@ -40,7 +62,9 @@ namespace StandIn
     /// </summary>
     public const string ClientApiVersion = "0.8.4124";
 
-    public const string Usage = "usage: Server [--urls http://127.0.0.1:PORT] [--api-version MAJOR.MINOR.BUILD] [--account USERNAME:PASSWORD]...";
+    public const string Usage = "usage: Server [--urls http://127.0.0.1:PORT] [--api-version MAJOR.MINOR.BUILD] [--account USERNAME:PASSWORD]... [--updates DIR] [--share OWNER:SHAREID:NAME:MEMBER:PERMISSIONS]...\n"
+      + "  --share: OWNER shares its folder SHAREID (a guid of the MappedPaths setting of OWNER's device) as NAME with the\n"
+      + "  account MEMBER; PERMISSIONS are bits: 1 read, 2 write, 4 and 8 move. The share's device is OWNER's device that logged in last.";
 
     /// <summary>
     /// http://127.0.0.1:PORT (or localhost); port 0 takes a free port, read back from StandInServer.Url.
@@ -56,6 +80,16 @@ namespace StandIn
     /// The accounts Login accepts, each created when the server starts (its trial begins then).
     /// </summary>
     public List<AccountSetting> Accounts { get; set; } = new List<AccountSetting>();
+
+    /// <summary>
+    /// The shares between those accounts (one per member: a share with two members is given twice).
+    /// </summary>
+    public List<ShareSetting> Shares { get; set; } = new List<ShareSetting>();
+
+    /// <summary>
+    /// The folder whose version.txt and package.zip are the latest update (null: none offered).
+    /// </summary>
+    public string Updates { get; set; }
 
     /// <summary>
     /// Where the server prints its lines (each call, each event).
@@ -99,11 +133,37 @@ namespace StandIn
               throw new ArgumentException($"account {username} is given twice");
             settings.Accounts.Add(new AccountSetting(username, account.Substring(colon + 1)));
             break;
+          case "--share":
+            settings.Shares.Add(ParseShare(Value()));
+            break;
+          case "--updates":
+            settings.Updates = Value();
+            break;
           default:
             throw new ArgumentException($"unknown argument: {arg}");
         }
       }
+      foreach (var share in settings.Shares)
+        if (!settings.Accounts.Any(a => a.Username == share.Owner) || !settings.Accounts.Any(a => a.Username == share.Member))
+          throw new ArgumentException($"--share {share.Owner}:{share.ShareId}: {share.Owner} and {share.Member} must both be given with --account");
+        else if (share.Owner == share.Member || settings.Shares.Any(s => s != share && s.ShareId == share.ShareId && (s.Member == share.Member || s.Owner != share.Owner || s.Name != share.Name)))
+          throw new ArgumentException($"--share {share.Owner}:{share.ShareId}: shared with its owner, or given twice for {share.Member} or under two owners or names");
       return settings;
+    }
+
+    /// <summary>
+    /// OWNER:SHAREID:NAME:MEMBER:PERMISSIONS; NAME may hold colons.
+    /// </summary>
+    static ShareSetting ParseShare(string value)
+    {
+      var parts = value.Split(':');
+      if (parts.Length < 5 || parts[0] == "" || !Guid.TryParse(parts[1], out var shareId) || parts[^2] == ""
+        || !long.TryParse(parts[^1], out var permissions) || permissions < 0)
+        throw new ArgumentException($"--share takes OWNER:SHAREID:NAME:MEMBER:PERMISSIONS (SHAREID a guid, PERMISSIONS a number), not {value}");
+      var name = string.Join(':', parts[2..^2]);
+      if (name == "")
+        throw new ArgumentException($"--share {value}: the share needs a name");
+      return new ShareSetting(parts[0], shareId, name, parts[^2], permissions);
     }
 
     /// <summary>
@@ -170,6 +230,8 @@ namespace StandIn
       var state = new ServerState();
       foreach (var account in settings.Accounts)
         state.AddAccount(account.Username, account.Password);
+      foreach (var share in settings.Shares)
+        state.AddShare(share.Owner, share.ShareId, share.Name, share.Member, share.Permissions);
       builder.Services.AddSingleton(new Bridge(state, log));
       builder.Services.AddSignalR();
       var app = builder.Build();
@@ -206,10 +268,32 @@ namespace StandIn
         return null;
       });
 
+      api.Handle<string, FSharpMap<Guid, FSharpList<Shared.SharedWithMe>>>("GetSharedWithMe", token =>
+      {
+        var shared = state.SharedWithMe(token);
+        log.WriteLine($"shared with {state.AccountOf(state.SessionOf(token).AccountId)?.Username}: {shared.Sum(s => s.Value.Length)} ({string.Join(", ", shared.SelectMany(s => s.Value.Select(share => $"\"{share.Name}\" {share.ShareId} of {state.AccountOf(s.Key)?.Username}{(share.Device.IsOnline ? " online" : "")}")))})");
+        return shared;
+      });
+      api.Handle<Tuple<FSharpOption<string>, Guid, Guid>, FSharpOption<Shared.SharedWithMe>>("IsSharedWithMe", argument =>
+      {
+        var share = state.IsSharedWithMe(argument.Item1, argument.Item2, argument.Item3);
+        log.WriteLine($"share {argument.Item3} of {state.AccountOf(argument.Item2)?.Username ?? argument.Item2.ToString()}: {(share == null ? "not shared with the caller" : $"\"{share.Value.Name}\" shared with the caller")}");
+        return share;
+      });
+
       // The reachability probe the service waits on before it starts.
       app.MapGet("/", () => Results.Text("WelsaRen stand-in server\n"));
+      // The events received so far, oldest first, one line each as printed, for a run to read back.
+      app.MapGet("/events", () => Results.Text(string.Concat(state.Events.Select(e => $"event {e}\n"))));
       app.MapPost("/api/IDefaultApi/{method}", (string method, HttpRequest request) => api.Serve(method, request));
       app.MapHub<BridgeHub>(BridgeHub.Path);
+      // The update downloads: the same files for every os and arch; 404 when none is offered.
+      app.MapGet("/{os}/{arch}/latest/{file}", (string os, string arch, string file) =>
+      {
+        var path = settings.Updates == null || (file != "version.txt" && file != "package.zip") ? null : Path.Combine(Path.GetFullPath(settings.Updates), file);
+        log.WriteLine($"update {os}/{arch} {file}: {(path != null && File.Exists(path) ? $"{new FileInfo(path).Length} bytes" : "none")}");
+        return path != null && File.Exists(path) ? Results.File(path, file == "version.txt" ? "text/plain" : "application/zip") : Results.NotFound();
+      });
 
       await app.StartAsync();
       var bound = app.Urls.First();
@@ -250,7 +334,7 @@ namespace StandIn
       }
       using (server)
       {
-        settings.Log.WriteLine($"Stand-in server listening on {server.Url} (API version {settings.ApiVersion}; accounts: {(settings.Accounts.Count == 0 ? "none" : string.Join(", ", settings.Accounts.Select(a => a.Username)))}); Ctrl-C stops it");
+        settings.Log.WriteLine($"Stand-in server listening on {server.Url} (API version {settings.ApiVersion}; accounts: {(settings.Accounts.Count == 0 ? "none" : string.Join(", ", settings.Accounts.Select(a => a.Username)))}{(settings.Updates == null ? "" : $"; updates from {Path.GetFullPath(settings.Updates)}")}{(settings.Shares.Count == 0 ? "" : $"; shares: {string.Join(", ", settings.Shares.Select(s => $"{s.Owner}'s \"{s.Name}\" {s.ShareId} with {s.Member} ({s.Permissions})"))}")}); Ctrl-C stops it");
         server.App.WaitForShutdown();
         settings.Log.WriteLine("Stand-in server stopped");
       }

@@ -1,6 +1,7 @@
 // The stand-in server's state (see Program.cs), in memory only: what the clients have sent, the
 // accounts it was started with, the devices registered by Login, the tokens it gave, and the
-// bridge hub's connections and the peers it accepted on them.
+// bridge hub's connections and the peers it accepted on them; the shares between accounts it was
+// started with, and a local group id per account.
 using System.Security.Cryptography;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
@@ -43,6 +44,13 @@ namespace StandIn
   public sealed record OnlinePeer(string ConnectionId, Guid AccountId, Guid DeviceId, Shared.Client.PeerId PeerId, DateTime AcceptedUtc);
 
   /// <summary>
+  /// A share the server was started with: the owner's folder ShareId (on the owner's device, the id
+  /// of a mapped path) named Name, shared with the member account with the permission bits the
+  /// owner's device grants it.
+  /// </summary>
+  public sealed record Share(Guid OwnerAccountId, Guid ShareId, string Name, Guid MemberAccountId, long Permissions);
+
+  /// <summary>
   /// A PeerConnected the bridge refused, and why.
   /// </summary>
   public sealed record RefusedPeer(string ConnectionId, string Reason, DateTime RefusedUtc);
@@ -69,6 +77,23 @@ namespace StandIn
     readonly List<OnlinePeer> online = new List<OnlinePeer>();
 
     readonly List<RefusedPeer> refused = new List<RefusedPeer>();
+
+    readonly List<Share> shares = new List<Share>();
+
+    /// <summary>
+    /// Per account, the device that logged in last: the device of the account's shares.
+    /// </summary>
+    readonly Dictionary<Guid, Guid> lastDevice = new Dictionary<Guid, Guid>();
+
+    /// <summary>
+    /// Per account, its local group id, made when first asked for.
+    /// </summary>
+    readonly Dictionary<Guid, Guid> localGroups = new Dictionary<Guid, Guid>();
+
+    /// <summary>
+    /// Per open bridge hub connection, the remote address it came from (when known).
+    /// </summary>
+    readonly Dictionary<string, string> addresses = new Dictionary<string, string>();
 
     /// <summary>
     /// Raised after each event is kept, on the thread of the call that sent it.
@@ -165,6 +190,115 @@ namespace StandIn
       }
     }
 
+    public IReadOnlyList<Share> Shares
+    {
+      get
+      {
+        lock (gate)
+          return shares.ToArray();
+      }
+    }
+
+    /// <summary>
+    /// Adds a share of the account owner's folder shareId, named name, with the account member;
+    /// throws ArgumentException for an unknown account, an owner sharing with itself, or the same
+    /// share given twice for one member or under two names.
+    /// </summary>
+    public Share AddShare(string owner, Guid shareId, string name, string member, long permissions)
+    {
+      lock (gate)
+      {
+        var ownerAccount = accounts.FirstOrDefault(a => a.Username == owner) ?? throw new ArgumentException($"share {shareId}: no account {owner}");
+        var memberAccount = accounts.FirstOrDefault(a => a.Username == member) ?? throw new ArgumentException($"share {shareId}: no account {member}");
+        if (ownerAccount.Id == memberAccount.Id)
+          throw new ArgumentException($"share {shareId}: {owner} cannot share with itself");
+        if (shares.Any(s => s.ShareId == shareId && (s.MemberAccountId == memberAccount.Id || s.OwnerAccountId != ownerAccount.Id || s.Name != name)))
+          throw new ArgumentException($"share {shareId} is given twice for {member} or under two owners or names");
+        var share = new Share(ownerAccount.Id, shareId, name, memberAccount.Id, permissions);
+        shares.Add(share);
+        return share;
+      }
+    }
+
+    /// <summary>
+    /// The TokenResult.SharingWith of an account: share id -> member group id (the member's account
+    /// id, the group the hub gives its peers) -> ShareMember with the share's permissions.
+    /// </summary>
+    public FSharpMap<Guid, FSharpMap<Guid, Shared.ShareMember>> SharingWithOf(Guid accountId)
+    {
+      lock (gate)
+        return MapModule.OfSeq(shares.Where(s => s.OwnerAccountId == accountId).GroupBy(s => s.ShareId).Select(g =>
+          Tuple.Create(g.Key, MapModule.OfSeq(g.Select(s => Tuple.Create(s.MemberAccountId, new Shared.ShareMember(new Shared.Member(s.MemberAccountId), s.Permissions)))))));
+    }
+
+    /// <summary>
+    /// A share as the member sees it: on the owner's device that logged in last (online while it
+    /// has an accepted bridge peer), a folder; null while the owner has no device.
+    /// </summary>
+    Shared.SharedWithMe AsSharedWithMe(Share share)
+    {
+      if (!lastDevice.TryGetValue(share.OwnerAccountId, out var deviceId))
+        return null;
+      var d = devices.First(d => d.Id == deviceId);
+      return new Shared.SharedWithMe(share.Name, share.ShareId, share.Permissions,
+        new Shared.Device(d.Name, d.PublicKey, d.Platform, online.Any(p => p.DeviceId == d.Id)), Shared.EntryMetadata.Folder);
+    }
+
+    /// <summary>
+    /// GetSharedWithMe: owner account id -> the shares with the token's account (those whose owner
+    /// has a device). Throws for an unknown token.
+    /// </summary>
+    public FSharpMap<Guid, FSharpList<Shared.SharedWithMe>> SharedWithMe(string token)
+    {
+      lock (gate)
+      {
+        var session = KnownSession(token);
+        return MapModule.OfSeq(shares.Where(s => s.MemberAccountId == session.AccountId)
+          .Select(s => (s.OwnerAccountId, Shared: AsSharedWithMe(s))).Where(s => s.Shared != null)
+          .GroupBy(s => s.OwnerAccountId, s => s.Shared)
+          .Select(g => Tuple.Create(g.Key, ListModule.OfSeq(g))));
+      }
+    }
+
+    /// <summary>
+    /// IsSharedWithMe: the share shareId of the account ownerId when it is shared with the token's
+    /// account (and the owner has a device), else None; None without a token. Throws for an unknown token.
+    /// </summary>
+    public FSharpOption<Shared.SharedWithMe> IsSharedWithMe(FSharpOption<string> token, Guid ownerId, Guid shareId)
+    {
+      if (token == null)
+        return null;
+      lock (gate)
+      {
+        var session = KnownSession(token.Value);
+        var share = shares.FirstOrDefault(s => s.OwnerAccountId == ownerId && s.ShareId == shareId && s.MemberAccountId == session.AccountId);
+        var shared = share == null ? null : AsSharedWithMe(share);
+        return shared == null ? null : FSharpOption<Shared.SharedWithMe>.Some(shared);
+      }
+    }
+
+    /// <summary>
+    /// Whether the account owner shares anything with the account member.
+    /// </summary>
+    public bool SharesWith(Guid owner, Guid member)
+    {
+      lock (gate)
+        return shares.Any(s => s.OwnerAccountId == owner && s.MemberAccountId == member);
+    }
+
+    /// <summary>
+    /// The local group id of an account (made on first use, kept while the server runs).
+    /// </summary>
+    public Guid LocalGroupOf(Guid accountId)
+    {
+      lock (gate)
+      {
+        if (!localGroups.TryGetValue(accountId, out var group))
+          localGroups.Add(accountId, group = Guid.NewGuid());
+        return group;
+      }
+    }
+
     /// <summary>
     /// Adds an account (created now unless told); throws ArgumentException for a username taken.
     /// </summary>
@@ -202,9 +336,13 @@ namespace StandIn
           devices[index] = device;
         var token = Shared.Security.ToURIBase64(RandomNumberGenerator.GetBytes(32));
         sessions.Add(token, new Session(token, account.Id, device.Id));
+        lastDevice[account.Id] = device.Id;
         var trialDaysLeft = Math.Max(0, TrialDays - (int)Math.Floor((nowUtc - account.CreatedUtc).TotalDays));
+        // The device itself is shared with its own account, with every permission (31): the
+        // account's other devices browse it under My Devices by its id.
+        var ownDevice = MapModule.OfSeq(new[] { Tuple.Create(account.Id, new Shared.ShareMember(new Shared.Member(account.Id), 31L)) });
         return FSharpResult<Shared.TokenResult, FSharpList<Shared.LoginError>>.NewOk(new Shared.TokenResult(
-          token, MapModule.Empty<Guid, FSharpMap<Guid, Shared.ShareMember>>(), device.Id, true, 0L, false, trialDaysLeft));
+          token, SharingWithOf(account.Id).Add(device.Id, ownDevice), device.Id, true, 0L, false, trialDaysLeft));
       }
     }
 
@@ -263,10 +401,40 @@ namespace StandIn
       }
     }
 
-    public void Connect(string connectionId)
+    /// <summary>
+    /// Remembers an open connection and the remote address it came from (null if not known).
+    /// </summary>
+    public void Connect(string connectionId, string remoteAddress = null)
     {
       lock (gate)
+      {
         connections.Add(connectionId);
+        if (remoteAddress != null)
+          addresses[connectionId] = remoteAddress;
+      }
+    }
+
+    /// <summary>
+    /// The accepted peers of other accounts whose connections came from the same remote address as
+    /// peer's (none when its address is not known).
+    /// </summary>
+    public OnlinePeer[] Neighbours(OnlinePeer peer)
+    {
+      lock (gate)
+      {
+        if (!addresses.TryGetValue(peer.ConnectionId, out var address))
+          return Array.Empty<OnlinePeer>();
+        return online.Where(p => p.AccountId != peer.AccountId && addresses.TryGetValue(p.ConnectionId, out var a) && a == address).ToArray();
+      }
+    }
+
+    /// <summary>
+    /// The latest accepted peer of a device; null while it is offline.
+    /// </summary>
+    public OnlinePeer PeerOfDevice(Guid deviceId)
+    {
+      lock (gate)
+        return online.LastOrDefault(p => p.DeviceId == deviceId);
     }
 
     public void Refuse(string connectionId, string reason)
@@ -303,6 +471,7 @@ namespace StandIn
       lock (gate)
       {
         connections.Remove(connectionId);
+        addresses.Remove(connectionId);
         var index = online.FindIndex(p => p.ConnectionId == connectionId);
         if (index < 0)
         {

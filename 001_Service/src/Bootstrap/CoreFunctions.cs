@@ -38,7 +38,7 @@ namespace Bootstrap
     {
         public override Unit Invoke(Notification notification)
         {
-            Console.WriteLine($"Notification: {notification}");
+            Console.WriteLine($"Notification: {notification.Title}: {notification.Message}");
             return null;
         }
 
@@ -73,6 +73,13 @@ namespace Bootstrap
 
         public FSharpAsync<Streams.IStream> OpenFile(string path) =>
             ExtraTopLevelOperators.DefaultAsyncBuilder.Return<Streams.IStream>(new Streams.STREAM(new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)));
+
+        /// <summary>
+        /// The files and folders right in the folder at path under Root, by name.
+        /// </summary>
+        public global::FSharp.Control.IAsyncEnumerable<Tuple<string, Shared.EntryMetadata>> ListEntries(string path) =>
+            global::FSharp.Control.AsyncSeq.ofSeq(new DirectoryInfo(Path.Join(Root, path)).EnumerateFileSystemInfos().OrderBy(e => e.Name, StringComparer.Ordinal)
+                .Select(e => Tuple.Create(path.TrimEnd('/') + "/" + e.Name, e is DirectoryInfo ? Shared.EntryMetadata.Folder : Shared.EntryMetadata.File)));
     }
 
     [Serializable]

@@ -1,0 +1,111 @@
+using System.Runtime.CompilerServices;
+using Microsoft.FSharp.Core;
+using StandIn;
+using Xunit;
+using CoreMsg = WelsaRen.CoreTypes.CoreMsg;
+
+namespace WelsaRen.Tests;
+
+/// <summary>
+/// Event logging to the server, crash reports, the search debounce and the test run by name.
+/// </summary>
+public sealed class EventTests2 : IDisposable
+{
+    readonly FSharpFunc<Shared.EventType, Unit> savedLogEvent = CoreState.logEvent;
+    readonly CoreTypes.CoreModel savedModel = CoreState.currentModel;
+    readonly string savedServer = Config.server;
+    readonly TextWriter savedOut = Console.Out;
+    readonly List<Shared.EventType> logged = new();
+
+    void RecordEvents() => CoreState.logEvent = FuncConvert.FromAction<Shared.EventType>(e => { lock (logged) logged.Add(e); });
+
+    bool Logged(Func<Shared.EventType, bool> match) { lock (logged) return logged.Any(match); }
+
+    static async Task<bool> Until(Func<bool> condition, int seconds)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(50))
+            if (DateTime.UtcNow > end)
+                return false;
+        return true;
+    }
+
+    [Fact]
+    public async Task AnErrorLoggedByTheCoreReachesTheServer()
+    {
+        using var server = StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Log = TextWriter.Null });
+        Config.server = server.Url;
+        CoreState.currentModel = null;
+        CoreState.logEvent = CoreState.SendEvent.Instance;
+
+        CoreState.logEvent.Invoke(Shared.EventType.NewError("disk gone", "at Somewhere"));
+
+        Assert.True(await Until(() => server.State.Events.Count > 0, 10));
+        var received = Assert.Single(server.State.Events);
+        Assert.Null(received.Token);
+        var error = Assert.IsType<Shared.EventType.Error>(received.Event);
+        Assert.Equal(("disk gone", "at Somewhere"), (error.Item1, error.Item2));
+    }
+
+    [Fact]
+    public async Task OnlyTheLastOfSearchesPostedInQuickSuccessionRuns()
+    {
+        var ran = new List<string>();
+        var texts = new[] { "a", "ab", "abc" }.Select(t => t + Guid.NewGuid()).ToArray();
+        foreach (var text in texts)
+            CoreState.searchProcessor.Post(Tuple.Create(text, FuncConvert.FromAction<Unit>(_ => { lock (ran) ran.Add(text); })));
+
+        Assert.True(await Until(() => { lock (ran) return ran.Count > 0; }, 5));
+        await Task.Delay(200);
+        Assert.Equal(new[] { texts[2] }, ran);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static void LoseAFaultedTask() => Task.FromException(new InvalidOperationException("lost in a task"));
+
+    [Fact]
+    public async Task AnUnobservedTaskExceptionIsReportedAsACrash()
+    {
+        RecordEvents();
+
+        LoseAFaultedTask();
+
+        Assert.True(await Until(() =>
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return Logged(e => e is Shared.EventType.Crash c && c.Item1.Contains("lost in a task"));
+        }, 10));
+    }
+
+    [Fact]
+    public async Task ATestRunByNameDispatchesThatMessageAndWaitsForTheLoopToHandleIt()
+    {
+        RecordEvents();
+        var output = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(output));
+        var model = Core.Init(Core.Deps());
+        var handled = new List<CoreMsg>();
+        // The loop: each message dispatched goes through update.
+        var dispatch = FuncConvert.FromAction<CoreMsg>(msg => { handled.Add(msg); CoreState.update(msg, model); });
+
+        var (updated, cmd) = CoreState.update(CoreMsg.NewRunTests("HandlePings"), model);
+        Assert.Same(model, updated);
+        Assert.Single(cmd).Invoke(dispatch);
+        Assert.True(await Until(() => output.ToString().Contains("Test HandlePings passed"), 10), output.ToString());
+        Assert.Equal(new[] { CoreMsg.HandlePings }, handled);
+
+        CoreState.update(CoreMsg.NewRunTests("Nope"), model).Item2.Head.Invoke(dispatch);
+        Assert.True(await Until(() => Logged(e => e is Shared.EventType.Error { Item1: "No test named Nope" }), 10), output.ToString());
+        Assert.Contains("Test Nope failed: No test named Nope", output.ToString());
+        Assert.Single(handled);
+        Assert.DoesNotContain(logged, e => e is Shared.EventType.Error { Item1: not "No test named Nope" });
+    }
+
+    public void Dispose()
+    {
+        Console.SetOut(savedOut);
+        CoreState.logEvent = savedLogEvent;
+        CoreState.currentModel = savedModel;
+        Config.server = savedServer;
+    }
+}
