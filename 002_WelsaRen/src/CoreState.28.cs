@@ -34,10 +34,10 @@ namespace WelsaRen
                 PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, format);
                 return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                     new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, FSharpOption<TokenResult>.Some(token), mappedPaths, model.cej, newDevices, model.cel, false, model.cen, model.ceo, model.cep),
-                    // With the token, this device's folder and My Devices can be browsed again.
+                    // With the token, this device's folder, My Devices and Shared With Me can be browsed again.
                     Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>, CoreTypes.CoreMsg>(ListModule.OfArray(new[] {
                         Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.SendId)),
-                        Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRefreshFileBrowser(ListModule.OfArray(new[] { Tuple.Create($"/{token.DeviceId}", true), Tuple.Create("/8ddcca43-3362-48cb-b076-bdd604e05722", true) }))) })));
+                        Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRefreshFileBrowser(ListModule.OfArray(new[] { Tuple.Create($"/{token.DeviceId}", true), Tuple.Create("/8ddcca43-3362-48cb-b076-bdd604e05722", true), Tuple.Create("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", true) }))) })));
             }
         }
 

@@ -812,6 +812,9 @@ namespace WelsaRen
       public override FSharpAsync<CoreTypes.Peer> Invoke(Unit unitVar)
       {
         DateTime beginOn = DateTime.Now;
+        // A device that is no peer yet is asked for through the bridge, by the share's id.
+        if (this.coreClient.Model.cea.TryFind(this.device.PublicKey) == null)
+          this.coreClient.Dispatch(CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewBeginConnectToDevice(this.share.ShareId)));
         FSharpAsync<CoreTypes.Peer> connect = PeerAPI.waitForPeer(this.coreClient, this.device, beginOn.AddMilliseconds(CoreState.DEFAULT_TIMEOUT), null);
         return ExtraTopLevelOperators.DefaultAsyncBuilder.TryWith(connect, FuncConvert.FromFunc<Exception, FSharpAsync<CoreTypes.Peer>>(e => PeerAPI.reconnectPeer(this.coreClient, this.device, beginOn, e)));
       }

@@ -198,8 +198,9 @@ namespace StandIn
     {
       var session = token == null ? null : State.SessionOf(token.Value);
       var requester = State.PeerOf(Id);
-      var device = State.DeviceOf(deviceId);
-      var owner = device == null ? null : State.PeerOfDevice(deviceId);
+      // The id is a device's, or a share's (the member knows a share by its id only).
+      var device = State.DeviceOf(deviceId) ?? (session == null ? null : State.DeviceOfShare(deviceId, session.AccountId));
+      var owner = device == null ? null : State.PeerOfDevice(device.Id);
       var refusal = session == null ? "no known token"
         : requester == null || requester.AccountId != session.AccountId ? "the connection is no peer of the token's account"
         : device == null ? "unknown device"

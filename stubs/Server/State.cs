@@ -235,6 +235,18 @@ namespace StandIn
     /// A share as the member sees it: on the owner's device that logged in last (online while it
     /// has an accepted bridge peer), a folder; null while the owner has no device.
     /// </summary>
+    /// <summary>
+    /// The device that serves a share with this id to the member account, or null.
+    /// </summary>
+    public RegisteredDevice DeviceOfShare(Guid shareId, Guid memberAccountId)
+    {
+      lock (gate)
+      {
+        var share = shares.FirstOrDefault(s => s.ShareId == shareId && s.MemberAccountId == memberAccountId);
+        return share != null && lastDevice.TryGetValue(share.OwnerAccountId, out var deviceId) ? devices.First(d => d.Id == deviceId) : null;
+      }
+    }
+
     Shared.SharedWithMe AsSharedWithMe(Share share)
     {
       if (!lastDevice.TryGetValue(share.OwnerAccountId, out var deviceId))
