@@ -29,10 +29,17 @@ public class WelsaRenService : BackgroundService
     /// </summary>
     protected override Task ExecuteAsync(CancellationToken ct) {
         return FSharpAsync.StartAsTask(
-            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => FSharpAsync.AwaitTask(ServiceWorkflows.DelayedWorkflow(this, ct)))),
+            ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => awaitTask(ServiceWorkflows.DelayedWorkflow(this, ct)))),
             null,
             FSharpOption<CancellationToken>.Some(ct));
     }
+
+    /// <summary>
+    /// The task as an F# async that is cancelled, not failed, when the task is cancelled.
+    /// </summary>
+    static FSharpAsync<Unit> awaitTask(Task task) =>
+        FSharpAsync.FromContinuations(FuncConvert.FromAction<Tuple<FSharpFunc<Unit, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>>(c =>
+            task.ContinueWith(t => { if (t.IsCanceled) c.Item3.Invoke(new OperationCanceledException()); else if (t.IsFaulted) c.Item2.Invoke(t.Exception.InnerException); else c.Item1.Invoke(null); })));
 
     internal FSharpAsync<Unit> waitForInternet() {
         // Returns a cold workflow. Nothing runs until the caller starts or awaits it.
