@@ -5,23 +5,23 @@ using Xunit;
 
 namespace WelsaRen.Tests;
 
+/// <summary>A channel that keeps what is sent and reports each send done.</summary>
+internal sealed class RecordingChannel : WebRTC.RTCDataChannelBase
+{
+    public readonly TaskCompletionSource<string> Sent = new();
+    public override void Send(object message)
+    {
+        Sent.TrySetResult((string)message);
+        OnBufferedAmountLow.Invoke(null);
+    }
+    public override void Close() { }
+    public override WebRTC.RTCDataChannelState ReadyState => WebRTC.RTCDataChannelState.Open;
+    public override string Label => "main";
+    public override void Destroy() { }
+}
+
 public class SignedPeerMessageTests
 {
-    /// <summary>A channel that keeps what is sent and reports each send done.</summary>
-    sealed class RecordingChannel : WebRTC.RTCDataChannelBase
-    {
-        public readonly TaskCompletionSource<string> Sent = new();
-        public override void Send(object message)
-        {
-            Sent.TrySetResult((string)message);
-            OnBufferedAmountLow.Invoke(null);
-        }
-        public override void Close() { }
-        public override WebRTC.RTCDataChannelState ReadyState => WebRTC.RTCDataChannelState.Open;
-        public override string Label => "main";
-        public override void Destroy() { }
-    }
-
     static byte[] Key(byte seed) => Enumerable.Range(0, 32).Select(i => (byte)(i * 7 + seed)).ToArray();
 
     static bool Verify(Shared.Security.SignedMessage<WebRTC.PeerMsg> signed, byte[] publicKey)

@@ -132,21 +132,6 @@ public sealed class PeerConnectionTests : IDisposable
 /// </summary>
 public class SignedPeerMessageCheckTests
 {
-    /// <summary>A channel that keeps what is sent and reports each send done.</summary>
-    sealed class RecordingChannel : WebRTC.RTCDataChannelBase
-    {
-        public readonly TaskCompletionSource<string> Sent = new();
-        public override void Send(object message)
-        {
-            Sent.TrySetResult((string)message);
-            OnBufferedAmountLow.Invoke(null);
-        }
-        public override void Close() { }
-        public override WebRTC.RTCDataChannelState ReadyState => WebRTC.RTCDataChannelState.Open;
-        public override string Label => "main";
-        public override void Destroy() { }
-    }
-
     [Fact]
     public async Task AMessageChangedAfterSigningIsNotDispatchedAndTheSignedOneIs()
     {
