@@ -17,27 +17,9 @@ namespace WelsaRen.Tests;
 /// </summary>
 public sealed class PeerConnectionTests : IDisposable
 {
-    /// <summary>Text that may be read while other threads write to it.</summary>
-    sealed class Lines : TextWriter
-    {
-        readonly StringBuilder text = new StringBuilder();
-        public override Encoding Encoding => Encoding.UTF8;
-        public override void Write(char value) { lock (text) text.Append(value); }
-        public override void Write(string value) { lock (text) text.Append(value); }
-        public override string ToString() { lock (text) return text.ToString(); }
-        public bool Has(string text) => ToString().Contains(text);
-    }
-
-    readonly string userA = "welsaren-test-" + Guid.NewGuid().ToString("N")[..8];
+    readonly ServiceRun a = new ServiceRun();
     readonly string userB = "welsaren-test-" + Guid.NewGuid().ToString("N")[..8];
-    readonly string savedUser = FQFS.User, savedServer = Config.server;
-    readonly string savedWebsite = ServiceWorkflows.website, savedDownloads = ServiceWorkflows.downloads;
-    readonly CoreTypes.CoreModel savedModel = CoreState.currentModel;
-    readonly FSharpFunc<Shared.EventType, Unit> savedLogEvent = CoreState.logEvent;
-    readonly TextWriter savedOut = Console.Out;
-    readonly Lines outputA = new Lines(), outputB = new Lines();
-    readonly CancellationTokenSource cts = new CancellationTokenSource();
-    Task run;
+    readonly Lines outputB = new Lines();
     Process processB;
 
     /// <summary>The user's folders, with settings that log it in to alice's account as name.</summary>
@@ -49,29 +31,14 @@ public sealed class PeerConnectionTests : IDisposable
             File.WriteAllText(Path.Combine(settings, "settings.json." + key), value);
     }
 
-    static async Task<bool> Until(Func<bool> condition, int seconds)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(100))
-            if (DateTime.UtcNow > end)
-                return false;
-        return true;
-    }
-
     static FSharpOption<CoreTypes.Peer> PeerOfA(string id) => CoreState.currentModel?.cea.TryFind(id);
 
     [Fact]
     public async Task TwoDevicesOfOneAccountSayHelloAndDropEachOtherWhenOneStops()
     {
         using var server = StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Accounts = { new("alice", "secret") }, Log = TextWriter.Null });
-        PrepareUser(userA, server.Url, "Laptop");
         PrepareUser(userB, server.Url, "Desk");
-
-        FQFS.User = userA;
-        Console.SetOut(outputA);
-        var service = new WelsaRenService(null);
-        // A connected client: the update check the start schedules 30 s in then downloads nothing.
-        service.clients.Add(Guid.Empty, null);
-        run = ServiceWorkflows.DelayedWorkflow(service, cts.Token);
+        a.Start(server.Url, null, ("Username", "alice"), ("Password", "secret"), ("Name", "Laptop"));
 
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Service.dll"));
@@ -82,10 +49,10 @@ public sealed class PeerConnectionTests : IDisposable
         processB.BeginOutputReadLine();
         processB.BeginErrorReadLine();
 
-        string Logs() => $"A:\n{outputA}\nB:\n{outputB}";
-        Assert.True(await Until(() => server.State.Devices.Any(d => d.Name == "Desk"), 60), Logs());
+        string Logs() => $"A:\n{a.Output}\nB:\n{outputB}";
+        Assert.True(await ServiceRun.Until(() => server.State.Devices.Any(d => d.Name == "Desk"), 60), Logs());
         var deviceB = server.State.Devices.Single(d => d.Name == "Desk");
-        Assert.True(await Until(() => PeerOfA(deviceB.PublicKey)?.Value.cct != null, 60), Logs());
+        Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.cct != null, 60), Logs());
 
         var peer = PeerOfA(deviceB.PublicKey).Value;
         Assert.Same(CoreTypes.ConnectionStatus.Connected, peer.ccs);
@@ -94,12 +61,12 @@ public sealed class PeerConnectionTests : IDisposable
         Assert.Equal(server.State.Online.Single(p => p.DeviceId == deviceB.Id).PeerId.Nonce, peer.ccr.Nonce);
         // B got A's Hello, and pings A (pingPeer skips a peer whose Hello has not come): each ping
         // B sends moves A's last-seen time of B on.
-        Assert.True(await Until(() => outputB.Has("Hello from Laptop"), 30), Logs());
-        Assert.True(await Until(() => PeerOfA(deviceB.PublicKey)?.Value.ccy > peer.ccy, 15), Logs());
+        Assert.True(await ServiceRun.Until(() => outputB.Has("Hello from Laptop"), 30), Logs());
+        Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.ccy > peer.ccy, 15), Logs());
 
         processB.Kill(true);
-        Assert.True(await Until(() => PeerOfA(deviceB.PublicKey) == null, 30), Logs());
-        Assert.True(outputA.Has("peer disconnected"), Logs());
+        Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey) == null, 30), Logs());
+        Assert.True(a.Output.Has("peer disconnected"), Logs());
     }
 
     public void Dispose()
@@ -111,18 +78,9 @@ public sealed class PeerConnectionTests : IDisposable
             processB.WaitForExit(10000);
             processB.Dispose();
         }
-        cts.Cancel();
-        try { run?.Wait(TimeSpan.FromSeconds(10)); } catch (AggregateException) { }
-        Console.SetOut(savedOut);
-        FQFS.User = savedUser;
-        Config.server = savedServer;
-        ServiceWorkflows.website = savedWebsite;
-        ServiceWorkflows.downloads = savedDownloads;
-        CoreState.currentModel = savedModel;
-        CoreState.logEvent = savedLogEvent;
-        foreach (var user in new[] { userA, userB })
-            if (Directory.Exists($"/Users/{user}"))
-                Directory.Delete($"/Users/{user}", true);
+        a.Dispose();
+        if (Directory.Exists($"/Users/{userB}"))
+            Directory.Delete($"/Users/{userB}", true);
     }
 }
 
