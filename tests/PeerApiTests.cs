@@ -18,12 +18,10 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
 
     public sealed class TwoDevices : IDisposable
     {
-        readonly StringBuilder otherOutput = new StringBuilder();
-        readonly Process otherProcess;
+        readonly ServiceProcess other;
         internal readonly ServiceRun Device = new ServiceRun();
         public readonly StringWriter ServerLog = new StringWriter();
         public readonly StandInServer Server;
-        public readonly string Other = "welsaren-test-" + Guid.NewGuid().ToString("N")[..8];
         public readonly RegisteredDevice OtherDevice;
 
         /// <summary>
@@ -33,20 +31,16 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
         public TwoDevices()
         {
             Server = StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Accounts = { new("alice", "secret") }, Log = TextWriter.Synchronized(ServerLog) });
-            var settings = Directory.CreateDirectory($"/Users/{Other}/.local/share/albevex").FullName;
-            Directory.CreateDirectory($"/Users/{Other}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
-            foreach (var (key, value) in new[] { ("DevSettingsServer", Server.Url), ("DevSettingsWebsite", Server.Url), ("Username", "alice"), ("Password", "secret"), ("Name", "Desk") })
-                File.WriteAllText(Path.Combine(settings, "settings.json." + key), value);
-            otherProcess = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Service.dll")}\" {Other}") { RedirectStandardOutput = true, RedirectStandardError = true });
-            otherProcess.OutputDataReceived += (sender, line) => { lock (otherOutput) otherOutput.AppendLine(line.Data); };
-            otherProcess.BeginOutputReadLine();
+            other = new ServiceProcess(Server.Url, ("Username", "alice"), ("Password", "secret"), ("Name", "Desk"));
             Assert.True(ServiceRun.Until(() => Server.State.Devices.Any(d => d.Name == "Desk"), 60).Result, OtherOutput);
             OtherDevice = Server.State.Devices.Single(d => d.Name == "Desk");
             Device.Start(Server.Url, null, ("Username", "alice"), ("Password", "secret"), ("Name", "Laptop"));
             Assert.True(ServiceRun.Until(() => CoreState.currentModel?.cel.MountedFileSystems().ContainsKey($"{MyDevices}/{OtherDevice.Id}") == true && Peer is { } peer && peer.ccw != PeerAPIImplementation.emptyProxy, 60).Result, Device.Output + "\n=== other\n" + OtherOutput);
         }
 
-        public string OtherOutput { get { lock (otherOutput) return otherOutput.ToString(); } }
+        public string Other => other.User;
+
+        public string OtherOutput => other.Output;
 
         /// <summary>The other device as this one's peer.</summary>
         public CoreTypes.Peer Peer => CoreState.currentModel?.cea.TryFind(OtherDevice.PublicKey)?.Value;
@@ -57,11 +51,8 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
         public void Dispose()
         {
             Device.Dispose();
-            otherProcess.Kill(true);
-            otherProcess.WaitForExit(10000);
+            other.Dispose();
             Server.Dispose();
-            if (Directory.Exists($"/Users/{Other}"))
-                Directory.Delete($"/Users/{Other}", true);
         }
     }
 

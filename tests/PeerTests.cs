@@ -18,18 +18,7 @@ namespace WelsaRen.Tests;
 public sealed class PeerConnectionTests : IDisposable
 {
     readonly ServiceRun a = new ServiceRun();
-    readonly string userB = "welsaren-test-" + Guid.NewGuid().ToString("N")[..8];
-    readonly Lines outputB = new Lines();
-    Process processB;
-
-    /// <summary>The user's folders, with settings that log it in to alice's account as name.</summary>
-    static void PrepareUser(string user, string url, string name)
-    {
-        Directory.CreateDirectory($"/Users/{user}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
-        var settings = Directory.CreateDirectory($"/Users/{user}/.local/share/albevex").FullName;
-        foreach (var (key, value) in new[] { ("DevSettingsServer", url), ("DevSettingsWebsite", url), ("Username", "alice"), ("Password", "secret"), ("Name", name) })
-            File.WriteAllText(Path.Combine(settings, "settings.json." + key), value);
-    }
+    ServiceProcess b;
 
     static FSharpOption<CoreTypes.Peer> PeerOfA(string id) => CoreState.currentModel?.cea.TryFind(id);
 
@@ -37,19 +26,10 @@ public sealed class PeerConnectionTests : IDisposable
     public async Task TwoDevicesOfOneAccountSayHelloAndDropEachOtherWhenOneStops()
     {
         using var server = StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Accounts = { new("alice", "secret") }, Log = TextWriter.Null });
-        PrepareUser(userB, server.Url, "Desk");
+        b = new ServiceProcess(server.Url, ("Username", "alice"), ("Password", "secret"), ("Name", "Desk"));
         a.Start(server.Url, null, ("Username", "alice"), ("Password", "secret"), ("Name", "Laptop"));
 
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Service.dll"));
-        start.ArgumentList.Add(userB);
-        processB = Process.Start(start);
-        processB.OutputDataReceived += (_, e) => outputB.WriteLine(e.Data);
-        processB.ErrorDataReceived += (_, e) => outputB.WriteLine(e.Data);
-        processB.BeginOutputReadLine();
-        processB.BeginErrorReadLine();
-
-        string Logs() => $"A:\n{a.Output}\nB:\n{outputB}";
+        string Logs() => $"A:\n{a.Output}\nB:\n{b.Output}";
         Assert.True(await ServiceRun.Until(() => server.State.Devices.Any(d => d.Name == "Desk"), 60), Logs());
         var deviceB = server.State.Devices.Single(d => d.Name == "Desk");
         Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.cct != null, 60), Logs());
@@ -61,26 +41,18 @@ public sealed class PeerConnectionTests : IDisposable
         Assert.Equal(server.State.Online.Single(p => p.DeviceId == deviceB.Id).PeerId.Nonce, peer.ccr.Nonce);
         // B got A's Hello, and pings A (pingPeer skips a peer whose Hello has not come): each ping
         // B sends moves A's last-seen time of B on.
-        Assert.True(await ServiceRun.Until(() => outputB.Has("Hello from Laptop"), 30), Logs());
+        Assert.True(await ServiceRun.Until(() => b.Output.Contains("Hello from Laptop"), 30), Logs());
         Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.ccy > peer.ccy, 15), Logs());
 
-        processB.Kill(true);
+        b.Stop();
         Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey) == null, 30), Logs());
         Assert.True(a.Output.Has("peer disconnected"), Logs());
     }
 
     public void Dispose()
     {
-        if (processB != null)
-        {
-            if (!processB.HasExited)
-                processB.Kill(true);
-            processB.WaitForExit(10000);
-            processB.Dispose();
-        }
+        b?.Dispose();
         a.Dispose();
-        if (Directory.Exists($"/Users/{userB}"))
-            Directory.Delete($"/Users/{userB}", true);
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -115,5 +116,54 @@ sealed class ServiceRun : IDisposable
         CoreState.dispatch = savedDispatch;
         if (Directory.Exists(Home))
             Directory.Delete(Home, true);
+    }
+}
+
+/// <summary>
+/// The service as a process of its own (another device) for a user of its own; Dispose stops it and
+/// removes the user's folder.
+/// </summary>
+sealed class ServiceProcess : IDisposable
+{
+    readonly StringBuilder output = new StringBuilder();
+    Process process;
+
+    public string User { get; } = "welsaren-test-" + Guid.NewGuid().ToString("N")[..8];
+
+    public string Settings => $"/Users/{User}/.local/share/albevex";
+
+    public string Output { get { lock (output) return output.ToString(); } }
+
+    /// <summary>Stores the given settings, with the API, hub and probe at server, and starts it.</summary>
+    public ServiceProcess(string server, params (string Key, string Value)[] settings)
+    {
+        Directory.CreateDirectory($"/Users/{User}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
+        Directory.CreateDirectory(Settings);
+        foreach (var (key, value) in settings.Append(("DevSettingsServer", server)).Append(("DevSettingsWebsite", server)))
+            File.WriteAllText(Path.Combine(Settings, "settings.json." + key), value);
+        Start();
+    }
+
+    public void Start()
+    {
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Service.dll")}\" {User}") { RedirectStandardOutput = true, RedirectStandardError = true });
+        process.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+        process.ErrorDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public void Stop()
+    {
+        if (!process.HasExited)
+            process.Kill(true);
+        process.WaitForExit(10000);
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        if (Directory.Exists($"/Users/{User}"))
+            Directory.Delete($"/Users/{User}", true);
     }
 }

@@ -20,12 +20,10 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
 
     public sealed class TwoAccounts : IDisposable
     {
-        readonly StringBuilder ownerOutput = new StringBuilder();
-        Process ownerProcess;
+        readonly ServiceProcess owner;
         internal readonly ServiceRun Member = new ServiceRun();
         public readonly Guid ShareId = Guid.NewGuid();
         public readonly StandInServer Server;
-        public readonly string Owner = "welsaren-test-" + Guid.NewGuid().ToString("N")[..8];
         public readonly Guid OwnerAccount;
         public readonly RegisteredDevice OwnerDevice;
 
@@ -43,20 +41,16 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
                 Log = TextWriter.Synchronized(TextWriter.Null),
             });
             OwnerAccount = Server.State.Accounts.Single(a => a.Username == "alice").Id;
-            var settings = Directory.CreateDirectory($"/Users/{Owner}/.local/share/albevex").FullName;
-            Directory.CreateDirectory($"/Users/{Owner}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
-            foreach (var (key, value) in new[] { ("DevSettingsServer", Server.Url), ("DevSettingsWebsite", Server.Url), ("Username", "alice"), ("Password", "secret"), ("Name", "Studio") })
-                File.WriteAllText(Path.Combine(settings, "settings.json." + key), value);
-            StartOwner();
+            owner = new ServiceProcess(Server.Url, ("Username", "alice"), ("Password", "secret"), ("Name", "Studio"));
             Assert.True(ServiceRun.Until(() => Server.State.Devices.Any(d => d.AccountId == OwnerAccount), 60).Result, OwnerOutput);
             OwnerDevice = Server.State.Devices.Single(d => d.AccountId == OwnerAccount);
-            StopOwner();
+            owner.Stop();
             var photos = Directory.CreateDirectory($"/Users/{Owner}/Photos").FullName;
             File.WriteAllText($"{photos}/a.txt", "a");
             Directory.CreateDirectory($"{photos}/trip");
-            File.WriteAllText(Path.Combine(settings, "settings.json.MappedPaths"), $"{{\"{ShareId}\": \"/{OwnerDevice.Id}{photos}\"}}");
+            File.WriteAllText(Path.Combine(owner.Settings, "settings.json.MappedPaths"), $"{{\"{ShareId}\": \"/{OwnerDevice.Id}{photos}\"}}");
             var restarted = DateTime.UtcNow;
-            StartOwner();
+            owner.Start();
             Assert.True(ServiceRun.Until(() => Server.State.PeerOfDevice(OwnerDevice.Id)?.AcceptedUtc > restarted, 60).Result, OwnerOutput);
             Member.Start(Server.Url, null, ("Username", "carol"), ("Password", "secret"), ("Name", "Laptop"));
             Assert.True(ServiceRun.Until(() => CoreState.currentModel?.cel.MountedFileSystems().ContainsKey(SharePath) == true, 60).Result, Member.Output + "\n=== owner\n" + OwnerOutput);
@@ -65,28 +59,15 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
         /// <summary>The share in the member's VFS: under Shared With Me, its owner's account id, its id.</summary>
         public string SharePath => $"{SharedWithMe}/{OwnerAccount}/{ShareId}";
 
-        public string OwnerOutput { get { lock (ownerOutput) return ownerOutput.ToString(); } }
+        public string Owner => owner.User;
 
-        void StartOwner()
-        {
-            ownerProcess = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Service.dll")}\" {Owner}") { RedirectStandardOutput = true, RedirectStandardError = true });
-            ownerProcess.OutputDataReceived += (sender, line) => { lock (ownerOutput) ownerOutput.AppendLine(line.Data); };
-            ownerProcess.BeginOutputReadLine();
-        }
-
-        void StopOwner()
-        {
-            ownerProcess.Kill(true);
-            ownerProcess.WaitForExit(10000);
-        }
+        public string OwnerOutput => owner.Output;
 
         public void Dispose()
         {
             Member.Dispose();
-            StopOwner();
+            owner.Dispose();
             Server.Dispose();
-            if (Directory.Exists($"/Users/{Owner}"))
-                Directory.Delete($"/Users/{Owner}", true);
         }
     }
 
