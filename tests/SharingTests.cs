@@ -84,6 +84,7 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
     [Fact]
     public async Task TheShareIsListedUnderSharedWithMeFromTheOwnersDevice()
     {
+        Assert.Equal(new[] { "/Shared With Me/Studio" }, (await Run(AsyncSeq.toListAsync(Vfs.ListEntries("/Shared With Me")))).Select(e => e.Item1));
         Assert.Equal(new[] { "/Shared With Me/Studio/Photos" }, (await Run(AsyncSeq.toListAsync(Vfs.ListEntries("/Shared With Me/Studio")))).Select(e => e.Item1));
         var entries = await Run(AsyncSeq.toListAsync(Vfs.ListEntries("/Shared With Me/Studio/Photos")));
         Assert.Equal(new[] { ("/Shared With Me/Studio/Photos/a.txt", 1), ("/Shared With Me/Studio/Photos/trip", 0) }, entries.Select(e => (e.Item1, e.Item2.Tag)));

@@ -264,8 +264,8 @@ namespace WelsaRen
 
       /// <summary>
       /// The entries of a folder, named under the path as given (display or mount form): first the
-      /// mounts one level below it, as folders in the order of their priority and by their display
-      /// names, then what the file system the folder belongs to lists in it.
+      /// folders of the mounts below it, in the order of their priority and by their display names,
+      /// then what the file system the folder belongs to lists in it.
       /// </summary>
       public global::FSharp.Control.IAsyncEnumerable<Tuple<string, Shared.EntryMetadata>> ListEntries(string path)
       {
@@ -274,10 +274,12 @@ namespace WelsaRen
         var under = inner == "/" ? "/" : inner + "/";
         Tuple<string, Shared.EntryMetadata> named(string entryPath, Shared.EntryMetadata metadata) =>
           Tuple.Create(path.TrimEnd('/') + entryPath.Substring(entryPath.LastIndexOf('/')), metadata);
+        // A mount deeper down shows as the folder right below this one that holds it.
         var folders = mounts
-          .Where(m => m.Key.StartsWith(under) && m.Key.Length > under.Length && m.Key.IndexOf('/', under.Length) < 0)
-          .OrderBy(m => m.Value.Priority)
-          .Select(m => named(displayPaths.TryFind(m.Key) is { } shown ? shown.Value : m.Key, Shared.EntryMetadata.Folder))
+          .Where(m => m.Key.StartsWith(under) && m.Key.Length > under.Length)
+          .GroupBy(m => m.Key.IndexOf('/', under.Length) is var next && next < 0 ? m.Key : m.Key.Substring(0, next))
+          .OrderBy(g => g.Min(m => m.Value.Priority))
+          .Select(g => named(displayPaths.TryFind(g.Key) is { } shown ? shown.Value : g.Key, Shared.EntryMetadata.Folder))
           .ToList();
         var mount = MountOf(inner);
         var entries = mount == null
