@@ -67,7 +67,7 @@ namespace WelsaRen
                 asyncBuilder.TryWith(
                     asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(__ =>
                     {
-                        CoreTypes.CoreMsg addPeer = CoreTypes.CoreMsg.NewAsyncUpdate(toFSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>>(m => addConnectedPeer(m, peer)));
+                        CoreTypes.CoreMsg addPeer = CoreTypes.CoreMsg.NewAddNewPeerMsg(peer);
                         if (peer.ccv != null && peer.ccv.Value.ReadyState.IsOpen)
                             return asyncBuilder.Return(addPeer);
                         FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch = CoreState.dispatch;

@@ -217,6 +217,10 @@ namespace WelsaRen
                                 <FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
                             break;
 
+                        case CoreMsg.Tags.AddNewPeerMsg:
+                            result = addConnectedPeer(model, (msg as CoreMsg.AddNewPeerMsg).Item);
+                            break;
+
                         case CoreMsg.Tags.RefreshFileBrowser:
                             // Each path is browsed again through the VFS's browse handler, which
                             // mounts what belongs under it.
