@@ -173,12 +173,12 @@ namespace WelsaRen
             if (entryType.Tag == CoreTypes.PeerEntryType.Tags.File)
             {
               FSharpAsync<Unit> fsharpAsync = PeerAPI.peerDiskService.MoveFile(PeerAPI.localPath(coreClient.Model.cel, item3), PeerAPI.localPath(coreClient.Model.cel, item2));
-              moveTask = AsyncPrimitives.MakeAsync<Unit>(new PeerAPI.BindMoveFile(fsharpAsync, PeerAPI.AfterMoveFile.Instance));
+              moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync, CoreClient.dq.bqc));
             }
             else
             {
               FSharpAsync<Unit> fsharpAsync2 = PeerAPI.peerDiskService.MoveDirectory(PeerAPI.localPath(coreClient.Model.cel, item3), PeerAPI.localPath(coreClient.Model.cel, item2));
-              moveTask = AsyncPrimitives.MakeAsync<Unit>(new PeerAPI.BindMoveDirectory(fsharpAsync2, PeerAPI.AfterMoveDirectory.Instance));
+              moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync2, CoreClient.dq.bqc));
             }
             FSharpAsync<bool> fsharpAsync3 = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(PeerAPI.MoveResult.Instance);
             FSharpFunc<Unit, FSharpAsync<bool>> rest = new PeerAPI.ContinueAfterMove(fsharpAsync3);
@@ -441,64 +441,6 @@ namespace WelsaRen
         }
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
       }
-    }
-    [Serializable]
-    internal sealed class BindMoveFile : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
-    {
-      public FSharpAsync<Unit> computation;
-      public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
-      [DebuggerNonUserCode]
-      internal BindMoveFile(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
-      {
-        this.computation = computation;
-        this.binder = binder;
-      }
-      public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
-      {
-        return AsyncPrimitives.Bind<Unit, Unit>(ctxt, this.computation, this.binder);
-      }
-    }
-    [Serializable]
-    internal sealed class AfterMoveFile : FSharpFunc<Unit, FSharpAsync<Unit>>
-    {
-      [DebuggerNonUserCode]
-      internal AfterMoveFile()
-      {
-      }
-      public override FSharpAsync<Unit> Invoke(Unit unitVar)
-      {
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
-      }
-      internal static readonly PeerAPI.AfterMoveFile Instance = new PeerAPI.AfterMoveFile();
-    }
-    [Serializable]
-    internal sealed class BindMoveDirectory : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
-    {
-      public FSharpAsync<Unit> computation;
-      public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
-      [DebuggerNonUserCode]
-      internal BindMoveDirectory(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder)
-      {
-        this.computation = computation;
-        this.binder = binder;
-      }
-      public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
-      {
-        return AsyncPrimitives.Bind<Unit, Unit>(ctxt, this.computation, this.binder);
-      }
-    }
-    [Serializable]
-    internal sealed class AfterMoveDirectory : FSharpFunc<Unit, FSharpAsync<Unit>>
-    {
-      [DebuggerNonUserCode]
-      internal AfterMoveDirectory()
-      {
-      }
-      public override FSharpAsync<Unit> Invoke(Unit unitVar)
-      {
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
-      }
-      internal static readonly PeerAPI.AfterMoveDirectory Instance = new PeerAPI.AfterMoveDirectory();
     }
     [Serializable]
     internal sealed class MoveResult : FSharpFunc<Unit, FSharpAsync<bool>>
