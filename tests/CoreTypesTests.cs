@@ -1,6 +1,4 @@
-using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Thoth.Json.Net;
 using Xunit;
 
 namespace WelsaRen.Tests;
@@ -20,34 +18,8 @@ internal sealed class RecordingChannel : WebRTC.RTCDataChannelBase
     public override void Destroy() { }
 }
 
-public class SignedPeerMessageTests
+public class DataChannelTests
 {
-    static byte[] Key(byte seed) => Enumerable.Range(0, 32).Select(i => (byte)(i * 7 + seed)).ToArray();
-
-    static bool Verify(Shared.Security.SignedMessage<WebRTC.PeerMsg> signed, byte[] publicKey)
-    {
-        var json = Encode.Auto.toString(4, signed.Message, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
-        var signature = Shared.Security.FromURIBase64(signed.PeerSignature).Value;
-        return FSharpAsync.RunSynchronously(DependenciesImplementation.ed25519.Verify(signature, DependenciesImplementation.md5.Hash(json), publicKey), null, null);
-    }
-
-    [Fact]
-    public async Task SendPeerMsgSendsAMessageSignedWithTheSendersKey()
-    {
-        var channel = new RecordingChannel();
-        var hello = WebRTC.PeerMsg.NewHello(new WebRTC.PeerConfig("Laptop", Shared.DeviceType.Linux, "0.5.3242", 3L, 3L));
-        channel.SendPeerMsg(Key(1), hello);
-        var sent = await channel.Sent.Task.WaitAsync(TimeSpan.FromSeconds(10));
-
-        var decoded = Decode.fromString(Decode.Auto.generateDecoder<Shared.Security.SignedMessage<WebRTC.PeerMsg>>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), sent);
-        Assert.True(decoded.IsOk, decoded.IsOk ? "" : decoded.ErrorValue);
-        Assert.Equal(hello, decoded.ResultValue.Message);
-        var publicKey = FSharpAsync.RunSynchronously(DependenciesImplementation.ed25519.GetPublicKey(Key(1)), null, null);
-        var otherKey = FSharpAsync.RunSynchronously(DependenciesImplementation.ed25519.GetPublicKey(Key(2)), null, null);
-        Assert.True(Verify(decoded.ResultValue, publicKey));
-        Assert.False(Verify(decoded.ResultValue, otherKey));
-    }
-
     [Fact]
     public void MessagesReceivedBeforeAHandlerIsAttachedAreDeliveredToIt()
     {

@@ -40,11 +40,13 @@ public class EventTests
         {
             dispatched++;
             ev.Trigger(Tuple.Create("other", Guid.NewGuid(), "another message"));
-            ev.Trigger(Tuple.Create("me", Guid.NewGuid(), msg));
             return null;
         });
-        await FSharpAsync.StartImmediateAsTask(
+        var wait = FSharpAsync.StartImmediateAsTask(
             Event.waitForMsgTimeout(2000, dispatch, "Hello", ev.Publish), null);
         Assert.Equal(1, dispatched);
+        Assert.False(wait.IsCompleted);
+        ev.Trigger(Tuple.Create("me", Guid.NewGuid(), "Hello"));
+        await wait;
     }
 }

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.FSharp.Core;
 using StandIn;
 using Xunit;
-using CoreMsg = WelsaRen.CoreTypes.CoreMsg;
 
 namespace WelsaRen.Tests;
 
@@ -77,28 +76,20 @@ public sealed class EventTests2 : IDisposable
         }, 10));
     }
 
-    [Fact]
-    public async Task ATestRunByNameDispatchesThatMessageAndWaitsForTheLoopToHandleIt()
+    /// <summary>"-t name" after the user, as Main takes it: the test runs once the core has started.</summary>
+    [Theory]
+    [InlineData("HandlePings", "Test HandlePings passed")]
+    [InlineData("Nope", "Test Nope failed: No test named Nope")]
+    public async Task ATestNamedAtTheStartRunsOnceTheCoreHasStarted(string name, string result)
     {
-        RecordEvents();
-        var output = new StringWriter();
-        Console.SetOut(TextWriter.Synchronized(output));
-        var model = Core.Init(Core.Deps());
-        var handled = new List<CoreMsg>();
-        // The loop: each message dispatched goes through update.
-        var dispatch = FuncConvert.FromAction<CoreMsg>(msg => { handled.Add(msg); CoreState.update(msg, model); });
-
-        var (updated, cmd) = CoreState.update(CoreMsg.NewRunTests("HandlePings"), model);
-        Assert.Same(model, updated);
-        Assert.Single(cmd).Invoke(dispatch);
-        Assert.True(await Until(() => output.ToString().Contains("Test HandlePings passed"), 10), output.ToString());
-        Assert.Equal(new[] { CoreMsg.HandlePings }, handled);
-
-        CoreState.update(CoreMsg.NewRunTests("Nope"), model).Item2.Head.Invoke(dispatch);
-        Assert.True(await Until(() => Logged(e => e is Shared.EventType.Error { Item1: "No test named Nope" }), 10), output.ToString());
-        Assert.Contains("Test Nope failed: No test named Nope", output.ToString());
-        Assert.Single(handled);
-        Assert.DoesNotContain(logged, e => e is Shared.EventType.Error { Item1: not "No test named Nope" });
+        using var server = StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Log = TextWriter.Null });
+        using var service = new ServiceRun();
+        Service.ServiceHelper.runTests = FSharpOption<string>.Some(name);
+        service.Start(server.Url);
+        Assert.True(await Until(() => service.Output.Has(result), 30), service.Output.ToString());
+        // A failure is an error of the core, sent to the server.
+        if (name == "Nope")
+            Assert.True(await Until(() => server.State.Events.Any(e => e.Event is Shared.EventType.Error { Item1: "No test named Nope" }), 10));
     }
 
     public void Dispose()

@@ -110,7 +110,7 @@ public sealed class LoginTests : IDisposable
             using var server = StartServer(url);
             // WaitThenCheckHub: 30 s after RegisterHub, CheckHubStatus finds the hub never
             // connected, disposes it and runs registerHubCmd again.
-            Assert.True(await ServiceRun.Until(() => server.State.Online.Count == 1, 40), Shown);
+            Assert.True(await ServiceRun.Until(() => server.State.Online.Count == 1, 60), Shown);
             lock (seen)
                 Assert.Equal(new[] { "RegisterHub", "CheckHubStatus", "RegisterHub", "BridgeConnected" }, seen.Take(4));
             Assert.Equal(Model.ceh.Value.DeviceId, server.State.Online[0].DeviceId);

@@ -3,6 +3,7 @@ using System.Threading.Channels;
 using Foundation;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
+using StandIn;
 using Thoth.Json.Net;
 using Xunit;
 using static WelsaRen.CoreTypes.IPCTypes;
@@ -10,13 +11,16 @@ using static WelsaRen.CoreTypes.IPCTypes;
 namespace WelsaRen.Tests;
 
 /// <summary>
-/// CoreClient.listenForProxies fed the frames of server.bin through a channel (as the mount's
-/// presenter feeds it) and answering in the files of the mount's transport (Bootstrap.j.Mac) in a
-/// folder of its own; the core's VFS has a local folder mounted as This Device.
+/// A proxy's messages and the core's answers over the files of the mount's transport
+/// (Bootstrap.j.Mac): server.bin and {id}.bin in the group folder. A local folder holds a.txt and docs.
 /// </summary>
 public sealed class ProxyTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory("proxies-").FullName;
+    readonly string disk;
+    /// <summary>The folder of the core's answers, and how a message reaches the core.</summary>
+    string group;
+    Action<byte[]> send;
     readonly Channel<byte[]> requests = Channel.CreateUnbounded<byte[]>();
     readonly Dictionary<Guid, CoreClient.IPCHandler> clients = new();
     readonly Dictionary<Guid, long> read = new();
@@ -27,10 +31,21 @@ public sealed class ProxyTests : IDisposable
 
     public ProxyTests()
     {
-        CoreState.logEvent = FuncConvert.FromAction<Shared.EventType>(e => { lock (logged) logged.Add(((Shared.EventType.Error)e).Item1); });
-        var disk = Directory.CreateDirectory(Path.Combine(folder, "disk")).FullName;
+        disk = Directory.CreateDirectory(Path.Combine(folder, "disk")).FullName;
         Directory.CreateDirectory(Path.Combine(disk, "docs"));
         File.WriteAllText(Path.Combine(disk, "a.txt"), "a");
+    }
+
+    /// <summary>
+    /// CoreClient.listenForProxies on its own, fed the frames of server.bin through a channel (as
+    /// the mount's presenter feeds it) and answering in a folder of its own; the core's VFS has
+    /// the local folder mounted as This Device.
+    /// </summary>
+    void Listen()
+    {
+        CoreState.logEvent = FuncConvert.FromAction<Shared.EventType>(e => { lock (logged) logged.Add(((Shared.EventType.Error)e).Item1); });
+        group = folder;
+        send = frame => requests.Writer.TryWrite(frame);
         var model = Core.Init(Core.Deps());
         model.cel.Mount("/dev", Dependencies.createWrapperFS("/dev", new Bootstrap.LocalFileSystem(disk)), null, FSharpOption<int>.Some(-100), null);
         model.cel.AddMountNormalizedPath("/dev", "/This Device");
@@ -39,14 +54,14 @@ public sealed class ProxyTests : IDisposable
         CoreClient.listenForProxies(CoreState.coreClientProxy, new Bootstrap.j.Mac.ChannelReaderFunction(requests), clients, Bootstrap.j.Mac.gp<Guid>(url), Bootstrap.j.Mac.gq<Guid>(url));
     }
 
-    void Send(IPCClientMessage message) => requests.Writer.TryWrite(Encoding.UTF8.GetBytes(Encode.Auto.toString(0, message, null, Coders, null)));
+    void Send(IPCClientMessage message) => send(Encoding.UTF8.GetBytes(Encode.Auto.toString(0, message, null, Coders, null)));
 
     /// <summary>The next message the core wrote to the client's file.</summary>
     async Task<IPCClientMessage> Next(Guid client)
     {
         var offset = read.GetValueOrDefault(client);
         for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end; await Task.Delay(20))
-            if (Bootstrap.j.Mac.ReadFrame(Path.Combine(folder, $"{client}.bin"), ref offset) is { } frame)
+            if (Bootstrap.j.Mac.ReadFrame(Path.Combine(group, $"{client}.bin"), ref offset) is { } frame)
             {
                 read[client] = offset;
                 return Decode.Auto.unsafeFromString<IPCClientMessage>(Encoding.UTF8.GetString(frame), null, Coders);
@@ -71,25 +86,25 @@ public sealed class ProxyTests : IDisposable
         return ready;
     }
 
-    [Fact]
-    public async Task CreateProxyIsAcknowledgedInTheClientsFile()
-    {
-        var client = await CreateProxy();
-        Assert.True(clients.ContainsKey(client));
-    }
-
+    /// <summary>Through the running service's mount, as a proxy writes to it.</summary>
     [Fact]
     public async Task AFolderIsListedEntryByEntryToTheEndOfTheList()
     {
+        using var server = StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Log = TextWriter.Null, Accounts = { new("alice", "secret") } });
+        using var service = new ServiceRun();
+        service.Start(server.Url, null, ("Username", "alice"), ("Password", "secret"));
+        Assert.True(await ServiceRun.Until(() => service.Output.Has("(/This Device)"), 30), service.Output.ToString());
+        group = Path.GetDirectoryName(service.ServerBin);
+        send = frame => Bootstrap.j.Mac.AppendFrame(service.ServerBin, frame);
         var client = await CreateProxy();
         var chunks = new List<int>();
         CoreState.currentClients[client.ToString()].ev.Publish.AddHandler(new FSharpHandler<CoreServerEvents>((_, chunk) => chunks.Add(chunk.Item2)));
-        Send(IPCClientMessage.NewNewAsyncList(client, Guid.NewGuid(), "\"/This Device\""));
+        Send(IPCClientMessage.NewNewAsyncList(client, Guid.NewGuid(), $"\"/This Device{disk}\""));
         var entries = new List<string>();
         var ready = await ListNext(client);
         for (; ready.Item3 != null && entries.Count < 10; ready = await ListNext(client))
             entries.Add($"{ready.Item2} {(ready.Item3.Value.Item2.Tag == Shared.EntryMetadata.Folder.Tag ? "Folder" : "File")}");
-        Assert.Equal(["/This Device/a.txt File", "/This Device/docs Folder"], entries);
+        Assert.Equal([$"/This Device{disk}/a.txt File", $"/This Device{disk}/docs Folder"], entries);
         Assert.Equal("NONE", ready.Item2);
         Assert.Equal([1, 2, 3], chunks);
         Assert.False(CoreState.currentClientSequences.ContainsKey(client));
@@ -98,6 +113,7 @@ public sealed class ProxyTests : IDisposable
     [Fact]
     public async Task AFailingRequestDropsItsClientAndClearsTheStreamTables()
     {
+        Listen();
         var listing = await CreateProxy();
         var failing = await CreateProxy();
         Send(IPCClientMessage.NewNewAsyncList(listing, Guid.NewGuid(), "\"/This Device\""));
@@ -116,6 +132,7 @@ public sealed class ProxyTests : IDisposable
     [Fact]
     public async Task AMalformedMessageIsLoggedAndTheNextOneServed()
     {
+        Listen();
         requests.Writer.TryWrite(Encoding.UTF8.GetBytes("[\"NoSuchMessage\"]"));
         await CreateProxy();
         lock (logged)

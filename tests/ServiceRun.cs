@@ -70,6 +70,7 @@ sealed class ServiceRun : IDisposable
         foreach (var (key, value) in settings.Append(("DevSettingsServer", server)).Append(("DevSettingsWebsite", website ?? server)))
             File.WriteAllText(Path.Combine(Settings, "settings.json." + key), value);
         Console.SetOut(Output);
+        CoreState.currentModel = null;
         var service = new WelsaRenService(new Lifetime());
         // A connected client: the update check the start schedules 30 s in then downloads nothing.
         service.clients.Add(Guid.Empty, null);
@@ -114,6 +115,7 @@ sealed class ServiceRun : IDisposable
         CoreState.currentModel = savedModel;
         CoreState.logEvent = savedLogEvent;
         CoreState.dispatch = savedDispatch;
+        ServiceHelper.runTests = null;
         if (Directory.Exists(Home))
             Directory.Delete(Home, true);
     }

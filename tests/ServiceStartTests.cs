@@ -1,3 +1,4 @@
+using Microsoft.FSharp.Core;
 using StandIn;
 using Xunit;
 
@@ -12,7 +13,10 @@ public sealed class ServiceStartTests : IDisposable
     readonly ServiceRun service = new ServiceRun();
     readonly Lines serverLog = new Lines();
 
-    StandInServer StartServer(string url) => StandInServer.Start(url, new ServerSettings { Log = serverLog });
+    StandInServer StartServer(string url, string apiVersion = ServerSettings.ClientApiVersion) =>
+        StandInServer.Start(url, new ServerSettings { Log = serverLog, ApiVersion = apiVersion, Accounts = { new("alice", "secret") } });
+
+    static FSharpOption<bool> Compatible => CoreState.coreClientProxy.Model?.cen;
 
     async Task AssertMountedAndStops()
     {
@@ -27,6 +31,20 @@ public sealed class ServiceStartTests : IDisposable
     {
         using var server = StartServer("http://127.0.0.1:0");
         service.Start(server.Url);
+        Assert.True(await ServiceRun.Until(() => Compatible != null, 20), service.Output.ToString());
+        Assert.True(Compatible.Value);
+        await AssertMountedAndStops();
+    }
+
+    [Fact]
+    public async Task AServerOfAnotherApiVersionIsIncompatibleAndNotLoggedInto()
+    {
+        using var server = StartServer("http://127.0.0.1:0", "0.9.1");
+        service.Start(server.Url, null, ("Username", "alice"), ("Password", "secret"));
+        Assert.True(await ServiceRun.Until(() => Compatible != null, 20), service.Output.ToString());
+        Assert.False(Compatible.Value);
+        await Task.Delay(3000);
+        Assert.False(serverLog.Has("api Login"), serverLog.ToString());
         await AssertMountedAndStops();
     }
 

@@ -48,18 +48,18 @@ namespace WelsaRen
       // the fourth position.
       CoreModel item2 = new CoreModel(bwuClientId, fsharpMap1, fsharpMap2, bridgeConnectionState1, elapsed, pingSent, fsharpList1, fsharpList2, selfPeer, connectionFailed, integer, port, file, searchingPeer, sendInfo, receiveInfo, file1);
       FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> item3;
-      // On a disconnect sendIdCmd is always empty, so the batch holds only the peer disconnects.
+      // On a disconnect sendIdCmd is always empty, so the batch holds only the peer re-adds.
       if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer))
       {
-        // Each entry in model.cea becomes one PeerDisconnected bridge message for the Peer's id, so
-        // the normal update path removes it; the key is not used. An empty map yields an empty batch.
+        // Each entry in model.cea becomes one AddNewPeerMsg carrying only the Peer, and its key is
+        // dropped. An empty map yields an empty batch.
         FSharpFunc<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpFunc = FSharpFunc<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.FromConverter(pKvp =>
         {
           Peer peer = pKvp.Value;
-          return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.ccr)));
+          return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewAddNewPeerMsg(peer));
         });
         FSharpMap<string, Peer> fsharpMap3 = model.cea;
-        // The map is enumerated in key order, so peers are dropped sorted by key.
+        // The map is enumerated in key order, so peers are re-added sorted by key.
         FSharpList<KeyValuePair<string, Peer>> keyValuePairList = SeqModule.ToList<KeyValuePair<string, Peer>>(fsharpMap3);
         FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpList4 = ListModule.Map<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(fsharpFunc, keyValuePairList);
         FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> x1 = FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.Cons(sendIdCmd, FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.Empty);

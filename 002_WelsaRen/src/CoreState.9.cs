@@ -46,9 +46,8 @@ namespace WelsaRen
                 {
                     switch (msg.Tag)
                     {
-                        // BridgeMsg and any tag not listed below both go through the bridge
-                        // handler. An unlisted tag is not a BridgeMsg, so the cast yields null and
-                        // reading Item throws, which ends up in the catch block.
+                        // BridgeMsg goes through the bridge handler. Every other tag has a case
+                        // below, so the default is not reached.
                         case CoreMsg.Tags.BridgeMsg:
                         default:
                             result = bridgeMessageUpdate((msg as CoreMsg.BridgeMsg).Item, model);

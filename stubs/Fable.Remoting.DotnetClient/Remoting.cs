@@ -29,8 +29,11 @@ namespace Fable.Remoting.DotnetClient
 
     internal static readonly ExtraCoders extra = Extra.withInt64(Extra.empty);
 
+    /// <summary>
+    /// The route comes from withRouteBuilder.
+    /// </summary>
     public static RemoteBuilderOptions createApi(string baseUrl) =>
-      new RemoteBuilderOptions(baseUrl, FuncConvert.FromFunc<string, FSharpFunc<string, string>>(typeName => FuncConvert.FromFunc<string, string>(method => $"/{typeName}/{method}")));
+      new RemoteBuilderOptions(baseUrl, null);
 
     public static RemoteBuilderOptions withRouteBuilder(FSharpFunc<string, FSharpFunc<string, string>> routeBuilder, RemoteBuilderOptions options) =>
       new RemoteBuilderOptions(options.baseUrl, routeBuilder);

@@ -2,6 +2,8 @@
 // a plain peer connection between processes on this machine. Each side listens on loopback TCP
 // and carries its endpoint in its offer or answer; the offerer dials the answerer once it has the
 // answer. Data channels are framed over that one socket and raise the events callers listen to.
+// It also holds the project's own WebRTCImplementation.NDRTCPeerConnection, the "native" connection
+// that init selects, which here is the same loopback connection.
 using System;
 using System.Collections.Concurrent;
 using System.IO;

@@ -17,20 +17,18 @@ namespace StandIn
     public static ExtraCoders Extra { get; } = Thoth.Json.Net.Extra.withInt64(Thoth.Json.Net.Extra.empty);
 
     /// <summary>
-    /// A field of Shared.IDefaultApi: its name, argument and result types and their JSON coders.
+    /// A field of Shared.IDefaultApi: its argument and result types and their JSON coders.
     /// </summary>
     public sealed class Method
     {
-      public string Name { get; }
       public Type ArgumentType { get; }
       public Type ResultType { get; }
       internal Func<string, FSharpResult<object, string>> decode;
       internal Func<object, string> encode;
       internal Func<object, object> handler;
 
-      internal Method(string name, Type argumentType, Type resultType)
+      internal Method(Type argumentType, Type resultType)
       {
-        Name = name;
         ArgumentType = argumentType;
         ResultType = resultType;
       }
@@ -74,7 +72,7 @@ namespace StandIn
       Methods = FSharpType.GetRecordFields(typeof(Shared.IDefaultApi), null).ToDictionary(field => field.Name, field =>
       {
         var elements = FSharpType.GetFunctionElements(field.PropertyType);
-        return new Method(field.Name, elements.Item1, elements.Item2.GetGenericArguments()[0]);
+        return new Method(elements.Item1, elements.Item2.GetGenericArguments()[0]);
       });
     }
 

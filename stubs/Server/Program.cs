@@ -24,9 +24,9 @@
 //   dotnet run --project stubs/Server -- [--urls http://127.0.0.1:5080] [--api-version 0.8.4124] [--account alice:secret]... [--updates DIR] [--share alice:SHAREID:Photos:carol:1]...
 //
 // Tests start it in process: StandInServer.Start("http://127.0.0.1:0", new ServerSettings { Accounts =
-// { new("alice", "secret") } }) gives the handle (Url, App, State, Api, Settings); disposing the handle
-// stops it. State shows the accounts, the registered devices, the tokens, the hub's connections, the
-// accepted peers (Online) and the refused ones.
+// { new("alice", "secret") } }) gives the handle (Url, App, State); disposing the handle
+// stops it. State shows the accounts, the registered devices, the tokens, the accepted peers
+// (Online) and the refused ones.
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.FSharp.Collections;
@@ -180,7 +180,7 @@ namespace StandIn
   }
 
   /// <summary>
-  /// A running stand-in server: the web application, its in-memory state and its API table.
+  /// A running stand-in server: the web application and its in-memory state.
   /// </summary>
   public sealed class StandInServer : IDisposable, IAsyncDisposable
   {
@@ -188,21 +188,15 @@ namespace StandIn
 
     public ServerState State { get; }
 
-    public DefaultApi Api { get; }
-
-    public ServerSettings Settings { get; }
-
     /// <summary>
     /// The address it listens on, e.g. http://127.0.0.1:5080 (the real port when 0 was asked).
     /// </summary>
     public string Url { get; }
 
-    StandInServer(WebApplication app, ServerState state, DefaultApi api, ServerSettings settings, string url)
+    StandInServer(WebApplication app, ServerState state, string url)
     {
       App = app;
       State = state;
-      Api = api;
-      Settings = settings;
       Url = url;
     }
 
@@ -297,7 +291,7 @@ namespace StandIn
 
       await app.StartAsync();
       var bound = app.Urls.First();
-      return new StandInServer(app, state, api, settings, bound);
+      return new StandInServer(app, state, bound);
     }
 
     public async ValueTask DisposeAsync()

@@ -12,7 +12,7 @@ namespace StandIn
   /// <summary>
   /// One Event call: the sender's login token (None before login) and the event.
   /// </summary>
-  public sealed record ReceivedEvent(FSharpOption<string> Token, Shared.EventType Event, DateTime ReceivedUtc)
+  public sealed record ReceivedEvent(FSharpOption<string> Token, Shared.EventType Event)
   {
     /// <summary>
     /// One line: the sender and the event as the client's JSON, e.g. ["Error","message","details"].
@@ -30,7 +30,7 @@ namespace StandIn
   /// A device registered by Login under an account; it is known by its PublicKey (URI base64 of
   /// its Ed25519 public key).
   /// </summary>
-  public sealed record RegisteredDevice(Guid Id, Guid AccountId, string PublicKey, string Name, Shared.DeviceType Platform, string AppVersion, FSharpOption<string> FcmToken);
+  public sealed record RegisteredDevice(Guid Id, Guid AccountId, string PublicKey, string Name, Shared.DeviceType Platform);
 
   /// <summary>
   /// A token given by Login, bound to the account and the device that logged in.
@@ -53,7 +53,7 @@ namespace StandIn
   /// <summary>
   /// A PeerConnected the bridge refused, and why.
   /// </summary>
-  public sealed record RefusedPeer(string ConnectionId, string Reason, DateTime RefusedUtc);
+  public sealed record RefusedPeer(string ConnectionId, string Reason);
 
   public sealed class ServerState
   {
@@ -71,8 +71,6 @@ namespace StandIn
     readonly List<RegisteredDevice> devices = new List<RegisteredDevice>();
 
     readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
-
-    readonly List<string> connections = new List<string>();
 
     readonly List<OnlinePeer> online = new List<OnlinePeer>();
 
@@ -96,11 +94,6 @@ namespace StandIn
     readonly Dictionary<string, string> addresses = new Dictionary<string, string>();
 
     /// <summary>
-    /// Raised after each event is kept, on the thread of the call that sent it.
-    /// </summary>
-    public event Action<ReceivedEvent> EventReceived;
-
-    /// <summary>
     /// The events received so far, oldest first.
     /// </summary>
     public IReadOnlyList<ReceivedEvent> Events
@@ -114,10 +107,9 @@ namespace StandIn
 
     public ReceivedEvent AddEvent(FSharpOption<string> token, Shared.EventType @event)
     {
-      var received = new ReceivedEvent(token, @event, DateTime.UtcNow);
+      var received = new ReceivedEvent(token, @event);
       lock (gate)
         events.Add(received);
-      EventReceived?.Invoke(received);
       return received;
     }
 
@@ -155,18 +147,6 @@ namespace StandIn
     }
 
     /// <summary>
-    /// The ids of the bridge hub connections open now, accepted or not.
-    /// </summary>
-    public IReadOnlyList<string> Connections
-    {
-      get
-      {
-        lock (gate)
-          return connections.ToArray();
-      }
-    }
-
-    /// <summary>
     /// The accepted peers of the open bridge hub connections, oldest first.
     /// </summary>
     public IReadOnlyList<OnlinePeer> Online
@@ -187,15 +167,6 @@ namespace StandIn
       {
         lock (gate)
           return refused.ToArray();
-      }
-    }
-
-    public IReadOnlyList<Share> Shares
-    {
-      get
-      {
-        lock (gate)
-          return shares.ToArray();
       }
     }
 
@@ -231,10 +202,6 @@ namespace StandIn
           Tuple.Create(g.Key, MapModule.OfSeq(g.Select(s => Tuple.Create(s.MemberAccountId, new Shared.ShareMember(new Shared.Member(s.MemberAccountId), s.Permissions)))))));
     }
 
-    /// <summary>
-    /// A share as the member sees it: on the owner's device that logged in last (online while it
-    /// has an accepted bridge peer), a folder; null while the owner has no device.
-    /// </summary>
     /// <summary>
     /// The device that serves a share with this id to the member account, or null.
     /// </summary>
@@ -341,7 +308,7 @@ namespace StandIn
         if (account == null)
           return FSharpResult<Shared.TokenResult, FSharpList<Shared.LoginError>>.NewError(FSharpList<Shared.LoginError>.Cons(Shared.LoginError.InvalidCredentials, FSharpList<Shared.LoginError>.Empty));
         var index = devices.FindIndex(d => d.AccountId == account.Id && d.PublicKey == registration.PublicKey);
-        var device = new RegisteredDevice(index < 0 ? Guid.NewGuid() : devices[index].Id, account.Id, registration.PublicKey, registration.Name, registration.Platform, registration.AppVersion, registration.FcmToken);
+        var device = new RegisteredDevice(index < 0 ? Guid.NewGuid() : devices[index].Id, account.Id, registration.PublicKey, registration.Name, registration.Platform);
         if (index < 0)
           devices.Add(device);
         else
@@ -414,13 +381,12 @@ namespace StandIn
     }
 
     /// <summary>
-    /// Remembers an open connection and the remote address it came from (null if not known).
+    /// Remembers the remote address an open connection came from (null if not known).
     /// </summary>
     public void Connect(string connectionId, string remoteAddress = null)
     {
       lock (gate)
       {
-        connections.Add(connectionId);
         if (remoteAddress != null)
           addresses[connectionId] = remoteAddress;
       }
@@ -452,7 +418,7 @@ namespace StandIn
     public void Refuse(string connectionId, string reason)
     {
       lock (gate)
-        refused.Add(new RefusedPeer(connectionId, reason, DateTime.UtcNow));
+        refused.Add(new RefusedPeer(connectionId, reason));
     }
 
     /// <summary>
@@ -482,7 +448,6 @@ namespace StandIn
     {
       lock (gate)
       {
-        connections.Remove(connectionId);
         addresses.Remove(connectionId);
         var index = online.FindIndex(p => p.ConnectionId == connectionId);
         if (index < 0)

@@ -67,12 +67,15 @@ namespace Bootstrap
             Root = root;
         }
 
-        public string Name() => Root;
+        /// <summary>
+        /// The drive's short name ("C" for C:\), "" for a root without one ("/").
+        /// </summary>
+        public string Name() => Path.GetFileName(Root.TrimEnd('/', '\\', ':'));
 
-        public FSharpAsync<bool> FileExists(string path) => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(File.Exists(path));
+        public FSharpAsync<bool> FileExists(string path) => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(File.Exists(Path.Join(Root, path)));
 
         public FSharpAsync<Streams.IStream> OpenFile(string path) =>
-            ExtraTopLevelOperators.DefaultAsyncBuilder.Return<Streams.IStream>(new Streams.STREAM(new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)));
+            ExtraTopLevelOperators.DefaultAsyncBuilder.Return<Streams.IStream>(new Streams.STREAM(new FileStream(Path.Join(Root, path), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)));
 
         /// <summary>
         /// The files and folders right in the folder at path under Root, by name.
