@@ -20,14 +20,6 @@ public sealed class EventTests2 : IDisposable
 
     bool Logged(Func<Shared.EventType, bool> match) { lock (logged) return logged.Any(match); }
 
-    static async Task<bool> Until(Func<bool> condition, int seconds)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(50))
-            if (DateTime.UtcNow > end)
-                return false;
-        return true;
-    }
-
     [Fact]
     public async Task AnErrorLoggedByTheCoreReachesTheServer()
     {
@@ -38,7 +30,7 @@ public sealed class EventTests2 : IDisposable
 
         CoreState.logEvent.Invoke(Shared.EventType.NewError("disk gone", "at Somewhere"));
 
-        Assert.True(await Until(() => server.State.Events.Count > 0, 10));
+        Assert.True(await ServiceRun.Until(() => server.State.Events.Count > 0, 10));
         var received = Assert.Single(server.State.Events);
         Assert.Null(received.Token);
         var error = Assert.IsType<Shared.EventType.Error>(received.Event);
@@ -53,7 +45,7 @@ public sealed class EventTests2 : IDisposable
         foreach (var text in texts)
             CoreState.searchProcessor.Post(Tuple.Create(text, FuncConvert.FromAction<Unit>(_ => { lock (ran) ran.Add(text); })));
 
-        Assert.True(await Until(() => { lock (ran) return ran.Count > 0; }, 5));
+        Assert.True(await ServiceRun.Until(() => { lock (ran) return ran.Count > 0; }, 5));
         await Task.Delay(200);
         Assert.Equal(new[] { texts[2] }, ran);
     }
@@ -68,7 +60,7 @@ public sealed class EventTests2 : IDisposable
 
         LoseAFaultedTask();
 
-        Assert.True(await Until(() =>
+        Assert.True(await ServiceRun.Until(() =>
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
@@ -86,10 +78,10 @@ public sealed class EventTests2 : IDisposable
         using var service = new ServiceRun();
         Service.ServiceHelper.runTests = FSharpOption<string>.Some(name);
         service.Start(server.Url);
-        Assert.True(await Until(() => service.Output.Has(result), 30), service.Output.ToString());
+        Assert.True(await ServiceRun.Until(() => service.Output.Has(result), 30), service.Output.ToString());
         // A failure is an error of the core, sent to the server.
         if (name == "Nope")
-            Assert.True(await Until(() => server.State.Events.Any(e => e.Event is Shared.EventType.Error { Item1: "No test named Nope" }), 10));
+            Assert.True(await ServiceRun.Until(() => server.State.Events.Any(e => e.Event is Shared.EventType.Error { Item1: "No test named Nope" }), 10));
     }
 
     public void Dispose()
