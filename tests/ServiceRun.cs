@@ -65,16 +65,22 @@ sealed class ServiceRun : IDisposable
     public void Start(string server, string website = null, params (string Key, string Value)[] settings)
     {
         FQFS.User = user;
-        Directory.CreateDirectory(Path.GetDirectoryName(ServerBin));
-        Directory.CreateDirectory(Settings);
-        foreach (var (key, value) in settings.Append(("DevSettingsServer", server)).Append(("DevSettingsWebsite", website ?? server)))
-            File.WriteAllText(Path.Combine(Settings, "settings.json." + key), value);
+        Prepare(user, server, website ?? server, settings);
         Console.SetOut(Output);
         CoreState.currentModel = null;
         var service = new WelsaRenService(new Lifetime());
         // A connected client: the update check the start schedules 30 s in then downloads nothing.
         service.clients.Add(Guid.Empty, null);
         Run = ServiceWorkflows.DelayedWorkflow(service, cts.Token);
+    }
+
+    /// <summary>Makes the user's group folder and stores the given settings, with the API and hub at server and the probe at website.</summary>
+    internal static void Prepare(string user, string server, string website, (string Key, string Value)[] settings)
+    {
+        Directory.CreateDirectory($"/Users/{user}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
+        var folder = Directory.CreateDirectory($"/Users/{user}/.local/share/albevex").FullName;
+        foreach (var (key, value) in settings.Append(("DevSettingsServer", server)).Append(("DevSettingsWebsite", website)))
+            File.WriteAllText(Path.Combine(folder, "settings.json." + key), value);
     }
 
     /// <summary>An address on which nothing listens (yet).</summary>
@@ -139,10 +145,7 @@ sealed class ServiceProcess : IDisposable
     /// <summary>Stores the given settings, with the API, hub and probe at server, and starts it.</summary>
     public ServiceProcess(string server, params (string Key, string Value)[] settings)
     {
-        Directory.CreateDirectory($"/Users/{User}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
-        Directory.CreateDirectory(Settings);
-        foreach (var (key, value) in settings.Append(("DevSettingsServer", server)).Append(("DevSettingsWebsite", server)))
-            File.WriteAllText(Path.Combine(Settings, "settings.json." + key), value);
+        ServiceRun.Prepare(User, server, server, settings);
         Start();
     }
 
