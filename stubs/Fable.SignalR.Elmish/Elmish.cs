@@ -15,7 +15,7 @@ namespace Fable.SignalR.Elmish
   public static class Elmish
   {
     // int64 as strings, and any object (such as an ICE candidate) as plain JSON.
-    internal static readonly ExtraCoders extra = Extra.withCustom<object>(
+    public static readonly ExtraCoders extra = Extra.withCustom<object>(
       FuncConvert.FromFunc<object, JToken>(o => o == null ? JValue.CreateNull() : JToken.FromObject(o)),
       FuncConvert.FromFunc<string, FSharpFunc<JToken, FSharpResult<object, Tuple<string, ErrorReason>>>>(path => FuncConvert.FromFunc<JToken, FSharpResult<object, Tuple<string, ErrorReason>>>(token => FSharpResult<object, Tuple<string, ErrorReason>>.NewOk(token))),
       Extra.withInt64(Extra.empty));

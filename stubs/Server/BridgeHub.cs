@@ -32,16 +32,7 @@ namespace StandIn
     /// </summary>
     public static readonly TimeSpan TicksTolerance = TimeSpan.FromMinutes(5);
 
-    /// <summary>
-    /// The coders of the hub's messages: int64 as strings, and an object (an ICE candidate) kept as
-    /// the JSON it came as (decoded to a JToken, encoded back the same).
-    /// </summary>
-    public static ExtraCoders Extra { get; } = Thoth.Json.Net.Extra.withCustom<object>(
-      FuncConvert.FromFunc<object, JToken>(o => o is JToken json ? json : o == null ? JValue.CreateNull() : JToken.FromObject(o)),
-      FuncConvert.FromFunc<string, FSharpFunc<JToken, FSharpResult<object, Tuple<string, ErrorReason>>>>(path => FuncConvert.FromFunc<JToken, FSharpResult<object, Tuple<string, ErrorReason>>>(json => FSharpResult<object, Tuple<string, ErrorReason>>.NewOk(json))),
-      Thoth.Json.Net.Extra.withInt64(Thoth.Json.Net.Extra.empty));
-
-    static readonly FSharpFunc<string, FSharpFunc<JToken, FSharpResult<ServerBridgeMsg, Tuple<string, ErrorReason>>>> decoder = Thoth.Json.Net.Decode.Auto.generateDecoder<ServerBridgeMsg>(null, FSharpOption<ExtraCoders>.Some(Extra));
+    static readonly FSharpFunc<string, FSharpFunc<JToken, FSharpResult<ServerBridgeMsg, Tuple<string, ErrorReason>>>> decoder = Thoth.Json.Net.Decode.Auto.generateDecoder<ServerBridgeMsg>(null, FSharpOption<ExtraCoders>.Some(Fable.SignalR.Elmish.Elmish.extra));
 
     public ServerState State { get; }
 
@@ -54,7 +45,7 @@ namespace StandIn
     }
 
     public static string Encode(ClientBridgeMsg msg) =>
-      Thoth.Json.Net.Encode.Auto.toString<ClientBridgeMsg>(0, msg, null, FSharpOption<ExtraCoders>.Some(Extra), null);
+      Thoth.Json.Net.Encode.Auto.toString<ClientBridgeMsg>(0, msg, null, FSharpOption<ExtraCoders>.Some(Fable.SignalR.Elmish.Elmish.extra), null);
 
     public static FSharpResult<ServerBridgeMsg, string> Decode(string json) => Thoth.Json.Net.Decode.fromString(decoder, json);
 

@@ -12,11 +12,6 @@ namespace StandIn
   public sealed class DefaultApi
   {
     /// <summary>
-    /// The coders the client uses: int64 as strings.
-    /// </summary>
-    public static ExtraCoders Extra { get; } = Thoth.Json.Net.Extra.withInt64(Thoth.Json.Net.Extra.empty);
-
-    /// <summary>
     /// A field of Shared.IDefaultApi: its argument and result types and their JSON coders.
     /// </summary>
     public sealed class Method
@@ -48,7 +43,7 @@ namespace StandIn
     {
       if (typeof(T) == typeof(Unit))
         return _ => FSharpResult<object, string>.NewOk(null);
-      var decoder = Decode.Auto.generateDecoder<T>(null, FSharpOption<ExtraCoders>.Some(Extra));
+      var decoder = Decode.Auto.generateDecoder<T>(null, FSharpOption<ExtraCoders>.Some(WelsaRen.Config.extra));
       return json =>
       {
         var result = Decode.fromString(decoder, json);
@@ -57,7 +52,7 @@ namespace StandIn
     }
 
     static Func<object, string> Encoder<T>() =>
-      value => Encode.Auto.toString(0, (T)value, null, FSharpOption<ExtraCoders>.Some(Extra), null);
+      value => Encode.Auto.toString(0, (T)value, null, FSharpOption<ExtraCoders>.Some(WelsaRen.Config.extra), null);
 
     /// <summary>
     /// Every field of the record, by name; only those given a handler are served.

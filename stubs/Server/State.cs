@@ -18,7 +18,7 @@ namespace StandIn
     /// One line: the sender and the event as the client's JSON, e.g. ["Error","message","details"].
     /// </summary>
     public override string ToString() =>
-      $"from {(Token == null ? "(no token)" : Token.Value)}: {Encode.Auto.toString(0, Event, null, FSharpOption<ExtraCoders>.Some(DefaultApi.Extra), null)}";
+      $"from {(Token == null ? "(no token)" : Token.Value)}: {Encode.Auto.toString(0, Event, null, FSharpOption<ExtraCoders>.Some(WelsaRen.Config.extra), null)}";
   }
 
   /// <summary>
