@@ -98,6 +98,7 @@ namespace StandIn
 
     /// <summary>
     /// Reads "--name value" or "--name=value" options; throws ArgumentException on anything else.
+    /// The accounts and shares are checked against each other as the server starts (ServerState).
     /// </summary>
     public static ServerSettings Parse(string[] args)
     {
@@ -128,10 +129,7 @@ namespace StandIn
             var colon = account.IndexOf(':');
             if (colon <= 0 || colon == account.Length - 1)
               throw new ArgumentException($"--account takes USERNAME:PASSWORD, not {account}");
-            var username = account.Substring(0, colon);
-            if (settings.Accounts.Any(a => a.Username == username))
-              throw new ArgumentException($"account {username} is given twice");
-            settings.Accounts.Add(new AccountSetting(username, account.Substring(colon + 1)));
+            settings.Accounts.Add(new AccountSetting(account.Substring(0, colon), account.Substring(colon + 1)));
             break;
           case "--share":
             settings.Shares.Add(ParseShare(Value()));
@@ -143,11 +141,6 @@ namespace StandIn
             throw new ArgumentException($"unknown argument: {arg}");
         }
       }
-      foreach (var share in settings.Shares)
-        if (!settings.Accounts.Any(a => a.Username == share.Owner) || !settings.Accounts.Any(a => a.Username == share.Member))
-          throw new ArgumentException($"--share {share.Owner}:{share.ShareId}: {share.Owner} and {share.Member} must both be given with --account");
-        else if (share.Owner == share.Member || settings.Shares.Any(s => s != share && s.ShareId == share.ShareId && (s.Member == share.Member || s.Owner != share.Owner || s.Name != share.Name)))
-          throw new ArgumentException($"--share {share.Owner}:{share.ShareId}: shared with its owner, or given twice for {share.Member} or under two owners or names");
       return settings;
     }
 
@@ -304,22 +297,18 @@ namespace StandIn
 
     public static int Main(string[] args)
     {
-      ServerSettings settings;
+      ServerSettings settings = null;
+      StandInServer server;
       try
       {
         settings = ServerSettings.Parse(args);
-        settings.LoopbackPort();
+        server = Start(null, settings);
       }
       catch (ArgumentException e)
       {
         Console.Error.WriteLine(e.Message);
         Console.Error.WriteLine(ServerSettings.Usage);
         return 2;
-      }
-      StandInServer server;
-      try
-      {
-        server = Start(null, settings);
       }
       catch (IOException e)
       {
