@@ -7,8 +7,8 @@
 // a JSON string) and reads them one by one (AsyncListNext) to the end of the list ("NONE").
 //   ProxyClient <user> [--malformed] <folder>...
 // --malformed first sends a frame that is no IPC message.
-using System.Buffers.Binary;
 using System.Text;
+using Bootstrap.j;
 using Microsoft.FSharp.Core;
 using Thoth.Json.Net;
 using WelsaRen;
@@ -20,15 +20,7 @@ var inbox = Path.Combine(folder, $"{clientId}.bin");
 long read = 0;
 var coders = FSharpOption<ExtraCoders>.Some(CoreTypes.IPCTypes.extra);
 
-void SendFrame(string text)
-{
-    var message = Encoding.UTF8.GetBytes(text);
-    var frame = new byte[4 + message.Length];
-    BinaryPrimitives.WriteInt32LittleEndian(frame, message.Length);
-    message.CopyTo(frame, 4);
-    using var file = new FileStream(Path.Combine(folder, "server.bin"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-    file.Write(frame);
-}
+void SendFrame(string text) => Mac.AppendFrame(Path.Combine(folder, "server.bin"), Encoding.UTF8.GetBytes(text));
 
 void Send(IPCClientMessage message) => SendFrame(Encode.Auto.toString(0, message, null, coders, null));
 
@@ -37,19 +29,9 @@ IPCClientMessage Receive()
 {
     for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end; Thread.Sleep(20))
     {
-        if (!File.Exists(inbox))
+        var message = Mac.ReadFrame(inbox, ref read);
+        if (message == null)
             continue;
-        using var file = new FileStream(inbox, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        var header = new byte[4];
-        if (file.Length - read < 4)
-            continue;
-        file.Position = read;
-        file.ReadExactly(header);
-        var message = new byte[BinaryPrimitives.ReadInt32LittleEndian(header)];
-        if (file.Length - read - 4 < message.Length)
-            continue;
-        file.ReadExactly(message);
-        read += 4 + message.Length;
         var text = Encoding.UTF8.GetString(message);
         var decoded = Decode.Auto.fromString<IPCClientMessage>(text, null, coders);
         return decoded.IsOk ? decoded.ResultValue : throw new InvalidDataException($"{decoded.ErrorValue}: {text}");
