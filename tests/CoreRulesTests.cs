@@ -107,6 +107,26 @@ public class CoreUpdateTests
         var opened = Assert.IsType<CoreTypes.RTCConfigMsg.DataChannelOpened>(Assert.IsType<CoreMsg.RTCConfigMsg>(sent).Item);
         Assert.Same(peer.ccr, opened.Item);
     }
+
+    [Fact]
+    public void ACandidateIsRelayedToTheHubWithoutPrintingThePrivateKey()
+    {
+        var model = Core.Init(Core.Deps());
+        var printed = new StringWriter();
+        var savedOut = Console.Out;
+        Console.SetOut(printed);
+        try
+        {
+            var (updated, cmd) = CoreState.update(CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewSendCandidate(Core.Peer().ccr, "candidate")), model);
+            Assert.Same(model, updated);
+            Assert.Single(cmd);
+        }
+        finally
+        {
+            Console.SetOut(savedOut);
+        }
+        Assert.DoesNotContain(model.cdz.PrivateStr, printed.ToString());
+    }
 }
 
 public class CommandWrapperTests : IDisposable

@@ -24,11 +24,15 @@ public class EventTests
     public async Task WaitTimeoutFailsWithTimeoutWhenNothingMatches()
     {
         var ev = new FSharpEvent<int>();
+        var filtered = 0;
         var wait = FSharpAsync.StartImmediateAsTask(Event.waitTimeout(
-            FuncConvert.FromFunc<int, FSharpOption<int>>(_ => null), 100, ev.Publish), null);
+            FuncConvert.FromFunc<int, FSharpOption<int>>(_ => { filtered++; return null; }), 100, ev.Publish), null);
         ev.Trigger(1);
         var error = await Assert.ThrowsAnyAsync<Exception>(() => wait);
         Assert.Equal("Timeout", error.Message);
+        // The timed-out wait no longer listens.
+        ev.Trigger(2);
+        Assert.Equal(1, filtered);
     }
 
     [Fact]

@@ -111,7 +111,7 @@ public sealed class ProxyTests : IDisposable
     }
 
     [Fact]
-    public async Task AFailingRequestDropsItsClientAndClearsTheStreamTables()
+    public async Task AFailingRequestDropsItsClientAndLeavesTheOtherClientsListing()
     {
         Listen();
         var listing = await CreateProxy();
@@ -124,9 +124,11 @@ public sealed class ProxyTests : IDisposable
         for (var end = DateTime.UtcNow.AddSeconds(10); clients.ContainsKey(failing) && DateTime.UtcNow < end; await Task.Delay(20)) { }
         Assert.False(clients.ContainsKey(failing));
         Assert.True(clients.ContainsKey(listing));
-        Assert.Empty(CoreState.currentStreamIds);
-        Assert.Empty(CoreState.currentClientSequences);
-        Assert.All(streams, stream => Assert.False(FSharpAsync.RunSynchronously(stream.Send([1]), null, null)));
+        // The other client's list goes on to its end, and its streams stay open.
+        var ready = await ListNext(listing);
+        Assert.Equal("/This Device/docs", ready.Item2);
+        Assert.Equal("NONE", (await ListNext(listing)).Item2);
+        Assert.All(streams, stream => Assert.True(FSharpAsync.RunSynchronously(stream.Send([1]), null, null)));
     }
 
     [Fact]

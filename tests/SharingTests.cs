@@ -100,7 +100,10 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
         await Browse(accounts.SharePath + "/trip");
         Assert.True(Vfs.MountedFileSystems().ContainsKey(accounts.SharePath));
         var notShared = $"{SharedWithMe}/{accounts.OwnerAccount}/{Guid.NewGuid()}";
+        var printed = accounts.Member.Output.ToString().Length;
         await Browse(notShared);
+        // The server's answer that nothing is shared there is no error.
+        Assert.DoesNotContain("Error:", accounts.Member.Output.ToString()[printed..]);
         Assert.Equal(new[] { accounts.SharePath }, Vfs.MountedFileSystems().Keys.Where(k => k.StartsWith(SharedWithMe)));
     }
 

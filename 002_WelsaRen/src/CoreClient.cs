@@ -40,9 +40,9 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// Any failure in one message tears down shared state for every client: all stream handlers
-        /// are disposed and both the stream and sequence tables are emptied, while only the failing
-        /// client is removed from clients.
+        /// A failure in one message tears down the failing client's state only: it is removed from
+        /// clients, the streams of its handler are disposed and dropped, and so is its sequence;
+        /// other clients' streams and sequences stay.
         /// </summary>
         internal static FSharpAsync<Unit> handleProxyException(Dictionary<Guid, IPCHandler> clients,
                                                                Guid newClientId,
@@ -51,15 +51,17 @@ namespace WelsaRen
                                                                Exception e)
         {
             CoreState.logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
-            var _removing = clients.Remove(newClientId);
-            // Handlers are disposed before Clear so none is left open once the table drops its
-            // reference.
-            foreach (IPCHandler streamHandler in streamIds.Values)
+            var _removing = clients.Remove(newClientId, out var clientHandler);
+            // Handlers are disposed before they are dropped so none is left open once the table
+            // drops its reference.
+            foreach (var stream in new List<KeyValuePair<Guid, IPCHandler>>(streamIds))
             {
-                streamHandler.Dispose();
+                if (stream.Value != clientHandler)
+                    continue;
+                stream.Value.Dispose();
+                streamIds.Remove(stream.Key);
             }
-            streamIds.Clear();
-            sequenceIds.Clear();
+            sequenceIds.Remove(newClientId);
 
             Console.WriteLine($"Error: {e.Message}");
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
@@ -131,8 +133,8 @@ namespace WelsaRen
                     }
 
                     var body = result.ResultValue;
-                    // Each message is handled on its own task, so messages for one client may run
-                    // out of order and touch the shared dictionaries at the same time.
+                    // Each message is handled on its own task, which the receive loop awaits before
+                    // it reads the next message, so messages touch the shared dictionaries in turn.
                     return Task.Run(async () =>
                     {
                         switch (body)
@@ -178,7 +180,7 @@ namespace WelsaRen
                                     CoreState.currentClientSequences[newClientId] = Tuple.Create(0, iAsyncEnumerable.GetEnumerator());
                                     CoreState.logEvent.Invoke(EventType.NewError($"Got func with {newClientId}: Requesting objects", ""));
                                     // The client lookup throws when no client has this id, and
-                                    // the catch then clears all streams.
+                                    // the catch then drops this client's state.
                                     var _addedStream = CoreState.currentStreamIds.TryAdd(id, clients[newClientId]);
                                 }
                                 catch (Exception e)
@@ -205,8 +207,8 @@ namespace WelsaRen
                                         await FSharpAsync.StartAsTask(CoreClient.Init(coreClient, streamHandler), null, null);
 
                                         var streamId = Guid.NewGuid();
-                                        // Each request gets a new stream id and handler, stored so
-                                        // handleProxyException can dispose it later.
+                                        // Each request gets a new stream id and handler, stored in
+                                        // currentStreamIds under that id.
                                         var _received = CoreState.currentStreamIds.TryAdd(streamId, streamHandler);
                                         var streamToolConfig = new StreamToolConfig(streamId, streamHandler);
 

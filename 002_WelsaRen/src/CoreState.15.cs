@@ -229,9 +229,10 @@ namespace WelsaRen
             public override FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>> Invoke(FSharpOption<SharedWithMe> sharedWithMe)
             {
                 // The result is a single-entry map from userId to a one-element list holding the
-                // server's answer.
-                FSharpMap<Guid, FSharpList<SharedWithMe>> value =
-                    MapModule.Empty<Guid, FSharpList<SharedWithMe>>().Add(userId, FSharpList<SharedWithMe>.Cons(sharedWithMe.Value, FSharpList<SharedWithMe>.Empty));
+                // server's answer, or no entry when the server answers that nothing is shared.
+                FSharpMap<Guid, FSharpList<SharedWithMe>> value = sharedWithMe == null
+                    ? MapModule.Empty<Guid, FSharpList<SharedWithMe>>()
+                    : MapModule.Empty<Guid, FSharpList<SharedWithMe>>().Add(userId, FSharpList<SharedWithMe>.Cons(sharedWithMe.Value, FSharpList<SharedWithMe>.Empty));
 
                 return AsyncPrimitives.MakeAsync(new CoreState.rk(value));
             }

@@ -39,10 +39,11 @@ namespace WelsaRen
                             Console.Out,
                             new PrintfFormat<FSharpFunc<FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>, Unit>, TextWriter, Unit, Unit, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>>("Hub:%A"))
                         .Invoke(model.ced);
-                    PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<Shared.Client.KeyPair, Unit>>(
+                    // Only the public half of the key pair, the device's id, is printed.
+                    PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(
                             Console.Out,
-                            new PrintfFormat<FSharpFunc<Shared.Client.KeyPair, Unit>, TextWriter, Unit, Unit, Shared.Client.KeyPair>("Id:%A"))
-                        .Invoke(model.cdz);
+                            new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Id:%A"))
+                        .Invoke(model.cdz.PublicStr);
                     // The candidate is relayed to the hub as PassCandidate, addressed to the
                     // target peer, and the model is returned unchanged.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(

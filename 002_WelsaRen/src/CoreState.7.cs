@@ -219,10 +219,16 @@ namespace WelsaRen
                                 {
                                     var peer = option.Value;
                                     dataChannel = v.Value;
-                                    // Array.find throws when no record field of IPeerAPI matches
-                                    // requestName, so the request name must match a field of that
-                                    // record.
-                                    PropertyInfo propertyInfo = ArrayModule.Find(new FieldNameEquals(requestName), FSharpType.GetRecordFields(typeof(IPeerAPI), null));
+                                    // A request name that is no record field of IPeerAPI is
+                                    // answered with a ResponseError under the same callback id, as
+                                    // a decode failure is, so the request gets a reply.
+                                    FSharpOption<PropertyInfo> field = ArrayModule.TryFind(new FieldNameEquals(requestName), FSharpType.GetRecordFields(typeof(IPeerAPI), null));
+                                    if (field == null)
+                                    {
+                                        dataChannel.SendPeerMsg(model.cdz.Private, WebRTC.PeerMsg.NewResponseError(callBackId, "No request named " + requestName));
+                                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                                    }
+                                    PropertyInfo propertyInfo = field.Value;
                                     // The request is not run here. A single command is returned
                                     // carrying the model, callback id, raw args, peer, channel and
                                     // matched field, and the runtime executes it.

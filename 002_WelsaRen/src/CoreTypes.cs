@@ -96,8 +96,9 @@ namespace WelsaRen
 
         internal static int compareUploadProgress(UploadProgress @this, UploadProgress obj, Unit unitVar)
         {
-            // Assumes both values are the same case; comparing a Zipping with an Uploading throws
-            // an InvalidCastException.
+            // Values of different cases are ordered by case, Zipping first.
+            if (@this.Tag != obj.Tag)
+                return @this.Tag - obj.Tag;
             if (@this is UploadProgress.Zipping zipping)
             {
                 var az2 = (UploadProgress.Zipping)obj;
@@ -119,6 +120,8 @@ namespace WelsaRen
         /// </summary>
         internal static int compareUploadProgressWith(IComparer comp, UploadProgress @this, UploadProgress objTemp, Unit unitVar)
         {
+            if (@this.Tag != objTemp.Tag)
+                return @this.Tag - objTemp.Tag;
             if (@this is UploadProgress.Zipping zipping)
             {
                 var zipping1 = (UploadProgress.Zipping)objTemp;

@@ -288,7 +288,9 @@ namespace WelsaRen
       }
       public override bool Invoke(string y)
       {
-        return string.Equals("..", y);
+        // A ".." between backslashes is a parent reference too where the disk reads them as
+        // separators (Windows).
+        return string.Equals("..", y) || Array.IndexOf(y.Split('\\'), "..") >= 0;
       }
       internal static readonly PeerAPI.IsParentSegment Instance = new PeerAPI.IsParentSegment();
     }

@@ -43,6 +43,12 @@ namespace WelsaRen
                 var error = _arg1.Item2;
                 var cancelTimeoutSource = new CancellationTokenSource();
                 var cancelRequestSource = new CancellationTokenSource();
+                // Set by whichever of the listener and the timer comes first, so only that one
+                // completes the continuation.
+                var completed = 0;
+                // Declared before the listener and the timer so either can detach the listener
+                // through the same delegate that was added.
+                FSharpHandler<A> handler = null;
                 // Zero or a negative timeout starts no timer, so the wait lasts until the filter
                 // accepts a value; wait passes -1 for this.
                 if (timeout > 0)
@@ -55,16 +61,17 @@ namespace WelsaRen
                                // The listener cancels this source when a value is accepted, so a
                                // sleep that finishes after a match ends without reporting a
                                // timeout.
-                               if (cancelTimeoutSource.IsCancellationRequested)
+                               if (cancelTimeoutSource.IsCancellationRequested || Interlocked.Exchange(ref completed, 1) == 1)
                                {
                                    return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                                }
                                else
                                {
                                    cancelRequestSource.Cancel();
-                                   // Cancelling the request first makes a listener that fires
-                                   // after the timeout skip success, so the continuation is
-                                   // completed only once, with the timeout error.
+                                   // The listener is detached, and one that fires after the
+                                   // timeout skips success, so the continuation is completed only
+                                   // once, with the timeout error.
+                                   @event.RemoveHandler(handler);
                                    error.Invoke(new Exception("Timeout"));
                                    return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                                }
@@ -73,9 +80,6 @@ namespace WelsaRen
                     ));
                     FSharpAsync.Start(timeoutComputation, FSharpOption<CancellationToken>.Some(cancelTimeoutSource.Token));
                 }
-                // Declared before the listener so the listener can detach itself through the same
-                // delegate that was added.
-                FSharpHandler<A> handler = null;
                 void listener(object sender, A args)
                 {
                     var matchValue = callback.Invoke(args);
@@ -86,7 +90,7 @@ namespace WelsaRen
                         // completing the same continuation again.
                         @event.RemoveHandler(handler);
                         cancelTimeoutSource.Cancel();
-                        if (cancelRequestSource.IsCancellationRequested)
+                        if (cancelRequestSource.IsCancellationRequested || Interlocked.Exchange(ref completed, 1) == 1)
                         {
                         }
                         else
