@@ -201,12 +201,14 @@ namespace Bootstrap
                 string servicePath;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
+                    // Outside an application bundle the service's own folder is its path, as
+                    // elsewhere.
                     var appDir = new DirectoryInfo(currentExeDir);
-                    while (!appDir.Name.EndsWith(".app"))
+                    while (appDir != null && !appDir.Name.EndsWith(".app"))
                     {
-                        appDir = appDir.Parent!;
+                        appDir = appDir.Parent;
                     }
-                    servicePath = appDir.FullName;
+                    servicePath = appDir?.FullName ?? currentExeDir;
                 }
                 else
                 {
@@ -280,10 +282,16 @@ namespace Bootstrap
             var zipPath = Path.Combine(tmpDir.FullName, "latestService.zip");
             var extractDir = Directory.CreateDirectory(Path.Combine(tmpDir.FullName, "latestService"));
             var zipFile = File.Create(zipPath);
-            zipUrlStream.CopyTo(zipFile);
-            zipFile.Flush();
-            zipFile.Dispose();
-            zipUrlStream.Dispose();
+            try
+            {
+                zipUrlStream.CopyTo(zipFile);
+                zipFile.Flush();
+            }
+            finally
+            {
+                zipFile.Dispose();
+                zipUrlStream.Dispose();
+            }
             ZipFile.ExtractToDirectory(zipPath, extractDir.FullName, true);
 
             var updaterScript = $"updater.{(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "bat" : "sh")}";
@@ -304,7 +312,7 @@ namespace Bootstrap
 
         static async Task StartUpdater(WelsaRenService service, string servicePath, DirectoryInfo tmpDir, string updaterScriptTmpPath)
         {
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.WorkingDirectory = tmpDir.FullName;

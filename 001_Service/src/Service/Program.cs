@@ -19,7 +19,7 @@ public static partial class Program
         psi.CreateNoWindow = true;
         psi.UseShellExecute = false;
 
-        var proc = Process.Start(psi);
+        using var proc = Process.Start(psi);
         // Blocks the caller until the process exits, with no timeout.
         proc.WaitForExit();
 
