@@ -28,8 +28,8 @@ static class Core
     {
         var m = CoreState.init(deps).Item1;
         var token = sharingWith == null ? null : FSharpOption<Shared.TokenResult>.Some(new Shared.TokenResult("t", sharingWith, Guid.NewGuid(), true, 0L, false, 0));
-        var peers = peer == null ? m.cea : m.cea.Add(peer.ccr.Id, peer);
-        return new(m.cdz, peers, m.ceb, m.cec, m.ced, m.cee, m.cef, m.ceg, token, m.cei, m.cej, m.cek, m.cel, m.cem, m.cen, m.ceo, m.cep);
+        var peers = peer == null ? m.Peers : m.Peers.Add(peer.PeerId.Id, peer);
+        return new(m.KeyPair, peers, m.Callbacks, m.ConnectionState, m.Hub, m.Dependencies, m.Name, m.EncryptedGroups, token, m.MappedPaths, m.MappedPathIds, m.Devices, m.Fs, m.LoginPending, m.ApiVersionIsCompatible, m.PendingPeerMessages, m.SentId);
     }
 
     public static CoreTypes.Peer Peer(params Guid[] groups) => new(new Shared.Client.PeerId("peer-1", Guid.NewGuid(), null),
@@ -63,7 +63,7 @@ public class PathMapperTests
     public void ASharePathMapsUnderItsLocalRootWithThePeersPermissions(string path, string expected)
     {
         var deps = Core.Deps();
-        deps.cdq.SetMappedPaths(MapModule.OfSeq(new[] { Tuple.Create(Guid.Parse(Share), "/home/me/Photos/"), Tuple.Create(Guid.Parse(Unshared), "/home/me/Private") }));
+        deps.Storage.SetMappedPaths(MapModule.OfSeq(new[] { Tuple.Create(Guid.Parse(Share), "/home/me/Photos/"), Tuple.Create(Guid.Parse(Unshared), "/home/me/Private") }));
         var sharing = MapModule.OfSeq(new[] { Tuple.Create(Guid.Parse(Share), Core.Members((Core.GroupA, 1L), (Core.GroupB, 4L), (Core.GroupC, 2L))) });
         var model = Core.Init(deps, sharing);
 
@@ -90,8 +90,8 @@ public class CoreUpdateTests
 
         Assert.Empty(cmd);
         Assert.Equal(Tuple.Create(share, 3L, "/data/Music/x.mp3"), PeerAPI.pathMapper(Core.Peer(Core.GroupA), updated, "/" + share + "/x.mp3").Value);
-        Assert.Equal(share, updated.cej["/data/Music"]);
-        Assert.Equal("/data/Music", CoreState.init(deps).Item1.cei[share]);
+        Assert.Equal(share, updated.MappedPathIds["/data/Music"]);
+        Assert.Equal("/data/Music", CoreState.init(deps).Item1.MappedPaths[share]);
     }
 
     [Fact]
@@ -102,10 +102,10 @@ public class CoreUpdateTests
 
         var (updated, cmd) = CoreState.update(CoreMsg.NewName("Kitchen"), model);
 
-        Assert.Equal("Kitchen", updated.cef);
+        Assert.Equal("Kitchen", updated.Name);
         var sent = Assert.Single(await Core.Run(cmd, 1));
         var opened = Assert.IsType<CoreTypes.RTCConfigMsg.DataChannelOpened>(Assert.IsType<CoreMsg.RTCConfigMsg>(sent).Item);
-        Assert.Same(peer.ccr, opened.Item);
+        Assert.Same(peer.PeerId, opened.Item);
     }
 
     [Fact]
@@ -117,7 +117,7 @@ public class CoreUpdateTests
         Console.SetOut(printed);
         try
         {
-            var (updated, cmd) = CoreState.update(CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewSendCandidate(Core.Peer().ccr, "candidate")), model);
+            var (updated, cmd) = CoreState.update(CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewSendCandidate(Core.Peer().PeerId, "candidate")), model);
             Assert.Same(model, updated);
             Assert.Single(cmd);
         }
@@ -125,7 +125,7 @@ public class CoreUpdateTests
         {
             Console.SetOut(savedOut);
         }
-        Assert.DoesNotContain(model.cdz.PrivateStr, printed.ToString());
+        Assert.DoesNotContain(model.KeyPair.PrivateStr, printed.ToString());
     }
 }
 

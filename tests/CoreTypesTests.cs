@@ -39,11 +39,11 @@ public class StringStorageTests
     {
         var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "settings.json");
         Directory.CreateDirectory(Path.GetDirectoryName(file));
-        CoreTypes.createFileStringStorage(file).cdo.Invoke("Name").Invoke("Laptop");
+        CoreTypes.createFileStringStorage(file).WriteSetting.Invoke("Name").Invoke("Laptop");
 
         var again = CoreTypes.createFileStringStorage(file);
-        Assert.Equal("Laptop", again.cdn.Invoke("Name"));
-        again.cdp.Invoke("Name");
-        Assert.Null(CoreTypes.createFileStringStorage(file).cdn.Invoke("Name"));
+        Assert.Equal("Laptop", again.ReadSetting.Invoke("Name"));
+        again.DeleteSetting.Invoke("Name");
+        Assert.Null(CoreTypes.createFileStringStorage(file).ReadSetting.Invoke("Name"));
     }
 }

@@ -38,22 +38,22 @@ public sealed class LoginTests : IDisposable
         var otherPath = $"{MyDevices}/{other}";
 
         service.Start(server.Url, null, ("Username", "alice"), ("Password", "secret"));
-        Assert.True(await ServiceRun.Until(() => Model?.ceh != null && Model.cel.MountedFileSystems().ContainsKey(otherPath) && server.State.Online.Count == 1, 20), Shown);
+        Assert.True(await ServiceRun.Until(() => Model?.Token != null && Model.Fs.MountedFileSystems().ContainsKey(otherPath) && server.State.Online.Count == 1, 20), Shown);
 
         var model = Model;
-        var token = model.ceh.Value;
+        var token = model.Token.Value;
         // Registered under this device's key, its token stored in place of the password, its
         // signed PeerConnected accepted on the hub.
-        Assert.Equal(model.cdz.PublicStr, Assert.Single(server.State.Devices, d => d.Id == token.DeviceId).PublicKey);
+        Assert.Equal(model.KeyPair.PublicStr, Assert.Single(server.State.Devices, d => d.Id == token.DeviceId).PublicKey);
         Assert.Equal(token.DeviceId, server.State.SessionOf(token.Token).DeviceId);
         Assert.Equal((token.Token, token.DeviceId.ToString()), (service.Setting("Password"), service.Setting("DeviceId")));
         Assert.Equal(token.DeviceId, Assert.Single(server.State.Online).DeviceId);
         Assert.Empty(server.State.Refused);
         // Both devices loaded; This Device and the other one under My Devices mounted.
-        Assert.Equal(new[] { token.DeviceId, other }.Order(), model.cek.Keys.Order());
-        Assert.True(model.cel.MountedFileSystems().ContainsKey($"/{token.DeviceId}"));
+        Assert.Equal(new[] { token.DeviceId, other }.Order(), model.Devices.Keys.Order());
+        Assert.True(model.Fs.MountedFileSystems().ContainsKey($"/{token.DeviceId}"));
         Assert.Contains($"Mount /{token.DeviceId} (/This Device)\n", service.Output.ToString());
-        Assert.Equal(otherPath, model.cel.Resolve("/My Devices/Laptop"));
+        Assert.Equal(otherPath, model.Fs.Resolve("/My Devices/Laptop"));
 
         CoreState.coreClientProxy.Dispatch(CoreMsg.NewName("New name"));
         Assert.True(await ServiceRun.Until(() => server.State.DeviceOf(token.DeviceId).Name == "New name", 10), Shown);
@@ -71,14 +71,14 @@ public sealed class LoginTests : IDisposable
         // HandleLoginResult's error path: onFail, then the login flag reset. The retries of the
         // login (RequeueLogin after 500 ms, retryLoginAfterDelay after 5 s, SafeLogin's and the
         // timeout's LoginAttempt) follow a login in progress or one that throws, not a refusal.
-        Assert.True(await ServiceRun.Until(() => !Model.cem, 5), Shown);
+        Assert.True(await ServiceRun.Until(() => !Model.LoginPending, 5), Shown);
         await Task.Delay(6000);
         Assert.Equal(1, serverLog.Count("api Login"));
         Assert.Empty(server.State.Sessions);
         Assert.Empty(server.State.Devices);
         Assert.Empty(server.State.Online);
-        Assert.Null(Model.ceh);
-        Assert.False(Model.cem);
+        Assert.Null(Model.Token);
+        Assert.False(Model.LoginPending);
         Assert.Equal("wrong", service.Setting("Password"));
         await service.StopAsync();
     }
@@ -113,7 +113,7 @@ public sealed class LoginTests : IDisposable
             Assert.True(await ServiceRun.Until(() => server.State.Online.Count == 1, 60), Shown);
             lock (seen)
                 Assert.Equal(new[] { "RegisterHub", "CheckHubStatus", "RegisterHub", "BridgeConnected" }, seen.Take(4));
-            Assert.Equal(Model.ceh.Value.DeviceId, server.State.Online[0].DeviceId);
+            Assert.Equal(Model.Token.Value.DeviceId, server.State.Online[0].DeviceId);
             await service.StopAsync();
         }
         finally

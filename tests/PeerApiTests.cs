@@ -35,7 +35,7 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
             Assert.True(ServiceRun.Until(() => Server.State.Devices.Any(d => d.Name == "Desk"), 60).Result, OtherOutput);
             OtherDevice = Server.State.Devices.Single(d => d.Name == "Desk");
             Device.Start(Server.Url, null, ("Username", "alice"), ("Password", "secret"), ("Name", "Laptop"));
-            Assert.True(ServiceRun.Until(() => CoreState.currentModel?.cel.MountedFileSystems().ContainsKey($"{MyDevices}/{OtherDevice.Id}") == true && Peer is { } peer && peer.ccw != PeerAPIImplementation.emptyProxy, 60).Result, Device.Output + "\n=== other\n" + OtherOutput);
+            Assert.True(ServiceRun.Until(() => CoreState.currentModel?.Fs.MountedFileSystems().ContainsKey($"{MyDevices}/{OtherDevice.Id}") == true && Peer is { } peer && peer.Api != PeerAPIImplementation.emptyProxy, 60).Result, Device.Output + "\n=== other\n" + OtherOutput);
         }
 
         public string Other => other.User;
@@ -43,7 +43,7 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
         public string OtherOutput => other.Output;
 
         /// <summary>The other device as this one's peer.</summary>
-        public CoreTypes.Peer Peer => CoreState.currentModel?.cea.TryFind(OtherDevice.PublicKey)?.Value;
+        public CoreTypes.Peer Peer => CoreState.currentModel?.Peers.TryFind(OtherDevice.PublicKey)?.Value;
 
         /// <summary>A folder of the other device's user, as its own path.</summary>
         public string OtherFolder(string name) => Directory.CreateDirectory($"/Users/{Other}/{name}").FullName;
@@ -70,7 +70,7 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
     {
         var folder = devices.OtherFolder("moves");
         File.WriteAllText($"{folder}/a.txt", "moved");
-        var api = devices.Peer.ccw;
+        var api = devices.Peer.Api;
         Assert.True(await Run(api.MovePath.Invoke(CoreTypes.PeerPathOperations.NewMove($"/{devices.OtherDevice.Id}{folder}/b.txt", $"/{devices.OtherDevice.Id}{folder}/a.txt", CoreTypes.PeerEntryType.File))));
         Assert.False(File.Exists($"{folder}/a.txt"));
         Assert.Equal("moved", File.ReadAllText($"{folder}/b.txt"));
@@ -78,7 +78,7 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
         var error = await Assert.ThrowsAnyAsync<Exception>(() => Run(api.ListEntries.Invoke(Tuple.Create(notShared, 10, "", "name", true, false, 0))));
         // The other device's own error text, carried back by its ResponseError.
         Assert.Equal("Not shared: " + notShared, error.Message);
-        Assert.True(await ServiceRun.Until(() => CoreState.currentModel.ceb.IsEmpty, 5));
+        Assert.True(await ServiceRun.Until(() => CoreState.currentModel.Callbacks.IsEmpty, 5));
     }
 
     [Fact]
@@ -89,7 +89,7 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
         new Random(8).NextBytes(bytes);
         File.WriteAllBytes($"{folder}/big.bin", bytes);
         Directory.CreateDirectory($"{folder}/sub");
-        var vfs = CoreState.currentModel.cel;
+        var vfs = CoreState.currentModel.Fs;
         var entries = await Run(AsyncSeq.toListAsync(vfs.ListEntries(Remote(folder))));
         Assert.Equal(new[] { (Remote($"{folder}/big.bin"), 1), (Remote($"{folder}/sub"), 0) }, entries.Select(e => (e.Item1, e.Item2.Tag)));
         var copy = $"{devices.Device.Home}/copy.bin";
@@ -119,7 +119,7 @@ public sealed class PeerApiTests : IClassFixture<PeerApiTests.TwoDevices>
         var folder = devices.OtherFolder("refused");
         File.WriteAllText($"{folder}/secret.txt", "secret");
         var outside = Remote($"{folder}/../refused/secret.txt");
-        Assert.False(await Run(CoreState.currentModel.cel.FileExists(outside)));
-        await Assert.ThrowsAsync<FileNotFoundException>(() => Run(CoreState.currentModel.cel.OpenFile(outside)));
+        Assert.False(await Run(CoreState.currentModel.Fs.FileExists(outside)));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => Run(CoreState.currentModel.Fs.OpenFile(outside)));
     }
 }

@@ -20,7 +20,7 @@ public sealed class PeerConnectionTests : IDisposable
     readonly ServiceRun a = new ServiceRun();
     ServiceProcess b;
 
-    static FSharpOption<CoreTypes.Peer> PeerOfA(string id) => CoreState.currentModel?.cea.TryFind(id);
+    static FSharpOption<CoreTypes.Peer> PeerOfA(string id) => CoreState.currentModel?.Peers.TryFind(id);
 
     [Fact]
     public async Task TwoDevicesOfOneAccountSayHelloAndDropEachOtherWhenOneStops()
@@ -32,17 +32,17 @@ public sealed class PeerConnectionTests : IDisposable
         string Logs() => $"A:\n{a.Output}\nB:\n{b.Output}";
         Assert.True(await ServiceRun.Until(() => server.State.Devices.Any(d => d.Name == "Desk"), 60), Logs());
         var deviceB = server.State.Devices.Single(d => d.Name == "Desk");
-        Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.cct != null, 60), Logs());
+        Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.Config != null, 60), Logs());
 
         var peer = PeerOfA(deviceB.PublicKey).Value;
-        Assert.Same(CoreTypes.ConnectionStatus.Connected, peer.ccs);
-        Assert.Equal("Desk", peer.cct.Value.Name);
-        Assert.Equal(deviceB.Platform, peer.cct.Value.DeviceType);
-        Assert.Equal(server.State.Online.Single(p => p.DeviceId == deviceB.Id).PeerId.Nonce, peer.ccr.Nonce);
+        Assert.Same(CoreTypes.ConnectionStatus.Connected, peer.Status);
+        Assert.Equal("Desk", peer.Config.Value.Name);
+        Assert.Equal(deviceB.Platform, peer.Config.Value.DeviceType);
+        Assert.Equal(server.State.Online.Single(p => p.DeviceId == deviceB.Id).PeerId.Nonce, peer.PeerId.Nonce);
         // B got A's Hello, and pings A (pingPeer skips a peer whose Hello has not come): each ping
         // B sends moves A's last-seen time of B on.
         Assert.True(await ServiceRun.Until(() => b.Output.Contains("Hello from Laptop"), 30), Logs());
-        Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.ccy > peer.ccy, 15), Logs());
+        Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey)?.Value.LastSeen > peer.LastSeen, 15), Logs());
 
         b.Stop();
         Assert.True(await ServiceRun.Until(() => PeerOfA(deviceB.PublicKey) == null, 30), Logs());

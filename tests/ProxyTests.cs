@@ -47,8 +47,8 @@ public sealed class ProxyTests : IDisposable
         group = folder;
         send = frame => requests.Writer.TryWrite(frame);
         var model = Core.Init(Core.Deps());
-        model.cel.Mount("/dev", Dependencies.createWrapperFS("/dev", new Bootstrap.LocalFileSystem(disk)), null, FSharpOption<int>.Some(-100), null);
-        model.cel.AddMountNormalizedPath("/dev", "/This Device");
+        model.Fs.Mount("/dev", Dependencies.createWrapperFS("/dev", new Bootstrap.LocalFileSystem(disk)), null, FSharpOption<int>.Some(-100), null);
+        model.Fs.AddMountNormalizedPath("/dev", "/This Device");
         CoreState.currentModel = model;
         var url = NSUrl.FromFilename(folder);
         CoreClient.listenForProxies(CoreState.coreClientProxy, new Bootstrap.j.Mac.ChannelReaderFunction(requests), clients, Bootstrap.j.Mac.gp<Guid>(url), Bootstrap.j.Mac.gq<Guid>(url));

@@ -16,7 +16,7 @@ public sealed class ServiceStartTests : IDisposable
     StandInServer StartServer(string url, string apiVersion = ServerSettings.ClientApiVersion) =>
         StandInServer.Start(url, new ServerSettings { Log = serverLog, ApiVersion = apiVersion, Accounts = { new("alice", "secret") } });
 
-    static FSharpOption<bool> Compatible => CoreState.coreClientProxy.Model?.cen;
+    static FSharpOption<bool> Compatible => CoreState.coreClientProxy.Model?.ApiVersionIsCompatible;
 
     async Task AssertMountedAndStops()
     {

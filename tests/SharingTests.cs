@@ -53,7 +53,7 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
             owner.Start();
             Assert.True(ServiceRun.Until(() => Server.State.PeerOfDevice(OwnerDevice.Id)?.AcceptedUtc > restarted, 60).Result, OwnerOutput);
             Member.Start(Server.Url, null, ("Username", "carol"), ("Password", "secret"), ("Name", "Laptop"));
-            Assert.True(ServiceRun.Until(() => CoreState.currentModel?.cel.MountedFileSystems().ContainsKey(SharePath) == true, 60).Result, Member.Output + "\n=== owner\n" + OwnerOutput);
+            Assert.True(ServiceRun.Until(() => CoreState.currentModel?.Fs.MountedFileSystems().ContainsKey(SharePath) == true, 60).Result, Member.Output + "\n=== owner\n" + OwnerOutput);
         }
 
         /// <summary>The share in the member's VFS: under Shared With Me, its owner's account id, its id.</summary>
@@ -77,7 +77,7 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
 
     static Task<T> Run<T>(FSharpAsync<T> work) => FSharpAsync.StartAsTask(work, null, null).WaitAsync(TimeSpan.FromSeconds(60));
 
-    static Dependencies.VFS Vfs => CoreState.currentModel.cel;
+    static Dependencies.VFS Vfs => CoreState.currentModel.Fs;
 
     static Task Browse(string path) => Run(CoreState.checkSavedTokenStorage(Vfs, path, false));
 
@@ -112,7 +112,7 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
     {
         var group = Shared.Security.ToURIBase64(accounts.Server.State.LocalGroupOf(accounts.OwnerAccount).ToByteArray());
         var joined = $"Notification: Join local group: {group}:";
-        Assert.True(await ServiceRun.Until(() => accounts.Member.Output.Has(joined) && CoreState.currentModel.ceg.Contains(group), 30), accounts.Member.Output.ToString());
+        Assert.True(await ServiceRun.Until(() => accounts.Member.Output.Has(joined) && CoreState.currentModel.EncryptedGroups.Contains(group), 30), accounts.Member.Output.ToString());
         // The same invite again, as a new connection of the owner's device brings it, then another
         // group's, whose notification comes after any the first would raise.
         var other = Shared.Security.ToURIBase64(Guid.NewGuid().ToByteArray());
@@ -120,7 +120,7 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
         CoreState.dispatch.Invoke(CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewLocalGroupsResponse(accounts.OwnerDevice.PublicKey, other)));
         Assert.True(await ServiceRun.Until(() => accounts.Member.Output.Has($"Notification: Join local group: {other}:"), 30), accounts.Member.Output.ToString());
         Assert.Equal(1, accounts.Member.Output.Count(joined));
-        Assert.True(await ServiceRun.Until(() => CoreState.currentModel.ceg.Count == 2, 5));
-        Assert.Equal(new[] { group, other }.OrderBy(g => g, StringComparer.Ordinal), CoreState.currentModel.ceg.OrderBy(g => g, StringComparer.Ordinal));
+        Assert.True(await ServiceRun.Until(() => CoreState.currentModel.EncryptedGroups.Count == 2, 5));
+        Assert.Equal(new[] { group, other }.OrderBy(g => g, StringComparer.Ordinal), CoreState.currentModel.EncryptedGroups.OrderBy(g => g, StringComparer.Ordinal));
     }
 }

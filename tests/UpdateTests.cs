@@ -35,9 +35,9 @@ public sealed class UpdateTests : IDisposable
         Console.SetOut(output);
     }
 
-    string Get(string key) => storage.cdn.Invoke(key);
+    string Get(string key) => storage.ReadSetting.Invoke(key);
 
-    void Set(string key, string value) => storage.cdo.Invoke(key).Invoke(value);
+    void Set(string key, string value) => storage.WriteSetting.Invoke(key).Invoke(value);
 
     int Fetches => serverLog.ToString().Split("package.zip: ").Length - 1;
 

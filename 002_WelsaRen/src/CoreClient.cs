@@ -172,7 +172,7 @@ namespace WelsaRen
                                 try
                                 {
                                     CoreState.logEvent.Invoke(EventType.NewError($"Message NEWASYNCLIST: Id:{newClientId}, asyncListId:{id}", ""));
-                                    var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.iaePickler(coreClient.Model.cel));
+                                    var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.iaePickler(coreClient.Model.Fs));
 
                                     // The list is read through one enumerator, taken here; a
                                     // NEWASYNCLIST replaces a list of this client not read to its

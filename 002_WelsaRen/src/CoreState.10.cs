@@ -28,7 +28,7 @@ namespace WelsaRen
         FSharpFunc<Tuple<FSharpOption<string>, EventType>, FSharpAsync<Unit>> fSharpFunc = CoreTypes.API.Event;
         FSharpAsync<Unit> a;
         // With no model yet, the token is None and the event is still sent without a token.
-        FSharpOption<string> token = (coreClientProxy.Model != null) ? OptionModule.Map(GetToken.Instance, coreClientProxy.Model.ceh) : null;
+        FSharpOption<string> token = (coreClientProxy.Model != null) ? OptionModule.Map(GetToken.Instance, coreClientProxy.Model.Token) : null;
         a = FSharpAsync.Ignore(FSharpAsync.Catch(fSharpFunc.Invoke(new Tuple<FSharpOption<string>, EventType>(token, @event))));
         // Fire and forget, so an exception handler calling this never blocks on the network.
         // Ignore drops the result.

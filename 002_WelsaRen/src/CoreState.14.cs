@@ -133,12 +133,12 @@ public static partial class CoreState
             var mountPath = string.Equals(moniker, "") || drives.Length == 1 ? thisDevicePath : $"{thisDevicePath}/{moniker}";
             // Any mount already at this path is removed before mounting again, so repeated calls
             // replace it. Neither call's result changes what follows.
-            bool ret = model.cel.UnMount(mountPath);
+            bool ret = model.Fs.UnMount(mountPath);
             // The drive is wrapped with its own mount path and mounted with priority -100.
-            ret = model.cel.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
+            ret = model.Fs.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
             // Maps the current device's id path to the readable "/This Device" name. It is
             // re-added on every drive.
-            model.cel.AddMountNormalizedPath($"/{loginToken.DeviceId}", "/This Device");
+            model.Fs.AddMountNormalizedPath($"/{loginToken.DeviceId}", "/This Device");
             // F# unit is represented as null.
             return null;
         }
@@ -214,9 +214,9 @@ public static partial class CoreState
             // Same path rule as MountDrive: an empty name or a single drive uses the device path
             // itself.
             var mountPath = string.Equals(moniker, "") || drives.Length == 1 ? thisDevicePath : $"{thisDevicePath}/{moniker}";
-            bool ret = model.cel.UnMount(mountPath);
-            ret = model.cel.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
-            model.cel.AddMountNormalizedPath($"/{loginToken.DeviceId}", "/This Device");
+            bool ret = model.Fs.UnMount(mountPath);
+            ret = model.Fs.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
+            model.Fs.AddMountNormalizedPath($"/{loginToken.DeviceId}", "/This Device");
             return null;
         }
     }
@@ -247,7 +247,7 @@ public static partial class CoreState
         {
             // Copies every field of the model and replaces only the devices map, keeping argument
             // order. No follow-up commands are issued.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, this.devices, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, this.devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
         }
     }
 
@@ -356,11 +356,11 @@ public static partial class CoreState
             string tmp = $"/My Devices/{mountAlias}";
 
             // Removes any earlier mount of this device first, so calling again refreshes it.
-            bool ret1 = model.cel.UnMount(p2);
+            bool ret1 = model.Fs.UnMount(p2);
             // The caller's index is the mount priority, so the order of the device sequence
             // decides precedence.
-            bool ret2 = model.cel.Mount(p2, fs2, null, FSharpOption<int>.Some(i), null);
-            model.cel.AddMountNormalizedPath(p2, tmp);
+            bool ret2 = model.Fs.Mount(p2, fs2, null, FSharpOption<int>.Some(i), null);
+            model.Fs.AddMountNormalizedPath(p2, tmp);
 
 
             // Online and with an open data channel gives green. Online otherwise gives blue.
@@ -370,15 +370,15 @@ public static partial class CoreState
                 if (device.Value.IsOnline)
                 {
                     // A null option means no entry exists for this public key.
-                    var p1 = model.cea.TryFind(device.Value.PublicKey);
+                    var p1 = model.Peers.TryFind(device.Value.PublicKey);
 
                     if (p1 != null)
                     {
                         var tmpValue = p1.Value;
-                        // Both cct and ccv must be present before the channel state can be read.
-                        if (tmpValue.cct != null && tmpValue.ccv != null)
+                        // Both Config and DataChannel must be present before the channel state can be read.
+                        if (tmpValue.Config != null && tmpValue.DataChannel != null)
                         {
-                            var channState = tmpValue.ccv.Value.ReadyState;
+                            var channState = tmpValue.DataChannel.Value.ReadyState;
 
                             if (channState.Equals(RTCDataChannelState.Open, LanguagePrimitives.GenericEqualityComparer))
                             {
@@ -399,7 +399,7 @@ public static partial class CoreState
 
             // The icon always reflects the device type; only the colour depends on connection
             // state.
-            model.cel.AddMountIconOverides(p2, new Dependencies.IconOverrides(FSharpOption<Shared.Icon>.Some(Shared.Icon.NewDevice(device.Value.DeviceType)), FSColour()));
+            model.Fs.AddMountIconOverides(p2, new Dependencies.IconOverrides(FSharpOption<Shared.Icon>.Some(Shared.Icon.NewDevice(device.Value.DeviceType)), FSColour()));
             return null;
         }
     }

@@ -114,7 +114,7 @@ namespace WelsaRen
                     // This runs when Invoke is called, while the async is being built, not when
                     // the returned async is started. The same is true of the Dispatch above. Both
                     // branches then yield an empty step, so only the unmount differs.
-                    model.cel.UnMount("/8ddcca43-3362-48cb-b076-bdd604e05722");
+                    model.Fs.UnMount("/8ddcca43-3362-48cb-b076-bdd604e05722");
                     builder_ = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 else
@@ -289,7 +289,7 @@ namespace WelsaRen
                 Guid userId = Guid.Parse(path.Substring(38, 36));
                 FSharpAsync<FSharpOption<SharedWithMe>> value =
                     CoreTypes.API.IsSharedWithMe.Invoke(new Tuple<FSharpOption<string>, Guid, Guid>(
-                        OptionModule.Map<TokenResult, string>(CoreState.rj.bvd, this.model.ceh),
+                        OptionModule.Map<TokenResult, string>(CoreState.rj.bvd, this.model.Token),
                         userId, Guid.Parse(path.Substring(75, 36))));
 
                 return AsyncPrimitives.MakeAsync(new CoreState.rm(value, new CoreState.rl(userId)));

@@ -32,14 +32,14 @@ namespace WelsaRen
 		{
 			CoreModel model = coreClientProxy.Model;
 
-			FSharpMap<string, Dependencies.MountedFileSystemInfo> mountedFS = model.cel.MountedFileSystems();
+			FSharpMap<string, Dependencies.MountedFileSystemInfo> mountedFS = model.Fs.MountedFileSystems();
 
 			// Trailing slashes are removed so "/x/" and "/x" compare and slice the same.
 			path = path.TrimEnd('/');
 
 			FSharpAsync<Unit> preWork;
 
-			FSharpOption<TokenResult> mToken = model.ceh;
+			FSharpOption<TokenResult> mToken = model.Token;
 
 			if (mToken != null)
 			{
@@ -64,7 +64,7 @@ namespace WelsaRen
 						&&
 						(refresh || TryFind(ri.bvc, mountedFS) == null)
 						&&
-						(model.ceh != null)
+						(model.Token != null)
 					)
 					||
 					(
@@ -76,12 +76,12 @@ namespace WelsaRen
 					)
 				)
 				{
-					WriteLine("Loading shared with - Token {0}", model.ceh != null ? "true" : "false");
+					WriteLine("Loading shared with - Token {0}", model.Token != null ? "true" : "false");
 
-					// Reaching here with the exact root path implies model.ceh is set, so .Value
+					// Reaching here with the exact root path implies model.Token is set, so .Value
 					// does not throw.
 					var computation = String.Equals(path, "/e6a7bfe6-74ce-4d55-9811-1286e53230f3")
-						? API.GetSharedWithMe.Invoke(model.ceh.Value.Token)
+						? API.GetSharedWithMe.Invoke(model.Token.Value.Token)
 						: DefaultAsyncBuilder.Delay(new rn(model, path));
 
 					return DefaultAsyncBuilder.Bind(computation, FuncConvert.FromFunc<FSharpMap<Guid, FSharpList<SharedWithMe>>, FSharpAsync<Unit>>(sharedWithMe =>
@@ -106,8 +106,8 @@ namespace WelsaRen
 
 		private static IEnumerable<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> AutoLoginCommands(CoreTypes.Dependencies dependencies)
 		{
-			string username = dependencies.cdq.cdn.Invoke("Username");
-			string password = dependencies.cdq.cdn.Invoke("Password");
+			string username = dependencies.Storage.ReadSetting.Invoke("Username");
+			string password = dependencies.Storage.ReadSetting.Invoke("Password");
 
 			// If either credential is missing or empty, no command is produced and the batch is
 			// empty.
@@ -143,11 +143,11 @@ namespace WelsaRen
 
 			public override Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> Invoke(CoreModel model)
 			{
-				KeyPair keys = model.cdz;
+				KeyPair keys = model.KeyPair;
 				// Only the public half of the key pair changes. All other model fields are carried
 				// over.
 				Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> tuple = new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(
-					new CoreModel(new KeyPair(keys.Private, keys.PrivateStr, publicKey, publicKeyStr), model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep),
+					new CoreModel(new KeyPair(keys.Private, keys.PrivateStr, publicKey, publicKeyStr), model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId),
 					Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>, CoreMsg>(ToList(AutoLoginCommands(dependencies)))
 				);
 				return tuple;

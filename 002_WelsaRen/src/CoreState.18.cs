@@ -43,14 +43,14 @@ namespace WelsaRen
             return builder.Delay(FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_unit => {
                 var attempt = builder.Delay(FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_start => {
                     Console.WriteLine("Verifying ice gathered");
-                    return builder.Bind(peer.ccu.IceGathered, FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_iceGathered => {
+                    return builder.Bind(peer.Connection.IceGathered, FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_iceGathered => {
                         Console.WriteLine("Ice gathered verified");
                         // The remote description must be applied before CreateAnswer, and the
                         // answer must be set locally before it is sent back.
-                        return builder.Bind(peer.ccu.SetRemoteDescription(description), FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_remoteSet => {
-                            return builder.Bind(peer.ccu.CreateAnswer(), FSharpFunc<Shared.RTC.RTCSessionDescription, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(answer => {
-                                return builder.Bind(peer.ccu.SetLocalDescription(answer), FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_localSet => {
-                                    return builder.Return(CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewSendDescription(peer.ccr, answer)));
+                        return builder.Bind(peer.Connection.SetRemoteDescription(description), FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_remoteSet => {
+                            return builder.Bind(peer.Connection.CreateAnswer(), FSharpFunc<Shared.RTC.RTCSessionDescription, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(answer => {
+                                return builder.Bind(peer.Connection.SetLocalDescription(answer), FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(_localSet => {
+                                    return builder.Return(CoreTypes.CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewSendDescription(peer.PeerId, answer)));
                                 }));
                             }));
                         }));

@@ -19,7 +19,7 @@ namespace WelsaRen {
         var peerState = new CoreTypes.Peer(peerId, CoreTypes.ConnectionStatus.Connecting, null, connection, null, PeerAPIImplementation.emptyProxy, permissions, DateTime.Now);
         printfn("Nonce: %s").Invoke(peerId.Nonce.ToString());
         // Lower hashes are master
-        if (string.CompareOrdinal(model.cdz.PublicStr, peerId.Id) < 0) {
+        if (string.CompareOrdinal(model.KeyPair.PublicStr, peerId.Id) < 0) {
           // This peer is the master and is responsible for starting the connection
           var dataChannelTask = connection.CreateDataChannel("main", true);
 
@@ -29,12 +29,12 @@ namespace WelsaRen {
               dataChannel => builder.Return(new CoreTypes.Peer(
                 peerId,
                 CoreTypes.ConnectionStatus.Connecting,
-                peerState.cct,
+                peerState.Config,
                 connection,
                 FSharpOption<RTCDataChannelBase>.Some(dataChannel),
                 PeerAPIImplementation.emptyProxy,
                 permissions,
-                peerState.ccy
+                peerState.LastSeen
               ))
             )
           );
@@ -68,13 +68,13 @@ namespace WelsaRen {
                 var hash = DependenciesImplementation.md5.Hash(computationResult);
 
                 // Validate PeerSignature
-                var verification = DependenciesImplementation.ed25519.Verify(OptionModule.DefaultValue<byte[]>(null, Shared.Security.FromURIBase64(signedMessage.PeerSignature)), hash, OptionModule.DefaultValue<byte[]>(null, Shared.Security.FromURIBase64(peer.ccr.Id)));
+                var verification = DependenciesImplementation.ed25519.Verify(OptionModule.DefaultValue<byte[]>(null, Shared.Security.FromURIBase64(signedMessage.PeerSignature)), hash, OptionModule.DefaultValue<byte[]>(null, Shared.Security.FromURIBase64(peer.PeerId.Id)));
                 handled = builder.Bind(
                   verification,
                   FSharpFunc<bool, FSharpAsync<Unit>>.FromConverter(peerVerified => {
                     if (peerVerified)
                     {
-                      dispatch.Invoke(CoreTypes.CoreMsg.NewPeerMsg(peer.ccr, signedMessage.Message));
+                      dispatch.Invoke(CoreTypes.CoreMsg.NewPeerMsg(peer.PeerId, signedMessage.Message));
                     }
                     return builder.Zero();
                   })

@@ -31,25 +31,25 @@ namespace WelsaRen {
             var applePath = $"{folderPath}/{share.Name}";
             // Unmounting first lets a repeated call replace an earlier mount of the same share
             // rather than stack a second one.
-            model.cel.UnMount(spath);
+            model.Fs.UnMount(spath);
             // The order key i * 10000 + j keeps shares grouped by user index i, then by share
             // index j; for example i=2, j=5 gives 20005. This holds only while j stays below
             // 10000.
-            model.cel.Mount(spath, sharedFS, null, FSharpOption<int>.Some(i * 10000 + j), FSharpOption<Shared.EntryMetadata>.Some(share.Metadata));
+            model.Fs.Mount(spath, sharedFS, null, FSharpOption<int>.Some(i * 10000 + j), FSharpOption<Shared.EntryMetadata>.Some(share.Metadata));
             // Normalized paths map the internal paths to the visible "/Shared With
             // Me/<user>/<share>" names.
-            model.cel.AddMountNormalizedPath(gap, folderPath);
-            model.cel.AddMountNormalizedPath(spath, applePath);
+            model.Fs.AddMountNormalizedPath(gap, folderPath);
+            model.Fs.AddMountNormalizedPath(spath, applePath);
             FSharpOption<string> borderColor;
             if (share.Device.IsOnline) {
                 bool directOpen = false;
-                FSharpOption<CoreTypes.Peer> p = model.cea.TryFind(share.Device.PublicKey);
+                FSharpOption<CoreTypes.Peer> p = model.Peers.TryFind(share.Device.PublicKey);
                 if (p != null) {
                     CoreTypes.Peer value = p.Value;
                     // A direct connection counts only when both peer fields are set and the data
                     // channel reports Open. Otherwise an online device gets the blue border.
-                    if (value.cct != null && value.ccv != null) {
-                        var o = value.ccv.Value;
+                    if (value.Config != null && value.DataChannel != null) {
+                        var o = value.DataChannel.Value;
                         directOpen = o.ReadyState.Equals(WebRTC.RTCDataChannelState.Open);
                     }
                 }
@@ -62,7 +62,7 @@ namespace WelsaRen {
                 // Offline devices get no border colour.
                 borderColor = null;
             }
-            model.cel.AddMountIconOverides(gap, new Dependencies.IconOverrides(
+            model.Fs.AddMountIconOverides(gap, new Dependencies.IconOverrides(
                 FSharpOption<Shared.Icon>.Some(Shared.Icon.User),
                 borderColor));
         }

@@ -34,13 +34,13 @@ namespace WelsaRen
         {
             return asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(_ =>
             {
-                FSharpOption<CoreTypes.Peer> found = model.cea.TryFind(peerId.Id);
+                FSharpOption<CoreTypes.Peer> found = model.Peers.TryFind(peerId.Id);
                 bool reuse = false;
                 // A stored peer is reused only if its nonce matches the requested one; a different
                 // nonce means a new session, so a fresh connection is built even for the same Id.
-                if (found != null && found.Value.ccr.Nonce == peerId.Nonce)
+                if (found != null && found.Value.PeerId.Nonce == peerId.Nonce)
                 {
-                    FSharpOption<WebRTC.RTCDataChannelState> state = OptionModule.Map(toFSharpFunc<WebRTC.RTCDataChannelBase, WebRTC.RTCDataChannelState>(_arg5 => _arg5.ReadyState), found.Value.ccv);
+                    FSharpOption<WebRTC.RTCDataChannelState> state = OptionModule.Map(toFSharpFunc<WebRTC.RTCDataChannelBase, WebRTC.RTCDataChannelState>(_arg5 => _arg5.ReadyState), found.Value.DataChannel);
                     // The channel is optional; no channel or a channel that is not open counts as
                     // unusable, so a new connection is created.
                     reuse = state != null && state.Value.IsOpen;
@@ -68,7 +68,7 @@ namespace WelsaRen
                     asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(__ =>
                     {
                         CoreTypes.CoreMsg addPeer = CoreTypes.CoreMsg.NewAddNewPeerMsg(peer);
-                        if (peer.ccv != null && peer.ccv.Value.ReadyState.IsOpen)
+                        if (peer.DataChannel != null && peer.DataChannel.Value.ReadyState.IsOpen)
                             return asyncBuilder.Return(addPeer);
                         FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch = CoreState.dispatch;
                         FSharpMailboxProcessor<string> inbox = FSharpMailboxProcessor<string>.Start(toFSharpFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>(box => hubStartUp<Unit>(peer, dispatch, box)), null);
@@ -77,9 +77,9 @@ namespace WelsaRen
                             dc.OnOpen = bsl<Unit>(peer, dispatch);
                             WebRTC.AttachMessageHandler(dc, toFSharpFunc<object, Unit>(message => { if (message is string text) inbox.Post(text); return null; }), null);
                         };
-                        peer.ccu.OnConnectionStateChange = bsm<Unit>(peer, dispatch);
+                        peer.Connection.OnConnectionStateChange = bsm<Unit>(peer, dispatch);
                         // The other side reads candidate, sdpMid and sdpMLineIndex from a JSON object.
-                        peer.ccu.OnIceCandidate = toFSharpFunc<WebRTC.RTCPeerConnectionIceEvent, Unit>(ice =>
+                        peer.Connection.OnIceCandidate = toFSharpFunc<WebRTC.RTCPeerConnectionIceEvent, Unit>(ice =>
                         {
                             if (ice.Candidate != null)
                             {
@@ -88,54 +88,54 @@ namespace WelsaRen
                                     new Newtonsoft.Json.Linq.JProperty("candidate", c.candidate),
                                     new Newtonsoft.Json.Linq.JProperty("sdpMid", OptionModule.DefaultValue("", c.sdpMid)),
                                     new Newtonsoft.Json.Linq.JProperty("sdpMLineIndex", OptionModule.DefaultValue(0u, c.sdpMLineIndex)));
-                                dispatch.Invoke(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewSendCandidate(peer.ccr, candidate)));
+                                dispatch.Invoke(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewSendCandidate(peer.PeerId, candidate)));
                             }
                             return null;
                         });
-                        peer.ccu.OnDataChannel = toFSharpFunc<WebRTC.RTCDataChannelBase, Unit>(dc =>
+                        peer.Connection.OnDataChannel = toFSharpFunc<WebRTC.RTCDataChannelBase, Unit>(dc =>
                         {
                             // A channel labelled with a transfer request carries that one transfer
                             // (PeerAPI.SharedFileSystem.OpenFile); any other is the peer's main channel.
                             FSharpResult<CoreTypes.TransferRequest, string> transfer = Thoth.Json.Net.Decode.Auto.fromString<CoreTypes.TransferRequest>(dc.Label, null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra));
                             if (transfer.IsOk)
                             {
-                                dispatch.Invoke(CoreTypes.CoreMsg.NewPeerDataChannelMsg(peer.ccr, dc, CoreTypes.PeerDataChannelMsg.NewTransferRequested(transfer.ResultValue)));
+                                dispatch.Invoke(CoreTypes.CoreMsg.NewPeerDataChannelMsg(peer.PeerId, dc, CoreTypes.PeerDataChannelMsg.NewTransferRequested(transfer.ResultValue)));
                                 return null;
                             }
                             setupChannel(dc);
-                            dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewReceivedDataChannel(peer.ccr, dc)));
+                            dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewReceivedDataChannel(peer.PeerId, dc)));
                             // A channel can arrive open already, and then its open event has passed.
                             if (dc.ReadyState.IsOpen)
-                                dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.ccr)));
+                                dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.PeerId)));
                             return null;
                         });
-                        if (peer.ccv == null)
+                        if (peer.DataChannel == null)
                             return asyncBuilder.Return(addPeer);
                         // This side opened the channel: the peer is in the model before the answer comes.
-                        setupChannel(peer.ccv.Value);
+                        setupChannel(peer.DataChannel.Value);
                         dispatch.Invoke(addPeer);
-                        return asyncBuilder.Bind(peer.ccu.CreateOffer(), toFSharpFunc<Shared.RTC.RTCSessionDescription, FSharpAsync<CoreTypes.CoreMsg>>(offer =>
-                            asyncBuilder.Bind(peer.ccu.SetLocalDescription(offer), toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(___ =>
-                                asyncBuilder.Return(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewSendDescription(peer.ccr, offer)))))));
+                        return asyncBuilder.Bind(peer.Connection.CreateOffer(), toFSharpFunc<Shared.RTC.RTCSessionDescription, FSharpAsync<CoreTypes.CoreMsg>>(offer =>
+                            asyncBuilder.Bind(peer.Connection.SetLocalDescription(offer), toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(___ =>
+                                asyncBuilder.Return(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewSendDescription(peer.PeerId, offer)))))));
                     })),
                     toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => bsn(peer, e)))));
         }
 
         /// <summary>
         /// Puts the peer in the model unless the model holds it already under the same nonce, and
-        /// replays in arrival order the descriptions and candidates queued for it in ceo before it
+        /// replays in arrival order the descriptions and candidates queued for it in PendingPeerMessages before it
         /// was there.
         /// </summary>
         internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> addConnectedPeer(CoreTypes.CoreModel model, CoreTypes.Peer peer)
         {
-            FSharpOption<CoreTypes.Peer> existing = model.cea.TryFind(peer.ccr.Id);
-            FSharpMap<string, CoreTypes.Peer> peers = existing != null && existing.Value.ccr.Nonce == peer.ccr.Nonce ? model.cea : model.cea.Add(peer.ccr.Id, peer);
-            FSharpOption<FSharpList<BridgeMessages.ClientBridgeMsg>> queued = model.ceo.TryFind(peer.ccr.Id);
+            FSharpOption<CoreTypes.Peer> existing = model.Peers.TryFind(peer.PeerId.Id);
+            FSharpMap<string, CoreTypes.Peer> peers = existing != null && existing.Value.PeerId.Nonce == peer.PeerId.Nonce ? model.Peers : model.Peers.Add(peer.PeerId.Id, peer);
+            FSharpOption<FSharpList<BridgeMessages.ClientBridgeMsg>> queued = model.PendingPeerMessages.TryFind(peer.PeerId.Id);
             FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> replay = queued == null
                 ? FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>.Empty
                 : ListModule.Map(toFSharpFunc<BridgeMessages.ClientBridgeMsg, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(m => Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewBridgeMsg(m))), ListModule.Reverse(queued.Value));
             return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
-                new CoreTypes.CoreModel(model.cdz, peers, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo.Remove(peer.ccr.Id), model.cep),
+                new CoreTypes.CoreModel(model.KeyPair, peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages.Remove(peer.PeerId.Id), model.SentId),
                 Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>, CoreTypes.CoreMsg>(replay));
         }
 

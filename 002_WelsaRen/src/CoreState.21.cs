@@ -54,19 +54,19 @@ namespace WelsaRen
             return Async.Delay(Fun<Unit, FSharpAsync<CoreMsg>>(_ =>
                 Async.Bind(API.Ticks.Invoke(null), Fun<long, FSharpAsync<CoreMsg>>(ticks =>
                 {
-                    // When the token (ceh) is None, both the device id and the token text are None; the
+                    // When the token (Token) is None, both the device id and the token text are None; the
                     // Guid nonce is always fresh.
                     var connectionMsg = new ConnectionMsg(
                             new PeerId(
-                                model.cdz.PublicStr,
+                                model.KeyPair.PublicStr,
                                 Guid.NewGuid(),
-                                OptionModule.Map(deviceIdOf, model.ceh)
+                                OptionModule.Map(deviceIdOf, model.Token)
                             ),
                             ticks.ToString(),
-                            OptionModule.Map(tokenOf, model.ceh)
+                            OptionModule.Map(tokenOf, model.Token)
                         );
                     Console.Out.WriteLine("Nonce: " + connectionMsg.PeerId.Nonce.ToString());
-                    var signProcess = SignConnectionMsgAsync(connectionMsg, model.cdz.Private);
+                    var signProcess = SignConnectionMsgAsync(connectionMsg, model.KeyPair.Private);
                     return Async.Bind(signProcess, Fun<SignedMessage<ConnectionMsg>, FSharpAsync<CoreMsg>>(signedConnectionMsg =>
                         Async.Return(CoreMsg.NewBridgeMsg(
                             ClientBridgeMsg.NewSendSignedMessage(signedConnectionMsg)))));

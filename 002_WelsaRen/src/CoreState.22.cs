@@ -239,7 +239,7 @@ namespace WelsaRen
             public override FSharpOption<Peer> Invoke(Peer p)
             {
                 PrintfFormat<Unit, TextWriter, Unit, Unit> format;
-                if (p.ccr.Nonce.Equals(peer.Nonce))
+                if (p.PeerId.Nonce.Equals(peer.Nonce))
                 {
                     format = new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("peer disconnected");
                     PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, format);
@@ -367,7 +367,7 @@ namespace WelsaRen
             /// </summary>
             public override CoreCmd Invoke(KeyValuePair<string, Peer> peer)
             {
-                return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.Value.ccr)));
+                return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.Value.PeerId)));
             }
 
             internal static readonly DisconnectPeer Instance = new DisconnectPeer();

@@ -21,23 +21,23 @@ namespace WelsaRen
                 // CoreModel constructor exactly.
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(
                   new CoreModel(
-                    model.cdz,
-                    model.cea,
-                    model.ceb,
-                    model.cec,
-                    model.ced,
-                    model.cee,
-                    model.cef,
-                    model.ceg.Add(encryptedGroup),
-                    model.ceh,
-                    model.cei,
-                    model.cej,
-                    model.cek,
-                    model.cel,
-                    model.cem,
-                    model.cen,
-                    model.ceo,
-                    model.cep
+                    model.KeyPair,
+                    model.Peers,
+                    model.Callbacks,
+                    model.ConnectionState,
+                    model.Hub,
+                    model.Dependencies,
+                    model.Name,
+                    model.EncryptedGroups.Add(encryptedGroup),
+                    model.Token,
+                    model.MappedPaths,
+                    model.MappedPathIds,
+                    model.Devices,
+                    model.Fs,
+                    model.LoginPending,
+                    model.ApiVersionIsCompatible,
+                    model.PendingPeerMessages,
+                    model.SentId
                   ),
                   FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty
                 );
@@ -138,7 +138,7 @@ namespace WelsaRen
                 // The toast appears only when the group is not yet in EncryptedGroups. The check
                 // uses the model captured when the command was built, not the model current at run
                 // time.
-                if (model.ceg.Contains(encryptedGroup))
+                if (model.EncryptedGroups.Contains(encryptedGroup))
                 {
                     showToast = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
@@ -158,7 +158,7 @@ namespace WelsaRen
                     // The toast is shown right here, before the async workflow is assembled. So
                     // showToast is the empty Zero workflow on both branches and only marks the
                     // sequencing point.
-                    model.cee.cds.showToast.Invoke(notification);
+                    model.Dependencies.Notifications.showToast.Invoke(notification);
 
                     showToast = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }

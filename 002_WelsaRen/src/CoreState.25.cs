@@ -27,8 +27,8 @@ public static partial class CoreState {
         var d = Thoth.Json.Net.Decode.fromString(Thoth.Json.Net.Decode.Auto.generateDecoder<CoreTypes.ReadRequest>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), msg);
         if (d.IsOk) {
           var newRR = d.ResultValue;
-          long requestedStart = newRR.cdd;
-          long requestedLength = newRR.cde;
+          long requestedStart = newRR.Start;
+          long requestedLength = newRR.Length;
           // Negative values are skipped without a reply; a start at or past the end of the file
           // sends only the end packet, as its first read returns no bytes.
           if (requestedStart < 0 || requestedLength < 0)
@@ -37,10 +37,10 @@ public static partial class CoreState {
           var newEndPosition = requestedStart + requestedLength;
 
           while (readFileStream.Position < newEndPosition) {
-            // Packets are capped at transferRequest.cdc bytes; the 8 added here is the position
+            // Packets are capped at transferRequest.ChunkSize bytes; the 8 added here is the position
             // header, so the last packet holds just the remaining bytes plus its header, e.g. 5
             // bytes left gives a 13-byte packet.
-            var aMaxPacketSize = (int)Math.Min(8 + newEndPosition - readFileStream.Position, transferRequest.cdc);
+            var aMaxPacketSize = (int)Math.Min(8 + newEndPosition - readFileStream.Position, transferRequest.ChunkSize);
             var tBuf = new byte[aMaxPacketSize];
 
             // The first 8 bytes carry the file position of the payload in little-endian order, so
@@ -113,8 +113,8 @@ public static partial class CoreState {
     // Run once the data channel has closed (after waitForClose in ReadProcessorBody), so the
     // totals cover the whole connection.
     return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>((_) => {
-      logEvent.Invoke(EventType.NewStreamRequested(requestId, peer.ccr.Id,
-        OptionModule.DefaultValue("", Config.tryFileMimeType(transferRequest.cda)),
+      logEvent.Invoke(EventType.NewStreamRequested(requestId, peer.PeerId.Id,
+        OptionModule.DefaultValue("", Config.tryFileMimeType(transferRequest.Path)),
         StreamRequestType.NewTotalTransfered(totalBytesWritten.contents, totalBytesRead.contents, DateTime.Now - startTime)
       ));
       return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();

@@ -219,7 +219,7 @@ namespace WelsaRen
                 // Bit 1 of permissions decides whether path is opened again for this stream.
                 // Without it, the stream comes from EmptyStream, and the chain continues with that
                 // result.
-                FSharpAsync<IStream> a = (permissions & 1L) == 1L ? model.cel.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
+                FSharpAsync<IStream> a = (permissions & 1L) == 1L ? model.Fs.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
                 // The same counters and start time are passed down unchanged, so both directions
                 // report against one shared set of totals.
                 FSharpFunc<IStream, FSharpAsync<Unit>> b = new UsingReadStream(dataChannel, transferRequest, send, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor);
@@ -390,7 +390,7 @@ namespace WelsaRen
                     // Bit 2 of permissions decides whether path is opened for this stream. Without
                     // it, the stream comes from EmptyStream. This check is separate from the bit 1
                     // check in WriteProcessorBody, so each stream is gated on its own bit.
-                    FSharpAsync<IStream> a = (permissions & 2L) == 2L ? model.cel.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
+                    FSharpAsync<IStream> a = (permissions & 2L) == 2L ? model.Fs.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
                     // The cells are handed to every later stage by reference. Replacing a cell
                     // instead of updating it would split the totals between stages.
                     FSharpFunc<IStream, FSharpAsync<Unit>> b = new UsingWriteStream(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime);

@@ -18,17 +18,17 @@ namespace WelsaRen
                 // Each request path is logged to Console.Out before any lookup, so even requests
                 // that later fail show up in the output.
                 PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit> printfFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Transfer Request: %s");
-                PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, printfFormat).Invoke(transferRequest.cda);
+                PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, printfFormat).Invoke(transferRequest.Path);
                 // Each request gets a fresh id, so two requests for the same path are still told
                 // apart.
                 Guid fileId = Guid.NewGuid();
                 // A peer id that is not in the model's peer table throws here and takes the same
                 // error path as a failed mapping.
-                CoreTypes.Peer peer = model.cea[peerId.Id];
+                CoreTypes.Peer peer = model.Peers[peerId.Id];
                 // .Value on a None result throws here; the exception reaches the TryWith in
                 // TryTransfer and goes to btb, so an unmapped path ends the request
                 // without sending.
-                Tuple<Guid, long, string> route = PeerAPI.pathMapper(peer, model, transferRequest.cda).Value;
+                Tuple<Guid, long, string> route = PeerAPI.pathMapper(peer, model, transferRequest.Path).Value;
                 long routeFlags = route.Item2;
                 string realPath = route.Item3;
                 // The send goes ahead only when bit 1 or bit 2 of the route flags is set. For
@@ -38,7 +38,7 @@ namespace WelsaRen
                 {
                     // The existence check runs before any data is sent. FileExistsHandler receives
                     // its result and decides what to send from it.
-                    FSharpAsync<bool> fileExists = model.cel.FileExists(realPath);
+                    FSharpAsync<bool> fileExists = model.Fs.FileExists(realPath);
                     FSharpFunc<bool, FSharpAsync<Unit>> sendFile = new FileExistsHandler(dataChannel, model, transferRequest, send, waitForClose, fileId, peer, routeFlags, realPath);
                     return AsyncPrimitives.MakeAsync<Unit>(new FileExistsStep(fileExists, sendFile));
                 }
@@ -86,7 +86,7 @@ namespace WelsaRen
             {
                 FSharpFunc<byte[], FSharpAsync<Unit>> send;
                 // Only Binary picks the binary sender; every other download type goes as text.
-                if (transferRequest.cdb.Equals(CoreTypes.DownloadType.Binary))
+                if (transferRequest.DownloadType.Equals(CoreTypes.DownloadType.Binary))
                 {
                     send = new SendBinaryHandler(dataChannel);
                 }
@@ -282,9 +282,9 @@ namespace WelsaRen
             public override FSharpAsync<DeviceRegistration> Invoke(FSharpOption<string> fcmToken)
             {
                 // The registration holds the public key string, the optional token, the device
-                // name and platform, and the runtime description (cee.cdy) as the app version,
+                // name and platform, and the runtime description (Dependencies.DeviceInfo) as the app version,
                 // all taken from the model at call time.
-                DeviceRegistration device = new DeviceRegistration(model.cdz.PublicStr, fcmToken, model.cef, model.cee.cdx, model.cee.cdy);
+                DeviceRegistration device = new DeviceRegistration(model.KeyPair.PublicStr, fcmToken, model.Name, model.Dependencies.DeviceType, model.Dependencies.DeviceInfo);
                 return AsyncPrimitives.MakeAsync<DeviceRegistration>(new ReturnDeviceRegistration(device));
             }
         }

@@ -33,7 +33,7 @@ namespace WelsaRen
                 PrintfFormat<Unit, TextWriter, Unit, Unit> format = new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Calling SendId from Login");
                 PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, format);
                 return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
-                    new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, FSharpOption<TokenResult>.Some(token), mappedPaths, model.cej, newDevices, model.cel, false, model.cen, model.ceo, model.cep),
+                    new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, FSharpOption<TokenResult>.Some(token), mappedPaths, model.MappedPathIds, newDevices, model.Fs, false, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId),
                     // With the token, this device's folder, My Devices and Shared With Me can be browsed again.
                     Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>, CoreTypes.CoreMsg>(ListModule.OfArray(new[] {
                         Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.SendId)),
@@ -86,16 +86,16 @@ namespace WelsaRen
             /// </summary>
             public override FSharpAsync<CoreTypes.CoreMsg> Invoke(FSharpMap<Guid, Device> newDevices)
             {
-                FSharpMap<Guid, string> currentPaths = model.cee.cdq.GetMappedPaths();
+                FSharpMap<Guid, string> currentPaths = model.Dependencies.Storage.GetMappedPaths();
                 // Map.Add replaces any earlier path for this device id rather than adding a second
                 // entry.
                 FSharpMap<Guid, string> mappedPaths = currentPaths.Add(token.DeviceId, SlashPrefixed().Invoke(token.DeviceId.ToString()));
-                model.cee.cdq.SetMappedPaths(mappedPaths);
+                model.Dependencies.Storage.SetMappedPaths(mappedPaths);
                 // This is the same string stored in the map, so the mount label and icon below
                 // attach to the path just mapped.
                 string devicePath = SlashPrefixed().Invoke(token.DeviceId.ToString());
-                model.cel.AddMountNormalizedPath(devicePath, SlashPrefixed().Invoke("This Device"));
-                model.cel.AddMountIconOverides(devicePath, new Dependencies.IconOverrides(FSharpOption<Icon>.Some(Icon.NewDevice(model.cee.cdx)), null));
+                model.Fs.AddMountNormalizedPath(devicePath, SlashPrefixed().Invoke("This Device"));
+                model.Fs.AddMountIconOverides(devicePath, new Dependencies.IconOverrides(FSharpOption<Icon>.Some(Icon.NewDevice(model.Dependencies.DeviceType)), null));
                 CoreTypes.CoreMsg update = CoreTypes.CoreMsg.NewAsyncUpdate(new ApplyLogin(token, newDevices, mappedPaths));
                 return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnLoginUpdate(update));
             }
@@ -140,11 +140,11 @@ namespace WelsaRen
 
             public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
             {
-                FSharpFunc<string, FSharpFunc<string, Unit>> writeSetting = model.cee.cdq.cdo;
+                FSharpFunc<string, FSharpFunc<string, Unit>> writeSetting = model.Dependencies.Storage.WriteSetting;
                 // The DeviceId is written before the Password. If the second write throws, the
                 // first has already been persisted.
                 FSharpFunc<string, string>.InvokeFast<Unit>(writeSetting, "DeviceId", token.DeviceId.ToString());
-                FSharpFunc<string, string>.InvokeFast<Unit>(model.cee.cdq.cdo, "Password", token.Token);
+                FSharpFunc<string, string>.InvokeFast<Unit>(model.Dependencies.Storage.WriteSetting, "Password", token.Token);
                 // onSuccess runs before the device load starts. If the load or the device
                 // registration fails afterwards, onFail is also reached through TryLogin.
                 onSuccess.Invoke(token.Token);
@@ -170,7 +170,7 @@ namespace WelsaRen
             public override Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> Invoke(CoreTypes.CoreModel model)
             {
                 return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
-                    new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, false, model.cen, model.ceo, model.cep),
+                    new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, false, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId),
                     FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
@@ -279,7 +279,7 @@ namespace WelsaRen
 
             public override CoreTypes.Peer Invoke(CoreTypes.Peer peer)
             {
-                return new CoreTypes.Peer(peer.ccr, peer.ccs, peer.cct, peer.ccu, peer.ccv, api, peer.ccx, peer.ccy);
+                return new CoreTypes.Peer(peer.PeerId, peer.Status, peer.Config, peer.Connection, peer.DataChannel, api, peer.Permissions, peer.LastSeen);
             }
         }
 

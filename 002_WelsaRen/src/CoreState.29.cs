@@ -160,12 +160,12 @@ namespace WelsaRen
             }
 
             /// <summary>
-            /// Emits DataChannelOpened for the peer's own id (ccr); only the value is used, the
+            /// Emits DataChannelOpened for the peer's own id (PeerId); only the value is used, the
             /// dictionary key is ignored.
             /// </summary>
             public override CoreCmd Invoke(KeyValuePair<string, CoreTypes.Peer> peer)
             {
-                return Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.Value.ccr)));
+                return Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(peer.Value.PeerId)));
             }
 
             internal static readonly PeerDataChannelOpened Instance = new PeerDataChannelOpened();
@@ -270,23 +270,23 @@ namespace WelsaRen
             public override Tuple<CoreTypes.CoreModel, CoreCmd> Invoke(CoreTypes.CoreModel model)
             {
                 var newModel = new CoreTypes.CoreModel(
-                    model.cdz,
-                    model.cea,
-                    model.ceb,
-                    model.cec,
-                    model.ced,
-                    model.cee,
-                    model.cef,
-                    model.ceg,
-                    model.ceh,
-                    model.cei,
-                    model.cej,
-                    model.cek,
-                    model.cel,
+                    model.KeyPair,
+                    model.Peers,
+                    model.Callbacks,
+                    model.ConnectionState,
+                    model.Hub,
+                    model.Dependencies,
+                    model.Name,
+                    model.EncryptedGroups,
+                    model.Token,
+                    model.MappedPaths,
+                    model.MappedPathIds,
+                    model.Devices,
+                    model.Fs,
                     false,
-                    model.cen,
-                    model.ceo,
-                    model.cep
+                    model.ApiVersionIsCompatible,
+                    model.PendingPeerMessages,
+                    model.SentId
                 );
                 return Tuple.Create(newModel, CoreCmd.Empty);
             }

@@ -19,23 +19,23 @@ namespace WelsaRen
         /// </summary>
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> init(CoreTypes.Dependencies dependencies)
         {
-            var privateKey = dependencies.cdq.CreateOrGetPrivateKey();
+            var privateKey = dependencies.Storage.CreateOrGetPrivateKey();
             var publicKey = ToURIBase64(privateKey);
-            var name = dependencies.cdq.cdn.Invoke("Name");
+            var name = dependencies.Storage.ReadSetting.Invoke("Name");
             // A generated name is saved before use so the same device name survives restarts.
             if(name == null || name.Equals(""))
             {
-                var newName = dependencies.cdr.Invoke(null);
-                FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "Name", newName);
+                var newName = dependencies.GenerateName.Invoke(null);
+                FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "Name", newName);
                 name = newName;
             }            
 
-            var devSettingsServer = dependencies.cdq.cdn.Invoke("DevSettingsServer");
+            var devSettingsServer = dependencies.Storage.ReadSetting.Invoke("DevSettingsServer");
             // Whitespace-only overrides are ignored so the built-in server stays in effect.
             if (string.IsNullOrWhiteSpace(devSettingsServer) is false)
                 Config.server = devSettingsServer;
 
-            var devSettingsChunkSize = dependencies.cdq.cdn.Invoke("DevSettingsChunkSize");
+            var devSettingsChunkSize = dependencies.Storage.ReadSetting.Invoke("DevSettingsChunkSize");
             // A blank chunk size or one that fails to parse as a long leaves the existing
             // Config.chunkSize in place; there is no range check, so zero or negative values are
             // applied as given.
@@ -44,26 +44,26 @@ namespace WelsaRen
                 Config.chunkSize = chunkSize;
             else { /* no op */ }
 
-            var oldApiVersion = dependencies.cdq.cdn.Invoke("ApiVersion");
-            var oldPeerApiVersion = dependencies.cdq.cdn.Invoke("PeerApiVersion");
+            var oldApiVersion = dependencies.Storage.ReadSetting.Invoke("ApiVersion");
+            var oldPeerApiVersion = dependencies.Storage.ReadSetting.Invoke("PeerApiVersion");
             // Any stored version other than this exact string, including null on first run, is
             // logged as a migration and overwritten; no data is transformed here.
             if (!String.Equals(oldApiVersion, "0.8.4124"))
             {
                 Console.Out.WriteLine("Migrating api from {0} to {1}", oldApiVersion, "0.8.4124");
                 //save api version
-                FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "ApiVersion", "0.8.4124");
+                FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "ApiVersion", "0.8.4124");
             }
 
             if (!String.Equals(oldPeerApiVersion, "0.5.3242"))
             {
                 Console.Out.WriteLine("Migrating peer api from {0} to {1}", oldPeerApiVersion, "0.5.3242");
                 //save api version
-                FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "PeerApiVersion", "0.5.3242");
+                FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "PeerApiVersion", "0.5.3242");
             }
 
             //Check settings file
-            var useNativeSetting = dependencies.cdq.cdn.Invoke("UseNative");
+            var useNativeSetting = dependencies.Storage.ReadSetting.Invoke("UseNative");
             // A missing or empty setting defaults to native; any other value counts as true only
             // when it equals "True" exactly, so "true" in lower case selects the non-native
             // connection.
@@ -74,12 +74,12 @@ namespace WelsaRen
             if (useNative)
                 createPeerConnection = CreatePeerConnection.Instance;
             //Save
-            FSharpFunc<string, string>.InvokeFast(dependencies.cdq.cdo, "UseNative", useNative.ToString());
+            FSharpFunc<string, string>.InvokeFast(dependencies.Storage.WriteSetting, "UseNative", useNative.ToString());
 
 
 
 
-            var mountedPaths = dependencies.cdq.GetMappedPaths();
+            var mountedPaths = dependencies.Storage.GetMappedPaths();
 
             var m = new CoreModel(
                 new KeyPair(privateKey, 
@@ -103,13 +103,13 @@ namespace WelsaRen
             );
             // The two GUID paths are fixed mount points given display names; the icon override on
             // the next line must use the same path string or it will not apply.
-            m.cel.AddMountNormalizedPath("/8ddcca43-3362-48cb-b076-bdd604e05722", "/My Devices");
+            m.Fs.AddMountNormalizedPath("/8ddcca43-3362-48cb-b076-bdd604e05722", "/My Devices");
             // Overrides the default folder icon behavior, replacing it with a Devices icon
-            m.cel.AddMountIconOverides("/8ddcca43-3362-48cb-b076-bdd604e05722", new IconOverrides(FSharpOption<Icon>.Some(Icon.Devices), null));
+            m.Fs.AddMountIconOverides("/8ddcca43-3362-48cb-b076-bdd604e05722", new IconOverrides(FSharpOption<Icon>.Some(Icon.Devices), null));
 
-            m.cel.AddMountNormalizedPath("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", "/Shared With Me");
+            m.Fs.AddMountNormalizedPath("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", "/Shared With Me");
             // Overrides the default folder icon behavior, replacing it with a Group icon
-            m.cel.AddMountIconOverides("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", new IconOverrides(FSharpOption<Icon>.Some(Icon.Group), null));
+            m.Fs.AddMountIconOverides("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", new IconOverrides(FSharpOption<Icon>.Some(Icon.Group), null));
             // Stored in the static field before the commands below start, so code that reads
             // currentModel sees this model.
             currentModel = m;
@@ -144,7 +144,7 @@ namespace WelsaRen
         {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.WriteLine("Error setting up peer from offer: {0}", e.Message);
-            var disconnectPeer = CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
+            var disconnectPeer = CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewPeerDisconnected(peer.PeerId));
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(disconnectPeer);
         }
         

@@ -62,7 +62,7 @@ namespace WelsaRen {
         // CoreModel is built positionally. Every field is copied except the one after
         // searchFileMode, which is set to false, and no commands are returned. Adding or
         // reordering a CoreModel field means updating this argument list.
-        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, false, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, false, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
       }
     }
 
@@ -207,7 +207,7 @@ namespace WelsaRen {
       public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar) {
         // With no public key yet, wait 500 ms and re-queue the attempt instead of registering a
         // device; null and empty strings both count as not ready.
-        if (string.IsNullOrEmpty(model.cdz.PublicStr)) {
+        if (string.IsNullOrEmpty(model.KeyPair.PublicStr)) {
           FSharpAsync<Unit> computation = FSharpAsync.Sleep(500);
           // The retry captures no model, so the snapshot held by this AttemptLogin is not carried
           // into it.
@@ -271,7 +271,7 @@ namespace WelsaRen {
       public override Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> Invoke(CoreTypes.CoreModel model) {
         // Same positional copy as ResetLoadingAfterLoginError: only the field after searchFileMode
         // becomes false, with no commands. Keep both in step with CoreModel.
-        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, false, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, false, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
       }
     }
 
@@ -369,7 +369,7 @@ namespace WelsaRen {
         // Clears the same field and emits a LoginAttempt as an immediate command. The argument
         // order here (loginModel, onFail, onSuccess) differs from the constructor's, but the two
         // callbacks have different types, so a swap will not compile.
-        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, false, model.cen, model.ceo, model.cep), Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewLoginAttempt(loginModel, onFail, onSuccess)));
+        return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, false, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), Elmish.Cmd.OfFunc.result<CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewLoginAttempt(loginModel, onFail, onSuccess)));
       }
     }
   }

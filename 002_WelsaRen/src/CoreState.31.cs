@@ -179,17 +179,17 @@ public static partial class CoreState {
 	    // Three outcomes are checked in order: an existing session wins over a running sign-in,
 	    // which wins over a credentials check. Reordering would let a retry or a credentials
 	    // failure fire while a token is already held.
-	    if (this.model.ceh != null)
+	    if (this.model.Token != null)
 	    {
 	      PrintfFormat<Unit, TextWriter, Unit, Unit, Unit> arg0 = new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Already logged in");
 	      PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, arg0);
 	      // The stored token is handed to onSuccess at once, during Invoke, rather than when the
 	      // returned async is run.
-	      this.onSuccess.Invoke(this.model.ceh.Value.Token);
+	      this.onSuccess.Invoke(this.model.Token.Value.Token);
 	      CoreMsg value = CoreMsg.NewAsyncUpdate(CoreState.ClearLoginPending.Instance);
 	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.ReturnMsg(value));
 	    }
-	    else if (this.model.cem)
+	    else if (this.model.LoginPending)
 	    {
 	      PrintfFormat<Unit, TextWriter, Unit, Unit, Unit> arg0 = new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Login process already happening, checking again after sleep");
 	      PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, arg0);

@@ -125,25 +125,25 @@ namespace WelsaRen
 
         internal static bool isPeerAlive(string key, Peer peer)
         {
-            // A peer with no cct gets a 30-second window since its ccy time; one with cct gets
+            // A peer with no Config gets a 30-second window since its LastSeen time; one with Config gets
             // only 15 seconds. The boundary counts as alive because of >=.
-            if (peer.cct == null)
+            if (peer.Config == null)
             {
-                // Example: ccy at 12:00:00 stays alive until 12:00:30 inclusive.
-                return peer.ccy.AddSeconds(30d) >= DateTime.Now;
+                // Example: LastSeen at 12:00:00 stays alive until 12:00:30 inclusive.
+                return peer.LastSeen.AddSeconds(30d) >= DateTime.Now;
             }
-            return peer.ccy.AddSeconds(15d) >= DateTime.Now;
+            return peer.LastSeen.AddSeconds(15d) >= DateTime.Now;
         }
 
         internal static void pingPeer(CoreModel model, string key, Peer peer)
         {
-            // Peers without cct are skipped, and a failed send is only logged, so one bad peer
+            // Peers without Config are skipped, and a failed send is only logged, so one bad peer
             // does not stop pinging the rest.
-            if (peer.cct != null)
+            if (peer.Config != null)
             {
                 try
                 {
-                    peer.ccv.Value.SendPeerMsg(model.cdz.Private, WebRTC.PeerMsg.Ping);
+                    peer.DataChannel.Value.SendPeerMsg(model.KeyPair.Private, WebRTC.PeerMsg.Ping);
                 }
                 catch (Exception e)
                 {

@@ -17,7 +17,7 @@ namespace WelsaRen
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error setting remote description: %s");
             PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            dispatch.Invoke(CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr)));
+            dispatch.Invoke(CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.PeerId)));
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
 
@@ -33,11 +33,11 @@ namespace WelsaRen
             var desc = received.Item2;
             // Peers are looked up by Id only. The nonce is not checked here, unlike the candidate
             // handler below, so a description from a stale session still reaches the known peer.
-            var matchValue = model.cea.TryFind((peerId).Id);
+            var matchValue = model.Peers.TryFind((peerId).Id);
             Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit> patternInput;
             FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> patternInput_1;
 
-            // An unknown peer is not an error. The message is queued in ceo under the peer Id and
+            // An unknown peer is not an error. The message is queued in PendingPeerMessages under the peer Id and
             // no command is issued, so it can be handled once the peer is known.
             if (matchValue == null)
             {
@@ -46,8 +46,8 @@ namespace WelsaRen
                 // Change lets the prependReceivedDescription function decide the new queue for this Id from the existing
                 // entry, which is absent when nothing was queued yet. Every other model field is
                 // copied unchanged, and only the queue field is replaced.
-                patternInput_1 = model.ceo.Change((peerId).Id, prependReceivedDescription(peerId, desc));
-                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                patternInput_1 = model.PendingPeerMessages.Change((peerId).Id, prependReceivedDescription(peerId, desc));
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, patternInput_1, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
             var peer = matchValue.Value;
@@ -62,7 +62,7 @@ namespace WelsaRen
                         // The PeerDisconnected message is built once and handed to both wrappers
                         // and the outer async. Every failure path in this branch therefore falls
                         // back to the same disconnect for this peer.
-                        var disconnected = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
+                        var disconnected = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.PeerId));
                         FSharpAsync<CoreTypes.CoreMsg> answer = consumeRemoteDescription(desc, peer);
                         FSharpAsync<CoreTypes.CoreMsg> guarded = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new TryCommandBody(disconnected, answer));
                         // The answer async is nested in two further layers, guarded and then the
@@ -107,7 +107,7 @@ namespace WelsaRen
 
         /// <summary>
         /// Event callback built by bsl: whatever the event carries, it dispatches DataChannelOpened
-        /// for the peer's ccr, so the update sends Hello once the stored channel is open.
+        /// for the peer's PeerId, so the update sends Hello once the stored channel is open.
         /// </summary>
         [Serializable]
         internal sealed class ReportDataChannelOpened<T> : FSharpFunc<T, Unit>
@@ -123,13 +123,13 @@ namespace WelsaRen
 
             public override Unit Invoke(T _arg)
             {
-                this.dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(this.peer.ccr)));
+                this.dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewDataChannelOpened(this.peer.PeerId)));
                 return null;
             }
         }
 
         /// <summary>
-        /// Event callback built by bsm: it dispatches ConnectionStateChanged for the peer's ccr, so
+        /// Event callback built by bsm: it dispatches ConnectionStateChanged for the peer's PeerId, so
         /// the update checks the stored channel and drops the peer when it is closed or closing.
         /// </summary>
         [Serializable]
@@ -146,21 +146,21 @@ namespace WelsaRen
 
             public override Unit Invoke(T _arg)
             {
-                this.dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewConnectionStateChanged(this.peer.ccr)));
+                this.dispatch.Invoke(CoreTypes.CoreMsg.NewRTCConfigMsg(CoreTypes.RTCConfigMsg.NewConnectionStateChanged(this.peer.PeerId)));
                 return null;
             }
         }
 
         /// <summary>
         /// Used when setting up an initiating peer fails. It logs the error event first, then
-        /// prints it, and resolves to a PeerDisconnected message for the peer's ccr.
+        /// prints it, and resolves to a PeerDisconnected message for the peer's PeerId.
         /// </summary>
         internal static FSharpAsync<CoreTypes.CoreMsg> bsn(CoreTypes.Peer peer, Exception e)
         {
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error setting up peer initiating: %s");
             PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput).Invoke((e).Message);
-            var defaultCmd = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.ccr));
+            var defaultCmd = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(peer.PeerId));
             return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCommand(defaultCmd));
         }
 
@@ -226,7 +226,7 @@ namespace WelsaRen
             var received = msg as Shared.BridgeMessages.ClientBridgeMsg.ReceivedIceCandidate;
             var peerId = received.Item1;
             var cand = received.Item2;
-            var matchValue = model.cea.TryFind((peerId).Id);
+            var matchValue = model.Peers.TryFind((peerId).Id);
             Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit> patternInput;
             FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> patternInput_1;
 
@@ -236,20 +236,20 @@ namespace WelsaRen
             {
                 patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Peer not found for candidate. Scheduling");
                 Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput);
-                patternInput_1 = model.ceo.Change((peerId).Id, new AppendIceCandidate(peerId, cand));
-                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                patternInput_1 = model.PendingPeerMessages.Change((peerId).Id, new AppendIceCandidate(peerId, cand));
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, patternInput_1, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
             var peer = (matchValue).Value;
             // A known peer whose stored nonce differs from the incoming one belongs to another
             // session. The candidate is queued, not applied, so it can be applied once a peer with
             // the matching nonce is in place.
-            if (peer.ccr.Nonce != (peerId).Nonce)
+            if (peer.PeerId.Nonce != (peerId).Nonce)
             {
                 patternInput = new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Nonces do not match. Scheduling");
                 Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, patternInput);
-                patternInput_1 = model.ceo.Change((peerId).Id, new AppendPendingIceCandidate(peerId, cand));
-                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, patternInput_1, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                patternInput_1 = model.PendingPeerMessages.Change((peerId).Id, new AppendPendingIceCandidate(peerId, cand));
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, patternInput_1, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
             // The candidate must be a JObject with candidate, sdpMid and sdpMLineIndex fields. A
@@ -263,7 +263,7 @@ namespace WelsaRen
             var sdpMid = ((jObject).GetValue("sdpMid")).ToString();
             var sdpMLine = ((jObject).GetValue("sdpMLineIndex")).ToString();
             printCandidate.Invoke(new Tuple<string, string, string>(content, sdpMid, sdpMLine));
-            var cmd = peer.ccu.AddIceCandidate(((jObject).GetValue("candidate")).ToString(), ((jObject).GetValue("sdpMid")).ToString(), int.Parse(((jObject).GetValue("sdpMLineIndex")).ToString()), null);
+            var cmd = peer.Connection.AddIceCandidate(((jObject).GetValue("candidate")).ToString(), ((jObject).GetValue("sdpMid")).ToString(), int.Parse(((jObject).GetValue("sdpMLineIndex")).ToString()), null);
             // Adding the candidate is started fire-and-forget. Its outcome never reaches the model
             // or dispatch, so this handler always returns the unchanged model with no command.
             Microsoft.FSharp.Control.FSharpAsync.Start(cmd, null);

@@ -19,31 +19,31 @@ namespace WelsaRen
       CoreModel model, BridgeConnectionState connected, Unit unitVar)
     {
       FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> item1;
-      // The new state suppresses SendId when it is BridgeDisconnected or InGroup. model.cec still
+      // The new state suppresses SendId when it is BridgeDisconnected or InGroup. model.ConnectionState still
       // holds the previous state here, so the first change away from InitialState also sends no
       // id.
-      if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer) || connected.Equals(BridgeConnectionState.InGroup, LanguagePrimitives.GenericEqualityComparer) || model.cec.Equals(BridgeConnectionState.InitialState, LanguagePrimitives.GenericEqualityComparer))
+      if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer) || connected.Equals(BridgeConnectionState.InGroup, LanguagePrimitives.GenericEqualityComparer) || model.ConnectionState.Equals(BridgeConnectionState.InitialState, LanguagePrimitives.GenericEqualityComparer))
         item1 = FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty;
       else
         item1 = Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId));
       FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> sendIdCmd = item1;
-      var fsharpMap1 = model.cea;
-      var fsharpMap2 = model.ceb;
+      var fsharpMap1 = model.Peers;
+      var fsharpMap2 = model.Callbacks;
       var bridgeConnectionState1 = connected;
-      var elapsed = model.ced;
-      var pingSent = model.cee;
-      var fsharpList1 = model.cef;
-      var fsharpList2 = model.ceg;
-      var selfPeer = model.ceh;
-      var connectionFailed = model.cei;
-      var integer = model.cej;
-      var port = model.cek;
-      var file = model.cel;
-      var searchingPeer = model.cem;
-      var sendInfo = model.cen;
-      var receiveInfo = model.ceo;
-      var file1 = model.cep;
-      var bwuClientId = model.cdz;
+      var elapsed = model.Hub;
+      var pingSent = model.Dependencies;
+      var fsharpList1 = model.Name;
+      var fsharpList2 = model.EncryptedGroups;
+      var selfPeer = model.Token;
+      var connectionFailed = model.MappedPaths;
+      var integer = model.MappedPathIds;
+      var port = model.Devices;
+      var file = model.Fs;
+      var searchingPeer = model.LoginPending;
+      var sendInfo = model.ApiVersionIsCompatible;
+      var receiveInfo = model.PendingPeerMessages;
+      var file1 = model.SentId;
+      var bwuClientId = model.KeyPair;
       // This copies every field unchanged except the connection state, which takes `connected` in
       // the fourth position.
       CoreModel item2 = new CoreModel(bwuClientId, fsharpMap1, fsharpMap2, bridgeConnectionState1, elapsed, pingSent, fsharpList1, fsharpList2, selfPeer, connectionFailed, integer, port, file, searchingPeer, sendInfo, receiveInfo, file1);
@@ -51,14 +51,14 @@ namespace WelsaRen
       // On a disconnect sendIdCmd is always empty, so the batch holds only the peer re-adds.
       if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer))
       {
-        // Each entry in model.cea becomes one AddNewPeerMsg carrying only the Peer, and its key is
+        // Each entry in model.Peers becomes one AddNewPeerMsg carrying only the Peer, and its key is
         // dropped. An empty map yields an empty batch.
         FSharpFunc<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpFunc = FSharpFunc<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.FromConverter(pKvp =>
         {
           Peer peer = pKvp.Value;
           return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewAddNewPeerMsg(peer));
         });
-        FSharpMap<string, Peer> fsharpMap3 = model.cea;
+        FSharpMap<string, Peer> fsharpMap3 = model.Peers;
         // The map is enumerated in key order, so peers are re-added sorted by key.
         FSharpList<KeyValuePair<string, Peer>> keyValuePairList = SeqModule.ToList<KeyValuePair<string, Peer>>(fsharpMap3);
         FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpList4 = ListModule.Map<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(fsharpFunc, keyValuePairList);

@@ -38,17 +38,17 @@ namespace WelsaRen
                     PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>, Unit>>(
                             Console.Out,
                             new PrintfFormat<FSharpFunc<FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>, Unit>, TextWriter, Unit, Unit, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>>("Hub:%A"))
-                        .Invoke(model.ced);
+                        .Invoke(model.Hub);
                     // Only the public half of the key pair, the device's id, is printed.
                     PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(
                             Console.Out,
                             new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Id:%A"))
-                        .Invoke(model.cdz.PublicStr);
+                        .Invoke(model.KeyPair.PublicStr);
                     // The candidate is relayed to the hub as PassCandidate, addressed to the
                     // target peer, and the model is returned unchanged.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
                             .Invoke(ServerBridgeMsg.NewPassCandidate(target, candidate)));
                 }
 
@@ -61,7 +61,7 @@ namespace WelsaRen
                     // PassDescription for the target, and the model stays as it is.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
                             .Invoke(ServerBridgeMsg.NewPassDescription(target, description)));
                 }
 
@@ -113,23 +113,23 @@ namespace WelsaRen
                     // so the argument order must follow its field order.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         new CoreTypes.CoreModel(
-                            updated.cdz,
-                            updated.cea,
-                            updated.ceb,
+                            updated.KeyPair,
+                            updated.Peers,
+                            updated.Callbacks,
                             Shared.BridgeConnectionState.InGroup,
-                            updated.ced,
-                            updated.cee,
-                            updated.cef,
-                            updated.ceg,
-                            updated.ceh,
-                            updated.cei,
-                            updated.cej,
-                            updated.cek,
-                            updated.cel,
-                            updated.cem,
-                            updated.cen,
-                            updated.ceo,
-                            updated.cep),
+                            updated.Hub,
+                            updated.Dependencies,
+                            updated.Name,
+                            updated.EncryptedGroups,
+                            updated.Token,
+                            updated.MappedPaths,
+                            updated.MappedPathIds,
+                            updated.Devices,
+                            updated.Fs,
+                            updated.LoginPending,
+                            updated.ApiVersionIsCompatible,
+                            updated.PendingPeerMessages,
+                            updated.SentId),
                         folded.Item2);
                 }
 
@@ -140,26 +140,26 @@ namespace WelsaRen
                     // Map.Change passes the current entry for peerId.Id (None if absent) to the
                     // updater. If the updater returns None, the key is removed. No commands are
                     // issued.
-                    FSharpMap<string, CoreTypes.Peer> activePeers = model.cea.Change(peerId.Id, new BindDropDisconnectedPeer(peerId));
+                    FSharpMap<string, CoreTypes.Peer> activePeers = model.Peers.Change(peerId.Id, new BindDropDisconnectedPeer(peerId));
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         new CoreTypes.CoreModel(
-                            model.cdz,
+                            model.KeyPair,
                             activePeers,
-                            model.ceb,
-                            model.cec,
-                            model.ced,
-                            model.cee,
-                            model.cef,
-                            model.ceg,
-                            model.ceh,
-                            model.cei,
-                            model.cej,
-                            model.cek,
-                            model.cel,
-                            model.cem,
-                            model.cen,
-                            model.ceo,
-                            model.cep),
+                            model.Callbacks,
+                            model.ConnectionState,
+                            model.Hub,
+                            model.Dependencies,
+                            model.Name,
+                            model.EncryptedGroups,
+                            model.Token,
+                            model.MappedPaths,
+                            model.MappedPathIds,
+                            model.Devices,
+                            model.Fs,
+                            model.LoginPending,
+                            model.ApiVersionIsCompatible,
+                            model.PendingPeerMessages,
+                            model.SentId),
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
                 }
 
@@ -180,9 +180,9 @@ namespace WelsaRen
                     // All three must hold before anything is sent: a hub exists (an F# None option
                     // is null), the state is exactly BridgeConnected, and the public key string is
                     // not empty.
-                    if (model.ced != null
-                        && model.cec.Equals(Shared.BridgeConnectionState.BridgeConnected)
-                        && !string.IsNullOrEmpty(model.cdz.PublicStr))
+                    if (model.Hub != null
+                        && model.ConnectionState.Equals(Shared.BridgeConnectionState.BridgeConnected)
+                        && !string.IsNullOrEmpty(model.KeyPair.PublicStr))
                     {
                         // Two retry loops start together. One sends the signed id, falling back to
                         // SendId. The other checks the server's API version, falling back to Restart.
@@ -217,9 +217,9 @@ namespace WelsaRen
                     Guid deviceId = beginConnect.Item;
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
                             .Invoke(ServerBridgeMsg.NewConnectToDevice(
-                                OptionModule.Map<Shared.TokenResult, string>(GetToken.Instance, model.ceh),
+                                OptionModule.Map<Shared.TokenResult, string>(GetToken.Instance, model.Token),
                                 deviceId)));
                 }
 
@@ -234,7 +234,7 @@ namespace WelsaRen
                     // checked or changed here.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
-                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.ced)
+                        Fable.SignalR.Elmish.Cmd.SignalR.send<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(model.Hub)
                             .Invoke(ServerBridgeMsg.NewPeerConnected(signedMsg)));
                 }
 
@@ -248,11 +248,11 @@ namespace WelsaRen
                             new PrintfFormat<FSharpFunc<Shared.BridgeConnectionState, FSharpFunc<Shared.BridgeConnectionState, Unit>>, TextWriter, Unit, Unit, Tuple<Shared.BridgeConnectionState, Shared.BridgeConnectionState>>("%A %A"));
                     // The new state and the current one are printed together, so repeated notices
                     // of the same state still show up in the console.
-                    FSharpFunc<Shared.BridgeConnectionState, Shared.BridgeConnectionState>.InvokeFast<Unit>(print, connState, model.cec);
+                    FSharpFunc<Shared.BridgeConnectionState, Shared.BridgeConnectionState>.InvokeFast<Unit>(print, connState, model.ConnectionState);
                     // Transition handling runs only on a real change. A repeated notice of the
                     // current state returns the model with no commands, so the transition commands
                     // are not run twice.
-                    if (!connState.Equals(model.cec))
+                    if (!connState.Equals(model.ConnectionState))
                     {
                         return bsv(model, connState, null);
                     }
@@ -315,22 +315,22 @@ namespace WelsaRen
                     // are copied from the current model, and no commands follow.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         new CoreTypes.CoreModel(
-                            model.cdz,
-                            model.cea,
-                            model.ceb,
-                            model.cec,
-                            model.ced,
-                            model.cee,
-                            model.cef,
-                            model.ceg,
-                            model.ceh,
-                            model.cei,
-                            model.cej,
-                            model.cek,
-                            model.cel,
-                            model.cem,
-                            model.cen,
-                            model.ceo,
+                            model.KeyPair,
+                            model.Peers,
+                            model.Callbacks,
+                            model.ConnectionState,
+                            model.Hub,
+                            model.Dependencies,
+                            model.Name,
+                            model.EncryptedGroups,
+                            model.Token,
+                            model.MappedPaths,
+                            model.MappedPathIds,
+                            model.Devices,
+                            model.Fs,
+                            model.LoginPending,
+                            model.ApiVersionIsCompatible,
+                            model.PendingPeerMessages,
                             true),
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }

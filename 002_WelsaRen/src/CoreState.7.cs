@@ -26,13 +26,13 @@ namespace WelsaRen
 
             var remotePeerId = dataChannelOpened.item;
 
-            var f = model.cea.TryFind(remotePeerId.Id);
+            var f = model.Peers.TryFind(remotePeerId.Id);
             if (f != null)
             {
                 var p = f;
-                if (p.Value.ccv != null)
+                if (p.Value.DataChannel != null)
                 {
-                    var dataChannelOption = p.Value.ccv;
+                    var dataChannelOption = p.Value.DataChannel;
                     WebRTC.RTCDataChannelBase rtcDataChannelBase = dataChannelOption.Value;
 
                     // Work starts only when the stored channel is already Open. If the channel is
@@ -48,7 +48,7 @@ namespace WelsaRen
                 }
             }
             // The model is rebuilt from the same field values, so this message changes no state.
-            return new System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
+            return new System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
         }
 
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> rtcConfigUpdate(RTCConfigMsg msg, CoreModel model)
@@ -61,7 +61,7 @@ namespace WelsaRen
                 var channel = receivedDataChannel.item2;
                 // The entry for this peer id is passed through Change with a function built around
                 // the new channel. No other part of the model changes and no commands are emitted.
-                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Change(peerId.Id, new MapPeer(new SetDataChannel(channel))), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
+                return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Change(peerId.Id, new MapPeer(new SetDataChannel(channel))), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
             }
 
             if (rTCConfigMsg is RTCConfigMsg.DataChannelOpened)
@@ -75,7 +75,7 @@ namespace WelsaRen
             var remotePeerId = connectionStateChanged.item;
             // Commands are derived from the peer's entry when one exists. An unknown peer id
             // yields an empty command list.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), OptionModule.DefaultValue(FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty, OptionModule.Map(new ChannelSetup(remotePeerId), OptionModule.Bind(PeerDataChannel.Instance, MapModule.TryFind(remotePeerId.Id, model.cea)))));
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), OptionModule.DefaultValue(FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty, OptionModule.Map(new ChannelSetup(remotePeerId), OptionModule.Bind(PeerDataChannel.Instance, MapModule.TryFind(remotePeerId.Id, model.Peers)))));
         }
 
 
@@ -88,7 +88,7 @@ namespace WelsaRen
             PrintfModule.PrintFormatLineToTextWriter(Console.Out, printfFormat).Invoke(config.Name);
 
 
-            var f = model.cea.TryFind(peerId.Id);
+            var f = model.Peers.TryFind(peerId.Id);
             if (f != null)
             {
             }
@@ -104,18 +104,18 @@ namespace WelsaRen
 
             // A Hello marks the peer Connected, stores the config it sent and stamps the current
             // local time. All other peer fields are copied unchanged.
-            Peer asset = new Peer(assetPair.ccr, ConnectionStatus.Connected, FSharpOption<WebRTC.PeerConfig>.Some(config), assetPair.ccu, assetPair.ccv, assetPair.ccw, assetPair.ccx, DateTime.Now);
+            Peer asset = new Peer(assetPair.PeerId, ConnectionStatus.Connected, FSharpOption<WebRTC.PeerConfig>.Some(config), assetPair.Connection, assetPair.DataChannel, assetPair.Api, assetPair.Permissions, DateTime.Now);
 
             // Now its API can be called: the proxy to it is installed (BuildApi).
             FSharpFunc<FSharpFunc<a, Unit>, Unit> buildApi = FuncConvert.FromFunc<FSharpFunc<a, Unit>, Unit>(dispatch =>
             {
-                coreClientProxy.Dispatch(CoreMsg.NewBuildApi(asset.ccr, PeerAPI.buildProxy(asset, coreClientProxy)));
+                coreClientProxy.Dispatch(CoreMsg.NewBuildApi(asset.PeerId, PeerAPI.buildProxy(asset, coreClientProxy)));
                 return null;
             });
 
             // Map.Add replaces the existing entry with the same Id, so the updated peer takes its
             // place.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Add(asset.ccr.Id, asset), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(buildApi, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Add(asset.PeerId.Id, asset), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(buildApi, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
         }
 
 
@@ -128,7 +128,7 @@ namespace WelsaRen
             Guid _callBackId = response._callBackId;
 
   
-            var f = model.ceb.TryFind(_callBackId);
+            var f = model.Callbacks.TryFind(_callBackId);
             if (f != null)
             {
             }
@@ -155,7 +155,7 @@ namespace WelsaRen
                 if (fSharpResult.Tag != 1)
                 {
                     item2.Invoke(fSharpResult.ResultValue);
-                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb.Remove(_callBackId), model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks.Remove(_callBackId), model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
                 }
 
                 var err = fSharpResult.ErrorValue;
@@ -172,7 +172,7 @@ namespace WelsaRen
             // This is reached after a decode error or a thrown exception. The callback id is
             // removed on these paths too, so a pending entry is not left waiting after its
             // response arrives.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb.Remove(_callBackId), model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks.Remove(_callBackId), model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
         }
 
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>> peerMsgUpdate<a>(Shared.Client.PeerId peerId, WebRTC.PeerMsg msg, CoreModel model)
@@ -202,14 +202,14 @@ namespace WelsaRen
                         Guid callBackId = request._callBackId;
                         string a3 = request._args;
 
-                        var f = model.cea.TryFind(peerId.Id);
+                        var f = model.Peers.TryFind(peerId.Id);
 
                         if (f != null)
                         {
                             var option = f;
-                            if (option.Value.ccv != null)
+                            if (option.Value.DataChannel != null)
                             {
-                                var v = option.Value.ccv;
+                                var v = option.Value.DataChannel;
                                 var dataChannel = v.Value;
                 
                                 // Requests are dispatched only when the peer is known, has a
@@ -225,7 +225,7 @@ namespace WelsaRen
                                     FSharpOption<PropertyInfo> field = ArrayModule.TryFind(new FieldNameEquals(requestName), FSharpType.GetRecordFields(typeof(IPeerAPI), null));
                                     if (field == null)
                                     {
-                                        dataChannel.SendPeerMsg(model.cdz.Private, WebRTC.PeerMsg.NewResponseError(callBackId, "No request named " + requestName));
+                                        dataChannel.SendPeerMsg(model.KeyPair.Private, WebRTC.PeerMsg.NewResponseError(callBackId, "No request named " + requestName));
                                         return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
                                     }
                                     PropertyInfo propertyInfo = field.Value;
@@ -247,7 +247,7 @@ namespace WelsaRen
                         string _error = repsonseErrror._error;
                         Guid _callBackId = repsonseErrror._callBackId;
 
-                        var f = model.ceb.TryFind(_callBackId);
+                        var f = model.Callbacks.TryFind(_callBackId);
                         if (f != null)
                         {
                             var option = f;
@@ -256,14 +256,14 @@ namespace WelsaRen
                             // removed. An unknown callback id is ignored.
                             option.Value.Item3.Invoke(new System.Exception(_error));
 
-                            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea, model.ceb.Remove(_callBackId), model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks.Remove(_callBackId), model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
                         }
 
                         return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
                     }
                 case 7:
                     {
-                        var f = model.cea.TryFind(peerId.Id);
+                        var f = model.Peers.TryFind(peerId.Id);
 
                         if (f != null)
                         {
@@ -281,8 +281,8 @@ namespace WelsaRen
 
                         // Only the timestamp is refreshed. Status, config and channel are kept as
                         // they were.
-                        Peer asset = new Peer(assetPair.ccr, assetPair.ccs, assetPair.cct, assetPair.ccu, assetPair.ccv, assetPair.ccw, assetPair.ccx, DateTime.Now);
-                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.cdz, model.cea.Add(asset.ccr.Id, asset), model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                        Peer asset = new Peer(assetPair.PeerId, assetPair.Status, assetPair.Config, assetPair.Connection, assetPair.DataChannel, assetPair.Api, assetPair.Permissions, DateTime.Now);
+                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Add(asset.PeerId.Id, asset), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
                     }
 
                 default:
@@ -320,7 +320,7 @@ namespace WelsaRen
 
         /// <summary>
         /// One turn of the send loop: waits for a ReadRequest (JSON start and length) from the
-        /// inbox, sends that range of readFileStream as packets of at most transferRequest.cdc
+        /// inbox, sends that range of readFileStream as packets of at most transferRequest.ChunkSize
         /// bytes, each led by the 8-byte little-endian file position of its payload, then loops
         /// through btd. A request that does not decode, or has a negative start or length, sends
         /// nothing. A read of 0 bytes (end of file) ends the range early.
@@ -352,16 +352,16 @@ namespace WelsaRen
                 {
                     FSharpAsync<Unit> sendRange = builder.Zero();
                     FSharpResult<ReadRequest, string> decoded = Thoth.Json.Net.Decode.fromString(Thoth.Json.Net.Decode.Auto.generateDecoder<ReadRequest>(null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra)), msg);
-                    if (decoded.IsOk && decoded.ResultValue.cdd >= 0 && decoded.ResultValue.cde >= 0)
+                    if (decoded.IsOk && decoded.ResultValue.Start >= 0 && decoded.ResultValue.Length >= 0)
                     {
-                        long endPosition = decoded.ResultValue.cdd + decoded.ResultValue.cde;
+                        long endPosition = decoded.ResultValue.Start + decoded.ResultValue.Length;
                         FSharpRef<bool> endOfFile = new FSharpRef<bool>(false);
-                        readFileStream.Position = decoded.ResultValue.cdd;
+                        readFileStream.Position = decoded.ResultValue.Start;
                         HasMoreToRead hasMoreToRead = new HasMoreToRead(readFileStream, endPosition);
                         sendRange = builder.While(FuncConvert.FromFunc<bool>(() => !endOfFile.contents && hasMoreToRead.Invoke(null)), builder.Delay<Unit>(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ =>
                         {
                             long position = readFileStream.Position;
-                            byte[] tBuf = new byte[(int)Math.Min(8 + endPosition - position, transferRequest.cdc)];
+                            byte[] tBuf = new byte[(int)Math.Min(8 + endPosition - position, transferRequest.ChunkSize)];
                             for (int i = 0; i < 8; i++)
                                 tBuf[i] = (byte)((ulong)position >> (8 * i));
                             return builder.Bind<int, Unit>(readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8), FuncConvert.FromFunc<int, FSharpAsync<Unit>>(read =>

@@ -48,7 +48,7 @@ namespace WelsaRen {
         /// </summary>
         internal static FSharpAsync<FSharpMap<Guid, Shared.Device>> devicesOnError(CoreModel model, Exception e) {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
-            var defaultCmd = model.cek;
+            var defaultCmd = model.Devices;
             return AsyncPrimitives.MakeAsync(FSharpFunc<AsyncActivation<FSharpMap<Guid, Shared.Device>>, AsyncReturn>.FromConverter(a => a.OnSuccess(defaultCmd)));
         }
         /// <summary>

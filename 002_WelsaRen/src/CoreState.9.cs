@@ -31,10 +31,10 @@ namespace WelsaRen
             try
             {
                 Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> result;
-                // When cen holds Some(false), every message is ignored and the model comes back
-                // unchanged with no commands. When cen is None or Some(true), messages are handled
+                // When ApiVersionIsCompatible holds Some(false), every message is ignored and the model comes back
+                // unchanged with no commands. When ApiVersionIsCompatible is None or Some(true), messages are handled
                 // as usual.
-                if (model.cen is not null && !model.cen.Value)
+                if (model.ApiVersionIsCompatible is not null && !model.ApiVersionIsCompatible.Value)
                 {
                     result = new Tuple<CoreModel,
                             Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
@@ -73,15 +73,15 @@ namespace WelsaRen
                             var cb = t4.Item3;
                             var cid = t4.Item1;
                             var _cb = t4.Item4;
-                            // Only ceb changes here. FSharpMap.Add replaces an existing entry with
+                            // Only Callbacks changes here. FSharpMap.Add replaces an existing entry with
                             // the same id, so registering a callback id twice keeps only the
                             // latest type and handlers.
-                            var t = new CoreModel(model.cdz, model.cea, model.ceb
+                            var t = new CoreModel(model.KeyPair, model.Peers, model.Callbacks
                                                 .Add(cid, new Tuple<Type, FSharpFunc<object,
                                                 Microsoft.FSharp.Core.Unit>,
                                                 FSharpFunc<Exception, Microsoft.FSharp.Core.Unit>>(type, cb, _cb)),
-                                                model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
-                                                model.cen, model.ceo, model.cep);
+                                                model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
+                                                model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
                             result = new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(t, 
                             FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
                             break;
@@ -89,8 +89,8 @@ namespace WelsaRen
                         case CoreMsg.Tags.BuildApi:
                             var peerId = (msg as CoreMsg.BuildApi).Item1;
                             var api = (msg as CoreMsg.BuildApi).Item2;
-                            var keys = model.cdz;
-                            FSharpMap<string, Peer> peers = model.cea;
+                            var keys = model.KeyPair;
+                            FSharpMap<string, Peer> peers = model.Peers;
                             var key = peerId.Id;
                             // Change with an option mapper rewrites the peer only when its key is
                             // present. An unknown peer id leaves the map as it was, and no entry
@@ -98,8 +98,8 @@ namespace WelsaRen
                             FSharpFunc<Peer, Peer> f = new SetPeerApi(api);
                             var ff = new MapPeerOption(f);
                             peers = peers.Change(key, ff);
-                            CoreModel _model = new CoreModel(keys, peers, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
-                                                            model.cen, model.ceo, model.cep);
+                            CoreModel _model = new CoreModel(keys, peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
+                                                            model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
                             result = new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(_model, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
                             break;
 
@@ -116,14 +116,14 @@ namespace WelsaRen
                             var wsHub = registerHub.Item;
                             // Both branches produce an empty command list, so the PublicStr check
                             // has no effect on what is returned.
-                            var cmd4 = string.Equals(model.cdz.PublicStr, "")
+                            var cmd4 = string.Equals(model.KeyPair.PublicStr, "")
                                         ? FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty 
                                         : FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty;
                             var cmd41 = cmd4;
                             // A newly registered hub resets the connection state to InitialState.
-                            // ResetRegistrationAttempt only acts while cec is still in that state.
-                            var newModel26 = new CoreModel(model.cdz, model.cea, model.ceb, BridgeConnectionState.InitialState, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>.Some(wsHub), model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
-                                                            model.cen, model.ceo, model.cep);
+                            // ResetRegistrationAttempt only acts while ConnectionState is still in that state.
+                            var newModel26 = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, BridgeConnectionState.InitialState, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>.Some(wsHub), model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
+                                                            model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
                             var checkHubStatus = CoreMsg.CheckHubStatus;
                             var hubWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(WaitThenCheckHub.Instance);
                             var hubRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new GuardedCommand(checkHubStatus, hubWork));
@@ -144,23 +144,23 @@ namespace WelsaRen
 
                         case CoreMsg.Tags.Name:
                             var name = (msg as CoreMsg.Name).Item;
-                            var peers2 = model.cea;
+                            var peers2 = model.Peers;
                             // Creates one command per known peer so every connected peer learns
                             // the new name. With no peers the batch is empty.
                             var cmd3 = Cmd.batch<IEnumerable<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>, CoreMsg>(
                                             SeqModule.Map(PeerDataChannelOpened.Instance, peers2));
 
-                            // The device-name request is only sent when ceh holds a token. It is
+                            // The device-name request is only sent when Token holds a token. It is
                             // started as fire-and-forget: its result is ignored, and any failure
                             // does not reach this handler's catch block. The new name is still
-                            // stored in cef and sent to peers either way.
-                            if (model.ceh is not null)
+                            // stored in Name and sent to peers either way.
+                            if (model.Token is not null)
                             {
-                                var cmd = FSharpAsync.Ignore(API.SetDeviceName.Invoke(new Tuple<string, Guid, string>(model.ceh.Value.Token, model.ceh.Value.DeviceId, name)));
+                                var cmd = FSharpAsync.Ignore(API.SetDeviceName.Invoke(new Tuple<string, Guid, string>(model.Token.Value.Token, model.Token.Value.DeviceId, name)));
                                 FSharpAsync.Start(cmd, null);
                             }
-                            var newModel5 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, name, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
-                                                        model.cen, model.ceo, model.cep);
+                            var newModel5 = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
+                                                        model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
                                 Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(newModel5, cmd3);
@@ -173,11 +173,11 @@ namespace WelsaRen
                             var loginRequest = loginAttempt.Item1;
                             var loginWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new LoginBody(model, onSuccess, onFail, loginRequest));
 
-                            // cem is set to true while the login is running. This case does not
+                            // LoginPending is set to true while the login is running. This case does not
                             // clear it again; whatever result the login run produces has to do
                             // that.
-                            CoreModel newModerl2 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, true, 
-                                                                model.cen, model.ceo, model.cep);
+                            CoreModel newModerl2 = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, true, 
+                                                                model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
                             // The retry carries the same request and callbacks, in
                             // NewLoginAttempt's order (request, onFail, onSuccess).
                             var retryLogin = CoreMsg.NewLoginAttempt(loginRequest, onFail, onSuccess);
@@ -190,14 +190,14 @@ namespace WelsaRen
 
                         case CoreMsg.Tags.HardReset:
                         case CoreMsg.Tags.Restart:
-                            // The disposable in ced is disposed before the state is rebuilt,
-                            // because init starts from cee alone and would otherwise drop the only
+                            // The disposable in Hub is disposed before the state is rebuilt,
+                            // because init starts from Dependencies alone and would otherwise drop the only
                             // reference to it.
-                            if (model.ced is not null)
-                                model.ced.Value.Dispose();
-                            // Everything except cee is discarded: peers, callbacks, mapped paths
+                            if (model.Hub is not null)
+                                model.Hub.Value.Dispose();
+                            // Everything except Dependencies is discarded: peers, callbacks, mapped paths
                             // and login state all return to their initial values.
-                            result = init(model.cee);
+                            result = init(model.Dependencies);
                             break;
 
                         case CoreMsg.Tags.RunTests:
@@ -227,14 +227,14 @@ namespace WelsaRen
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
                                 Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, Cmd.OfAsyncWith.attempt(StartAsync.Instance, FuncConvert.FromFunc<Microsoft.FSharp.Core.Unit, FSharpAsync<Microsoft.FSharp.Core.Unit>>(_ =>
-                                    FSharpAsync.Ignore(FSharpAsync.Sequential(SeqModule.Map(FuncConvert.FromFunc<Tuple<string, bool>, FSharpAsync<Microsoft.FSharp.Core.Unit>>(p => FSharpFunc<Dependencies.VFS, string>.InvokeFast(model.cel.onBrowse, model.cel, p.Item1, p.Item2)), browse)))), null, FuncConvert.FromFunc<Exception, CoreMsg>(e => CoreMsg.NoOpResponse)));
+                                    FSharpAsync.Ignore(FSharpAsync.Sequential(SeqModule.Map(FuncConvert.FromFunc<Tuple<string, bool>, FSharpAsync<Microsoft.FSharp.Core.Unit>>(p => FSharpFunc<Dependencies.VFS, string>.InvokeFast(model.Fs.onBrowse, model.Fs, p.Item1, p.Item2)), browse)))), null, FuncConvert.FromFunc<Exception, CoreMsg>(e => CoreMsg.NoOpResponse)));
                             break;
 
                         case CoreMsg.Tags.ApiVersionIsCompatible:
                             var apiVersionCompatible = msg as CoreMsg.ApiVersionIsCompatible;
                             var isVersionCompatible = apiVersionCompatible.Item;
-                            var _model2_ = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
-                                                        FSharpOption<bool>.Some(isVersionCompatible), model.ceo, model.cep);
+                            var _model2_ = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
+                                                        FSharpOption<bool>.Some(isVersionCompatible), model.PendingPeerMessages, model.SentId);
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
                                 Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(_model2_, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
@@ -246,16 +246,16 @@ namespace WelsaRen
                             var absPath = t0s.Item2;
                             var sharemembers = t0s.Item3;
                             // Three fields change together. The token's access level is rebound
-                            // when a token exists, fileId maps to absPath in cei, and absPath maps
-                            // back to fileId in cej. Both Add calls overwrite existing keys, so
+                            // when a token exists, fileId maps to absPath in MappedPaths, and absPath maps
+                            // back to fileId in MappedPathIds. Both Add calls overwrite existing keys, so
                             // re-adding a path with a new id leaves the old id still pointing at
-                            // that path in cei.
-                            var _model12 = new CoreModel(model.cdz, model.cea, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, OptionModule.Map<TokenResult, TokenResult>(
-                                FuncConvert.FromFunc<TokenResult, TokenResult>(tokenResult => withShareMembers(fileId, sharemembers, tokenResult)), model.ceh), model.cei.Add(fileId, absPath), model.cej.Add(absPath, fileId),
-                                model.cek, model.cel, model.cem, model.cen, model.ceo, model.cep);
-                            // This side effect runs before the tuple is returned, so cdq sees the
-                            // new cei even if later code throws.
-                            _model12.cee.cdq.SetMappedPaths(_model12.cei);
+                            // that path in MappedPaths.
+                            var _model12 = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, OptionModule.Map<TokenResult, TokenResult>(
+                                FuncConvert.FromFunc<TokenResult, TokenResult>(tokenResult => withShareMembers(fileId, sharemembers, tokenResult)), model.Token), model.MappedPaths.Add(fileId, absPath), model.MappedPathIds.Add(absPath, fileId),
+                                model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
+                            // This side effect runs before the tuple is returned, so Storage sees the
+                            // new MappedPaths even if later code throws.
+                            _model12.Dependencies.Storage.SetMappedPaths(_model12.MappedPaths);
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(_model12, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
                             break;
@@ -266,14 +266,14 @@ namespace WelsaRen
                             // and there is a disposable to release. The hub is then disposed,
                             // cleared to null and registration is started again. In every other
                             // state the message is a no-op.
-                            if (model.cec.Equals(BridgeConnectionState.InitialState, LanguagePrimitives.GenericEqualityComparer) && model.ced is not null)
+                            if (model.ConnectionState.Equals(BridgeConnectionState.InitialState, LanguagePrimitives.GenericEqualityComparer) && model.Hub is not null)
                             {
-                                model.ced.Value.Dispose();
+                                model.Hub.Value.Dispose();
                                 result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
                                 Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>
-                                (new CoreModel(model.cdz, model.cea, model.ceb, model.cec, null, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, model.cem, 
-                                                model.cen, model.ceo, model.cep), 
+                                (new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, null, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
+                                                model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), 
                                 CoreState.registerHubCmd);
                                 break;
                             }
@@ -286,21 +286,21 @@ namespace WelsaRen
                         case CoreMsg.Tags.HandlePings:
                             // Inactive peers are removed first. The ping handler then runs only
                             // for peers that survive the filter.
-                            var peersAfter = MapModule.Filter(FuncConvert.FromFunc<string, Peer, bool>(isPeerAlive), model.cea);
+                            var peersAfter = MapModule.Filter(FuncConvert.FromFunc<string, Peer, bool>(isPeerAlive), model.Peers);
 
-                            if(peersAfter.Count != model.cea.Count)
+                            if(peersAfter.Count != model.Peers.Count)
                             {
                                 PrintfModule.PrintFormatLineToTextWriter<Microsoft.FSharp.Core.Unit>(Console.Out, new PrintfFormat<Microsoft.FSharp.Core.Unit, TextWriter,
                                             Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>("Removing peers"));
                             }
 
                             // The pings are sent while the handler reads the old model. Only the
-                            // cea field differs from the newPongModel built just after this, so
+                            // Peers field differs from the newPongModel built just after this, so
                             // that difference does not affect the handler.
                             MapModule.Iterate(FuncConvert.FromAction<string, Peer>((key, peer) => pingPeer(model, key, peer)), peersAfter);
 
-                            var newPongModel = new CoreModel(model.cdz, peersAfter, model.ceb, model.cec, model.ced, model.cee, model.cef, model.ceg, model.ceh, model.cei, model.cej, model.cek, model.cel, 
-                                                            model.cem, model.cen, model.ceo, model.cep);
+                            var newPongModel = new CoreModel(model.KeyPair, peersAfter, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, 
+                                                            model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
 
                             var msgP = CoreMsg.HandlePings;
                             var after = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(DelayedPing.Instance);

@@ -186,7 +186,7 @@ namespace WelsaRen
         public static void dispose(CoreModel model)
         {
             // Disposes the hub only when one is present; a model without a hub is a no-op.
-            OptionModule.Iterate(FuncConvert.FromAction<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>>(a => a.Dispose()), model.ced);
+            OptionModule.Iterate(FuncConvert.FromAction<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>>(a => a.Dispose()), model.Hub);
         }
 
         internal static FSharpAsync<Unit> mountDevicesForPath(bool refresh, CoreModel model, FSharpMap<string, Dependencies.MountedFileSystemInfo> mountedFS, string path, TokenResult loginToken, string thisDevicePath, Unit unitVar)
@@ -215,7 +215,7 @@ namespace WelsaRen
             // search mount below.
             if (mountThisDevice)
             {
-                var devicesOnMounted = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.cee.cdt, model.cee.cdq.GetDrives()));
+                var devicesOnMounted = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.Dependencies.FileSystemForDrive, model.Dependencies.Storage.GetDrives()));
                 // Each drive is mounted under this device's path (MountDrive).
                 SeqModule.Iterate(new MountDrive(model, loginToken, thisDevicePath, devicesOnMounted), devicesOnMounted);
                 return builder.Zero();
@@ -296,20 +296,20 @@ namespace WelsaRen
             // query.
             if ((string.Equals(path, "") || string.Equals(path, "/")) && refresh)
             {
-                var devicesOnMounted = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.cee.cdt, model.cee.cdq.GetDrives()));
+                var devicesOnMounted = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.Dependencies.FileSystemForDrive, model.Dependencies.Storage.GetDrives()));
                 SeqModule.Iterate(FuncConvert.FromAction<Dependencies.IFileSystem>(d =>
                 {
                     if (!string.Equals(d.Root, thisDevicePath))
                     {
-                        model.cel.UnMount(d.Root);
+                        model.Fs.UnMount(d.Root);
                     }
                 }), devicesOnMounted);
                 // Each fixed root is unmounted before remounting so a stale file system is
                 // replaced rather than kept; the returned flags are not checked.
-                var b1 = model.cel.UnMount("/8ddcca43-3362-48cb-b076-bdd604e05722");
-                b1 = model.cel.Mount("/8ddcca43-3362-48cb-b076-bdd604e05722", Dependencies.nullFS, null, FSharpOption<int>.Some(-99), null);
-                b1 = model.cel.UnMount("/e6a7bfe6-74ce-4d55-9811-1286e53230f3");
-                b1 = model.cel.Mount("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", Dependencies.nullFS, null, FSharpOption<int>.Some(-98), null);
+                var b1 = model.Fs.UnMount("/8ddcca43-3362-48cb-b076-bdd604e05722");
+                b1 = model.Fs.Mount("/8ddcca43-3362-48cb-b076-bdd604e05722", Dependencies.nullFS, null, FSharpOption<int>.Some(-99), null);
+                b1 = model.Fs.UnMount("/e6a7bfe6-74ce-4d55-9811-1286e53230f3");
+                b1 = model.Fs.Mount("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", Dependencies.nullFS, null, FSharpOption<int>.Some(-98), null);
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
             }
             else

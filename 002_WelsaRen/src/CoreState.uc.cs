@@ -314,7 +314,7 @@ namespace WelsaRen
                 PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Ice gathered verified"));
                 // SetRemoteDescription is bound rather than started, so a failure here propagates
                 // to TryWithRemoteDescription and is reported through dispatch.
-                FSharpAsync<Unit> task = this.peer.ccu.SetRemoteDescription(this.description);
+                FSharpAsync<Unit> task = this.peer.Connection.SetRemoteDescription(this.description);
                 // The continuation only returns unit; the overall result carries no value, only
                 // success or failure.
                 FSharpFunc<Unit, FSharpAsync<Unit>> continuator = CoreState.ReturnUnitFunc.Instance;
@@ -369,7 +369,7 @@ namespace WelsaRen
                 // The remote description must not be applied until candidate gathering has
                 // finished; binding on IceGathered makes AfterIceGathered run only after this
                 // async completes.
-                FSharpAsync<Unit> task = this.peer.ccu.IceGathered;
+                FSharpAsync<Unit> task = this.peer.Connection.IceGathered;
                 // AfterIceGathered carries the same description and peer so the next step applies
                 // exactly the description this command was created with.
                 FSharpFunc<Unit, FSharpAsync<Unit>> continuator = (FSharpFunc<Unit, FSharpAsync<Unit>>)new CoreState.AfterIceGathered(this.description, this.peer);

@@ -416,75 +416,75 @@ namespace WelsaRen
     public sealed class CoreModel
     {
       [CompilationMapping(SourceConstructFlags.Field, 0)]
-      public Shared.Client.KeyPair cdz { get; }
+      public Shared.Client.KeyPair KeyPair { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 1)]
-      public FSharpMap<string, Peer> cea { get; }
+      public FSharpMap<string, Peer> Peers { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 2)]
-      public FSharpMap<Guid, Tuple<Type, FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> ceb { get; }
+      public FSharpMap<Guid, Tuple<Type, FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> Callbacks { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 3)]
-      public Shared.BridgeConnectionState cec { get; }
+      public Shared.BridgeConnectionState ConnectionState { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 4)]
-      public FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>> ced { get; }
+      public FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>> Hub { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 5)]
-      public Dependencies cee { get; }
+      public Dependencies Dependencies { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 6)]
-      public string cef { get; }
+      public string Name { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 7)]
-      public FSharpSet<string> ceg { get; }
+      public FSharpSet<string> EncryptedGroups { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 8)]
-      public FSharpOption<Shared.TokenResult> ceh { get; }
+      public FSharpOption<Shared.TokenResult> Token { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 9)]
-      public FSharpMap<Guid, string> cei { get; }
+      public FSharpMap<Guid, string> MappedPaths { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 10)]
-      public FSharpMap<string, Guid> cej { get; }
+      public FSharpMap<string, Guid> MappedPathIds { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 11)]
-      public FSharpMap<Guid, Shared.Device> cek { get; }
+      public FSharpMap<Guid, Shared.Device> Devices { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 12)]
-      public WelsaRen.Dependencies.VFS cel { get; }
+      public WelsaRen.Dependencies.VFS Fs { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 13)]
-      public bool cem { get; }
+      public bool LoginPending { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 14)]
-      public FSharpOption<bool> cen { get; }
+      public FSharpOption<bool> ApiVersionIsCompatible { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 15)]
-      public FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> ceo { get; }
+      public FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> PendingPeerMessages { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 16)]
-      public bool cep { get; }
+      public bool SentId { get; }
 
-      public CoreModel(Shared.Client.KeyPair cdz, FSharpMap<string, Peer> cea, FSharpMap<Guid, Tuple<Type, FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> ceb, Shared.BridgeConnectionState cec, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>> ced, Dependencies cee, string cef, FSharpSet<string> ceg, FSharpOption<Shared.TokenResult> ceh, FSharpMap<Guid, string> cei, FSharpMap<string, Guid> cej, FSharpMap<Guid, Shared.Device> cek, WelsaRen.Dependencies.VFS cel, bool cem, FSharpOption<bool> cen, FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> ceo, bool cep)
+      public CoreModel(Shared.Client.KeyPair keyPair, FSharpMap<string, Peer> peers, FSharpMap<Guid, Tuple<Type, FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> callbacks, Shared.BridgeConnectionState connectionState, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>> hub, Dependencies dependencies, string name, FSharpSet<string> encryptedGroups, FSharpOption<Shared.TokenResult> token, FSharpMap<Guid, string> mappedPaths, FSharpMap<string, Guid> mappedPathIds, FSharpMap<Guid, Shared.Device> devices, WelsaRen.Dependencies.VFS fs, bool loginPending, FSharpOption<bool> apiVersionIsCompatible, FSharpMap<string, FSharpList<Shared.BridgeMessages.ClientBridgeMsg>> pendingPeerMessages, bool sentId)
       {
-        this.cdz = cdz;
-        this.cea = cea;
-        this.ceb = ceb;
-        this.cec = cec;
-        this.ced = ced;
-        this.cee = cee;
-        this.cef = cef;
-        this.ceg = ceg;
-        this.ceh = ceh;
-        this.cei = cei;
-        this.cej = cej;
-        this.cek = cek;
-        this.cel = cel;
-        this.cem = cem;
-        this.cen = cen;
-        this.ceo = ceo;
-        this.cep = cep;
+        this.KeyPair = keyPair;
+        this.Peers = peers;
+        this.Callbacks = callbacks;
+        this.ConnectionState = connectionState;
+        this.Hub = hub;
+        this.Dependencies = dependencies;
+        this.Name = name;
+        this.EncryptedGroups = encryptedGroups;
+        this.Token = token;
+        this.MappedPaths = mappedPaths;
+        this.MappedPathIds = mappedPathIds;
+        this.Devices = devices;
+        this.Fs = fs;
+        this.LoginPending = loginPending;
+        this.ApiVersionIsCompatible = apiVersionIsCompatible;
+        this.PendingPeerMessages = pendingPeerMessages;
+        this.SentId = sentId;
       }
     }
 
@@ -527,39 +527,39 @@ namespace WelsaRen
     public sealed class Peer
     {
       [CompilationMapping(SourceConstructFlags.Field, 0)]
-      public Shared.Client.PeerId ccr { get; }
+      public Shared.Client.PeerId PeerId { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 1)]
-      public ConnectionStatus ccs { get; }
+      public ConnectionStatus Status { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 2)]
-      public FSharpOption<WebRTC.PeerConfig> cct { get; }
+      public FSharpOption<WebRTC.PeerConfig> Config { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 3)]
-      public WebRTC.IRTCPeerConnection ccu { get; }
+      public WebRTC.IRTCPeerConnection Connection { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 4)]
-      public FSharpOption<WebRTC.RTCDataChannelBase> ccv { get; }
+      public FSharpOption<WebRTC.RTCDataChannelBase> DataChannel { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 5)]
-      public IPeerAPI ccw { get; }
+      public IPeerAPI Api { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 6)]
-      public FSharpSet<Guid> ccx { get; }
+      public FSharpSet<Guid> Permissions { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 7)]
-      public DateTime ccy { get; }
+      public DateTime LastSeen { get; }
 
-      public Peer(Shared.Client.PeerId ccr, ConnectionStatus ccs, FSharpOption<WebRTC.PeerConfig> cct, WebRTC.IRTCPeerConnection ccu, FSharpOption<WebRTC.RTCDataChannelBase> ccv, IPeerAPI ccw, FSharpSet<Guid> ccx, DateTime ccy)
+      public Peer(Shared.Client.PeerId peerId, ConnectionStatus status, FSharpOption<WebRTC.PeerConfig> config, WebRTC.IRTCPeerConnection connection, FSharpOption<WebRTC.RTCDataChannelBase> dataChannel, IPeerAPI api, FSharpSet<Guid> permissions, DateTime lastSeen)
       {
-        this.ccr = ccr;
-        this.ccs = ccs;
-        this.cct = cct;
-        this.ccu = ccu;
-        this.ccv = ccv;
-        this.ccw = ccw;
-        this.ccx = ccx;
-        this.ccy = ccy;
+        this.PeerId = peerId;
+        this.Status = status;
+        this.Config = config;
+        this.Connection = connection;
+        this.DataChannel = dataChannel;
+        this.Api = api;
+        this.Permissions = permissions;
+        this.LastSeen = lastSeen;
       }
     }
 
@@ -679,19 +679,19 @@ namespace WelsaRen
     public sealed class TransferRequest
     {
       [CompilationMapping(SourceConstructFlags.Field, 0)]
-      public string cda { get; }
+      public string Path { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 1)]
-      public DownloadType cdb { get; }
+      public DownloadType DownloadType { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 2)]
-      public long cdc { get; }
+      public long ChunkSize { get; }
 
-      public TransferRequest(string cda, DownloadType cdb, long cdc)
+      public TransferRequest(string path, DownloadType downloadType, long chunkSize)
       {
-        this.cda = cda;
-        this.cdb = cdb;
-        this.cdc = cdc;
+        this.Path = path;
+        this.DownloadType = downloadType;
+        this.ChunkSize = chunkSize;
       }
     }
 
@@ -700,15 +700,15 @@ namespace WelsaRen
     public sealed class ReadRequest
     {
       [CompilationMapping(SourceConstructFlags.Field, 0)]
-      public long cdd { get; }
+      public long Start { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 1)]
-      public long cde { get; }
+      public long Length { get; }
 
-      public ReadRequest(long cdd, long cde)
+      public ReadRequest(long start, long length)
       {
-        this.cdd = cdd;
-        this.cde = cde;
+        this.Start = start;
+        this.Length = length;
       }
     }
 
@@ -1178,19 +1178,19 @@ namespace WelsaRen
     public sealed class StringStorage
     {
       [CompilationMapping(SourceConstructFlags.Field, 0)]
-      public FSharpFunc<string, string> cdn { get; }
+      public FSharpFunc<string, string> ReadSetting { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 1)]
-      public FSharpFunc<string, FSharpFunc<string, Unit>> cdo { get; }
+      public FSharpFunc<string, FSharpFunc<string, Unit>> WriteSetting { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 2)]
-      public FSharpFunc<string, Unit> cdp { get; }
+      public FSharpFunc<string, Unit> DeleteSetting { get; }
 
-      public StringStorage(FSharpFunc<string, string> cdn, FSharpFunc<string, FSharpFunc<string, Unit>> cdo, FSharpFunc<string, Unit> cdp)
+      public StringStorage(FSharpFunc<string, string> readSetting, FSharpFunc<string, FSharpFunc<string, Unit>> writeSetting, FSharpFunc<string, Unit> deleteSetting)
       {
-        this.cdn = cdn;
-        this.cdo = cdo;
-        this.cdp = cdp;
+        this.ReadSetting = readSetting;
+        this.WriteSetting = writeSetting;
+        this.DeleteSetting = deleteSetting;
       }
 
       /// <summary>
@@ -1198,12 +1198,12 @@ namespace WelsaRen
       /// </summary>
       public byte[] CreateOrGetPrivateKey()
       {
-        var stored = Shared.Security.FromURIBase64(cdn.Invoke("PrivateKey"));
+        var stored = Shared.Security.FromURIBase64(ReadSetting.Invoke("PrivateKey"));
         if (stored != null && stored.Value.Length == 32)
           return stored.Value;
         var privateKey = new byte[32];
         System.Security.Cryptography.RandomNumberGenerator.Fill(privateKey);
-        cdo.Invoke("PrivateKey").Invoke(Shared.Security.ToURIBase64(privateKey));
+        WriteSetting.Invoke("PrivateKey").Invoke(Shared.Security.ToURIBase64(privateKey));
         return privateKey;
       }
 
@@ -1212,12 +1212,12 @@ namespace WelsaRen
       /// </summary>
       public FSharpMap<Guid, string> GetMappedPaths()
       {
-        var decoded = Decode.fromString(Decode.Auto.generateDecoder<FSharpMap<Guid, string>>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), cdn.Invoke("MappedPaths") ?? "");
+        var decoded = Decode.fromString(Decode.Auto.generateDecoder<FSharpMap<Guid, string>>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), ReadSetting.Invoke("MappedPaths") ?? "");
         return decoded.IsOk ? decoded.ResultValue : MapModule.Empty<Guid, string>();
       }
 
       public void SetMappedPaths(FSharpMap<Guid, string> mappedPaths) =>
-        cdo.Invoke("MappedPaths").Invoke(Encode.Auto.toString(4, mappedPaths, null, FSharpOption<ExtraCoders>.Some(Config.extra), null));
+        WriteSetting.Invoke("MappedPaths").Invoke(Encode.Auto.toString(4, mappedPaths, null, FSharpOption<ExtraCoders>.Some(Config.extra), null));
 
       /// <summary>
       /// The roots of this machine's fixed drives.
@@ -1231,16 +1231,16 @@ namespace WelsaRen
     public sealed class Dependencies
     {
       [CompilationMapping(SourceConstructFlags.Field, 0)]
-      public StringStorage cdq { get; }
+      public StringStorage Storage { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 1)]
-      public FSharpFunc<Unit, string> cdr { get; }
+      public FSharpFunc<Unit, string> GenerateName { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 2)]
-      public NotificationSender cds { get; }
+      public NotificationSender Notifications { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 3)]
-      public FSharpFunc<string, FSharpOption<WelsaRen.Dependencies.IFileSystem>> cdt { get; }
+      public FSharpFunc<string, FSharpOption<WelsaRen.Dependencies.IFileSystem>> FileSystemForDrive { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 4)]
       public FSharpFunc<Unit, string> cdu { get; }
@@ -1252,22 +1252,22 @@ namespace WelsaRen
       public FSharpFunc<string, bool> cdw { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 7)]
-      public Shared.DeviceType cdx { get; }
+      public Shared.DeviceType DeviceType { get; }
 
       [CompilationMapping(SourceConstructFlags.Field, 8)]
-      public string cdy { get; }
+      public string DeviceInfo { get; }
 
-      public Dependencies(StringStorage cdq, FSharpFunc<Unit, string> cdr, NotificationSender cds, FSharpFunc<string, FSharpOption<WelsaRen.Dependencies.IFileSystem>> cdt, FSharpFunc<Unit, string> cdu, FSharpFunc<string, Unit> cdv, FSharpFunc<string, bool> cdw, Shared.DeviceType cdx, string cdy)
+      public Dependencies(StringStorage storage, FSharpFunc<Unit, string> generateName, NotificationSender notifications, FSharpFunc<string, FSharpOption<WelsaRen.Dependencies.IFileSystem>> fileSystemForDrive, FSharpFunc<Unit, string> cdu, FSharpFunc<string, Unit> cdv, FSharpFunc<string, bool> cdw, Shared.DeviceType deviceType, string deviceInfo)
       {
-        this.cdq = cdq;
-        this.cdr = cdr;
-        this.cds = cds;
-        this.cdt = cdt;
+        this.Storage = storage;
+        this.GenerateName = generateName;
+        this.Notifications = notifications;
+        this.FileSystemForDrive = fileSystemForDrive;
         this.cdu = cdu;
         this.cdv = cdv;
         this.cdw = cdw;
-        this.cdx = cdx;
-        this.cdy = cdy;
+        this.DeviceType = deviceType;
+        this.DeviceInfo = deviceInfo;
       }
     }
 

@@ -395,12 +395,12 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// Shows "Loading..." until the peer's cct value is present.
+        /// Shows "Loading..." until the peer's Config value is present.
         /// </summary>
-        public static string peerName(Peer peer) => peer.cct == null
+        public static string peerName(Peer peer) => peer.Config == null
             ? "Loading..."
-            : peer.cct.Value.Name is var name && (name == null || string.Equals(name, "")) ?
-                $"Anonymous {((peer.ccr.Id is var id) && id.Length > 3 ? id.Substring(0, 4) : id)}" : name;
+            : peer.Config.Value.Name is var name && (name == null || string.Equals(name, "")) ?
+                $"Anonymous {((peer.PeerId.Id is var id) && id.Length > 3 ? id.Substring(0, 4) : id)}" : name;
 
         /// <summary>
         /// Calls go to {Config.server}/api/{type}/{method}; the base given to createApi is empty, so

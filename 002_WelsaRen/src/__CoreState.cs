@@ -70,7 +70,7 @@ namespace WelsaRen
 
             public override FSharpOption<RTCDataChannelBase> Invoke(CoreTypes.Peer peer)
             {
-                return peer.ccv;
+                return peer.DataChannel;
             }
 
             /// <summary>
@@ -93,7 +93,7 @@ namespace WelsaRen
             {
                 // Peer is rebuilt with every field copied, and only the data channel slot is set
                 // to Some. The original peer is left unchanged.
-                return new CoreTypes.Peer(peer.ccr, peer.ccs, peer.cct, peer.ccu, FSharpOption<RTCDataChannelBase>.Some(dataChannel), peer.ccw, peer.ccx, peer.ccy);
+                return new CoreTypes.Peer(peer.PeerId, peer.Status, peer.Config, peer.Connection, FSharpOption<RTCDataChannelBase>.Some(dataChannel), peer.Api, peer.Permissions, peer.LastSeen);
             }
         }
 
@@ -130,8 +130,8 @@ namespace WelsaRen
             {
                 // The hello is built from the model at the moment of sending, so later model
                 // changes are not reflected in a hello already sent.
-                PeerConfig peerConfig = new PeerConfig(model.cef, model.cee.cdx, "0.5.3242", Config.SupportedCapabilities, Config.SupportedCapabilities);
-                dataChannel.SendPeerMsg(model.cdz.Private, PeerMsg.NewHello(peerConfig));
+                PeerConfig peerConfig = new PeerConfig(model.Name, model.Dependencies.DeviceType, "0.5.3242", Config.SupportedCapabilities, Config.SupportedCapabilities);
+                dataChannel.SendPeerMsg(model.KeyPair.Private, PeerMsg.NewHello(peerConfig));
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
             }
         }
@@ -177,7 +177,7 @@ namespace WelsaRen
                     Exception error = result.ErrorValue;
                     // Only the exception message goes back to the peer, under the same callbackId
                     // as the request.
-                    dataChannel.SendPeerMsg(model.cdz.Private, PeerMsg.NewResponseError(callbackId, error.Message));
+                    dataChannel.SendPeerMsg(model.KeyPair.Private, PeerMsg.NewResponseError(callbackId, error.Message));
                     return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 object value = result.ResultValue;
@@ -189,7 +189,7 @@ namespace WelsaRen
                 FSharpFunc<object, Newtonsoft.Json.Linq.JToken> encode = Encode.AutoModule.LowLevel.generateEncoderCached<object>(resultType, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
                 // The 4 is the indent width of the JSON text sent back to the peer.
                 string encoded = Encode.toString(4, encode.Invoke(value));
-                dataChannel.SendPeerMsg(model.cdz.Private, PeerMsg.NewResponse(callbackId, encoded));
+                dataChannel.SendPeerMsg(model.KeyPair.Private, PeerMsg.NewResponse(callbackId, encoded));
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
             }
         }
@@ -290,7 +290,7 @@ namespace WelsaRen
                 {
                     string resultMessage = decoded.ErrorValue;
                     Console.WriteLine("Error Decoding " + resultMessage);
-                    dataChannel.SendPeerMsg(model.cdz.Private, PeerMsg.NewResponseError(callbackId, resultMessage));
+                    dataChannel.SendPeerMsg(model.KeyPair.Private, PeerMsg.NewResponseError(callbackId, resultMessage));
                     // Returning null is the unit result.
                     return null;
                 }

@@ -54,7 +54,7 @@ namespace WelsaRen
       {
         PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string> resultFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Parsed the share guid: %s");
         PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, resultFormat).Invoke(result.ToString());
-        FSharpOption<string> key = model.cei.TryFind(result);
+        FSharpOption<string> key = model.MappedPaths.TryFind(result);
         FSharpOption<FSharpMap<Guid, ShareMember>> fsharpOption = allSharingWith.TryFind(result);
         Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>> value = new Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>(key, fsharpOption);
         FSharpOption<string> fsharpOption2;
@@ -71,7 +71,7 @@ namespace WelsaRen
             PrintfFormat<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>, TextWriter, Unit, Unit, Tuple<string, FSharpMap<Guid, ShareMember>>> format = new PrintfFormat<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>, TextWriter, Unit, Unit, Tuple<string, FSharpMap<Guid, ShareMember>>>("Found the mapped path and sharing with: %s and %A");
             FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>> fsharpFunc = PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>>(Console.Out, format);
             fsharpFunc.Invoke(value3).Invoke(value2);
-            long num = SetModule.Fold<Guid, long>(new PeerAPI.AccumulatePermission(value2), 0L, peer.ccx);
+            long num = SetModule.Fold<Guid, long>(new PeerAPI.AccumulatePermission(value2), 0L, peer.Permissions);
             PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long> resultFormat2 = new PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long>("Effective permissions: %i");
             PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<long, Unit>>(Console.Out, resultFormat2).Invoke(num);
             string arg = value3.TrimEnd('/');
@@ -116,8 +116,8 @@ namespace WelsaRen
       '/'
       }, StringSplitOptions.RemoveEmptyEntries));
       PrintfFormat<FSharpFunc<FSharpSet<Guid>, Unit>, TextWriter, Unit, Unit, FSharpSet<Guid>> resultFormat2 = new PrintfFormat<FSharpFunc<FSharpSet<Guid>, Unit>, TextWriter, Unit, Unit, FSharpSet<Guid>>("Peer permissions: %A");
-      PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpSet<Guid>, Unit>>(Console.Out, resultFormat2).Invoke(peer.ccx);
-      FSharpOption<FSharpMap<Guid, FSharpMap<Guid, ShareMember>>> arg = OptionModule.Map<TokenResult, FSharpMap<Guid, FSharpMap<Guid, ShareMember>>>(PeerAPI.GetSharingWith.Instance, model.ceh);
+      PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<FSharpSet<Guid>, Unit>>(Console.Out, resultFormat2).Invoke(peer.Permissions);
+      FSharpOption<FSharpMap<Guid, FSharpMap<Guid, ShareMember>>> arg = OptionModule.Map<TokenResult, FSharpMap<Guid, FSharpMap<Guid, ShareMember>>>(PeerAPI.GetSharingWith.Instance, model.Token);
       if (arg != null)
       {
         FSharpMap<Guid, FSharpMap<Guid, ShareMember>> sharingWith = arg.Value;
@@ -172,12 +172,12 @@ namespace WelsaRen
             FSharpAsync<Unit> moveTask;
             if (entryType.Tag == CoreTypes.PeerEntryType.Tags.File)
             {
-              FSharpAsync<Unit> fsharpAsync = PeerAPI.peerDiskService.MoveFile(PeerAPI.localPath(coreClient.Model.cel, item3), PeerAPI.localPath(coreClient.Model.cel, item2));
+              FSharpAsync<Unit> fsharpAsync = PeerAPI.peerDiskService.MoveFile(PeerAPI.localPath(coreClient.Model.Fs, item3), PeerAPI.localPath(coreClient.Model.Fs, item2));
               moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync, CoreClient.dq.bqc));
             }
             else
             {
-              FSharpAsync<Unit> fsharpAsync2 = PeerAPI.peerDiskService.MoveDirectory(PeerAPI.localPath(coreClient.Model.cel, item3), PeerAPI.localPath(coreClient.Model.cel, item2));
+              FSharpAsync<Unit> fsharpAsync2 = PeerAPI.peerDiskService.MoveDirectory(PeerAPI.localPath(coreClient.Model.Fs, item3), PeerAPI.localPath(coreClient.Model.Fs, item2));
               moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync2, CoreClient.dq.bqc));
             }
             FSharpAsync<bool> fsharpAsync3 = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(PeerAPI.MoveResult.Instance);
@@ -231,7 +231,7 @@ namespace WelsaRen
     internal static FSharpAsync<CoreTypes.Peer> reconnectPeer(CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, Device device, DateTime beginOn, Exception e)
     {
       FSharpAsync<Unit> fsharpAsync;
-      FSharpOption<CoreTypes.Peer> fsharpOption = coreClient.Model.cea.TryFind(device.PublicKey);
+      FSharpOption<CoreTypes.Peer> fsharpOption = coreClient.Model.Peers.TryFind(device.PublicKey);
       FSharpOption<CoreTypes.Peer> found;
       CoreTypes.Peer value;
       FSharpAsync<Unit> fsharpAsync2;
@@ -239,7 +239,7 @@ namespace WelsaRen
       {
         found = fsharpOption;
         value = found.Value;
-        coreClient.Dispatch(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(value.ccr)));
+        coreClient.Dispatch(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(value.PeerId)));
         fsharpAsync2 = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
       }
       else
@@ -346,7 +346,7 @@ namespace WelsaRen
       {
         throw new UnauthorizedAccessException("Not shared: " + path);
       }
-      string root = PeerAPI.localPath(model.cel, mapped.Value.Item3);
+      string root = PeerAPI.localPath(model.Fs, mapped.Value.Item3);
       IEnumerable<FileSystemInfo> entries = new DirectoryInfo(root).EnumerateFileSystemInfos("*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
       if (!string.IsNullOrEmpty(filter))
       {
@@ -378,8 +378,8 @@ namespace WelsaRen
     {
       return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<CoreTypes.Peer>>(unitVar =>
       {
-        FSharpOption<CoreTypes.Peer> found = coreClient.Model.cea.TryFind(device.PublicKey);
-        if (found != null && found.Value.cct != null && found.Value.ccv != null && found.Value.ccv.Value.ReadyState.IsOpen && found.Value.ccw != PeerAPIImplementation.emptyProxy)
+        FSharpOption<CoreTypes.Peer> found = coreClient.Model.Peers.TryFind(device.PublicKey);
+        if (found != null && found.Value.Config != null && found.Value.DataChannel != null && found.Value.DataChannel.Value.ReadyState.IsOpen && found.Value.Api != PeerAPIImplementation.emptyProxy)
         {
           return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(found.Value);
         }
@@ -589,7 +589,7 @@ namespace WelsaRen
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<bool>>(unitVar =>
         {
           FSharpOption<Tuple<Guid, long, string>> mapped = PeerAPI.pathMapper(this.peer, this.coreClient.Model, path);
-          return mapped != null && PeerAPI.canRead(mapped.Value.Item2) ? this.coreClient.Model.cel.FileExists(mapped.Value.Item3) : ExtraTopLevelOperators.DefaultAsyncBuilder.Return(false);
+          return mapped != null && PeerAPI.canRead(mapped.Value.Item2) ? this.coreClient.Model.Fs.FileExists(mapped.Value.Item3) : ExtraTopLevelOperators.DefaultAsyncBuilder.Return(false);
         }));
       }
     }
@@ -609,7 +609,7 @@ namespace WelsaRen
       }
       public override FSharpAsync<string> Invoke(Unit unitVar)
       {
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<string>>(unitVar0 => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(this.coreClient.Model.cef)));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<string>>(unitVar0 => ExtraTopLevelOperators.DefaultAsyncBuilder.Return(this.coreClient.Model.Name)));
       }
     }
     /// <summary>
@@ -637,9 +637,9 @@ namespace WelsaRen
         {
           Guid callBackId = Guid.NewGuid();
           string args = Thoth.Json.Net.Encode.toString(4, Thoth.Json.Net.Encode.AutoModule.LowLevel.generateEncoderCached<object>(typeof(A), null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra), null).Invoke(arg));
-          WebRTC.RTCDataChannelBase channel = this.peer.ccv.Value;
+          WebRTC.RTCDataChannelBase channel = this.peer.DataChannel.Value;
           this.coreClient.Dispatch(CoreTypes.CoreMsg.NewAddCallBack(callBackId, typeof(R), FuncConvert.FromFunc<object, Unit>(result => continuations.Item1.Invoke((R)result)), continuations.Item2));
-          channel.SendPeerMsg(this.coreClient.Model.cdz.Private, WebRTC.PeerMsg.NewRequest(callBackId, this.name, args));
+          channel.SendPeerMsg(this.coreClient.Model.KeyPair.Private, WebRTC.PeerMsg.NewRequest(callBackId, this.name, args));
           return null;
         }));
       }
@@ -729,7 +729,7 @@ namespace WelsaRen
       public override global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>> Invoke(Unit unitVar)
       {
         Tuple<string, int, string, string, bool, bool, int> args = new Tuple<string, int, string, string, bool, bool, int>(this.path, this.pageSize, this.filter, this.sortby, this.isAsc, this.recursive, this.currentPage);
-        FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>> page = ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(this.peerTask, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>>>(peer => peer.ccw.ListEntries.Invoke(args)));
+        FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>> page = ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(this.peerTask, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>>>(peer => peer.Api.ListEntries.Invoke(args)));
         return AsyncSeqExtensions.asyncSeq.Bind(page, FuncConvert.FromFunc<FSharpList<Tuple<string, EntryMetadata>>, global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(entries =>
           entries.IsEmpty || entries.Length < this.pageSize
             ? AsyncSeq.ofSeq<Tuple<string, EntryMetadata>>(entries)
@@ -757,7 +757,7 @@ namespace WelsaRen
       {
         DateTime beginOn = DateTime.Now;
         // A device that is no peer yet is asked for through the bridge, by the share's id.
-        if (this.coreClient.Model.cea.TryFind(this.device.PublicKey) == null)
+        if (this.coreClient.Model.Peers.TryFind(this.device.PublicKey) == null)
           this.coreClient.Dispatch(CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewBeginConnectToDevice(this.share.ShareId)));
         FSharpAsync<CoreTypes.Peer> connect = PeerAPI.waitForPeer(this.coreClient, this.device, beginOn.AddMilliseconds(CoreState.DEFAULT_TIMEOUT), null);
         return ExtraTopLevelOperators.DefaultAsyncBuilder.TryWith(connect, FuncConvert.FromFunc<Exception, FSharpAsync<CoreTypes.Peer>>(e => PeerAPI.reconnectPeer(this.coreClient, this.device, beginOn, e)));
@@ -785,7 +785,7 @@ namespace WelsaRen
       }
       public FSharpAsync<bool> FileExists(string path)
       {
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(this.peer, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<bool>>(p => p.ccw.FileExists.Invoke(path)));
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(this.peer, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<bool>>(p => p.Api.FileExists.Invoke(path)));
       }
       /// <summary>
       /// The entries the peer lists in the folder, through its API (listEntries, pages of 100).
@@ -802,14 +802,14 @@ namespace WelsaRen
       public FSharpAsync<Streams.IStream> OpenFile(string path)
       {
         FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-        return builder.Bind(this.peer, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<Streams.IStream>>(p => builder.Bind(p.ccw.FileExists.Invoke(path), FuncConvert.FromFunc<bool, FSharpAsync<Streams.IStream>>(exists =>
+        return builder.Bind(this.peer, FuncConvert.FromFunc<CoreTypes.Peer, FSharpAsync<Streams.IStream>>(p => builder.Bind(p.Api.FileExists.Invoke(path), FuncConvert.FromFunc<bool, FSharpAsync<Streams.IStream>>(exists =>
         {
           if (!exists)
           {
             throw new FileNotFoundException(this.share.Name + " does not serve " + path, path);
           }
           string label = Thoth.Json.Net.Encode.Auto.toString(0, new CoreTypes.TransferRequest(path, CoreTypes.DownloadType.Binary, Config.chunkSize), null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra), null);
-          return builder.Bind(p.ccu.CreateDataChannel(label, true), FuncConvert.FromFunc<WebRTC.RTCDataChannelBase, FSharpAsync<Streams.IStream>>(channel =>
+          return builder.Bind(p.Connection.CreateDataChannel(label, true), FuncConvert.FromFunc<WebRTC.RTCDataChannelBase, FSharpAsync<Streams.IStream>>(channel =>
           {
             Streams.IStream stream = new PeerAPI.PeerFileStream(channel);
             return builder.Bind(PeerAPI.channelOpen(channel), FuncConvert.FromFunc<Unit, FSharpAsync<Streams.IStream>>(unitVar => builder.Return(stream)));

@@ -60,7 +60,7 @@ namespace Bootstrap
             }
             Console.WriteLine($"Working Dir: {currentDir}");
             var storage = createFileStringStorage(Path.Combine(currentDir, "settings.json"));
-            var devSettingsWebsite = storage.cdn.Invoke("DevSettingsWebsite");
+            var devSettingsWebsite = storage.ReadSetting.Invoke("DevSettingsWebsite");
             if (!string.IsNullOrWhiteSpace(devSettingsWebsite))
                 website = downloads = devSettingsWebsite;
             await FSharpAsync.StartAsTask(service.waitForInternet(), null, null);
@@ -101,7 +101,7 @@ namespace Bootstrap
                 FuncConvert.FromFunc<string, bool>(_ => false),
                 deviceType,
                 deviceInfo);
-            Console.WriteLine(dependencies.cdy);
+            Console.WriteLine(dependencies.DeviceInfo);
 
             var coreClient = WelsaRen.CoreClient.createCoreClient<Dependencies, CoreModel, CoreMsg>(
                 dependencies,
@@ -234,14 +234,14 @@ namespace Bootstrap
             Console.WriteLine($"Current Version: {currentVersion}");
             Console.WriteLine($"Latest Version: {latestVersion}");
 
-            var lastUpdatePath = storage.cdn.Invoke("LastUpdatePath");
+            var lastUpdatePath = storage.ReadSetting.Invoke("LastUpdatePath");
             if (!string.IsNullOrEmpty(lastUpdatePath) && lastUpdatePath.StartsWith(Path.GetTempPath()) && Directory.Exists(lastUpdatePath))
             {
                 try
                 {
                     Console.WriteLine("Deleting last update");
                     Directory.Delete(lastUpdatePath, true);
-                    storage.cdo.Invoke("LastUpdatePath").Invoke("");
+                    storage.WriteSetting.Invoke("LastUpdatePath").Invoke("");
                 }
                 catch (Exception e)
                 {
@@ -260,17 +260,17 @@ namespace Bootstrap
         {
             if (!string.Equals(latestVersion, currentVersion))
             {
-                var lastUpdate = storage.cdn.Invoke("LastUpdate");
-                var lastUpdateOn = long.TryParse(storage.cdn.Invoke("LastUpdateOn"), out var ticks)
+                var lastUpdate = storage.ReadSetting.Invoke("LastUpdate");
+                var lastUpdateOn = long.TryParse(storage.ReadSetting.Invoke("LastUpdateOn"), out var ticks)
                     ? new DateTime(ticks)
                     : DateTime.MinValue;
                 if (!string.Equals(lastUpdate, latestVersion) || lastUpdateOn.AddDays(1) < DateTime.Now)
                 {
-                    storage.cdo.Invoke("LastUpdate").Invoke(latestVersion);
-                    storage.cdo.Invoke("LastUpdateOn").Invoke(DateTime.Now.Ticks.ToString());
+                    storage.WriteSetting.Invoke("LastUpdate").Invoke(latestVersion);
+                    storage.WriteSetting.Invoke("LastUpdateOn").Invoke(DateTime.Now.Ticks.ToString());
                     var tmpDir = Directory.CreateDirectory(
                             Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
-                    storage.cdo.Invoke("LastUpdatePath").Invoke(tmpDir.FullName);
+                    storage.WriteSetting.Invoke("LastUpdatePath").Invoke(tmpDir.FullName);
                     var zipUrlStream = await client.GetStreamAsync(zipUrl);
                     await ExtractUpdate(service, servicePath, tmpDir, zipUrlStream);
                 }
