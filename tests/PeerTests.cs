@@ -57,7 +57,7 @@ public sealed class PeerConnectionTests : IDisposable
 }
 
 /// <summary>
-/// The message loop of a peer's channel (CoreState.hubStartUp) dispatches only messages whose
+/// The message loop of a peer's channel (CoreState.peerMessageLoop) dispatches only messages whose
 /// signature, by the peer's key, matches their body.
 /// </summary>
 public class SignedPeerMessageCheckTests
@@ -81,7 +81,7 @@ public class SignedPeerMessageCheckTests
         var dispatched = new List<CoreTypes.CoreMsg>();
         var firstDispatch = new TaskCompletionSource();
         var dispatch = FuncConvert.FromAction<CoreTypes.CoreMsg>(msg => { lock (dispatched) dispatched.Add(msg); firstDispatch.TrySetResult(); });
-        var inbox = FSharpMailboxProcessor<string>.Start(FuncConvert.FromFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>(box => CoreState.hubStartUp<Unit>(peer, dispatch, box)), null);
+        var inbox = FSharpMailboxProcessor<string>.Start(FuncConvert.FromFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>(box => CoreState.peerMessageLoop<Unit>(peer, dispatch, box)), null);
         // One at a time, in order: the changed message is checked before the signed one.
         inbox.Post(changed);
         inbox.Post(signed);

@@ -79,7 +79,7 @@ public sealed class SharingTests : IClassFixture<SharingTests.TwoAccounts>
 
     static Dependencies.VFS Vfs => CoreState.currentModel.Fs;
 
-    static Task Browse(string path) => Run(CoreState.checkSavedTokenStorage(Vfs, path, false));
+    static Task Browse(string path) => Run(CoreState.mountBrowsedPath(Vfs, path, false));
 
     [Fact]
     public async Task TheShareIsListedUnderSharedWithMeFromTheOwnersDevice()

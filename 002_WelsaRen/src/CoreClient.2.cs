@@ -15,14 +15,14 @@ using Thoth.Json.Net;
 namespace WelsaRen {
     public static partial class CoreClient {
         [Serializable]
-        internal sealed class cy<Model, Msg> : FSharpFunc<Unit, FSharpAsync<Unit>> {
+        internal sealed class MessageLoop<Model, Msg> : FSharpFunc<Unit, FSharpAsync<Unit>> {
             public FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update;
             public FSharpEvent<Tuple<Model, Model, Msg>> msgEvents;
             public FSharpEvent<Tuple<Model, Exception>> errorEvents;
             public FSharpRef<Model> model;
             public FSharpMailboxProcessor<Msg> inbox;
             [DebuggerNonUserCode]
-            internal cy(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
+            internal MessageLoop(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
             this.update = update;
             this.msgEvents = msgEvents;
             this.errorEvents = errorEvents;
@@ -44,7 +44,7 @@ namespace WelsaRen {
                         this.model.contents = next.Item1;
                         this.msgEvents.Trigger(new Tuple<Model, Model, Msg>(previous, next.Item1, msg));
                         foreach (var command in next.Item2) {
-                            bpb<Msg>(this.inbox, command);
+                            runCommand<Msg>(this.inbox, command);
                         }
                     }
                     catch (Exception e) {
@@ -56,13 +56,13 @@ namespace WelsaRen {
         }
 
         [Serializable]
-        internal sealed class cz : FSharpFunc<AsyncActivation<Unit>, AsyncReturn> {
+        internal sealed class BindLoopAfterThreadSwitch : FSharpFunc<AsyncActivation<Unit>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<Unit> computation;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Unit, FSharpAsync<Unit>> binder;
             [DebuggerNonUserCode]
-            internal cz(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder){
+            internal BindLoopAfterThreadSwitch(FSharpAsync<Unit> computation, FSharpFunc<Unit, FSharpAsync<Unit>> binder){
                 this.computation = computation;
                 this.binder = binder;
             }
@@ -79,18 +79,18 @@ namespace WelsaRen {
         /// Runs one command with a dispatch that posts to inbox, so what it dispatches is handled
         /// by the loop in turn.
         /// </summary>
-        internal static void bpb<Msg>(FSharpMailboxProcessor<Msg> inbox, FSharpFunc<FSharpFunc<Msg, Unit>, Unit> command) {
+        internal static void runCommand<Msg>(FSharpMailboxProcessor<Msg> inbox, FSharpFunc<FSharpFunc<Msg, Unit>, Unit> command) {
             command.Invoke(FuncConvert.FromAction<Msg>(msg => inbox.Post(msg)));
         }
 
-        internal sealed partial class da<Model, Msg> : FSharpFunc<Unit, FSharpAsync<Unit>> {
+        internal sealed partial class MessageLoopBody<Model, Msg> : FSharpFunc<Unit, FSharpAsync<Unit>> {
             public FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update;
             public FSharpEvent<Tuple<Model, Model, Msg>> msgEvents;
             public FSharpEvent<Tuple<Model, Exception>> errorEvents;
             public FSharpRef<Model> model;
             public FSharpMailboxProcessor<Msg> inbox;
             [DebuggerNonUserCode]
-            internal da(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
+            internal MessageLoopBody(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
             this.update = update;
             this.msgEvents = msgEvents;
             this.errorEvents = errorEvents;
@@ -103,20 +103,20 @@ namespace WelsaRen {
             /// </summary>
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
                 FSharpAsync<Unit> switchToNewThread = FSharpAsync.SwitchToNewThread();
-                FSharpFunc<Unit, FSharpAsync<Unit>> body = new cy<Model, Msg>(update, msgEvents, errorEvents, model, inbox);
-                return AsyncPrimitives.MakeAsync<Unit>(new cz(switchToNewThread, body));
+                FSharpFunc<Unit, FSharpAsync<Unit>> body = new MessageLoop<Model, Msg>(update, msgEvents, errorEvents, model, inbox);
+                return AsyncPrimitives.MakeAsync<Unit>(new BindLoopAfterThreadSwitch(switchToNewThread, body));
             }
         }
 
         [Serializable]
-        internal sealed class db<Model, Msg> : FSharpFunc<FSharpMailboxProcessor<Msg>, FSharpAsync<Unit>> {
+        internal sealed class MailboxBody<Model, Msg> : FSharpFunc<FSharpMailboxProcessor<Msg>, FSharpAsync<Unit>> {
             public FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update;
             public FSharpEvent<Tuple<Model, Model, Msg>> msgEvents;
             public FSharpEvent<Tuple<Model, Exception>> errorEvents;
             public FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> cmd;
             public FSharpRef<Model> model;
             [DebuggerNonUserCode]
-            internal db(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> cmd, FSharpRef<Model> model){
+            internal MailboxBody(FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> cmd, FSharpRef<Model> model){
             this.update = update;
             this.msgEvents = msgEvents;
             this.errorEvents = errorEvents;
@@ -129,10 +129,10 @@ namespace WelsaRen {
             /// </summary>
             public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<Msg> inbox) {
                 foreach (var command in this.cmd) {
-                    bpb<Msg>(inbox, command);
+                    runCommand<Msg>(inbox, command);
                 }
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(
-                    new da<Model, Msg>(update, msgEvents, errorEvents, model, inbox));
+                    new MessageLoopBody<Model, Msg>(update, msgEvents, errorEvents, model, inbox));
             }
         }
 
@@ -140,7 +140,7 @@ namespace WelsaRen {
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class dd<Model, Msg> : ICoreClient<Model, Msg> {
+        internal sealed class MailboxCoreClient<Model, Msg> : ICoreClient<Model, Msg> {
             /// <summary>
             /// Reads the current contents of the shared ref without locking. The value can change
             /// between two reads while the loop thread is handling messages.
@@ -170,7 +170,7 @@ namespace WelsaRen {
                 ((IDisposable)this.inbox).Dispose();
             }
             [DebuggerNonUserCode]
-            internal dd(FSharpFunc<Model, Unit> dispose, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
+            internal MailboxCoreClient(FSharpFunc<Model, Unit> dispose, FSharpEvent<Tuple<Model, Model, Msg>> msgEvents, FSharpEvent<Tuple<Model, Exception>> errorEvents, FSharpRef<Model> model, FSharpMailboxProcessor<Msg> inbox){
             this.dispose = dispose;
             this.msgEvents = msgEvents;
             this.errorEvents = errorEvents;
@@ -181,7 +181,7 @@ namespace WelsaRen {
 
         /// <summary>
         /// The core client: init builds the first model and commands from deps, a mailbox runs
-        /// update on every dispatched message (db, da, cy), and the returned client reads the
+        /// update on every dispatched message (MailboxBody, MessageLoopBody, MessageLoop), and the returned client reads the
         /// model, publishes the events and hands the last model to dispose when disposed.
         /// </summary>
         public static ICoreClient<Model, Msg> createCoreClient<Deps, Model, Msg>(Deps deps, FSharpFunc<Deps, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>> init, FSharpFunc<Msg, FSharpFunc<Model, Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>>>> update, FSharpFunc<Model, Unit> dispose) {
@@ -189,8 +189,8 @@ namespace WelsaRen {
             FSharpRef<Model> model = new FSharpRef<Model>(initial.Item1);
             FSharpEvent<Tuple<Model, Model, Msg>> msgEvents = new FSharpEvent<Tuple<Model, Model, Msg>>();
             FSharpEvent<Tuple<Model, Exception>> errorEvents = new FSharpEvent<Tuple<Model, Exception>>();
-            FSharpMailboxProcessor<Msg> inbox = FSharpMailboxProcessor<Msg>.Start(new db<Model, Msg>(update, msgEvents, errorEvents, initial.Item2, model), null);
-            return new dd<Model, Msg>(dispose, msgEvents, errorEvents, model, inbox);
+            FSharpMailboxProcessor<Msg> inbox = FSharpMailboxProcessor<Msg>.Start(new MailboxBody<Model, Msg>(update, msgEvents, errorEvents, initial.Item2, model), null);
+            return new MailboxCoreClient<Model, Msg>(dispose, msgEvents, errorEvents, model, inbox);
         }
         [Serializable]
         [CompilationMapping(SourceConstructFlags.ObjectType)]
@@ -201,17 +201,17 @@ namespace WelsaRen {
             /// Each operation is wrapped in Delay, so nothing touches the handler until the
             /// returned async is started. Each start runs the operation again.
             /// </summary>
-            public override FSharpAsync<Unit> FlushAsync() => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new de(this));
-            public override FSharpAsync<Unit> SetLengthAsync(long v) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new dg(this, v));
-            public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<int>(new dk(this, buffer, offset, count));
-            public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new dm(this, buffer, offset, count));
+            public override FSharpAsync<Unit> FlushAsync() => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new StreamFlushBody(this));
+            public override FSharpAsync<Unit> SetLengthAsync(long v) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new StreamSetLengthBody(this, v));
+            public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<int>(new StreamReadBody(this, buffer, offset, count));
+            public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new StreamWriteBody(this, buffer, offset, count));
         }
 
         [Serializable]
-        internal sealed class de : FSharpFunc<Unit, FSharpAsync<Unit>> {
+        internal sealed class StreamFlushBody : FSharpFunc<Unit, FSharpAsync<Unit>> {
             public IPCStream @this;
             [DebuggerNonUserCode]
-            internal de(IPCStream @this){
+            internal StreamFlushBody(IPCStream @this){
             this.@this = @this;
             }
             /// <summary>
@@ -225,54 +225,54 @@ namespace WelsaRen {
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class df : GeneratedSequenceBase<byte> {
+        internal sealed class SetLengthFrame : GeneratedSequenceBase<byte> {
             public long v;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public int pc;
+            public int state;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public byte current;
-            public df(long v, int pc, byte current){
+            public SetLengthFrame(long v, int state, byte current){
             this.v = v;
-            this.pc = pc;
+            this.state = state;
             this.current = current;
             }
             public override int GenerateNext(ref IEnumerable<byte> next){
                 // Yields one tag byte, then the eight bytes of BitConverter.GetBytes(v) in machine
                 // byte order, then stops. For v = 5 on a little-endian host that is 1, 5, 0, 0, 0,
                 // 0, 0, 0, 0.
-                switch (this.pc) {
+                switch (this.state) {
                     case 1:
-                    this.pc = 2;
+                    this.state = 2;
                     // Returning 2 hands the eight payload bytes to the base class as a nested
-                    // sequence. When they are used up, GenerateNext is called again with pc 2.
+                    // sequence. When they are used up, GenerateNext is called again with state 2.
                     next = BitConverter.GetBytes(this.v);
                     return 2;
-                    // Returning 0 means the sequence is finished. pc then moves to 3, so later
+                    // Returning 0 means the sequence is finished. state then moves to 3, so later
                     // calls also return 0.
                     case 2:
-                    this.pc = 3;
+                    this.state = 3;
                     this.current = 0;
                     return 0;
                     case 3:
                     this.current = 0;
                     return 0;
                     default:
-                    // The first call lands here because GetFreshEnumerator starts pc at 0. It
+                    // The first call lands here because GetFreshEnumerator starts state at 0. It
                     // emits tag byte 1 before the payload.
-                    this.pc = 1;
+                    this.state = 1;
                     this.current = 1;
                     return 1;
                 }
             }
             public override void Close()
             {
-            this.pc = 3;
+            this.state = 3;
             }
             public override bool CheckClose
             {
                 get
                 {
-                    switch (this.pc)
+                    switch (this.state)
                     {
                         case 2: return false;
                         case 1: return false;
@@ -293,18 +293,18 @@ namespace WelsaRen {
             [DebuggerNonUserCode]
             public override IEnumerator<byte> GetFreshEnumerator()
             {
-                // Each enumeration starts over at pc 0 with the same v, so the sequence can be
+                // Each enumeration starts over at state 0 with the same v, so the sequence can be
                 // enumerated more than once with the same bytes.
-                return new df(this.v, 0, 0);
+                return new SetLengthFrame(this.v, 0, 0);
             }
         }
 
         [Serializable]
-        internal sealed class dg : FSharpFunc<Unit, FSharpAsync<Unit>> {
+        internal sealed class StreamSetLengthBody : FSharpFunc<Unit, FSharpAsync<Unit>> {
             public IPCStream @this;
             public long v;
             [DebuggerNonUserCode]
-            internal dg(IPCStream @this, long v){
+            internal StreamSetLengthBody(IPCStream @this, long v){
             this.@this = @this;
             this.v = v;
             }
@@ -313,7 +313,7 @@ namespace WelsaRen {
             /// take fails the operation.
             /// </summary>
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
-                FSharpAsync<bool> sent = this.@this.handler.Send(SeqModule.ToArray<byte>(new df(this.v, 0, 0)));
+                FSharpAsync<bool> sent = this.@this.handler.Send(SeqModule.ToArray<byte>(new SetLengthFrame(this.v, 0, 0)));
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<bool, Unit>(sent, FuncConvert.FromFunc<bool, FSharpAsync<Unit>>(isSent => {
                     if (!isSent) {
                         throw new System.IO.IOException("The IPC channel did not take the set-length frame");
@@ -326,37 +326,37 @@ namespace WelsaRen {
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class dh : GeneratedSequenceBase<byte> {
+        internal sealed class PositionFrame : GeneratedSequenceBase<byte> {
             public long v;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public int pc;
+            public int state;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public byte current;
-            public dh(long v, int pc, byte current){
+            public PositionFrame(long v, int state, byte current){
             this.v = v;
-            this.pc = pc;
+            this.state = state;
             this.current = current;
             }
             /// <summary>
-            /// Same layout as df, but the leading tag byte is 7: one tag byte followed by the eight
+            /// Same layout as SetLengthFrame, but the leading tag byte is 7: one tag byte followed by the eight
             /// bytes of v.
             /// </summary>
             public override int GenerateNext(ref IEnumerable<byte> next){
-                switch (this.pc) {
+                switch (this.state) {
                     case 1:
-                    this.pc = 2;
+                    this.state = 2;
                     next = BitConverter.GetBytes(this.v);
                     return 2;
                     case 2:
-                    this.pc = 3;
+                    this.state = 3;
                     this.current = 0;
                     return 0;
                     case 3:
                     this.current = 0;
                     return 0;
                     default:
-                    this.pc = 1;
-                    // Tag 7 is what sets this frame apart from df, whose bytes are otherwise the
+                    this.state = 1;
+                    // Tag 7 is what sets this frame apart from SetLengthFrame, whose bytes are otherwise the
                     // same.
                     this.current = 7;
                     return 1;
@@ -364,13 +364,13 @@ namespace WelsaRen {
             }
             public override void Close()
             {
-            this.pc = 3;
+            this.state = 3;
             }
             public override bool CheckClose
             {
                 get
                 {
-                    switch (this.pc)
+                    switch (this.state)
                     {
                         case 2: return false;
                         case 1: return false;
@@ -391,57 +391,57 @@ namespace WelsaRen {
             [DebuggerNonUserCode]
             public override IEnumerator<byte> GetFreshEnumerator()
             {
-                return new dh(this.v, 0, 0);
+                return new PositionFrame(this.v, 0, 0);
             }
         }
         [Serializable]
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class di : GeneratedSequenceBase<byte> {
+        internal sealed class ReadFrame : GeneratedSequenceBase<byte> {
             public int count;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public int pc;
+            public int state;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public byte current;
-            public di(int count, int pc, byte current){
+            public ReadFrame(int count, int state, byte current){
             this.count = count;
-            this.pc = pc;
+            this.state = state;
             this.current = current;
             }
             /// <summary>
             /// Emits tag byte 2, then the four bytes of the int count. For count = 3 on a
-            /// little-endian host that is 2, 3, 0, 0, 0, which is five bytes, not nine as in df and
-            /// dh.
+            /// little-endian host that is 2, 3, 0, 0, 0, which is five bytes, not nine as in SetLengthFrame and
+            /// PositionFrame.
             /// </summary>
             public override int GenerateNext(ref IEnumerable<byte> next){
-                switch (this.pc) {
+                switch (this.state) {
                     case 1:
-                    this.pc = 2;
+                    this.state = 2;
                     next = BitConverter.GetBytes(this.count);
                     return 2;
                     case 2:
-                    this.pc = 3;
+                    this.state = 3;
                     this.current = 0;
                     return 0;
                     case 3:
                     this.current = 0;
                     return 0;
                     default:
-                    this.pc = 1;
+                    this.state = 1;
                     this.current = 2;
                     return 1;
                 }
             }
             public override void Close()
             {
-            this.pc = 3;
+            this.state = 3;
             }
             public override bool CheckClose
             {
                 get
                 {
-                    switch (this.pc)
+                    switch (this.state)
                     {
                         case 2: return false;
                         case 1: return false;
@@ -462,16 +462,16 @@ namespace WelsaRen {
             [DebuggerNonUserCode]
             public override IEnumerator<byte> GetFreshEnumerator()
             {
-                return new di(this.count, 0, 0);
+                return new ReadFrame(this.count, 0, 0);
             }
         }
 
         [Serializable]
-        internal sealed class dj : FSharpFunc<AsyncActivation<int>, AsyncReturn> {
+        internal sealed class ReturnBytesRead : FSharpFunc<AsyncActivation<int>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public int value;
             [DebuggerNonUserCode]
-            internal dj(int value){
+            internal ReturnBytesRead(int value){
             this.value = value;
             }
             public override AsyncReturn Invoke(AsyncActivation<int> ctxt)
@@ -482,13 +482,13 @@ namespace WelsaRen {
         }
 
         [Serializable]
-        internal sealed class dk : FSharpFunc<Unit, FSharpAsync<int>> {
+        internal sealed class StreamReadBody : FSharpFunc<Unit, FSharpAsync<int>> {
             public IPCStream @this;
             public byte[] buffer;
             public int offset;
             public int count;
             [DebuggerNonUserCode]
-            internal dk(IPCStream @this, byte[] buffer, int offset, int count){
+            internal StreamReadBody(IPCStream @this, byte[] buffer, int offset, int count){
             this.@this = @this;
             this.buffer = buffer;
             this.offset = offset;
@@ -500,7 +500,7 @@ namespace WelsaRen {
             /// bytes into buffer at offset. An empty reply is the end of the stream (0).
             /// </summary>
             public override FSharpAsync<int> Invoke(Unit unitVar) {
-                byte[] request = SeqModule.ToArray<byte>(SeqModule.Append<byte>(new dh(this.@this.Position, 0, 0), new di(this.count, 0, 0)));
+                byte[] request = SeqModule.ToArray<byte>(SeqModule.Append<byte>(new PositionFrame(this.@this.Position, 0, 0), new ReadFrame(this.count, 0, 0)));
                 FSharpAsync<bool> sent = this.@this.handler.Send(request);
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<bool, int>(sent, FuncConvert.FromFunc<bool, FSharpAsync<int>>(isSent => {
                     if (!isSent) {
@@ -510,7 +510,7 @@ namespace WelsaRen {
                     int read = Math.Min(reply.Length, this.count);
                     reply.Slice(0, read).CopyTo(new Memory<byte>(this.buffer, this.offset, read));
                     this.@this.Position += read;
-                    return AsyncPrimitives.MakeAsync<int>(new dj(read));
+                    return AsyncPrimitives.MakeAsync<int>(new ReturnBytesRead(read));
                 }));
             }
         }
@@ -520,19 +520,19 @@ namespace WelsaRen {
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class dl : GeneratedSequenceBase<byte> {
+        internal sealed class WriteFrame : GeneratedSequenceBase<byte> {
             public int offset;
             public int count;
             public byte[] buffer;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public int pc;
+            public int state;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public byte current;
-            public dl(int offset, int count, byte[] buffer, int pc, byte current){
+            public WriteFrame(int offset, int count, byte[] buffer, int state, byte current){
             this.offset = offset;
             this.count = count;
             this.buffer = buffer;
-            this.pc = pc;
+            this.state = state;
             this.current = current;
             }
             /// <summary>
@@ -540,35 +540,35 @@ namespace WelsaRen {
             /// the slice and throws if offset and count go past the end of buffer.
             /// </summary>
             public override int GenerateNext(ref IEnumerable<byte> next){
-                switch (this.pc) {
+                switch (this.state) {
                     case 1:
-                    this.pc = 2;
+                    this.state = 2;
                     // Only the requested window is taken, so bytes of buffer outside
                     // offset..offset+count never reach the frame.
                     next = ArrayModule.GetSubArray<byte>(this.buffer, this.offset, this.count);
                     return 2;
                     case 2:
-                    this.pc = 3;
+                    this.state = 3;
                     this.current = 0;
                     return 0;
                     case 3:
                     this.current = 0;
                     return 0;
                     default:
-                    this.pc = 1;
+                    this.state = 1;
                     this.current = 3;
                     return 1;
                 }
             }
             public override void Close()
             {
-            this.pc = 3;
+            this.state = 3;
             }
             public override bool CheckClose
             {
                 get
                 {
-                    switch (this.pc)
+                    switch (this.state)
                     {
                         case 2: return false;
                         case 1: return false;
@@ -589,18 +589,18 @@ namespace WelsaRen {
             [DebuggerNonUserCode]
             public override IEnumerator<byte> GetFreshEnumerator()
             {
-                return new dl(this.offset, this.count, this.buffer, 0, 0);
+                return new WriteFrame(this.offset, this.count, this.buffer, 0, 0);
             }
         }
 
         [Serializable]
-        internal sealed class dm : FSharpFunc<Unit, FSharpAsync<Unit>> {
+        internal sealed class StreamWriteBody : FSharpFunc<Unit, FSharpAsync<Unit>> {
             public IPCStream @this;
             public byte[] buffer;
             public int offset;
             public int count;
             [DebuggerNonUserCode]
-            internal dm(IPCStream @this, byte[] buffer, int offset, int count){
+            internal StreamWriteBody(IPCStream @this, byte[] buffer, int offset, int count){
             this.@this = @this;
             this.buffer = buffer;
             this.offset = offset;
@@ -611,7 +611,7 @@ namespace WelsaRen {
             /// Position past them once the channel has taken the frame.
             /// </summary>
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
-                FSharpAsync<bool> sent = this.@this.handler.Send(SeqModule.ToArray<byte>(new dl(this.offset, this.count, this.buffer, 0, 0)));
+                FSharpAsync<bool> sent = this.@this.handler.Send(SeqModule.ToArray<byte>(new WriteFrame(this.offset, this.count, this.buffer, 0, 0)));
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<bool, Unit>(sent, FuncConvert.FromFunc<bool, FSharpAsync<Unit>>(isSent => {
                     if (!isSent) {
                         throw new System.IO.IOException("The IPC channel did not take the write frame");
@@ -623,11 +623,11 @@ namespace WelsaRen {
         }
 
         [Serializable]
-        internal sealed class dn<R> : FSharpFunc<Object, Unit> {
+        internal sealed class DecodeReply<R> : FSharpFunc<Object, Unit> {
             public FSharpFunc<R, Unit> s;
             public FSharpFunc<Exception, Unit> e;
             [DebuggerNonUserCode]
-            internal dn(FSharpFunc<R, Unit> s, FSharpFunc<Exception, Unit> e){
+            internal DecodeReply(FSharpFunc<R, Unit> s, FSharpFunc<Exception, Unit> e){
             this.s = s;
             this.e = e;
             }
@@ -637,22 +637,22 @@ namespace WelsaRen {
             /// </summary>
             public override Unit Invoke(Object a) {
                 if (a is string) {
-                    string result = (string)a;
-                    FSharpResult<R, string> result0 =
-                        Decode.fromString<R>(Decode.Auto.generateDecoder<R>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), result);
+                    string json = (string)a;
+                    FSharpResult<R, string> decoded =
+                        Decode.fromString<R>(Decode.Auto.generateDecoder<R>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), json);
                     // A decode failure goes to the error continuation with a fixed message. The
                     // decoder's own error text is dropped.
-                    if (result0.IsError) {
+                    if (decoded.IsError) {
                         return
                             e.Invoke(new Exception("Error parsing"));
                     }
-                    return s.Invoke(result0.ResultValue);
+                    return s.Invoke(decoded.ResultValue);
                 }
                 return s.Invoke(LanguagePrimitives.IntrinsicFunctions.UnboxGeneric<R>(a));
             }
         }
         [Serializable]
-        internal sealed class dp<A, R> : FSharpFunc<Tuple<FSharpFunc<R, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit> {
+        internal sealed class RegisterAndSendCall<A, R> : FSharpFunc<Tuple<FSharpFunc<R, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit> {
             public IPCHandler handler;
             /// <summary>
             /// The callback dictionary is keyed by request Guid. Each entry pairs a handler for the
@@ -664,7 +664,7 @@ namespace WelsaRen {
             public string funcName;
             public A arg;
             [DebuggerNonUserCode]
-            internal dp(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, Guid callBackId, string propertyName, string funcName, A arg){
+            internal RegisterAndSendCall(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, Guid callBackId, string propertyName, string funcName, A arg){
                 this.handler = handler;
                 this.callbackDictionary = callbackDictionary;
                 this.callBackId = callBackId;
@@ -676,44 +676,44 @@ namespace WelsaRen {
             /// Registers the reply handler under callBackId, then sends the call to the other process.
             /// </summary>
             public override Unit Invoke(Tuple<FSharpFunc<R, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>> conts) {
-                callbackDictionary[callBackId] = new Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>(new dn<R>(conts.Item1, conts.Item2), conts.Item2);
+                callbackDictionary[callBackId] = new Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>(new DecodeReply<R>(conts.Item1, conts.Item2), conts.Item2);
                 string call = Encode.Auto.toString(0, new Tuple<Guid, string, string, A>(callBackId, propertyName, funcName, arg), null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
                 FSharpAsync.Start(FSharpAsync.Ignore(handler.Send(System.Text.Encoding.UTF8.GetBytes(call))), null);
                 return null;
             }
         }
-        internal static FSharpAsync<R> bpl<A, R>(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, Guid callBackId, string propertyName, string funcName, A arg) {
-            return FSharpAsync.FromContinuations(new dp<A, R>(handler, callbackDictionary, callBackId, propertyName, funcName, arg));
+        internal static FSharpAsync<R> callRemote<A, R>(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<Object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, Guid callBackId, string propertyName, string funcName, A arg) {
+            return FSharpAsync.FromContinuations(new RegisterAndSendCall<A, R>(handler, callbackDictionary, callBackId, propertyName, funcName, arg));
         }
 
         [Serializable]
-        internal sealed class dq : FSharpFunc<Unit, FSharpAsync<Unit>> {
+        internal sealed class ReturnZero : FSharpFunc<Unit, FSharpAsync<Unit>> {
             [DebuggerNonUserCode]
-            internal dq(){
+            internal ReturnZero(){
             }
             public override FSharpAsync<Unit> Invoke(Unit unitVar) => ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
             /// <summary>
             /// One shared instance is used for every call, since the closure captures no state.
             /// </summary>
-            internal static readonly dq bqc = new dq();
+            internal static readonly ReturnZero Instance = new ReturnZero();
         }
 
         [Serializable]
-        internal sealed class dr : OptimizedClosures.FSharpFunc<VFS, string, bool, FSharpAsync<Unit>> {
+        internal sealed class IgnoreBrowse : OptimizedClosures.FSharpFunc<VFS, string, bool, FSharpAsync<Unit>> {
             [DebuggerNonUserCode]
-            internal dr(){
+            internal IgnoreBrowse(){
             }
             /// <summary>
             /// Ignores all three arguments and finishes at once with unit.
             /// </summary>
-            public override FSharpAsync<Unit> Invoke(VFS vfs, string path, bool flag) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(dq.bqc);
-            internal static readonly dr bqd = new dr();
+            public override FSharpAsync<Unit> Invoke(VFS vfs, string path, bool flag) => ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(ReturnZero.Instance);
+            internal static readonly IgnoreBrowse Instance = new IgnoreBrowse();
         }
         [Serializable]
-        internal sealed class ds : FSharpFunc<AsyncActivation<bool>, AsyncReturn> {
+        internal sealed class ReturnFileExists : FSharpFunc<AsyncActivation<bool>, AsyncReturn> {
             public bool fExists;
             [DebuggerNonUserCode]
-            internal ds(bool fExists){
+            internal ReturnFileExists(bool fExists){
                 this.fExists = fExists;
             }
             public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)
@@ -722,12 +722,12 @@ namespace WelsaRen {
             }
         }
         [Serializable]
-        internal sealed class dt : FSharpFunc<bool, FSharpAsync<bool>> {
+        internal sealed class AskProxyIfFileMissing : FSharpFunc<bool, FSharpAsync<bool>> {
             public IPCHandler handler;
             public Dictionary<Guid, Tuple<FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary;
             public string path;
             [DebuggerNonUserCode]
-            internal dt(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, string path){
+            internal AskProxyIfFileMissing(IPCHandler handler, Dictionary<Guid, Tuple<FSharpFunc<object, Unit>, FSharpFunc<Exception, Unit>>> callbackDictionary, string path){
                 this.handler = handler;
                 this.callbackDictionary = callbackDictionary;
                 this.path = path;
@@ -739,27 +739,27 @@ namespace WelsaRen {
             public override FSharpAsync<bool> Invoke(bool fExists) {
                 if (fExists) {
                     return
-                            AsyncPrimitives.MakeAsync<bool>(new ds(fExists));
+                            AsyncPrimitives.MakeAsync<bool>(new ReturnFileExists(fExists));
                 }
                 // Each fallback query gets a new Guid. That way concurrent checks do not share a
                 // callback entry in callbackDictionary.
                 return
-                    bpl<string, bool>(this.handler, this.callbackDictionary, Guid.NewGuid(), "VFS", "FileExists", this.path);
+                    callRemote<string, bool>(this.handler, this.callbackDictionary, Guid.NewGuid(), "VFS", "FileExists", this.path);
             }
         }
         [Serializable]
-        internal sealed class du : FSharpFunc<AsyncActivation<bool>, AsyncReturn> {
+        internal sealed class BindLocalFileExists : FSharpFunc<AsyncActivation<bool>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<bool> computation;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<bool, FSharpAsync<bool>> binder;
             [DebuggerNonUserCode]
-            internal du(FSharpAsync<bool> computation, FSharpFunc<bool, FSharpAsync<bool>> binder){
+            internal BindLocalFileExists(FSharpAsync<bool> computation, FSharpFunc<bool, FSharpAsync<bool>> binder){
                 this.computation = computation;
                 this.binder = binder;
             }
             /// <summary>
-            /// Runs computation, then passes its bool to binder. Used with dt, this gives the local
+            /// Runs computation, then passes its bool to binder. Used with AskProxyIfFileMissing, this gives the local
             /// check first and the remote check only on a miss.
             /// </summary>
             public override AsyncReturn Invoke(AsyncActivation<bool> ctxt)

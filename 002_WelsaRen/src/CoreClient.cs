@@ -172,7 +172,7 @@ namespace WelsaRen
                                 try
                                 {
                                     CoreState.logEvent.Invoke(EventType.NewError($"Message NEWASYNCLIST: Id:{newClientId}, asyncListId:{id}", ""));
-                                    var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.iaePickler(coreClient.Model.Fs));
+                                    var iAsyncEnumerable = JsonConvert.DeserializeObject<global::FSharp.Control.IAsyncEnumerable<Tuple<string, EntryMetadata>>>(data, CoreState.asyncEnumerablePickler(coreClient.Model.Fs));
 
                                     // The list is read through one enumerator, taken here; a
                                     // NEWASYNCLIST replaces a list of this client not read to its
@@ -215,18 +215,18 @@ namespace WelsaRen
                                         FSharpOption<Tuple<string, EntryMetadata>> data = await FSharpAsync.StartAsTask(stream.MoveNext(), null, null);
                                         if (data != null)
                                         {
-                                            var cid = data.Value.Item1;
+                                            var entryPath = data.Value.Item1;
                                             // The entry's number is stored with the list, so the
                                             // entries go out as chunks 1, 2, 3...
                                             var newMsgNum = Interlocked.Increment(ref msgNum);
                                             CoreState.currentClientSequences[newClientId] = Tuple.Create(newMsgNum, stream);
-                                            CoreState.logEvent.Invoke(EventType.NewError($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId} found {cid}, sendingStreamTo {newClientId} as stream: {streamId}", ""));
+                                            CoreState.logEvent.Invoke(EventType.NewError($"Message ASYNCLISTNEXT: Id: {newClientId}, callBackId: {callbackId} found {entryPath}, sendingStreamTo {newClientId} as stream: {streamId}", ""));
 
-                                            var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, cid, data, streamToolConfig);
-                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
+                                            var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, entryPath, data, streamToolConfig);
+                                            var encoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
 
                                             var clientServer = CoreState.currentClients[newClientId.ToString()];
-                                            clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(decoded, newMsgNum, newClientId));
+                                            clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(encoded, newMsgNum, newClientId));
                                             CoreState.logEvent.Invoke(EventType.NewError($"current stream for {newClientId} at {newMsgNum}", ""));
                                         }
                                         else
@@ -237,12 +237,12 @@ namespace WelsaRen
                                             // "NONE" with no entry marks end of stream for the
                                             // receiver.
                                             var iPCClientMessage = IPCClientMessage.NewReceivedReady(callbackId, "NONE", FSharpOption<Tuple<string, EntryMetadata>>.None, streamToolConfig);
-                                            var decoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
+                                            var encoded = Encode.Auto.toString(0, iPCClientMessage, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
 
                                             // At end of stream the number comes from
                                             // currentClientMessageNumbers (the one after the last
                                             // chunk sent to the client), not the sequence counter.
-                                            clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(decoded, CoreState.currentClientMessageNumbers[newClientId], newClientId));
+                                            clientServer.ev.Trigger(clientServer, CoreServerEvents.uploadChunk(encoded, CoreState.currentClientMessageNumbers[newClientId], newClientId));
                                             // The list is done: a later request for this client
                                             // finds nothing and sends no reply until NEWASYNCLIST
                                             // registers a list again.
@@ -260,10 +260,10 @@ namespace WelsaRen
                     });
                 }
 
-                var webSocketTransportReceiver = RCvotingExtensions.createReceiverTransporter(FSharpFunc<ReadOnlyMemory<byte>, Task>.FromConverter(processReceivedBytes), receiver, null);
+                var receiveLoop = IPCReceiver.startReceiveLoop(FSharpFunc<ReadOnlyMemory<byte>, Task>.FromConverter(processReceivedBytes), receiver, null);
                 // The receiver's cancellation source is disposed right after creation, so the
                 // receive loop cannot later be cancelled through it.
-                webSocketTransportReceiver.receiveQueueCancellation.Dispose();
+                receiveLoop.cancellation.Dispose();
             });
         }
     }

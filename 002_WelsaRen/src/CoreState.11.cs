@@ -30,14 +30,14 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class no : FSharpFunc<FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>>, FSharpAsync<Unit>>
+        internal sealed class SearchProcessorBody : FSharpFunc<FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>>, FSharpAsync<Unit>>
         {
             /// <summary>
             /// Stateless, so one shared instance is reused for every mailbox.
             /// </summary>
-            internal static readonly CoreState.no bug = new CoreState.no();
+            internal static readonly CoreState.SearchProcessorBody Instance = new CoreState.SearchProcessorBody();
             [DebuggerNonUserCode()]
-            internal no()
+            internal SearchProcessorBody()
             {
             }
             /// <summary>
@@ -52,11 +52,11 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class np : FSharpFunc<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>, CoreTypes.CoreMsg>
+        internal sealed class NewRegisterHubMsg : FSharpFunc<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>, CoreTypes.CoreMsg>
         {
-            internal static readonly CoreState.np buh = new CoreState.np();
+            internal static readonly CoreState.NewRegisterHubMsg Instance = new CoreState.NewRegisterHubMsg();
             [DebuggerNonUserCode()]
-            internal np()
+            internal NewRegisterHubMsg()
             {
             }
 
@@ -71,12 +71,12 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class nq : FSharpFunc<string, string>
+        internal sealed class BridgeUrlFormatTail : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> clo2;
             [DebuggerNonUserCode()]
-            internal nq(FSharpFunc<string, string> clo2)
+            internal BridgeUrlFormatTail(FSharpFunc<string, string> clo2)
             {
                 this.clo2 = clo2;
             }
@@ -91,19 +91,19 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class nr : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class BridgeUrlFormat : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> clo1;
             [DebuggerNonUserCode()]
-            internal nr(FSharpFunc<string, FSharpFunc<string, string>> clo1)
+            internal BridgeUrlFormat(FSharpFunc<string, FSharpFunc<string, string>> clo1)
             {
                 this.clo1 = clo1;
             }
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> rest = clo1.Invoke(value);
-                return new CoreState.nq(rest);
+                return new CoreState.BridgeUrlFormatTail(rest);
             }
         }
 
@@ -111,7 +111,7 @@ namespace WelsaRen
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal static class ns
+        internal static class GetBridgeHttpHandler
         {
             /// <summary>
             /// Only an HttpClientHandler is passed to Config.getHandler; any other handler type is
@@ -131,7 +131,7 @@ namespace WelsaRen
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal static class nt
+        internal static class ValidateBridgeCertificate
         {
             /// <summary>
             /// Accepts the server certificate only when there are no SSL policy errors at all. The
@@ -146,22 +146,22 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed partial class nv : FSharpFunc<HttpConnectionOptions, Unit>
+        internal sealed partial class ConfigureBridgeHttpOptions : FSharpFunc<HttpConnectionOptions, Unit>
         {
             /// <summary>
             /// Stateless, so one shared instance serves as the connection options callback for
             /// every connection.
             /// </summary>
-            internal static readonly CoreState.nv bui = new CoreState.nv();
+            internal static readonly CoreState.ConfigureBridgeHttpOptions Instance = new CoreState.ConfigureBridgeHttpOptions();
             [DebuggerNonUserCode()]
-            internal nv()
+            internal ConfigureBridgeHttpOptions()
             {
             }
 
             public override Unit Invoke(HttpConnectionOptions options)
             {
-                options.HttpMessageHandlerFactory = CoreState.ns.Invoke;
-                options.WebSocketConfiguration = ws => ws.RemoteCertificateValidationCallback = CoreState.nt.Invoke;
+                options.HttpMessageHandlerFactory = CoreState.GetBridgeHttpHandler.Invoke;
+                options.WebSocketConfiguration = ws => ws.RemoteCertificateValidationCallback = CoreState.ValidateBridgeCertificate.Invoke;
                 return null;
             }
         }
@@ -170,7 +170,7 @@ namespace WelsaRen
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
         [SpecialName]
         [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class nw : IRetryPolicy
+        internal sealed class BridgeRetryPolicy : IRetryPolicy
         {
             /// <summary>
             /// The delay grows with each failed attempt: the first retry is immediate, then 2 s,
@@ -194,12 +194,12 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class nx : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        internal sealed class ReturnBridgeClosedMsg : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreTypes.CoreMsg value;
             [DebuggerNonUserCode()]
-            internal nx(CoreTypes.CoreMsg value)
+            internal ReturnBridgeClosedMsg(CoreTypes.CoreMsg value)
             {
                 this.value = value;
             }
@@ -213,26 +213,26 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class ny : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class OnBridgeClosedBody : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
         {
-            internal static readonly CoreState.ny buj = new CoreState.ny();
+            internal static readonly CoreState.OnBridgeClosedBody Instance = new CoreState.OnBridgeClosedBody();
             [DebuggerNonUserCode()]
-            internal ny()
+            internal OnBridgeClosedBody()
             {
             }
             public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
             {
                 CoreTypes.CoreMsg msg = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewBridgeConnected(Shared.BridgeConnectionState.BridgeDisconnected));
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.nx(msg));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.ReturnBridgeClosedMsg(msg));
             }
         }
 
         [Serializable]
-        internal sealed class nz : FSharpFunc<FSharpOption<Exception>, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class OnBridgeClosed : FSharpFunc<FSharpOption<Exception>, FSharpAsync<CoreTypes.CoreMsg>>
         {
-            internal static readonly CoreState.nz buk = new CoreState.nz();
+            internal static readonly CoreState.OnBridgeClosed Instance = new CoreState.OnBridgeClosed();
             [DebuggerNonUserCode()]
-            internal nz()
+            internal OnBridgeClosed()
             {
             }
             /// <summary>
@@ -243,17 +243,17 @@ namespace WelsaRen
             {
                 // Delay defers building the message until the async runs, so a fresh message is
                 // created on each close.
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(CoreState.ny.buj);
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(CoreState.OnBridgeClosedBody.Instance);
             }
         }
 
         [Serializable]
-        internal sealed class oa : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        internal sealed class ReturnBridgeReconnectedMsg : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
         {          
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreTypes.CoreMsg value;
             [DebuggerNonUserCode()]
-            internal oa(CoreTypes.CoreMsg value)
+            internal ReturnBridgeReconnectedMsg(CoreTypes.CoreMsg value)
             {
                 this.value = value;
             }
@@ -264,26 +264,26 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class ob : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class OnBridgeReconnectedBody : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
         {
-            internal static readonly CoreState.ob bul = new CoreState.ob();
+            internal static readonly CoreState.OnBridgeReconnectedBody Instance = new CoreState.OnBridgeReconnectedBody();
             [DebuggerNonUserCode()]
-            internal ob()
+            internal OnBridgeReconnectedBody()
             {
             }
             public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
             {
                 CoreTypes.CoreMsg msg = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewBridgeConnected(Shared.BridgeConnectionState.BridgeConnected));
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.oa(msg));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.ReturnBridgeReconnectedMsg(msg));
             }
         }
 
         [Serializable]
-        internal sealed class oc : FSharpFunc<FSharpOption<string>, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class OnBridgeReconnected : FSharpFunc<FSharpOption<string>, FSharpAsync<CoreTypes.CoreMsg>>
         {
-            internal static readonly CoreState.oc bum = new CoreState.oc();
+            internal static readonly CoreState.OnBridgeReconnected Instance = new CoreState.OnBridgeReconnected();
             [DebuggerNonUserCode()]
-            internal oc()
+            internal OnBridgeReconnected()
             {
             }
             /// <summary>
@@ -294,16 +294,16 @@ namespace WelsaRen
             {
                 // Deferred through Delay so the connected message is built when the async runs,
                 // not when the handler is registered.
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(CoreState.ob.bul);
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(CoreState.OnBridgeReconnectedBody.Instance);
             }
         }
 
         [Serializable]
-        internal sealed class od : FSharpFunc<Shared.BridgeMessages.ClientBridgeMsg, CoreTypes.CoreMsg>
+        internal sealed class OnBridgeMessage : FSharpFunc<Shared.BridgeMessages.ClientBridgeMsg, CoreTypes.CoreMsg>
         {
-            internal static readonly CoreState.od bun = new CoreState.od();
+            internal static readonly CoreState.OnBridgeMessage Instance = new CoreState.OnBridgeMessage();
             [DebuggerNonUserCode()]
-            internal od()
+            internal OnBridgeMessage()
             {
             }
 
@@ -317,12 +317,12 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class oe : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
+        internal sealed class ReturnBridgeReconnectingMsg : FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreTypes.CoreMsg value;
             [DebuggerNonUserCode()]
-            internal oe(CoreTypes.CoreMsg value)
+            internal ReturnBridgeReconnectingMsg(CoreTypes.CoreMsg value)
             {
                 this.value = value;
             }
@@ -333,26 +333,26 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class of : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class OnBridgeReconnectingBody : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
         {
-            internal static readonly CoreState.of buo = new CoreState.of();
+            internal static readonly CoreState.OnBridgeReconnectingBody Instance = new CoreState.OnBridgeReconnectingBody();
             [DebuggerNonUserCode()]
-            internal of()
+            internal OnBridgeReconnectingBody()
             {
             }
             public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
             {
                 CoreTypes.CoreMsg msg = CoreTypes.CoreMsg.NewBridgeMsg(Shared.BridgeMessages.ClientBridgeMsg.NewBridgeConnected(Shared.BridgeConnectionState.BridgeDisconnected));
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.oe(msg));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.ReturnBridgeReconnectingMsg(msg));
             }
         }
 
         [Serializable]
-        internal sealed class og : FSharpFunc<FSharpOption<Exception>, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class OnBridgeReconnecting : FSharpFunc<FSharpOption<Exception>, FSharpAsync<CoreTypes.CoreMsg>>
         {
-            internal static readonly CoreState.og bup = new CoreState.og();
+            internal static readonly CoreState.OnBridgeReconnecting Instance = new CoreState.OnBridgeReconnecting();
             [DebuggerNonUserCode()]
-            internal og()
+            internal OnBridgeReconnecting()
             {
             }
             /// <summary>
@@ -363,16 +363,16 @@ namespace WelsaRen
             {
                 // Deferred through Delay so a fresh disconnected message is built on each
                 // reconnect attempt.
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(CoreState.of.buo);
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(CoreState.OnBridgeReconnectingBody.Instance);
             }
         }
 
         [Serializable]
-        internal sealed class oh : FSharpFunc<Fable.SignalR.Elmish.Elmish.HubConnectionBuilder<Shared.BridgeMessages.ServerBridgeMsg, Unit, Unit, Shared.BridgeMessages.ClientBridgeMsg, Unit, CoreTypes.CoreMsg>, Fable.SignalR.Elmish.Elmish.HubConnectionBuilder<Shared.BridgeMessages.ServerBridgeMsg, Unit, Unit, Shared.BridgeMessages.ClientBridgeMsg, Unit, CoreTypes.CoreMsg>>
+        internal sealed class ConfigureBridgeHub : FSharpFunc<Fable.SignalR.Elmish.Elmish.HubConnectionBuilder<Shared.BridgeMessages.ServerBridgeMsg, Unit, Unit, Shared.BridgeMessages.ClientBridgeMsg, Unit, CoreTypes.CoreMsg>, Fable.SignalR.Elmish.Elmish.HubConnectionBuilder<Shared.BridgeMessages.ServerBridgeMsg, Unit, Unit, Shared.BridgeMessages.ClientBridgeMsg, Unit, CoreTypes.CoreMsg>>
         {
-            internal static readonly CoreState.oh buq = new CoreState.oh();
+            internal static readonly CoreState.ConfigureBridgeHub Instance = new CoreState.ConfigureBridgeHub();
             [DebuggerNonUserCode()]
-            internal oh()
+            internal ConfigureBridgeHub()
             {
             }
             public override Fable.SignalR.Elmish.Elmish.HubConnectionBuilder<Shared.BridgeMessages.ServerBridgeMsg, Unit, Unit, Shared.BridgeMessages.ClientBridgeMsg, Unit, CoreTypes.CoreMsg> Invoke(Fable.SignalR.Elmish.Elmish.HubConnectionBuilder<Shared.BridgeMessages.ServerBridgeMsg, Unit, Unit, Shared.BridgeMessages.ClientBridgeMsg, Unit, CoreTypes.CoreMsg> hub)
@@ -383,16 +383,16 @@ namespace WelsaRen
                 // OnClosed and OnReconnecting both report BridgeDisconnected, so the app cannot
                 // tell a final close from a reconnect in progress. Only OnReconnected reports
                 // BridgeConnected again, and incoming server messages are forwarded as BridgeMsg.
-                return hub.WithUrl(FSharpFunc<string, string>.InvokeFast<string>(new CoreState.nr(formatUrl), Config.server, "/socket/bridge"), CoreState.nv.bui).WithAutomaticReconnect(new CoreState.nw()).OnClosed(CoreState.nz.buk).OnReconnected(CoreState.oc.bum).OnMessage(CoreState.od.bun).OnReconnecting(CoreState.og.bup);
+                return hub.WithUrl(FSharpFunc<string, string>.InvokeFast<string>(new CoreState.BridgeUrlFormat(formatUrl), Config.server, "/socket/bridge"), CoreState.ConfigureBridgeHttpOptions.Instance).WithAutomaticReconnect(new CoreState.BridgeRetryPolicy()).OnClosed(CoreState.OnBridgeClosed.Instance).OnReconnected(CoreState.OnBridgeReconnected.Instance).OnMessage(CoreState.OnBridgeMessage.Instance).OnReconnecting(CoreState.OnBridgeReconnecting.Instance);
             }
         }
 
         [Serializable]
-        internal sealed class oi<a> : FSharpFunc<Unit, FSharpAsync<a>>
+        internal sealed class CatchWithDefaultBody<a> : FSharpFunc<Unit, FSharpAsync<a>>
         {
             public FSharpAsync<a> aCmd;
             [DebuggerNonUserCode()]
-            internal oi(FSharpAsync<a> aCmd)
+            internal CatchWithDefaultBody(FSharpAsync<a> aCmd)
             {
                 this.aCmd = aCmd;
             }
@@ -407,11 +407,11 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class oj<a> : FSharpFunc<AsyncActivation<a>, AsyncReturn>
+        internal sealed class ReturnCatchDefault<a> : FSharpFunc<AsyncActivation<a>, AsyncReturn>
         {
             public a defaultCmd;
             [DebuggerNonUserCode()]
-            internal oj(a defaultCmd)
+            internal ReturnCatchDefault(a defaultCmd)
             {
                 this.defaultCmd = defaultCmd;
             }
@@ -425,11 +425,11 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class ok<a> : FSharpFunc<Exception, FSharpAsync<a>>
+        internal sealed class LogErrorCatchDefault<a> : FSharpFunc<Exception, FSharpAsync<a>>
         {
             public a defaultCmd;
             [DebuggerNonUserCode()]
-            internal ok(a defaultCmd)
+            internal LogErrorCatchDefault(a defaultCmd)
             {
                 this.defaultCmd = defaultCmd;
             }
@@ -441,17 +441,17 @@ namespace WelsaRen
             {
                 CoreState.logEvent.Invoke(Shared.EventType.NewError(e.Message, e.StackTrace));
                 ExtraTopLevelOperators.PrintFormat<FSharpFunc<string, Unit>>(new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Error: %s")).Invoke(e.Message);
-                return AsyncPrimitives.MakeAsync<a>(new CoreState.oj<a>(defaultCmd));
+                return AsyncPrimitives.MakeAsync<a>(new CoreState.ReturnCatchDefault<a>(defaultCmd));
             }
         }
 
         [Serializable]
-        internal sealed class ol<a> : FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>>
+        internal sealed class WrapCatchDefaultHandler<a> : FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Exception, FSharpAsync<a>> catchHandler;
             [DebuggerNonUserCode()]
-            internal ol(FSharpFunc<Exception, FSharpAsync<a>> catchHandler)
+            internal WrapCatchDefaultHandler(FSharpFunc<Exception, FSharpAsync<a>> catchHandler)
             {
                 this.catchHandler = catchHandler;
             }
@@ -466,13 +466,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class om<a> : FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>>
+        internal sealed class ForwardTryWithCatch<a> : FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>>
         {         
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction;
 
             [DebuggerNonUserCode()]
-            internal om(FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction)
+            internal ForwardTryWithCatch(FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction)
             {
                 this.catchFunction = catchFunction;
             }
@@ -480,9 +480,9 @@ namespace WelsaRen
             /// Passes the exception straight to the wrapped catch function, so its Some or None
             /// decision stands unchanged.
             /// </summary>
-            public override FSharpOption<FSharpAsync<a>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<a>> Invoke(Exception e)
             {
-                return catchFunction.Invoke(edi);
+                return catchFunction.Invoke(e);
             }
         }
 

@@ -11,11 +11,11 @@ namespace WelsaRen
     {
         internal partial class TryWithCatch<a> : FSharpFunc<AsyncActivation<a>, AsyncReturn> {
             public override AsyncReturn Invoke(AsyncActivation<a> ctxt) {
-                return AsyncPrimitives.TryWith<a>(ctxt, computation, new om<a>(catchFunction));
+                return AsyncPrimitives.TryWith<a>(ctxt, computation, new ForwardTryWithCatch<a>(catchFunction));
             }
         }
         /// <summary>
-        /// Runs aCmd and, on failure, hands the exception to the ok handler built from defaultCmd.
+        /// Runs aCmd and, on failure, hands the exception to the LogErrorCatchDefault handler built from defaultCmd.
         /// </summary>
         [Serializable]
         internal class CatchWithDefault<a> : FSharpFunc<Unit, FSharpAsync<a>> {
@@ -28,9 +28,9 @@ namespace WelsaRen
             public override FSharpAsync<a> Invoke(Unit unitVar) {
                 // Delay defers aCmd until the try-with is active, so early failures are also
                 // caught.
-                FSharpAsync<a> async = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<a>(new oi<a>(this.aCmd));
-                FSharpFunc<Exception, FSharpAsync<a>> catchHandler = new ok<a>(defaultCmd);
-                FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction = new ol<a>(catchHandler);
+                FSharpAsync<a> async = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<a>(new CatchWithDefaultBody<a>(this.aCmd));
+                FSharpFunc<Exception, FSharpAsync<a>> catchHandler = new LogErrorCatchDefault<a>(defaultCmd);
+                FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction = new WrapCatchDefaultHandler<a>(catchHandler);
                 return AsyncPrimitives.MakeAsync<a>(new TryWithCatch<a>(async, catchFunction));
             }
         }
@@ -134,8 +134,8 @@ namespace WelsaRen
             [DebuggerNonUserCode] internal ForwardCatch(FSharpFunc<Exception, FSharpOption<FSharpAsync<a>>> catchFunction) {
                 this.catchFunction = catchFunction;
             }
-            public override FSharpOption<FSharpAsync<a>> Invoke(Exception edi) {
-                return catchFunction.Invoke(edi);
+            public override FSharpOption<FSharpAsync<a>> Invoke(Exception e) {
+                return catchFunction.Invoke(e);
             }
         }
         [Serializable]
@@ -256,15 +256,15 @@ namespace WelsaRen
             }
         }
         /// <summary>
-        /// On any exception, hands nextCommand and the exception to bru and uses its async as the
+        /// On any exception, hands nextCommand and the exception to logErrorAndContinue and uses its async as the
         /// result, so the flow passes on to the next step.
         /// </summary>
         [Serializable]
         internal class CatchNextCommand : FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>> {
             public CoreMsg nextCommand;
-            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
+            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e) {
                 // Always Some, so no exception escapes this try-with.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndContinue(nextCommand, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndContinue(nextCommand, e));
             }
             [DebuggerNonUserCode] internal CatchNextCommand(CoreMsg nextCommand) {
                 this.nextCommand = nextCommand;

@@ -21,11 +21,11 @@ namespace WelsaRen {
             }
         }
         [Serializable]
-        internal class po: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
+        internal class ReturnTimedNextCommand: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
             public CoreMsg nextCommand;
 
             [DebuggerNonUserCode]
-            internal po(CoreMsg nextCommand) { 
+            internal ReturnTimedNextCommand(CoreMsg nextCommand) { 
                 this.nextCommand = nextCommand;
             }
 
@@ -37,45 +37,45 @@ namespace WelsaRen {
             }
         }
         [Serializable]
-        internal class pp: FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>> {
+        internal class CatchTimedNextCommand: FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>> {
             public CoreMsg nextCommand;
             [DebuggerNonUserCode]
-            internal pp(CoreMsg nextCommand) { 
+            internal CatchTimedNextCommand(CoreMsg nextCommand) { 
                 this.nextCommand = nextCommand;
             }
 
-            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
+            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e) {
                 // The failure is handed to logErrorAndContinue along with the message that follows, and
                 // whatever that produces becomes the result of this attempt.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndContinue(nextCommand, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndContinue(nextCommand, e));
             }
         }
         [Serializable]
-        internal class pq: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
+        internal class TryWithTimedNextCommand: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
             public CoreMsg nextCommand;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<CoreMsg> computation;
             [DebuggerNonUserCode]
-            internal pq(CoreMsg nextCommand, FSharpAsync<CoreMsg> computation) { 
+            internal TryWithTimedNextCommand(CoreMsg nextCommand, FSharpAsync<CoreMsg> computation) { 
                 this.nextCommand = nextCommand;
                 this.computation = computation;
             }
 
             public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt) {
-                // Every exception, including a timeout, is passed to pp. The handler always
+                // Every exception, including a timeout, is passed to CatchTimedNextCommand. The handler always
                 // returns Some, so no exception is rethrown past this point as is.
-                return AsyncPrimitives.TryWith(ctxt, computation, new pp(nextCommand));
+                return AsyncPrimitives.TryWith(ctxt, computation, new CatchTimedNextCommand(nextCommand));
             }
         }
 
         [Serializable]
-        internal class pr: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
+        internal class RunTimedWithNextCommand: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
             public int timeout;
             public CoreMsg nextCommand;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<CoreMsg> runner;
             [DebuggerNonUserCode]
-            internal pr(int timeout, CoreMsg nextCommand, FSharpAsync<CoreMsg> runner) { 
+            internal RunTimedWithNextCommand(int timeout, CoreMsg nextCommand, FSharpAsync<CoreMsg> runner) { 
                 this.timeout = timeout;
                 this.nextCommand = nextCommand;
                 this.runner = runner;
@@ -83,17 +83,17 @@ namespace WelsaRen {
 
             /// <summary>
             /// Runs the runner under a time limit and catches any failure. The order matters: the
-            /// catch in pq must wrap the timed child, or a timeout raised when the child is awaited
+            /// catch in TryWithTimedNextCommand must wrap the timed child, or a timeout raised when the child is awaited
             /// would not be handled.
             /// </summary>
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {
                 var a = DefaultAsyncBuilder.Delay(new StartMsgChildWithTimeout(timeout, runner));
-                return AsyncPrimitives.MakeAsync( new pq(nextCommand, a));
+                return AsyncPrimitives.MakeAsync( new TryWithTimedNextCommand(nextCommand, a));
             }
         }
 
         [Serializable]
-        internal class ps: FSharpFunc<CoreModel, Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>> {
+        internal class RetryAttemptUpdate: FSharpFunc<CoreModel, Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>> {
             public int timesToRetry;
             public FSharpFunc<int, int> wait;
             public CoreMsg defaultCmd;
@@ -101,7 +101,7 @@ namespace WelsaRen {
             public FSharpAsync<CoreMsg> cmd;
             public int attemptNum;
             [DebuggerNonUserCode]
-            internal ps(int timesToRetry, FSharpFunc<int,int> wait, CoreMsg defaultCmd, int timeout, FSharpAsync<CoreMsg> cmd, int attemptNum) { 
+            internal RetryAttemptUpdate(int timesToRetry, FSharpFunc<int,int> wait, CoreMsg defaultCmd, int timeout, FSharpAsync<CoreMsg> cmd, int attemptNum) { 
                 this.timesToRetry = timesToRetry;
                 this.wait = wait;
                 this.defaultCmd = defaultCmd;
@@ -127,11 +127,11 @@ namespace WelsaRen {
                 var nextModel = m;
                 // wait and attemptNum go in with cmd so that each attempt can use a wait that
                 // depends on its number.
-                var innerInnerCmd = DefaultAsyncBuilder.Delay(new SleepThenCmd(wait, cmd, attemptNum));
-                var innerExecutor = DefaultAsyncBuilder.Delay(new RunWithNextCommand(innerCommand, innerInnerCmd));
-                // The attempt is wrapped in the timeout and catch from pr, so a timeout or an
+                var sleepThenCmd = DefaultAsyncBuilder.Delay(new SleepThenCmd(wait, cmd, attemptNum));
+                var innerExecutor = DefaultAsyncBuilder.Delay(new RunWithNextCommand(innerCommand, sleepThenCmd));
+                // The attempt is wrapped in the timeout and catch from RunTimedWithNextCommand, so a timeout or an
                 // exception turns into errCmd rather than escaping the dispatch loop.
-                var exec = Cmd.OfAsyncWith.result<CoreMsg>(StartUnitAsync.Instance, DefaultAsyncBuilder.Delay(new pr(timeout, innerCommand, innerExecutor)));
+                var exec = Cmd.OfAsyncWith.result<CoreMsg>(StartUnitAsync.Instance, DefaultAsyncBuilder.Delay(new RunTimedWithNextCommand(timeout, innerCommand, innerExecutor)));
                 var nextCommand = Tuple.Create<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(nextModel, exec);
                 return nextCommand;
                 
@@ -139,11 +139,11 @@ namespace WelsaRen {
         }
 
         [Serializable]
-        internal class pt: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
+        internal class ReturnUntimedCmd: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
             public FSharpAsync<CoreMsg> cmd;
             [DebuggerNonUserCode]
 
-            internal pt(FSharpAsync<CoreMsg> cmd) { 
+            internal ReturnUntimedCmd(FSharpAsync<CoreMsg> cmd) { 
                 this.cmd = cmd;
             }
 
@@ -152,11 +152,11 @@ namespace WelsaRen {
             }
         }
         [Serializable]
-        internal class pu: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
+        internal class ReturnUntimedDefault: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerNonUserCode]
-            internal pu(CoreMsg defaultCmd) { 
+            internal ReturnUntimedDefault(CoreMsg defaultCmd) { 
                 this.defaultCmd = defaultCmd;
             }
 
@@ -168,43 +168,43 @@ namespace WelsaRen {
             }
         }
         [Serializable]
-        internal class pv: FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>> {
+        internal class CatchUntimedDefault: FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerNonUserCode]
-            internal pv(CoreMsg defaultCmd) { 
+            internal CatchUntimedDefault(CoreMsg defaultCmd) { 
                 this.defaultCmd = defaultCmd;
             }
 
-            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
+            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e) {
                 // The handler always returns Some, so every exception is turned into a message.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndDefault(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndDefault(defaultCmd, e));
             }
         }
         [Serializable]
-        internal class pw: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
+        internal class TryWithUntimedDefault: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<CoreMsg> computation;
             [DebuggerNonUserCode]
-            internal pw(CoreMsg defaultCmd, FSharpAsync<CoreMsg> computation) { 
+            internal TryWithUntimedDefault(CoreMsg defaultCmd, FSharpAsync<CoreMsg> computation) { 
                 this.defaultCmd = defaultCmd;
                 this.computation = computation;
             }
 
             public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt) {
-                return AsyncPrimitives.TryWith(ctxt, computation, new pv(defaultCmd));
+                return AsyncPrimitives.TryWith(ctxt, computation, new CatchUntimedDefault(defaultCmd));
             }
         }
 
         [Serializable]
-        internal class px: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
+        internal class RunUntimedWithDefault: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
             public FSharpAsync<CoreMsg> cmd;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerNonUserCode]
-            internal px(FSharpAsync<CoreMsg> cmd, CoreMsg defaultCmd) { 
+            internal RunUntimedWithDefault(FSharpAsync<CoreMsg> cmd, CoreMsg defaultCmd) { 
                 this.cmd = cmd;
                 this.defaultCmd = defaultCmd;
             }
@@ -216,14 +216,14 @@ namespace WelsaRen {
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {
                 // Delay postpones evaluating cmd until the async runs, so building the command
                 // does not start any work.
-                var a = DefaultAsyncBuilder.Delay(new pt(cmd));
-                return AsyncPrimitives.MakeAsync(new pw(defaultCmd, a));
+                var a = DefaultAsyncBuilder.Delay(new ReturnUntimedCmd(cmd));
+                return AsyncPrimitives.MakeAsync(new TryWithUntimedDefault(defaultCmd, a));
             }
         }
         [Serializable]
-        internal class py: FSharpFunc<FSharpAsync<Unit>, Unit> {
+        internal class StartDetachedAsync: FSharpFunc<FSharpAsync<Unit>, Unit> {
             [DebuggerNonUserCode]
-            internal py() { }
+            internal StartDetachedAsync() { }
 
             /// <summary>
             /// Starts the async without waiting for it and with no cancellation token, so the
@@ -237,12 +237,12 @@ namespace WelsaRen {
             /// <summary>
             /// The function holds no state, so one shared instance is reused.
             /// </summary>
-            internal static readonly py Instance = new py();
+            internal static readonly StartDetachedAsync Instance = new StartDetachedAsync();
         }
         [Serializable]
-        internal class pz: FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> {
+        internal class TimedFallbackChildIdentity: FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> {
             [DebuggerNonUserCode]
-            internal pz() { }
+            internal TimedFallbackChildIdentity() { }
 
             /// <summary>
             /// Identity binder. It returns the child async so the bind awaits it directly.
@@ -254,51 +254,51 @@ namespace WelsaRen {
             /// <summary>
             /// The function holds no state, so one shared instance is reused.
             /// </summary>
-            internal static readonly pz Instance = new pz();
+            internal static readonly TimedFallbackChildIdentity Instance = new TimedFallbackChildIdentity();
         }
         [Serializable]
-        internal class qa: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
+        internal class BindTimedFallbackChild: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<FSharpAsync<CoreMsg>> computation;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder;
             [DebuggerNonUserCode]
-            internal qa(FSharpAsync<FSharpAsync<CoreMsg>> computation, FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder) { 
+            internal BindTimedFallbackChild(FSharpAsync<FSharpAsync<CoreMsg>> computation, FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder) { 
                 this.computation = computation;
                 this.binder = binder;
             }
 
             public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt) {
-                // Binds the started child through the identity binder pz. The result is the
+                // Binds the started child through the identity binder TimedFallbackChildIdentity. The result is the
                 // child's own outcome: its message, or the exception it raises, such as a timeout.
                 return AsyncPrimitives.Bind(ctxt, computation, binder);
             }
         }
         [Serializable]
-        internal class qb: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
+        internal class StartTimedFallbackChild: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
             public int timeout;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<CoreMsg> runner;
             [DebuggerNonUserCode]
-            internal qb(int timeout, FSharpAsync<CoreMsg> runner) { 
+            internal StartTimedFallbackChild(int timeout, FSharpAsync<CoreMsg> runner) { 
                 this.timeout = timeout;
                 this.runner = runner;
             }
 
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {
                 // If the runner does not finish within timeout milliseconds, awaiting the child
-                // raises a timeout exception that qe catches.
+                // raises a timeout exception that TryWithTimedFallback catches.
                 var a = FSharpAsync.StartChild(runner, FSharpOption<int>.Some(timeout));
-                var a2 = pz.Instance;
-                return AsyncPrimitives.MakeAsync(new qa(a, a2));
+                var a2 = TimedFallbackChildIdentity.Instance;
+                return AsyncPrimitives.MakeAsync(new BindTimedFallbackChild(a, a2));
             }
         }
         [Serializable]
-        internal class qc: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
+        internal class ReturnTimedFallback: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerNonUserCode]
-            internal qc(CoreMsg defaultCmd) {  
+            internal ReturnTimedFallback(CoreMsg defaultCmd) {  
                 this.defaultCmd = defaultCmd;
             }
 
@@ -310,65 +310,65 @@ namespace WelsaRen {
             }
         }
         [Serializable]
-        internal class qd: FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>> {
+        internal class CatchTimedFallback: FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerNonUserCode]
-            internal qd(CoreMsg defaultCmd) {  
+            internal CatchTimedFallback(CoreMsg defaultCmd) {  
                 this.defaultCmd = defaultCmd;
             }
 
-            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi) {
+            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e) {
                 // Every exception, not only a timeout, reaches logErrorAndFallBack here, because the
                 // handler always returns Some.
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndFallBack(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(logErrorAndFallBack(defaultCmd, e));
             }
         }
         [Serializable]
-        internal class qe: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
+        internal class TryWithTimedFallback: FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<CoreMsg> computation;
             [DebuggerNonUserCode]
-            internal qe(CoreMsg defaultCmd, FSharpAsync<CoreMsg> computation) {  
+            internal TryWithTimedFallback(CoreMsg defaultCmd, FSharpAsync<CoreMsg> computation) {  
                 this.defaultCmd = defaultCmd;
                 this.computation = computation;
             }
 
             public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt) {
-                return AsyncPrimitives.TryWith(ctxt, computation, new qd(defaultCmd));
+                return AsyncPrimitives.TryWith(ctxt, computation, new CatchTimedFallback(defaultCmd));
             }
         }
 
         [Serializable]
-        internal class qf: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
+        internal class RunTimedWithFallback: FSharpFunc<Unit, FSharpAsync<CoreMsg>> {
             public int timeout;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public CoreMsg defaultCmd;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<CoreMsg> runner;
             [DebuggerNonUserCode]
-            internal qf(int timeout, CoreMsg defaultCmd, FSharpAsync<CoreMsg> runner) {  
+            internal RunTimedWithFallback(int timeout, CoreMsg defaultCmd, FSharpAsync<CoreMsg> runner) {  
                 this.timeout = timeout;
                 this.defaultCmd = defaultCmd;
                 this.runner = runner;
             }
 
             /// <summary>
-            /// Same structure as pr, but a failure or timeout goes straight to logErrorAndFallBack
+            /// Same structure as RunTimedWithNextCommand, but a failure or timeout goes straight to logErrorAndFallBack
             /// with defaultCmd and no retry.
             /// </summary>
             public override FSharpAsync<CoreMsg> Invoke(Unit unitVar) {
-                var a = DefaultAsyncBuilder.Delay(new qb(timeout, runner));
-                return AsyncPrimitives.MakeAsync(new qe(defaultCmd, a));
+                var a = DefaultAsyncBuilder.Delay(new StartTimedFallbackChild(timeout, runner));
+                return AsyncPrimitives.MakeAsync(new TryWithTimedFallback(defaultCmd, a));
             }
         }
 
         [Serializable]
-        internal class qg: FSharpFunc<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>, Unit> {
+        internal class DisposeBridgeHub: FSharpFunc<Fable.SignalR.Elmish.Elmish.Hub<Shared.BridgeMessages.ServerBridgeMsg, Shared.BridgeMessages.ClientBridgeMsg>, Unit> {
             [DebuggerNonUserCode]
-            internal qg() { }
+            internal DisposeBridgeHub() { }
 
             /// <summary>
             /// Closes the connection to the message hub. The hub cannot be used after this.
@@ -381,15 +381,15 @@ namespace WelsaRen {
             /// <summary>
             /// The function holds no state, so one shared instance is reused.
             /// </summary>
-            internal static readonly qg Instance = new qg();
+            internal static readonly DisposeBridgeHub Instance = new DisposeBridgeHub();
         }
 
         [Serializable]
-        internal class qh: FSharpFunc<string, Unit> {
+        internal class CurriedUnitFormatTail: FSharpFunc<string, Unit> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, Unit> clo2;
             [DebuggerNonUserCode]
-            internal qh(FSharpFunc<string, Unit> clo2) { 
+            internal CurriedUnitFormatTail(FSharpFunc<string, Unit> clo2) { 
                 this.clo2 = clo2;
             }
 
@@ -401,7 +401,7 @@ namespace WelsaRen {
             }
         }
         [Serializable]
-        internal sealed partial class qi: FSharpFunc<string, FSharpFunc<string, Unit>> {
+        internal sealed partial class CurriedUnitFormat: FSharpFunc<string, FSharpFunc<string, Unit>> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, Unit>> clo1;
         }

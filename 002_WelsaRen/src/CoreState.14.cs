@@ -10,9 +10,9 @@ using static WelsaRen.WebRTC;
 
 public static partial class CoreState
 {
-    internal sealed partial class qi : FSharpFunc<string, FSharpFunc<string, Unit>>
+    internal sealed partial class CurriedUnitFormat : FSharpFunc<string, FSharpFunc<string, Unit>>
     {
-        internal qi(FSharpFunc<string, FSharpFunc<string, Unit>> clo1)
+        internal CurriedUnitFormat(FSharpFunc<string, FSharpFunc<string, Unit>> clo1)
         {
             this.clo1 = clo1;
         }
@@ -24,7 +24,7 @@ public static partial class CoreState
         {
             FSharpFunc<string, Unit> rest = this.clo1.Invoke(first);
 
-            return new CoreState.qh(rest);
+            return new CoreState.CurriedUnitFormatTail(rest);
         }
     }
 
@@ -221,17 +221,17 @@ public static partial class CoreState
         }
     }
 
-    internal sealed class IsUnderSharedRoot : FSharpFunc<KeyValuePair<string, Dependencies.MountedFileSystemInfo>, bool>
+    internal sealed class IsUnderDevicesRoot : FSharpFunc<KeyValuePair<string, Dependencies.MountedFileSystemInfo>, bool>
     {
-        internal IsUnderSharedRoot() { }
+        internal IsUnderDevicesRoot() { }
 
         public override bool Invoke(KeyValuePair<string, Dependencies.MountedFileSystemInfo> p)
         {
-            // Prefix match on the shared root that MountDevice mounts every other device under.
+            // Prefix match on the My Devices root that MountDevice mounts every other device under.
             return p.Key.StartsWith("/8ddcca43-3362-48cb-b076-bdd604e05722");
         }
 
-        internal static readonly IsUnderSharedRoot Instance = new IsUnderSharedRoot();
+        internal static readonly IsUnderDevicesRoot Instance = new IsUnderDevicesRoot();
     }
 
     internal sealed class SetDevices : FSharpFunc<CoreModel, Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>>
@@ -345,22 +345,22 @@ public static partial class CoreState
 
         public override Unit Invoke(int i, KeyValuePair<Guid, Shared.Device> device)
         {
-            // Each device's shared folder is wrapped with the shared root as its base path.
-            Dependencies.IFileSystem fs2 = Dependencies.createWrapperFS("/8ddcca43-3362-48cb-b076-bdd604e05722", PeerAPI.sharedFS(CoreState.coreClientProxy, new Shared.SharedWithMe(device.Value.Name, device.Key, 31L, device.Value, Shared.EntryMetadata.Folder)));
+            // Each device's shared folder is wrapped with the My Devices root as its base path.
+            Dependencies.IFileSystem deviceFs = Dependencies.createWrapperFS("/8ddcca43-3362-48cb-b076-bdd604e05722", PeerAPI.sharedFS(CoreState.coreClientProxy, new Shared.SharedWithMe(device.Value.Name, device.Key, 31L, device.Value, Shared.EntryMetadata.Folder)));
             // Devices mount under their Guid, so a renamed device keeps the same path.
-            string p2 = "/8ddcca43-3362-48cb-b076-bdd604e05722" + "/" + device.Key.ToString();
+            string devicePath = "/8ddcca43-3362-48cb-b076-bdd604e05722" + "/" + device.Key.ToString();
             // A blank or whitespace name falls back to the first Guid group, e.g.
             // "3f2504e0-4f89-11d3-..." gives "Device 3f2504e0".
             string mountAlias = string.IsNullOrWhiteSpace(device.Value.Name) ? $"Device {device.Key.ToString().Split('-')[0]}" : device.Value.Name;
             // Readable path shown to the user in place of the Guid path.
-            string tmp = $"/My Devices/{mountAlias}";
+            string displayPath = $"/My Devices/{mountAlias}";
 
             // Removes any earlier mount of this device first, so calling again refreshes it.
-            bool ret1 = model.Fs.UnMount(p2);
+            bool ret1 = model.Fs.UnMount(devicePath);
             // The caller's index is the mount priority, so the order of the device sequence
             // decides precedence.
-            bool ret2 = model.Fs.Mount(p2, fs2, null, FSharpOption<int>.Some(i), null);
-            model.Fs.AddMountNormalizedPath(p2, tmp);
+            bool ret2 = model.Fs.Mount(devicePath, deviceFs, null, FSharpOption<int>.Some(i), null);
+            model.Fs.AddMountNormalizedPath(devicePath, displayPath);
 
 
             // Online and with an open data channel gives green. Online otherwise gives blue.
@@ -399,7 +399,7 @@ public static partial class CoreState
 
             // The icon always reflects the device type; only the colour depends on connection
             // state.
-            model.Fs.AddMountIconOverides(p2, new Dependencies.IconOverrides(FSharpOption<Shared.Icon>.Some(Shared.Icon.NewDevice(device.Value.DeviceType)), FSColour()));
+            model.Fs.AddMountIconOverides(devicePath, new Dependencies.IconOverrides(FSharpOption<Shared.Icon>.Some(Shared.Icon.NewDevice(device.Value.DeviceType)), FSColour()));
             return null;
         }
     }
@@ -427,11 +427,11 @@ public static partial class CoreState
         /// </summary>
         public override int Invoke(KeyValuePair<Guid, Shared.Device> a, KeyValuePair<Guid, Shared.Device> b)
         {
-            bool a1 = b.Value.IsOnline;
-            bool a2 = a.Value.IsOnline;
+            bool bOnline = b.Value.IsOnline;
+            bool aOnline = a.Value.IsOnline;
 
             // Returns -1 when a is online and b is not, putting a first.
-            if ((a1 ? 1 : 0) < (a2 ? 1 : 0))
+            if ((bOnline ? 1 : 0) < (aOnline ? 1 : 0))
             {
                 return -1;
             }
@@ -439,19 +439,19 @@ public static partial class CoreState
             {
                 // Returns 1 when only b is online and 0 when both share a state, which leaves ties
                 // to the sort's own handling.
-                return (a1 ? 1 : 0) > (a2 ? 1 : 0) ? 1 : 0;
+                return (bOnline ? 1 : 0) > (aOnline ? 1 : 0) ? 1 : 0;
             }
         }
 
         internal static readonly CompareOnline Instance = new CompareOnline();
     }
 
-    internal sealed partial class rd : FSharpFunc<Unit, FSharpAsync<Unit>>
+    internal sealed partial class MountDevicesBody : FSharpFunc<Unit, FSharpAsync<Unit>>
     {
         public CoreModel model;
         public FSharpMap<Guid, Shared.Device> devices;
 
-        internal rd(CoreModel model, FSharpMap<Guid, Shared.Device> devices)
+        internal MountDevicesBody(CoreModel model, FSharpMap<Guid, Shared.Device> devices)
         {
             this.model = model;
             this.devices = devices;

@@ -10,7 +10,7 @@ namespace WelsaRen
 {
     public static partial class CoreState
     {
-        internal sealed partial class rd : FSharpFunc<Unit, FSharpAsync<Unit>>
+        internal sealed partial class MountDevicesBody : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             /// <summary>
             /// Sorts the filtered devices and hands each one, with its position, to MountDevice built over
@@ -18,11 +18,11 @@ namespace WelsaRen
             /// </summary>
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
-                var indexer = new CoreState.MountDevice(model);
+                var mountDevice = new CoreState.MountDevice(model);
 
-                IEnumerable<KeyValuePair<Guid, Device>> devices2 =
+                IEnumerable<KeyValuePair<Guid, Device>> sortedByName =
                     SeqModule.SortBy<KeyValuePair<Guid, Device>, string>(CoreState.DeviceName.Instance, devices);
-                if (devices2 == null)
+                if (sortedByName == null)
                 {
                     throw new ArgumentNullException("source");
                 }
@@ -30,7 +30,7 @@ namespace WelsaRen
                 // order, and the earlier sort by the DeviceName string key only breaks ties between
                 // entries that CompareOnline ranks equal. Swapping the two sorts would change the listed
                 // order.
-                SeqModule.IterateIndexed<KeyValuePair<Guid, Device>>(indexer, SeqModule.SortWith<KeyValuePair<Guid, Device>>(CoreState.CompareOnline.Instance, devices2));
+                SeqModule.IterateIndexed<KeyValuePair<Guid, Device>>(mountDevice, SeqModule.SortWith<KeyValuePair<Guid, Device>>(CoreState.CompareOnline.Instance, sortedByName));
 
                 // The work above is synchronous, so an empty step finishes the computation.
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
@@ -38,13 +38,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class re : FSharpFunc<Unit, FSharpAsync<Unit>>
+        internal sealed class ContinueWithMountDevices : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<Unit> computation2;
 
             [DebuggerNonUserCode]
-            internal re(FSharpAsync<Unit> computation2)
+            internal ContinueWithMountDevices(FSharpAsync<Unit> computation2)
             {
                 this.computation2 = computation2;
             }
@@ -60,7 +60,7 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rf : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+        internal sealed class BindMountDevices : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<Unit> computation1;
@@ -69,7 +69,7 @@ namespace WelsaRen
             public FSharpFunc<Unit, FSharpAsync<Unit>> part2;
 
             [DebuggerNonUserCode]
-            internal rf(FSharpAsync<Unit> computation1, FSharpFunc<Unit, FSharpAsync<Unit>> part2)
+            internal BindMountDevices(FSharpAsync<Unit> computation1, FSharpFunc<Unit, FSharpAsync<Unit>> part2)
             {
                 this.computation1 = computation1;
                 this.part2 = part2;
@@ -86,13 +86,13 @@ namespace WelsaRen
 
 
         [Serializable]
-        internal sealed class rg : FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<Unit>>
+        internal sealed class MountFoundDevices : FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<Unit>>
         {
             public CoreTypes.CoreModel model;
             public TokenResult loginToken;
 
             [DebuggerNonUserCode]
-            internal rg(CoreTypes.CoreModel model, TokenResult loginToken)
+            internal MountFoundDevices(CoreTypes.CoreModel model, TokenResult loginToken)
             {
                 this.model = model;
                 this.loginToken = loginToken;
@@ -107,7 +107,7 @@ namespace WelsaRen
                 FSharpMap<Guid, Device> userDevices =
                     MapModule.Filter<Guid, Device>(new CoreState.IsOtherDevice(this.loginToken), devices);
 
-                FSharpAsync<Unit> builder_;
+                FSharpAsync<Unit> firstStep;
 
                 if (!userDevices.IsEmpty)
                 {
@@ -115,27 +115,27 @@ namespace WelsaRen
                     // the returned async is started. The same is true of the Dispatch above. Both
                     // branches then yield an empty step, so only the unmount differs.
                     model.Fs.UnMount("/8ddcca43-3362-48cb-b076-bdd604e05722");
-                    builder_ = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                    firstStep = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 else
                 {
-                    builder_ = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                    firstStep = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
 
-                // Delay defers rd, so sorting and indexing happen only after builder_ has
+                // Delay defers MountDevicesBody, so sorting and indexing happen only after firstStep has
                 // completed inside the returned async.
                 FSharpAsync<Unit> delayed =
-                    ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new CoreState.rd(model, userDevices));
-                FSharpFunc<Unit, FSharpAsync<Unit>> continuation = new CoreState.re(delayed);
+                    ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new CoreState.MountDevicesBody(model, userDevices));
+                FSharpFunc<Unit, FSharpAsync<Unit>> continuation = new CoreState.ContinueWithMountDevices(delayed);
 
-                // Runs builder_ and then the delayed listing, in that order.
-                return AsyncPrimitives.MakeAsync<Unit>(new CoreState.rf(builder_, continuation));
+                // Runs firstStep and then the delayed listing, in that order.
+                return AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindMountDevices(firstStep, continuation));
             }
         }
 
 
         [Serializable]
-        internal sealed class rh : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
+        internal sealed class BindDeviceQuery : FSharpFunc<AsyncActivation<Unit>, AsyncReturn>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<FSharpMap<Guid, Device>> computation;
@@ -144,14 +144,14 @@ namespace WelsaRen
             public FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<Unit>> binder;
 
             [DebuggerNonUserCode]
-            internal rh(FSharpAsync<FSharpMap<Guid, Device>> computation, FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<Unit>> binder)
+            internal BindDeviceQuery(FSharpAsync<FSharpMap<Guid, Device>> computation, FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<Unit>> binder)
             {
                 this.computation = computation;
                 this.binder = binder;
             }
 
             /// <summary>
-            /// Runs the device-map computation and passes its result to binder. rg is the binder
+            /// Runs the device-map computation and passes its result to binder. MountFoundDevices is the binder
             /// used for device updates.
             /// </summary>
             public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
@@ -161,10 +161,10 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class ri : FSharpFunc<KeyValuePair<string, Dependencies.MountedFileSystemInfo>, bool>
+        internal sealed class IsUnderSharedWithMeRoot : FSharpFunc<KeyValuePair<string, Dependencies.MountedFileSystemInfo>, bool>
         {
             [DebuggerNonUserCode]
-            internal ri()
+            internal IsUnderSharedWithMeRoot()
             {
             }
 
@@ -175,14 +175,14 @@ namespace WelsaRen
                 return p.Key.StartsWith("/e6a7bfe6-74ce-4d55-9811-1286e53230f3");
             }
 
-            internal static readonly CoreState.ri bvc = new CoreState.ri();
+            internal static readonly CoreState.IsUnderSharedWithMeRoot Instance = new CoreState.IsUnderSharedWithMeRoot();
         }
 
         [Serializable]
-        internal sealed class rj : FSharpFunc<TokenResult, string>
+        internal sealed class SelectToken : FSharpFunc<TokenResult, string>
         {
             [DebuggerNonUserCode]
-            internal rj()
+            internal SelectToken()
             {
             }
 
@@ -191,17 +191,17 @@ namespace WelsaRen
                 return l.Token;
             }
 
-            internal static readonly CoreState.rj bvd = new CoreState.rj();
+            internal static readonly CoreState.SelectToken Instance = new CoreState.SelectToken();
         }
 
         [Serializable]
-        internal sealed class rk : FSharpFunc<AsyncActivation<FSharpMap<Guid, FSharpList<SharedWithMe>>>, AsyncReturn>
+        internal sealed class ReturnUserShares : FSharpFunc<AsyncActivation<FSharpMap<Guid, FSharpList<SharedWithMe>>>, AsyncReturn>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpMap<Guid, FSharpList<SharedWithMe>> value;
 
             [DebuggerNonUserCode]
-            internal rk(FSharpMap<Guid, FSharpList<SharedWithMe>> value)
+            internal ReturnUserShares(FSharpMap<Guid, FSharpList<SharedWithMe>> value)
             {
                 this.value = value;
             }
@@ -216,12 +216,12 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rl : FSharpFunc<FSharpOption<SharedWithMe>, FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>>>
+        internal sealed class MakeUserShares : FSharpFunc<FSharpOption<SharedWithMe>, FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>>>
         {
             public Guid userId;
 
             [DebuggerNonUserCode]
-            internal rl(Guid userId)
+            internal MakeUserShares(Guid userId)
             {
                 this.userId = userId;
             }
@@ -234,12 +234,12 @@ namespace WelsaRen
                     ? MapModule.Empty<Guid, FSharpList<SharedWithMe>>()
                     : MapModule.Empty<Guid, FSharpList<SharedWithMe>>().Add(userId, FSharpList<SharedWithMe>.Cons(sharedWithMe.Value, FSharpList<SharedWithMe>.Empty));
 
-                return AsyncPrimitives.MakeAsync(new CoreState.rk(value));
+                return AsyncPrimitives.MakeAsync(new CoreState.ReturnUserShares(value));
             }
         }
 
         [Serializable]
-        internal sealed class rm : FSharpFunc<AsyncActivation<FSharpMap<Guid, FSharpList<SharedWithMe>>>, AsyncReturn>
+        internal sealed class BindSharedWithMeAnswer : FSharpFunc<AsyncActivation<FSharpMap<Guid, FSharpList<SharedWithMe>>>, AsyncReturn>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpAsync<FSharpOption<SharedWithMe>> computation;
@@ -248,7 +248,7 @@ namespace WelsaRen
             public FSharpFunc<FSharpOption<SharedWithMe>, FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>>> binder;
 
             [DebuggerNonUserCode]
-            internal rm(FSharpAsync<FSharpOption<SharedWithMe>> computation, FSharpFunc<FSharpOption<SharedWithMe>, FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>>> binder)
+            internal BindSharedWithMeAnswer(FSharpAsync<FSharpOption<SharedWithMe>> computation, FSharpFunc<FSharpOption<SharedWithMe>, FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>>> binder)
             {
                 this.computation = computation;
                 this.binder = binder;
@@ -263,13 +263,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rn : FSharpFunc<Unit, FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>>>
+        internal sealed class QueryUserShareBody : FSharpFunc<Unit, FSharpAsync<FSharpMap<Guid, FSharpList<SharedWithMe>>>>
         {
             public CoreTypes.CoreModel model;
             public String path;
 
             [DebuggerNonUserCode]
-            internal rn(CoreTypes.CoreModel model, String path)
+            internal QueryUserShareBody(CoreTypes.CoreModel model, String path)
             {
                 this.model = model;
                 this.path = path;
@@ -289,28 +289,28 @@ namespace WelsaRen
                 Guid userId = Guid.Parse(path.Substring(38, 36));
                 FSharpAsync<FSharpOption<SharedWithMe>> value =
                     CoreTypes.API.IsSharedWithMe.Invoke(new Tuple<FSharpOption<string>, Guid, Guid>(
-                        OptionModule.Map<TokenResult, string>(CoreState.rj.bvd, this.model.Token),
+                        OptionModule.Map<TokenResult, string>(CoreState.SelectToken.Instance, this.model.Token),
                         userId, Guid.Parse(path.Substring(75, 36))));
 
-                return AsyncPrimitives.MakeAsync(new CoreState.rm(value, new CoreState.rl(userId)));
+                return AsyncPrimitives.MakeAsync(new CoreState.BindSharedWithMeAnswer(value, new CoreState.MakeUserShares(userId)));
             }
         }
 
         [Serializable]
-        internal sealed class ro : FSharpFunc<String, String>
+        internal sealed class ShareWrapperPathFormatTail : FSharpFunc<String, String>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, String> clo2;
 
             [DebuggerNonUserCode]
-            internal ro(FSharpFunc<String, String> clo2)
+            internal ShareWrapperPathFormatTail(FSharpFunc<String, String> clo2)
             {
                 this.clo2 = clo2;
             }
 
             /// <summary>
-            /// Applies the second argument to the partial function produced by rp. rq, rs, ru and
-            /// rw pair with rr, rt, rv and rx in the same way.
+            /// Applies the second argument to the partial function produced by ShareWrapperPathFormat. UserSharesPathFormatTail, SharePathFormatTail, UserFolderPathFormatTail and
+            /// ShareDisplayPathFormatTail pair with UserSharesPathFormat, SharePathFormat, UserFolderPathFormat and ShareDisplayPathFormat in the same way.
             /// </summary>
             public override String Invoke(String arg20)
             {
@@ -319,13 +319,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rp : FSharpFunc<String, FSharpFunc<String, String>>
+        internal sealed class ShareWrapperPathFormat : FSharpFunc<String, FSharpFunc<String, String>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, FSharpFunc<String, String>> clo1;
 
             [DebuggerNonUserCode]
-            internal rp(FSharpFunc<String, FSharpFunc<String, String>> clo1)
+            internal ShareWrapperPathFormat(FSharpFunc<String, FSharpFunc<String, String>> clo1)
             {
                 this.clo1 = clo1;
             }
@@ -337,18 +337,18 @@ namespace WelsaRen
             public override FSharpFunc<String, String> Invoke(String arg10)
             {
                 var clo2 = this.clo1.Invoke(arg10);
-                return new CoreState.ro(clo2);
+                return new CoreState.ShareWrapperPathFormatTail(clo2);
             }
         }
 
         [Serializable]
-        internal sealed class rq : FSharpFunc<String, String>
+        internal sealed class UserSharesPathFormatTail : FSharpFunc<String, String>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, String> clo2;
 
             [DebuggerNonUserCode]
-            internal rq(FSharpFunc<String, String> clo2)
+            internal UserSharesPathFormatTail(FSharpFunc<String, String> clo2)
             {
                 this.clo2 = clo2;
             }
@@ -360,13 +360,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rr : FSharpFunc<String, FSharpFunc<String, String>>
+        internal sealed class UserSharesPathFormat : FSharpFunc<String, FSharpFunc<String, String>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, FSharpFunc<String, String>> clo1;
 
             [DebuggerNonUserCode]
-            internal rr(FSharpFunc<String, FSharpFunc<String, String>> clo1)
+            internal UserSharesPathFormat(FSharpFunc<String, FSharpFunc<String, String>> clo1)
             {
                 this.clo1 = clo1;
             }
@@ -374,18 +374,18 @@ namespace WelsaRen
             public override FSharpFunc<String, String> Invoke(String arg10)
             {
                 var clo2 = this.clo1.Invoke(arg10);
-                return new CoreState.rq(clo2);
+                return new CoreState.UserSharesPathFormatTail(clo2);
             }
         }
 
         [Serializable]
-        internal sealed class rs : FSharpFunc<String, String>
+        internal sealed class SharePathFormatTail : FSharpFunc<String, String>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, String> clo2;
 
             [DebuggerNonUserCode]
-            internal rs(FSharpFunc<String, String> clo2)
+            internal SharePathFormatTail(FSharpFunc<String, String> clo2)
             {
                 this.clo2 = clo2;
             }
@@ -397,13 +397,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rt : FSharpFunc<String, FSharpFunc<String, String>>
+        internal sealed class SharePathFormat : FSharpFunc<String, FSharpFunc<String, String>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, FSharpFunc<String, String>> clo1;
 
             [DebuggerNonUserCode]
-            internal rt(FSharpFunc<String, FSharpFunc<String, String>> clo1)
+            internal SharePathFormat(FSharpFunc<String, FSharpFunc<String, String>> clo1)
             {
                 this.clo1 = clo1;
             }
@@ -411,18 +411,18 @@ namespace WelsaRen
             public override FSharpFunc<String, String> Invoke(String arg10)
             {
                 var clo2 = this.clo1.Invoke(arg10);
-                return new CoreState.rs(clo2);
+                return new CoreState.SharePathFormatTail(clo2);
             }
         }
 
         [Serializable]
-        internal sealed class ru : FSharpFunc<String, String>
+        internal sealed class UserFolderPathFormatTail : FSharpFunc<String, String>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, String> clo2;
 
             [DebuggerNonUserCode]
-            internal ru(FSharpFunc<String, String> clo2)
+            internal UserFolderPathFormatTail(FSharpFunc<String, String> clo2)
             {
                 this.clo2 = clo2;
             }
@@ -434,13 +434,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rv : FSharpFunc<String, FSharpFunc<String, String>>
+        internal sealed class UserFolderPathFormat : FSharpFunc<String, FSharpFunc<String, String>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, FSharpFunc<String, String>> clo1;
 
             [DebuggerNonUserCode]
-            internal rv(FSharpFunc<String, FSharpFunc<String, String>> clo1)
+            internal UserFolderPathFormat(FSharpFunc<String, FSharpFunc<String, String>> clo1)
             {
                 this.clo1 = clo1;
             }
@@ -448,18 +448,18 @@ namespace WelsaRen
             public override FSharpFunc<String, String> Invoke(String arg10)
             {
                 var clo2 = this.clo1.Invoke(arg10);
-                return new CoreState.ru(clo2);
+                return new CoreState.UserFolderPathFormatTail(clo2);
             }
         }
 
         [Serializable]
-        internal sealed class rw : FSharpFunc<String, String>
+        internal sealed class ShareDisplayPathFormatTail : FSharpFunc<String, String>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, String> clo2;
 
             [DebuggerNonUserCode]
-            internal rw(FSharpFunc<String, String> clo2)
+            internal ShareDisplayPathFormatTail(FSharpFunc<String, String> clo2)
             {
                 this.clo2 = clo2;
             }
@@ -471,13 +471,13 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rx : FSharpFunc<String, FSharpFunc<String, String>>
+        internal sealed class ShareDisplayPathFormat : FSharpFunc<String, FSharpFunc<String, String>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<String, FSharpFunc<String, String>> clo1;
 
             [DebuggerNonUserCode]
-            internal rx(FSharpFunc<String, FSharpFunc<String, String>> clo1)
+            internal ShareDisplayPathFormat(FSharpFunc<String, FSharpFunc<String, String>> clo1)
             {
                 this.clo1 = clo1;
             }
@@ -485,24 +485,24 @@ namespace WelsaRen
             public override FSharpFunc<String, String> Invoke(String arg10)
             {
                 var clo2 = this.clo1.Invoke(arg10);
-                return new CoreState.rw(clo2);
+                return new CoreState.ShareDisplayPathFormatTail(clo2);
             }
         }
 
         [Serializable]
-        internal sealed class ry : OptimizedClosures.FSharpFunc<int, KeyValuePair<Guid, FSharpList<SharedWithMe>>, Unit>
+        internal sealed class MountUserShares : OptimizedClosures.FSharpFunc<int, KeyValuePair<Guid, FSharpList<SharedWithMe>>, Unit>
         {
             public CoreTypes.CoreModel model;
 
             [DebuggerNonUserCode]
-            internal ry(CoreTypes.CoreModel model)
+            internal MountUserShares(CoreTypes.CoreModel model)
             {
                 this.model = model;
             }
 
             /// <summary>
             /// i is the position of the user entry within the sequence being iterated, and it is
-            /// passed to bsb unchanged for each of its entries.
+            /// passed to mountSharedWithMe unchanged for each of its entries.
             /// </summary>
             public override Unit Invoke(int i, KeyValuePair<Guid, FSharpList<SharedWithMe>> u)
             {
@@ -515,11 +515,11 @@ namespace WelsaRen
                 FSharpList<SharedWithMe> tail = current.TailOrNull;
                 // An F# list's empty node is the only node whose tail is null, so the loop visits
                 // every element, including the last. count is the zero-based position of the entry
-                // passed to bsb.
+                // passed to mountSharedWithMe.
                 while (tail != null)
                 {
                     SharedWithMe shared = current.HeadOrDefault;
-                    CoreState.bsb(model, i, u, deviceName, count, shared);
+                    CoreState.mountSharedWithMe(model, i, u, deviceName, count, shared);
                     count += 1;
                     current = tail;
                     tail = current.TailOrNull;
@@ -529,20 +529,20 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class rz : FSharpFunc<KeyValuePair<Guid, FSharpList<SharedWithMe>>, string>
+        internal sealed class FirstShareName : FSharpFunc<KeyValuePair<Guid, FSharpList<SharedWithMe>>, string>
         {
             [DebuggerNonUserCode]
-            internal rz()
+            internal FirstShareName()
             {
             }
 
             public override string Invoke(KeyValuePair<Guid, FSharpList<SharedWithMe>> u)
             {
-                // Sort key is the Name of the first entry. As with ry, the list must not be empty.
+                // Sort key is the Name of the first entry. As with MountUserShares, the list must not be empty.
                 return u.Value.Head.Name;
             }
 
-            internal static readonly CoreState.rz bve = new CoreState.rz();
+            internal static readonly CoreState.FirstShareName Instance = new CoreState.FirstShareName();
         }
     }
 }

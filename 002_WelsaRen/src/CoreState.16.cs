@@ -21,14 +21,14 @@ namespace WelsaRen
 		/// Delay lets synchronous throws, such as TrimEnd on a null path, reach the error handler
 		/// too.
 		/// </summary>
-		public static FSharpAsync<Unit> checkSavedTokenStorage(Dependencies.VFS vfs, string path, bool refresh) =>
+		public static FSharpAsync<Unit> mountBrowsedPath(Dependencies.VFS vfs, string path, bool refresh) =>
 			DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unitVar =>
 				DefaultAsyncBuilder.TryWith(
-					DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unitVar0 => checkSavedTokenStorage(path, refresh))),
-					FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(edi => btb(edi))
+					DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unitVar0 => mountBrowsedPath(path, refresh))),
+					FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(e => logErrorWithStackTrace(e))
 				)));
 
-		private static FSharpAsync<Unit> checkSavedTokenStorage(string path, bool refresh)
+		private static FSharpAsync<Unit> mountBrowsedPath(string path, bool refresh)
 		{
 			CoreModel model = coreClientProxy.Model;
 
@@ -62,7 +62,7 @@ namespace WelsaRen
 					(
 						String.Equals(path, "/e6a7bfe6-74ce-4d55-9811-1286e53230f3")
 						&&
-						(refresh || TryFind(ri.bvc, mountedFS) == null)
+						(refresh || TryFind(IsUnderSharedWithMeRoot.Instance, mountedFS) == null)
 						&&
 						(model.Token != null)
 					)
@@ -82,15 +82,15 @@ namespace WelsaRen
 					// does not throw.
 					var computation = String.Equals(path, "/e6a7bfe6-74ce-4d55-9811-1286e53230f3")
 						? API.GetSharedWithMe.Invoke(model.Token.Value.Token)
-						: DefaultAsyncBuilder.Delay(new rn(model, path));
+						: DefaultAsyncBuilder.Delay(new QueryUserShareBody(model, path));
 
 					return DefaultAsyncBuilder.Bind(computation, FuncConvert.FromFunc<FSharpMap<Guid, FSharpList<SharedWithMe>>, FSharpAsync<Unit>>(sharedWithMe =>
 					{
-						// Groups are mounted in rz order (name of the first share), and each gets its
+						// Groups are mounted in FirstShareName order (name of the first share), and each gets its
 						// position index.
 						IterateIndexed<KeyValuePair<Guid, FSharpList<SharedWithMe>>>(
-							new ry(model),
-							SortBy(rz.bve, sharedWithMe)
+							new MountUserShares(model),
+							SortBy(FirstShareName.Instance, sharedWithMe)
 						);
 
 						return DefaultAsyncBuilder.Zero();

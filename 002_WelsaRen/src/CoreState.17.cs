@@ -49,8 +49,8 @@ namespace WelsaRen {
 		}
 
 		[Serializable]
-		internal sealed class HandshakeTimeout : FSharpFunc<int, int> {
-			internal HandshakeTimeout() {
+		internal sealed class ApiVersionRetryWait : FSharpFunc<int, int> {
+			internal ApiVersionRetryWait() {
 			}
 			/// <summary>
 			/// The argument is ignored; every call yields 1000 milliseconds.
@@ -58,7 +58,7 @@ namespace WelsaRen {
 			public override int Invoke(int _arg2) {
 				return 1000;
 			}
-			internal static readonly HandshakeTimeout Instance = new HandshakeTimeout();
+			internal static readonly ApiVersionRetryWait Instance = new ApiVersionRetryWait();
 		}
 
 		[Serializable]
@@ -115,16 +115,16 @@ namespace WelsaRen {
 		}
 
 		[Serializable]
-		internal sealed class ApiVersionTimeout : FSharpFunc<int, int> {
-			internal ApiVersionTimeout() {
+		internal sealed class ConnectRetryWait : FSharpFunc<int, int> {
+			internal ConnectRetryWait() {
 			}
 			/// <summary>
-			/// The argument is ignored; the version query always gets 1000 milliseconds.
+			/// The argument is ignored; the server connection always waits 1000 milliseconds.
 			/// </summary>
 			public override int Invoke(int _arg3) {
 				return 1000;
 			}
-			internal static readonly ApiVersionTimeout Instance = new ApiVersionTimeout();
+			internal static readonly ConnectRetryWait Instance = new ConnectRetryWait();
 		}
 
 		[Serializable]
@@ -195,11 +195,11 @@ namespace WelsaRen {
 			internal CmdFailureHandler(CoreTypes.CoreMsg defaultCmd) {
 				this.defaultCmd = defaultCmd;
 			}
-			public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi) {
-				// Any exception from the command is caught and handed to bsd together with the
+			public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e) {
+				// Any exception from the command is caught and handed to cmdWithDefaultOnError together with the
 				// default message, so a failing command still produces a message instead of ending
 				// the async flow with an error.
-				return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.bsd(defaultCmd, edi));
+				return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.cmdWithDefaultOnError(defaultCmd, e));
 			}
 		}
 
@@ -292,10 +292,10 @@ namespace WelsaRen {
 			internal ChildFailureHandler(CoreTypes.CoreMsg defaultCmd) {
 				this.defaultCmd = defaultCmd;
 			}
-			public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi) {
-				// Same fallback as the command wrapper but through bse: an exception in the child
+			public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e) {
+				// Same fallback as the command wrapper but through childCmdOnError: an exception in the child
 				// becomes a message built from the default message and the exception.
-				return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.bse(defaultCmd, edi));
+				return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.childCmdOnError(defaultCmd, e));
 			}
 		}
 

@@ -58,7 +58,7 @@ namespace WelsaRen
                 }));
                 // An exception from any step, ice wait included, goes to HandlePeerConnectionError with the peer instead
                 // of reaching the caller.
-                return builder.TryWith(attempt, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(edi => HandlePeerConnectionError(peer, edi)));
+                return builder.TryWith(attempt, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(e => HandlePeerConnectionError(peer, e)));
             }));
         }
 
@@ -69,7 +69,7 @@ namespace WelsaRen
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
             // Only exceptions raised by computation reach HandleCmdError; a normal result passes through
             // unchanged.
-            return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(edi => HandleCmdError(defaultCmd, edi)));
+            return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>.FromConverter(e => HandleCmdError(defaultCmd, e)));
         }
 
         #endregion Update helpers

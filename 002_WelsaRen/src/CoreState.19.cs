@@ -44,7 +44,7 @@ namespace WelsaRen {
       }));
     }
 
-    public static FSharpAsync<T> hubStartUp<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, FSharpMailboxProcessor<string> inbox) {
+    public static FSharpAsync<T> peerMessageLoop<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, FSharpMailboxProcessor<string> inbox) {
       var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
       return builder.Delay(FSharpFunc<Unit, FSharpAsync<T>>.FromConverter(_ => {
         var messageTask = inbox.Receive(null);
@@ -64,8 +64,8 @@ namespace WelsaRen {
               else
               {
                 var signedMessage = messageResult.ResultValue;
-                var computationResult = Thoth.Json.Net.Encode.Auto.toString(4, signedMessage.Message, null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra), null);
-                var hash = DependenciesImplementation.md5.Hash(computationResult);
+                var messageJson = Thoth.Json.Net.Encode.Auto.toString(4, signedMessage.Message, null, FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra), null);
+                var hash = DependenciesImplementation.md5.Hash(messageJson);
 
                 // Validate PeerSignature
                 var verification = DependenciesImplementation.ed25519.Verify(OptionModule.DefaultValue<byte[]>(null, Shared.Security.FromURIBase64(signedMessage.PeerSignature)), hash, OptionModule.DefaultValue<byte[]>(null, Shared.Security.FromURIBase64(peer.PeerId.Id)));
@@ -80,7 +80,7 @@ namespace WelsaRen {
                   })
                 );
               }
-              return builder.Combine(handled, builder.Delay(FSharpFunc<Unit, FSharpAsync<T>>.FromConverter(__ => hubStartUp<T>(peer, dispatch, inbox))));
+              return builder.Combine(handled, builder.Delay(FSharpFunc<Unit, FSharpAsync<T>>.FromConverter(__ => peerMessageLoop<T>(peer, dispatch, inbox))));
             }
           )
         );

@@ -11,7 +11,7 @@ namespace WelsaRen {
         /// Mounts one share that another user shared with the user, under that user's virtual
         /// folder, and sets the folder's user icon and device-state border.
         /// </summary>
-        internal static void bsb(
+        internal static void mountSharedWithMe(
             CoreTypes.CoreModel model, 
             int i, 
             KeyValuePair<Guid, FSharpList<Shared.SharedWithMe>> u, 
@@ -20,15 +20,15 @@ namespace WelsaRen {
             Shared.SharedWithMe share) {
             Dependencies.IFileSystem sharedFS;
             var fs = PeerAPI.sharedFS(coreClientProxy, share);
-            // Every share of the same user lives under sharesRoot/<user key>, so gap and
+            // Every share of the same user lives under sharesRoot/<user key>, so userPath and
             // wrapperFsRO name the same per-user directory.
             var sharesRoot = "/e6a7bfe6-74ce-4d55-9811-1286e53230f3";
             var wrapperFsRO = $"{sharesRoot}/{u.Key}";
             sharedFS = Dependencies.createWrapperFS(wrapperFsRO, fs);
-            var gap = $"{sharesRoot}/{u.Key}";
-            var spath = $"{gap}/{share.ShareId}";
+            var userPath = $"{sharesRoot}/{u.Key}";
+            var spath = $"{userPath}/{share.ShareId}";
             var folderPath = $"/Shared With Me/{userName}";
-            var applePath = $"{folderPath}/{share.Name}";
+            var displaySharePath = $"{folderPath}/{share.Name}";
             // Unmounting first lets a repeated call replace an earlier mount of the same share
             // rather than stack a second one.
             model.Fs.UnMount(spath);
@@ -38,8 +38,8 @@ namespace WelsaRen {
             model.Fs.Mount(spath, sharedFS, null, FSharpOption<int>.Some(i * 10000 + j), FSharpOption<Shared.EntryMetadata>.Some(share.Metadata));
             // Normalized paths map the internal paths to the visible "/Shared With
             // Me/<user>/<share>" names.
-            model.Fs.AddMountNormalizedPath(gap, folderPath);
-            model.Fs.AddMountNormalizedPath(spath, applePath);
+            model.Fs.AddMountNormalizedPath(userPath, folderPath);
+            model.Fs.AddMountNormalizedPath(spath, displaySharePath);
             FSharpOption<string> borderColor;
             if (share.Device.IsOnline) {
                 bool directOpen = false;
@@ -62,7 +62,7 @@ namespace WelsaRen {
                 // Offline devices get no border colour.
                 borderColor = null;
             }
-            model.Fs.AddMountIconOverides(gap, new Dependencies.IconOverrides(
+            model.Fs.AddMountIconOverides(userPath, new Dependencies.IconOverrides(
                 FSharpOption<Shared.Icon>.Some(Shared.Icon.User),
                 borderColor));
         }
@@ -71,19 +71,19 @@ namespace WelsaRen {
         /// Logs and prints the error, then still completes with defaultCmd so the message loop goes
         /// on.
         /// </summary>
-        internal static FSharpAsync<CoreTypes.CoreMsg> bsd(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> cmdWithDefaultOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(Shared.EventType.NewError(e.Message, e.StackTrace));
-            var gddd5 = new PrintfFormat<FSharpFunc<String, Unit>, TextWriter, Unit, Unit, String>("Error: %s");
-            TextWriter format = Console.Out;
-            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(format, gddd5).Invoke(e.Message);
+            var errorFormat = new PrintfFormat<FSharpFunc<String, Unit>, TextWriter, Unit, Unit, String>("Error: %s");
+            TextWriter output = Console.Out;
+            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(output, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(defaultCmd);
         }
 
-        internal static FSharpAsync<CoreTypes.CoreMsg> bse(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> childCmdOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(Shared.EventType.NewError(e.Message, e.StackTrace));
-            var gddd6 = new PrintfFormat<FSharpFunc<String, Unit>, TextWriter, Unit, Unit, String>("Error: %s");
-            TextWriter format = Console.Out;
-            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(format, gddd6).Invoke(e.Message);
+            var errorFormat = new PrintfFormat<FSharpFunc<String, Unit>, TextWriter, Unit, Unit, String>("Error: %s");
+            TextWriter output = Console.Out;
+            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(output, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(defaultCmd);
         }
     }

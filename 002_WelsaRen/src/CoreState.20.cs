@@ -56,10 +56,10 @@ namespace WelsaRen
 
         /// <summary>
         /// Wires a new peer's connection to the update loop (channel messages through the signed
-        /// message loop hubStartUp, channel open bsl, connection state bsm, ICE candidates, channels the
+        /// message loop peerMessageLoop, channel open reportDataChannelOpened, connection state reportConnectionStateChanged, ICE candidates, channels the
         /// other side opens), adds the peer to the model and, on the side that opened the channel,
         /// sends the offer. A reused peer, whose channel is open, is wired already and only added.
-        /// A failure ends the peer through bsn.
+        /// A failure ends the peer through initiatePeerOnError.
         /// </summary>
         internal static FSharpAsync<CoreTypes.CoreMsg> connectPeer(CoreTypes.CoreModel model, Client.PeerId peerId, CoreTypes.Peer peer)
         {
@@ -71,13 +71,13 @@ namespace WelsaRen
                         if (peer.DataChannel != null && peer.DataChannel.Value.ReadyState.IsOpen)
                             return asyncBuilder.Return(addPeer);
                         FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch = CoreState.dispatch;
-                        FSharpMailboxProcessor<string> inbox = FSharpMailboxProcessor<string>.Start(toFSharpFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>(box => hubStartUp<Unit>(peer, dispatch, box)), null);
+                        FSharpMailboxProcessor<string> inbox = FSharpMailboxProcessor<string>.Start(toFSharpFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>(box => peerMessageLoop<Unit>(peer, dispatch, box)), null);
                         Action<WebRTC.RTCDataChannelBase> setupChannel = dc =>
                         {
-                            dc.OnOpen = bsl<Unit>(peer, dispatch);
+                            dc.OnOpen = reportDataChannelOpened<Unit>(peer, dispatch);
                             WebRTC.AttachMessageHandler(dc, toFSharpFunc<object, Unit>(message => { if (message is string text) inbox.Post(text); return null; }), null);
                         };
-                        peer.Connection.OnConnectionStateChange = bsm<Unit>(peer, dispatch);
+                        peer.Connection.OnConnectionStateChange = reportConnectionStateChanged<Unit>(peer, dispatch);
                         // The other side reads candidate, sdpMid and sdpMLineIndex from a JSON object.
                         peer.Connection.OnIceCandidate = toFSharpFunc<WebRTC.RTCPeerConnectionIceEvent, Unit>(ice =>
                         {
@@ -118,7 +118,7 @@ namespace WelsaRen
                             asyncBuilder.Bind(peer.Connection.SetLocalDescription(offer), toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(___ =>
                                 asyncBuilder.Return(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewSendDescription(peer.PeerId, offer)))))));
                     })),
-                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => bsn(peer, e)))));
+                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => initiatePeerOnError(peer, e)))));
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// Wraps a command so any exception becomes onCmdError's result built from defaultCmd, and
+        /// Wraps a command so any exception becomes safeCmdOnError's result built from defaultCmd, and
         /// the caller always gets a message back.
         /// </summary>
         internal static FSharpAsync<CoreTypes.CoreMsg> safeCmd(FSharpAsync<CoreTypes.CoreMsg> cmd, CoreTypes.CoreMsg defaultCmd)
@@ -148,7 +148,7 @@ namespace WelsaRen
             return asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(_ =>
                 asyncBuilder.TryWith(
                     asyncBuilder.Delay(toFSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>(__ => cmd)),
-                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => bsw(defaultCmd, e)))));
+                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => safeCmdOnError(defaultCmd, e)))));
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace WelsaRen
                         asyncBuilder.Bind(
                             FSharpAsync.StartChild(runner, FSharpOption<int>.Some(DEFAULT_TIMEOUT)),
                             toFSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>>(child => child)))),
-                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => bsx(defaultCmd, e)))));
+                    toFSharpFunc<Exception, FSharpAsync<CoreTypes.CoreMsg>>(e => runWithTimeoutOnError(defaultCmd, e)))));
         }
 
         /// <summary>

@@ -104,18 +104,18 @@ namespace WelsaRen
         /// <summary>
         /// Any exception raised while aCmd runs is swallowed and defaultCmd is returned instead.
         /// </summary>
-        public static FSharpAsync<CoreMsg> QuitApplicationWithMessage(CoreMsg defaultCmd, FSharpAsync<CoreMsg> aCmd)
+        public static FSharpAsync<CoreMsg> runOrReturnDefault(CoreMsg defaultCmd, FSharpAsync<CoreMsg> aCmd)
         {
             return Async.Delay(Fun<Unit, FSharpAsync<CoreMsg>>(_ =>
                 Async.TryWith(
                     Async.Delay(Fun<Unit, FSharpAsync<CoreMsg>>(__ => aCmd)),
-                    Fun<Exception, FSharpAsync<CoreMsg>>(edi => ErrorAsync(defaultCmd, edi)))));
+                    Fun<Exception, FSharpAsync<CoreMsg>>(e => returnDefaultIgnoringError(defaultCmd, e)))));
         }
 
         /// <summary>
         /// The exception is ignored; this always yields defaultCmd.
         /// </summary>
-        public static FSharpAsync<CoreMsg> ErrorAsync(CoreMsg defaultCmd, Exception edi)
+        public static FSharpAsync<CoreMsg> returnDefaultIgnoringError(CoreMsg defaultCmd, Exception e)
         {
             return Async.Return(defaultCmd);
         }

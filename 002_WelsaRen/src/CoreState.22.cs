@@ -106,9 +106,9 @@ namespace WelsaRen
             /// <summary>
             /// Always returns Some, so every exception is caught; none is rethrown to the caller.
             /// </summary>
-            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
             {
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(defaultCmdOnError2(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(defaultCmdOnError2(defaultCmd, e));
             }
         }
 
@@ -200,9 +200,9 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class AddNewPeerFolder : FSharpFunc<Tuple<CoreModel, CoreCmd>, FSharpFunc<Tuple<FSharpSet<Guid>, PeerId>, Tuple<CoreModel, CoreCmd>>>
+        internal sealed class AddNewPeerFoldStep : FSharpFunc<Tuple<CoreModel, CoreCmd>, FSharpFunc<Tuple<FSharpSet<Guid>, PeerId>, Tuple<CoreModel, CoreCmd>>>
         {
-            internal AddNewPeerFolder()
+            internal AddNewPeerFoldStep()
             {
             }
 
@@ -218,7 +218,7 @@ namespace WelsaRen
                 return new AddNewPeer(model, cmd);
             }
 
-            internal static readonly AddNewPeerFolder Instance = new AddNewPeerFolder();
+            internal static readonly AddNewPeerFoldStep Instance = new AddNewPeerFoldStep();
         }
 
         [Serializable]

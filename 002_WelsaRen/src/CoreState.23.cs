@@ -273,7 +273,7 @@ namespace WelsaRen
 
 
         /// <summary>
-        /// This wraps the caught exception for bss together with the default message.
+        /// This wraps the caught exception for coreCmdOnError together with the default message.
         /// </summary>
         [System.Serializable]
         internal sealed class CoreCmdErrorHandler : FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>>
@@ -286,9 +286,9 @@ namespace WelsaRen
                 this.defaultCmd = defaultCmd;
             }
 
-            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
             {
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.bss(this.defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.coreCmdOnError(this.defaultCmd, e));
             }
         }
 
@@ -309,7 +309,7 @@ namespace WelsaRen
             public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
             {
                 // The handler always returns Some, so every exception from the command is handled
-                // by bss with the default message and never propagates.
+                // by coreCmdOnError with the default message and never propagates.
                 return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, new CoreState.CoreCmdErrorHandler(this.defaultCmd));
             }
         }
@@ -411,7 +411,7 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// This wraps any exception, a timeout included, for bst along with the default
+        /// This wraps any exception, a timeout included, for timedCmdOnError along with the default
         /// message.
         /// </summary>
         [System.Serializable]
@@ -425,9 +425,9 @@ namespace WelsaRen
                 this.defaultCmd = defaultCmd;
             }
 
-            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(System.Exception edi)
+            public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(System.Exception e)
             {
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.bst(this.defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.timedCmdOnError(this.defaultCmd, e));
             }
         }
 
@@ -451,7 +451,7 @@ namespace WelsaRen
             public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
             {
                 // The handler always returns Some, so it never declines an exception. Every
-                // failure, including a timeout, is routed to bst with the default
+                // failure, including a timeout, is routed to timedCmdOnError with the default
                 // message.
                 return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, new CoreState.TimedCmdErrorHandler(this.defaultCmd));
             }

@@ -21,7 +21,7 @@ namespace WelsaRen {
             public override FSharpAsync<Unit> Invoke(Unit _arg8) {
                 long totalBytes = bytesWritten + (bytes.Length - 8);
                 totalBytesRead.contents = totalBytesRead.contents + (bytes.Length - 8);
-                return CoreState.btc(dataChannel, writeFileStream, inbox, totalBytesRead, totalBytes, flushAt);
+                return CoreState.receiveLoop(dataChannel, writeFileStream, inbox, totalBytesRead, totalBytes, flushAt);
             }
         }
 
@@ -66,7 +66,7 @@ namespace WelsaRen {
                         ((long)bytes[6] << 48) |
                         ((long)bytes[7] << 56);
                 if (bytes.Length == 8) {
-                    return CoreState.btc(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, fileOffset);
+                    return CoreState.receiveLoop(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, fileOffset);
                 }
                 writeFileStream.Position = fileOffset;
                 FSharpAsync<Unit> writeAsync = writeFileStream.WriteAsync(bytes, 8, bytes.Length - 8);
@@ -109,7 +109,7 @@ namespace WelsaRen {
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
                 if (bytesWritten >= flushAt) {
                     FSharpAsync<Unit> flushAsync = writeFileStream.FlushAsync();
-                    FSharpFunc<Unit, FSharpAsync<Unit>> afterFlush = new CoreState.FlushBody(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt);
+                    FSharpFunc<Unit, FSharpAsync<Unit>> afterFlush = new CoreState.SendFlushAck(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt);
                     return AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(flushAsync, afterFlush));
                 }
                 FSharpAsync<byte[]> receive = inbox.Receive(null);
@@ -148,7 +148,7 @@ namespace WelsaRen {
             }
 
             public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception error) {
-                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.btb(error));
+                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.logErrorWithStackTrace(error));
             }
 
             internal static readonly ReceiveErrorHandler Instance = new ReceiveErrorHandler();
@@ -203,7 +203,7 @@ namespace WelsaRen {
             }
 
             public override FSharpAsync<Unit> Invoke(Unit _arg10) {
-                return CoreState.btc(dataChannel, writeFileStream, inbox, totalBytesRead, 0L, long.MaxValue);
+                return CoreState.receiveLoop(dataChannel, writeFileStream, inbox, totalBytesRead, 0L, long.MaxValue);
             }
         }
 
@@ -286,15 +286,15 @@ namespace WelsaRen {
 
         internal sealed class CountSentBytes : FSharpFunc<Unit, FSharpAsync<Unit>> {
             public FSharpRef<long> totalBytesRead;
-            public byte[] tBuf;
+            public byte[] packet;
 
-            internal CountSentBytes(FSharpRef<long> totalBytesRead, byte[] tBuf) {
+            internal CountSentBytes(FSharpRef<long> totalBytesRead, byte[] packet) {
                 this.totalBytesRead = totalBytesRead;
-                this.tBuf = tBuf;
+                this.packet = packet;
             }
 
             public override FSharpAsync<Unit> Invoke(Unit _arg16) {
-                totalBytesRead.contents = totalBytesRead.contents + (tBuf.Length - 8);
+                totalBytesRead.contents = totalBytesRead.contents + (packet.Length - 8);
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
             }
         }
@@ -316,16 +316,16 @@ namespace WelsaRen {
         internal sealed partial class SendChunk : FSharpFunc<Unit, FSharpAsync<Unit>> {
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
             public FSharpRef<long> totalBytesRead;
-            public byte[] tBuf;
+            public byte[] packet;
 
-            internal SendChunk(FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpRef<long> totalBytesRead, byte[] tBuf) {
+            internal SendChunk(FSharpFunc<byte[], FSharpAsync<Unit>> send, FSharpRef<long> totalBytesRead, byte[] packet) {
                 this.send = send;
                 this.totalBytesRead = totalBytesRead;
-                this.tBuf = tBuf;
+                this.packet = packet;
             }
 
             public override FSharpAsync<Unit> Invoke(Unit unitVar) {
-                return AsyncPrimitives.MakeAsync<Unit>(new BindSendStep(send.Invoke(tBuf), new CountSentBytes(totalBytesRead, tBuf)));
+                return AsyncPrimitives.MakeAsync<Unit>(new BindSendStep(send.Invoke(packet), new CountSentBytes(totalBytesRead, packet)));
             }
         }
     }

@@ -30,7 +30,7 @@ namespace WelsaRen
 
         /// <summary>
         /// Final stage of one transfer. It wires incoming channel messages to the processors, then
-        /// waits for the channel to close before running newStreamStarted.
+        /// waits for the channel to close before running logStreamTotals.
         /// </summary>
         [Serializable]
         internal sealed class ReadProcessorBody : FSharpFunc<FSharpMailboxProcessor<string>, FSharpAsync<Unit>>
@@ -65,10 +65,10 @@ namespace WelsaRen
                 // message can reach a processor that is not yet running. handleMessages is given both
                 // processors.
                 dataChannel.OnMessage = handleMessages(writeProcessor, readProcessor);
-                FSharpFunc<Unit, FSharpAsync<Unit>> b = FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => newStreamStarted(transferRequest, requestId, peer, totalBytesRead, totalBytesWritten, startTime));
-                // newStreamStarted runs only after waitForClose completes, and still inside every Using scope,
+                FSharpFunc<Unit, FSharpAsync<Unit>> next = FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => logStreamTotals(transferRequest, requestId, peer, totalBytesRead, totalBytesWritten, startTime));
+                // logStreamTotals runs only after waitForClose completes, and still inside every Using scope,
                 // so both streams and both mailbox processors stay open until it finishes.
-                return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new WaitForCloseStep(waitForClose, b));
+                return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new WaitForCloseStep(waitForClose, next));
             }
         }
 
@@ -219,11 +219,11 @@ namespace WelsaRen
                 // Bit 1 of permissions decides whether path is opened again for this stream.
                 // Without it, the stream comes from EmptyStream, and the chain continues with that
                 // result.
-                FSharpAsync<IStream> a = (permissions & 1L) == 1L ? model.Fs.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
+                FSharpAsync<IStream> openStream = (permissions & 1L) == 1L ? model.Fs.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
                 // The same counters and start time are passed down unchanged, so both directions
                 // report against one shared set of totals.
-                FSharpFunc<IStream, FSharpAsync<Unit>> b = new UsingReadStream(dataChannel, transferRequest, send, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor);
-                return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new OpenReadStreamStep(a, b));
+                FSharpFunc<IStream, FSharpAsync<Unit>> next = new UsingReadStream(dataChannel, transferRequest, send, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor);
+                return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new OpenReadStreamStep(openStream, next));
             }
         }
 
@@ -380,7 +380,7 @@ namespace WelsaRen
                 if (fExists)
                 {
                     // The counters start at zero for each request. They are FSharpRef cells, so
-                    // the processors and the final newStreamStarted step all share the same running totals.
+                    // the processors and the final logStreamTotals step all share the same running totals.
                     FSharpRef<long> totalBytesWritten = new FSharpRef<long>(0);
                     FSharpRef<long> totalBytesRead = new FSharpRef<long>(0);
                     // Taken once the file is known to exist and before either open, so any
@@ -390,11 +390,11 @@ namespace WelsaRen
                     // Bit 2 of permissions decides whether path is opened for this stream. Without
                     // it, the stream comes from EmptyStream. This check is separate from the bit 1
                     // check in WriteProcessorBody, so each stream is gated on its own bit.
-                    FSharpAsync<IStream> a = (permissions & 2L) == 2L ? model.Fs.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
+                    FSharpAsync<IStream> openStream = (permissions & 2L) == 2L ? model.Fs.OpenFile(path) : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<IStream>(EmptyStream.Instance);
                     // The cells are handed to every later stage by reference. Replacing a cell
                     // instead of updating it would split the totals between stages.
-                    FSharpFunc<IStream, FSharpAsync<Unit>> b = new UsingWriteStream(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime);
-                    return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new OpenWriteStreamStep(a, b));
+                    FSharpFunc<IStream, FSharpAsync<Unit>> next = new UsingWriteStream(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime);
+                    return global::Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Unit>(new OpenWriteStreamStep(openStream, next));
                 }
                 // A missing file ends the request here. No stream is opened, no processor is
                 // started, no OnMessage handler is installed, and nothing goes through send.

@@ -21,25 +21,25 @@ namespace WelsaRen
                 PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, Unit>>(Console.Out, printfFormat).Invoke(transferRequest.Path);
                 // Each request gets a fresh id, so two requests for the same path are still told
                 // apart.
-                Guid fileId = Guid.NewGuid();
+                Guid requestId = Guid.NewGuid();
                 // A peer id that is not in the model's peer table throws here and takes the same
                 // error path as a failed mapping.
                 CoreTypes.Peer peer = model.Peers[peerId.Id];
                 // .Value on a None result throws here; the exception reaches the TryWith in
-                // TryTransfer and goes to btb, so an unmapped path ends the request
+                // TryTransfer and goes to logErrorWithStackTrace, so an unmapped path ends the request
                 // without sending.
                 Tuple<Guid, long, string> route = PeerAPI.pathMapper(peer, model, transferRequest.Path).Value;
-                long routeFlags = route.Item2;
+                long permissions = route.Item2;
                 string realPath = route.Item3;
                 // The send goes ahead only when bit 1 or bit 2 of the route flags is set. For
                 // example, 3 or 2 passes and 4 or 0 does not. Any other route finishes at once
                 // with nothing sent and no reply on the channel.
-                if ((routeFlags & 1L) == 1L || (routeFlags & 2L) == 2L)
+                if ((permissions & 1L) == 1L || (permissions & 2L) == 2L)
                 {
                     // The existence check runs before any data is sent. FileExistsHandler receives
                     // its result and decides what to send from it.
                     FSharpAsync<bool> fileExists = model.Fs.FileExists(realPath);
-                    FSharpFunc<bool, FSharpAsync<Unit>> sendFile = new FileExistsHandler(dataChannel, model, transferRequest, send, waitForClose, fileId, peer, routeFlags, realPath);
+                    FSharpFunc<bool, FSharpAsync<Unit>> sendFile = new FileExistsHandler(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, realPath);
                     return AsyncPrimitives.MakeAsync<Unit>(new FileExistsStep(fileExists, sendFile));
                 }
                 // The route flags do not permit sending, so this completes with unit and the
@@ -160,9 +160,9 @@ namespace WelsaRen
             {
             }
 
-            public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception e)
             {
-                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.btb(edi));
+                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.logErrorWithStackTrace(e));
             }
 
             /// <summary>
@@ -184,7 +184,7 @@ namespace WelsaRen
             public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
             {
                 // The handler always returns Some, so every exception from the whole chain is
-                // taken over by btb and none is rethrown to the caller. This covers
+                // taken over by logErrorWithStackTrace and none is rethrown to the caller. This covers
                 // the thread switch, the peer lookup, the path mapping and the send.
                 return AsyncPrimitives.TryWith<Unit>(ctxt, computation, HandleTransferError.Instance);
             }
@@ -371,12 +371,12 @@ namespace WelsaRen
                 this.model = model;
             }
 
-            public override FSharpOption<FSharpAsync<FSharpMap<Guid, Device>>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<FSharpMap<Guid, Device>>> Invoke(Exception e)
             {
                 // This handler also always returns Some. Any failure from the device fetch is
                 // replaced by the map that devicesOnError produces, and the exception is never
                 // rethrown.
-                return FSharpOption<FSharpAsync<FSharpMap<Guid, Device>>>.Some(CoreState.devicesOnError(model, edi));
+                return FSharpOption<FSharpAsync<FSharpMap<Guid, Device>>>.Some(CoreState.devicesOnError(model, e));
             }
         }
 

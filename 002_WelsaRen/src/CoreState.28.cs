@@ -58,12 +58,12 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class RegisterThisDevice : FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class MountThisDevice : FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<CoreTypes.CoreMsg>>
         {
             public TokenResult token;
             public CoreTypes.CoreModel model;
 
-            internal RegisterThisDevice(TokenResult token, CoreTypes.CoreModel model)
+            internal MountThisDevice(TokenResult token, CoreTypes.CoreModel model)
             {
                 this.token = token;
                 this.model = model;
@@ -149,8 +149,8 @@ namespace WelsaRen
                 // registration fails afterwards, onFail is also reached through TryLogin.
                 onSuccess.Invoke(token.Token);
                 FSharpAsync<FSharpMap<Guid, Device>> loadDevices = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<FSharpMap<Guid, Device>>(new GetDevicesForUser(token, model));
-                FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<CoreTypes.CoreMsg>> register = new RegisterThisDevice(token, model);
-                // Device loading and RegisterThisDevice are chained, so an exception from either
+                FSharpFunc<FSharpMap<Guid, Device>, FSharpAsync<CoreTypes.CoreMsg>> register = new MountThisDevice(token, model);
+                // Device loading and MountThisDevice are chained, so an exception from either
                 // ends up in the same handler.
                 return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new BindDevices(loadDevices, register));
             }
@@ -161,9 +161,9 @@ namespace WelsaRen
         /// commands.
         /// </summary>
         [Serializable]
-        internal sealed class ClearAuthSent : FSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>>
+        internal sealed class ResetLoginPending : FSharpFunc<CoreTypes.CoreModel, Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>>
         {
-            internal ClearAuthSent()
+            internal ResetLoginPending()
             {
             }
 
@@ -177,7 +177,7 @@ namespace WelsaRen
             /// <summary>
             /// The instance is stateless, so a single shared one is reused.
             /// </summary>
-            internal static readonly ClearAuthSent Instance = new ClearAuthSent();
+            internal static readonly ResetLoginPending Instance = new ResetLoginPending();
         }
 
         [Serializable]
@@ -210,9 +210,9 @@ namespace WelsaRen
                 this.onFail = onFail;
             }
 
-            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e)
             {
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(loginTokenOnError(onFail, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(loginTokenOnError(onFail, e));
             }
         }
 
@@ -410,9 +410,9 @@ namespace WelsaRen
                 this.defaultCmd = defaultCmd;
             }
 
-            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e)
             {
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(defaultCmdOnError1(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(defaultCmdOnError1(defaultCmd, e));
             }
         }
     }

@@ -83,8 +83,8 @@ namespace WelsaRen
                 FSharpAsync<FSharpAsync<CoreTypes.CoreMsg>> child = FSharpAsync.StartChild<CoreTypes.CoreMsg>(runner, FSharpOption<int>.Some(100000));
                 // The identity binder turns the started child handle into the awaited result,
                 // flattening Async<Async<CoreMsg>> to Async<CoreMsg>.
-                FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> await = AwaitChild.Instance;
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new BindChild(child, await));
+                FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> awaitChild = AwaitChild.Instance;
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new BindChild(child, awaitChild));
             }
         }
 
@@ -99,11 +99,11 @@ namespace WelsaRen
                 this.defaultCmd = defaultCmd;
             }
 
-            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e)
             {
                 // Returning Some marks the exception as handled; defaultCmdOnError2 builds the
                 // async that yields the fallback message for this exception.
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.defaultCmdOnError2(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.defaultCmdOnError2(defaultCmd, e));
             }
         }
 

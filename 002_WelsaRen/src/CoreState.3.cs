@@ -95,7 +95,7 @@ namespace WelsaRen
                 mountedPaths,
                 MapModule.OfArray(MapModule.ToArray(mountedPaths).Select(tup => new Tuple<string, Guid>(tup.Item2, tup.Item1)).ToArray()),
                 MapModule.Empty<Guid, Device>(),
-                new VFS("AlbeVex", FuncConvert.FromFunc<VFS, string, bool, FSharpAsync<Unit>>(checkSavedTokenStorage)),
+                new VFS("AlbeVex", FuncConvert.FromFunc<VFS, string, bool, FSharpAsync<Unit>>(mountBrowsedPath)),
                 false,
                 FSharpOption<bool>.None,
                 MapModule.Empty<string, FSharpList<ClientBridgeMsg>>(),
@@ -116,14 +116,14 @@ namespace WelsaRen
             Console.Out.WriteLine("Server: {0}", Config.server);
 
 
-            var api = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ConnectToServerBody(dependencies, privateKey));
+            var connectToServer = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ConnectToServerBody(dependencies, privateKey));
 
 
             var startupCmd = FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(SetDispatch.Instance, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
             // A retry count of -1 is passed to both fetches, with Restart as the fallback message
             // when they give up.
-            var getDevicesCmd = waitAndRetry(-1, HandshakeTimeout.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(QueryApiVersion.Instance));
-            var getPeersCmd = waitAndRetry(-1, ApiVersionTimeout.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, api);
+            var checkApiVersionCmd = waitAndRetry(-1, ApiVersionRetryWait.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(QueryApiVersion.Instance));
+            var connectToServerCmd = waitAndRetry(-1, ConnectRetryWait.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, connectToServer);
             var eternalCmds = registerHubCmd;
 
             var handlePingsMsg = CoreMsg.HandlePings;
@@ -131,7 +131,7 @@ namespace WelsaRen
             var handlePingsWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CmdWithDefault(handlePingsMsg, pingsWork));
             var handlePings = global::Elmish.Cmd.OfAsyncWith.result(startAsync, AsyncPrimitives.MakeAsync<CoreMsg>(new ChildTryWith(handlePingsMsg, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunAsChild(handlePingsWork)))));
 
-            var cmds = ListModule.OfArray(new[] { startupCmd, getDevicesCmd, getPeersCmd, eternalCmds, handlePings });
+            var cmds = ListModule.OfArray(new[] { startupCmd, checkApiVersionCmd, connectToServerCmd, eternalCmds, handlePings });
             var cmd = global::Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>, CoreMsg>(cmds);
             return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(m, cmd);
         }

@@ -59,8 +59,8 @@ namespace WelsaRen {
       }
 
       public override Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> Invoke(CoreTypes.CoreModel model) {
-        // CoreModel is built positionally. Every field is copied except the one after
-        // searchFileMode, which is set to false, and no commands are returned. Adding or
+        // CoreModel is built positionally. Every field is copied except LoginPending,
+        // which is set to false, and no commands are returned. Adding or
         // reordering a CoreModel field means updating this argument list.
         return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, false, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
       }
@@ -269,7 +269,7 @@ namespace WelsaRen {
       }
 
       public override Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> Invoke(CoreTypes.CoreModel model) {
-        // Same positional copy as ResetLoadingAfterLoginError: only the field after searchFileMode
+        // Same positional copy as ResetLoadingAfterLoginError: only LoginPending
         // becomes false, with no commands. Keep both in step with CoreModel.
         return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, false, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
       }

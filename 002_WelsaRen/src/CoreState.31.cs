@@ -72,11 +72,11 @@ public static partial class CoreState {
 	    this.loginModel = loginModel;
 	  }
 
-	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
+	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
 	  {
 	    // Always returns Some, so every exception from the retry is handled by retryLoginAfterDelay and none is
 	    // passed on to the caller.
-	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.retryLoginAfterDelay(this.onSuccess, this.onFail, this.loginModel, edi));
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.retryLoginAfterDelay(this.onSuccess, this.onFail, this.loginModel, e));
 	  }
 	}
 
@@ -121,11 +121,11 @@ public static partial class CoreState {
 	    this.loginModel = loginModel;
 	  }
 
-	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
+	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
 	  {
 	    // Always returns Some, so every exception from the sign-in body is turned into a message
 	    // by retryLoginOnError and none propagates.
-	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.retryLoginOnError(this.onSuccess, this.onFail, this.loginModel, edi));
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.retryLoginOnError(this.onSuccess, this.onFail, this.loginModel, e));
 	  }
 	}
 	/// <summary>
@@ -242,11 +242,11 @@ public static partial class CoreState {
 	    this.defaultCmd = defaultCmd;
 	  }
 
-	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
+	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
 	  {
 	    // Always returns Some, so any exception from the wrapped sign-in is handled by defaultCmdOnError3 with
 	    // the default message.
-	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.defaultCmdOnError3(this.defaultCmd, edi));
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.defaultCmdOnError3(this.defaultCmd, e));
 	  }
 	}
 	[Serializable]
@@ -343,7 +343,7 @@ public static partial class CoreState {
 	    this.defaultCmd = defaultCmd;
 	  }
 
-	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception edi)
+	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
 	  {
 	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.ReturnDefaultCmdOnTimeout(this.defaultCmd)));
 	  }

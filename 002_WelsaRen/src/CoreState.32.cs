@@ -68,7 +68,7 @@ namespace WelsaRen
                 return builder.Bind(runner, FSharpFunc<Unit, FSharpAsync<CoreMsg>>.FromConverter(binder));
             }));
         }
-        public static  FSharpAsync<CoreMsg> afterDelay(CoreMsg somecommand, Unit unitVal)
+        public static  FSharpAsync<CoreMsg> afterDelay(CoreMsg defaultCmd, Unit unitVal)
         {
             var computation = runAfter(unitVal);
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
@@ -76,11 +76,11 @@ namespace WelsaRen
             // HandlePings.
             return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e => 
             {
-                return defaultCmdOnError5(somecommand, e);
+                return defaultCmdOnError5(defaultCmd, e);
             }));
     
         }
-        public static FSharpAsync<CoreMsg> sendMsgTo_(CoreMsg defaultCmd, CoreModel model)
+        public static FSharpAsync<CoreMsg> tryReturnDefaultCmd(CoreMsg defaultCmd, CoreModel model)
         {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
             // Return cannot throw, so the handler only guards the wrapping; the result is

@@ -12,7 +12,7 @@ namespace WelsaRen
         /// event, prints it and dispatches PeerDisconnected for the peer, since the flow runs outside
         /// the update and can only report through dispatch.
         /// </summary>
-        internal static FSharpAsync<Unit> bsi(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, Exception e)
+        internal static FSharpAsync<Unit> remoteDescriptionOnError(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, Exception e)
         {
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error setting remote description: %s");
@@ -26,7 +26,7 @@ namespace WelsaRen
         /// ReceivedDescription case: the cast on the next line yields null for any other case, and
         /// reading Item1 would then throw.
         /// </summary>
-        internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bsj(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model, Unit unitVar)
+        internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> handleReceivedDescription(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model, Unit unitVar)
         {
             var received = msg as Shared.BridgeMessages.ClientBridgeMsg.ReceivedDescription;
             var peerId = received.Item1;
@@ -90,23 +90,23 @@ namespace WelsaRen
             return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(model_1, cmd);
         }
 
-        internal static FSharpAsync<T> bsk<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, FSharpMailboxProcessor<string> inbox, Unit unitVar0)
+        internal static FSharpAsync<T> peerMessageLoopBody<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, FSharpMailboxProcessor<string> inbox, Unit unitVar0)
         {
-            return hubStartUp<T>(peer, dispatch, inbox);
+            return peerMessageLoop<T>(peer, dispatch, inbox);
         }
 
-        internal static FSharpFunc<T, Unit> bsl<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
+        internal static FSharpFunc<T, Unit> reportDataChannelOpened<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
         {
             return new ReportDataChannelOpened<T>(peer, dispatch);
         }
 
-        internal static FSharpFunc<T, Unit> bsm<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
+        internal static FSharpFunc<T, Unit> reportConnectionStateChanged<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
         {
             return new ReportConnectionStateChanged<T>(peer, dispatch);
         }
 
         /// <summary>
-        /// Event callback built by bsl: whatever the event carries, it dispatches DataChannelOpened
+        /// Event callback built by reportDataChannelOpened: whatever the event carries, it dispatches DataChannelOpened
         /// for the peer's PeerId, so the update sends Hello once the stored channel is open.
         /// </summary>
         [Serializable]
@@ -129,7 +129,7 @@ namespace WelsaRen
         }
 
         /// <summary>
-        /// Event callback built by bsm: it dispatches ConnectionStateChanged for the peer's PeerId, so
+        /// Event callback built by reportConnectionStateChanged: it dispatches ConnectionStateChanged for the peer's PeerId, so
         /// the update checks the stored channel and drops the peer when it is closed or closing.
         /// </summary>
         [Serializable]
@@ -155,7 +155,7 @@ namespace WelsaRen
         /// Used when setting up an initiating peer fails. It logs the error event first, then
         /// prints it, and resolves to a PeerDisconnected message for the peer's PeerId.
         /// </summary>
-        internal static FSharpAsync<CoreTypes.CoreMsg> bsn(CoreTypes.Peer peer, Exception e)
+        internal static FSharpAsync<CoreTypes.CoreMsg> initiatePeerOnError(CoreTypes.Peer peer, Exception e)
         {
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error setting up peer initiating: %s");
@@ -167,7 +167,7 @@ namespace WelsaRen
         /// <summary>
         /// This handler and the five that follow differ only in the async type they wrap. Each logs
         /// and prints the exception, then resolves to the caller's defaultCmd instead of
-        /// rethrowing. Unlike bsn, they print without a trailing newline.
+        /// rethrowing. Unlike initiatePeerOnError, they print without a trailing newline.
         /// </summary>
         internal static FSharpAsync<CoreTypes.CoreMsg> bso(CoreTypes.CoreMsg defaultCmd, Exception e)
         {
@@ -201,7 +201,7 @@ namespace WelsaRen
             return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCommand(defaultCmd));
         }
 
-        internal static FSharpAsync<CoreTypes.CoreMsg> bss(CoreTypes.CoreMsg defaultCmd, Exception e)
+        internal static FSharpAsync<CoreTypes.CoreMsg> coreCmdOnError(CoreTypes.CoreMsg defaultCmd, Exception e)
         {
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
@@ -209,7 +209,7 @@ namespace WelsaRen
             return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new ReturnDefaultCmd(defaultCmd));
         }
 
-        internal static FSharpAsync<CoreTypes.CoreMsg> bst(CoreTypes.CoreMsg defaultCmd, Exception e)
+        internal static FSharpAsync<CoreTypes.CoreMsg> timedCmdOnError(CoreTypes.CoreMsg defaultCmd, Exception e)
         {
             logEvent.Invoke(Shared.EventType.NewError((e).Message, (e).StackTrace));
             PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string> patternInput = new PrintfFormat<FSharpFunc<string, Unit>, System.IO.TextWriter, Unit, Unit, string>("Error: %s");
@@ -219,9 +219,9 @@ namespace WelsaRen
 
         /// <summary>
         /// Handles a received network candidate. The message must be a ReceivedIceCandidate case,
-        /// for the same reason as in bsj.
+        /// for the same reason as in handleReceivedDescription.
         /// </summary>
-        internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bsu(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model, Unit unitVar)
+        internal static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> handleReceivedIceCandidate(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model, Unit unitVar)
         {
             var received = msg as Shared.BridgeMessages.ClientBridgeMsg.ReceivedIceCandidate;
             var peerId = received.Item1;

@@ -15,7 +15,7 @@ namespace WelsaRen
 {
   public static partial class CoreState
   {
-    internal static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> bsv(
+    internal static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> handleBridgeStateChanged(
       CoreModel model, BridgeConnectionState connected, Unit unitVar)
     {
       FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> item1;
@@ -77,7 +77,7 @@ namespace WelsaRen
     /// with defaultCmd. The error and cancel continuations are never called, so the failure reaches
     /// the update loop as an ordinary message.
     /// </summary>
-    internal static FSharpAsync<CoreMsg> bsw(CoreMsg defaultCmd, Exception e)
+    internal static FSharpAsync<CoreMsg> safeCmdOnError(CoreMsg defaultCmd, Exception e)
     {
       logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
       var arg00 = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Error: %s");
@@ -91,9 +91,9 @@ namespace WelsaRen
     }
 
     /// <summary>
-    /// This has the same behaviour as bsw: log, print, and then complete with defaultCmd.
+    /// This has the same behaviour as safeCmdOnError: log, print, and then complete with defaultCmd.
     /// </summary>
-    internal static FSharpAsync<CoreMsg> bsx(CoreMsg defaultCmd, Exception e)
+    internal static FSharpAsync<CoreMsg> runWithTimeoutOnError(CoreMsg defaultCmd, Exception e)
     {
       logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
       var arg00 = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Error: %s");

@@ -15,8 +15,8 @@ namespace WelsaRen
     {
         /// <summary>
         /// Elmish-style update for messages from the signalling hub. It returns the next model and
-        /// the commands to run. Tag 1 goes to bsu, and any tag not listed here
-        /// (including 0) goes to bsj.
+        /// the commands to run. Tag 1 goes to handleReceivedIceCandidate, and any tag not listed here
+        /// (including 0) goes to handleReceivedDescription.
         /// </summary>
         public static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bridgeMessageUpdate(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model)
         {
@@ -26,7 +26,7 @@ namespace WelsaRen
             switch (msg.Tag)
             {
                 case 1:
-                    return bsu(msg, model, null);
+                    return handleReceivedIceCandidate(msg, model, null);
 
                 case 2: // send candidate
                 {
@@ -97,18 +97,18 @@ namespace WelsaRen
                             Console.Out,
                             new PrintfFormat<FSharpFunc<FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>>, Unit>, TextWriter, Unit, Unit, FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>>>("Peers: %A"))
                         .Invoke(peers);
-                    // The fold runs AddNewPeerFolder over each announced peer, carrying the model
+                    // The fold runs AddNewPeerFoldStep over each announced peer, carrying the model
                     // and the accumulated commands. An empty peer list leaves the model as it is,
                     // with no commands.
                     Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> folded =
                         ListModule.Fold<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>, Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>>(
-                            AddNewPeerFolder.Instance,
+                            AddNewPeerFoldStep.Instance,
                             new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                                 model,
                                 FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty),
                             peers);
                     CoreTypes.CoreModel updated = folded.Item1;
-                    // The state becomes InGroup after the fold, whatever AddNewPeerFolder did, and
+                    // The state becomes InGroup after the fold, whatever AddNewPeerFoldStep did, and
                     // even when the peer list was empty. The CoreModel constructor is positional,
                     // so the argument order must follow its field order.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
@@ -254,7 +254,7 @@ namespace WelsaRen
                     // are not run twice.
                     if (!connState.Equals(model.ConnectionState))
                     {
-                        return bsv(model, connState, null);
+                        return handleBridgeStateChanged(model, connState, null);
                     }
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(
                         model,
@@ -336,7 +336,7 @@ namespace WelsaRen
             }
             // This is reached only for tags without a case above. Every listed case returns before
             // this line.
-            return bsj(msg, model, null);
+            return handleReceivedDescription(msg, model, null);
         }
     }
 }

@@ -75,7 +75,7 @@ namespace WelsaRen
             var remotePeerId = connectionStateChanged.item;
             // Commands are derived from the peer's entry when one exists. An unknown peer id
             // yields an empty command list.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), OptionModule.DefaultValue(FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty, OptionModule.Map(new ChannelSetup(remotePeerId), OptionModule.Bind(PeerDataChannel.Instance, MapModule.TryFind(remotePeerId.Id, model.Peers)))));
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), OptionModule.DefaultValue(FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty, OptionModule.Map(new DisconnectIfChannelClosed(remotePeerId), OptionModule.Bind(PeerDataChannel.Instance, MapModule.TryFind(remotePeerId.Id, model.Peers)))));
         }
 
 
@@ -100,22 +100,22 @@ namespace WelsaRen
             }
 
             var peer = f;
-            Peer assetPair = peer.Value;
+            Peer knownPeer = peer.Value;
 
             // A Hello marks the peer Connected, stores the config it sent and stamps the current
             // local time. All other peer fields are copied unchanged.
-            Peer asset = new Peer(assetPair.PeerId, ConnectionStatus.Connected, FSharpOption<WebRTC.PeerConfig>.Some(config), assetPair.Connection, assetPair.DataChannel, assetPair.Api, assetPair.Permissions, DateTime.Now);
+            Peer updatedPeer = new Peer(knownPeer.PeerId, ConnectionStatus.Connected, FSharpOption<WebRTC.PeerConfig>.Some(config), knownPeer.Connection, knownPeer.DataChannel, knownPeer.Api, knownPeer.Permissions, DateTime.Now);
 
             // Now its API can be called: the proxy to it is installed (BuildApi).
             FSharpFunc<FSharpFunc<a, Unit>, Unit> buildApi = FuncConvert.FromFunc<FSharpFunc<a, Unit>, Unit>(dispatch =>
             {
-                coreClientProxy.Dispatch(CoreMsg.NewBuildApi(asset.PeerId, PeerAPI.buildProxy(asset, coreClientProxy)));
+                coreClientProxy.Dispatch(CoreMsg.NewBuildApi(updatedPeer.PeerId, PeerAPI.buildProxy(updatedPeer, coreClientProxy)));
                 return null;
             });
 
             // Map.Add replaces the existing entry with the same Id, so the updated peer takes its
             // place.
-            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Add(asset.PeerId.Id, asset), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(buildApi, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
+            return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Add(updatedPeer.PeerId.Id, updatedPeer), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(buildApi, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
         }
 
 
@@ -200,7 +200,7 @@ namespace WelsaRen
                         WebRTC.PeerMsg.Request request = (WebRTC.PeerMsg.Request)peerMsg;
                         string requestName = request._requestName;
                         Guid callBackId = request._callBackId;
-                        string a3 = request._args;
+                        string requestArgs = request._args;
 
                         var f = model.Peers.TryFind(peerId.Id);
 
@@ -232,7 +232,7 @@ namespace WelsaRen
                                     // The request is not run here. A single command is returned
                                     // carrying the model, callback id, raw args, peer, channel and
                                     // matched field, and the runtime executes it.
-                                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(new HandleCallbackBody<a>(model, callBackId, a3, peer, dataChannel, propertyInfo), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
+                                    return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Cons(new HandleCallbackCmd<a>(model, callBackId, requestArgs, peer, dataChannel, propertyInfo), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty));
                                 }
                             }
                         }
@@ -243,9 +243,9 @@ namespace WelsaRen
 
                 case 6: // WebRTC.PeerMsg.ResponseError:
                     {
-                        WebRTC.PeerMsg.ResponseError repsonseErrror = (WebRTC.PeerMsg.ResponseError)peerMsg;
-                        string _error = repsonseErrror._error;
-                        Guid _callBackId = repsonseErrror._callBackId;
+                        WebRTC.PeerMsg.ResponseError responseError = (WebRTC.PeerMsg.ResponseError)peerMsg;
+                        string _error = responseError._error;
+                        Guid _callBackId = responseError._callBackId;
 
                         var f = model.Callbacks.TryFind(_callBackId);
                         if (f != null)
@@ -277,12 +277,12 @@ namespace WelsaRen
 
                         var peer = f;
 
-                        Peer assetPair = peer.Value;
+                        Peer knownPeer = peer.Value;
 
                         // Only the timestamp is refreshed. Status, config and channel are kept as
                         // they were.
-                        Peer asset = new Peer(assetPair.PeerId, assetPair.Status, assetPair.Config, assetPair.Connection, assetPair.DataChannel, assetPair.Api, assetPair.Permissions, DateTime.Now);
-                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Add(asset.PeerId.Id, asset), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
+                        Peer updatedPeer = new Peer(knownPeer.PeerId, knownPeer.Status, knownPeer.Config, knownPeer.Connection, knownPeer.DataChannel, knownPeer.Api, knownPeer.Permissions, DateTime.Now);
+                        return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Add(updatedPeer.PeerId.Id, updatedPeer), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>.Empty);
                     }
 
                 default:
@@ -294,7 +294,7 @@ namespace WelsaRen
         /// Logs the error, writes the message and stack trace to the console, then completes with
         /// unit. This lets it end an async workflow without a value.
         /// </summary>
-        internal static FSharpAsync<Unit> btb(System.Exception e)
+        internal static FSharpAsync<Unit> logErrorWithStackTrace(System.Exception e)
         {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>> printfFormat = new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>>("Error: %s\n %s");
@@ -304,29 +304,29 @@ namespace WelsaRen
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
 
-        internal static FSharpAsync<Unit> btc(WebRTC.RTCDataChannelBase dataChannel, Streams.IStream writeFileStream, FSharpMailboxProcessor<byte[]> inbox, FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
+        internal static FSharpAsync<Unit> receiveLoop(WebRTC.RTCDataChannelBase dataChannel, Streams.IStream writeFileStream, FSharpMailboxProcessor<byte[]> inbox, FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
         {
             // Delay defers the work until the async is run. The channel, stream and inbox are not
             // touched when this method is called.
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new GuardedReceiveStep(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt));
         }
 
-        internal static FSharpAsync<a> btd<a>(CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, Streams.IStream readFileStream, FSharpMailboxProcessor<string> inbox, FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+        internal static FSharpAsync<a> sendLoop<a>(CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, Streams.IStream readFileStream, FSharpMailboxProcessor<string> inbox, FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
         {
             // Delay defers this in the same way. totalBytesRead is a shared ref cell, so its
             // changes are visible to every holder of the same cell.
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CoreState.abz<a>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CoreState.SendLoopStep<a>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer));
         }
 
         /// <summary>
         /// One turn of the send loop: waits for a ReadRequest (JSON start and length) from the
         /// inbox, sends that range of readFileStream as packets of at most transferRequest.ChunkSize
         /// bytes, each led by the 8-byte little-endian file position of its payload, then loops
-        /// through btd. A request that does not decode, or has a negative start or length, sends
+        /// through sendLoop. A request that does not decode, or has a negative start or length, sends
         /// nothing. A read of 0 bytes (end of file) ends the range early.
         /// </summary>
         [Serializable]
-        internal sealed class abz<a> : FSharpFunc<Unit, FSharpAsync<a>>
+        internal sealed class SendLoopStep<a> : FSharpFunc<Unit, FSharpAsync<a>>
         {
             public CoreTypes.TransferRequest transferRequest;
             public FSharpFunc<byte[], FSharpAsync<Unit>> send;
@@ -335,7 +335,7 @@ namespace WelsaRen
             public FSharpRef<long> totalBytesRead;
             public byte[] slidingBuffer;
 
-            internal abz(CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, Streams.IStream readFileStream, FSharpMailboxProcessor<string> inbox, FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+            internal SendLoopStep(CoreTypes.TransferRequest transferRequest, FSharpFunc<byte[], FSharpAsync<Unit>> send, Streams.IStream readFileStream, FSharpMailboxProcessor<string> inbox, FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
             {
                 this.transferRequest = transferRequest;
                 this.send = send;
@@ -378,7 +378,7 @@ namespace WelsaRen
                             }));
                         })));
                     }
-                    return builder.Bind<Unit, a>(sendRange, FuncConvert.FromFunc<Unit, FSharpAsync<a>>(_ => btd<a>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer)));
+                    return builder.Bind<Unit, a>(sendRange, FuncConvert.FromFunc<Unit, FSharpAsync<a>>(_ => sendLoop<a>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer)));
                 }));
             }
         }

@@ -21,8 +21,8 @@ namespace WelsaRen {
         /// </summary>
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<T, Unit>, Unit>>>
             peerDataChannelMsgUpdate<T>(PeerId peerId, WebRTC.RTCDataChannelBase dataChannel, PeerDataChannelMsg msg, CoreModel model) {
-            PeerDataChannelMsg pdcm = msg;
-            TransferRequest tr = pdcm.item;
+            PeerDataChannelMsg channelMsg = msg;
+            TransferRequest tr = channelMsg.item;
             FSharpAsync<Unit> reply = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServeTransferRequest(peerId, dataChannel, model, tr));
 
             // StartImmediate runs the reply on the calling thread up to its first asynchronous

@@ -72,14 +72,14 @@ namespace WelsaRen
                             var type = t4.Item2;
                             var cb = t4.Item3;
                             var cid = t4.Item1;
-                            var _cb = t4.Item4;
+                            var errorCb = t4.Item4;
                             // Only Callbacks changes here. FSharpMap.Add replaces an existing entry with
                             // the same id, so registering a callback id twice keeps only the
                             // latest type and handlers.
                             var t = new CoreModel(model.KeyPair, model.Peers, model.Callbacks
                                                 .Add(cid, new Tuple<Type, FSharpFunc<object,
                                                 Microsoft.FSharp.Core.Unit>,
-                                                FSharpFunc<Exception, Microsoft.FSharp.Core.Unit>>(type, cb, _cb)),
+                                                FSharpFunc<Exception, Microsoft.FSharp.Core.Unit>>(type, cb, errorCb)),
                                                 model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
                                                 model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
                             result = new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(t, 
@@ -176,7 +176,7 @@ namespace WelsaRen
                             // LoginPending is set to true while the login is running. This case does not
                             // clear it again; whatever result the login run produces has to do
                             // that.
-                            CoreModel newModerl2 = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, true, 
+                            CoreModel loginPendingModel = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, true, 
                                                                 model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
                             // The retry carries the same request and callbacks, in
                             // NewLoginAttempt's order (request, onFail, onSuccess).
@@ -184,7 +184,7 @@ namespace WelsaRen
                             var loginRetry = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new SafeLogin(loginWork, retryLogin));
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>
-                                (newModerl2, Cmd.OfAsyncWith.result(StartAsync.Instance,
+                                (loginPendingModel, Cmd.OfAsyncWith.result(StartAsync.Instance,
                                     AsyncPrimitives.MakeAsync<CoreMsg>(new TryWithCatch<CoreMsg>(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunWithTimeout(loginRetry)), new TimeoutErrorHandler(retryLogin)))));
                             break;
 
@@ -233,18 +233,18 @@ namespace WelsaRen
                         case CoreMsg.Tags.ApiVersionIsCompatible:
                             var apiVersionCompatible = msg as CoreMsg.ApiVersionIsCompatible;
                             var isVersionCompatible = apiVersionCompatible.Item;
-                            var _model2_ = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
+                            var versionModel = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
                                                         FSharpOption<bool>.Some(isVersionCompatible), model.PendingPeerMessages, model.SentId);
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
-                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(_model2_, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+                                Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(versionModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
                             break;
 
                         case CoreMsg.Tags.AddMappedPath:
-                            var t0s = msg as CoreMsg.AddMappedPath;
-                            var fileId = t0s.Item1;
-                            var absPath = t0s.Item2;
-                            var sharemembers = t0s.Item3;
+                            var addMappedPath = msg as CoreMsg.AddMappedPath;
+                            var fileId = addMappedPath.Item1;
+                            var absPath = addMappedPath.Item2;
+                            var sharemembers = addMappedPath.Item3;
                             // Three fields change together. The token's access level is rebound
                             // when a token exists, fileId maps to absPath in MappedPaths, and absPath maps
                             // back to fileId in MappedPathIds. Both Add calls overwrite existing keys, so
@@ -304,13 +304,13 @@ namespace WelsaRen
 
                             var msgP = CoreMsg.HandlePings;
                             var after = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(DelayedPing.Instance);
-                            var enviroCmd = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CmdWithDefault(msgP, after));
+                            var pingWithDefault = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CmdWithDefault(msgP, after));
 
                             // Schedules the next HandlePings through the start, run and retry
                             // builders, which keeps pings repeating as long as each call returns
                             // this command.
                             var runCmd = Cmd.OfAsyncWith.result(StartAsync.Instance,
-                                            AsyncPrimitives.MakeAsync<CoreMsg>(new ChildTryWith(msgP, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunAsChild(enviroCmd)))));
+                                            AsyncPrimitives.MakeAsync<CoreMsg>(new ChildTryWith(msgP, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunAsChild(pingWithDefault)))));
 
                             result = new Tuple<CoreModel,
                                 Microsoft.FSharp.Collections.FSharpList<FSharpFunc<FSharpFunc<CoreMsg,
@@ -327,11 +327,11 @@ namespace WelsaRen
 
                 // Captures the model stored before this update. This can differ from the model
                 // argument if another update ran in between.
-                var tStart = currentModel;
+                var previousModel = currentModel;
 
                 currentModel = newModel;
 
-                msgEvents.Trigger(new Tuple<CoreModel, CoreModel, CoreMsg>(tStart, currentModel, msg));
+                msgEvents.Trigger(new Tuple<CoreModel, CoreModel, CoreMsg>(previousModel, currentModel, msg));
 
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(newModel, cmds);
             }

@@ -39,7 +39,7 @@ namespace WelsaRen
     /// Reads the data of a NEWASYNCLIST message, the path of a folder as a JSON string (e.g.
     /// "/This Device"), as the sequence of that folder's (path, metadata) entries in vfs.
     /// </summary>
-    public static JsonConverter iaePickler(Dependencies.VFS vfs) => new AsyncEnumerablePickler(vfs);
+    public static JsonConverter asyncEnumerablePickler(Dependencies.VFS vfs) => new AsyncEnumerablePickler(vfs);
 
     /// <summary>
     /// A proxy client's server: what the core has for the client is raised on ev, with the

@@ -54,7 +54,7 @@ namespace WelsaRen
         /// Search requests are queued through one mailbox so they are handled one at a time; the
         /// current search string starts empty.
         /// </summary>
-        public static FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>> searchProcessor { get; } = FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>>.Start(no.bug, null);
+        public static FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>> searchProcessor { get; } = FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>>.Start(SearchProcessorBody.Instance, null);
 
 
         internal static FSharpAsync<a> searchLoop<a>(FSharpMailboxProcessor<Tuple<string, FSharpFunc<Unit, Unit>>> inbox, FSharpRef<string> currentSearchString, Unit unitVar0)
@@ -68,7 +68,7 @@ namespace WelsaRen
         /// </summary>
         public static FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> registerHubCmd { get; } =
             FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(
-                Fable.SignalR.Elmish.Cmd.SignalR.connect(np.buh, oh.buq).Head,
+                Fable.SignalR.Elmish.Cmd.SignalR.connect(NewRegisterHubMsg.Instance, ConfigureBridgeHub.Instance).Head,
                 FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(
                     FuncConvert.FromAction<FSharpFunc<CoreMsg, Unit>>(dispatch => dispatch.Invoke(CoreMsg.NewRefreshFileBrowser(FSharpList<Tuple<string, bool>>.Cons(new Tuple<string, bool>("", true), FSharpList<Tuple<string, bool>>.Empty)))),
                     FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty));
@@ -113,16 +113,16 @@ namespace WelsaRen
         internal static FSharpAsync<CoreMsg> logErrorAndContinue(CoreMsg nextCommand, Exception e)
         {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
-            var corePrintfMonad = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
-            PrintfModule.PrintFormatToTextWriter(Console.Out, corePrintfMonad).Invoke(e.Message);
+            var errorFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(Console.Out, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<CoreMsg>(nextCommand);
         }
 
         internal static FSharpAsync<CoreMsg> logErrorAndResume(CoreMsg nextCommand, Exception e)
         {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
-            var corePrintfMonad = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
-            PrintfModule.PrintFormatToTextWriter(Console.Out, corePrintfMonad).Invoke(e.Message);
+            var errorFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(Console.Out, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<CoreMsg>(nextCommand);
         }
 
@@ -132,23 +132,23 @@ namespace WelsaRen
         /// </summary>
         internal static CoreMsg retryUpdate(int timesToRetry, FSharpFunc<int, int> wait, CoreMsg defaultCmd, int timeout, FSharpAsync<CoreMsg> cmd, int attemptNum)
         {
-            return CoreMsg.NewAsyncUpdate(new ps(timesToRetry, wait, defaultCmd, timeout, cmd, attemptNum));
+            return CoreMsg.NewAsyncUpdate(new RetryAttemptUpdate(timesToRetry, wait, defaultCmd, timeout, cmd, attemptNum));
         }
 
 
         internal static FSharpAsync<CoreMsg> logErrorAndDefault(CoreMsg defaultCmd, Exception e)
         {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
-            var corePrintfMonad = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
-            PrintfModule.PrintFormatToTextWriter(Console.Out, corePrintfMonad).Invoke(e.Message);
+            var errorFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(Console.Out, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<CoreMsg>(defaultCmd);
         }
 
         internal static FSharpAsync<CoreMsg> logErrorAndFallBack(CoreMsg defaultCmd, Exception e)
         {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
-            var corePrintfMonad = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
-            PrintfModule.PrintFormatToTextWriter(Console.Out, corePrintfMonad).Invoke(e.Message);
+            var errorFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("Error: %s");
+            PrintfModule.PrintFormatToTextWriter(Console.Out, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<CoreMsg>(defaultCmd);
         }
 
@@ -169,7 +169,7 @@ namespace WelsaRen
                     return logErrorAndContinue(retrying, e);
                 }));
             }));
-            var pinger = builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg2 =>
+            var timedCommand = builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg2 =>
             {
                 return builder.TryWith<CoreMsg>(builder.Delay<CoreMsg>(FuncConvert.FromFunc<Unit, FSharpAsync<CoreMsg>>(_arg3 =>
                 {
@@ -179,9 +179,9 @@ namespace WelsaRen
                     return logErrorAndResume(retrying, e);
                 }));
             }));
-            // StartImmediate begins on the current thread, so the blocking wait inside pinger runs
+            // StartImmediate begins on the current thread, so the blocking wait inside timedCommand runs
             // there until its first asynchronous switch.
-            return Elmish.Cmd.OfAsyncWith.result<CoreMsg>(FuncConvert.FromAction<FSharpAsync<Unit>>(computation => FSharpAsync.StartImmediate(computation, null)), pinger);
+            return Elmish.Cmd.OfAsyncWith.result<CoreMsg>(FuncConvert.FromAction<FSharpAsync<Unit>>(computation => FSharpAsync.StartImmediate(computation, null)), timedCommand);
         }
         public static void dispose(CoreModel model)
         {
@@ -215,9 +215,9 @@ namespace WelsaRen
             // search mount below.
             if (mountThisDevice)
             {
-                var devicesOnMounted = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.Dependencies.FileSystemForDrive, model.Dependencies.Storage.GetDrives()));
+                var driveFileSystems = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.Dependencies.FileSystemForDrive, model.Dependencies.Storage.GetDrives()));
                 // Each drive is mounted under this device's path (MountDrive).
-                SeqModule.Iterate(new MountDrive(model, loginToken, thisDevicePath, devicesOnMounted), devicesOnMounted);
+                SeqModule.Iterate(new MountDrive(model, loginToken, thisDevicePath, driveFileSystems), driveFileSystems);
                 return builder.Zero();
             }
 
@@ -225,7 +225,7 @@ namespace WelsaRen
             // The search root mounts on refresh, or when it is not yet in mountedFS; otherwise an
             // existing search mount is kept.
             if (string.Equals(path, "/8ddcca43-3362-48cb-b076-bdd604e05722")
-                && (refresh || SeqModule.TryFind<KeyValuePair<string, Dependencies.MountedFileSystemInfo>>(IsUnderSharedRoot.Instance, mountedFS) == null))
+                && (refresh || SeqModule.TryFind<KeyValuePair<string, Dependencies.MountedFileSystemInfo>>(IsUnderDevicesRoot.Instance, mountedFS) == null))
             {
                 mountSearch = true;
             }
@@ -268,7 +268,7 @@ namespace WelsaRen
                     // the async always completes with unit.
                     return builder.TryWith<Unit>(builder.Delay<Unit>(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_arg1 =>
                     {
-                        return new rg(model, loginToken).Invoke(m);
+                        return new MountFoundDevices(model, loginToken).Invoke(m);
                     })), FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(e =>
                     {
                         logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
@@ -296,14 +296,14 @@ namespace WelsaRen
             // query.
             if ((string.Equals(path, "") || string.Equals(path, "/")) && refresh)
             {
-                var devicesOnMounted = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.Dependencies.FileSystemForDrive, model.Dependencies.Storage.GetDrives()));
+                var driveFileSystems = SeqModule.ToArray(SeqModule.Choose<string, Dependencies.IFileSystem>(model.Dependencies.FileSystemForDrive, model.Dependencies.Storage.GetDrives()));
                 SeqModule.Iterate(FuncConvert.FromAction<Dependencies.IFileSystem>(d =>
                 {
                     if (!string.Equals(d.Root, thisDevicePath))
                     {
                         model.Fs.UnMount(d.Root);
                     }
-                }), devicesOnMounted);
+                }), driveFileSystems);
                 // Each fixed root is unmounted before remounting so a stale file system is
                 // replaced rather than kept; the returned flags are not checked.
                 var b1 = model.Fs.UnMount("/8ddcca43-3362-48cb-b076-bdd604e05722");

@@ -168,12 +168,12 @@ namespace WelsaRen
                 this.defaultCmd = defaultCmd;
             }
 
-            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e)
             {
                 // Returning Some means every exception is handled here; no error is re-raised past
                 // this point, and the recovery async comes from HandleCmdErrorWithRetry with the default command and
                 // the exception.
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.HandleCmdErrorWithRetry(defaultCmd, edi));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.HandleCmdErrorWithRetry(defaultCmd, e));
             }
         }
 
@@ -394,11 +394,11 @@ namespace WelsaRen
                 this.dispatch = dispatch;
             }
 
-            public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception edi)
+            public override FSharpOption<FSharpAsync<Unit>> Invoke(Exception e)
             {
-                // bsi receives the peer and dispatch so a failure can be reported to the
+                // remoteDescriptionOnError receives the peer and dispatch so a failure can be reported to the
                 // application as a message.
-                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.bsi(this.peer, this.dispatch, edi));
+                return FSharpOption<FSharpAsync<Unit>>.Some(CoreState.remoteDescriptionOnError(this.peer, this.dispatch, e));
             }
         }
 
@@ -501,12 +501,12 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed partial class PeerContinuation : FSharpFunc<AsyncActivation<CoreTypes.Peer>, AsyncReturn>
+        internal sealed partial class ReturnPeer : FSharpFunc<AsyncActivation<CoreTypes.Peer>, AsyncReturn>
         {
             public CoreTypes.Peer peer;
 
             [DebuggerNonUserCode]
-            internal PeerContinuation(CoreTypes.Peer peer)
+            internal ReturnPeer(CoreTypes.Peer peer)
             {
                 this.peer = peer;
             }

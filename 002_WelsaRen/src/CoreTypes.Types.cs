@@ -1544,21 +1544,21 @@ namespace WelsaRen
     }
 
     /// <summary>
-    /// Asks the peer for the bytes from uPos up to endPosition, with a read request ("?" and the
+    /// Asks the peer for the bytes from startPosition up to endPosition, with a read request ("?" and the
     /// request as JSON), and completes with the buffer once they have all been placed in it;
     /// buffer[offset] holds the byte at lockedPosition.
     /// </summary>
-    internal static FSharpAsync<byte[]> LoadChunk(NetworkStream stream, int offset, byte[] buffer, long lockedPosition, long endPosition, long uPos) =>
+    internal static FSharpAsync<byte[]> LoadChunk(NetworkStream stream, int offset, byte[] buffer, long lockedPosition, long endPosition, long startPosition) =>
       FSharpAsync.FromContinuations(FuncConvert.FromFunc<Tuple<FSharpFunc<byte[], Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit>(continuations =>
       {
-        var count = (int)(endPosition - uPos);
+        var count = (int)(endPosition - startPosition);
         var totalDownloaded = new FSharpRef<int>(0);
         FSharpHandler<byte[]> handler = null;
         var removeHandler = FuncConvert.FromAction(() => stream.Received.RemoveHandler(handler));
         var success = FuncConvert.FromAction(() => continuations.Item1.Invoke(buffer));
         handler = new FSharpHandler<byte[]>((sender, bytes) => onChunkReceived<Unit>(offset, buffer, lockedPosition, count, success, continuations.Item2, totalDownloaded, removeHandler, null, bytes));
         stream.Received.AddHandler(handler);
-        var request = Encode.Auto.toString(4, new ReadRequest(uPos, count), null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
+        var request = Encode.Auto.toString(4, new ReadRequest(startPosition, count), null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
         FSharpAsync.Start(stream.Channel.SendMsg("?" + request), null);
         return null;
       }));

@@ -73,11 +73,11 @@ namespace WelsaRen
             // The copy length is limited both by the payload after the 8-byte header and by the
             // room left in the buffer; with a 1032-byte chunk and 500 bytes left, 500 bytes are
             // copied.
-            var temp = Math.Min(bytes.Length - 8, buffer.Length - index);
-            Array.Copy(bytes, 8, buffer, index, temp);
+            var copied = Math.Min(bytes.Length - 8, buffer.Length - index);
+            Array.Copy(bytes, 8, buffer, index, copied);
             // The total counts bytes actually copied, not bytes sent, so clamped chunks still move
             // it toward count.
-            totalDownloaded.contents += temp;
+            totalDownloaded.contents += copied;
             // Once count bytes have arrived, the handler is removed before success is signalled so
             // later chunks cannot write into a buffer the caller now owns.
             if (totalDownloaded.contents >= count) { removeHandler.Invoke(null); success.Invoke(null); return; }
@@ -89,9 +89,9 @@ namespace WelsaRen
         /// </summary>
         internal static FSharpAsync<Unit> loadAndSend(
             NetworkStream @this, int offset, byte[] buffer, long lockedPosition, long endPosition,
-            FSharpFunc<byte[], FSharpAsync<Unit>> send, long uPos) =>
+            FSharpFunc<byte[], FSharpAsync<Unit>> send, long startPosition) =>
                 DefaultAsyncBuilder.Delay(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(_ =>
-                    DefaultAsyncBuilder.Bind(LoadChunk(@this, offset, buffer, lockedPosition, endPosition, uPos),
+                    DefaultAsyncBuilder.Bind(LoadChunk(@this, offset, buffer, lockedPosition, endPosition, startPosition),
                         FSharpFunc<byte[], FSharpAsync<Unit>>.FromConverter(bytes => send.Invoke(bytes)))));
 
         internal static int compareUploadProgress(UploadProgress @this, UploadProgress obj, Unit unitVar)
@@ -101,11 +101,11 @@ namespace WelsaRen
                 return @this.Tag - obj.Tag;
             if (@this is UploadProgress.Zipping zipping)
             {
-                var az2 = (UploadProgress.Zipping)obj;
-                var i = zipping._percent.CompareTo(az2._percent);
+                var zipping2 = (UploadProgress.Zipping)obj;
+                var i = zipping._percent.CompareTo(zipping2._percent);
                 // Ties on percent are broken by file name using ordinal comparison, so ordering
                 // does not depend on culture.
-                return i != 0 ? i : string.CompareOrdinal(zipping._currentFile, az2._currentFile);
+                return i != 0 ? i : string.CompareOrdinal(zipping._currentFile, zipping2._currentFile);
             }
             var uploading = (UploadProgress.Uploading)@this;
             var uploading2 = (UploadProgress.Uploading)obj;
@@ -139,8 +139,8 @@ namespace WelsaRen
         /// </summary>
         internal static bool equalsUploadProgress(UploadProgress @this, UploadProgress obj, Unit unitVar) => obj != null &&
             (@this is UploadProgress.Zipping zipping ?
-                obj is UploadProgress.Zipping az2 && zipping._percent.Equals(az2._percent)
-                    && string.Equals(zipping._currentFile, az2._currentFile) :
+                obj is UploadProgress.Zipping zipping2 && zipping._percent.Equals(zipping2._percent)
+                    && string.Equals(zipping._currentFile, zipping2._currentFile) :
                     @this is UploadProgress.Uploading uploading && obj is UploadProgress.Uploading uploading2
                     && uploading._percent.Equals(uploading2._percent)
                     && uploading._bps == uploading2._bps);
@@ -178,13 +178,13 @@ namespace WelsaRen
         /// </summary>
         internal static int hashEddsaRequest(IEqualityComparer comp, EddsaRequest @this, Unit unitVar)
         {
-            int h4;
+            int hash;
             if (@this is EddsaRequest.Sign sign)
             {
                 var num = 0;
                 var num2 = -1640531527 + comp.GetHashCode(sign._signatureChannel) + ((num << 6) + (num >> 2));
                 var num3 = -1640531527 + comp.GetHashCode(sign._privateKey) + ((num2 << 6) + (num2 >> 2));
-                h4 = -1640531527 + comp.GetHashCode(sign._hash) + ((num3 << 6) + (num3 >> 2));
+                hash = -1640531527 + comp.GetHashCode(sign._hash) + ((num3 << 6) + (num3 >> 2));
             }
             else
             {
@@ -194,10 +194,10 @@ namespace WelsaRen
                 var num6 = -1640531527 + comp.GetHashCode(verify._publicKey) + ((num5 << 6) + (num5 >> 2));
                 var num7 = -1640531527 + comp.GetHashCode(verify._hash) + ((num6 << 6) + (num6 >> 2));
 
-                h4 = -1640531527 + comp.GetHashCode(verify._signature) + ((num7 << 6) + (num7 >> 2));
+                hash = -1640531527 + comp.GetHashCode(verify._signature) + ((num7 << 6) + (num7 >> 2));
             }
 
-            return h4;
+            return hash;
         }
 
         internal static bool equalsEddsaRequestWith(EddsaRequest @this, EddsaRequest that, IEqualityComparer comp, Unit unitVar)
@@ -366,8 +366,8 @@ namespace WelsaRen
         {
             // Text with no slash yields one part, so general and specific are then the same string
             // and fall through to Unknown unless it matches a general kind.
-            var stuff = mimeType.Split('/');
-            var (general, specific) = (stuff[0], stuff.Last());
+            var parts = mimeType.Split('/');
+            var (general, specific) = (parts[0], parts.Last());
             // Comparisons are exact and case-sensitive, and any parameters after a semicolon stay
             // in specific, so "application/pdf; q=1" maps to Unknown.
             if (string.Equals(general, "application"))

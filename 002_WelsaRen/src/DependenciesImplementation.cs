@@ -15,7 +15,7 @@ namespace WelsaRen
     /// Ed25519 over 32-byte private and public keys and 64-byte signatures.
     /// </summary>
     [Serializable]
-    internal sealed class baj : Dependencies.IED25519
+    internal sealed class ED25519Implementation : Dependencies.IED25519
     {
       public FSharpAsync<byte[]> Sign(byte[] hash, byte[] privateKey)
       {
@@ -45,24 +45,24 @@ namespace WelsaRen
     /// MD5 of the UTF-8 bytes of a text.
     /// </summary>
     [Serializable]
-    internal sealed class bak : Dependencies.IMD5
+    internal sealed class MD5Implementation : Dependencies.IMD5
     {
       public byte[] Hash(string text) => System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(text));
     }
 
     [Serializable]
-    internal sealed class bal : Dependencies.IAES
+    internal sealed class AESImplementation : Dependencies.IAES
     {
     }
 
     [Serializable]
-    internal sealed class bbl : Dependencies.IZip
+    internal sealed class ZipImplementation : Dependencies.IZip
     {
     }
 
-    public static Dependencies.IED25519 ed25519 { get; } = new baj();
+    public static Dependencies.IED25519 ed25519 { get; } = new ED25519Implementation();
 
-    public static Dependencies.IMD5 md5 { get; } = new bak();
+    public static Dependencies.IMD5 md5 { get; } = new MD5Implementation();
 
     /// <summary>
     /// Hands each posted notification to the handler in turn, waiting the given seconds after

@@ -9,17 +9,17 @@ using Microsoft.FSharp.Core;
 
 namespace WelsaRen
 {
-    public static class RCvotingExtensions
+    public static class IPCReceiver
     {
-        public sealed class ReceiverTransporter
+        public sealed class ReceiveLoop
         {
-            public CancellationTokenSource receiveQueueCancellation;
+            public CancellationTokenSource cancellation;
         }
 
-        public static ReceiverTransporter createReceiverTransporter(FSharpFunc<ReadOnlyMemory<byte>, Task> onMessage, FSharpFunc<Unit, ReadOnlyMemory<byte>> receiver, object options)
+        public static ReceiveLoop startReceiveLoop(FSharpFunc<ReadOnlyMemory<byte>, Task> onMessage, FSharpFunc<Unit, ReadOnlyMemory<byte>> receiver, object options)
         {
-            var transporter = new ReceiverTransporter { receiveQueueCancellation = new CancellationTokenSource() };
-            var token = transporter.receiveQueueCancellation.Token;
+            var loop = new ReceiveLoop { cancellation = new CancellationTokenSource() };
+            var token = loop.cancellation.Token;
             Task.Run(async () =>
             {
                 while (!token.IsCancellationRequested)
@@ -36,7 +36,7 @@ namespace WelsaRen
                     }
                 }
             });
-            return transporter;
+            return loop;
         }
     }
 }

@@ -78,31 +78,31 @@ namespace WelsaRen
 
     internal sealed partial class SendSigned<T>
     {
-      internal SendSigned(FSharpRef<RTCDataChannelBase> @this, FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox, FSharpRef<RTCDataChannelBase> this0)
+      internal SendSigned(FSharpRef<RTCDataChannelBase> @this, FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox, FSharpRef<RTCDataChannelBase> channelRef)
       {
         this.@this = @this;
         this.inbox = inbox;
-        this.this0 = this0;
+        this.channelRef = channelRef;
       }
     }
 
     internal sealed partial class ProcessQueued<T>
     {
-      internal ProcessQueued(FSharpRef<RTCDataChannelBase> @this, FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox, FSharpRef<RTCDataChannelBase> this0)
+      internal ProcessQueued(FSharpRef<RTCDataChannelBase> @this, FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox, FSharpRef<RTCDataChannelBase> channelRef)
       {
         this.@this = @this;
         this.inbox = inbox;
-        this.this0 = this0;
+        this.channelRef = channelRef;
       }
     }
 
     internal sealed partial class ReceiveNext<T>
     {
-      internal ReceiveNext(FSharpRef<RTCDataChannelBase> @this, FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox, FSharpRef<RTCDataChannelBase> this0)
+      internal ReceiveNext(FSharpRef<RTCDataChannelBase> @this, FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox, FSharpRef<RTCDataChannelBase> channelRef)
       {
         this.@this = @this;
         this.inbox = inbox;
-        this.this0 = this0;
+        this.channelRef = channelRef;
       }
     }
 

@@ -3758,7 +3758,7 @@ namespace WelsaRen
         }
       }
 
-      public abstract void Send(object p0);
+      public abstract void Send(object message);
 
       public abstract void Close();
 
@@ -3976,14 +3976,14 @@ namespace WelsaRen
 
       public FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox;
 
-      public FSharpRef<RTCDataChannelBase> this0;
+      public FSharpRef<RTCDataChannelBase> channelRef;
 
       public override FSharpAsync<T> Invoke(Shared.Security.SignedMessage<PeerMsg> signedMessage)
       {
         string json = Encode.Auto.toString(4, signedMessage, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
         PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string> format = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Sending Raw: %s");
         PrintfModule.PrintFormatLineToTextWriter(Console.Out, format).Invoke(json);
-        FSharpAsync<Unit> computation = LanguagePrimitives.IntrinsicFunctions.CheckThis(this0.contents).SendMsg(json);
+        FSharpAsync<Unit> computation = LanguagePrimitives.IntrinsicFunctions.CheckThis(channelRef.contents).SendMsg(json);
         FSharpFunc<Unit, FSharpAsync<T>> binder = new ContinueSendLoop<T>(@this, inbox);
         return AsyncPrimitives.MakeAsync(new BindSend<T>(computation, binder));
       }
@@ -4041,14 +4041,14 @@ namespace WelsaRen
 
       public FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox;
 
-      public FSharpRef<RTCDataChannelBase> this0;
+      public FSharpRef<RTCDataChannelBase> channelRef;
 
       public override FSharpAsync<T> Invoke(Tuple<byte[], PeerMsg> _arg1)
       {
         byte[] item = _arg1.Item1;
         PeerMsg item2 = _arg1.Item2;
         FSharpAsync<Shared.Security.SignedMessage<PeerMsg>> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new SignMessage(item, item2));
-        FSharpFunc<Shared.Security.SignedMessage<PeerMsg>, FSharpAsync<T>> binder = new SendSigned<T>(@this, inbox, this0);
+        FSharpFunc<Shared.Security.SignedMessage<PeerMsg>, FSharpAsync<T>> binder = new SendSigned<T>(@this, inbox, channelRef);
         return AsyncPrimitives.MakeAsync(new BindSigned<T>(computation, binder));
       }
     }
@@ -4083,12 +4083,12 @@ namespace WelsaRen
 
       public FSharpMailboxProcessor<Tuple<byte[], PeerMsg>> inbox;
 
-      public FSharpRef<RTCDataChannelBase> this0;
+      public FSharpRef<RTCDataChannelBase> channelRef;
 
       public override FSharpAsync<T> Invoke(Unit unitVar)
       {
         FSharpAsync<Tuple<byte[], PeerMsg>> item = inbox.Receive(null);
-        FSharpFunc<Tuple<byte[], PeerMsg>, FSharpAsync<T>> binder = new ProcessQueued<T>(@this, inbox, this0);
+        FSharpFunc<Tuple<byte[], PeerMsg>, FSharpAsync<T>> binder = new ProcessQueued<T>(@this, inbox, channelRef);
         return AsyncPrimitives.MakeAsync(new BindReceive<T>(item, binder));
       }
     }

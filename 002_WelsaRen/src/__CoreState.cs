@@ -13,12 +13,12 @@ namespace WelsaRen
     public static partial class CoreState
     {
         [Serializable]
-        internal sealed class EnsureConnectedBody : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
+        internal sealed class StartChildWithFallback : FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>
         {
             public CoreTypes.CoreMsg defaultCmd;
             public FSharpAsync<CoreTypes.CoreMsg> runner;
 
-            internal EnsureConnectedBody(CoreTypes.CoreMsg defaultCmd, FSharpAsync<CoreTypes.CoreMsg> runner)
+            internal StartChildWithFallback(CoreTypes.CoreMsg defaultCmd, FSharpAsync<CoreTypes.CoreMsg> runner)
             {
                 this.defaultCmd = defaultCmd;
                 this.runner = runner;
@@ -32,11 +32,11 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class ChannelSetup : FSharpFunc<RTCDataChannelBase, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>
+        internal sealed class DisconnectIfChannelClosed : FSharpFunc<RTCDataChannelBase, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>
         {
             public Shared.Client.PeerId peer;
 
-            internal ChannelSetup(Shared.Client.PeerId peer)
+            internal DisconnectIfChannelClosed(Shared.Client.PeerId peer)
             {
                 this.peer = peer;
             }
@@ -250,14 +250,14 @@ namespace WelsaRen
                 // reflection before being called on the raw result.
                 MethodInfo unboxMethod = typeof(CoreTypes.AsyncMethods).GetMethod("Unbox", BindingFlags.Static | BindingFlags.Public).MakeGenericMethod(new Type[] { resultType });
                 FSharpAsync<object> call = (FSharpAsync<object>)unboxMethod.Invoke(null, new object[] { rawResult });
-                FSharpAsync<FSharpResult<object, Exception>> catched = CoreTypes.catchResult<object>(call);
+                FSharpAsync<FSharpResult<object, Exception>> caught = CoreTypes.catchResult<object>(call);
                 FSharpFunc<FSharpResult<object, Exception>, FSharpAsync<Unit>> sendResult = new SendCallbackResult(model, callbackId, dataChannel, propertyInfo);
-                return AsyncPrimitives.MakeAsync<Unit>(new BindCallbackResult(catched, sendResult));
+                return AsyncPrimitives.MakeAsync<Unit>(new BindCallbackResult(caught, sendResult));
             }
         }
 
         [Serializable]
-        internal sealed class HandleCallbackBody<TMsg> : FSharpFunc<FSharpFunc<TMsg, Unit>, Unit>
+        internal sealed class HandleCallbackCmd<TMsg> : FSharpFunc<FSharpFunc<TMsg, Unit>, Unit>
         {
             public CoreTypes.CoreModel model;
             public Guid callbackId;
@@ -266,7 +266,7 @@ namespace WelsaRen
             public RTCDataChannelBase dataChannel;
             public PropertyInfo propertyInfo;
 
-            internal HandleCallbackBody(CoreTypes.CoreModel model, Guid callbackId, string args, CoreTypes.Peer peer, RTCDataChannelBase dataChannel, PropertyInfo propertyInfo)
+            internal HandleCallbackCmd(CoreTypes.CoreModel model, Guid callbackId, string args, CoreTypes.Peer peer, RTCDataChannelBase dataChannel, PropertyInfo propertyInfo)
             {
                 this.model = model;
                 this.callbackId = callbackId;
@@ -412,7 +412,7 @@ namespace WelsaRen
         }
 
         [Serializable]
-        internal sealed class FlushBody : FSharpFunc<Unit, FSharpAsync<Unit>>
+        internal sealed class SendFlushAck : FSharpFunc<Unit, FSharpAsync<Unit>>
         {
             public RTCDataChannelBase dataChannel;
             public Streams.IStream writeFileStream;
@@ -421,7 +421,7 @@ namespace WelsaRen
             public long bytesWritten;
             public long flushAt;
 
-            internal FlushBody(RTCDataChannelBase dataChannel, Streams.IStream writeFileStream, FSharpMailboxProcessor<byte[]> inbox, FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
+            internal SendFlushAck(RTCDataChannelBase dataChannel, Streams.IStream writeFileStream, FSharpMailboxProcessor<byte[]> inbox, FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
             {
                 this.dataChannel = dataChannel;
                 this.writeFileStream = writeFileStream;
@@ -440,7 +440,7 @@ namespace WelsaRen
                 dataChannel.Send("!" + flushResponse);
                 // Continues with the same channel, stream, inbox and byte counter, passing 0 and
                 // long.MaxValue where bytesWritten and flushAt were.
-                return CoreState.btc(dataChannel, writeFileStream, inbox, totalBytesRead, 0L, long.MaxValue);
+                return CoreState.receiveLoop(dataChannel, writeFileStream, inbox, totalBytesRead, 0L, long.MaxValue);
             }
         }
 

@@ -173,12 +173,12 @@ namespace WelsaRen
             if (entryType.Tag == CoreTypes.PeerEntryType.Tags.File)
             {
               FSharpAsync<Unit> fsharpAsync = PeerAPI.peerDiskService.MoveFile(PeerAPI.localPath(coreClient.Model.Fs, item3), PeerAPI.localPath(coreClient.Model.Fs, item2));
-              moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync, CoreClient.dq.bqc));
+              moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync, CoreClient.ReturnZero.Instance));
             }
             else
             {
               FSharpAsync<Unit> fsharpAsync2 = PeerAPI.peerDiskService.MoveDirectory(PeerAPI.localPath(coreClient.Model.Fs, item3), PeerAPI.localPath(coreClient.Model.Fs, item2));
-              moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync2, CoreClient.dq.bqc));
+              moveTask = AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindUnit(fsharpAsync2, CoreClient.ReturnZero.Instance));
             }
             FSharpAsync<bool> fsharpAsync3 = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(PeerAPI.MoveResult.Instance);
             FSharpFunc<Unit, FSharpAsync<bool>> rest = new PeerAPI.ContinueAfterMove(fsharpAsync3);
@@ -201,7 +201,7 @@ namespace WelsaRen
     })]
     public static CoreTypes.IPeerAPI buildApi<a>(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, a dispatch)
     {
-      return new CoreTypes.IPeerAPI(new PeerAPI.ApiHandler1(peer, coreClient), new PeerAPI.ApiHandler2(peer, coreClient), new PeerAPI.ApiHandler3(peer, coreClient), new PeerAPI.ApiHandler4(peer, coreClient));
+      return new CoreTypes.IPeerAPI(new PeerAPI.ServeListEntries(peer, coreClient), new PeerAPI.ServeMovePath(peer, coreClient), new PeerAPI.ServeFileExists(peer, coreClient), new PeerAPI.ServePing(peer, coreClient));
     }
     /// <summary>
     /// The API of the peer as this device calls it: each field asks the peer over its channel
@@ -534,12 +534,12 @@ namespace WelsaRen
     /// currentPage).
     /// </summary>
     [Serializable]
-    internal sealed class ApiHandler1 : FSharpFunc<Tuple<string, int, string, string, bool, bool, int>, FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>>>
+    internal sealed class ServeListEntries : FSharpFunc<Tuple<string, int, string, string, bool, bool, int>, FSharpAsync<FSharpList<Tuple<string, EntryMetadata>>>>
     {
       public CoreTypes.Peer peer;
       public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
       [DebuggerNonUserCode]
-      internal ApiHandler1(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      internal ServeListEntries(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
       {
         this.peer = peer;
         this.coreClient = coreClient;
@@ -554,12 +554,12 @@ namespace WelsaRen
     /// IPeerAPI.MovePath served to the peer; a failed move answers false.
     /// </summary>
     [Serializable]
-    internal sealed class ApiHandler2 : FSharpFunc<CoreTypes.PeerPathOperations, FSharpAsync<bool>>
+    internal sealed class ServeMovePath : FSharpFunc<CoreTypes.PeerPathOperations, FSharpAsync<bool>>
     {
       public CoreTypes.Peer peer;
       public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
       [DebuggerNonUserCode]
-      internal ApiHandler2(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      internal ServeMovePath(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
       {
         this.peer = peer;
         this.coreClient = coreClient;
@@ -574,12 +574,12 @@ namespace WelsaRen
     /// IPeerAPI.FileExists served to the peer: false for a path not shared with it.
     /// </summary>
     [Serializable]
-    internal sealed class ApiHandler3 : FSharpFunc<string, FSharpAsync<bool>>
+    internal sealed class ServeFileExists : FSharpFunc<string, FSharpAsync<bool>>
     {
       public CoreTypes.Peer peer;
       public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
       [DebuggerNonUserCode]
-      internal ApiHandler3(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      internal ServeFileExists(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
       {
         this.peer = peer;
         this.coreClient = coreClient;
@@ -597,12 +597,12 @@ namespace WelsaRen
     /// IPeerAPI.Ping served to the peer: answers with this device's name.
     /// </summary>
     [Serializable]
-    internal sealed class ApiHandler4 : FSharpFunc<Unit, FSharpAsync<string>>
+    internal sealed class ServePing : FSharpFunc<Unit, FSharpAsync<string>>
     {
       public CoreTypes.Peer peer;
       public CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient;
       [DebuggerNonUserCode]
-      internal ApiHandler4(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
+      internal ServePing(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient)
       {
         this.peer = peer;
         this.coreClient = coreClient;

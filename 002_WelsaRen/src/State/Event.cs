@@ -146,7 +146,7 @@ namespace WelsaRen
             A msgToDispatch,
             Tuple<FromAddress, ClientId, ClientMsg> arg)
         {
-            var (sender, msgId, receivedMsg) = arg;
+            var (sender, clientId, receivedMsg) = arg;
             // A message matches when it is the very instance that was dispatched, or, with
             // checkJSON on, when its JSON encoding equals that of the dispatched one.
             if (ReferenceEquals(receivedMsg, msgToDispatch) ||

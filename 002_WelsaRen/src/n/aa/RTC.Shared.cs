@@ -1,4 +1,4 @@
-namespace n.aa
+namespace WelsaRen.StartupCode
 {
     using static WelsaRen.Dependencies;
 
@@ -19,10 +19,10 @@ namespace n.aa
 
         static DependenciesImplementation()
         {
-            DependenciesImplementation.Ed25519 = new WelsaRen.DependenciesImplementation.baj();
-            DependenciesImplementation.Md5 = new WelsaRen.DependenciesImplementation.bak();
-            DependenciesImplementation.Aes = new WelsaRen.DependenciesImplementation.bal();
-            DependenciesImplementation.Zip = new WelsaRen.DependenciesImplementation.bbl();
+            DependenciesImplementation.Ed25519 = new WelsaRen.DependenciesImplementation.ED25519Implementation();
+            DependenciesImplementation.Md5 = new WelsaRen.DependenciesImplementation.MD5Implementation();
+            DependenciesImplementation.Aes = new WelsaRen.DependenciesImplementation.AESImplementation();
+            DependenciesImplementation.Zip = new WelsaRen.DependenciesImplementation.ZipImplementation();
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-namespace n.ac.DownloadManager
+namespace WelsaRen.State.DownloadManager
 {
     /// <summary>
     /// Static process-wide state shared by every caller of the download manager.
