@@ -54,7 +54,7 @@ namespace StandIn
     /// Accepted: the token is one Login gave; the device it was given to has PeerId.Id as its public
     /// key and is PeerId.DeviceId; Ticks is within TicksTolerance of nowUtc; and PeerSignature is
     /// that key's Ed25519 signature of the MD5 of the message's JSON as the client signs it
-    /// (002_WelsaRen/src/CoreState.21.cs SignConnectionMsgAsync).
+    /// (002_WelsaRen/src/CoreState.ServerCmds.cs SignConnectionMsgAsync).
     /// </summary>
     public static string Refusal(ServerState state, Security.SignedMessage<ConnectionMsg> signed, DateTime nowUtc, out Session session)
     {

@@ -45,7 +45,7 @@ namespace StandIn
   /// A share to start the server with: "--share OWNER:SHAREID:NAME:MEMBER:PERMISSIONS". Owner and
   /// Member are usernames of accounts; ShareId is, on the owner's device, the id of a mapped path
   /// (its setting MappedPaths); Permissions are the bits the owner's device grants the member
-  /// (1 read, 2 write, 4 and 8 move: 002_WelsaRen/src/lib.fs.cs movePath).
+  /// (1 read, 2 write, 4 and 8 move: 002_WelsaRen/src/PeerAPI.fs.cs movePath).
   /// </summary>
   public sealed record ShareSetting(string Owner, Guid ShareId, string Name, string Member, long Permissions);
 
@@ -57,7 +57,7 @@ namespace StandIn
     public const string DefaultUrl = "http://127.0.0.1:5080";
 
     /// <summary>
-    /// The client's own API version (002_WelsaRen/src/CoreState.3.cs); a server whose major.minor
+    /// The client's own API version (002_WelsaRen/src/CoreState.Init.cs); a server whose major.minor
     /// differs is incompatible (Shared.ApiVersionModule.isVersionCompatible).
     /// </summary>
     public const string ClientApiVersion = "0.8.4124";
@@ -242,7 +242,7 @@ namespace StandIn
       });
       api.Handle<Tuple<string, FSharpOption<Guid>, FSharpList<Guid>>, FSharpMap<Guid, Shared.Device>>("GetDevicesForUser", argument =>
       {
-        // The client always sends None for the Guid option (CoreState.cs, CoreState.27.cs); what
+        // The client always sends None for the Guid option (CoreState.cs, CoreState.ServeTransfer.cs); what
         // Some would mean is not known, so it is only shown.
         var devices = state.DevicesOf(argument.Item1, argument.Item3);
         log.WriteLine($"devices{(argument.Item2 == null ? "" : $" (device {argument.Item2.Value})")}{(argument.Item3.IsEmpty ? "" : $" of [{string.Join(", ", argument.Item3)}]")}: {devices.Count} ({string.Join(", ", devices.Select(d => $"{d.Key} \"{d.Value.Name}\"{(d.Value.IsOnline ? " online" : "")}"))})");

@@ -8,7 +8,7 @@ namespace WelsaRen.Tests;
 /// <summary>
 /// Event logging to the server, crash reports, the search debounce and the test run by name.
 /// </summary>
-public sealed class EventTests2 : IDisposable
+public sealed class EventReportTests : IDisposable
 {
     readonly FSharpFunc<Shared.EventType, Unit> savedLogEvent = CoreState.logEvent;
     readonly CoreTypes.CoreModel savedModel = CoreState.currentModel;
