@@ -636,8 +636,7 @@ namespace WelsaRen {
             /// other object is unboxed straight to R, which throws if the type does not match.
             /// </summary>
             public override Unit Invoke(Object a) {
-                if (a is string) {
-                    string json = (string)a;
+                if (a is string json) {
                     FSharpResult<R, string> decoded =
                         Decode.fromString<R>(Decode.Auto.generateDecoder<R>(null, FSharpOption<ExtraCoders>.Some(Config.extra)), json);
                     // A decode failure goes to the error continuation with a fixed message. The

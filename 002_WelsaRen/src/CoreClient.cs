@@ -51,7 +51,7 @@ namespace WelsaRen
                                                                Exception e)
         {
             CoreState.logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
-            var _removing = clients.Remove(newClientId, out var clientHandler);
+            clients.Remove(newClientId, out var clientHandler);
             // Handlers are disposed before they are dropped so none is left open once the table
             // drops its reference.
             foreach (var stream in new List<KeyValuePair<Guid, IPCHandler>>(streamIds))
@@ -77,14 +77,14 @@ namespace WelsaRen
         {
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_unit =>
             {
-                var _sendLoop = Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     await foreach (IPCClientMessage message in handler.receiveQueue.GetConsumingEnumerable())
                     {
                         try
                         {
                             var encoded = Encode.Auto.toString(0, message, null, FSharpOption<ExtraCoders>.Some(IPCTypes.extra), null);
-                            var _sent = await FSharpAsync.StartAsTask(handler.Send(Encoding.Default.GetBytes(encoded)), null, null);
+                            await FSharpAsync.StartAsTask(handler.Send(Encoding.Default.GetBytes(encoded)), null, null);
                         }
                         catch (Exception e)
                         {
@@ -106,7 +106,7 @@ namespace WelsaRen
             var clientServer = new CoreState.ClientServer();
             clientServer.ev.Publish.AddHandler(new FSharpHandler<CoreServerEvents>((sender, chunk) =>
             {
-                var _sent = FSharpAsync.RunSynchronously(handler.Send(Encoding.Default.GetBytes(chunk.Item1)), null, null);
+                FSharpAsync.RunSynchronously(handler.Send(Encoding.Default.GetBytes(chunk.Item1)), null, null);
                 CoreState.currentClientMessageNumbers[clientId] = chunk.Item2 + 1;
             }));
             CoreState.currentClientMessageNumbers[clientId] = 1;
@@ -117,7 +117,7 @@ namespace WelsaRen
         {
             // Listening runs on a thread-pool task; the caller returns at once and is not told of
             // exceptions raised here.
-            var _task = Task.Run(() =>
+            Task.Run(() =>
             {
                 Task processReceivedBytes(ReadOnlyMemory<byte> byteMemory)
                 {
@@ -150,7 +150,7 @@ namespace WelsaRen
                                     // leaves no entry in clients; TryAdd keeps the first handler
                                     // on a duplicate id and drops this one without disposing it.
                                     await FSharpAsync.StartAsTask(CoreClient.Init(coreClient, handler), null, null);
-                                    var _clientAdd = clients.TryAdd(newClientId, handler);
+                                    clients.TryAdd(newClientId, handler);
                                     CoreClient.serveClient(newClientId, handler);
                                     CoreState.logEvent.Invoke(EventType.NewError($"Created transport for channelId: {newClientId} ", ""));
                                     // The acknowledgement is queued only after the handler is
@@ -181,7 +181,7 @@ namespace WelsaRen
                                     CoreState.logEvent.Invoke(EventType.NewError($"Got func with {newClientId}: Requesting objects", ""));
                                     // The client lookup throws when no client has this id, and
                                     // the catch then drops this client's state.
-                                    var _addedStream = CoreState.currentStreamIds.TryAdd(id, clients[newClientId]);
+                                    CoreState.currentStreamIds.TryAdd(id, clients[newClientId]);
                                 }
                                 catch (Exception e)
                                 {
@@ -209,7 +209,7 @@ namespace WelsaRen
                                         var streamId = Guid.NewGuid();
                                         // Each request gets a new stream id and handler, stored in
                                         // currentStreamIds under that id.
-                                        var _received = CoreState.currentStreamIds.TryAdd(streamId, streamHandler);
+                                        CoreState.currentStreamIds.TryAdd(streamId, streamHandler);
                                         var streamToolConfig = new StreamToolConfig(streamId, streamHandler);
 
                                         FSharpOption<Tuple<string, EntryMetadata>> data = await FSharpAsync.StartAsTask(stream.MoveNext(), null, null);
@@ -246,7 +246,7 @@ namespace WelsaRen
                                             // The list is done: a later request for this client
                                             // finds nothing and sends no reply until NEWASYNCLIST
                                             // registers a list again.
-                                            var _removedSequence = CoreState.currentClientSequences.Remove(newClientId);
+                                            CoreState.currentClientSequences.Remove(newClientId);
                                         }
                                     }
                                 }

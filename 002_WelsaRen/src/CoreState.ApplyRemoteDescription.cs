@@ -37,7 +37,7 @@ namespace WelsaRen
             {
                 // Delay defers building aCmd's work until the async actually executes, so
                 // exceptions thrown while building it are also caught by the handler that follows.
-                FSharpAsync<CoreTypes.CoreMsg> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>)new CoreState.ReturnCmd(aCmd));
+                FSharpAsync<CoreTypes.CoreMsg> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CoreState.ReturnCmd(aCmd));
                 return CoreState.withDefaultOnError(defaultCmd, computation);
             }
         }
@@ -57,8 +57,8 @@ namespace WelsaRen
             public override Unit Invoke(FSharpAsync<Unit> x)
             {
                 // Start does not wait; errors inside x are not returned to the caller here.
-                FSharpAsync.Start(x, (FSharpOption<CancellationToken>)null);
-                return (Unit)null;
+                FSharpAsync.Start(x, null);
+                return null;
             }
 
             internal static readonly CoreState.StartAsyncFunc Instance = new CoreState.StartAsyncFunc();
@@ -131,7 +131,7 @@ namespace WelsaRen
                 // The child handle already yields the runner's message, so binding it through the
                 // identity function returns that message unchanged instead of wrapping it again.
                 FSharpFunc<FSharpAsync<CoreTypes.CoreMsg>, FSharpAsync<CoreTypes.CoreMsg>> continuator = CoreState.ChildIdentity.Instance;
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>((FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>)new CoreState.BindChildCommand(task, continuator));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.BindChildCommand(task, continuator));
             }
         }
 
@@ -197,7 +197,7 @@ namespace WelsaRen
                 // Any exception from the delayed computation, including the timeout raised by the
                 // child, is routed to HandleCommandError, so callers receive a message rather than
                 // a fault.
-                return AsyncPrimitives.TryWith<CoreTypes.CoreMsg>(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>>)new CoreState.HandleCommandError(defaultCmd));
+                return AsyncPrimitives.TryWith<CoreTypes.CoreMsg>(ctxt, this.computation, new CoreState.HandleCommandError(defaultCmd));
             }
         }
 
@@ -225,7 +225,7 @@ namespace WelsaRen
                 // The child start is wrapped in Delay so that StartChild and its timer are created
                 // only when this async runs, not when the body is built, and each run gets a fresh
                 // timeout.
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>((FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>)new CoreState.TryWithDefaultCommand(defaultCmd, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>>)new CoreState.StartChildWithTimeout(runner))));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.TryWithDefaultCommand(defaultCmd, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new CoreState.StartChildWithTimeout(runner))));
             }
         }
 
@@ -242,7 +242,7 @@ namespace WelsaRen
 
             public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
             {
-                return ctxt.OnSuccess((Unit)null);
+                return ctxt.OnSuccess(null);
             }
 
             internal static readonly CoreState.ReturnUnit Instance = new CoreState.ReturnUnit();
@@ -262,7 +262,7 @@ namespace WelsaRen
 
             public override FSharpAsync<Unit> Invoke(Unit _arg7)
             {
-                return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>)CoreState.ReturnUnit.Instance);
+                return AsyncPrimitives.MakeAsync<Unit>(CoreState.ReturnUnit.Instance);
             }
 
             internal static readonly CoreState.ReturnUnitFunc Instance = new CoreState.ReturnUnitFunc();
@@ -318,7 +318,7 @@ namespace WelsaRen
                 // The continuation only returns unit; the overall result carries no value, only
                 // success or failure.
                 FSharpFunc<Unit, FSharpAsync<Unit>> continuator = CoreState.ReturnUnitFunc.Instance;
-                return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>)new CoreState.BindSetRemoteDescription(task, continuator));
+                return AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindSetRemoteDescription(task, continuator));
             }
         }
 
@@ -372,8 +372,8 @@ namespace WelsaRen
                 FSharpAsync<Unit> task = this.peer.Connection.IceGathered;
                 // AfterIceGathered carries the same description and peer so the next step applies
                 // exactly the description this command was created with.
-                FSharpFunc<Unit, FSharpAsync<Unit>> continuator = (FSharpFunc<Unit, FSharpAsync<Unit>>)new CoreState.AfterIceGathered(this.description, this.peer);
-                return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>)new CoreState.BindIceGathered(task, continuator));
+                FSharpFunc<Unit, FSharpAsync<Unit>> continuator = new CoreState.AfterIceGathered(this.description, this.peer);
+                return AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindIceGathered(task, continuator));
             }
         }
 
@@ -420,7 +420,7 @@ namespace WelsaRen
 
             public override AsyncReturn Invoke(AsyncActivation<Unit> ctxt)
             {
-                return AsyncPrimitives.TryWith<Unit>(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<Unit>>>)new CoreState.HandleRemoteDescriptionError(this.peer, this.dispatch));
+                return AsyncPrimitives.TryWith<Unit>(ctxt, this.computation, new CoreState.HandleRemoteDescriptionError(this.peer, this.dispatch));
             }
         }
 
@@ -447,8 +447,8 @@ namespace WelsaRen
             {
                 // Delay keeps the gathering wait and its logging from running until the guarded
                 // async starts, so they sit inside the try/with.
-                FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>((FSharpFunc<Unit, FSharpAsync<Unit>>)new CoreState.VerifyIceGathered(this.description, this.peer));
-                return AsyncPrimitives.MakeAsync<Unit>((FSharpFunc<AsyncActivation<Unit>, AsyncReturn>)new CoreState.TryWithRemoteDescription(this.peer, this.dispatch, computation));
+                FSharpAsync<Unit> computation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new CoreState.VerifyIceGathered(this.description, this.peer));
+                return AsyncPrimitives.MakeAsync<Unit>(new CoreState.TryWithRemoteDescription(this.peer, this.dispatch, computation));
             }
         }
 
@@ -471,12 +471,12 @@ namespace WelsaRen
 
             public override Unit Invoke(FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch)
             {
-                FSharpAsync<Unit> task = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>((FSharpFunc<Unit, FSharpAsync<Unit>>)new CoreState.SetRemoteDescriptionBody(this.description, this.peer, dispatch));
+                FSharpAsync<Unit> task = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new CoreState.SetRemoteDescriptionBody(this.description, this.peer, dispatch));
                 // Start runs the flow in the background without a cancellation token, so the
                 // update loop is not blocked and the flow cannot be cancelled from here; its
                 // result is reported only through dispatch.
-                FSharpAsync.Start(task, (FSharpOption<CancellationToken>)null);
-                return (Unit)null;
+                FSharpAsync.Start(task, null);
+                return null;
             }
         }
 

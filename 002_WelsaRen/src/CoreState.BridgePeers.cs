@@ -108,7 +108,7 @@ namespace WelsaRen
             /// </summary>
             public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
             {
-                return FSharpOption<FSharpAsync<CoreMsg>>.Some(defaultCmdOnError2(defaultCmd, e));
+                return FSharpOption<FSharpAsync<CoreMsg>>.Some(runnerOnError(defaultCmd, e));
             }
         }
 
@@ -148,7 +148,7 @@ namespace WelsaRen
                 // runner lands inside TryWithDefault's handler instead of escaping at
                 // construction.
                 FSharpAsync<CoreMsg> delayed = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreMsg>(new StartChildRunner(runner));
-                // Any exception from the runner becomes defaultCmdOnError2(defaultCmd, ex), so the Cmd
+                // Any exception from the runner becomes runnerOnError(defaultCmd, ex), so the Cmd
                 // always yields a CoreMsg rather than faulting the Elmish loop.
                 return AsyncPrimitives.MakeAsync<CoreMsg>(new TryWithDefault(defaultCmd, delayed));
             }

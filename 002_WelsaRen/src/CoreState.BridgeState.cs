@@ -18,35 +18,17 @@ namespace WelsaRen
     internal static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> handleBridgeStateChanged(
       CoreModel model, BridgeConnectionState connected, Unit unitVar)
     {
-      FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> item1;
+      FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> sendIdCmd;
       // The new state suppresses SendId when it is BridgeDisconnected or InGroup. model.ConnectionState still
       // holds the previous state here, so the first change away from InitialState also sends no
       // id.
       if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer) || connected.Equals(BridgeConnectionState.InGroup, LanguagePrimitives.GenericEqualityComparer) || model.ConnectionState.Equals(BridgeConnectionState.InitialState, LanguagePrimitives.GenericEqualityComparer))
-        item1 = FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty;
+        sendIdCmd = FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty;
       else
-        item1 = Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId));
-      FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> sendIdCmd = item1;
-      var fsharpMap1 = model.Peers;
-      var fsharpMap2 = model.Callbacks;
-      var bridgeConnectionState1 = connected;
-      var elapsed = model.Hub;
-      var pingSent = model.Dependencies;
-      var fsharpList1 = model.Name;
-      var fsharpList2 = model.EncryptedGroups;
-      var selfPeer = model.Token;
-      var connectionFailed = model.MappedPaths;
-      var integer = model.MappedPathIds;
-      var port = model.Devices;
-      var file = model.Fs;
-      var searchingPeer = model.LoginPending;
-      var sendInfo = model.ApiVersionIsCompatible;
-      var receiveInfo = model.PendingPeerMessages;
-      var file1 = model.SentId;
-      var bwuClientId = model.KeyPair;
+        sendIdCmd = Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewBridgeMsg(ClientBridgeMsg.SendId));
       // This copies every field unchanged except the connection state, which takes `connected` in
       // the fourth position.
-      CoreModel item2 = new CoreModel(bwuClientId, fsharpMap1, fsharpMap2, bridgeConnectionState1, elapsed, pingSent, fsharpList1, fsharpList2, selfPeer, connectionFailed, integer, port, file, searchingPeer, sendInfo, receiveInfo, file1);
+      CoreModel item2 = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, connected, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId);
       FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>> item3;
       // On a disconnect sendIdCmd is always empty, so the batch holds only the peer re-adds.
       if (connected.Equals(BridgeConnectionState.BridgeDisconnected, LanguagePrimitives.GenericEqualityComparer))
@@ -58,13 +40,11 @@ namespace WelsaRen
           Peer peer = pKvp.Value;
           return Cmd.OfFunc.result<CoreMsg>(CoreMsg.NewAddNewPeerMsg(peer));
         });
-        FSharpMap<string, Peer> fsharpMap3 = model.Peers;
         // The map is enumerated in key order, so peers are re-added sorted by key.
-        FSharpList<KeyValuePair<string, Peer>> keyValuePairList = SeqModule.ToList<KeyValuePair<string, Peer>>(fsharpMap3);
+        FSharpList<KeyValuePair<string, Peer>> keyValuePairList = SeqModule.ToList<KeyValuePair<string, Peer>>(model.Peers);
         FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpList4 = ListModule.Map<KeyValuePair<string, Peer>, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(fsharpFunc, keyValuePairList);
         FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> x1 = FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.Cons(sendIdCmd, FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>.Empty);
-        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> y1 = Operators.op_Append<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(x1, fsharpList4);
-        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpList5 = y1;
+        FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> fsharpList5 = Operators.op_Append<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(x1, fsharpList4);
          item3 = Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>, CoreMsg>(fsharpList5);
       }
       else

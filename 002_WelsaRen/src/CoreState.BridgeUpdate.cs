@@ -20,15 +20,13 @@ namespace WelsaRen
         /// </summary>
         public static Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> bridgeMessageUpdate(Shared.BridgeMessages.ClientBridgeMsg msg, CoreTypes.CoreModel model)
         {
-            // The case numbers must match the order of the ClientBridgeMsg union cases. Each case
-            // casts msg to the subclass for its tag, so a reordered union would make these casts
-            // throw InvalidCastException.
+            // Each case casts msg to the ClientBridgeMsg subclass for its tag.
             switch (msg.Tag)
             {
-                case 1:
+                case ClientBridgeMsg.Tags.ReceivedIceCandidate:
                     return handleReceivedIceCandidate(msg, model, null);
 
-                case 2: // send candidate
+                case ClientBridgeMsg.Tags.SendCandidate:
                 {
                     var sendCandidate = (ClientBridgeMsg.SendCandidate)msg;
                     Shared.Client.PeerId target = sendCandidate.Item1;
@@ -52,7 +50,7 @@ namespace WelsaRen
                             .Invoke(ServerBridgeMsg.NewPassCandidate(target, candidate)));
                 }
 
-                case 3: // send description
+                case ClientBridgeMsg.Tags.SendDescription:
                 {
                     var sendDescription = (ClientBridgeMsg.SendDescription)msg;
                     Shared.Client.PeerId target = sendDescription.Item1;
@@ -65,7 +63,7 @@ namespace WelsaRen
                             .Invoke(ServerBridgeMsg.NewPassDescription(target, description)));
                 }
 
-                case 4: // new peer connected
+                case ClientBridgeMsg.Tags.NewPeer:
                 {
                     var newPeer = (ClientBridgeMsg.NewPeer)msg;
                     FSharpSet<Guid> groups = newPeer.Item1;
@@ -89,7 +87,7 @@ namespace WelsaRen
                             ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new RunWithFallback(fallback, guarded))));
                 }
 
-                case 5: // initial peers from server
+                case ClientBridgeMsg.Tags.InitialPeers:
                 {
                     var initialPeers = (ClientBridgeMsg.InitialPeers)msg;
                     FSharpList<Tuple<FSharpSet<Guid>, Shared.Client.PeerId>> peers = initialPeers.Item;
@@ -133,7 +131,7 @@ namespace WelsaRen
                         folded.Item2);
                 }
 
-                case 6: // peer disconnected
+                case ClientBridgeMsg.Tags.PeerDisconnected:
                 {
                     var disconnect = (ClientBridgeMsg.PeerDisconnected)msg;
                     Shared.Client.PeerId peerId = disconnect.Item;
@@ -163,7 +161,7 @@ namespace WelsaRen
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
                 }
 
-                case 7: // send key pair
+                case ClientBridgeMsg.Tags.SendId:
                 {
                     PrintfModule.PrintFormatLineToTextWriter<Unit>(
                         Console.Out,
@@ -211,7 +209,7 @@ namespace WelsaRen
                             ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new RunWithFallback(fallback, guarded))));
                 }
 
-                case 8: // begin connect to device
+                case ClientBridgeMsg.Tags.BeginConnectToDevice:
                 {
                     var beginConnect = (ClientBridgeMsg.BeginConnectToDevice)msg;
                     Guid deviceId = beginConnect.Item;
@@ -223,7 +221,7 @@ namespace WelsaRen
                                 deviceId)));
                 }
 
-                case 9: // send signed message
+                case ClientBridgeMsg.Tags.SendSignedMessage:
                 {
                     var signedMessage = (ClientBridgeMsg.SendSignedMessage)msg;
                     Shared.Security.SignedMessage<Shared.Client.ConnectionMsg> signedMsg = signedMessage.Item;
@@ -238,7 +236,7 @@ namespace WelsaRen
                             .Invoke(ServerBridgeMsg.NewPeerConnected(signedMsg)));
                 }
 
-                case 10: // bridge connection state changed.
+                case ClientBridgeMsg.Tags.BridgeConnected:
                 {
                     var bridgeConnected = (ClientBridgeMsg.BridgeConnected)msg;
                     Shared.BridgeConnectionState connState = bridgeConnected.Item;
@@ -261,7 +259,7 @@ namespace WelsaRen
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
                 }
 
-                case 11: // local groups response
+                case ClientBridgeMsg.Tags.LocalGroupsResponse:
                 {
                     var response = (ClientBridgeMsg.LocalGroupsResponse)msg;
                     string publicKey = response.publicKey;
@@ -286,7 +284,7 @@ namespace WelsaRen
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
                 }
 
-                case 12: // encrypt local group
+                case ClientBridgeMsg.Tags.EncryptLocalGroup:
                 {
                     var encryptLocalGroup = (ClientBridgeMsg.EncryptLocalGroup)msg;
                     string publicKey = encryptLocalGroup.publicKey;
@@ -310,7 +308,7 @@ namespace WelsaRen
                         FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
                 }
 
-                case 13: // id sent
+                case ClientBridgeMsg.Tags.IdSent:
                     // Only the last positional argument, sentId, changes to true. All other fields
                     // are copied from the current model, and no commands follow.
                     return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(

@@ -25,11 +25,10 @@ namespace WelsaRen
     {
       public override Unit Invoke(EventType @event)
       {
-        FSharpFunc<Tuple<FSharpOption<string>, EventType>, FSharpAsync<Unit>> fSharpFunc = CoreTypes.API.Event;
         FSharpAsync<Unit> a;
         // With no model yet, the token is None and the event is still sent without a token.
         FSharpOption<string> token = (coreClientProxy.Model != null) ? OptionModule.Map(GetToken.Instance, coreClientProxy.Model.Token) : null;
-        a = FSharpAsync.Ignore(FSharpAsync.Catch(fSharpFunc.Invoke(new Tuple<FSharpOption<string>, EventType>(token, @event))));
+        a = FSharpAsync.Ignore(FSharpAsync.Catch(CoreTypes.API.Event.Invoke(new Tuple<FSharpOption<string>, EventType>(token, @event))));
         // Fire and forget, so an exception handler calling this never blocks on the network.
         // Ignore drops the result.
         FSharpAsync.Start(a, null);
@@ -131,9 +130,8 @@ namespace WelsaRen
         string b;
         if (ex != null)
         {
-          Exception exception = ex;
-          a = exception.Message;
-          b = exception.StackTrace;
+          a = ex.Message;
+          b = ex.StackTrace;
         }
         else
         {
@@ -142,7 +140,7 @@ namespace WelsaRen
         }
 
         // A terminating exception is logged as Crash, anything else as Error.
-        FSharpFunc<Tuple<string, string>, EventType> fSharpFunc = (e.IsTerminating ? (FSharpFunc<Tuple<string, string>, EventType>)NewCrashEvent.Instance : NewErrorEvent.Instance);
+        FSharpFunc<Tuple<string, string>, EventType> fSharpFunc = (e.IsTerminating ? NewCrashEvent.Instance : NewErrorEvent.Instance);
         logEvent.Invoke(fSharpFunc.Invoke(new Tuple<string, string>(a, b)));
         return null;
       }
@@ -272,12 +270,9 @@ namespace WelsaRen
         {
           // Observed is true only if another handler already called SetObserved. Such failures are
           // reported as Error; all others are reported as Crash.
-          FSharpFunc<Tuple<string, string>, EventType> fSharpFunc = (e.Observed ? (FSharpFunc<Tuple<string, string>, EventType>)NewTaskErrorEvent.Instance : NewTaskCrashEvent.Instance);
-          FSharpFunc<Tuple<string, string>, EventType> a = fSharpFunc;
+          FSharpFunc<Tuple<string, string>, EventType> fSharpFunc = (e.Observed ? NewTaskErrorEvent.Instance : NewTaskCrashEvent.Instance);
           // Guard so a null InnerExceptions turns into no inner entries instead of throwing.
           IEnumerable<Exception> b = (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic(e.Exception.InnerExceptions, null) ? SeqModule.Empty<Exception>() : e.Exception.InnerExceptions);
-          FSharpFunc<EventType, Unit> fSharpFunc2 = logEvent;
-          FSharpFunc<Tuple<string, string>, EventType> fSharpFunc3 = a;
           string message = e.Exception.Message;
           string message2;
           if (!string.Equals(message, null))
@@ -305,7 +300,7 @@ namespace WelsaRen
 
           // The stack trace is built the same way as the message: the outer trace, then each inner
           // trace joined by three newlines.
-          fSharpFunc2.Invoke(fSharpFunc3.Invoke(new Tuple<string, string>(data, stackTrace + string.Join("\n\n\n", SeqModule.Map(ExceptionStackTrace.Instance, b)))));
+          logEvent.Invoke(fSharpFunc.Invoke(new Tuple<string, string>(data, stackTrace + string.Join("\n\n\n", SeqModule.Map(ExceptionStackTrace.Instance, b)))));
         }
         catch (Exception contents)
         {

@@ -133,9 +133,9 @@ public static partial class CoreState
             var mountPath = string.Equals(moniker, "") || drives.Length == 1 ? thisDevicePath : $"{thisDevicePath}/{moniker}";
             // Any mount already at this path is removed before mounting again, so repeated calls
             // replace it. Neither call's result changes what follows.
-            bool ret = model.Fs.UnMount(mountPath);
+            model.Fs.UnMount(mountPath);
             // The drive is wrapped with its own mount path and mounted with priority -100.
-            ret = model.Fs.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
+            model.Fs.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
             // Maps the current device's id path to the readable "/This Device" name. It is
             // re-added on every drive.
             model.Fs.AddMountNormalizedPath($"/{loginToken.DeviceId}", "/This Device");
@@ -214,8 +214,8 @@ public static partial class CoreState
             // Same path rule as MountDrive: an empty name or a single drive uses the device path
             // itself.
             var mountPath = string.Equals(moniker, "") || drives.Length == 1 ? thisDevicePath : $"{thisDevicePath}/{moniker}";
-            bool ret = model.Fs.UnMount(mountPath);
-            ret = model.Fs.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
+            model.Fs.UnMount(mountPath);
+            model.Fs.Mount(mountPath, Dependencies.createWrapperFS(mountPath, fs), null, FSharpOption<int>.Some(-100), null);
             model.Fs.AddMountNormalizedPath($"/{loginToken.DeviceId}", "/This Device");
             return null;
         }
@@ -263,10 +263,8 @@ public static partial class CoreState
         public override bool Invoke(Guid k, Shared.Device device)
         {
             // Filters the current device out of the map, so only other devices get mounted.
-            Guid thisDeviceId = loginToken.DeviceId;
-
             // The device value is not looked at; only the key decides.
-            return !LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<Guid>(k, thisDeviceId);
+            return !LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<Guid>(k, loginToken.DeviceId);
         }
     }
 

@@ -21,8 +21,7 @@ namespace WelsaRen {
         /// </summary>
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<T, Unit>, Unit>>>
             peerDataChannelMsgUpdate<T>(PeerId peerId, WebRTC.RTCDataChannelBase dataChannel, PeerDataChannelMsg msg, CoreModel model) {
-            PeerDataChannelMsg channelMsg = msg;
-            TransferRequest tr = channelMsg.item;
+            TransferRequest tr = msg.item;
             FSharpAsync<Unit> reply = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new ServeTransferRequest(peerId, dataChannel, model, tr));
 
             // StartImmediate runs the reply on the calling thread up to its first asynchronous
@@ -68,12 +67,12 @@ namespace WelsaRen {
         /// This logs the error and writes it to the console, then succeeds with the given
         /// defaultCmd so the update loop continues.
         /// </summary>
-        internal static FSharpAsync<CoreTypes.CoreMsg> defaultCmdOnError1(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> guardedCmdOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write($"Error: {e.Message}");
             return AsyncPrimitives.MakeAsync(FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>.FromConverter(a => a.OnSuccess(defaultCmd)));
         }
-        internal static FSharpAsync<CoreTypes.CoreMsg> defaultCmdOnError2(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> runnerOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write($"Error: {e.Message}");
             return AsyncPrimitives.MakeAsync(FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>.FromConverter(a => a.OnSuccess(defaultCmd)));
@@ -110,22 +109,22 @@ namespace WelsaRen {
                 CoreHelpers.retry("Login Ship to : "+Config.server, 3, 3000, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new AttemptLogin(currentModel, onSuccess, onFail, loginModel))),
                 FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(_ => callback));
         }
-        internal static FSharpAsync<CoreTypes.CoreMsg> defaultCmdOnError3(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> safeLoginOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write($"Error: {e.Message}");
             return AsyncPrimitives.MakeAsync(FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>.FromConverter(a => a.OnSuccess(defaultCmd)));
         }
-        internal static FSharpAsync<CoreTypes.CoreMsg> defaultCmdOnError4(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> sendCmdAfterOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write($"Error: {e.Message}");
             return AsyncPrimitives.MakeAsync(FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>.FromConverter(a => a.OnSuccess(defaultCmd)));
         }
-        internal static FSharpAsync<CoreTypes.CoreMsg> defaultCmdOnError5(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> afterDelayOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write($"Error: {e.Message}");
             return AsyncPrimitives.MakeAsync(FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>.FromConverter(a => a.OnSuccess(defaultCmd)));
         }
-        internal static FSharpAsync<CoreTypes.CoreMsg> defaultCmdOnError6(CoreTypes.CoreMsg defaultCmd, Exception e) {
+        internal static FSharpAsync<CoreTypes.CoreMsg> delayRequestOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             Console.Out.Write($"Error: {e.Message}");
             return AsyncPrimitives.MakeAsync(FSharpFunc<AsyncActivation<CoreTypes.CoreMsg>, AsyncReturn>.FromConverter(a => a.OnSuccess(defaultCmd)));

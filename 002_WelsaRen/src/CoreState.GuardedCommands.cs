@@ -101,9 +101,9 @@ namespace WelsaRen
 
             public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e)
             {
-                // Returning Some marks the exception as handled; defaultCmdOnError2 builds the
+                // Returning Some marks the exception as handled; runnerOnError builds the
                 // async that yields the fallback message for this exception.
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.defaultCmdOnError2(defaultCmd, e));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(CoreState.runnerOnError(defaultCmd, e));
             }
         }
 

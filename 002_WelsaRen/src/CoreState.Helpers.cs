@@ -1,6 +1,7 @@
 using Elmish;
 using Fable.SignalR.Elmish;
 using System;
+using System.Threading;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
@@ -23,10 +24,10 @@ namespace WelsaRen
         public static FSharpAsync<CoreMsg> sendCmdAfterBatch (FSharpAsync<CoreMsg> childCommand)
         {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-            // StartChild with a timeout of -1 means no timeout; the child is started and its
+            // StartChild with Timeout.Infinite means no timeout; the child is started and its
             // result awaited, and any exception propagates to the caller unhandled.
             return builder.Delay(FSharpFunc<Unit, FSharpAsync<CoreMsg>>.FromConverter(unitVar =>
-                builder.Bind(FSharpAsync.StartChild(childCommand, FSharpOption<int>.Some(-1)),
+                builder.Bind(FSharpAsync.StartChild(childCommand, FSharpOption<int>.Some(Timeout.Infinite)),
                     FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>>.FromConverter(child => child))));
     
         }
@@ -42,11 +43,11 @@ namespace WelsaRen
                     var computation = FSharpAsync.StartAsTask(childCommand, null, null);
                     return FSharpAsync.AwaitTask(computation);
                 }));
-                // Any failure of the child becomes defaultCmdOnError4(defaultCmd, e), so the command always
+                // Any failure of the child becomes sendCmdAfterOnError(defaultCmd, e), so the command always
                 // yields a message instead of faulting the Elmish loop.
                 return builder.TryWith(body, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e =>
                 {
-                    return defaultCmdOnError4(defaultCmd, e);
+                    return sendCmdAfterOnError(defaultCmd, e);
                 }));
             }));
     
@@ -72,11 +73,11 @@ namespace WelsaRen
         {
             var computation = runAfter(unitVal);
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-            // Only exceptions from the sleep are caught; the given command goes to defaultCmdOnError5, not
+            // Only exceptions from the sleep are caught; the given command goes to afterDelayOnError, not
             // HandlePings.
             return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e => 
             {
-                return defaultCmdOnError5(defaultCmd, e);
+                return afterDelayOnError(defaultCmd, e);
             }));
     
         }
@@ -87,21 +88,21 @@ namespace WelsaRen
             // defaultCmd.
             var computation = builder.Return(defaultCmd);
             return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e => {
-                return defaultCmdOnError6(defaultCmd, e);
+                return delayRequestOnError(defaultCmd, e);
             }));
         }
         public static FSharpAsync<CoreMsg> delayRequest(FSharpAsync<CoreMsg> aCmd)
         {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
             // Same start-and-await as sendCmdAfterBatch, but failures here become a NoOpResponse
-            // message through defaultCmdOnError6.
+            // message through delayRequestOnError.
             var computation = builder.Delay(FSharpFunc<Unit, FSharpAsync<CoreMsg>>.FromConverter(unitVar =>
-                builder.Bind(FSharpAsync.StartChild(aCmd, FSharpOption<int>.Some(-1)),
+                builder.Bind(FSharpAsync.StartChild(aCmd, FSharpOption<int>.Some(Timeout.Infinite)),
                     FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>>.FromConverter(child => child))));
             return builder.TryWith(computation, FSharpFunc<Exception, FSharpAsync<CoreMsg>>.FromConverter(e =>
             {
                 var defaultCmd = CoreMsg.NoOpResponse;
-                return defaultCmdOnError6(defaultCmd, e);
+                return delayRequestOnError(defaultCmd, e);
             }));
         }
 

@@ -124,14 +124,13 @@ namespace WelsaRen
             // when they give up.
             var checkApiVersionCmd = waitAndRetry(-1, ApiVersionRetryWait.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(QueryApiVersion.Instance));
             var connectToServerCmd = waitAndRetry(-1, ConnectRetryWait.Instance, CoreMsg.Restart, DEFAULT_TIMEOUT, connectToServer);
-            var eternalCmds = registerHubCmd;
 
             var handlePingsMsg = CoreMsg.HandlePings;
             var pingsWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(DelayedPing.Instance);
             var handlePingsWork = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new CmdWithDefault(handlePingsMsg, pingsWork));
             var handlePings = global::Elmish.Cmd.OfAsyncWith.result(startAsync, AsyncPrimitives.MakeAsync<CoreMsg>(new ChildTryWith(handlePingsMsg, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new RunAsChild(handlePingsWork)))));
 
-            var cmds = ListModule.OfArray(new[] { startupCmd, checkApiVersionCmd, connectToServerCmd, eternalCmds, handlePings });
+            var cmds = ListModule.OfArray(new[] { startupCmd, checkApiVersionCmd, connectToServerCmd, registerHubCmd, handlePings });
             var cmd = global::Elmish.Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>, CoreMsg>(cmds);
             return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(m, cmd);
         }

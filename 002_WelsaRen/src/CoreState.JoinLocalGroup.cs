@@ -162,7 +162,6 @@ namespace WelsaRen
 
                     showToast = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
-                FSharpAsync<Unit> computation1 = showToast;
 
                 // Delay postpones the dispatch until the bind below runs it, after the toast step.
                 // The add is dispatched whether or not the group was already known.
@@ -170,9 +169,9 @@ namespace WelsaRen
 
                 FSharpFunc<Unit, FSharpAsync<Unit>> part2 = new CoreState.ReturnComputation(computation1B);
 
-                // The result runs computation1 first, then part2, which yields the delayed
+                // The result runs showToast first, then part2, which yields the delayed
                 // dispatch.
-                return AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindShowToast(computation1, part2));
+                return AsyncPrimitives.MakeAsync<Unit>(new CoreState.BindShowToast(showToast, part2));
             }
         }
 

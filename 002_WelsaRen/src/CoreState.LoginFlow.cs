@@ -140,10 +140,9 @@ namespace WelsaRen
 
             public override FSharpAsync<CoreTypes.CoreMsg> Invoke(Unit unitVar)
             {
-                FSharpFunc<string, FSharpFunc<string, Unit>> writeSetting = model.Dependencies.Storage.WriteSetting;
                 // The DeviceId is written before the Password. If the second write throws, the
                 // first has already been persisted.
-                FSharpFunc<string, string>.InvokeFast<Unit>(writeSetting, "DeviceId", token.DeviceId.ToString());
+                FSharpFunc<string, string>.InvokeFast<Unit>(model.Dependencies.Storage.WriteSetting, "DeviceId", token.DeviceId.ToString());
                 FSharpFunc<string, string>.InvokeFast<Unit>(model.Dependencies.Storage.WriteSetting, "Password", token.Token);
                 // onSuccess runs before the device load starts. If the load or the device
                 // registration fails afterwards, onFail is also reached through TryLogin.
@@ -397,7 +396,7 @@ namespace WelsaRen
 
 
         /// <summary>
-        /// Always returns Some, so any exception is turned, via defaultCmdOnError1, into a result built from
+        /// Always returns Some, so any exception is turned, via guardedCmdOnError, into a result built from
         /// defaultCmd rather than being rethrown.
         /// </summary>
         [Serializable]
@@ -412,7 +411,7 @@ namespace WelsaRen
 
             public override FSharpOption<FSharpAsync<CoreTypes.CoreMsg>> Invoke(Exception e)
             {
-                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(defaultCmdOnError1(defaultCmd, e));
+                return FSharpOption<FSharpAsync<CoreTypes.CoreMsg>>.Some(guardedCmdOnError(defaultCmd, e));
             }
         }
     }

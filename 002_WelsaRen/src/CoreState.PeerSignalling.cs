@@ -51,13 +51,12 @@ namespace WelsaRen
             }
 
             var peer = matchValue.Value;
-            var model_1 = model;
             FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>> cmd;
-            // Only tags 0 and 2 of the description type produce work. Any other tag yields an
+            // Only Offer and Answer descriptions produce work. Any other tag yields an
             // empty command list, so the model is returned as is.
             switch (desc.Type.Tag)
             {
-                case (0):
+                case Shared.RTC.RTCSdpType.Tags.Offer:
                     {
                         // The PeerDisconnected message is built once and handed to both wrappers
                         // and the outer async. Every failure path in this branch therefore falls
@@ -72,7 +71,7 @@ namespace WelsaRen
                         cmd = Elmish.Cmd.OfAsyncWith.result<CoreTypes.CoreMsg>(StartAsyncFunc.Instance, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<CoreTypes.CoreMsg>(new TryWithTimeoutBody(disconnected, guarded)));
                         break;
                     }
-                case (2):
+                case Shared.RTC.RTCSdpType.Tags.Answer:
                     {
                         // A single command is built from SetRemoteDescriptionCommand, which captures the description and
                         // the peer. Nothing runs until the runtime executes the command with its
@@ -87,7 +86,7 @@ namespace WelsaRen
                     }
             }
             // The model is returned unchanged for a known peer. Only the command carries the work.
-            return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(model_1, cmd);
+            return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(model, cmd);
         }
 
         internal static FSharpAsync<T> peerMessageLoopBody<T>(CoreTypes.Peer peer, FSharpFunc<CoreTypes.CoreMsg, Unit> dispatch, FSharpMailboxProcessor<string> inbox, Unit unitVar0)

@@ -21,8 +21,7 @@ namespace WelsaRen
     {
         internal static System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> handleDataChannelOpened(RTCConfigMsg msg, CoreModel model, Unit unitVar)
         {
-            RTCConfigMsg rTCConfigMsg = msg;
-            RTCConfigMsg.DataChannelOpened dataChannelOpened = (RTCConfigMsg.DataChannelOpened)rTCConfigMsg;
+            RTCConfigMsg.DataChannelOpened dataChannelOpened = (RTCConfigMsg.DataChannelOpened)msg;
 
             var remotePeerId = dataChannelOpened.item;
 
@@ -39,7 +38,6 @@ namespace WelsaRen
                     // absent or not yet open, nothing is started.
                     if (rtcDataChannelBase.ReadyState.Equals(WebRTC.RTCDataChannelState.Open, LanguagePrimitives.GenericEqualityComparer))
                     {
-                        rtcDataChannelBase = dataChannelOption.Value;
                         FSharpAsync<Unit> fSharpAsync = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new SendHelloBody(model, rtcDataChannelBase));
                         // This is started fire-and-forget, outside the update result. The returned
                         // command list stays empty whether or not it runs.
@@ -53,10 +51,9 @@ namespace WelsaRen
 
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>> rtcConfigUpdate(RTCConfigMsg msg, CoreModel model)
         {
-            RTCConfigMsg rTCConfigMsg = msg;
-            if (rTCConfigMsg is RTCConfigMsg.ReceivedDataChannel)
+            if (msg is RTCConfigMsg.ReceivedDataChannel)
             {
-                RTCConfigMsg.ReceivedDataChannel receivedDataChannel = (RTCConfigMsg.ReceivedDataChannel)rTCConfigMsg;
+                RTCConfigMsg.ReceivedDataChannel receivedDataChannel = (RTCConfigMsg.ReceivedDataChannel)msg;
                 var peerId = receivedDataChannel.item1;
                 var channel = receivedDataChannel.item2;
                 // The entry for this peer id is passed through Change with a function built around
@@ -64,14 +61,14 @@ namespace WelsaRen
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(new CoreModel(model.KeyPair, model.Peers.Change(peerId.Id, new MapPeer(new SetDataChannel(channel))), model.Callbacks, model.ConnectionState, model.Hub, model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, model.ApiVersionIsCompatible, model.PendingPeerMessages, model.SentId), FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
             }
 
-            if (rTCConfigMsg is RTCConfigMsg.DataChannelOpened)
+            if (msg is RTCConfigMsg.DataChannelOpened)
             {
                 return handleDataChannelOpened(msg, model, null);
             }
 
             // Any message that is neither ReceivedDataChannel nor DataChannelOpened is treated as
             // ConnectionStateChanged. The cast throws InvalidCastException for any other case.
-            RTCConfigMsg.ConnectionStateChanged connectionStateChanged = (RTCConfigMsg.ConnectionStateChanged)rTCConfigMsg;
+            RTCConfigMsg.ConnectionStateChanged connectionStateChanged = (RTCConfigMsg.ConnectionStateChanged)msg;
             var remotePeerId = connectionStateChanged.item;
             // Commands are derived from the peer's entry when one exists. An unknown peer id
             // yields an empty command list.
@@ -81,8 +78,7 @@ namespace WelsaRen
 
         internal static System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>> handleHello<a>(Shared.Client.PeerId peerId, WebRTC.PeerMsg msg, CoreModel model, Unit unitVar)
         {
-            WebRTC.PeerMsg peerMsg = msg;
-            WebRTC.PeerMsg.Hello hello = (WebRTC.PeerMsg.Hello)peerMsg;
+            WebRTC.PeerMsg.Hello hello = (WebRTC.PeerMsg.Hello)msg;
             var config = hello.item;
             PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string> printfFormat = new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit, string>("Hello from %s");
             PrintfModule.PrintFormatLineToTextWriter(Console.Out, printfFormat).Invoke(config.Name);
@@ -122,8 +118,7 @@ namespace WelsaRen
 
         internal static System.Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>> handleResponse<a>(WebRTC.PeerMsg msg, CoreModel model, Unit unitVar)
         {
-            WebRTC.PeerMsg peerMsg = msg;
-            WebRTC.PeerMsg.Response response = (WebRTC.PeerMsg.Response)peerMsg;
+            WebRTC.PeerMsg.Response response = (WebRTC.PeerMsg.Response)msg;
             string _result = response._result;
             Guid _callBackId = response._callBackId;
 
@@ -164,9 +159,8 @@ namespace WelsaRen
             }
             catch (Exception ex)
             {
-                Exception ex3 = ex;
-                logEvent.Invoke(EventType.NewError(ex3.Message, ex3.StackTrace));
-                item3.Invoke(ex3);
+                logEvent.Invoke(EventType.NewError(ex.Message, ex.StackTrace));
+                item3.Invoke(ex);
             }
          
             // This is reached after a decode error or a thrown exception. The callback id is
@@ -177,10 +171,9 @@ namespace WelsaRen
 
         public static Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<a, Unit>, Unit>>> peerMsgUpdate<a>(Shared.Client.PeerId peerId, WebRTC.PeerMsg msg, CoreModel model)
         {
-            WebRTC.PeerMsg peerMsg = msg;
 
           
-            switch (peerMsg.Tag)
+            switch (msg.Tag)
             {
                 case 0: //WebRTC.PeerMsg.Hello item:
                     return handleHello<a>(peerId, msg, model, null);
@@ -197,7 +190,7 @@ namespace WelsaRen
                 
                 case 4: // WebRTC.PeerMsg.Request:
                     {
-                        WebRTC.PeerMsg.Request request = (WebRTC.PeerMsg.Request)peerMsg;
+                        WebRTC.PeerMsg.Request request = (WebRTC.PeerMsg.Request)msg;
                         string requestName = request._requestName;
                         Guid callBackId = request._callBackId;
                         string requestArgs = request._args;
@@ -218,7 +211,6 @@ namespace WelsaRen
                                 if (dataChannel.ReadyState.Equals(WebRTC.RTCDataChannelState.Open, LanguagePrimitives.GenericEqualityComparer))
                                 {
                                     var peer = option.Value;
-                                    dataChannel = v.Value;
                                     // A request name that is no record field of IPeerAPI is
                                     // answered with a ResponseError under the same callback id, as
                                     // a decode failure is, so the request gets a reply.
@@ -243,7 +235,7 @@ namespace WelsaRen
 
                 case 6: // WebRTC.PeerMsg.ResponseError:
                     {
-                        WebRTC.PeerMsg.ResponseError responseError = (WebRTC.PeerMsg.ResponseError)peerMsg;
+                        WebRTC.PeerMsg.ResponseError responseError = (WebRTC.PeerMsg.ResponseError)msg;
                         string _error = responseError._error;
                         Guid _callBackId = responseError._callBackId;
 
@@ -299,8 +291,7 @@ namespace WelsaRen
             logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
             PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>> printfFormat = new PrintfFormat<FSharpFunc<string, FSharpFunc<string, Unit>>, TextWriter, Unit, Unit, Tuple<string, string>>("Error: %s\n %s");
             FSharpFunc<string, FSharpFunc<string, Unit>> fSharpFunc = PrintfModule.PrintFormatLineToTextWriter(Console.Out, printfFormat);
-            FSharpFunc<string, FSharpFunc<string, Unit>> fSharpFunc2 = fSharpFunc;
-            FSharpFunc<string, string>.InvokeFast(fSharpFunc2, e.Message, e.StackTrace);
+            FSharpFunc<string, string>.InvokeFast(fSharpFunc, e.Message, e.StackTrace);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
         }
 

@@ -16,8 +16,7 @@ namespace WelsaRen {
                 // TimeoutException when it is awaited after the limit has passed. Awaiting it
                 // inside the Delay puts that exception under the enclosing TryWith.
                 var a = FSharpAsync.StartChild(runner, FSharpOption<int>.Some(timeout));
-                var a2 = MsgChildIdentity.Instance;
-                return AsyncPrimitives.MakeAsync(new BindMsgChild(a, a2));
+                return AsyncPrimitives.MakeAsync(new BindMsgChild(a, MsgChildIdentity.Instance));
             }
         }
         [Serializable]
@@ -123,17 +122,14 @@ namespace WelsaRen {
                 // start it.
                 var errCmd = (timesToRetry < 0 || attemptNum < timesToRetry) ? retryUpdate(timesToRetry, wait, defaultCmd, timeout, cmd, attemptNum + 1) : defaultCmd;
 
-                var innerCommand = errCmd;
-                var nextModel = m;
                 // wait and attemptNum go in with cmd so that each attempt can use a wait that
                 // depends on its number.
                 var sleepThenCmd = DefaultAsyncBuilder.Delay(new SleepThenCmd(wait, cmd, attemptNum));
-                var innerExecutor = DefaultAsyncBuilder.Delay(new RunWithNextCommand(innerCommand, sleepThenCmd));
+                var innerExecutor = DefaultAsyncBuilder.Delay(new RunWithNextCommand(errCmd, sleepThenCmd));
                 // The attempt is wrapped in the timeout and catch from RunTimedWithNextCommand, so a timeout or an
                 // exception turns into errCmd rather than escaping the dispatch loop.
-                var exec = Cmd.OfAsyncWith.result<CoreMsg>(StartUnitAsync.Instance, DefaultAsyncBuilder.Delay(new RunTimedWithNextCommand(timeout, innerCommand, innerExecutor)));
-                var nextCommand = Tuple.Create<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(nextModel, exec);
-                return nextCommand;
+                var exec = Cmd.OfAsyncWith.result<CoreMsg>(StartUnitAsync.Instance, DefaultAsyncBuilder.Delay(new RunTimedWithNextCommand(timeout, errCmd, innerExecutor)));
+                return Tuple.Create<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(m, exec);
                 
             }
         }
@@ -289,8 +285,7 @@ namespace WelsaRen {
                 // If the runner does not finish within timeout milliseconds, awaiting the child
                 // raises a timeout exception that TryWithTimedFallback catches.
                 var a = FSharpAsync.StartChild(runner, FSharpOption<int>.Some(timeout));
-                var a2 = TimedFallbackChildIdentity.Instance;
-                return AsyncPrimitives.MakeAsync(new BindTimedFallbackChild(a, a2));
+                return AsyncPrimitives.MakeAsync(new BindTimedFallbackChild(a, TimedFallbackChildIdentity.Instance));
             }
         }
         [Serializable]

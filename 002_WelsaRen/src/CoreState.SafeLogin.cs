@@ -103,7 +103,7 @@ public static partial class CoreState {
 
 	  public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
 	  {
-	    return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>>) new CoreState.RetryLoginErrorHandler(this.onSuccess, this.onFail, this.loginModel));
+	    return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, new CoreState.RetryLoginErrorHandler(this.onSuccess, this.onFail, this.loginModel));
 	  }
 	}
 
@@ -150,7 +150,7 @@ public static partial class CoreState {
 
 	  public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
 	  {
-	    return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>>) new CoreState.LoginErrorHandler(this.onSuccess, this.onFail, this.loginModel));
+	    return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, new CoreState.LoginErrorHandler(this.onSuccess, this.onFail, this.loginModel));
 	  }
 	}
 
@@ -187,7 +187,7 @@ public static partial class CoreState {
 	      // returned async is run.
 	      this.onSuccess.Invoke(this.model.Token.Value.Token);
 	      CoreMsg value = CoreMsg.NewAsyncUpdate(CoreState.ClearLoginPending.Instance);
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.ReturnMsg(value));
+	      return AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.ReturnMsg(value));
 	    }
 	    else if (this.model.LoginPending)
 	    {
@@ -197,22 +197,22 @@ public static partial class CoreState {
 	      // again instead of failing. Nothing here limits the retries, so the loop ends only when
 	      // the other sign-in clears the flag or sets the session.
 	      FSharpAsync<Unit> fsharpAsync = FSharpAsync.Sleep(500);
-	      FSharpFunc<Unit, FSharpAsync<CoreMsg>> binder = (FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.RequeueLogin(this.onSuccess, this.onFail, this.loginModel);
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.BindAfterDelay(fsharpAsync, binder));
+	      FSharpFunc<Unit, FSharpAsync<CoreMsg>> binder = new CoreState.RequeueLogin(this.onSuccess, this.onFail, this.loginModel);
+	      return AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.BindAfterDelay(fsharpAsync, binder));
 	    }
 	    else if (string.IsNullOrWhiteSpace(this.loginModel.Username) || string.IsNullOrWhiteSpace(this.loginModel.Password))
 	    {
-	      this.onFail.Invoke((Unit) null);
+	      this.onFail.Invoke(null);
 	      CoreMsg value = CoreMsg.NewAsyncUpdate(CoreState.ClearLoginPending.Instance);
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.ReturnMsg(value));
+	      return AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.ReturnMsg(value));
 	    }
 	    else
 	    {
 	      // The sign-in body is wrapped in Delay so that none of it runs until TryLoginBody starts it
 	      // under TryWith. Errors it throws are then routed to LoginErrorHandler instead of
 	      // escaping from this Invoke.
-	      FSharpAsync<CoreMsg> asyncBody = Extensions.DefaultAsyncBuilder.Delay<CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.AttemptLogin(this.model, this.onSuccess, this.onFail, this.loginModel));
-	      return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.TryLoginBody(this.onSuccess, this.onFail, this.loginModel, asyncBody));
+	      FSharpAsync<CoreMsg> asyncBody = Extensions.DefaultAsyncBuilder.Delay<CoreMsg>(new CoreState.AttemptLogin(this.model, this.onSuccess, this.onFail, this.loginModel));
+	      return AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.TryLoginBody(this.onSuccess, this.onFail, this.loginModel, asyncBody));
 	    }
 	  }
 	}
@@ -244,9 +244,9 @@ public static partial class CoreState {
 
 	  public override FSharpOption<FSharpAsync<CoreMsg>> Invoke(Exception e)
 	  {
-	    // Always returns Some, so any exception from the wrapped sign-in is handled by defaultCmdOnError3 with
+	    // Always returns Some, so any exception from the wrapped sign-in is handled by safeLoginOnError with
 	    // the default message.
-	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.defaultCmdOnError3(this.defaultCmd, e));
+	    return FSharpOption<FSharpAsync<CoreMsg>>.Some(CoreState.safeLoginOnError(this.defaultCmd, e));
 	  }
 	}
 	[Serializable]
@@ -265,7 +265,7 @@ public static partial class CoreState {
 
 	  public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt)
 	  {
-	    return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, (FSharpFunc<Exception, FSharpOption<FSharpAsync<CoreMsg>>>) new CoreState.DefaultCmdErrorHandler(this.defaultCmd));
+	    return AsyncPrimitives.TryWith<CoreMsg>(ctxt, this.computation, new CoreState.DefaultCmdErrorHandler(this.defaultCmd));
 	  }
 	}
 	[Serializable]
@@ -285,8 +285,8 @@ public static partial class CoreState {
 	  {
 	    // Delaying here means the wrapped async starts only inside TryWithDefaultCmd, so its
 	    // exceptions reach DefaultCmdErrorHandler.
-	    FSharpAsync<CoreMsg> asyncBody = Extensions.DefaultAsyncBuilder.Delay<CoreMsg>((FSharpFunc<Unit, FSharpAsync<CoreMsg>>) new CoreState.DelayLogin(this.loginAsync));
-	    return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.TryWithDefaultCmd(this.defaultCmd, asyncBody));
+	    FSharpAsync<CoreMsg> asyncBody = Extensions.DefaultAsyncBuilder.Delay<CoreMsg>(new CoreState.DelayLogin(this.loginAsync));
+	    return AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.TryWithDefaultCmd(this.defaultCmd, asyncBody));
 	  }
 	}
 
@@ -309,7 +309,7 @@ public static partial class CoreState {
 	    // passes, awaiting the child raises a TimeoutException instead of returning a message.
 	    FSharpAsync<FSharpAsync<CoreMsg>> computation = FSharpAsync.StartChild<CoreMsg>(this.runner, FSharpOption<int>.Some(500000));
 	    FSharpFunc<FSharpAsync<CoreMsg>, FSharpAsync<CoreMsg>> binder = CoreState.AwaitChild.Instance;
-	    return AsyncPrimitives.MakeAsync<CoreMsg>((FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>) new CoreState.BindChild(computation, binder));
+	    return AsyncPrimitives.MakeAsync<CoreMsg>(new CoreState.BindChild(computation, binder));
 	  }
 	}
 	/// <summary>

@@ -74,16 +74,14 @@ namespace WelsaRen {
         internal static FSharpAsync<CoreTypes.CoreMsg> cmdWithDefaultOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(Shared.EventType.NewError(e.Message, e.StackTrace));
             var errorFormat = new PrintfFormat<FSharpFunc<String, Unit>, TextWriter, Unit, Unit, String>("Error: %s");
-            TextWriter output = Console.Out;
-            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(output, errorFormat).Invoke(e.Message);
+            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(Console.Out, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(defaultCmd);
         }
 
         internal static FSharpAsync<CoreTypes.CoreMsg> childCmdOnError(CoreTypes.CoreMsg defaultCmd, Exception e) {
             logEvent.Invoke(Shared.EventType.NewError(e.Message, e.StackTrace));
             var errorFormat = new PrintfFormat<FSharpFunc<String, Unit>, TextWriter, Unit, Unit, String>("Error: %s");
-            TextWriter output = Console.Out;
-            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(output, errorFormat).Invoke(e.Message);
+            PrintfModule.PrintFormatToTextWriter<FSharpFunc<String, Unit>>(Console.Out, errorFormat).Invoke(e.Message);
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(defaultCmd);
         }
     }

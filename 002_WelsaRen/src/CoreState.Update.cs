@@ -119,7 +119,6 @@ namespace WelsaRen
                             var cmd4 = string.Equals(model.KeyPair.PublicStr, "")
                                         ? FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty 
                                         : FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty;
-                            var cmd41 = cmd4;
                             // A newly registered hub resets the connection state to InitialState.
                             // ResetRegistrationAttempt only acts while ConnectionState is still in that state.
                             var newModel26 = new CoreModel(model.KeyPair, model.Peers, model.Callbacks, BridgeConnectionState.InitialState, FSharpOption<Fable.SignalR.Elmish.Elmish.Hub<ServerBridgeMsg, ClientBridgeMsg>>.Some(wsHub), model.Dependencies, model.Name, model.EncryptedGroups, model.Token, model.MappedPaths, model.MappedPathIds, model.Devices, model.Fs, model.LoginPending, 
@@ -133,7 +132,7 @@ namespace WelsaRen
                             var batch = Cmd.batch<FSharpList<FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>, CoreMsg>(
                                             ListModule.OfArray(new[]
                                             {
-                                                cmd41,
+                                                cmd4,
                                                 Cmd.OfAsyncWith.result(StartAsync.Instance,
                                                     ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new TimedCommand(checkHubStatus, hubRetry)))
                                             }));

@@ -254,7 +254,6 @@ namespace WelsaRen
                     // device is requested; Guid.Parse throws if that slice is not a GUID.
                     query = API.GetDevicesForUser.Invoke(new Tuple<string, FSharpOption<Guid>, FSharpList<Guid>>(loginToken.Token, null, FSharpList<Guid>.Cons(Guid.Parse(path.Substring(38, 36)), FSharpList<Guid>.Empty)));
                 }
-                var userDevices = query;
                 var continuation = FuncConvert.FromFunc<FSharpMap<Guid, Device>, FSharpAsync<Unit>>(m =>
                 {
                     // An empty device map is logged as an error and ends the mount without
@@ -276,7 +275,7 @@ namespace WelsaRen
                     }));
                 });
 
-                return builder.Bind<FSharpMap<Guid, Device>, Unit>(userDevices, continuation);
+                return builder.Bind<FSharpMap<Guid, Device>, Unit>(query, continuation);
             }
             else
             {

@@ -57,17 +57,13 @@ namespace WelsaRen
         FSharpOption<string> key = model.MappedPaths.TryFind(result);
         FSharpOption<FSharpMap<Guid, ShareMember>> fsharpOption = allSharingWith.TryFind(result);
         Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>> value = new Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>(key, fsharpOption);
-        FSharpOption<string> fsharpOption2;
-        FSharpOption<FSharpMap<Guid, ShareMember>> fsharpOption3;
         FSharpMap<Guid, ShareMember> value2;
         if (key != null)
         {
-          fsharpOption2 = key;
           if (fsharpOption != null)
           {
-            fsharpOption3 = fsharpOption;
-            value2 = fsharpOption3.Value;
-            string value3 = fsharpOption2.Value;
+            value2 = fsharpOption.Value;
+            string value3 = key.Value;
             PrintfFormat<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>, TextWriter, Unit, Unit, Tuple<string, FSharpMap<Guid, ShareMember>>> format = new PrintfFormat<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>, TextWriter, Unit, Unit, Tuple<string, FSharpMap<Guid, ShareMember>>>("Found the mapped path and sharing with: %s and %A");
             FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>> fsharpFunc = PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<string, FSharpFunc<FSharpMap<Guid, ShareMember>, Unit>>>(Console.Out, format);
             fsharpFunc.Invoke(value3).Invoke(value2);
@@ -90,13 +86,9 @@ namespace WelsaRen
             return FSharpOption<Tuple<Guid, long, string>>.Some(new Tuple<Guid, long, string>(result, num, text));
           }
         }
-        fsharpOption2 = value.Item1;
-        fsharpOption3 = value.Item2;
         PrintfFormat<FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>, Unit>, TextWriter, Unit, Unit, Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>> resultFormat3 = new PrintfFormat<FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>, Unit>, TextWriter, Unit, Unit, Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>>("Something wasnt found: %A");
         FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>, Unit> fsharpFunc2 = PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>, Unit>>(Console.Out, resultFormat3);
-        FSharpOption<string> item = value.Item1;
-        fsharpOption3 = value.Item2;
-        fsharpFunc2.Invoke(new Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>(item, fsharpOption3));
+        fsharpFunc2.Invoke(new Tuple<FSharpOption<string>, FSharpOption<FSharpMap<Guid, ShareMember>>>(value.Item1, value.Item2));
         return null;
       }
       return null;
@@ -125,9 +117,8 @@ namespace WelsaRen
         PrintfModule.PrintFormatLineToTextWriter<Unit>(Console.Out, resultFormat3);
         if (segments.TailOrNull != null)
         {
-          FSharpList<string> list = segments;
-          FSharpList<string> tailOrNull = list.TailOrNull;
-          string headOrDefault = list.HeadOrDefault;
+          FSharpList<string> tailOrNull = segments.TailOrNull;
+          string headOrDefault = segments.HeadOrDefault;
           bool isShareRoot;
           if (headOrDefault.Length >= PeerAPI.guidLength)
           {
@@ -139,8 +130,8 @@ namespace WelsaRen
           }
           if (isShareRoot)
           {
-            tailOrNull = list.TailOrNull;
-            headOrDefault = list.HeadOrDefault;
+            tailOrNull = segments.TailOrNull;
+            headOrDefault = segments.HeadOrDefault;
             return PeerAPI.mapSharePath(peer, model, sharingWith, tailOrNull, headOrDefault, null);
           }
         }
@@ -150,23 +141,19 @@ namespace WelsaRen
     }
     internal static FSharpAsync<bool> movePath(CoreTypes.Peer peer, CoreTypes.ICoreClient<CoreTypes.CoreModel, CoreTypes.CoreMsg> coreClient, CoreTypes.PeerPathOperations pathOp, Unit unitVar)
     {
-      CoreTypes.PeerPathOperations move2 = pathOp;
-      string pathTo = move2._pathTo;
-      string pathFrom = move2._pathFrom;
-      CoreTypes.PeerEntryType entryType = move2._entryType;
+      string pathTo = pathOp._pathTo;
+      string pathFrom = pathOp._pathFrom;
+      CoreTypes.PeerEntryType entryType = pathOp._entryType;
       FSharpOption<Tuple<Guid, long, string>> fsharpOption = PeerAPI.pathMapper(peer, coreClient.Model, pathFrom);
       FSharpOption<Tuple<Guid, long, string>> fsharpOption2 = PeerAPI.pathMapper(peer, coreClient.Model, pathTo);
       if (fsharpOption != null)
       {
-        FSharpOption<Tuple<Guid, long, string>> source = fsharpOption;
         if (fsharpOption2 != null)
         {
-          FSharpOption<Tuple<Guid, long, string>> fsharpOption3 = fsharpOption2;
-          long item = fsharpOption3.Value.Item2;
-          string item2 = fsharpOption3.Value.Item3;
-          FSharpOption<Tuple<Guid, long, string>> fsharpOption4 = source;
-          string item3 = fsharpOption4.Value.Item3;
-          long item4 = fsharpOption4.Value.Item2;
+          long item = fsharpOption2.Value.Item2;
+          string item2 = fsharpOption2.Value.Item3;
+          string item3 = fsharpOption.Value.Item3;
+          long item4 = fsharpOption.Value.Item2;
           if ((item4 & 9L) == 9L && (item & 6L) == 6L)
           {
             FSharpAsync<Unit> moveTask;
@@ -232,13 +219,11 @@ namespace WelsaRen
     {
       FSharpAsync<Unit> fsharpAsync;
       FSharpOption<CoreTypes.Peer> fsharpOption = coreClient.Model.Peers.TryFind(device.PublicKey);
-      FSharpOption<CoreTypes.Peer> found;
       CoreTypes.Peer value;
       FSharpAsync<Unit> fsharpAsync2;
       if (fsharpOption != null)
       {
-        found = fsharpOption;
-        value = found.Value;
+        value = fsharpOption.Value;
         coreClient.Dispatch(CoreTypes.CoreMsg.NewBridgeMsg(BridgeMessages.ClientBridgeMsg.NewPeerDisconnected(value.PeerId)));
         fsharpAsync2 = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
       }
@@ -320,11 +305,7 @@ namespace WelsaRen
       {
         PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long> resultFormat = new PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long>("Current Permission: %i");
         PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<long, Unit>>(Console.Out, resultFormat).Invoke(effectivePermission);
-        long num = effectivePermission;
-        FSharpFunc<ShareMember, long> @object = PeerAPI.GetPermissions.Instance;
-        FSharpMap<Guid, ShareMember> members = this.sharingWith;
-        long num2 = num | OptionModule.DefaultValue<long>(effectivePermission, OptionModule.Map<ShareMember, long>(@object, members.TryFind(permission)));
-        return num2;
+        return effectivePermission | OptionModule.DefaultValue<long>(effectivePermission, OptionModule.Map<ShareMember, long>(PeerAPI.GetPermissions.Instance, this.sharingWith.TryFind(permission)));
       }
     }
     /// <summary>

@@ -1470,7 +1470,6 @@ namespace WelsaRen
           if (obj != null)
           {
             int num;
-            IComparer comp = LanguagePrimitives.GenericComparer;
             num = string.CompareOrdinal(_candidate, obj._candidate);
             if (num < 0)
             {
@@ -1871,7 +1870,6 @@ namespace WelsaRen
           if (obj != null)
           {
             int num;
-            IComparer comp = LanguagePrimitives.GenericComparer;
             num = string.CompareOrdinal(name, obj.name);
             if (num < 0)
             {
@@ -2083,7 +2081,6 @@ namespace WelsaRen
           if (obj != null)
           {
             int num;
-            IComparer comp = LanguagePrimitives.GenericComparer;
             num = string.CompareOrdinal(permissionId, obj.permissionId);
             if (num < 0)
             {
@@ -2093,7 +2090,6 @@ namespace WelsaRen
             {
               return num;
             }
-            comp = LanguagePrimitives.GenericComparer;
             long num2 = ticks;
             long num3 = obj.ticks;
             if (num2 < num3)
@@ -2428,8 +2424,8 @@ namespace WelsaRen
               {
                 case 0:
                   {
-                    Hello left = (Hello)(object)this;
-                    Hello right = (Hello)(object)obj;
+                    Hello left = (Hello)this;
+                    Hello right = (Hello)obj;
                     IComparer comp = LanguagePrimitives.GenericComparer;
                     PeerConfig item = left.item;
                     PeerConfig comp2 = right.item;
@@ -2437,8 +2433,8 @@ namespace WelsaRen
                   }
                 case 1:
                   {
-                    ZipUpdate _file = (ZipUpdate)(object)this;
-                    ZipUpdate _file2 = (ZipUpdate)(object)obj;
+                    ZipUpdate _file = (ZipUpdate)this;
+                    ZipUpdate _file2 = (ZipUpdate)obj;
                     IComparer comp = LanguagePrimitives.GenericComparer;
                     int num = string.CompareOrdinal(_file._file, _file2._file);
                     if (num < 0)
@@ -2468,9 +2464,8 @@ namespace WelsaRen
                   }
                 case 2:
                   {
-                    ZipLength _length = (ZipLength)(object)this;
-                    ZipLength _length2 = (ZipLength)(object)obj;
-                    IComparer comp = LanguagePrimitives.GenericComparer;
+                    ZipLength _length = (ZipLength)this;
+                    ZipLength _length2 = (ZipLength)obj;
                     long length = _length._length;
                     long length2 = _length2._length;
                     if (length < length2)
@@ -2485,9 +2480,8 @@ namespace WelsaRen
                   }
                 case 3:
                   {
-                    FileHasStream _path = (FileHasStream)(object)this;
-                    FileHasStream _path2 = (FileHasStream)(object)obj;
-                    IComparer comp = LanguagePrimitives.GenericComparer;
+                    FileHasStream _path = (FileHasStream)this;
+                    FileHasStream _path2 = (FileHasStream)obj;
                     int num2 = string.CompareOrdinal(_path._path, _path2._path);
                     if (num2 < 0)
                     {
@@ -2497,13 +2491,12 @@ namespace WelsaRen
                     {
                       return num2;
                     }
-                    comp = LanguagePrimitives.GenericComparer;
                     return string.CompareOrdinal(_path._streamId, _path2._streamId);
                   }
                 case 4:
                   {
-                    Request _callBackId = (Request)(object)this;
-                    Request _callBackId2 = (Request)(object)obj;
+                    Request _callBackId = (Request)this;
+                    Request _callBackId2 = (Request)obj;
                     int num3 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(LanguagePrimitives.GenericComparer, _callBackId._callBackId, _callBackId2._callBackId);
                     if (num3 < 0)
                     {
@@ -2513,7 +2506,6 @@ namespace WelsaRen
                     {
                       return num3;
                     }
-                    IComparer comp = LanguagePrimitives.GenericComparer;
                     int num4 = string.CompareOrdinal(_callBackId._requestName, _callBackId2._requestName);
                     if (num4 < 0)
                     {
@@ -2523,13 +2515,12 @@ namespace WelsaRen
                     {
                       return num4;
                     }
-                    comp = LanguagePrimitives.GenericComparer;
                     return string.CompareOrdinal(_callBackId._args, _callBackId2._args);
                   }
                 case 5:
                   {
-                    Response _callBackId = (Response)(object)this;
-                    Response _callBackId3 = (Response)(object)obj;
+                    Response _callBackId = (Response)this;
+                    Response _callBackId3 = (Response)obj;
                     int num5 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(LanguagePrimitives.GenericComparer, _callBackId._callBackId, _callBackId3._callBackId);
                     if (num5 < 0)
                     {
@@ -2539,13 +2530,12 @@ namespace WelsaRen
                     {
                       return num5;
                     }
-                    IComparer comp = LanguagePrimitives.GenericComparer;
                     return string.CompareOrdinal(_callBackId._result, _callBackId3._result);
                   }
                 case 6:
                   {
-                    ResponseError _callBackId = (ResponseError)(object)this;
-                    ResponseError _callBackId4 = (ResponseError)(object)obj;
+                    ResponseError _callBackId = (ResponseError)this;
+                    ResponseError _callBackId4 = (ResponseError)obj;
                     int num6 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(LanguagePrimitives.GenericComparer, _callBackId._callBackId, _callBackId4._callBackId);
                     if (num6 < 0)
                     {
@@ -2555,7 +2545,6 @@ namespace WelsaRen
                     {
                       return num6;
                     }
-                    IComparer comp = LanguagePrimitives.GenericComparer;
                     return string.CompareOrdinal(_callBackId._error, _callBackId4._error);
                   }
                 case 7:
@@ -2596,16 +2585,16 @@ namespace WelsaRen
               {
                 case 0:
                   {
-                    Hello left = (Hello)(object)this;
-                    Hello right = (Hello)(object)obja;
+                    Hello left = (Hello)this;
+                    Hello right = (Hello)obja;
                     PeerConfig item = left.item;
                     PeerConfig comp2 = right.item;
                     return item.CompareTo((object)comp2, comp);
                   }
                 case 1:
                   {
-                    ZipUpdate _file = (ZipUpdate)(object)this;
-                    ZipUpdate _file2 = (ZipUpdate)(object)obja;
+                    ZipUpdate _file = (ZipUpdate)this;
+                    ZipUpdate _file2 = (ZipUpdate)obja;
                     int num = string.CompareOrdinal(_file._file, _file2._file);
                     if (num < 0)
                     {
@@ -2633,8 +2622,8 @@ namespace WelsaRen
                   }
                 case 2:
                   {
-                    ZipLength _length = (ZipLength)(object)this;
-                    ZipLength _length2 = (ZipLength)(object)obja;
+                    ZipLength _length = (ZipLength)this;
+                    ZipLength _length2 = (ZipLength)obja;
                     long length = _length._length;
                     long length2 = _length2._length;
                     if (length < length2)
@@ -2649,8 +2638,8 @@ namespace WelsaRen
                   }
                 case 3:
                   {
-                    FileHasStream _path = (FileHasStream)(object)this;
-                    FileHasStream _path2 = (FileHasStream)(object)obja;
+                    FileHasStream _path = (FileHasStream)this;
+                    FileHasStream _path2 = (FileHasStream)obja;
                     int num2 = string.CompareOrdinal(_path._path, _path2._path);
                     if (num2 < 0)
                     {
@@ -2664,8 +2653,8 @@ namespace WelsaRen
                   }
                 case 4:
                   {
-                    Request _callBackId = (Request)(object)this;
-                    Request _callBackId2 = (Request)(object)obja;
+                    Request _callBackId = (Request)this;
+                    Request _callBackId2 = (Request)obja;
                     int num3 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, _callBackId._callBackId, _callBackId2._callBackId);
                     if (num3 < 0)
                     {
@@ -2688,8 +2677,8 @@ namespace WelsaRen
                   }
                 case 5:
                   {
-                    Response _callBackId = (Response)(object)this;
-                    Response _callBackId3 = (Response)(object)obja;
+                    Response _callBackId = (Response)this;
+                    Response _callBackId3 = (Response)obja;
                     int num5 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, _callBackId._callBackId, _callBackId3._callBackId);
                     if (num5 < 0)
                     {
@@ -2703,8 +2692,8 @@ namespace WelsaRen
                   }
                 case 6:
                   {
-                    ResponseError _callBackId = (ResponseError)(object)this;
-                    ResponseError _callBackId4 = (ResponseError)(object)obja;
+                    ResponseError _callBackId = (ResponseError)this;
+                    ResponseError _callBackId4 = (ResponseError)obja;
                     int num6 = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(comp, _callBackId._callBackId, _callBackId4._callBackId);
                     if (num6 < 0)
                     {
@@ -2743,14 +2732,14 @@ namespace WelsaRen
           {
             case 0:
               {
-                Hello hello = (Hello)(object)this;
+                Hello hello = (Hello)this;
                 num = 0;
                 num = -1640531527 + (hello.item.GetHashCode(comp) + ((num << 6) + (num >> 2)));
                 return num;
               }
             case 1:
               {
-                ZipUpdate zipUpdate = (ZipUpdate)(object)this;
+                ZipUpdate zipUpdate = (ZipUpdate)this;
                 num = 1;
                 num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, zipUpdate._percent) + ((num << 6) + (num >> 2)));
                 int comp2 = -1640531527;
@@ -2769,7 +2758,7 @@ namespace WelsaRen
               }
             case 2:
               {
-                ZipLength zipLength = (ZipLength)(object)this;
+                ZipLength zipLength = (ZipLength)this;
                 num = 2;
                 long length = zipLength._length;
                 num = -1640531527 + (((int)length ^ (int)(length >> 32)) + ((num << 6) + (num >> 2)));
@@ -2777,7 +2766,7 @@ namespace WelsaRen
               }
             case 3:
               {
-                FileHasStream fileHasStream = (FileHasStream)(object)this;
+                FileHasStream fileHasStream = (FileHasStream)this;
                 num = 3;
                 int comp3 = -1640531527;
                 string _path = fileHasStream._streamId;
@@ -2807,7 +2796,7 @@ namespace WelsaRen
               }
             case 4:
               {
-                Request request = (Request)(object)this;
+                Request request = (Request)this;
                 num = 4;
                 int comp5 = -1640531527;
                 string _path = request._args;
@@ -2838,7 +2827,7 @@ namespace WelsaRen
               }
             case 5:
               {
-                Response response = (Response)(object)this;
+                Response response = (Response)this;
                 num = 5;
                 int comp7 = -1640531527;
                 string _path = response._result;
@@ -2857,7 +2846,7 @@ namespace WelsaRen
               }
             case 6:
               {
-                ResponseError responseError = (ResponseError)(object)this;
+                ResponseError responseError = (ResponseError)this;
                 num = 6;
                 int comp8 = -1640531527;
                 string _path = responseError._error;
@@ -2904,14 +2893,14 @@ namespace WelsaRen
               {
                 case 0:
                   {
-                    Hello left = (Hello)(object)this;
-                    Hello right = (Hello)(object)objTemp;
+                    Hello left = (Hello)this;
+                    Hello right = (Hello)objTemp;
                     return left.item.Equals((object)right.item, comp);
                   }
                 case 1:
                   {
-                    ZipUpdate left = (ZipUpdate)(object)this;
-                    ZipUpdate right = (ZipUpdate)(object)objTemp;
+                    ZipUpdate left = (ZipUpdate)this;
+                    ZipUpdate right = (ZipUpdate)objTemp;
                     if (string.Equals(left._file, right._file))
                     {
                       return left._percent == right._percent;
@@ -2920,14 +2909,14 @@ namespace WelsaRen
                   }
                 case 2:
                   {
-                    ZipLength left = (ZipLength)(object)this;
-                    ZipLength right = (ZipLength)(object)objTemp;
+                    ZipLength left = (ZipLength)this;
+                    ZipLength right = (ZipLength)objTemp;
                     return left._length == right._length;
                   }
                 case 3:
                   {
-                    FileHasStream left = (FileHasStream)(object)this;
-                    FileHasStream right = (FileHasStream)(object)objTemp;
+                    FileHasStream left = (FileHasStream)this;
+                    FileHasStream right = (FileHasStream)objTemp;
                     if (string.Equals(left._path, right._path))
                     {
                       return string.Equals(left._streamId, right._streamId);
@@ -2936,8 +2925,8 @@ namespace WelsaRen
                   }
                 case 4:
                   {
-                    Request left = (Request)(object)this;
-                    Request right = (Request)(object)objTemp;
+                    Request left = (Request)this;
+                    Request right = (Request)objTemp;
                     if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, left._callBackId, right._callBackId))
                     {
                       if (string.Equals(left._requestName, right._requestName))
@@ -2950,8 +2939,8 @@ namespace WelsaRen
                   }
                 case 5:
                   {
-                    Response left = (Response)(object)this;
-                    Response right = (Response)(object)objTemp;
+                    Response left = (Response)this;
+                    Response right = (Response)objTemp;
                     if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, left._callBackId, right._callBackId))
                     {
                       return string.Equals(left._result, right._result);
@@ -2960,8 +2949,8 @@ namespace WelsaRen
                   }
                 case 6:
                   {
-                    ResponseError left = (ResponseError)(object)this;
-                    ResponseError right = (ResponseError)(object)objTemp;
+                    ResponseError left = (ResponseError)this;
+                    ResponseError right = (ResponseError)objTemp;
                     if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, left._callBackId, right._callBackId))
                     {
                       return string.Equals(left._error, right._error);
@@ -2996,14 +2985,14 @@ namespace WelsaRen
               {
                 case 0:
                   {
-                    Hello left = (Hello)(object)this;
-                    Hello right = (Hello)(object)obj;
+                    Hello left = (Hello)this;
+                    Hello right = (Hello)obj;
                     return left.item.Equals(right.item);
                   }
                 case 1:
                   {
-                    ZipUpdate left = (ZipUpdate)(object)this;
-                    ZipUpdate right = (ZipUpdate)(object)obj;
+                    ZipUpdate left = (ZipUpdate)this;
+                    ZipUpdate right = (ZipUpdate)obj;
                     if (string.Equals(left._file, right._file))
                     {
                       double percent = left._percent;
@@ -3022,14 +3011,14 @@ namespace WelsaRen
                   }
                 case 2:
                   {
-                    ZipLength left = (ZipLength)(object)this;
-                    ZipLength right = (ZipLength)(object)obj;
+                    ZipLength left = (ZipLength)this;
+                    ZipLength right = (ZipLength)obj;
                     return left._length == right._length;
                   }
                 case 3:
                   {
-                    FileHasStream left = (FileHasStream)(object)this;
-                    FileHasStream right = (FileHasStream)(object)obj;
+                    FileHasStream left = (FileHasStream)this;
+                    FileHasStream right = (FileHasStream)obj;
                     if (string.Equals(left._path, right._path))
                     {
                       return string.Equals(left._streamId, right._streamId);
@@ -3038,8 +3027,8 @@ namespace WelsaRen
                   }
                 case 4:
                   {
-                    Request left = (Request)(object)this;
-                    Request right = (Request)(object)obj;
+                    Request left = (Request)this;
+                    Request right = (Request)obj;
                     if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(left._callBackId, right._callBackId))
                     {
                       if (string.Equals(left._requestName, right._requestName))
@@ -3052,8 +3041,8 @@ namespace WelsaRen
                   }
                 case 5:
                   {
-                    Response left = (Response)(object)this;
-                    Response right = (Response)(object)obj;
+                    Response left = (Response)this;
+                    Response right = (Response)obj;
                     if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(left._callBackId, right._callBackId))
                     {
                       return string.Equals(left._result, right._result);
@@ -3062,8 +3051,8 @@ namespace WelsaRen
                   }
                 case 6:
                   {
-                    ResponseError left = (ResponseError)(object)this;
-                    ResponseError right = (ResponseError)(object)obj;
+                    ResponseError left = (ResponseError)this;
+                    ResponseError right = (ResponseError)obj;
                     if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic(left._callBackId, right._callBackId))
                     {
                       return string.Equals(left._error, right._error);
@@ -3788,12 +3777,11 @@ namespace WelsaRen
 
       public FSharpAsync<Unit> SendPeerBinary(byte[] binary)
       {
-        RTCDataChannelBase channel = this;
         if (Volatile.Read(ref initState) < 1)
         {
           LanguagePrimitives.IntrinsicFunctions.FailInit();
         }
-        return channel.SendMsg(binary);
+        return SendMsg(binary);
       }
     }
 
@@ -3854,7 +3842,7 @@ namespace WelsaRen
 
       public override Unit Invoke(Unit unitVar0)
       {
-        closeHandler.Invoke((Unit)null);
+        closeHandler.Invoke(null);
         ((IDisposable)@this.processor).Dispose();
         return null;
       }
@@ -4154,7 +4142,7 @@ namespace WelsaRen
         if (!called.contents)
         {
           called.contents = true;
-          return success.Invoke((Unit)null);
+          return success.Invoke(null);
         }
         return null;
       }
@@ -4182,11 +4170,9 @@ namespace WelsaRen
     internal static int CompareConfigFields(PeerConfig @this, PeerConfig obj, Unit unitVar)
     {
       int num;
-      IComparer comp = LanguagePrimitives.GenericComparer;
       Shared.DeviceType deviceType = @this.deviceType;
       Shared.DeviceType deviceType2 = obj.deviceType;
-      int num2 = (int)((deviceType < deviceType2) ? -1 : ((deviceType <= deviceType2) ? 0 : 1));
-      num = num2;
+      num = (deviceType < deviceType2) ? -1 : ((deviceType <= deviceType2) ? 0 : 1);
       if (num < 0)
       {
         return num;
@@ -4195,7 +4181,6 @@ namespace WelsaRen
       {
         return num;
       }
-      comp = LanguagePrimitives.GenericComparer;
       int num3 = string.CompareOrdinal(@this.peerApiVersion, obj.peerApiVersion);
       if (num3 < 0)
       {
@@ -4205,7 +4190,6 @@ namespace WelsaRen
       {
         return num3;
       }
-      comp = LanguagePrimitives.GenericComparer;
       int num4;
       long capabilities = @this.supportedCapabilities;
       long capabilities2 = obj.supportedCapabilities;
@@ -4226,7 +4210,6 @@ namespace WelsaRen
       {
         return num;
       }
-      comp = LanguagePrimitives.GenericComparer;
       capabilities = @this.requestedCapabilities;
       capabilities2 = obj.requestedCapabilities;
       if (capabilities < capabilities2)
@@ -4244,8 +4227,7 @@ namespace WelsaRen
     {
       Shared.DeviceType deviceType = @this.deviceType;
       Shared.DeviceType deviceType2 = objTemp.deviceType;
-      int num2 = (int)((deviceType < deviceType2) ? -1 : ((deviceType <= deviceType2) ? 0 : 1));
-      int num = num2;
+      int num = (deviceType < deviceType2) ? -1 : ((deviceType <= deviceType2) ? 0 : 1);
       if (num < 0)
       {
         return num;

@@ -50,7 +50,7 @@ namespace WelsaRen
                 // through the same delegate that was added.
                 FSharpHandler<A> handler = null;
                 // Zero or a negative timeout starts no timer, so the wait lasts until the filter
-                // accepts a value; wait passes -1 for this.
+                // accepts a value; wait passes Timeout.Infinite for this.
                 if (timeout > 0)
                 {
                     var timeoutComputation = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_unit =>
@@ -110,7 +110,7 @@ namespace WelsaRen
         public static FSharpAsync<B> wait<A, B>(
             FSharpFunc<A, FSharpOption<B>> callback,
             IEvent<FSharpHandler<A>, A> @event
-        ) => waitWithTimeout<A, B>(callback, -1, @event, FuncConvert.FromFunc<Unit, Unit>(x => x));
+        ) => waitWithTimeout<A, B>(callback, Timeout.Infinite, @event, FuncConvert.FromFunc<Unit, Unit>(x => x));
 
         public static FSharpAsync<B> waitTimeout<A, B>(
             FSharpFunc<A, FSharpOption<B>> callback,
