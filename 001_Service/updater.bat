@@ -1,5 +1,5 @@
 @echo off
-rem The updater, run by the service (Bootstrap/Program.cs, StartUpdater) from the temporary folder
+rem The updater, run by the service (Bootstrap/ServiceWorkflows.cs, StartUpdater) from the temporary folder
 rem where the update package was extracted into latestService\:
 rem     updater.bat SERVICE_FOLDER USER
 rem On Windows the service runs as "AlbeVex Service" (Service/Program.cs), started with its own

@@ -1,5 +1,5 @@
 #!/bin/sh
-# The updater, run by the service (Bootstrap/Program.cs, StartUpdater) from the temporary folder
+# The updater, run by the service (Bootstrap/ServiceWorkflows.cs, StartUpdater) from the temporary folder
 # where the update package was extracted into latestService/:
 #     updater.sh SERVICE_FOLDER USER
 # The service stops itself once this script has ended; the package is then put in place of the

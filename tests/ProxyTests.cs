@@ -12,7 +12,7 @@ namespace WelsaRen.Tests;
 
 /// <summary>
 /// A proxy's messages and the core's answers over the files of the mount's transport
-/// (Bootstrap.j.Mac): server.bin and {id}.bin in the group folder. A local folder holds a.txt and docs.
+/// (Bootstrap.Mac): server.bin and {id}.bin in the group folder. A local folder holds a.txt and docs.
 /// </summary>
 public sealed class ProxyTests : IDisposable
 {
@@ -51,7 +51,7 @@ public sealed class ProxyTests : IDisposable
         model.Fs.AddMountNormalizedPath("/dev", "/This Device");
         CoreState.currentModel = model;
         var url = NSUrl.FromFilename(folder);
-        CoreClient.listenForProxies(CoreState.coreClientProxy, new Bootstrap.j.Mac.ChannelReaderFunction(requests), clients, Bootstrap.j.Mac.gp<Guid>(url), Bootstrap.j.Mac.gq<Guid>(url));
+        CoreClient.listenForProxies(CoreState.coreClientProxy, new Bootstrap.Mac.ChannelReaderFunction(requests), clients, Bootstrap.Mac.ProxyHandlerCreator<Guid>(url), Bootstrap.Mac.StreamHandlerCreator<Guid>(url));
     }
 
     void Send(IPCClientMessage message) => send(Encoding.UTF8.GetBytes(Encode.Auto.toString(0, message, null, Coders, null)));
@@ -61,7 +61,7 @@ public sealed class ProxyTests : IDisposable
     {
         var offset = read.GetValueOrDefault(client);
         for (var end = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < end; await Task.Delay(20))
-            if (Bootstrap.j.Mac.ReadFrame(Path.Combine(group, $"{client}.bin"), ref offset) is { } frame)
+            if (Bootstrap.Mac.ReadFrame(Path.Combine(group, $"{client}.bin"), ref offset) is { } frame)
             {
                 read[client] = offset;
                 return Decode.Auto.unsafeFromString<IPCClientMessage>(Encoding.UTF8.GetString(frame), null, Coders);
@@ -95,7 +95,7 @@ public sealed class ProxyTests : IDisposable
         service.Start(server.Url, null, ("Username", "alice"), ("Password", "secret"));
         Assert.True(await ServiceRun.Until(() => service.Output.Has("(/This Device)"), 30), service.Output.ToString());
         group = Path.GetDirectoryName(service.ServerBin);
-        send = frame => Bootstrap.j.Mac.AppendFrame(service.ServerBin, frame);
+        send = frame => Bootstrap.Mac.AppendFrame(service.ServerBin, frame);
         var client = await CreateProxy();
         var chunks = new List<int>();
         CoreState.currentClients[client.ToString()].ev.Publish.AddHandler(new FSharpHandler<CoreServerEvents>((_, chunk) => chunks.Add(chunk.Item2)));

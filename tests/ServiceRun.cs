@@ -8,8 +8,8 @@ using Microsoft.FSharp.Core;
 using Service;
 using Xunit;
 
-// The service start works on static state (Config.server, FQFS.User, ServiceWorkflows.website,
-// CoreState.currentModel, CoreState.dispatch, Console.Out...).
+// The service start works on static state (Config.server, WelsaRenMount.User,
+// ServiceWorkflows.website, CoreState.currentModel, CoreState.dispatch, Console.Out...).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace WelsaRen.Tests;
@@ -41,7 +41,7 @@ sealed class ServiceRun : IDisposable
     }
 
     readonly string user = "welsaren-test-" + Guid.NewGuid().ToString("N")[..8];
-    readonly string savedUser = FQFS.User, savedServer = Config.server;
+    readonly string savedUser = WelsaRenMount.User, savedServer = Config.server;
     readonly string savedWebsite = ServiceWorkflows.website, savedDownloads = ServiceWorkflows.downloads;
     readonly CoreTypes.CoreModel savedModel = CoreState.currentModel;
     readonly FSharpFunc<Shared.EventType, Unit> savedLogEvent = CoreState.logEvent;
@@ -64,7 +64,7 @@ sealed class ServiceRun : IDisposable
     /// <summary>Starts the workflow with the API and hub at server, the probe at website (default: server) and the given settings stored.</summary>
     public void Start(string server, string website = null, params (string Key, string Value)[] settings)
     {
-        FQFS.User = user;
+        WelsaRenMount.User = user;
         Prepare(user, server, website ?? server, settings);
         Console.SetOut(Output);
         CoreState.currentModel = null;
@@ -114,7 +114,7 @@ sealed class ServiceRun : IDisposable
         cts.Cancel();
         try { Run?.Wait(TimeSpan.FromSeconds(10)); } catch (AggregateException) { }
         Console.SetOut(savedOut);
-        FQFS.User = savedUser;
+        WelsaRenMount.User = savedUser;
         Config.server = savedServer;
         ServiceWorkflows.website = savedWebsite;
         ServiceWorkflows.downloads = savedDownloads;

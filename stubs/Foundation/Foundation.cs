@@ -24,7 +24,7 @@ namespace Foundation
   {
     NSUrl PresentedItemUrl { get; }
 
-    void PresentedItemDidChange();
+    void PresentedItemChanged();
   }
 
   public class NSFileCoordinator
@@ -56,7 +56,7 @@ namespace Foundation
       lock (presenters)
         changed = presenters.FindAll(presenter => presenter.PresentedItemUrl.Path == e.FullPath);
       foreach (var presenter in changed)
-        presenter.PresentedItemDidChange();
+        presenter.PresentedItemChanged();
     }
   }
 }

@@ -8,7 +8,7 @@
 //   ProxyClient <user> [--malformed] <folder>...
 // --malformed first sends a frame that is no IPC message.
 using System.Text;
-using Bootstrap.j;
+using Bootstrap;
 using Microsoft.FSharp.Core;
 using Thoth.Json.Net;
 using WelsaRen;

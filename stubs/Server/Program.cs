@@ -1,6 +1,6 @@
 // Stand-in for the product's server, which is not rebuilt here: a plain ASP.NET Core program bound
 // to 127.0.0.1 that serves only what the client calls, keeping its state in memory and computing
-// every answer from what it was sent. Now: the reachability probe (GET /); the events received
+// every answer from what it was sent. It serves the reachability probe (GET /); the events received
 // (GET /events, one line each); the
 // /api/IDefaultApi/{method} calls of DefaultApi.cs: ApiVersion, Ticks, Event, Login (against the
 // accounts it was started with: registers the device, gives a token), GetDevicesForUser,

@@ -130,9 +130,9 @@ namespace Service
         /// <summary>
         /// Lets go of what a run before left in the group folder: the IPC files of its proxies.
         /// </summary>
-        internal static void unmountFQ()
+        internal static void unmountGroupFolder()
         {
-            var groupFolder = $"/Users/{FQFS.User}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS";
+            var groupFolder = $"/Users/{WelsaRenMount.User}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS";
             if (Directory.Exists(groupFolder))
                 foreach (var file in Directory.EnumerateFiles(groupFolder, "*.bin"))
                     File.Delete(file);

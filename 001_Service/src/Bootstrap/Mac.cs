@@ -1,4 +1,4 @@
-namespace Bootstrap.j;
+namespace Bootstrap;
 
 using System;
 using System.Buffers.Binary;
@@ -29,7 +29,7 @@ public static class Mac
     /// <summary>
     /// Makes sure the proxies' inbox exists before it is watched; what is in it stays.
     /// </summary>
-    public static void go(string serverPath) {
+    public static void EnsureInbox(string serverPath) {
         using (new FileStream(serverPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { }
     }
 
@@ -75,12 +75,12 @@ public static class Mac
     /// <summary>
     /// The handler for proxy id: sends to {id}.bin.
     /// </summary>
-    public static FSharpFunc<T, CoreClient.IPCHandler> gp<T>(NSUrl folder) => new ProxyHandlerFunction<T>(folder);
+    public static FSharpFunc<T, CoreClient.IPCHandler> ProxyHandlerCreator<T>(NSUrl folder) => new ProxyHandlerFunction<T>(folder);
 
     /// <summary>
     /// The handler of a stream for proxy id: sends to {id}.stream.bin, reads from {id}.reply.bin.
     /// </summary>
-    public static FSharpFunc<T, CoreClient.IPCHandler> gq<T>(NSUrl folder) => new StreamHandlerFunction<T>(folder);
+    public static FSharpFunc<T, CoreClient.IPCHandler> StreamHandlerCreator<T>(NSUrl folder) => new StreamHandlerFunction<T>(folder);
 
     [Serializable]
     public sealed class ChannelWriterFunction : FSharpFunc<byte[], Unit>
@@ -158,7 +158,7 @@ public static class Mac
 
         public NSUrl PresentedItemUrl => url;
 
-        public void PresentedItemDidChange() => changed.Set();
+        public void PresentedItemChanged() => changed.Set();
 
         public override ReadOnlyMemory<byte> Invoke(Unit unitVar) {
             lock (this) {

@@ -23,9 +23,9 @@ public class AlbeVexFilePresenter : INSFilePresenter
 
     public NSUrl PresentedItemUrl => url;
 
-    public void PresentedItemDidChange() {
+    public void PresentedItemChanged() {
         byte[] message;
-        while ((message = Bootstrap.j.Mac.ReadFrame(url.Path, ref offset)) != null)
+        while ((message = Bootstrap.Mac.ReadFrame(url.Path, ref offset)) != null)
             write.Invoke(message);
     }
 }

@@ -44,7 +44,7 @@ public static partial class Program
         try
         {
             // The user whose folders the service works in comes first, before "-t <name>".
-            FQFS.User = args.Length > 0 ? args[0] : "";
+            WelsaRenMount.User = args.Length > 0 ? args[0] : "";
             // Test mode needs at least three arguments with "-t" at index 1. Index 2 is passed on
             // as the test selection.
             if (args.Length > 2 && string.Equals(args[1], "-t"))
@@ -58,11 +58,9 @@ public static partial class Program
 
             // On Linux, unmount runs before the host is built.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-                ServiceHelper.unmountFQ();
+                ServiceHelper.unmountGroupFolder();
 
-            var hostBuilder = createHostBuilder(args);
-
-            hostBuilder.Build().Run();
+            createHostBuilder(args).Build().Run();
 
             Thread.Sleep(2000);
         }

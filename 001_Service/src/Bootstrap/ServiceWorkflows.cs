@@ -53,7 +53,7 @@ namespace Bootstrap
         static async Task StartingWorkflow(WelsaRenService service, CancellationToken ct)
         {
             Console.WriteLine("Starting");
-            var currentDir = $"/Users/{FQFS.User}/.local/share/albevex";
+            var currentDir = $"/Users/{WelsaRenMount.User}/.local/share/albevex";
             if (!Directory.Exists(currentDir))
             {
                 Directory.CreateDirectory(currentDir);
@@ -117,16 +117,16 @@ namespace Bootstrap
             ct.Register(() =>
             {
                 Console.WriteLine("Cancelled");
-                ((IDisposable)coreClient).Dispose();
+                coreClient.Dispose();
             });
 
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>
             {
                 Console.WriteLine("Stopping Core");
-                ((IDisposable)coreClient).Dispose();
+                coreClient.Dispose();
                 Console.WriteLine("Stopped");
             };
-            var mount = new FQFS(coreClient);
+            var mount = new WelsaRenMount(coreClient);
             mount.Mount();
             Console.WriteLine("Mounted");
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>
@@ -183,8 +183,7 @@ namespace Bootstrap
 
         static async Task CheckForUpdate(WelsaRenService service, StringStorage storage)
         {
-            var clients = service.clients;
-            if (clients.Count == 0 && !service.updating)
+            if (service.clients.Count == 0 && !service.updating)
             {
                 service.updating = true;
                 var os =
@@ -195,7 +194,7 @@ namespace Bootstrap
                     RuntimeInformation.ProcessArchitecture == Architecture.X64 ? "x64" :
                     RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" :
                     throw new Exception("Architecture not supported");
-                var apiEndpoint = $"{downloads}/{os}/{architecture}/latest/version.txt";
+                var versionUrl = $"{downloads}/{os}/{architecture}/latest/version.txt";
 
                 var currentExeDir = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory!.FullName;
                 string servicePath;
@@ -218,7 +217,7 @@ namespace Bootstrap
 
                 var zipUrl = $"{downloads}/{os}/{architecture}/latest/package.zip";
                 using var client = new HttpClient();
-                var latestVersion = await client.GetStringAsync(apiEndpoint);
+                var latestVersion = await client.GetStringAsync(versionUrl);
                 await ProcessVersion(service, storage, servicePath, zipUrl, client, latestVersion);
             }
             else
@@ -318,7 +317,7 @@ namespace Bootstrap
             process.StartInfo.WorkingDirectory = tmpDir.FullName;
             process.StartInfo.FileName = updaterScriptTmpPath;
             process.StartInfo.ArgumentList.Add(servicePath);
-            process.StartInfo.ArgumentList.Add(FQFS.User);
+            process.StartInfo.ArgumentList.Add(WelsaRenMount.User);
             Console.WriteLine("Starting");
             process.Start();
             Console.WriteLine("Started");

@@ -13,13 +13,13 @@ using AlbeVexIOS.Shared;
 using static Library;
 
 [Serializable]
-public partial class FQFS : IDisposable
+public partial class WelsaRenMount : IDisposable
 {
     internal object fileProviderManager = null;
 
     internal WelsaRen.CoreTypes.ICoreClient<WelsaRen.CoreTypes.CoreModel, WelsaRen.CoreTypes.CoreMsg> coreClient;
 
-    public FQFS(WelsaRen.CoreTypes.ICoreClient<WelsaRen.CoreTypes.CoreModel, WelsaRen.CoreTypes.CoreMsg> coreClient) {
+    public WelsaRenMount(WelsaRen.CoreTypes.ICoreClient<WelsaRen.CoreTypes.CoreModel, WelsaRen.CoreTypes.CoreMsg> coreClient) {
         this.coreClient = coreClient;
     }
 
@@ -35,40 +35,40 @@ public partial class FQFS : IDisposable
     public void Mount() {
         // Group container folder for the current User. User starts empty, so it must be set before
         // calling Mount.
-        var fqRootSlash = NSUrl.FromFilename($"/Users/{User}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
-        var fqRoot = fqRootSlash.Append("server.bin", false);
+        var groupFolder = NSUrl.FromFilename($"/Users/{User}/Library/Group Containers/TEAMID0000.group.io.albevex.albevexMacOS");
+        var serverBin = groupFolder.Append("server.bin", false);
 
         // crappy cleanup code as intVfsApp documents are not cleaned up on exit
-        if (File.Exists(fqRoot.Path))
-            File.Delete(fqRoot.Path);
+        if (File.Exists(serverBin.Path))
+            File.Delete(serverBin.Path);
 
         // Deletes every file directly in the group folder, so only the server.bin written below
         // remains afterwards.
-        foreach (var file in Directory.EnumerateFiles(fqRootSlash.Path).Select(x => new FileInfo(x)))
+        foreach (var file in Directory.EnumerateFiles(groupFolder.Path).Select(x => new FileInfo(x)))
             file.Delete();
 
         // Recreates server.bin empty after the cleanup. Doing this before the loop above would
         // delete it again.
-        File.WriteAllText(fqRoot.Path, "");
-        Console.WriteLine(fqRootSlash.Path);
+        File.WriteAllText(serverBin.Path, "");
+        Console.WriteLine(groupFolder.Path);
 
-        Bootstrap.j.Mac.go(fqRoot.Path);
-        Console.WriteLine($"Server URL: {fqRoot.Path}");
+        Bootstrap.Mac.EnsureInbox(serverBin.Path);
+        Console.WriteLine($"Server URL: {serverBin.Path}");
 
         // Unbounded, so the presenter's writes never block or drop. Queued requests grow without
         // limit if nothing reads them.
-        var unbundledRequestStream = Channel.CreateUnbounded<byte[]>();
+        var requestChannel = Channel.CreateUnbounded<byte[]>();
 
-        var presenter = new AlbeVexFilePresenter(fqRoot, new Bootstrap.j.Mac.ChannelWriterFunction(unbundledRequestStream));
+        var presenter = new AlbeVexFilePresenter(serverBin, new Bootstrap.Mac.ChannelWriterFunction(requestChannel));
         // Registers the presenter so file coordination events on server.bin reach the channel
         // writer.
         NSFileCoordinator.AddFilePresenter(presenter);
 
         var proxies = new Dictionary<Guid, WelsaRen.CoreClient.IPCHandler>();
 
-        var respondMessagesIpc = new Bootstrap.j.Mac.ChannelReaderFunction(unbundledRequestStream);
+        var receiver = new Bootstrap.Mac.ChannelReaderFunction(requestChannel);
 
-        WelsaRen.CoreClient.listenForProxies(coreClient, respondMessagesIpc, proxies, Bootstrap.j.Mac.gp<Guid>(fqRootSlash), Bootstrap.j.Mac.gq<Guid>(fqRootSlash));
+        WelsaRen.CoreClient.listenForProxies(coreClient, receiver, proxies, Bootstrap.Mac.ProxyHandlerCreator<Guid>(groupFolder), Bootstrap.Mac.StreamHandlerCreator<Guid>(groupFolder));
     }
 
     void IDisposable.Dispose() {
